@@ -1,0 +1,11 @@
+namespace FentaRel.Commands
+{
+    /// <summary>
+    /// Members take implicit values from 0 in order; reordering them changes those values.
+    /// </summary>
+    internal enum ScopeMode
+    {
+        ActiveView,
+        SelectedLevels
+    }
+}

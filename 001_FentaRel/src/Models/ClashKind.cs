@@ -1,0 +1,12 @@
+namespace FentaRel.Models
+{
+    /// <summary>
+    /// Members take implicit values from 0 in order; reordering them changes those values.
+    /// </summary>
+    public enum ClashKind
+    {
+        Hard,
+        Soft,
+        Penetration
+    }
+}

@@ -1,0 +1,13 @@
+namespace FentaRel.Models
+{
+    /// <summary>
+    /// Members take implicit values from 0 in order; reordering them changes those values.
+    /// </summary>
+    public enum MagicMode
+    {
+        AuditOnly,
+        FixSmacnaOnly,
+        FixClashesOnly,
+        FullAutoFix
+    }
+}

@@ -1,0 +1,15 @@
+namespace FentaRel.Models
+{
+    /// <summary>
+    /// Members take implicit values from 0 in order; reordering them changes those values.
+    /// </summary>
+    public enum QCIssueType
+    {
+        BrokenConnector,
+        MismatchedService,
+        WrongElevation,
+        UnsupportedLength,
+        MissingTag,
+        NoDimension
+    }
+}
