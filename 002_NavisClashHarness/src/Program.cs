@@ -207,7 +207,8 @@ namespace NavisClashHarness
             var sb = new StringBuilder();
             foreach (var p in Process.GetProcesses())
             {
-                string n = p.ProcessName;
+                // Under Mono the name of a process that exited since the listing throws; it is skipped.
+                string n; try { n = p.ProcessName; } catch (InvalidOperationException) { continue; }
                 // Matches process names containing "Roamer" or "Navisworks", case-insensitive, to
                 // show leftover engine processes before and after.
                 if (n.IndexOf("Roamer", StringComparison.OrdinalIgnoreCase) >= 0
