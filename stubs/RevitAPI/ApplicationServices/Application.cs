@@ -43,6 +43,9 @@ namespace Autodesk.Revit.ApplicationServices
             return doc;
         }
 
+        public DefinitionFile OpenSharedParameterFile() =>
+            string.IsNullOrEmpty(SharedParametersFilename) || !File.Exists(SharedParametersFilename) ? null : new DefinitionFile(SharedParametersFilename);
+
         internal void RaiseCommitted(Document document, ICollection<ElementId> added, ICollection<ElementId> modified, ICollection<ElementId> deleted, string transactionName) =>
             OnDocumentChanged(document, added, modified, deleted, transactionName);
         internal void RaiseClosing(Document document) => OnDocumentClosing(document);

@@ -94,6 +94,7 @@ namespace Autodesk.Revit.DB
             element.Document = this;
             element.Id = new ElementId(NextId++);
             ElementsById[element.Id.Value] = element;
+            ParameterBindings.Apply(element);
             IsModified = true;
             return element;
         }
@@ -206,7 +207,9 @@ namespace Autodesk.Revit.DB
 
         internal void PushSnapshot()
         {
-            Snapshots.Push(ElementsById.ToDictionary(p => p.Key, p => WriteElement(p.Value)));
+            var snapshot = ElementsById.ToDictionary(p => p.Key, p => WriteElement(p.Value));
+            snapshot[0] = (JObject)Info.DeepClone();
+            Snapshots.Push(snapshot);
         }
 
         // what a committed transaction changed, against its snapshot
@@ -214,8 +217,8 @@ namespace Autodesk.Revit.DB
         {
             var snapshot = Snapshots.Peek();
             var added = ElementsById.Keys.Where(k => !snapshot.ContainsKey(k)).Select(k => new ElementId(k)).ToList();
-            var deleted = snapshot.Keys.Where(k => !ElementsById.ContainsKey(k)).Select(k => new ElementId(k)).ToList();
-            var modified = snapshot.Where(p => ElementsById.ContainsKey(p.Key) && !JToken.DeepEquals(p.Value, WriteElement(ElementsById[p.Key])))
+            var deleted = snapshot.Keys.Where(k => k != 0 && !ElementsById.ContainsKey(k)).Select(k => new ElementId(k)).ToList();
+            var modified = snapshot.Where(p => p.Key != 0 && ElementsById.ContainsKey(p.Key) && !JToken.DeepEquals(p.Value, WriteElement(ElementsById[p.Key])))
                 .Select(p => new ElementId(p.Key)).ToList();
             if (added.Count + deleted.Count + modified.Count > 0) Application?.RaiseCommitted(this, added, modified, deleted, transactionName);
         }
@@ -224,6 +227,8 @@ namespace Autodesk.Revit.DB
         {
             var snapshot = Snapshots.Pop();
             if (!restore) return;
+            Info = snapshot[0];
+            snapshot.Remove(0);
             foreach (var id in ElementsById.Keys.Where(k => !snapshot.ContainsKey(k)).ToList())
             {
                 ElementsById[id].Document = null;

@@ -9,12 +9,14 @@ namespace Autodesk.Revit.DB
 {
     public enum StorageType { None, Integer, Double, String, ElementId }
 
-    public class Definition
+    public abstract class Definition
     {
         internal Definition(string name) { Name = name; }
+        internal ForgeTypeId DataType;
+        internal ForgeTypeId GroupType;
         public string Name { get; }
-        public ForgeTypeId GetDataType() => new ForgeTypeId("");
-        public ForgeTypeId GetGroupTypeId() => new ForgeTypeId("");
+        public ForgeTypeId GetDataType() => DataType ?? new ForgeTypeId("");
+        public ForgeTypeId GetGroupTypeId() => GroupType ?? new ForgeTypeId("");
     }
 
     public class ForgeTypeId
@@ -34,9 +36,11 @@ namespace Autodesk.Revit.DB
 
         internal Parameter(Element element, string name, StorageType storageType, object value, bool readOnly)
         {
-            Element = element; Definition = new Definition(name); StorageType = storageType; _value = value; IsReadOnly = readOnly; Transient = readOnly;
+            Element = element; StorageType = storageType; _value = value; IsReadOnly = readOnly; Transient = readOnly;
             BuiltInParameter bip;
             Id = Enum.TryParse(name, out bip) ? new ElementId(bip) : element?.Document?.ParameterIdFor(name) ?? ElementId.InvalidElementId;
+            Definition = new InternalDefinition(name, new ForgeTypeId(storageType == StorageType.String ? "spec:text" : storageType == StorageType.Integer ? "spec:integer"
+                : storageType == StorageType.Double ? "spec:length" : ""), Id);
         }
 
         internal bool Transient;
