@@ -437,7 +437,7 @@ namespace FentaRel.Services.Clash.Core
                 hit = NewHit(s, t);
                 // With EstimatePenetration off, penetration stays 0 and the method reads "none".
                 // Such a hit is Hard only if HardToleranceFt is negative.
-                hit.Kind = penetration > options.HardToleranceFt ? ClashHitKind.Hard : ClashHitKind.Soft;
+                hit.Kind = penetration > options.HardToleranceFt ? ClashHitKind.Hard : ClashHitKind.Touching;
                 hit.PenetrationFt = penetration;
                 hit.DistanceFt = -penetration;
                 hit.DistanceMethod = method;
@@ -498,7 +498,7 @@ namespace FentaRel.Services.Clash.Core
                     double depth = insideMesh.Bounds.SmallestExtent;
                     hit = NewHit(s, t);
                     hit.IsContainment = true;
-                    hit.Kind = depth > options.HardToleranceFt ? ClashHitKind.Hard : ClashHitKind.Soft;
+                    hit.Kind = depth > options.HardToleranceFt ? ClashHitKind.Hard : ClashHitKind.Touching;
                     hit.PenetrationFt = depth;
                     hit.DistanceFt = -depth;
                     hit.DistanceMethod = containmentMethod;
