@@ -9,7 +9,6 @@ using FentaRel.Models;
 using FentaRel.Services;
 using FentaRel.Services.Electrical;
 using FentaRel.UI;
-using FentaRel.Updates;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;

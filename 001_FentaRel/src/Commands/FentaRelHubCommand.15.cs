@@ -7,7 +7,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using FentaRel.Models;
-using FentaRel.Security;
 using FentaRel.Services;
 using FentaRel.Services.Sleeves;
 using JObject = Newtonsoft.Json.Linq.JObject;

@@ -10,7 +10,6 @@ using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
 using FentaRel.Helpers;
 using FentaRel.Models;
-using FentaRel.Resources;
 using FentaRel.Services;
 using FentaRel.UI;
 using Newtonsoft.Json;

@@ -11,9 +11,7 @@ using FentaRel.Models;
 using FentaRel.Services;
 using FentaRel.Services.Clash;
 using FentaRel.Services.Electrical;
-using FentaRel.Services.Hvac;
 using FentaRel.UI;
-using FentaRel.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

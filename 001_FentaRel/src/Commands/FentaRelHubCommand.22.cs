@@ -8,7 +8,6 @@ using Microsoft.Win32;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using FentaRel.CoordClash;
 using Newtonsoft.Json.Linq;
 using FentaRel.Helpers;
 using FentaRel.Models;

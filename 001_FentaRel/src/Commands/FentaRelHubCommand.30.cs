@@ -3,9 +3,7 @@ using System.IO;
 using System.Windows.Forms;
 using System.Windows.Interop;
 using System.Collections.Generic;
-using System.Runtime.Loader;
 using System.Linq;
-using FentaRel.Editor;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 

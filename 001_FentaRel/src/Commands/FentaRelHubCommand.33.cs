@@ -203,14 +203,14 @@ namespace FentaRel.Commands
             // value, means boundary.
             s.AnchorMode = string.Equals((string)p?["anchorMode"], "Centerline", StringComparison.OrdinalIgnoreCase)
                 ? DimAnchorMode.Centerline
-                : DimAnchorMode.Boundary;
+                : DimAnchorMode.Connectors;
             var grp = (string)p?["grouping"] ?? "";
             s.Grouping = string.Equals(grp, "Parts", StringComparison.OrdinalIgnoreCase)
-                ? DimGrouping.Parts : DimGrouping.Pipes;
+                ? DimGrouping.Parts : DimGrouping.Runs;
             var rl = (string)p?["runLayout"] ?? "";
             s.RunLayout = rl.Equals("Strings", StringComparison.OrdinalIgnoreCase) ? DimRunLayout.Strings
                         : rl.Equals("Locate",  StringComparison.OrdinalIgnoreCase) ? DimRunLayout.Locate
-                        : DimRunLayout.Auto;
+                        : DimRunLayout.Lines;
             var wr = (string)p?["wallReference"] ?? "";
             s.WallReference = wr.Equals("NearestFace", StringComparison.OrdinalIgnoreCase) ? DimWallReference.NearestFace
                             : wr.Equals("CoreCenterline", StringComparison.OrdinalIgnoreCase) ? DimWallReference.CoreCenterline

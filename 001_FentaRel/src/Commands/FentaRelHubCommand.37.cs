@@ -54,7 +54,7 @@ namespace FentaRel.Commands
                             PumpSideSizeIn = jo["pump_side_size_in"]?.Value<double>() ?? double.NaN,
                             PipeSideSizeIn = jo["pipe_side_size_in"]?.Value<double>() ?? double.NaN,
                             TypeMatch = string.Equals(jo["type_match"]?.Value<string>(), "auto", StringComparison.OrdinalIgnoreCase)
-                                ? RfaTypeMatch.Auto : RfaTypeMatch.Exact
+                                ? RfaTypeMatch.Auto : RfaTypeMatch.Select
                         };
                         break;
                 }

@@ -19,7 +19,6 @@ using WinFormsMessageBoxButtons = System.Windows.Forms.MessageBoxButtons;
 using WinFormsDialogResult = System.Windows.Forms.DialogResult;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using FentaRel.Engine;
 using FentaRel.Services;
 
 namespace FentaRel.Commands

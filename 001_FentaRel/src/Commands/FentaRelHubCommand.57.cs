@@ -11,13 +11,8 @@ using Autodesk.Revit.UI.Events;
 using Autodesk.Revit.UI.Selection;
 using FentaRel.Services;
 using FentaRel.Services.Clash;
-using FentaRel.Services.Clash.Lens;
-using FentaRel.Services.Clash.Models;
 using FentaRel.Services.Clash.Risers;
 using FentaRel.UI;
-using FentaRel.Services.GraphicOverrides;
-using FentaRel.Services.PipeSchedule;
-using FentaRel.Services.Revit;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 

@@ -5,7 +5,6 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.UI;
 using FentaRel.Models;
 using FentaRel.Services;
-using FentaRel.Services.Cad;
 using FentaRel.Services.Electrical;
 using FentaRel.Services.Hangers;
 using Microsoft.Web.WebView2.Core;

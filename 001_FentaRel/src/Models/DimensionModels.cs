@@ -7,39 +7,6 @@ namespace FentaRel.Models
     // Everything Dimension From Walls needs to carry from its setup window into
     // its engine runs.
 
-    public enum DimRefType
-    {
-        /// <summary>
-        /// Auto picks per element: centerline for straight runs, face for truncated curves.
-        /// </summary>
-        Auto  = 0,   // straight-run lines → centerline; truncated curves → wall face
-        Core  = 1,   // always wall centerline
-        Faces = 2    // always wall faces (full thickness)
-    }
-
-    public enum DimGrouping
-    {
-        Individual = 0,
-        AllInRun   = 1,   // one dimension per distinct run line
-        /// <summary>
-        /// Unlike AllInRun, this guarantees coverage per selected part, even where runs are shared.
-        /// </summary>
-        ByPart     = 2    // ensure a dimension exists for every selected part
-    }
-
-    public enum DimRunLayout
-    {
-        Alternate = 0,
-        Parallel  = 1
-    }
-
-    public enum DimMode
-    {
-        Individual   = 0,
-        Grouped      = 1,   // one dimension per run line
-        CenterPoints = 2    // one dimension per connector
-    }
-
     /// <summary>
     /// Which direction(s) to place dimensions.
     ///   X          — dimensions running left/right (X-axis) only.
@@ -53,17 +20,6 @@ namespace FentaRel.Models
         Y       = 1,
         Both    = 2,
         Aligned = 3
-    }
-
-    /// <summary>
-    /// Datum policy for point dimensions: Connectors (default) ties straight to
-    /// the natural Revit connector points. FittingCenter ties to fitting center
-    /// points instead.
-    /// </summary>
-    public enum DimAnchorMode
-    {
-        Connectors    = 0,
-        FittingCenter = 1
     }
 
     public class DimensionSettings
@@ -90,10 +46,10 @@ namespace FentaRel.Models
         /// </summary>
         public List<ElementId> SelectedIds { get; set; } = new List<ElementId>();
         public List<ElementId> PickedWallIds { get; set; } = new List<ElementId>();
-        public DimGrouping Grouping       { get; set; } = DimGrouping.Individual;
-        public DimRunLayout RunLayout     { get; set; } = DimRunLayout.Alternate;
+        public DimGrouping Grouping       { get; set; } = DimGrouping.Runs;
+        public DimRunLayout RunLayout     { get; set; } = DimRunLayout.Lines;
         public DimWallReference WallReference { get; set; }
-        public DimRefType RefType         { get; set; } = DimRefType.Auto;
+        public DimRefType RefType         { get; set; } = DimRefType.Walls;
         public DimMode Mode               { get; set; }
 
         /// <summary>

@@ -121,7 +121,7 @@ public class RfaStep : ChainStep
     /// <summary>NominalValue (legacy) or Diameter (current Forge generators)
     /// on the target fitting type. Required when
     /// <see cref="PumpSideSizeIn"/> / <see cref="PipeSideSizeIn"/> are set.</summary>
-    public RfaTypeMatch TypeMatch { get; set; } = RfaTypeMatch.NominalValue;
+    public RfaTypeMatch TypeMatch { get; set; } = RfaTypeMatch.Select;
 
     /// <summary>
     /// Parameter *names* the RFA family uses to expose its small/large face
@@ -236,28 +236,6 @@ public class TapStep : ChainStep
     /// <c>abs(TapOffsetFt) − StubLengthFt</c>; smaller values insert the fitting closer
     /// to the pump.</summary>
     public double StubLengthFt { get; set; } = 0.25;
-}
-
-/// <summary>
-/// A predicate on an RFA's size-named parameters, fired BEFORE placement
-/// (so the placed instance drives FabReducingTransition's rotation +
-/// stub-inject against its INTENDED size, not its default). Reads
-/// "NominalDiameter" first then falls back to Main/Branch — the union of
-/// parameter names used by the FAB Header's supported fittings.
-/// </summary>
-public enum RfaTypeMatch
-{
-    /// <summary>
-    /// The default; when a transition size is set, set this as the summary on TypeMatch asks.
-    /// </summary>
-    NominalValue,
-    SmallerSize,
-    /// <summary>
-    /// The members carry no explicit values, so reordering them changes their numbers; add new ones
-    /// at the end.
-    /// </summary>
-    LargerSize,
-    DiameterInNumber
 }
 
 /// <summary>Upstream-size predicate: runs <see cref="Branches"/> in order,

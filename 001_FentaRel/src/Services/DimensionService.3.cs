@@ -486,7 +486,7 @@ namespace FentaRel.Services
                 // within 5.7 degrees. Horizontal dimensions need near-vertical datums, and
                 // vertical dimensions need near-horizontal ones. Diagonal datums are dropped for
                 // both directions.
-                return dir == DimDirection.Horizontal ? dy > dx * 10 : dx > dy * 10;
+                return dir == DimDirection.X ? dy > dx * 10 : dx > dy * 10;
             }).ToList();
         }
 
@@ -617,7 +617,7 @@ namespace FentaRel.Services
                 double dvy = h1vy - h0vy;
 
                 double distPerp, t;
-                if (dir == DimDirection.Horizontal)
+                if (dir == DimDirection.X)
                 {
                     // The datum has no extent along view Y, so there is no line position to
                     // project onto. The nearer endpoint's X offset stands in for the distance, and

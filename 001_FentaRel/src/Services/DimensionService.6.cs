@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using FentaRel.Models;
-using FentaRel.Utils;
 
 namespace FentaRel.Services
 {

@@ -386,7 +386,7 @@ namespace FentaRel.Services
                 var inProject = FindInProject(type, projectFamilies);
                 if (inProject != null)
                 {
-                    row.Status = FamilyStatus.InProject;
+                    row.Status = FamilyStatus.Loaded;
                     row.FamilyName = inProject;
                     row.Source = "Revit Project";
                 }

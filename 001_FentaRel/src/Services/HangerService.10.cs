@@ -8,7 +8,6 @@ using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Fabrication;
 using FentaRel.Helpers;
-using FentaRel.Managers;
 using FentaRel.Models;
 using FentaRel.Services.Hangers;
 

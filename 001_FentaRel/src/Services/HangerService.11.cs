@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using FentaRel.Helpers;
 using FentaRel.Models;
-using FentaRel.Protocol;
 using FentaRel.Services.Hangers;
 using static FentaRel.Services.Hangers.HangerRunLayout;
 using static FentaRel.Services.Hangers.HangerWholeRunLayout;

@@ -5,7 +5,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
-using FentaRel.AddIn;
 using FentaRel.Helpers;
 using FentaRel.Models;
 using FentaRel.Services.Hangers;

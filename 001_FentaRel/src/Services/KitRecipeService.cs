@@ -60,7 +60,7 @@ namespace FentaRel.Services
                         FamilyName     = jo["family_name"]?.Value<string>(),
                         TypeName       = jo["type_name"]?.Value<string>(),
                         TypeMatch      = string.Equals(jo["type_match"]?.Value<string>(), "auto", StringComparison.OrdinalIgnoreCase)
-                                            ? RfaTypeMatch.Auto : RfaTypeMatch.Exact,
+                                            ? RfaTypeMatch.Auto : RfaTypeMatch.Select,
                         PumpSideSizeIn = jo["pump_side_size_in"]?.Value<double>() ?? double.NaN,
                         PipeSideSizeIn = jo["pipe_side_size_in"]?.Value<double>() ?? double.NaN,
                         ParamSmallerSize = jo["param_smaller_size"]?.Value<string>(),

@@ -1,7 +1,5 @@
 namespace FentaRel.Services
 {
-    public enum ChainStepKind { Itm, Rfa, Pipe, Tap, SizeConditional }
-
     public enum ConnectorRole { Suction, Discharge, Other }
 
     public enum DbscanPointType { Noise, Core, Border }

@@ -9,7 +9,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using FentaRel.Helpers;
 using FentaRel.Models;
-using FentaRel.Views;
 using Microsoft.Win32;
 using OpenMcdf;
 using DB = Autodesk.Revit.DB;

@@ -12,11 +12,6 @@ namespace FentaRel.Services
     /// </summary>
     public partial class SleeveService
     {
-        private readonly Document _doc;
-
-        // How far a floor sleeve stands proud of the slab on each side: 1/4" in feet.
-        public const double SleeveFloorProudPerSide = 0.020833333333333332;
-
         // Reason reported when a sleeve's damper has no slab near it.
         private const string DamperNoSlabWhy = "no slab within 1 ft of it";
 

@@ -67,7 +67,6 @@ namespace FentaRel.Services
         private const double DamperBodyMaxFt = 6.0;
         private const double DamperUprightDeg = 15.0;
         private const double DamperSlabDipFt = 1.0 / 24.0;
-        private const string DamperNoSlabWhy = "no slab within 1 ft of it";
         private List<FloorEntry> _damperSweepFloors;
         private const double DamperFitTolFt = 1.0 / 192.0;
 
@@ -79,8 +78,6 @@ namespace FentaRel.Services
 
         internal const string GangFirestopNote = "Several pipes share this opening. Use a firestop system listed for multiple penetrations.";
 
-        // Stamped with every FentaRel sleeve.
-        public const string SleeveCommentsTag = "FentaRel|Sleeve|";
         // Appended to a placed sleeve's tag with the properties of each pipe it stands for.
         public const string GangMembersTag = "|GM:";
 

@@ -8,7 +8,6 @@ using System.Linq;
 using FentaRel.Commands;
 using FentaRel.Models;
 using FentaRel.Services;
-using FentaRel.Utils;
 using Newtonsoft.Json;
 
 namespace FentaRel.UI

@@ -10,7 +10,6 @@ using Microsoft.Web.WebView2.Core;
 using System.Drawing;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using FentaRel.Core;
 
 namespace FentaRel.UI
 {

@@ -11,7 +11,7 @@ namespace FentaRel.Services.Electrical
 
     internal interface IRouteElbowPreparation
     {
-        (Vec3, Vec3) ReadDirections();
+        (Vec3 First, Vec3 Conjugate) ReadDirections();
         IReadOnlyList<string> EditableBendDimensions();
         IRouteElbowAngleAttempt BeginAttempt();
         /// <summary>

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using FentaRel.Services.TypeIcons;
-using FentaRel.Services.Sprinklers;
 using TypeCatalog = FentaRel.Services.TypeIcons.TypeCatalog;
 
 namespace FentaRel.Services.Hangers
