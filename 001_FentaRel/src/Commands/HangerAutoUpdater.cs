@@ -8,6 +8,7 @@ using FentaRel.Models;
 using FentaRel.Services;
 using FentaRel.Services.Electrical;
 using FentaRel.Services.Hangers;
+using DirectShapeBuilder = FentaRel.Services.Hangers.DirectShapeBuilder;
 
 namespace FentaRel.Commands
 {

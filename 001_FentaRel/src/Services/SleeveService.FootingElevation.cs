@@ -197,9 +197,9 @@ namespace FentaRel.Services
                 var entity=new Entity(schema);entity.Set(schema.GetField(StateField),text);e.SetEntity(entity);return true;
             }catch(Autodesk.Revit.Exceptions.RegenerationFailedException){throw;}catch(Exception x){DiagLog("Sleeve type state not saved on "+e?.Id+": "+x.Message);return false;}
         }
-        internal static SleeveTypeState ReadTypeState(Element type)=>SleeveTypeRules.TryParse(ReadState(type,TypeSchemaId),out var s)?s:null;
+        internal static SleeveTypeState ReadTypeState(Element type)=>SleeveTypeRules.TryParse(ReadState(type,TypeSchemaId),out SleeveTypeState s)?s:null;
         static void WriteTypeState(Element type,SleeveTypeState state)=>WriteState(type,TypeSchemaId,"FentaRel_SleeveType",SleeveTypeRules.Serialize(state));
-        internal static SleeveOccurrenceState ReadOccurrenceState(Element sleeve)=>SleeveTypeRules.TryParse(ReadState(sleeve,OccurrenceSchemaId),out var s)?s:null;
+        internal static SleeveOccurrenceState ReadOccurrenceState(Element sleeve)=>SleeveTypeRules.TryParse(ReadState(sleeve,OccurrenceSchemaId),out SleeveOccurrenceState s)?s:null;
         static void WriteOccurrenceState(Element sleeve,SleeveOccurrenceState occ)=>WriteState(sleeve,OccurrenceSchemaId,"FentaRel_SleeveOccurrence",SleeveTypeRules.Serialize(occ));
         static string CommentsOf(Element e){try{return e?.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString()??"";}catch{return "";}}
         /// <summary>

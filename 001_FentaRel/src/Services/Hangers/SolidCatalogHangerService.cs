@@ -1125,9 +1125,9 @@ namespace FentaRel.Services.Hangers
                                 (typeWasMoved ? "The hanger type was changed in Properties. FentaRel restored "
                                     + (doc.GetElement(reuse.GetTypeId())?.Name ?? "its type")
                                     + ", which matches the modeled hanger." : null);
-                            string scheduleIssue = SolidHangerScheduleFields.Write(
+                            string reuseScheduleIssue = SolidHangerScheduleFields.Write(
                                 reuse, total, nominal, true);
-                            insulationChanged |= SetIssue(old, "scheduleIssue", scheduleIssue)
+                            insulationChanged |= SetIssue(old, "scheduleIssue", reuseScheduleIssue)
                                 | SetIssue(old, "typeIssue", typeIssue)
                                 | SetValue(old, "typeKey", priorType == null
                                     ? SolidHangerTypes.KeyFor(entry.Spring, entry.Shield, nominal) : null);

@@ -678,5 +678,81 @@ namespace FentaRel.Services.Routing
             free = ConnRefresh(part, d1Id);
             return free != null;
         }
+
+        // A rigid runout attempt inside its own sub-transaction, so a failed one is rolled back
+        // without disturbing the outer transaction. When reaim is non-null the tap is turned
+        // first and its outlet is read again.
+        private bool TryRigidRunout(FabricationService svc, Options opt, ElementId levelId, long tid,
+            FabricationPart tap, Connector outlet, Connector termConn, Func<Connector> HostConn,
+            XYZ mainAxis, double targetIn, double neckIn, RouteResult agg, XYZ reaim,
+            out string why, out string stage)
+        {
+            why = "";
+            stage = "plan";
+            bool built = false;
+            string mode = (opt.RoutingMode ?? "auto").ToLowerInvariant();
+            using (SubTransaction sub = new SubTransaction(_doc))
+            {
+                if (sub.Start() != TransactionStatus.Started)
+                {
+                    why = "could not start the rigid runout";
+                    return false;
+                }
+                try
+                {
+                    // The cached outlet is kept only when no re-aim happens. Turning the tap
+                    // makes the old connector stale, so it is read again after Regenerate.
+                    Connector from = outlet;
+                    if (reaim != null)
+                    {
+                        AimOutletAtTerminal(tap, HostConn(), termConn.Origin, SafeShape(HostConn()),
+                            out double _, out double _, out double _, reaim);
+                        _doc.Regenerate();
+                        from = GetTapOutletConnector(
+                            _doc.GetElement(tap.Id) as FabricationPart ?? tap, HostConn());
+                    }
+                    if (from == null)
+                        why = "the tap outlet could not be read after turning it";
+                    else
+                        built = RouteRigidOffset(svc, opt, levelId, tid, from, termConn, targetIn, neckIn,
+                            mode != "offset-90", mainAxis, agg, out why, out stage);
+                }
+                catch (Exception ex) when (!(ex is Autodesk.Revit.Exceptions.RegenerationFailedException))
+                {
+                    built = false;
+                    why = ex.Message;
+                }
+                // A build counts only if Revit also commits it.
+                if (built && sub.Commit() != TransactionStatus.Committed)
+                {
+                    built = false;
+                    why = "Revit did not keep the rigid runout";
+                }
+                if (!built && sub.HasStarted() && !sub.HasEnded())
+                    sub.RollBack();
+            }
+            return built;
+        }
+
+        // Undoes what a failed rigid attempt recorded: created part ids and warnings past the
+        // saved marks are trimmed (the warnings kept in undone without their "Terminal {tid}: "
+        // prefix), and trace fields go back to their pre-attempt values.
+        private void RollBackRigid(RouteResult agg, DropTrace trace, int rigidMark, int warnMark,
+            string redBtn0, string redHow0, List<string> undone)
+        {
+            if (agg != null && agg.CreatedPartIds.Count > rigidMark)
+                agg.CreatedPartIds.RemoveRange(rigidMark, agg.CreatedPartIds.Count - rigidMark);
+            if (agg != null && agg.Warnings.Count > warnMark)
+            {
+                undone.AddRange(agg.Warnings.Skip(warnMark).Select(w =>
+                    w.StartsWith("Terminal ", StringComparison.Ordinal) && w.IndexOf(": ", StringComparison.Ordinal) > 0
+                        ? w.Substring(w.IndexOf(": ", StringComparison.Ordinal) + 2) : w));
+                agg.Warnings.RemoveRange(warnMark, agg.Warnings.Count - warnMark);
+            }
+            trace.ReducerButton = redBtn0;
+            trace.ReducerCreate = redHow0;
+            trace.RigidJoinMissIn = double.NaN;
+            trace.RigidShort = "";
+        }
     }
 }
