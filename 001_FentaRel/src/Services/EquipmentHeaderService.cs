@@ -4,7 +4,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using FentaRel.Helpers;
 using FentaRel.Models;
-using FFParamCompat = FentaRel.Helpers.FFParamCompat;
 
 namespace FentaRel.Services
 {
