@@ -222,17 +222,17 @@ namespace FentaRel.Commands
 
             Settings = new CoordSettings
             {
-                Scope            = radActiveView.Checked ? ScopeMode.ActiveView : ScopeMode.Levels,
+                Scope            = radActiveView.Checked ? ScopeMode.ActiveView : ScopeMode.SelectedLevels,
                 LevelIds         = levelIds,
-                Action           = radEliminateDogLegs.Checked ? CoordAction.EliminateDogLegs : CoordAction.Normalize,
+                Action           = radEliminateDogLegs.Checked ? CoordAction.EliminateDogLegs : CoordAction.NormalizeRunElevation,
                 MaxNetOffset     = (double)nudMaxOffset.Value / 12.0,
                 MaxHorizRun      = (double)nudMaxRun.Value,
                 ElevRef          = radFlatBottom.Checked ? ElevationReference.FlatBottom :
                                    radFlatTop.Checked    ? ElevationReference.FlatTop :
                                                            ElevationReference.Centerline,
-                NormTarget       = radLowest.Checked  ? RunNormTarget.Lowest :
-                                   radHighest.Checked ? RunNormTarget.Highest :
-                                                        RunNormTarget.Average
+                NormTarget       = radLowest.Checked  ? RunNormTarget.LowestInRun :
+                                   radHighest.Checked ? RunNormTarget.HighestInRun :
+                                                        RunNormTarget.AverageOfRun
             };
 
             DialogResult = DialogResult.OK;
