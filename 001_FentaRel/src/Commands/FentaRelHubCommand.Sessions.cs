@@ -76,6 +76,10 @@ namespace FentaRel.Commands
             public JObject PreviewReply;
             public bool Accepted;
             public bool WindowClosed;
+            /// <summary>
+            /// Set while an undo cleanup request for this review is queued.
+            /// </summary>
+            public bool CleanupQueued;
         }
 
         /// <summary>
