@@ -1,0 +1,22 @@
+// Stand-in for the Revit API: a room; its number and area are kept in the model file, its extent is its bounding box.
+namespace Autodesk.Revit.DB.Architecture
+{
+    public class Room : Element
+    {
+        protected Room()
+        {
+        }
+
+        public string Number => get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString() ?? "";
+
+        public double Area => (double?)Data["area"] ?? 0;
+
+        public bool IsPointInRoom(XYZ point)
+        {
+            var box = get_BoundingBox(null);
+            return box != null && Location != null
+                && point.X >= box.Min.X && point.Y >= box.Min.Y && point.Z >= box.Min.Z
+                && point.X <= box.Max.X && point.Y <= box.Max.Y && point.Z <= box.Max.Z;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+// Stand-in for the Revit API: a straight conduit, created between two points with an end connector at each end.
+namespace Autodesk.Revit.DB.Electrical
+{
+    public class Conduit : MEPCurve
+    {
+        protected Conduit()
+        {
+        }
+
+        // the conduit run this conduit belongs to (kept in the model file)
+        public ElementId RunId => ModelJson.ReadId(Data["run"]);
+
+        public static Conduit Create(Document document, ElementId conduitTypeId, XYZ startPoint, XYZ endPoint, ElementId levelId) =>
+            Mechanical.CurveElementCreation.Create<Conduit>(document, BuiltInCategory.OST_Conduit, conduitTypeId, levelId,
+                startPoint, endPoint, Domain.DomainCableTrayConduit);
+    }
+}

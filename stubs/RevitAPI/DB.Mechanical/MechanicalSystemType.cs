@@ -1,0 +1,10 @@
+// Stand-in for the Revit API: a duct system type (supply air, return air, ...).
+namespace Autodesk.Revit.DB.Mechanical
+{
+    public class MechanicalSystemType : ElementType
+    {
+        protected MechanicalSystemType()
+        {
+        }
+    }
+}
