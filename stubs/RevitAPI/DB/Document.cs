@@ -223,6 +223,25 @@ namespace Autodesk.Revit.DB
             if (added.Count + deleted.Count + modified.Count > 0) Application?.RaiseCommitted(this, added, modified, deleted, transactionName);
         }
 
+        // updaters run inside the committing transaction; what they change is part of it
+        internal void RunUpdaters()
+        {
+            var snapshot = Snapshots.Peek();
+            var added = ElementsById.Keys.Where(k => !snapshot.ContainsKey(k)).Select(k => new ElementId(k)).ToList();
+            var deleted = snapshot.Keys.Where(k => k != 0 && !ElementsById.ContainsKey(k)).Select(k => new ElementId(k)).ToList();
+            var now = snapshot.Keys.Where(k => k != 0 && ElementsById.ContainsKey(k)).ToDictionary(k => k, k => WriteElement(ElementsById[k]));
+            var modified = now.Where(p => !JToken.DeepEquals(p.Value, snapshot[p.Key])).Select(p => new ElementId(p.Key)).ToList();
+            if (added.Count + deleted.Count + modified.Count == 0) return;
+            string[] geometryKeys = { "location", "bbox", "connectors", "data" };
+            UpdaterRegistry.Run(this, added, modified, deleted,
+                id => geometryKeys.Any(k => !JToken.DeepEquals(now[id.Value][k], snapshot[id.Value][k])),
+                (id, parameterId) =>
+                {
+                    var p = ElementsById[id.Value].Parameters.FirstOrDefault(x => x.Id == parameterId);
+                    return p != null && !JToken.DeepEquals(now[id.Value]["parameters"]?[p.Definition.Name], snapshot[id.Value]["parameters"]?[p.Definition.Name]);
+                });
+        }
+
         internal void PopSnapshot(bool restore)
         {
             var snapshot = Snapshots.Pop();

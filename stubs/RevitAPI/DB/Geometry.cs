@@ -355,6 +355,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<XYZ[]> _triangles;
         internal Mesh(List<XYZ[]> triangles) { _triangles = triangles; }
+        internal IEnumerable<XYZ[]> Triangles => _triangles;
 
         public int NumTriangles => _triangles.Count;
         public IList<XYZ> Vertices => _triangles.SelectMany(t => t).Distinct(new PointComparer()).ToList();

@@ -85,6 +85,7 @@ namespace Autodesk.Revit.DB
             var accessor = new FailuresAccessor(_document);
             var result = _options.Preprocessor?.PreprocessFailures(accessor) ?? FailureProcessingResult.Continue;
             if (result == FailureProcessingResult.ProceedWithRollBack) return RollBack();
+            _document.RunUpdaters();
             _document.OpenTransactions--;
             _document.ReportChanges(Name);
             _document.PopSnapshot(false);
