@@ -1,0 +1,8 @@
+// Stand-in for the Revit API: how a design-to-fabrication conversion went.
+namespace Autodesk.Revit.DB.Fabrication
+{
+    public enum DesignToFabricationConverterResult
+    {
+        Success
+    }
+}
