@@ -1,4 +1,4 @@
-// Stand-in for the Revit API: PanelScheduleTemplate.
+// Stand-in for the Revit API: a panel schedule template; its columns and kind are kept in the model file.
 namespace Autodesk.Revit.DB.Electrical
 {
     public class PanelScheduleTemplate : Element
@@ -6,5 +6,7 @@ namespace Autodesk.Revit.DB.Electrical
         protected PanelScheduleTemplate()
         {
         }
+
+        public bool IsBranchPanelSchedule => (bool?)Data["branchPanel"] ?? false;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Revit API: an MEP space; its extent is its bounding box.
+// Stand-in for the Revit API: an MEP space; its number is kept in the model file, its extent is its bounding box.
 namespace Autodesk.Revit.DB.Mechanical
 {
     public class Space : Element
@@ -6,6 +6,8 @@ namespace Autodesk.Revit.DB.Mechanical
         protected Space()
         {
         }
+
+        public string Number => get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString() ?? "";
 
         public GeometryElement ClosedShell => get_Geometry(new Options());
 
