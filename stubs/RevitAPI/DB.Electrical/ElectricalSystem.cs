@@ -13,6 +13,10 @@ namespace Autodesk.Revit.DB.Electrical
             ? CircuitType.Circuit
             : (CircuitType)Enum.Parse(typeof(CircuitType), (string)Data["circuitType"]);
 
+        public ElectricalSystemType SystemType => Data["systemType"] == null
+            ? ElectricalSystemType.UndefinedSystemType
+            : (ElectricalSystemType)Enum.Parse(typeof(ElectricalSystemType), (string)Data["systemType"]);
+
         public double Voltage => get_Parameter(BuiltInParameter.RBS_ELEC_VOLTAGE)?.AsDouble() ?? 0;
 
         public int PolesNumber => get_Parameter(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES)?.AsInteger() ?? 0;
