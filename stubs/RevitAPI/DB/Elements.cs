@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class Family : Element
+    public partial class Family : Element
     {
         protected Family() { }
         public Category FamilyCategory => Category;
