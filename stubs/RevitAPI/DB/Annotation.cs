@@ -31,6 +31,7 @@ namespace Autodesk.Revit.DB
             set { if (value == LeaderEndCondition.Attached) Data.Remove("leaderEnd"); else Data["leaderEnd"] = ModelJson.WriteXYZ(TaggedPoint()); }
         }
         public bool IsOrphaned => Document.GetElement(TaggedId) == null;
+        public ElementId MultiReferenceAnnotationId => ModelJson.ReadId(Data["multiReference"]);
 
         // the tag shows the tagged element's mark, or its name
         public string TagText

@@ -42,7 +42,7 @@ namespace Autodesk.Revit.DB
         public string GetTransactionName() => "";
     }
 
-    public class FailureMessageAccessor
+    public partial class FailureMessageAccessor
     {
         private readonly FailureSeverity _severity;
         private readonly string _text;
