@@ -1,15 +1,11 @@
-// Stand-in for the Revit API: a room; its number and area are kept in the model file, its extent is its bounding box.
+// Stand-in for the Revit API: a room; its extent is its bounding box.
 namespace Autodesk.Revit.DB.Architecture
 {
-    public class Room : Element
+    public class Room : SpatialElement
     {
         protected Room()
         {
         }
-
-        public string Number => get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString() ?? "";
-
-        public double Area => (double?)Data["area"] ?? 0;
 
         public bool IsPointInRoom(XYZ point)
         {

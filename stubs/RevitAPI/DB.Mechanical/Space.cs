@@ -1,13 +1,11 @@
-// Stand-in for the Revit API: an MEP space; its number is kept in the model file, its extent is its bounding box.
+// Stand-in for the Revit API: an MEP space; its extent is its bounding box.
 namespace Autodesk.Revit.DB.Mechanical
 {
-    public class Space : Element
+    public class Space : SpatialElement
     {
         protected Space()
         {
         }
-
-        public string Number => get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString() ?? "";
 
         public GeometryElement ClosedShell => get_Geometry(new Options());
 
