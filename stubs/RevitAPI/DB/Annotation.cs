@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
     public enum HorizontalTextAlignment { Left, Center, Right }
     public enum VerticalTextAlignment { Top, Middle, Bottom }
 
-    public class IndependentTag : Element
+    public partial class IndependentTag : Element
     {
         protected IndependentTag() { }
 
@@ -117,7 +117,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class TextNote : TextElement
+    public partial class TextNote : TextElement
     {
         protected TextNote() { }
         public TextNoteType TextNoteType => Document.GetElement(GetTypeId()) as TextNoteType;
@@ -199,7 +199,7 @@ namespace Autodesk.Revit.DB
     }
 
     // A dimension measures its references' positions along its line.
-    public class Dimension : Element
+    public partial class Dimension : Element
     {
         protected Dimension() { }
 

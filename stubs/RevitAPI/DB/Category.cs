@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
 {
     public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
 
-    public class Category
+    public partial class Category
     {
         internal Category(Document document, BuiltInCategory builtInCategory, string name)
         {
@@ -34,15 +34,15 @@ namespace Autodesk.Revit.DB
             Enum.IsDefined(typeof(BuiltInCategory), (int)categoryId.Value) ? document.Settings.Categories.get_Item((BuiltInCategory)(int)categoryId.Value) : null;
     }
 
-    public class Categories : IEnumerable<Category>
+    public class Categories : CategoryNameMap
     {
         private readonly Document _document;
         private readonly Dictionary<BuiltInCategory, Category> _items = new Dictionary<BuiltInCategory, Category>();
 
         internal Categories(Document document) { _document = document; }
 
-        public int Size => Enum.GetValues(typeof(BuiltInCategory)).Length - 1;
-        public bool IsEmpty => false;
+        public new int Size => Enum.GetValues(typeof(BuiltInCategory)).Length - 1;
+        public new bool IsEmpty => false;
 
         public Category get_Item(BuiltInCategory categoryId)
         {
@@ -57,15 +57,14 @@ namespace Autodesk.Revit.DB
             return c;
         }
 
-        public Category get_Item(string name) => this.FirstOrDefault(c => c.Name == name);
+        public new Category get_Item(string name) => this.FirstOrDefault(c => c.Name == name);
         [System.Runtime.CompilerServices.IndexerName("Items")]
         public Category this[BuiltInCategory categoryId] => get_Item(categoryId);
         [System.Runtime.CompilerServices.IndexerName("Items")]
         public Category this[string name] => get_Item(name);
 
-        public IEnumerator<Category> GetEnumerator() =>
+        public override IEnumerator<Category> GetEnumerator() =>
             Enum.GetValues(typeof(BuiltInCategory)).Cast<BuiltInCategory>().Where(b => b != BuiltInCategory.INVALID).Select(get_Item).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class CategoryNameMap : IEnumerable<Category>
@@ -75,7 +74,7 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => _items.Count == 0;
         public bool Contains(string key) => _items.ContainsKey(key);
         public Category get_Item(string key) => _items.TryGetValue(key, out var c) ? c : null;
-        public IEnumerator<Category> GetEnumerator() => _items.Values.GetEnumerator();
+        public virtual IEnumerator<Category> GetEnumerator() => _items.Values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 

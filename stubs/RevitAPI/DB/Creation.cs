@@ -52,7 +52,7 @@ namespace Autodesk.Revit.Creation
         // an instance takes its symbol's category, box and connectors (stored in family coordinates), moved to the point
         private FamilyInstance Place(XYZ location, FamilySymbol symbol, Level level, Element host, XYZ referenceDirection)
         {
-            if (symbol == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("symbol");
+            if (symbol == null) throw new Autodesk.Revit.Exceptions.ArgumentException("symbol");
             if (!symbol.IsActive) throw new Autodesk.Revit.Exceptions.ArgumentException("The symbol is not active.");
             var instance = _document.NewElement<FamilyInstance>(symbol.CategoryKey, symbol.Name);
             instance.ChangeTypeId(symbol.Id);

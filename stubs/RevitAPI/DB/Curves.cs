@@ -30,7 +30,7 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 
-    public abstract class Curve : GeometryObject
+    public abstract partial class Curve : GeometryObject
     {
         protected double StartParameter, EndParameter;
 
@@ -162,7 +162,7 @@ namespace Autodesk.Revit.DB
         public static Line CreateBound(XYZ endpoint1, XYZ endpoint2)
         {
             double length = endpoint1.DistanceTo(endpoint2);
-            if (length < 1e-6) throw new Exceptions.ArgumentsInconsistentException("Curve length is too small.");
+            if (length < 1e-6) throw new Exceptions.ArgumentException("Curve length is too small.");
             return new Line { Origin = endpoint1, Direction = (endpoint2 - endpoint1).Normalize(), StartParameter = 0, EndParameter = length };
         }
 
@@ -214,7 +214,7 @@ namespace Autodesk.Revit.DB
             XYZ a = end0 - pointOnArc, b = end1 - pointOnArc;
             XYZ axb = a.CrossProduct(b);
             double denom = 2 * axb.DotProduct(axb);
-            if (denom < 1e-18) throw new Exceptions.ArgumentsInconsistentException("The points are collinear.");
+            if (denom < 1e-18) throw new Exceptions.ArgumentException("The points are collinear.");
             XYZ center = pointOnArc + (b * a.DotProduct(a) - a * b.DotProduct(b)).CrossProduct(axb) / denom;
             double radius = center.DistanceTo(end0);
             XYZ normal = (end0 - center).CrossProduct(pointOnArc - center).Normalize();
@@ -281,7 +281,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class CurveLoop : IEnumerable<Curve>
+    public partial class CurveLoop : IEnumerable<Curve>
     {
         private readonly List<Curve> _curves = new List<Curve>();
 

@@ -58,7 +58,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class DirectShape : Element
+    public partial class DirectShape : Element
     {
         protected DirectShape() { }
 
@@ -110,7 +110,7 @@ namespace Autodesk.Revit.DB
 
     public enum DirectShapeTargetViewType { Default, Plan }
 
-    public class DirectShapeType : ElementType
+    public partial class DirectShapeType : ElementType
     {
         protected DirectShapeType() { }
 

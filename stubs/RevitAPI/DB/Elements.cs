@@ -120,7 +120,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ProjectInfo : Element
+    public partial class ProjectInfo : Element
     {
         protected ProjectInfo() { }
         private string Text(string name) => ParameterTable.TryGetValue(name, out var p) ? p.AsString() ?? "" : "";
@@ -144,7 +144,7 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class Reference
+    public partial class Reference
     {
         internal Reference(ElementId elementId, string stable) { ElementId = elementId ?? ElementId.InvalidElementId; Stable = stable; }
         public Reference(Element element) : this(element.Id, "") { }

@@ -8,7 +8,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class FabricationConfiguration
+    public partial class FabricationConfiguration
     {
         private readonly Document _document;
         private FabricationConfiguration(Document document) { _document = document; }
@@ -46,12 +46,12 @@ namespace Autodesk.Revit.DB
 
         public FabricationServiceButton GetButton(int palette, int index)
         {
-            if (!IsValidButtonIndex(palette, index)) throw new Exceptions.ArgumentOutOfRangeException("No such button.");
+            if (!IsValidButtonIndex(palette, index)) throw new Exceptions.ArgumentException("No such button.");
             return new FabricationServiceButton(this, palette, index, (JObject)Palettes[palette]["buttons"][index]);
         }
     }
 
-    public class FabricationServiceButton
+    public partial class FabricationServiceButton
     {
         internal readonly FabricationService Service;
         internal readonly JObject Data;
@@ -69,9 +69,9 @@ namespace Autodesk.Revit.DB
         public int PaletteIndex { get; }
         public int ButtonIndex { get; }
         public int ServiceId => Service.ServiceId;
-        public bool IsValid => true;
+        public bool IsValid() => true;
         public bool IsValidObject => true;
-        public bool IsExcluded => (bool?)Data["excluded"] ?? false;
+        public bool IsExcluded() => (bool?)Data["excluded"] ?? false;
         public bool IsAHanger => (bool?)Data["hanger"] ?? false;
         public bool IsAStraight => (bool?)Data["part"]?["straight"] ?? false;
         public int ConditionCount => Conditions.Count;
@@ -80,7 +80,7 @@ namespace Autodesk.Revit.DB
         public double GetConditionUpperValue(int condition) => (double?)(Conditions[condition] as JObject)?["upper"] ?? double.MaxValue;
     }
 
-    public class FabricationDimensionDefinition
+    public partial class FabricationDimensionDefinition
     {
         internal FabricationDimensionDefinition(string name) { Name = name; }
         public string Name { get; }
@@ -88,7 +88,7 @@ namespace Autodesk.Revit.DB
         public override int GetHashCode() => Name.GetHashCode();
     }
 
-    public class FabricationHostedInfo
+    public partial class FabricationHostedInfo
     {
         private readonly FabricationPart _part;
         internal FabricationHostedInfo(FabricationPart part) { _part = part; }
@@ -97,7 +97,7 @@ namespace Autodesk.Revit.DB
     }
 
     // Hanger rods: each rod runs from the hanger's point up to its end (stored as "rods": [{"end":[x,y,z]}]).
-    public class FabricationRodInfo
+    public partial class FabricationRodInfo
     {
         private readonly FabricationPart _part;
         internal FabricationRodInfo(FabricationPart part) { _part = part; }
@@ -105,7 +105,7 @@ namespace Autodesk.Revit.DB
         private XYZ Start => (_part.Location as LocationPoint)?.Point ?? XYZ.Zero;
 
         public int RodCount => Rods.Count;
-        public bool CanRodsBeHosted => true;
+        public bool CanRodsBeHosted { get => (bool?)_part.Data["rodsHosted"] ?? true; set => _part.Data["rodsHosted"] = value; }
         public bool IsAttachedToStructure => (bool?)_part.Data["attached"] ?? false;
         public XYZ GetRodEndPosition(int rodIndex) => ModelJson.ReadXYZ(Rods[rodIndex]["end"]);
         public void SetRodEndPosition(int rodIndex, XYZ position) => Rods[rodIndex]["end"] = ModelJson.WriteXYZ(position);
@@ -170,7 +170,7 @@ namespace Autodesk.Revit.DB
         public int Gauge => (int?)Data["gauge"] ?? 0;
         public Guid PartGuid => Data["partGuid"] == null ? Guid.Empty : new Guid((string)Data["partGuid"]);
         public int ProductListEntry { get => (int?)Data["productEntry"] ?? -1; set => Data["productEntry"] = value; }
-        public string InsulationSpecification => (string)Data["insulationSpecification"] ?? "";
+        public int InsulationSpecification => (int?)Data["insulationSpecification"] ?? -1;
         public bool HasInsulation => InsulationThickness > 0;
         public double InsulationThickness => (double?)Data["insulation"] ?? 0;
         public double Slope => (double?)Data["slope"] ?? 0;
@@ -239,7 +239,7 @@ namespace Autodesk.Revit.DB
 
         public static FabricationPart Create(Document document, FabricationServiceButton button, int condition, ElementId levelId)
         {
-            if (condition < 0 || (button.ConditionCount > 0 && condition >= button.ConditionCount)) throw new Exceptions.ArgumentOutOfRangeException("No such condition.");
+            if (condition < 0 || (button.ConditionCount > 0 && condition >= button.ConditionCount)) throw new Exceptions.ArgumentException("No such condition.");
             var template = button.Data["part"] as JObject ?? new JObject();
             var part = document.NewElement<FabricationPart>(CategoryOf(button), button.Name);
             part.LevelId = levelId;
@@ -383,7 +383,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class FabricationPartAncillaryUsage
+    public partial class FabricationPartAncillaryUsage
     {
         private readonly JObject _data;
         internal FabricationPartAncillaryUsage(JObject data) { _data = data; }

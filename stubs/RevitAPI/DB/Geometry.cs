@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
 
-    public class Options
+    public partial class Options
     {
         public bool ComputeReferences { get; set; }
         public bool IncludeNonVisibleObjects { get; set; }
@@ -55,7 +55,7 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class GeometryInstance : GeometryObject
+    public partial class GeometryInstance : GeometryObject
     {
         internal GeometryInstance(GeometryElement symbol, Transform transform) { Symbol = symbol; Transform = transform; }
         internal GeometryElement Symbol;
@@ -201,14 +201,14 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class SolidCurveIntersectionOptions
+    public partial class SolidCurveIntersectionOptions
     {
         public SolidCurveIntersectionMode ResultType { get; set; }
     }
 
     public enum SolidCurveIntersectionMode { CurveSegmentsInside, CurveSegmentsOutside }
 
-    public class SolidCurveIntersection : IEnumerable<Curve>
+    public partial class SolidCurveIntersection : IEnumerable<Curve>
     {
         private readonly List<Curve> _segments = new List<Curve>();
         internal void Add(Curve c) => _segments.Add(c);
@@ -218,7 +218,7 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public abstract class Face : GeometryObject
+    public abstract partial class Face : GeometryObject
     {
         public Reference Reference { get; internal set; }
         public abstract double Area { get; }
@@ -228,9 +228,10 @@ namespace Autodesk.Revit.DB
         public abstract XYZ Evaluate(UV point);
         public abstract IntersectionResult Project(XYZ point);
         public abstract EdgeArrayArray EdgeLoops { get; }
+        public virtual bool IsInside(UV point) => false;
     }
 
-    public class PlanarFace : Face
+    public partial class PlanarFace : Face
     {
         private readonly List<XYZ> _points;
 
@@ -290,7 +291,7 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public bool IsInside(UV point)
+        public override bool IsInside(UV point)
         {
             // winding test in the face's own plane
             var uv = _points.Select(p => new UV((p - Origin).DotProduct(XVector), (p - Origin).DotProduct(YVector))).ToList();
@@ -301,7 +302,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Edge : GeometryObject
+    public partial class Edge : GeometryObject
     {
         private readonly Curve _curve;
         internal Edge(Curve curve, Reference reference) { _curve = curve; Reference = reference; }
@@ -351,27 +352,35 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class Mesh : GeometryObject
+    public partial class Mesh : GeometryObject
     {
-        private readonly List<XYZ[]> _triangles;
-        internal Mesh(List<XYZ[]> triangles) { _triangles = triangles; }
-        internal IEnumerable<XYZ[]> Triangles => _triangles;
+        private readonly List<XYZ> _vertices = new List<XYZ>();
+        private readonly List<int[]> _triangles = new List<int[]>();
 
-        public int NumTriangles => _triangles.Count;
-        public IList<XYZ> Vertices => _triangles.SelectMany(t => t).Distinct(new PointComparer()).ToList();
-        public MeshTriangle get_Triangle(int index) => new MeshTriangle(_triangles[index]);
-
-        private class PointComparer : IEqualityComparer<XYZ>
+        // shared corners become one vertex
+        internal Mesh(List<XYZ[]> triangles)
         {
-            public bool Equals(XYZ a, XYZ b) => a.IsAlmostEqualTo(b);
-            public int GetHashCode(XYZ p) => 0;
+            foreach (var tri in triangles)
+                _triangles.Add(tri.Select(p =>
+                {
+                    int i = _vertices.FindIndex(v => v.IsAlmostEqualTo(p));
+                    if (i < 0) { _vertices.Add(p); i = _vertices.Count - 1; }
+                    return i;
+                }).ToArray());
         }
+
+        internal IEnumerable<XYZ[]> Triangles => _triangles.Select(t => t.Select(i => _vertices[i]).ToArray());
+        public int NumTriangles => _triangles.Count;
+        public IList<XYZ> Vertices => _vertices.ToList();
+        public MeshTriangle get_Triangle(int index) => new MeshTriangle(_triangles[index], _vertices);
     }
 
-    public class MeshTriangle
+    public partial class MeshTriangle
     {
-        private readonly XYZ[] _points;
-        internal MeshTriangle(XYZ[] points) { _points = points; }
-        public XYZ get_Vertex(int index) => _points[index];
+        private readonly int[] _indices;
+        private readonly List<XYZ> _vertices;
+        internal MeshTriangle(int[] indices, List<XYZ> vertices) { _indices = indices; _vertices = vertices; }
+        public XYZ get_Vertex(int index) => _vertices[_indices[index]];
+        public uint get_Index(int index) => (uint)_indices[index];
     }
 }

@@ -45,7 +45,7 @@ namespace Autodesk.Revit.DB
 
         public static Solid CreateExtrusionGeometry(IList<CurveLoop> profileLoops, XYZ extrusionDir, double extrusionDist, SolidOptions options)
         {
-            if (extrusionDist <= 0) throw new Exceptions.ArgumentOutOfRangeException("extrusionDist must be positive.");
+            if (extrusionDist <= 0) throw new Exceptions.ArgumentException("extrusionDist must be positive.");
             XYZ offset = extrusionDir.Normalize() * extrusionDist;
             var polygons = new List<List<XYZ>>();
             foreach (var loop in profileLoops)

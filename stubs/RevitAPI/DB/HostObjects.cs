@@ -139,9 +139,6 @@ namespace Autodesk.Revit.DB
             return new GeometryElement(new List<GeometryObject> { solid });
         }
 
-        public GeometryObject GetGeometryObjectFromReference(Reference reference) =>
-            get_Geometry(new Options()).OfType<Solid>().SelectMany(s => s.Faces).FirstOrDefault(f => f.Reference.Stable == reference.Stable);
-
         internal Reference SideFace(ShellLayerType side)
         {
             XYZ mid = Path.Evaluate(0.5, true);
@@ -167,7 +164,7 @@ namespace Autodesk.Revit.DB
         protected Ceiling() { }
     }
 
-    public class Material : Element
+    public partial class Material : Element
     {
         protected Material() { }
 

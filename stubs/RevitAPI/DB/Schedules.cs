@@ -30,7 +30,7 @@ namespace Autodesk.Revit.DB
         public string GetName(Document document) => FieldType == ScheduleFieldType.Count ? "Count" : ParameterName ?? ParameterId.ToString();
     }
 
-    public class ScheduleField
+    public partial class ScheduleField
     {
         internal readonly JObject Data;
         internal ScheduleField(JObject data) { Data = data; }

@@ -27,7 +27,7 @@ namespace Autodesk.Revit.DB
     }
 
     // The stand-in raises no failures of its own: the accessor holds what a transaction posted.
-    public class FailuresAccessor
+    public partial class FailuresAccessor
     {
         private readonly Document _document;
         internal readonly List<FailureMessageAccessor> Messages = new List<FailureMessageAccessor>();

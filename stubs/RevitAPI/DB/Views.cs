@@ -76,7 +76,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class View3D : View
+    public partial class View3D : View
     {
         protected View3D() { }
 
@@ -134,7 +134,7 @@ namespace Autodesk.Revit.DB
         public XYZ ForwardDirection { get; }
     }
 
-    public class ViewPlan : View
+    public partial class ViewPlan : View
     {
         protected ViewPlan() { }
 
@@ -168,7 +168,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewSheet : View
+    public partial class ViewSheet : View
     {
         protected ViewSheet() { }
 
@@ -190,7 +190,7 @@ namespace Autodesk.Revit.DB
             Document.ElementsById.Values.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.Id).ToList();
     }
 
-    public class Viewport : Element
+    public partial class Viewport : Element
     {
         protected Viewport() { }
 
@@ -215,7 +215,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewFamilyType : ElementType
+    public partial class ViewFamilyType : ElementType
     {
         protected ViewFamilyType() { }
         public ViewFamily ViewFamily => Data["viewFamily"] == null ? ViewFamily.Invalid : (ViewFamily)Enum.Parse(typeof(ViewFamily), (string)Data["viewFamily"]);

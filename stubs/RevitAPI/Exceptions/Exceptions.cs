@@ -13,17 +13,13 @@ namespace Autodesk.Revit.Exceptions
         public ArgumentException(string message) : base(message) { }
     }
 
-    public class ArgumentNullException : ArgumentException
-    {
-        public ArgumentNullException(string message) : base(message) { }
-    }
-
-    public class ArgumentOutOfRangeException : ArgumentException
+    // thrown by the stand-in only; the add-in names neither
+    internal class ArgumentOutOfRangeException : ArgumentException
     {
         public ArgumentOutOfRangeException(string message) : base(message) { }
     }
 
-    public class ArgumentsInconsistentException : ArgumentException
+    internal class ArgumentsInconsistentException : ArgumentException
     {
         public ArgumentsInconsistentException(string message) : base(message) { }
     }
@@ -32,16 +28,6 @@ namespace Autodesk.Revit.Exceptions
     {
         public InvalidOperationException() { }
         public InvalidOperationException(string message) : base(message) { }
-    }
-
-    public class InvalidObjectException : InvalidOperationException
-    {
-        public InvalidObjectException(string message) : base(message) { }
-    }
-
-    public class ModificationOutsideTransactionException : InvalidOperationException
-    {
-        public ModificationOutsideTransactionException(string message) : base(message) { }
     }
 
     public class RegenerationFailedException : ApplicationException
