@@ -16,15 +16,30 @@ namespace Autodesk.Revit.DB
             Id = new ElementId(builtInCategory);
         }
 
+        internal Category(Document document, long id, Category parent, string name)
+        {
+            Document = document; BuiltInCategory = BuiltInCategory.INVALID; Name = name; ParentCategory = parent;
+            Id = new ElementId(id);
+        }
+
         internal Document Document;
         public ElementId Id { get; }
         public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
-        public Category Parent => null;
+        public Category Parent => ParentCategory;
         public bool AllowsBoundParameters => CategoryType == CategoryType.Model;
         public bool IsTagCategory => Name.EndsWith("Tags", StringComparison.Ordinal);
         public bool CanAddSubcategory => false;
-        public CategoryNameMap SubCategories => new CategoryNameMap();
+        public CategoryNameMap SubCategories
+        {
+            get
+            {
+                var map = new CategoryNameMap();
+                foreach (var p in (Document.Info["subcategories"] as Newtonsoft.Json.Linq.JObject)?.Properties() ?? Enumerable.Empty<Newtonsoft.Json.Linq.JProperty>())
+                    if ((string)p.Value["parent"] == BuiltInCategory.ToString()) map.Add(Document.Settings.Categories.Subcategory(long.Parse(p.Name), this, (string)p.Value["name"]));
+                return map;
+            }
+        }
         public Color LineColor { get; set; } = new Color(0, 0, 0);
         public CategoryType CategoryType =>
             IsTagCategory || BuiltInCategory.ToString().Contains("Dimension") || BuiltInCategory.ToString().Contains("Text") ? CategoryType.Annotation : CategoryType.Model;
@@ -34,7 +49,7 @@ namespace Autodesk.Revit.DB
             Enum.IsDefined(typeof(BuiltInCategory), (int)categoryId.Value) ? document.Settings.Categories.get_Item((BuiltInCategory)(int)categoryId.Value) : null;
     }
 
-    public class Categories : CategoryNameMap
+    public partial class Categories : CategoryNameMap
     {
         private readonly Document _document;
         private readonly Dictionary<BuiltInCategory, Category> _items = new Dictionary<BuiltInCategory, Category>();
@@ -72,6 +87,7 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<string, Category> _items = new Dictionary<string, Category>();
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
+        internal void Add(Category c) => _items[c.Name] = c;
         public bool Contains(string key) => _items.ContainsKey(key);
         public Category get_Item(string key) => _items.TryGetValue(key, out var c) ? c : null;
         public virtual IEnumerator<Category> GetEnumerator() => _items.Values.GetEnumerator();

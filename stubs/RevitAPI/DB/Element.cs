@@ -178,7 +178,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ElementType : Element
+    public partial class ElementType : Element
     {
         protected ElementType() { }
         public string FamilyName => (string)Data["familyName"] ?? "";

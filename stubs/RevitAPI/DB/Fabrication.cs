@@ -73,7 +73,7 @@ namespace Autodesk.Revit.DB
         public bool IsValidObject => true;
         public bool IsExcluded() => (bool?)Data["excluded"] ?? false;
         public bool IsAHanger => (bool?)Data["hanger"] ?? false;
-        public bool IsAStraight => (bool?)Data["part"]?["straight"] ?? false;
+        public bool IsStraight => (bool?)Data["part"]?["straight"] ?? false;
         public int ConditionCount => Conditions.Count;
         public string GetConditionDescription(int condition) => (string)(Conditions[condition] as JObject)?["description"] ?? (string)Conditions[condition];
         public double GetConditionLowerValue(int condition) => (double?)(Conditions[condition] as JObject)?["lower"] ?? 0;

@@ -28,7 +28,7 @@ namespace Autodesk.Revit.DB
         public double Width => GetCompoundStructure()?.GetWidth() ?? (double?)Data["width"] ?? 0;
     }
 
-    public class WallType : HostObjAttributes
+    public partial class WallType : HostObjAttributes
     {
         protected WallType() { }
         public WallKind Kind => Data["kind"] == null ? WallKind.Basic : (WallKind)Enum.Parse(typeof(WallKind), (string)Data["kind"]);
@@ -82,7 +82,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Wall : HostObject
+    public partial class Wall : HostObject
     {
         protected Wall() { }
 

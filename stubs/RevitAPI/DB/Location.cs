@@ -50,7 +50,7 @@ namespace Autodesk.Revit.DB
         internal override JObject ToJson() => new JObject { ["point"] = ModelJson.WriteXYZ(Point), ["rotation"] = Rotation };
     }
 
-    public class LocationCurve : Location
+    public partial class LocationCurve : Location
     {
         private Curve _curve;
 

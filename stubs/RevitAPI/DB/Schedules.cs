@@ -64,7 +64,7 @@ namespace Autodesk.Revit.DB
         public ScheduleSortOrder SortOrder { get; }
     }
 
-    public class ScheduleDefinition
+    public partial class ScheduleDefinition
     {
         private readonly ViewSchedule _view;
         internal ScheduleDefinition(ViewSchedule view) { _view = view; }
@@ -131,7 +131,7 @@ namespace Autodesk.Revit.DB
         internal IEnumerable<JObject> SortData => Sorts.OfType<JObject>();
     }
 
-    public class ViewSchedule : View
+    public partial class ViewSchedule : View
     {
         protected ViewSchedule() { }
 
