@@ -101,7 +101,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly FabricationPart _part;
         internal FabricationRodInfo(FabricationPart part) { _part = part; }
-        private JArray Rods => _part.Data["rods"] as JArray ?? new JArray();
+        internal JArray Rods => _part.Data["rods"] as JArray ?? new JArray();
         private XYZ Start => (_part.Location as LocationPoint)?.Point ?? XYZ.Zero;
 
         public int RodCount => Rods.Count;
@@ -292,17 +292,19 @@ namespace Autodesk.Revit.DB
             var at = (Location as LocationPoint)?.Point ?? XYZ.Zero;
             var structure = new[] { BuiltInCategory.OST_StructuralFraming, BuiltInCategory.OST_Floors };
             double? bottom = null;
+            Element attached = null;
             foreach (var e in Document.ElementsById.Values.Where(e => structure.Contains(e.CategoryKey)))
             {
                 var box = e.get_BoundingBox(null);
                 if (box == null || box.Min.Z <= at.Z || at.X < box.Min.X || at.X > box.Max.X || at.Y < box.Min.Y || at.Y > box.Max.Y) continue;
-                if (bottom == null || box.Min.Z < bottom) bottom = box.Min.Z;
+                if (bottom == null || box.Min.Z < bottom) { bottom = box.Min.Z; attached = e; }
             }
             if (bottom == null) return;
             foreach (JObject rod in Data["rods"] as JArray ?? new JArray())
             {
                 var end = ModelJson.ReadXYZ(rod["end"]);
                 rod["end"] = ModelJson.WriteXYZ(new XYZ(end.X, end.Y, bottom.Value));
+                rod["attachedTo"] = attached.Id.Value;
             }
             Data["attached"] = true;
         }

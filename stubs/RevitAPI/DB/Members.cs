@@ -31,9 +31,10 @@ namespace Autodesk.Revit.DB
     public class LinkElementId
     {
         public LinkElementId(ElementId hostElementId) { HostElementId = hostElementId; }
+        public LinkElementId(ElementId linkInstanceId, ElementId linkedElementId) { HostElementId = ElementId.InvalidElementId; LinkInstanceId = linkInstanceId; LinkedElementId = linkedElementId; }
         public ElementId HostElementId { get; }
-        public ElementId LinkInstanceId => ElementId.InvalidElementId;
-        public ElementId LinkedElementId => ElementId.InvalidElementId;
+        public ElementId LinkInstanceId { get; } = ElementId.InvalidElementId;
+        public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
     }
 
     public class Phase : Element { protected Phase() { } }
@@ -199,7 +200,9 @@ namespace Autodesk.Revit.DB
     {
         public double GetBearerExtension(int rodIndex) => (double?)Rods[rodIndex]["bearerExtension"] ?? throw new Exceptions.InvalidOperationException("The hanger has no bearer.");
         public void SetBearerExtension(int rodIndex, double extension) => Rods[rodIndex]["bearerExtension"] = extension;
-        public ElementId GetRodAttachedElementId(int rodIndex) => ModelJson.ReadId(Rods[rodIndex]["attachedTo"]);
+        // "attachedTo": id, or [linkInstanceId, linkedId] for structure in a link
+        public LinkElementId GetRodAttachedElementId(int rodIndex) =>
+            Rods[rodIndex]["attachedTo"] is JArray link ? new LinkElementId(new ElementId((long)link[0]), new ElementId((long)link[1])) : new LinkElementId(ModelJson.ReadId(Rods[rodIndex]["attachedTo"]));
     }
 
     public partial class FabricationPart
