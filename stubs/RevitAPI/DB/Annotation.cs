@@ -104,7 +104,7 @@ namespace Autodesk.Revit.DB
         public double Rotation { get; set; }
     }
 
-    public class TextElement : Element
+    public partial class TextElement : Element
     {
         protected TextElement() { }
         public string Text { get => (string)Data["text"] ?? ""; set => Data["text"] = value; }

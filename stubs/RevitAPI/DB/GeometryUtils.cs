@@ -38,7 +38,7 @@ namespace Autodesk.Revit.DB
         public static bool IsValidForTessellation(Solid solid) => solid.Polygons.Count > 0;
     }
 
-    public static class GeometryCreationUtilities
+    public static partial class GeometryCreationUtilities
     {
         public static Solid CreateExtrusionGeometry(IList<CurveLoop> profileLoops, XYZ extrusionDir, double extrusionDist) =>
             CreateExtrusionGeometry(profileLoops, extrusionDir, extrusionDist, null);

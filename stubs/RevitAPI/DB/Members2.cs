@@ -246,3 +246,89 @@ namespace Autodesk.Revit.DB
         }
     }
 }
+
+namespace Autodesk.Revit.DB
+{
+    public class Frame
+    {
+        public Frame(XYZ origin, XYZ basisX, XYZ basisY, XYZ basisZ) { Origin = origin; BasisX = basisX; BasisY = basisY; BasisZ = basisZ; }
+        public XYZ Origin { get; }
+        public XYZ BasisX { get; }
+        public XYZ BasisY { get; }
+        public XYZ BasisZ { get; }
+    }
+
+    public static partial class GeometryCreationUtilities
+    {
+        // the profile turned about the frame's Z axis in 48 steps a full turn; a part turn gets end caps
+        public static Solid CreateRevolvedGeometry(Frame coordinateFrame, IList<CurveLoop> profileLoops, double startAngle, double endAngle, SolidOptions options)
+        {
+            int steps = Math.Max(3, (int)Math.Ceiling(Math.Abs(endAngle - startAngle) / (2 * Math.PI) * 48));
+            bool full = Math.Abs(Math.Abs(endAngle - startAngle) - 2 * Math.PI) < 1e-9;
+            var polygons = new List<List<XYZ>>();
+            foreach (var loop in profileLoops)
+            {
+                var ring = loop.SelectMany(c => c.Tessellate().Take(c.Tessellate().Count - 1)).ToList();
+                Func<int, List<XYZ>> at = i => ring.Select(Transform.CreateRotationAtPoint(coordinateFrame.BasisZ, startAngle + (endAngle - startAngle) * i / steps, coordinateFrame.Origin).OfPoint).ToList();
+                var rings = Enumerable.Range(0, steps + 1).Select(at).ToList();
+                for (int s = 0; s < steps; s++)
+                    for (int i = 0; i < ring.Count; i++)
+                    {
+                        int j = (i + 1) % ring.Count;
+                        polygons.Add(new List<XYZ> { rings[s][i], rings[s][j], rings[s + 1][j], rings[s + 1][i] });
+                    }
+                if (!full)
+                {
+                    polygons.Add(rings[0].AsEnumerable().Reverse().ToList());
+                    polygons.Add(rings[steps]);
+                }
+            }
+            var solid = new Solid(polygons.Where(p => PlanarFace.PolygonArea(p) > 1e-12));
+            // keep faces facing out
+            if (OrientedVolume(solid) < 0) solid = new Solid(solid.Polygons.Select(p => p.AsEnumerable().Reverse().ToList()));
+            return solid;
+        }
+
+        private static double OrientedVolume(Solid s)
+        {
+            double v = 0;
+            foreach (var p in s.Polygons) for (int i = 1; i + 1 < p.Count; i++) v += p[0].DotProduct(p[i].CrossProduct(p[i + 1])) / 6.0;
+            return v;
+        }
+    }
+
+    public partial class ViewSection
+    {
+        public static ViewSection CreateSection(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox)
+        {
+            var view = document.NewElement<ViewSection>(BuiltInCategory.OST_Views, "Section " + (document.ElementsById.Values.OfType<ViewSection>().Count() + 1));
+            view.Data["viewType"] = ViewType.Section.ToString();
+            view.ChangeTypeId(viewFamilyTypeId);
+            view.Data["origin"] = ModelJson.WriteXYZ(sectionBox.Transform.Origin);
+            view.Data["viewDirection"] = ModelJson.WriteXYZ(sectionBox.Transform.BasisZ.Negate());
+            view.Data["upDirection"] = ModelJson.WriteXYZ(sectionBox.Transform.BasisY);
+            view.CropBox = sectionBox;
+            return view;
+        }
+    }
+
+    public partial class TextElement
+    {
+        // widths on paper, from the type's data or 1/16" to 10'
+        public static double GetMinimumAllowedWidth(Document document, ElementId typeId) => (double?)document.GetElement(typeId)?.Data["minWidth"] ?? 1.0 / 192;
+        public static double GetMaximumAllowedWidth(Document document, ElementId typeId) => (double?)document.GetElement(typeId)?.Data["maxWidth"] ?? 10;
+    }
+
+    public partial class DWGExportOptions
+    {
+        public static DWGExportOptions GetPredefinedOptions(Document document, string name) => new DWGExportOptions();
+    }
+}
+
+namespace Autodesk.Revit.ApplicationServices
+{
+    public partial class Application
+    {
+        public string LoginUserId => Username;
+    }
+}

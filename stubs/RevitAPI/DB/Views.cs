@@ -150,7 +150,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewSection : View
+    public partial class ViewSection : View
     {
         protected ViewSection() { }
     }
