@@ -100,6 +100,16 @@ namespace Autodesk.Revit.DB
         public Categories Categories { get; }
     }
 
+    public class ColorWithTransparency
+    {
+        public ColorWithTransparency(uint red, uint green, uint blue, uint transparency) { _red = red; _green = green; _blue = blue; _transparency = transparency; }
+        private readonly uint _red, _green, _blue, _transparency;
+        public uint GetRed() => _red;
+        public uint GetGreen() => _green;
+        public uint GetBlue() => _blue;
+        public uint GetTransparency() => _transparency;
+    }
+
     public class Color
     {
         public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }

@@ -10,6 +10,7 @@ namespace Autodesk.Revit.DB
     public enum ConnectorProfileType { Invalid, Round, Rectangular, Oval }
     public enum Domain { DomainUndefined, DomainHvac, DomainElectrical, DomainPiping, DomainCableTrayConduit }
     public enum FlowDirectionType { Bidirectional, In, Out }
+    public enum ConnectorDomainType { Undefined }
 
     [Flags]
     public enum ConnectorType

@@ -76,9 +76,21 @@ namespace Autodesk.Revit.DB
         public ElementId FirstElementId() => _elements.FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
         public int GetElementCount() => _elements.Count();
         public FilteredElementIdIterator GetElementIdIterator() => new FilteredElementIdIterator(ToElementIds());
+        public FilteredElementIterator GetElementIterator() => new FilteredElementIterator(ToElements());
 
         public IEnumerator<Element> GetEnumerator() => _elements.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class FilteredElementIterator : IEnumerator<Element>
+    {
+        private readonly IEnumerator<Element> _inner;
+        internal FilteredElementIterator(IList<Element> elements) { _inner = elements.GetEnumerator(); }
+        public Element Current => _inner.Current;
+        object IEnumerator.Current => _inner.Current;
+        public bool MoveNext() => _inner.MoveNext();
+        public void Reset() => _inner.Reset();
+        public void Dispose() => _inner.Dispose();
     }
 
     public class FilteredElementIdIterator : IEnumerator<ElementId>

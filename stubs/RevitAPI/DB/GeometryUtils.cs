@@ -184,6 +184,10 @@ namespace Autodesk.Revit.DB
         public static ICollection<ElementId> CopyElements(Document sourceDocument, ICollection<ElementId> elementsToCopy, Document destinationDocument, Transform transform, CopyPasteOptions options)
         {
             var copies = new List<ElementId>();
+            var clashing = elementsToCopy.Select(sourceDocument.GetElement).OfType<ElementType>()
+                .Where(t => destinationDocument.ElementsById.Values.OfType<ElementType>().Any(d => d.Name == t.Name && d.GetType() == t.GetType())).Select(t => t.Id).ToList();
+            if (clashing.Count > 0 && options?.Handler != null && options.Handler.OnDuplicateTypeNamesFound(new DuplicateTypeNamesHandlerArgs(destinationDocument, clashing)) == DuplicateTypeAction.Abort)
+                throw new Exceptions.OperationCanceledException("Copying was cancelled over duplicate type names.");
             foreach (var id in elementsToCopy)
             {
                 var copy = destinationDocument.CopyElement(sourceDocument.GetElement(id));
@@ -203,8 +207,21 @@ namespace Autodesk.Revit.DB
 
     public class CopyPasteOptions
     {
-        public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) { }
+        internal IDuplicateTypeNamesHandler Handler;
+        public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) => Handler = handler;
     }
 
-    public interface IDuplicateTypeNamesHandler { }
+    public interface IDuplicateTypeNamesHandler
+    {
+        DuplicateTypeAction OnDuplicateTypeNamesFound(DuplicateTypeNamesHandlerArgs args);
+    }
+
+    public class DuplicateTypeNamesHandlerArgs
+    {
+        internal DuplicateTypeNamesHandlerArgs(Document document, ICollection<ElementId> typeIds) { _document = document; _typeIds = typeIds; }
+        private readonly Document _document;
+        private readonly ICollection<ElementId> _typeIds;
+        public Document GetDocument() => _document;
+        public ICollection<ElementId> GetTypeIds() => _typeIds;
+    }
 }
