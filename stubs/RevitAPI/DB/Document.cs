@@ -123,7 +123,8 @@ namespace Autodesk.Revit.DB
 
         internal static Type FindElementClass(string name)
         {
-            var t = typeof(Element).Assembly.GetTypes().FirstOrDefault(x => x.Name == name && typeof(Element).IsAssignableFrom(x) && !x.IsAbstract);
+            // a bare class name, or the full name where two namespaces share one
+            var t = typeof(Element).Assembly.GetTypes().FirstOrDefault(x => (x.Name == name || x.FullName == name) && typeof(Element).IsAssignableFrom(x) && !x.IsAbstract);
             if (t == null) throw new Exceptions.InvalidOperationException("Unknown element class in model file: " + name);
             return t;
         }
@@ -165,7 +166,9 @@ namespace Autodesk.Revit.DB
 
         private static JObject WriteElement(Element e)
         {
-            var o = new JObject { ["id"] = e.Id.Value, ["class"] = e.GetType().Name };
+            var type = e.GetType();
+            bool shared = typeof(Element).Assembly.GetTypes().Count(x => x.Name == type.Name && typeof(Element).IsAssignableFrom(x)) > 1;
+            var o = new JObject { ["id"] = e.Id.Value, ["class"] = shared ? type.FullName : type.Name };
             e.WriteJson(o);
             return o;
         }

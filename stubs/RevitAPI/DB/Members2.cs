@@ -123,6 +123,12 @@ namespace Autodesk.Revit.DB
         public void SaveOrientationAndLock() => Data["locked"] = true;
     }
 
+    public partial class View
+    {
+        public bool AreModelCategoriesHidden { get => (bool?)Data["modelCategoriesHidden"] ?? false; set => Data["modelCategoriesHidden"] = value; }
+        public bool AreAnnotationCategoriesHidden { get => (bool?)Data["annotationCategoriesHidden"] ?? false; set => Data["annotationCategoriesHidden"] = value; }
+    }
+
     public enum GraphicsStyleType { Projection, Cut }
 
     public partial class Category

@@ -70,7 +70,9 @@ namespace Autodesk.Revit.DB
 
         internal virtual bool Shows(Element element)
         {
-            if (IsElementHidden(element.Id)) return false;
+            if (IsElementHidden(element.Id) || !IsElementVisibleInTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate, element.Id)) return false;
+            var type = element.Category?.CategoryType;
+            if ((AreModelCategoriesHidden && type == CategoryType.Model) || (AreAnnotationCategoriesHidden && type == CategoryType.Annotation)) return false;
             if (element.CategoryKey != BuiltInCategory.INVALID && IsCategoryHidden(new ElementId(element.CategoryKey))) return false;
             return true;
         }
