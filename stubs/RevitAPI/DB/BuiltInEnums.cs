@@ -205,5 +205,6 @@ namespace Autodesk.Revit.DB
         VIEW_PHASE_FILTER = -1000080,
         WALL_BASE_CONSTRAINT = -1000081,
         WALL_KEY_REF_PARAM = -1000082,
+        ALL_MODEL_TYPE_IMAGE = -1000083,
     }
 }

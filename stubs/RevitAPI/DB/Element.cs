@@ -74,6 +74,9 @@ namespace Autodesk.Revit.DB
                 case BuiltInParameter.ALL_MODEL_MARK:
                     if (this is ElementType || OwnerViewId != ElementId.InvalidElementId) return null;
                     return AddParameter(key, StorageType.String, null);
+                case BuiltInParameter.ALL_MODEL_TYPE_IMAGE:
+                    if (!(this is ElementType)) return null;
+                    return AddParameter(key, StorageType.ElementId, ElementId.InvalidElementId);
                 case BuiltInParameter.ALL_MODEL_TYPE_MARK:
                 case BuiltInParameter.ALL_MODEL_TYPE_COMMENTS:
                 case BuiltInParameter.ALL_MODEL_DESCRIPTION:
