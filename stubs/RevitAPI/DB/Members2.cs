@@ -107,6 +107,8 @@ namespace Autodesk.Revit.DB
         private readonly View _view;
         internal ViewCropRegionShapeManager(View view) { _view = view; }
         public bool ShapeSet => false;
+        public bool Split => false;
+        public int NumberOfSplitRegions => 1;
         public bool CanHaveShape => true;
         public IList<CurveLoop> GetCropShape()
         {
