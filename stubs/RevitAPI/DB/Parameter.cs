@@ -101,16 +101,18 @@ namespace Autodesk.Revit.DB
         }
 
         // model file: a number with a point is a double, a whole number an integer, {"id":n} an element id,
-        // {"value":v,"readOnly":true,"guid":"..."} carries flags
+        // {"value":v,"readOnly":true,"guid":"...","type":"Double"} carries flags (and the storage type of an empty value)
         internal static Parameter FromJson(Element owner, string name, JToken token)
         {
-            bool readOnly = false; string guid = null;
+            bool readOnly = false; string guid = null; string type = null;
             if (token is JObject o && o["id"] == null)
             {
-                readOnly = (bool?)o["readOnly"] ?? false; guid = (string)o["guid"]; token = o["value"];
+                readOnly = (bool?)o["readOnly"] ?? false; guid = (string)o["guid"]; type = (string)o["type"]; token = o["value"];
             }
             Parameter p;
-            if (token is JObject idObject) p = new Parameter(owner, name, StorageType.ElementId, new ElementId((long)idObject["id"]), readOnly);
+            if (type != null && (token == null || token.Type == JTokenType.Null))
+                p = new Parameter(owner, name, (StorageType)Enum.Parse(typeof(StorageType), type), null, readOnly);
+            else if (token is JObject idObject) p = new Parameter(owner, name, StorageType.ElementId, new ElementId((long)idObject["id"]), readOnly);
             else if (token == null || token.Type == JTokenType.Null) p = new Parameter(owner, name, StorageType.String, null, readOnly);
             else if (token.Type == JTokenType.Integer) p = new Parameter(owner, name, StorageType.Integer, (int)token, readOnly);
             else if (token.Type == JTokenType.Float) p = new Parameter(owner, name, StorageType.Double, (double)token, readOnly);
@@ -131,8 +133,10 @@ namespace Autodesk.Revit.DB
                 case StorageType.Double: value = HasValue ? new JValue(AsDouble()) : JValue.CreateNull(); break;
                 default: value = _value == null ? JValue.CreateNull() : new JValue((string)_value); break;
             }
-            if (!IsReadOnly && GUIDText == null) return value;
+            bool typed = !HasValue && StorageType != StorageType.String;
+            if (!IsReadOnly && GUIDText == null && !typed) return value;
             var o = new JObject { ["value"] = value };
+            if (typed) o["type"] = StorageType.ToString();
             if (IsReadOnly) o["readOnly"] = true;
             if (GUIDText != null) o["guid"] = GUIDText;
             return o;
