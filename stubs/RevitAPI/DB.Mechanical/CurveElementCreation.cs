@@ -24,7 +24,10 @@ namespace Autodesk.Revit.DB.Mechanical
             element.Location = new LocationCurve { Owner = element, Curve = Line.CreateBound(startPoint, endPoint) };
             var first = element.ConnectorList.First();
             if (first.Shape == ConnectorProfileType.Round)
+            {
                 element.AddParameter(DiameterParameter(category), StorageType.Double, first.Radius * 2);
+                LinkDiameter(element, category);
+            }
             else
             {
                 element.AddParameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM.ToString(), StorageType.Double, first.Width);
@@ -56,6 +59,13 @@ namespace Autodesk.Revit.DB.Mechanical
             }
             location.Curve = Line.CreateBound(start, breakPoint);
             return copy.Id;
+        }
+
+        // A pipe's or conduit's own diameter parameter is also its curve diameter (what MEPCurve.Diameter reads).
+        internal static void LinkDiameter(Element element, BuiltInCategory category)
+        {
+            if (element.ParameterTable.TryGetValue(DiameterParameter(category), out var diameter))
+                element.ParameterTable[BuiltInParameter.RBS_CURVE_DIAMETER_PARAM.ToString()] = diameter;
         }
 
         internal static string DiameterParameter(BuiltInCategory category) =>

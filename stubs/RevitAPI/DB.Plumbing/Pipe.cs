@@ -7,6 +7,12 @@ namespace Autodesk.Revit.DB.Plumbing
         {
         }
 
+        protected internal override void ReadJson(Newtonsoft.Json.Linq.JObject source)
+        {
+            base.ReadJson(source);
+            Mechanical.CurveElementCreation.LinkDiameter(this, BuiltInCategory.OST_PipeCurves);
+        }
+
         public static Pipe Create(Document document, ElementId systemTypeId, ElementId pipeTypeId, ElementId levelId,
             XYZ startPoint, XYZ endPoint)
         {
