@@ -9,7 +9,7 @@ namespace Autodesk.Revit.Creation
     {
         public Room NewRoom(Level level, UV point)
         {
-            if (level == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("level");
+            if (level == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The level is null.");
             var room = _document.NewElement<Room>(BuiltInCategory.OST_Rooms, "Room");
             room.LevelId = level.Id;
             room.Location = new LocationPoint { Owner = room, Point = new XYZ(point.U, point.V, level.Elevation) };
