@@ -8,5 +8,8 @@ namespace Autodesk.Revit.DB
     {
         public Room GetRoomAtPoint(XYZ point) =>
             ElementsById.Values.OfType<Room>().FirstOrDefault(room => room.IsPointInRoom(point));
+
+        // rooms carry no phase here, so every phase sees the same rooms
+        public Room GetRoomAtPoint(XYZ point, Phase phase) => GetRoomAtPoint(point);
     }
 }
