@@ -24,6 +24,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
                 throw new Exceptions.ArgumentException("The mapped size is larger than the buffer.");
             IsMapped = true;
             FloatsWritten = 0;
+            Vertices.Clear();
         }
 
         public void Unmap() => IsMapped = false;
