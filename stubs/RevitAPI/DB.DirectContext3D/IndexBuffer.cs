@@ -67,9 +67,9 @@ namespace Autodesk.Revit.DB.DirectContext3D
             Index2 = index2;
         }
 
-        public int Index0 { get; }
-        public int Index1 { get; }
-        public int Index2 { get; }
+        internal int Index0 { get; }
+        internal int Index1 { get; }
+        internal int Index2 { get; }
 
         public static int GetSizeInShortInts() => 3;
     }

@@ -11,8 +11,8 @@ namespace Autodesk.Revit.DB.DirectContext3D
             Color = color;
         }
 
-        public XYZ Position { get; }
-        public ColorWithTransparency Color { get; }
+        internal XYZ Position { get; }
+        internal ColorWithTransparency Color { get; }
 
         // three floats of position and one of packed colour
         public static int GetSizeInFloats() => 4;

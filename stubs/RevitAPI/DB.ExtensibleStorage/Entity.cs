@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
-        public Entity()
+        internal Entity()
         {
         }
 
@@ -17,14 +17,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             Schema = schema ?? throw new ArgumentNullException(nameof(schema));
         }
 
-        internal Entity(Entity source)
-        {
-            Schema = source.Schema;
-            foreach (var pair in source.values)
-                values[pair.Key] = pair.Value;
-        }
-
-        public Schema Schema { get; }
+        internal Schema Schema { get; }
 
         public bool IsValid() => Schema != null;
 

@@ -12,7 +12,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             ValueType = valueType;
         }
 
-        public Schema Schema { get; }
+        internal Schema Schema { get; }
         public string FieldName { get; }
         public Type ValueType { get; }
     }

@@ -24,9 +24,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public Guid GUID { get; }
         public string SchemaName { get; }
-        public string VendorId { get; }
-        public AccessLevel ReadAccessLevel { get; }
-        public AccessLevel WriteAccessLevel { get; }
+        internal string VendorId { get; }
+        internal AccessLevel ReadAccessLevel { get; }
+        internal AccessLevel WriteAccessLevel { get; }
 
         public static Schema Lookup(Guid guid)
         {

@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB.ExternalService
             Guid = guid;
         }
 
-        public Guid Guid { get; }
+        internal Guid Guid { get; }
 
         public override bool Equals(object obj) => obj is ExternalServiceId other && other.Guid == Guid;
 

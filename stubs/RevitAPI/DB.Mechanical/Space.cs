@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB.Mechanical
 
         public GeometryElement ClosedShell => get_Geometry(new Options());
 
-        public bool IsPointInSpace(XYZ point)
+        internal bool IsPointInSpace(XYZ point)
         {
             var box = get_BoundingBox(null);
             return box != null
