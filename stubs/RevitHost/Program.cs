@@ -106,6 +106,7 @@ namespace RevitHost
             }
 
             uiApplication.RaiseApplicationClosing();
+            uiDocument?.Document.Close(false);
             foreach (var app in started)
             {
                 try { Console.WriteLine("[RevitHost] OnShutdown returned " + app.OnShutdown(uiControlled)); }
@@ -175,6 +176,21 @@ namespace RevitHost
 
             try
             {
+                if (!string.IsNullOrEmpty(button?.Data.AvailabilityClassName))
+                {
+                    var availability = (IExternalCommandAvailability)Activator.CreateInstance(assembly.GetType(button.Data.AvailabilityClassName, true));
+                    var categories = new CategorySet();
+                    var document = uiApplication.ActiveUIDocument?.Document;
+                    if (document != null)
+                        foreach (var id in uiApplication.ActiveUIDocument.Selection.GetElementIds())
+                            if (document.GetElement(id)?.Category is Category category) categories.Insert(category);
+                    if (!availability.IsCommandAvailable(uiApplication, categories))
+                    {
+                        Console.WriteLine("[RevitHost] " + className + " is not available (" + button.Data.AvailabilityClassName + ")");
+                        return;
+                    }
+                }
+
                 var command = (IExternalCommand)Activator.CreateInstance(assembly.GetType(className, true));
                 string message = "";
                 var elements = new ElementSet();
