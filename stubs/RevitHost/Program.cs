@@ -168,7 +168,9 @@ namespace RevitHost
             }
             else
             {
-                var type = addInAssembly?.GetTypes().FirstOrDefault(t => typeof(IExternalCommand).IsAssignableFrom(t) && Matches(t.FullName));
+                // Names are matched first: Mono cannot set up a class that holds a WPF type.
+                var type = addInAssembly?.GetTypes().Where(t => Matches(t.FullName))
+                    .FirstOrDefault(t => typeof(IExternalCommand).IsAssignableFrom(t));
                 if (type == null) { Console.WriteLine("[RevitHost] no command class named " + commandName); return; }
                 className = type.FullName;
                 Console.WriteLine("[RevitHost] " + className + " has no ribbon button (OnStartup built none): running it by class name");
