@@ -88,9 +88,7 @@ namespace Autodesk.Revit.UI
                 Console.WriteLine("  [" + (i + 1) + "] " + choices[i].Value + (choices[i].Key == chosen ? " (default)" : ""));
             Console.Write("Choose a button: ");
 
-            string answer = Console.In.ReadLine();
-            if (answer == null) Console.WriteLine();
-            answer = answer?.Trim();
+            string answer = ReadAnswer()?.Trim();
             if (!string.IsNullOrEmpty(answer))
             {
                 if (int.TryParse(answer, out int n) && n >= 1 && n <= choices.Count)
@@ -102,13 +100,20 @@ namespace Autodesk.Revit.UI
             if (!string.IsNullOrEmpty(VerificationText))
             {
                 Console.Write("[ ] " + VerificationText + " (y/N): ");
-                string check = Console.In.ReadLine();
-                if (check == null) Console.WriteLine();
+                string check = ReadAnswer();
                 _verificationChecked = check != null && check.Trim().StartsWith("y", StringComparison.OrdinalIgnoreCase);
             }
 
             Console.WriteLine("-> " + chosen);
             return chosen;
+        }
+
+        /// <summary>Reads one answer line, echoing it when input is not typed (null at the end of input).</summary>
+        internal static string ReadAnswer()
+        {
+            string line = Console.In.ReadLine();
+            if (line == null || Console.IsInputRedirected) Console.WriteLine(line);
+            return line;
         }
     }
 }

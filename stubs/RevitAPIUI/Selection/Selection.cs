@@ -116,8 +116,7 @@ namespace Autodesk.Revit.UI.Selection
         private static string Prompt(string statusPrompt)
         {
             Console.Write("Pick: " + statusPrompt + ": ");
-            string line = Console.In.ReadLine();
-            if (line == null) Console.WriteLine();
+            string line = TaskDialog.ReadAnswer();
             if (string.IsNullOrWhiteSpace(line))
                 throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
             return line.Trim();
