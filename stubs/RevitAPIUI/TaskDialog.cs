@@ -86,7 +86,7 @@ namespace Autodesk.Revit.UI
             if (!string.IsNullOrEmpty(ExpandedContent)) Console.WriteLine(ExpandedContent);
             for (int i = 0; i < choices.Count; i++)
                 Console.WriteLine("  [" + (i + 1) + "] " + choices[i].Value + (choices[i].Key == chosen ? " (default)" : ""));
-            Console.Write("Choose a button: ");
+            Console.WriteLine("Choose a button (number or name; empty takes the default):");
 
             string answer = ReadAnswer()?.Trim();
             if (!string.IsNullOrEmpty(answer))
@@ -99,21 +99,17 @@ namespace Autodesk.Revit.UI
 
             if (!string.IsNullOrEmpty(VerificationText))
             {
-                Console.Write("[ ] " + VerificationText + " (y/N): ");
+                Console.WriteLine("[ ] " + VerificationText + " (y/N):");
                 string check = ReadAnswer();
                 _verificationChecked = check != null && check.Trim().StartsWith("y", StringComparison.OrdinalIgnoreCase);
+                Console.WriteLine("-> " + (_verificationChecked ? "checked" : "not checked"));
             }
 
             Console.WriteLine("-> " + chosen);
             return chosen;
         }
 
-        /// <summary>Reads one answer line, echoing it when input is not typed (null at the end of input).</summary>
-        internal static string ReadAnswer()
-        {
-            string line = Console.In.ReadLine();
-            if (line == null || Console.IsInputRedirected) Console.WriteLine(line);
-            return line;
-        }
+        /// <summary>Reads one answer line (null at the end of input).</summary>
+        internal static string ReadAnswer() => Console.In.ReadLine();
     }
 }

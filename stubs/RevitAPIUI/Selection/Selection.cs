@@ -115,10 +115,14 @@ namespace Autodesk.Revit.UI.Selection
 
         private static string Prompt(string statusPrompt)
         {
-            Console.Write("Pick: " + statusPrompt + ": ");
+            Console.WriteLine("Pick: " + statusPrompt + " (empty line or end of input = Esc):");
             string line = TaskDialog.ReadAnswer();
             if (string.IsNullOrWhiteSpace(line))
+            {
+                Console.WriteLine("-> cancelled");
                 throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
+            }
+            Console.WriteLine("-> " + line.Trim());
             return line.Trim();
         }
 
