@@ -50,12 +50,13 @@ namespace RevitHost
                 try
                 {
                     var app = (IExternalApplication)Activator.CreateInstance(addInAssembly.GetType(addIn.FullClassName, true));
-                    started.Add(app);
                     Console.WriteLine("[RevitHost] OnStartup returned " + app.OnStartup(uiControlled));
+                    // As in Revit, only an application that started is shut down.
+                    started.Add(app);
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("[RevitHost] OnStartup stopped: " + Unwrap(ex));
+                    Console.WriteLine("[RevitHost] OnStartup stopped (OnShutdown will not be called): " + Unwrap(ex));
                 }
                 PrintRibbon(uiApplication);
             }
