@@ -78,7 +78,7 @@ namespace Autodesk.Revit.UI.Selection
             while (true)
             {
                 string hint = objectType == ObjectType.PointOnElement
-                    ? " [element id, optionally followed by x,y,z in feet]"
+                    ? " [element id, then the point on it as x,y,z in feet]"
                     : single ? " [element id]" : " [element ids, comma-separated]";
                 string line = Prompt(statusPrompt + hint);
                 var picked = new List<Reference>();
@@ -103,14 +103,12 @@ namespace Autodesk.Revit.UI.Selection
             var element = Document.GetElement(new ElementId(id));
             if (element == null || (filter != null && !filter.AllowElement(element))) return null;
             var reference = new Reference(element);
-            if (objectType == ObjectType.PointOnElement && bits.Length > 1)
-            {
-                var point = ParsePoint(bits[1]);
-                if (point == null) return null;
-                reference.GlobalPoint = point;
-            }
-            if (filter != null && !filter.AllowReference(reference, reference.GlobalPoint)) return null;
-            return reference;
+            if (objectType != ObjectType.PointOnElement) return reference;
+            // A point pick also asks the filter about the reference at the point.
+            var point = bits.Length > 1 ? ParsePoint(bits[1]) : null;
+            if (point == null) return null;
+            reference.GlobalPoint = point;
+            return filter == null || filter.AllowReference(reference, point) ? reference : null;
         }
 
         private static string Prompt(string statusPrompt)
