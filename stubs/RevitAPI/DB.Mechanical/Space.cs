@@ -1,7 +1,7 @@
 // Stand-in for the Revit API: an MEP space; its extent is its bounding box.
 namespace Autodesk.Revit.DB.Mechanical
 {
-    public class Space : Element
+    public class Space : SpatialElement
     {
         protected Space()
         {

@@ -8,7 +8,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class FabricationConfiguration
+    public partial class FabricationConfiguration
     {
         private readonly Document _document;
         private FabricationConfiguration(Document document) { _document = document; }
@@ -46,12 +46,12 @@ namespace Autodesk.Revit.DB
 
         public FabricationServiceButton GetButton(int palette, int index)
         {
-            if (!IsValidButtonIndex(palette, index)) throw new Exceptions.ArgumentOutOfRangeException("No such button.");
+            if (!IsValidButtonIndex(palette, index)) throw new Exceptions.ArgumentException("No such button.");
             return new FabricationServiceButton(this, palette, index, (JObject)Palettes[palette]["buttons"][index]);
         }
     }
 
-    public class FabricationServiceButton
+    public partial class FabricationServiceButton
     {
         internal readonly FabricationService Service;
         internal readonly JObject Data;
@@ -69,18 +69,18 @@ namespace Autodesk.Revit.DB
         public int PaletteIndex { get; }
         public int ButtonIndex { get; }
         public int ServiceId => Service.ServiceId;
-        public bool IsValid => true;
+        public bool IsValid() => true;
         public bool IsValidObject => true;
-        public bool IsExcluded => (bool?)Data["excluded"] ?? false;
+        public bool IsExcluded() => (bool?)Data["excluded"] ?? false;
         public bool IsAHanger => (bool?)Data["hanger"] ?? false;
-        public bool IsAStraight => (bool?)Data["part"]?["straight"] ?? false;
+        public bool IsStraight => (bool?)Data["part"]?["straight"] ?? false;
         public int ConditionCount => Conditions.Count;
         public string GetConditionDescription(int condition) => (string)(Conditions[condition] as JObject)?["description"] ?? (string)Conditions[condition];
         public double GetConditionLowerValue(int condition) => (double?)(Conditions[condition] as JObject)?["lower"] ?? 0;
         public double GetConditionUpperValue(int condition) => (double?)(Conditions[condition] as JObject)?["upper"] ?? double.MaxValue;
     }
 
-    public class FabricationDimensionDefinition
+    public partial class FabricationDimensionDefinition
     {
         internal FabricationDimensionDefinition(string name) { Name = name; }
         public string Name { get; }
@@ -88,7 +88,7 @@ namespace Autodesk.Revit.DB
         public override int GetHashCode() => Name.GetHashCode();
     }
 
-    public class FabricationHostedInfo
+    public partial class FabricationHostedInfo
     {
         private readonly FabricationPart _part;
         internal FabricationHostedInfo(FabricationPart part) { _part = part; }
@@ -97,15 +97,15 @@ namespace Autodesk.Revit.DB
     }
 
     // Hanger rods: each rod runs from the hanger's point up to its end (stored as "rods": [{"end":[x,y,z]}]).
-    public class FabricationRodInfo
+    public partial class FabricationRodInfo
     {
         private readonly FabricationPart _part;
         internal FabricationRodInfo(FabricationPart part) { _part = part; }
-        private JArray Rods => _part.Data["rods"] as JArray ?? new JArray();
+        internal JArray Rods => _part.Data["rods"] as JArray ?? new JArray();
         private XYZ Start => (_part.Location as LocationPoint)?.Point ?? XYZ.Zero;
 
         public int RodCount => Rods.Count;
-        public bool CanRodsBeHosted => true;
+        public bool CanRodsBeHosted { get => (bool?)_part.Data["rodsHosted"] ?? true; set => _part.Data["rodsHosted"] = value; }
         public bool IsAttachedToStructure => (bool?)_part.Data["attached"] ?? false;
         public XYZ GetRodEndPosition(int rodIndex) => ModelJson.ReadXYZ(Rods[rodIndex]["end"]);
         public void SetRodEndPosition(int rodIndex, XYZ position) => Rods[rodIndex]["end"] = ModelJson.WriteXYZ(position);
@@ -170,7 +170,7 @@ namespace Autodesk.Revit.DB
         public int Gauge => (int?)Data["gauge"] ?? 0;
         public Guid PartGuid => Data["partGuid"] == null ? Guid.Empty : new Guid((string)Data["partGuid"]);
         public int ProductListEntry { get => (int?)Data["productEntry"] ?? -1; set => Data["productEntry"] = value; }
-        public string InsulationSpecification => (string)Data["insulationSpecification"] ?? "";
+        public int InsulationSpecification => (int?)Data["insulationSpecification"] ?? -1;
         public bool HasInsulation => InsulationThickness > 0;
         public double InsulationThickness => (double?)Data["insulation"] ?? 0;
         public double Slope => (double?)Data["slope"] ?? 0;
@@ -239,7 +239,7 @@ namespace Autodesk.Revit.DB
 
         public static FabricationPart Create(Document document, FabricationServiceButton button, int condition, ElementId levelId)
         {
-            if (condition < 0 || (button.ConditionCount > 0 && condition >= button.ConditionCount)) throw new Exceptions.ArgumentOutOfRangeException("No such condition.");
+            if (condition < 0 || (button.ConditionCount > 0 && condition >= button.ConditionCount)) throw new Exceptions.ArgumentException("No such condition.");
             var template = button.Data["part"] as JObject ?? new JObject();
             var part = document.NewElement<FabricationPart>(CategoryOf(button), button.Name);
             part.LevelId = levelId;
@@ -292,17 +292,19 @@ namespace Autodesk.Revit.DB
             var at = (Location as LocationPoint)?.Point ?? XYZ.Zero;
             var structure = new[] { BuiltInCategory.OST_StructuralFraming, BuiltInCategory.OST_Floors };
             double? bottom = null;
+            Element attached = null;
             foreach (var e in Document.ElementsById.Values.Where(e => structure.Contains(e.CategoryKey)))
             {
                 var box = e.get_BoundingBox(null);
                 if (box == null || box.Min.Z <= at.Z || at.X < box.Min.X || at.X > box.Max.X || at.Y < box.Min.Y || at.Y > box.Max.Y) continue;
-                if (bottom == null || box.Min.Z < bottom) bottom = box.Min.Z;
+                if (bottom == null || box.Min.Z < bottom) { bottom = box.Min.Z; attached = e; }
             }
             if (bottom == null) return;
             foreach (JObject rod in Data["rods"] as JArray ?? new JArray())
             {
                 var end = ModelJson.ReadXYZ(rod["end"]);
                 rod["end"] = ModelJson.WriteXYZ(new XYZ(end.X, end.Y, bottom.Value));
+                rod["attachedTo"] = attached.Id.Value;
             }
             Data["attached"] = true;
         }
@@ -383,7 +385,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class FabricationPartAncillaryUsage
+    public partial class FabricationPartAncillaryUsage
     {
         private readonly JObject _data;
         internal FabricationPartAncillaryUsage(JObject data) { _data = data; }

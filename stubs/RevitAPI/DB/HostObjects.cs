@@ -28,7 +28,7 @@ namespace Autodesk.Revit.DB
         public double Width => GetCompoundStructure()?.GetWidth() ?? (double?)Data["width"] ?? 0;
     }
 
-    public class WallType : HostObjAttributes
+    public partial class WallType : HostObjAttributes
     {
         protected WallType() { }
         public WallKind Kind => Data["kind"] == null ? WallKind.Basic : (WallKind)Enum.Parse(typeof(WallKind), (string)Data["kind"]);
@@ -82,7 +82,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Wall : HostObject
+    public partial class Wall : HostObject
     {
         protected Wall() { }
 
@@ -139,9 +139,6 @@ namespace Autodesk.Revit.DB
             return new GeometryElement(new List<GeometryObject> { solid });
         }
 
-        public GeometryObject GetGeometryObjectFromReference(Reference reference) =>
-            get_Geometry(new Options()).OfType<Solid>().SelectMany(s => s.Faces).FirstOrDefault(f => f.Reference.Stable == reference.Stable);
-
         internal Reference SideFace(ShellLayerType side)
         {
             XYZ mid = Path.Evaluate(0.5, true);
@@ -167,7 +164,7 @@ namespace Autodesk.Revit.DB
         protected Ceiling() { }
     }
 
-    public class Material : Element
+    public partial class Material : Element
     {
         protected Material() { }
 
