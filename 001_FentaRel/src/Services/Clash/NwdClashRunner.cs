@@ -107,7 +107,7 @@ namespace FentaRel.Services.Clash
                             }
                         }
                         var m = ClashMesh.Create(it.Key, "nwd:" + it.TradeFile, it.Category, verts, it.Indices,
-                                                 isMyMep: false, isIgnored: false);
+                                                 isProxy: false);
                         targets.Add(m);
                         byKey[it.Key] = it;
                         itemFile[it.Key] = file;
@@ -154,7 +154,7 @@ namespace FentaRel.Services.Clash
                 try { key = "h:" + e.UniqueId; } catch { continue; }
                 try
                 {
-                    var r = ClashMeshExtractor.Extract(e, key, treeRoot: "host", options: ex);
+                    var r = ClashMeshExtractor.Extract(e, key, source: "host", linkTransform: null, options: ex);
                     // A null result or a mesh with no triangles counts as a host failure, the same
                     // as an exception.
                     if (r?.Mesh == null || r.Mesh.TriangleCount == 0) { outcome.HostFailed++; continue; }
