@@ -381,7 +381,7 @@ namespace FentaRel.Services
         /// Connector sizes are in feet, so the radius is multiplied by 24 to get the diameter in
         /// inches; a 0.25 ft radius gives 6".
         /// </summary>
-        private static string GetSizeDescription(Element e)
+        internal static string GetSizeDescription(Element e)
         {
             var conns = GetConnectorManager(e);
             if (conns != null)

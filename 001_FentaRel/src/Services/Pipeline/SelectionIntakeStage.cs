@@ -19,7 +19,7 @@ namespace FentaRel.Services.Pipeline
 
         public string StageName => "Selection Intake";
 
-        private static string GetFamilyName(Element e)
+        internal static string GetFamilyName(Element e)
         {
             // Family instances use their family name; other elements such as duct curves fall back
             // to their type.
@@ -38,7 +38,7 @@ namespace FentaRel.Services.Pipeline
             catch { return e.Name; }
         }
 
-        private static string GetTypeName(Element e)
+        internal static string GetTypeName(Element e)
         {
             if (e is FamilyInstance fi)
                 return fi.Symbol?.Name ?? "";
