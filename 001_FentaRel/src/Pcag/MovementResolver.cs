@@ -70,9 +70,9 @@ namespace FentaRel.Pcag
             if (b.IsFixedEquipment) { Decide(v, mover: a, holder: b, R.FixedEquipment, "fixed equipment holds position (" + b.ElementName + ")"); return Post(v); }
 
             // Unclassified elements cannot be ranked — escalate.
-            if (a.Tier == PcagHierarchyTier.Unknown || b.Tier == PcagHierarchyTier.Unknown)
+            if (a.Tier == PcagSystemTier.Unknown || b.Tier == PcagSystemTier.Unknown)
             {
-                var unknown = a.Tier == PcagHierarchyTier.Unknown ? (a.CategoryName ?? a.ElementName ?? "?") : (b.CategoryName ?? b.ElementName ?? "?");
+                var unknown = a.Tier == PcagSystemTier.Unknown ? (a.CategoryName ?? a.ElementName ?? "?") : (b.CategoryName ?? b.ElementName ?? "?");
                 Escalate(v, "unclassified element (" + unknown + ") — no deterministic rank; classify or resolve manually");
                 return Post(v);
             }
@@ -182,7 +182,7 @@ namespace FentaRel.Pcag
                     var b = _classifier.Classify(q.Key);
                     // unclassified elements and same-tier pairs on one named
                     // system are not reported as conflicts.
-                    if (a.Tier == PcagHierarchyTier.Unknown || b.Tier == PcagHierarchyTier.Unknown) continue;
+                    if (a.Tier == PcagSystemTier.Unknown || b.Tier == PcagSystemTier.Unknown) continue;
                     if (a.Tier == b.Tier && !string.IsNullOrEmpty(a.SystemName) &&
                         string.Equals(a.SystemName, b.SystemName, StringComparison.OrdinalIgnoreCase)) continue;
                     var v = Resolve(a, b, "pcag-scan");
