@@ -185,7 +185,7 @@ namespace FentaRel.Data
 
             // The logic is the same as CidRulesTable.PatternMatches; change both together so
             // patterns behave the same in each file.
-            var parts = pattern.Split('*', StringSplitOptions.None);
+            var parts = pattern.Split(new[] { '*' }, StringSplitOptions.None);
             var v = value.ToLowerInvariant();
             int searchStart = 0;
             foreach (var part in parts)

@@ -141,7 +141,7 @@ namespace FentaRel.Models
         /// Both Unresolved and InReview count as open, so OpenCount plus ApprovedCount plus
         /// SkippedCount equals TotalCount only if there are no other statuses.
         /// </summary>
-        public int OpenCount => Clashes.Count(c => c.Status == FabClashStatus.Unresolved || c.Status == FabClashStatus.InReview);
+        public int OpenCount => Clashes.Count(c => c.Status == FabClashStatus.Detected || c.Status == FabClashStatus.InReview);
         public int ApprovedCount => Clashes.Count(c => c.Status == FabClashStatus.Approved);
         public int SkippedCount => Clashes.Count(c => c.Status == FabClashStatus.Skipped);
         public string StatusSummary => $"{TotalCount} total  ·  {OpenCount} open  ·  {ApprovedCount} approved  ·  {SkippedCount} skipped";

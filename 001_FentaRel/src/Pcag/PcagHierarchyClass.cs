@@ -162,8 +162,8 @@ namespace FentaRel.Pcag
             string specialty = null;
             // The mover's specialty wins; the holder's is used only when the mover's is Unknown,
             // and the field stays null when both are Unknown.
-            if (mover != null && mover.Specialty != PcagSpecialtyKind.Unknown) specialty = mover.Specialty.ToString();
-            else if (holder != null && holder.Specialty != PcagSpecialtyKind.Unknown) specialty = holder.Specialty.ToString();
+            if (mover != null && mover.Specialty != PcagSpecialtyKind.None) specialty = mover.Specialty.ToString();
+            else if (holder != null && holder.Specialty != PcagSpecialtyKind.None) specialty = holder.Specialty.ToString();
             // Id fields fall back to 0L, boxed as long like the real value, so the column type
             // stays the same across rows; text fields stay null.
             return new Dictionary<string, object>

@@ -43,7 +43,10 @@ namespace FentaRel.Services
             FlexDuct,
             AirTerminal,
             MechanicalEquipment,
-            FabricationDuctwork
+            FabricationDuctwork,
+            WoodColumn,
+            UnknownColumn,
+            Fixture
         }
 
         /// <summary>Stable category for an MTEXT/TEXT label. Drives bucketing via
@@ -76,10 +79,10 @@ namespace FentaRel.Services
             // itself.
             if (!string.IsNullOrEmpty(sessionId))
             {
-                var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(AppDataRoot));
+                var root = Path.GetFullPath(AppDataRoot).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 var full = Path.GetFullPath(Path.Combine(root, sessionId));
                 if (!full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
-                    || Path.TrimEndingDirectorySeparator(full).Length <= root.Length)
+                    || full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length <= root.Length)
                     throw new ArgumentException("sessionId must name a folder inside the CadIngest root", nameof(sessionId));
             }
             // The unresolved root-relative path is returned, not the normalized full path used in

@@ -75,7 +75,7 @@ public class EquipmentBuildService
                 .Select(p => p.Component.Type);
 
             // Load matching families from any user-selected folder
-            var (loaded, _) = lib.LoadFamiliesForBuild(neededTypes);
+            var (loaded, _, _, _) = lib.LoadFamiliesForBuild(neededTypes);
             if (loaded > 0)
                 result.AddWarning($"Auto-loaded {loaded} family(ies) from library folder.");
 

@@ -406,7 +406,7 @@ namespace FentaRel.Services
         /// <summary>Resolve the Revit system name ("Domestic Water", etc.) for an MEPCurve or FabricationPart.
         /// For fab parts, uses the fabrication configuration (plugin-registered custom systems).
         /// For native MEP curves, uses the resolved MEPSystem. Falls back to built-in system-name parameters.</summary>
-        private static string GetSystemName(Element elem)
+        internal static string GetSystemName(Element elem)
         {
             try
             {

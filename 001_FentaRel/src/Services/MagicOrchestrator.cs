@@ -134,7 +134,7 @@ namespace FentaRel.Services
                 if (!issue.CanAutoFix) continue;
                 // Only untouched rows are attempted, so a second call skips rows already Applied,
                 // Failed or Skipped.
-                if (issue.FixStatus != MagicFixStatus.None) continue;
+                if (issue.FixStatus != MagicFixStatus.NotAttempted) continue;
 
                 try
                 {

@@ -329,7 +329,7 @@ internal static class NativeGate
             }
             parts.Add("contract 63fd27812c7ea2041b80aea3758c95f37e02ec6c679c77449e799b6c127e6e7f");
             keyText = string.Join("; ", parts);
-            key = Hex(SHA256.HashData(Encoding.UTF8.GetBytes(keyText)));
+            key = Hex(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(keyText)));
             // The first 16 hex characters of the key index the stored verdicts and crash markers.
             key16 = key.Substring(0, 16);
             // The session is loaded before any verdict lookup, because every Find and
@@ -605,7 +605,7 @@ internal static class NativeGate
                 {
                     continue;
                 }
-                string hash = Hex(SHA256.HashData(copy));
+                string hash = Hex(SHA256.Create().ComputeHash(copy));
                 if (function.Name == flipHash)
                 {
                     hash = (hash[0] == '0' ? "1" : "0") + hash.Substring(1);
