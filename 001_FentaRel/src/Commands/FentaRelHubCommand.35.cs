@@ -292,7 +292,7 @@ namespace FentaRel.Commands
                     {
                         var picked = uidoc.Selection.PickObjects(
                             Autodesk.Revit.UI.Selection.ObjectType.Element,
-                            new AutoPlaceHangersCommand.HangerTargetSelectionFilter(),
+                            new SpawnDirectShapeHangersCommand.HangerTargetSelectionFilter(),
                             "Pick MEP elements to hanger — press Finish when done");
                         // Picked ids are not filtered again, because the selection filter already
                         // limits what can be picked.
@@ -371,7 +371,7 @@ namespace FentaRel.Commands
             {
                 // A new filter is built on each call, and any exception thrown inside it counts as
                 // not eligible.
-                return new AutoPlaceHangersCommand.HangerTargetSelectionFilter().AllowElement(e);
+                return new SpawnDirectShapeHangersCommand.HangerTargetSelectionFilter().AllowElement(e);
             }
             catch { return false; }
         }

@@ -230,7 +230,7 @@ namespace FentaRel.UI
             if (e == null) return false;
             try
             {
-                return new AutoPlaceHangersCommand.HangerTargetSelectionFilter().AllowElement(e);
+                return new SpawnDirectShapeHangersCommand.HangerTargetSelectionFilter().AllowElement(e);
             }
             catch
             {
