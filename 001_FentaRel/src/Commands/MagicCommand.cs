@@ -98,7 +98,7 @@ namespace FentaRel.Commands
                         var result       = resultsForm.ShowDialog(resultsOwner);
 
                         if (result == System.Windows.Forms.DialogResult.OK &&
-                            settings.Mode != SettingsMode.FindOnly &&
+                            settings.Mode != MagicMode.AuditOnly &&
                             report.HasFixable)
                         {
                             // Only fixable issues that have not been attempted yet are counted, so

@@ -9,6 +9,8 @@ using Autodesk.Revit.UI;
 using FentaRel.Helpers;
 using FentaRel.Models;
 using FentaRel.Services;
+using Color = System.Drawing.Color;
+using UITheme = FentaRel.Helpers.UITheme;
 
 namespace FentaRel.UI
 {

@@ -71,8 +71,8 @@ namespace FentaRel.UI
             Width = 400; Height = 680;
             new NativeWindowPlacement(this, "dimension-options", FloatingHud.OwnerWindow, 400, 680, 320, 360);
 
-            var outer = new Border { CornerRadius = new CornerRadius(11), Background = Hud.Brush("#11151c"),
-                BorderBrush = Hud.Brush("#28303d"), BorderThickness = new Thickness(1), Padding = new Thickness(14, 12, 14, 12),
+            var outer = new Border { CornerRadius = new CornerRadius(11), Background = UiThemeService.LegacyBrush("#11151c"),
+                BorderBrush = UiThemeService.LegacyBrush("#28303d"), BorderThickness = new Thickness(1), Padding = new Thickness(14, 12, 14, 12),
                 Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 16, ShadowDepth = 2, Opacity = .45, Color = System.Windows.Media.Colors.Black } };
             // The buttons stay pinned at the bottom while the options above scroll, so a long dimension
             // list on a small Revit window never pushes Cancel off the dialog.
@@ -171,7 +171,7 @@ namespace FentaRel.UI
 
             panel.Children.Add(Caption("REFERENCE MODEL"));
             var linkChoice = new ComboBox { MinHeight = 28, Margin = new Thickness(0, 0, 0, 6), ItemsSource = links,
-                Foreground = Hud.Brush("#e7eaf0"), Background = Hud.Brush("#171c25") };
+                Foreground = UiThemeService.LegacyBrush("#e7eaf0"), Background = UiThemeService.LegacyBrush("#171c25") };
             // Falls back to the first link when the saved id is not in the list, so a selection
             // always exists while links are loaded.
             if (links.Count > 0) linkChoice.SelectedItem = links.FirstOrDefault(link => link.Id == o.LinkId) ?? links[0];
@@ -223,12 +223,12 @@ namespace FentaRel.UI
             };
         }
 
-        private static TextBlock Caption(string t) => new TextBlock { Text = t, FontSize = 9, Foreground = Hud.Brush("#646d7d"), Margin = new Thickness(0, 8, 0, 5) };
+        private static TextBlock Caption(string t) => new TextBlock { Text = t, FontSize = 9, Foreground = UiThemeService.LegacyBrush("#646d7d"), Margin = new Thickness(0, 8, 0, 5) };
         private static ComboBox Choice(string[] labels, int selected, Action<int> changed)
         {
             var choice = new ComboBox { ItemsSource = labels, SelectedIndex = selected,
                 MinHeight = 28, Margin = new Thickness(0, 0, 0, 6),
-                Foreground = Hud.Brush("#e7eaf0"), Background = Hud.Brush("#171c25") };
+                Foreground = UiThemeService.LegacyBrush("#e7eaf0"), Background = UiThemeService.LegacyBrush("#171c25") };
             // Fires only on later changes; the starting index set above raises no callback through
             // this handler.
             choice.SelectionChanged += (_, __) => changed(choice.SelectedIndex);
@@ -287,8 +287,8 @@ namespace FentaRel.UI
             {
                 for (int i = 0; i < tiles.Count; i++)
                 {
-                    tiles[i].BorderBrush = Hud.Brush(i == index ? "#3b82f6" : "#28303d");
-                    tiles[i].Background = Hud.Brush(i == index ? "#1d2430" : "#171c25");
+                    tiles[i].BorderBrush = UiThemeService.LegacyBrush(i == index ? "#3b82f6" : "#28303d");
+                    tiles[i].Background = UiThemeService.LegacyBrush(i == index ? "#1d2430" : "#171c25");
                 }
             };
             for (int i = 0; i < choices.Length; i++)
@@ -305,7 +305,7 @@ namespace FentaRel.UI
                     stack.Children.Add(picture);
                 }
                 stack.Children.Add(new TextBlock { Text = choices[i].Title, FontSize = 11, FontWeight = FontWeights.SemiBold,
-                    Foreground = Hud.Brush("#e7eaf0"), TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap,
+                    Foreground = UiThemeService.LegacyBrush("#e7eaf0"), TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap,
                     Margin = new Thickness(4, 3, 4, 6) });
                 var tile = new Border { Child = stack, CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(2),
                     Margin = new Thickness(3), Cursor = Cursors.Hand, Focusable = true, SnapsToDevicePixels = true, ToolTip = choices[i].Note };
@@ -349,26 +349,26 @@ namespace FentaRel.UI
             }
             catch { return null; }
         }
-        private static TextBlock Heading(string t) => new TextBlock { Text = t, FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = Hud.Brush("#e7eaf0"), Margin = new Thickness(0, 0, 0, 6) };
-        private static TextBlock Sub(string t) => new TextBlock { Text = t, FontSize = 10, Foreground = Hud.Brush("#646d7d"), Margin = new Thickness(0, -2, 0, 5), TextWrapping = TextWrapping.Wrap };
+        private static TextBlock Heading(string t) => new TextBlock { Text = t, FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = UiThemeService.LegacyBrush("#e7eaf0"), Margin = new Thickness(0, 0, 0, 6) };
+        private static TextBlock Sub(string t) => new TextBlock { Text = t, FontSize = 10, Foreground = UiThemeService.LegacyBrush("#646d7d"), Margin = new Thickness(0, -2, 0, 5), TextWrapping = TextWrapping.Wrap };
         private static CheckBox Check(string label, bool initial, Action<bool> set, bool indent = false)
         {
-            var c = new CheckBox { Content = label, IsChecked = initial, Foreground = Hud.Brush("#e7eaf0"), FontSize = 12, Margin = new Thickness(indent ? 18 : 0, 0, 0, 4), Cursor = Cursors.Hand };
+            var c = new CheckBox { Content = label, IsChecked = initial, Foreground = UiThemeService.LegacyBrush("#e7eaf0"), FontSize = 12, Margin = new Thickness(indent ? 18 : 0, 0, 0, 4), Cursor = Cursors.Hand };
             c.Checked += (_, __) => set(true); c.Unchecked += (_, __) => set(false);
             return c;
         }
         private static RadioButton Radio(string label, bool initial, Action pick)
         {
-            var r = new RadioButton { Content = label, IsChecked = initial, GroupName = "dimRef", Foreground = Hud.Brush("#e7eaf0"), FontSize = 12, Margin = new Thickness(0, 0, 0, 4), Cursor = Cursors.Hand };
+            var r = new RadioButton { Content = label, IsChecked = initial, GroupName = "dimRef", Foreground = UiThemeService.LegacyBrush("#e7eaf0"), FontSize = 12, Margin = new Thickness(0, 0, 0, 4), Cursor = Cursors.Hand };
             r.Checked += (_, __) => pick();
             return r;
         }
         private static Border Btn(string label, Action onClick)
         {
-            var normalBg = Hud.Brush("#171c25");
-            var hoverBg = Hud.Brush("#1d2430");
-            var btn = new Border { Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(14, 7, 14, 7), CornerRadius = new CornerRadius(7), Background = normalBg, BorderBrush = Hud.Brush("#28303d"), BorderThickness = new Thickness(1), Cursor = Cursors.Hand,
-                Child = new TextBlock { Text = label, FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = Hud.Brush("#e7eaf0") } };
+            var normalBg = UiThemeService.LegacyBrush("#171c25");
+            var hoverBg = UiThemeService.LegacyBrush("#1d2430");
+            var btn = new Border { Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(14, 7, 14, 7), CornerRadius = new CornerRadius(7), Background = normalBg, BorderBrush = UiThemeService.LegacyBrush("#28303d"), BorderThickness = new Thickness(1), Cursor = Cursors.Hand,
+                Child = new TextBlock { Text = label, FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = UiThemeService.LegacyBrush("#e7eaf0") } };
             btn.MouseEnter += (_, __) => btn.Background = hoverBg;
             btn.MouseLeave += (_, __) => btn.Background = normalBg;
             // The click work stays isolated so a failure in it cannot close the window.

@@ -75,7 +75,7 @@ internal static class HudActionCatalog {
         return new TextBlock {
             Text = "#",
             FontSize = 17,
-            Foreground = Hud.Brush("#3b82f6")
+            Foreground = UiThemeService.LegacyBrush("#3b82f6")
         };
     }
 
@@ -86,17 +86,17 @@ internal static class HudActionCatalog {
         var canvas = new Canvas { Width = 18, Height = 18 };
         canvas.Children.Add(new Line {
             X1 = 9, Y1 = 3, X2 = 9, Y2 = 13,
-            Stroke = Hud.Brush("#3b82f6"), StrokeThickness = 2, StrokeStartLineCap = PenLineCap.Round
+            Stroke = UiThemeService.LegacyBrush("#3b82f6"), StrokeThickness = 2, StrokeStartLineCap = PenLineCap.Round
         });
         // Canvas ignores alignment, so the ring is placed by its Margin. A left margin of 6.5 plus
         // half the 5 width puts its centre at x = 9, on the rod.
         canvas.Children.Add(new Ellipse {
-            Width = 5, Height = 5, Stroke = Hud.Brush("#3b82f6"),
+            Width = 5, Height = 5, Stroke = UiThemeService.LegacyBrush("#3b82f6"),
             StrokeThickness = 2, Margin = new Thickness(6.5, 1, 0, 0)
         });
         canvas.Children.Add(new System.Windows.Shapes.Path {
             Data = Geometry.Parse("M2,13 A7,7 0 0 0 16,13"),
-            Stroke = Hud.Brush("#3b82f6"), StrokeThickness = 2
+            Stroke = UiThemeService.LegacyBrush("#3b82f6"), StrokeThickness = 2
         });
         return canvas;
     }
@@ -110,7 +110,7 @@ internal static class HudActionCatalog {
             panel.Children.Add(new Border {
                 Height = 4, Margin = new Thickness(0, 1, 0, 1),
                 CornerRadius = new CornerRadius(1),
-                Background = Hud.Brush("#9aa3b2")
+                Background = UiThemeService.LegacyBrush("#9aa3b2")
             });
         return panel;
     }
@@ -120,7 +120,7 @@ internal static class HudActionCatalog {
     /// ticks where they meet.
     /// </summary>
     private static UIElement DimensionGlyph() {
-        var stroke = Hud.Brush("#9aa3b2");
+        var stroke = UiThemeService.LegacyBrush("#9aa3b2");
         var canvas = new Canvas { Width = 18, Height = 18 };
         canvas.Children.Add(new Line { X1 = 3, Y1 = 3, X2 = 3, Y2 = 15, Stroke = stroke, StrokeThickness = 2 });
         canvas.Children.Add(new Line { X1 = 15, Y1 = 3, X2 = 15, Y2 = 15, Stroke = stroke, StrokeThickness = 2 });
@@ -137,11 +137,11 @@ internal static class HudActionCatalog {
     private static UIElement SleeveGlyph() {
         var canvas = new Canvas { Width = 18, Height = 18 };
         canvas.Children.Add(new Ellipse {
-            Width = 16, Height = 16, Stroke = Hud.Brush("#9aa3b2"),
+            Width = 16, Height = 16, Stroke = UiThemeService.LegacyBrush("#9aa3b2"),
             StrokeThickness = 2, Margin = new Thickness(1, 1, 0, 0)
         });
         canvas.Children.Add(new Ellipse {
-            Width = 7, Height = 7, Stroke = Hud.Brush("#9aa3b2"),
+            Width = 7, Height = 7, Stroke = UiThemeService.LegacyBrush("#9aa3b2"),
             StrokeThickness = 2, Margin = new Thickness(5.5, 5.5, 0, 0)
         });
         return canvas;
@@ -151,13 +151,13 @@ internal static class HudActionCatalog {
         var canvas = new Canvas { Width = 18, Height = 18 };
         canvas.Children.Add(new System.Windows.Shapes.Path {
             Data = Geometry.Parse("M3,3 L9,3 L15,9 L9,15 L3,9 Z"),
-            Stroke = Hud.Brush("#9aa3b2"), StrokeThickness = 2,
+            Stroke = UiThemeService.LegacyBrush("#9aa3b2"), StrokeThickness = 2,
             StrokeLineJoin = PenLineJoin.Round
         });
         // Tag hole: a margin of 5.25 plus half the 3.5 width puts the centre at (7, 7), inside the
         // tag outline.
         canvas.Children.Add(new Ellipse {
-            Width = 3.5, Height = 3.5, Stroke = Hud.Brush("#9aa3b2"),
+            Width = 3.5, Height = 3.5, Stroke = UiThemeService.LegacyBrush("#9aa3b2"),
             StrokeThickness = 1.5, Margin = new Thickness(5.25, 5.25, 0, 0)
         });
         return canvas;

@@ -8,6 +8,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using FentaRel.Helpers;
 using FentaRel.Models;
+using Color = System.Drawing.Color;
+using UITheme = FentaRel.Helpers.UITheme;
 
 namespace FentaRel.UI
 {
@@ -67,7 +69,7 @@ namespace FentaRel.UI
             int fixableCount = (int)_report.Issues.Count(i =>
                 i.CanAutoFix && i.FixStatus == MagicFixStatus.NotAttempted);
             // In DetectionOnly mode the fix button stays disabled even when fixable issues exist.
-            bool showFixBtn = fixableCount > 0 && _settings.Mode != MagicMode.DetectionOnly;
+            bool showFixBtn = fixableCount > 0 && _settings.Mode != MagicMode.AuditOnly;
 
             // ── Bottom toolbar ────────────────────────────────────────────
             Panel pnlToolbar = new Panel

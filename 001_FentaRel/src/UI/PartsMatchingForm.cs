@@ -9,6 +9,9 @@ using FentaRel.Services;
 using FentaRel.Services.Logging;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Color = System.Drawing.Color;
+using UITheme = FentaRel.Helpers.UITheme;
+using View = Autodesk.Revit.DB.View;
 
 namespace FentaRel.UI
 {

@@ -40,8 +40,8 @@ namespace FentaRel.UI
             Border card = new Border
             {
                 CornerRadius = new CornerRadius(11),
-                Background = Hud.Brush("#11151c"),
-                BorderBrush = Hud.Brush("#28303d"),
+                Background = UiThemeService.LegacyBrush("#11151c"),
+                BorderBrush = UiThemeService.LegacyBrush("#28303d"),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(14, 12, 14, 12),
                 Effect = new DropShadowEffect
@@ -60,7 +60,7 @@ namespace FentaRel.UI
             {
                 Text = "SET RACKS",
                 FontSize = 9,
-                Foreground = Hud.Brush("#646d7d"),
+                Foreground = UiThemeService.LegacyBrush("#646d7d"),
                 Margin = new Thickness(0, 0, 0, 6)
             });
 
@@ -69,7 +69,7 @@ namespace FentaRel.UI
                 Text = "Pipe separation (in)",
                 FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = Hud.Brush("#e7eaf0"),
+                Foreground = UiThemeService.LegacyBrush("#e7eaf0"),
                 Margin = new Thickness(0, 0, 0, 6)
             });
 
@@ -77,10 +77,10 @@ namespace FentaRel.UI
             {
                 Text = prefillInches.ToString("0.##", CultureInfo.InvariantCulture),
                 FontSize = 14,
-                Background = Hud.Brush("#171c25"),
-                Foreground = Hud.Brush("#e7eaf0"),
-                CaretBrush = Hud.Brush("#e7eaf0"),
-                BorderBrush = Hud.Brush("#28303d"),
+                Background = UiThemeService.LegacyBrush("#171c25"),
+                Foreground = UiThemeService.LegacyBrush("#e7eaf0"),
+                CaretBrush = UiThemeService.LegacyBrush("#e7eaf0"),
+                BorderBrush = UiThemeService.LegacyBrush("#28303d"),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(8, 6, 8, 6),
                 Margin = new Thickness(0, 0, 0, 12)
@@ -149,7 +149,7 @@ namespace FentaRel.UI
             }
 
             // Keep the dialog open with a clear cue so a mistyped value is obvious.
-            _input.BorderBrush = Hud.Brush("#ef4444");
+            _input.BorderBrush = UiThemeService.LegacyBrush("#ef4444");
             try { _input.Focus(); _input.SelectAll(); } catch { /* ignore */ }
         }
 
@@ -158,9 +158,9 @@ namespace FentaRel.UI
         /// </summary>
         private Border MakeButton(string label, bool accent, Action onClick)
         {
-            var normalBg = accent ? Hud.Brush("#3b82f6") : Hud.Brush("#171c25");
-            var hoverBg = accent ? Hud.Brush("#2f6fe0") : Hud.Brush("#1d2430");
-            var border = accent ? Hud.Brush("#3b82f6") : Hud.Brush("#28303d");
+            var normalBg = accent ? UiThemeService.LegacyBrush("#3b82f6") : UiThemeService.LegacyBrush("#171c25");
+            var hoverBg = accent ? UiThemeService.LegacyBrush("#2f6fe0") : UiThemeService.LegacyBrush("#1d2430");
+            var border = accent ? UiThemeService.LegacyBrush("#3b82f6") : UiThemeService.LegacyBrush("#28303d");
 
             Border btn = new Border
             {
@@ -176,7 +176,7 @@ namespace FentaRel.UI
                     Text = label,
                     FontSize = 12,
                     FontWeight = FontWeights.SemiBold,
-                    Foreground = accent ? Brushes.White : Hud.Brush("#e7eaf0")
+                    Foreground = accent ? Brushes.White : UiThemeService.LegacyBrush("#e7eaf0")
                 }
             };
 

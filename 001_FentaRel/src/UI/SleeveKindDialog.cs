@@ -39,8 +39,8 @@ namespace FentaRel.UI
             var card = new Border
             {
                 CornerRadius = new CornerRadius(11),
-                Background = Hud.Brush("#11151c"),
-                BorderBrush = Hud.Brush("#28303d"),
+                Background = UiThemeService.LegacyBrush("#11151c"),
+                BorderBrush = UiThemeService.LegacyBrush("#28303d"),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(14, 12, 14, 12),
                 Effect = new DropShadowEffect
@@ -56,7 +56,7 @@ namespace FentaRel.UI
             {
                 Text = "SLEEVES",
                 FontSize = 9,
-                Foreground = Hud.Brush("#646d7d"),
+                Foreground = UiThemeService.LegacyBrush("#646d7d"),
                 Margin = new Thickness(0, 0, 0, 6),
             });
             stack.Children.Add(new TextBlock
@@ -64,7 +64,7 @@ namespace FentaRel.UI
                 Text = "What should this run place?",
                 FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = Hud.Brush("#e7eaf0"),
+                Foreground = UiThemeService.LegacyBrush("#e7eaf0"),
                 Margin = new Thickness(0, 0, 0, 8),
             });
 
@@ -160,10 +160,10 @@ namespace FentaRel.UI
         {
             // Fresh brushes per row so each row's hover state can change its own Background and
             // BorderBrush without affecting the others.
-            var normalBorder = Hud.Brush("#28303d");
-            var accentBorder = Hud.Brush("#3b82f6");
-            var normalBg = Hud.Brush("#171c25");
-            var hoverBg = Hud.Brush("#1d2430");
+            var normalBorder = UiThemeService.LegacyBrush("#28303d");
+            var accentBorder = UiThemeService.LegacyBrush("#3b82f6");
+            var normalBg = UiThemeService.LegacyBrush("#171c25");
+            var hoverBg = UiThemeService.LegacyBrush("#1d2430");
 
             var inner = new StackPanel { Orientation = Orientation.Vertical };
             inner.Children.Add(new TextBlock
@@ -171,13 +171,13 @@ namespace FentaRel.UI
                 Text = title,
                 FontSize = 12.5,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = Hud.Brush("#e7eaf0"),
+                Foreground = UiThemeService.LegacyBrush("#e7eaf0"),
             });
             inner.Children.Add(new TextBlock
             {
                 Text = sub,
                 FontSize = 10.0,
-                Foreground = Hud.Brush("#646d7d"),
+                Foreground = UiThemeService.LegacyBrush("#646d7d"),
                 Margin = new Thickness(0, 1, 0, 0),
             });
 
@@ -212,8 +212,8 @@ namespace FentaRel.UI
 
         private Border MakeActionButton(string label, Action onClick)
         {
-            var normalBg = Hud.Brush("#171c25");
-            var hoverBg = Hud.Brush("#1d2430");
+            var normalBg = UiThemeService.LegacyBrush("#171c25");
+            var hoverBg = UiThemeService.LegacyBrush("#1d2430");
 
             var btn = new Border
             {
@@ -221,7 +221,7 @@ namespace FentaRel.UI
                 Padding = new Thickness(14, 7, 14, 7),
                 CornerRadius = new CornerRadius(7),
                 Background = normalBg,
-                BorderBrush = Hud.Brush("#28303d"),
+                BorderBrush = UiThemeService.LegacyBrush("#28303d"),
                 BorderThickness = new Thickness(1),
                 Cursor = Cursors.Hand,
                 Child = new TextBlock
@@ -229,7 +229,7 @@ namespace FentaRel.UI
                     Text = label,
                     FontSize = 12,
                     FontWeight = FontWeights.SemiBold,
-                    Foreground = Hud.Brush("#e7eaf0"),
+                    Foreground = UiThemeService.LegacyBrush("#e7eaf0"),
                 },
             };
             btn.MouseEnter += (_, __) => btn.Background = hoverBg;

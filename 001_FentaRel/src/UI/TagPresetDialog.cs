@@ -33,8 +33,8 @@ namespace FentaRel.UI
             Border card = new Border
             {
                 CornerRadius = new CornerRadius(11),
-                Background = Hud.Brush("#11151c"),
-                BorderBrush = Hud.Brush("#28303d"),
+                Background = UiThemeService.LegacyBrush("#11151c"),
+                BorderBrush = UiThemeService.LegacyBrush("#28303d"),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(14, 12, 14, 12),
                 Effect = new DropShadowEffect
@@ -53,7 +53,7 @@ namespace FentaRel.UI
             {
                 Text = "ANNOTATE",
                 FontSize = 9,
-                Foreground = Hud.Brush("#646d7d"),
+                Foreground = UiThemeService.LegacyBrush("#646d7d"),
                 Margin = new Thickness(0, 0, 0, 6)
             });
 
@@ -62,7 +62,7 @@ namespace FentaRel.UI
                 Text = "Apply a tag preset",
                 FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = Hud.Brush("#e7eaf0"),
+                Foreground = UiThemeService.LegacyBrush("#e7eaf0"),
                 Margin = new Thickness(0, 0, 0, 8)
             });
 
@@ -119,10 +119,10 @@ namespace FentaRel.UI
         {
             // The last-used row keeps the accent border even when not hovered, so MouseLeave
             // restores this brush rather than the plain one.
-            var normalBorder = isLastUsed ? Hud.Brush("#3b82f6") : Hud.Brush("#28303d");
-            var accentBorder = Hud.Brush("#3b82f6");
-            var normalBg = Hud.Brush("#171c25");
-            var hoverBg = Hud.Brush("#1d2430");
+            var normalBorder = isLastUsed ? UiThemeService.LegacyBrush("#3b82f6") : UiThemeService.LegacyBrush("#28303d");
+            var accentBorder = UiThemeService.LegacyBrush("#3b82f6");
+            var normalBg = UiThemeService.LegacyBrush("#171c25");
+            var hoverBg = UiThemeService.LegacyBrush("#1d2430");
 
             // The trimmed name and the placeholder are for display only; SelectedPresetName
             // returns the raw p.Name, which may be null or untrimmed.
@@ -162,7 +162,7 @@ namespace FentaRel.UI
                 Text = name,
                 FontSize = 12.5,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = Hud.Brush("#e7eaf0"),
+                Foreground = UiThemeService.LegacyBrush("#e7eaf0"),
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 ToolTip = name
             });
@@ -170,7 +170,7 @@ namespace FentaRel.UI
             {
                 Text = subtitle,
                 FontSize = 10,
-                Foreground = Hud.Brush("#646d7d"),
+                Foreground = UiThemeService.LegacyBrush("#646d7d"),
                 Margin = new Thickness(0, 1, 0, 0),
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 ToolTip = subtitle
@@ -203,8 +203,8 @@ namespace FentaRel.UI
 
         private Border MakeActionButton(string label, Action onClick)
         {
-            var normalBg = Hud.Brush("#171c25");
-            var hoverBg = Hud.Brush("#1d2430");
+            var normalBg = UiThemeService.LegacyBrush("#171c25");
+            var hoverBg = UiThemeService.LegacyBrush("#1d2430");
 
             Border btn = new Border
             {
@@ -212,7 +212,7 @@ namespace FentaRel.UI
                 Padding = new Thickness(14, 7, 14, 7),
                 CornerRadius = new CornerRadius(7),
                 Background = normalBg,
-                BorderBrush = Hud.Brush("#28303d"),
+                BorderBrush = UiThemeService.LegacyBrush("#28303d"),
                 BorderThickness = new Thickness(1),
                 Cursor = Cursors.Hand,
                 Child = new TextBlock
@@ -220,7 +220,7 @@ namespace FentaRel.UI
                     Text = label,
                     FontSize = 12,
                     FontWeight = FontWeights.SemiBold,
-                    Foreground = Hud.Brush("#e7eaf0")
+                    Foreground = UiThemeService.LegacyBrush("#e7eaf0")
                 }
             };
 

@@ -572,7 +572,7 @@ TaskDialog.Show(""My Script"", $""{tagged} fabrication part(s) tagged."");
             // With no icon label given, the first two characters of the name are used,
             // upper-cased. For example, "wall tags" gives "WA" and "x" gives "X".
             _editing.IconLabel   = string.IsNullOrWhiteSpace(txtIconLabel.Text)
-                ? _editing.Name[..Math.Min(2, _editing.Name.Length)].ToUpper()
+                ? _editing.Name.Substring(0, Math.Min(2, _editing.Name.Length)).ToUpper()
                 : txtIconLabel.Text.Trim();
             // The colour is stored as an HTML string, for example "#FF8000", or a named colour
             // when ColorTranslator knows one.
@@ -581,7 +581,7 @@ TaskDialog.Show(""My Script"", $""{tagged} fabrication part(s) tagged."");
             // Determine mode from active tab
             _editing.Mode = tabs.SelectedTab == tabScript ? CustomButtonMode.Script
                           : tabs.SelectedTab == tabChain  ? CustomButtonMode.Chain
-                          : CustomButtonMode.Visual;
+                          : CustomButtonMode.Blueprint;
 
             if (_editing.Mode == CustomButtonMode.Script)
             {
