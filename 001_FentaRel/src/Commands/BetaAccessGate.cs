@@ -55,8 +55,8 @@ namespace FentaRel.Commands
             if (error == null) return true;
             try
             {
-                FentaRelPane.Instance.Bind(uiapp, (app, action, payload) =>
-                    FentaRelHubCommand.Route(app?.ActiveUIDocument?.Document, app?.ActiveUIDocument, action, payload));
+                // A null handler keeps the pane's handler, which is the hub's Route either way.
+                FentaRelPane.Instance.Bind(uiapp, null);
                 uiapp.GetDockablePane(FentaRelPane.PaneId).Show();
             }
             catch { /* the message below still tells the user what is missing */ }
