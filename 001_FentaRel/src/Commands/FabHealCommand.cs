@@ -32,7 +32,7 @@ namespace FentaRel.Commands
         public static Result RunInteractive(UIApplication uiapp, out string error)
         {
             error = null;
-            if (!HudRepairCommands.TryGetProject(uiapp, requireActive: true,
+            if (!HudRepairCommands.TryGetProject(uiapp, mutation: true,
                     out UIDocument uidoc, out error))
                 return Result.Failed;
 

@@ -43,7 +43,7 @@ namespace FentaRel.Commands
         {
             // The out value is cleared first so every return path leaves it assigned.
             error = null;
-            if (!HudRepairCommands.TryGetProject(uiapp, requireActive: true,
+            if (!HudRepairCommands.TryGetProject(uiapp, mutation: true,
                     out UIDocument uidoc, out error))
                 return Result.Failed;
 
