@@ -19,6 +19,7 @@ using Newtonsoft.Json.Linq;
 using System.Windows.Interop;
 using FentaRel.Models;
 using FentaRel.Services;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace FentaRel.Commands
 {

@@ -11,6 +11,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.ExceptionServices;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace FentaRel.Services;
 

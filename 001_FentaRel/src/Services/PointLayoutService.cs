@@ -12,6 +12,8 @@ using FentaRel.Services;
 using FentaRel.Services.Hangers;
 using FentaRel.UI;
 using Newtonsoft.Json.Linq;
+using ArgumentNullException = System.ArgumentNullException;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace FentaRel.Services
 {

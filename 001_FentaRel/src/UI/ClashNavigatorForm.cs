@@ -9,6 +9,7 @@ using Autodesk.Revit.UI;
 using FentaRel.Helpers;
 using FentaRel.Models;
 using FentaRel.Services;
+using Color = System.Drawing.Color;
 
 namespace FentaRel.UI
 {

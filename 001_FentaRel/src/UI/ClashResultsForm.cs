@@ -8,6 +8,7 @@ using Autodesk.Revit.DB;
 using FentaRel.Helpers;
 using FentaRel.Models;
 using FentaRel.Services;
+using Color = System.Drawing.Color;
 
 namespace FentaRel.UI
 {

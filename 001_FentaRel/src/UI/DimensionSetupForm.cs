@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using FentaRel.Helpers;
 using FentaRel.Models;
+using Color = System.Drawing.Color;
 
 namespace FentaRel.UI
 {

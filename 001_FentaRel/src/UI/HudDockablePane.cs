@@ -10,6 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using TextBox = System.Windows.Controls.TextBox;
+using DockPosition = Autodesk.Revit.UI.DockPosition;
 
 namespace FentaRel.UI;
 

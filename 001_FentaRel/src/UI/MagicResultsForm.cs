@@ -8,6 +8,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using FentaRel.Helpers;
 using FentaRel.Models;
+using Color = System.Drawing.Color;
 
 namespace FentaRel.UI
 {

@@ -9,6 +9,8 @@ using FentaRel.Services;
 using FentaRel.Services.Logging;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Color = System.Drawing.Color;
+using View = Autodesk.Revit.DB.View;
 
 namespace FentaRel.UI
 {

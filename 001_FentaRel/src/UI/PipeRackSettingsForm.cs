@@ -8,6 +8,7 @@ using System.Drawing;
 using Autodesk.Revit.DB;
 using FentaRel.Models;
 using FentaRel.Services;
+using Color = System.Drawing.Color;
 
 namespace FentaRel.UI
 {

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using Autodesk.Revit.DB;
 using FentaRel.Commands;
+using Color = System.Drawing.Color;
 
 namespace FentaRel.UI
 {

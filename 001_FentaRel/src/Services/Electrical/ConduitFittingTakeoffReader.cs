@@ -5,6 +5,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.Exceptions;
 using Newtonsoft.Json.Linq;
+using ArgumentNullException = System.ArgumentNullException;
 namespace FentaRel.Services.Electrical;
 /// <summary>Calibrates actual loaded conduit-elbow takeoffs.</summary>
 public sealed class ConduitFittingTakeoffReader {

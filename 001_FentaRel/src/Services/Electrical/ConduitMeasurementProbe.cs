@@ -5,6 +5,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.Exceptions;
 using Newtonsoft.Json.Linq;
+using InvalidOperationException = System.InvalidOperationException;
 namespace FentaRel.Services.Electrical
 {
     internal static class ConduitMeasurementProbe

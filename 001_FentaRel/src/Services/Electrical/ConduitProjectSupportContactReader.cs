@@ -9,6 +9,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using ExtensibleStorage = Autodesk.Revit.DB.ExtensibleStorage;
+using ArgumentNullException = System.ArgumentNullException;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace FentaRel.Services.Electrical
 {

@@ -12,6 +12,7 @@ using FentaRel.Models;
 using FentaRel.Services.Electrical;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace FentaRel.Services.Hangers
 {

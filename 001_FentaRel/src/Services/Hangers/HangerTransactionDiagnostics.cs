@@ -5,6 +5,8 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 using Newtonsoft.Json.Linq;
+using ArgumentNullException = System.ArgumentNullException;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace FentaRel.Services.Hangers
 {

@@ -16,6 +16,7 @@ using Autodesk.Revit.DB.Analytical;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Lighting;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace FentaRel.Services.Hangers
 {

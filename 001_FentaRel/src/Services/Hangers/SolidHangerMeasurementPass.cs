@@ -4,6 +4,8 @@ using System.Linq;
 using System.Runtime.ExceptionServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
+using ArgumentNullException = System.ArgumentNullException;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace FentaRel.Services.Hangers
 {
