@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
+using InvalidOperationException = System.InvalidOperationException;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Structure;
@@ -16,7 +17,6 @@ using Autodesk.Revit.DB.Analytical;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Lighting;
-using InvalidOperationException = System.InvalidOperationException;
 
 namespace FentaRel.Services.Hangers
 {
