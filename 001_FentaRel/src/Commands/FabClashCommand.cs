@@ -14,6 +14,7 @@ using WPF = System.Windows.Controls;
 using Color = System.Drawing.Color;
 using Point = System.Drawing.Point;
 using Form = System.Windows.Forms.Form;
+using UITheme = FentaRel.Helpers.UITheme;
 namespace FentaRel.Commands
 {
     /// <summary>

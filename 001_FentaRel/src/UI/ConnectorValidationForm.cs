@@ -6,6 +6,7 @@ using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using FentaRel.Helpers;
 using FentaRel.Services;
+using UITheme = FentaRel.Helpers.UITheme;
 
 namespace FentaRel.UI
 {

@@ -7,6 +7,7 @@ using Autodesk.Revit.UI;
 using FentaRel.Commands;
 using FentaRel.Helpers;
 using FentaRel.Models;
+using UITheme = FentaRel.Helpers.UITheme;
 
 namespace FentaRel.UI;
 

@@ -11,6 +11,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Color = System.Drawing.Color;
 using View = Autodesk.Revit.DB.View;
+using UITheme = FentaRel.Helpers.UITheme;
 
 namespace FentaRel.UI
 {
