@@ -216,7 +216,7 @@ namespace FentaRel.Commands
             s.WallReference = wr.Equals("NearestFace", StringComparison.OrdinalIgnoreCase) ? DimWallReference.NearestFace
                             : wr.Equals("CoreCenterline", StringComparison.OrdinalIgnoreCase) ? DimWallReference.CoreCenterline
                             : wr.Equals("NearestCoreFace", StringComparison.OrdinalIgnoreCase) ? DimWallReference.NearestCoreFace
-                            : DimWallReference.MasterFace;
+                            : DimWallReference.Centerline;
             // A link instance id is only set when it is positive; zero or a missing value leaves
             // the setting untouched.
             long li = (long?)p?["linkInstanceId"] ?? 0;

@@ -118,7 +118,7 @@ namespace FentaRel.Models
             if (!UseLayoutPoints || LayoutPointsOnly) return null;
             // Layout-point dimensions need a single reference model, X/Y/Both direction and
             // centerline walls; any other choice returns the message.
-            if (Direction == DimDirection.Aligned || IncludeHostWithLink || WallReference != DimWallReference.Center)
+            if (Direction == DimDirection.Aligned || IncludeHostWithLink || WallReference != DimWallReference.Centerline)
                 return "Layout point dimensions support X/Y/Both, one reference model, and wall centerlines. Turn off Use Layout Points to use Aligned, active + linked references, wall faces or core references; or choose the supported layout-point settings.";
             return null;
         }
