@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
+using InvalidOperationException = System.InvalidOperationException;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Structure;
