@@ -9,6 +9,9 @@ using FentaRel.Services;
 using FentaRel.Services.Logging;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Color = System.Drawing.Color;
+using View = Autodesk.Revit.DB.View;
+using UITheme = FentaRel.Helpers.UITheme;
 
 namespace FentaRel.UI
 {
