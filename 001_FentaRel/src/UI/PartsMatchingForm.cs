@@ -10,8 +10,8 @@ using FentaRel.Services.Logging;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Color = System.Drawing.Color;
-using View = Autodesk.Revit.DB.View;
 using UITheme = FentaRel.Helpers.UITheme;
+using View = Autodesk.Revit.DB.View;
 
 namespace FentaRel.UI
 {

@@ -19,35 +19,6 @@ namespace FentaRel.Services.Pipeline
 
         public string StageName => "Selection Intake";
 
-        public void Run(FabConversionContext ctx)
-        {
-            Element? source = _doc.GetElement(ctx.SourceElementId);
-            if (source == null) { ctx.AddWarning("Selection Intake: source element not found"); return; }
-
-            ctx.SourceCategory   = source.Category?.Name ?? "";
-            ctx.SourceFamilyName = GetFamilyName(source);
-            ctx.SourceTypeName   = GetTypeName(source);
-
-            ConnectorManager? cm = GetConnectorManager(source);
-            if (cm == null) return;
-            foreach (Connector c in cm.Connectors)
-            {
-                if (c.ConnectorType != ConnectorType.End) continue;
-                var data = new SourceConnectorData
-                {
-                    Index     = ctx.SourceConnectors.Count,
-                    Shape     = c.Shape,
-                    Origin    = c.Origin,
-                    Direction = c.CoordinateSystem.BasisZ,
-                };
-                // Round connectors carry a radius; rectangular and oval ones a width and height.
-                if (c.Shape == ConnectorProfileType.Round) data.Radius = c.Radius;
-                else { data.Width = c.Width; data.Height = c.Height; }
-                ctx.SourceConnectors.Add(data);
-            }
-            if (ctx.SourceConnectors.Count > 0) ctx.Shape = ctx.SourceConnectors[0].Shape;
-        }
-
         private static string GetFamilyName(Element e)
         {
             // Family instances use their family name; other elements such as duct curves fall back
