@@ -523,7 +523,7 @@ namespace FentaRel.UI
 
             // Returning false sends these actions down the normal queue so the Revit handler
             // answers them.
-            if (navigationKind == PanelNavigationKind.None ||
+            if (navigationKind == PanelNavigationKind.NotNavigation ||
                 navigationKind == PanelNavigationKind.ApiRequired)
                 return false;
 

@@ -36,7 +36,7 @@ internal sealed class HudBarWindow : Window
         Topmost = false;
         UseLayoutRounding = true;
         Background = UiThemeService.Brush("#F4F8FC", "#203345");
-        if (ownerHandle != nint.Zero)
+        if (ownerHandle != IntPtr.Zero)
         {
             // Owning the window by the host handle keeps it above that window without Topmost.
             new System.Windows.Interop.WindowInteropHelper(this).Owner = ownerHandle;
@@ -182,7 +182,7 @@ internal sealed class HudBarWindow : Window
     private void FocusOwner()
     {
         // IsWindow guards against a handle whose window has already been destroyed.
-        if (_ownerHandle != nint.Zero && IsWindow(_ownerHandle))
+        if (_ownerHandle != IntPtr.Zero && IsWindow(_ownerHandle))
             SetForegroundWindow(_ownerHandle);
     }
 
