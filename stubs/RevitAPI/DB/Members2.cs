@@ -196,7 +196,7 @@ namespace Autodesk.Revit.DB
         private IEnumerable<Element> Hosted() => _wall.Document.ElementsById.Values.Where(e => e.HostIdOrOwner == _wall.Id);
     }
 
-    public class Part : Element { protected Part() { } }
+    public partial class Part : Element { protected Part() { } }
 
     // parts are elements whose data names their source ("source": id)
     public static class PartUtils

@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId GetGroupTypeId() => GroupType ?? new ForgeTypeId("");
     }
 
-    public class ForgeTypeId
+    public partial class ForgeTypeId
     {
         public ForgeTypeId(string typeId) { TypeId = typeId ?? ""; }
         public string TypeId { get; }
