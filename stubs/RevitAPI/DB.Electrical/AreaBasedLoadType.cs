@@ -1,4 +1,4 @@
-// Stand-in for the Revit API: AreaBasedLoadType.
+// Stand-in for the Revit API: an area-based load type (a project setting kept as an element).
 namespace Autodesk.Revit.DB.Electrical
 {
     public class AreaBasedLoadType : Element

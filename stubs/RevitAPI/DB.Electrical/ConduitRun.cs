@@ -1,4 +1,4 @@
-// Stand-in for the Revit API: ConduitRun.
+// Stand-in for the Revit API: a conduit run, the element that groups connected conduits.
 namespace Autodesk.Revit.DB.Electrical
 {
     public class ConduitRun : Element

@@ -1,4 +1,4 @@
-// Stand-in for the Revit API: ElectricalDemandFactorDefinition.
+// Stand-in for the Revit API: an electrical demand factor definition (a project setting kept as an element).
 namespace Autodesk.Revit.DB.Electrical
 {
     public class ElectricalDemandFactorDefinition : Element

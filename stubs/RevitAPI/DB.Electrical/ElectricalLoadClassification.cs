@@ -1,4 +1,4 @@
-// Stand-in for the Revit API: ElectricalLoadClassification.
+// Stand-in for the Revit API: an electrical load classification (a project setting kept as an element).
 namespace Autodesk.Revit.DB.Electrical
 {
     public class ElectricalLoadClassification : Element

@@ -1,4 +1,4 @@
-// Stand-in for the Revit API: Wire.
+// Stand-in for the Revit API: a wire drawn between electrical devices.
 namespace Autodesk.Revit.DB.Electrical
 {
     public class Wire : Element
