@@ -107,6 +107,8 @@ namespace Autodesk.Revit.DB
         private readonly View _view;
         internal ViewCropRegionShapeManager(View view) { _view = view; }
         public bool ShapeSet => false;
+        public bool Split => false;
+        public int NumberOfSplitRegions => 1;
         public bool CanHaveShape => true;
         public IList<CurveLoop> GetCropShape()
         {
@@ -121,6 +123,12 @@ namespace Autodesk.Revit.DB
     public partial class View3D
     {
         public void SaveOrientationAndLock() => Data["locked"] = true;
+    }
+
+    public partial class View
+    {
+        public bool AreModelCategoriesHidden { get => (bool?)Data["modelCategoriesHidden"] ?? false; set => Data["modelCategoriesHidden"] = value; }
+        public bool AreAnnotationCategoriesHidden { get => (bool?)Data["annotationCategoriesHidden"] ?? false; set => Data["annotationCategoriesHidden"] = value; }
     }
 
     public enum GraphicsStyleType { Projection, Cut }
@@ -188,7 +196,7 @@ namespace Autodesk.Revit.DB
         private IEnumerable<Element> Hosted() => _wall.Document.ElementsById.Values.Where(e => e.HostIdOrOwner == _wall.Id);
     }
 
-    public class Part : Element { protected Part() { } }
+    public partial class Part : Element { protected Part() { } }
 
     // parts are elements whose data names their source ("source": id)
     public static class PartUtils
