@@ -22,7 +22,9 @@ namespace FentaRel.Services.Clash.Core
                 faceBudget--;
 
                 faces.GetTriangle(t, out Vec3 p0, out Vec3 p1, out Vec3 p2);
-                Vec3 normal = Vec3.Cross(p1 - p0, p2 - p0);
+                Vec3 normal = Vec3.Cross(
+                    new Vec3(p1.X - p0.X, p1.Y - p0.Y, p1.Z - p0.Z),
+                    new Vec3(p2.X - p0.X, p2.Y - p0.Y, p2.Z - p0.Z));
                 if (!(normal.Length > 0.0))
                 {
                     // A face with no area has no plane.

@@ -26,7 +26,7 @@ public static partial class TriangleTests
         isectpt1 = isectpt2 = Vec3.Zero;
 
         // Plane of triangle V; signed distances of U's vertices to it.
-        Vec3 n1 = Vec3.Cross(v1 - v0, v2 - v0);
+        Vec3 n1 = Vec3.Cross(Sub(v1, v0), Sub(v2, v0));
         double d1 = -Vec3.Dot(n1, v0);
         double du0 = Vec3.Dot(n1, u0) + d1;
         double du1 = Vec3.Dot(n1, u1) + d1;
@@ -39,7 +39,7 @@ public static partial class TriangleTests
         if (du0du1 > 0.0 && du0du2 > 0.0) return false;
 
         // Plane of triangle U; signed distances of V's vertices to it.
-        Vec3 n2 = Vec3.Cross(u1 - u0, u2 - u0);
+        Vec3 n2 = Vec3.Cross(Sub(u1, u0), Sub(u2, u0));
         double d2 = -Vec3.Dot(n2, u0);
         double dv0 = Vec3.Dot(n2, v0) + d2;
         double dv1 = Vec3.Dot(n2, v1) + d2;
@@ -109,10 +109,10 @@ public static partial class TriangleTests
     {
         double tmp = d0 / (d0 - d1);
         isect0 = vv0 + (vv1 - vv0) * tmp;
-        isectpoint0 = vert0 + (vert1 - vert0) * tmp;
+        isectpoint0 = AddScaled(vert0, Sub(vert1, vert0), tmp);
         tmp = d0 / (d0 - d2);
         isect1 = vv0 + (vv2 - vv0) * tmp;
-        isectpoint1 = vert0 + (vert2 - vert0) * tmp;
+        isectpoint1 = AddScaled(vert0, Sub(vert2, vert0), tmp);
     }
 
     // ------------------------------------------------------------------
@@ -122,7 +122,7 @@ public static partial class TriangleTests
     /// <summary>True when the triangle has (next to) no area.</summary>
     private static bool IsDegenerate(in Vec3 a, in Vec3 b, in Vec3 c)
     {
-        Vec3 n = Vec3.Cross(b - a, c - a);
+        Vec3 n = Vec3.Cross(Sub(b, a), Sub(c, a));
         double longest = Math.Max(Vec3.DistanceSq(a, b), Math.Max(Vec3.DistanceSq(b, c), Vec3.DistanceSq(c, a)));
         // Twice the area squared against the longest edge to the fourth: scale free.
         return Vec3.Dot(n, n) <= SegEps * longest * longest;
@@ -131,33 +131,33 @@ public static partial class TriangleTests
     /// <summary>Closest point of triangle abc to <paramref name="p"/> (Voronoi regions).</summary>
     public static Vec3 ClosestPtPointTriangle(in Vec3 p, in Vec3 a, in Vec3 b, in Vec3 c)
     {
-        Vec3 ab = b - a, ac = c - a, ap = p - a;
+        Vec3 ab = Sub(b, a), ac = Sub(c, a), ap = Sub(p, a);
         double d1 = Vec3.Dot(ab, ap), d2 = Vec3.Dot(ac, ap);
         if (d1 <= 0.0 && d2 <= 0.0) return a;
 
-        Vec3 bp = p - b;
+        Vec3 bp = Sub(p, b);
         double d3 = Vec3.Dot(ab, bp), d4 = Vec3.Dot(ac, bp);
         if (d3 >= 0.0 && d4 <= d3) return b;
 
         double vc = d1 * d4 - d3 * d2;
         if (vc <= 0.0 && d1 >= 0.0 && d3 <= 0.0)
-            return a + ab * (d1 / (d1 - d3));
+            return AddScaled(a, ab, d1 / (d1 - d3));
 
-        Vec3 cp = p - c;
+        Vec3 cp = Sub(p, c);
         double d5 = Vec3.Dot(ab, cp), d6 = Vec3.Dot(ac, cp);
         if (d6 >= 0.0 && d5 <= d6) return c;
 
         double vb = d5 * d2 - d1 * d6;
         if (vb <= 0.0 && d2 >= 0.0 && d6 <= 0.0)
-            return a + ac * (d2 / (d2 - d6));
+            return AddScaled(a, ac, d2 / (d2 - d6));
 
         double va = d3 * d6 - d5 * d4;
         if (va <= 0.0 && (d4 - d3) >= 0.0 && (d5 - d6) >= 0.0)
-            return b + (c - b) * ((d4 - d3) / ((d4 - d3) + (d5 - d6)));
+            return AddScaled(b, Sub(c, b), (d4 - d3) / ((d4 - d3) + (d5 - d6)));
 
         // Inside the face.
         double denom = 1.0 / (va + vb + vc);
-        return a + ab * (vb * denom) + ac * (vc * denom);
+        return AddScaled(AddScaled(a, ab, vb * denom), ac, vc * denom);
     }
 
     /// <summary>
@@ -167,7 +167,7 @@ public static partial class TriangleTests
     public static double ClosestPtSegmentSegment(in Vec3 p1, in Vec3 q1, in Vec3 p2, in Vec3 q2,
                                                  out Vec3 c1, out Vec3 c2)
     {
-        Vec3 d1 = q1 - p1, d2 = q2 - p2, r = p1 - p2;
+        Vec3 d1 = Sub(q1, p1), d2 = Sub(q2, p2), r = Sub(p1, p2);
         double a = Vec3.Dot(d1, d1), e = Vec3.Dot(d2, d2), f = Vec3.Dot(d2, r);
         double s, t;
 
@@ -201,8 +201,8 @@ public static partial class TriangleTests
                 else if (t > 1.0) { t = 1.0; s = Clamp01((b - c) / a); }
             }
         }
-        c1 = p1 + d1 * s;
-        c2 = p2 + d2 * t;
+        c1 = AddScaled(p1, d1, s);
+        c2 = AddScaled(p2, d2, t);
         return Vec3.DistanceSq(c1, c2);
     }
 
@@ -216,10 +216,10 @@ public static partial class TriangleTests
                                                   in Vec3 t0, in Vec3 t1, in Vec3 t2,
                                                   out Vec3 ps, out Vec3 pt)
     {
-        Vec3 dir = e - s;
+        Vec3 dir = Sub(e, s);
         if (RayTriangle(s, dir, t0, t1, t2, out double hit) && hit <= 1.0)
         {
-            ps = s + dir * hit;
+            ps = AddScaled(s, dir, hit);
             pt = ps;
             return 0.0;
         }
@@ -259,14 +259,14 @@ public static partial class TriangleTests
                                    in Vec3 a, in Vec3 b, in Vec3 c, out double t)
     {
         t = 0.0;
-        Vec3 e1 = b - a, e2 = c - a;
+        Vec3 e1 = Sub(b, a), e2 = Sub(c, a);
         Vec3 pvec = Vec3.Cross(dir, e2);
         double det = Vec3.Dot(e1, pvec);
         // Ray parallel to the triangle plane (or a degenerate triangle).
         if (Math.Abs(det) < RayEps) return false;
         double inv = 1.0 / det;
 
-        Vec3 tvec = origin - a;
+        Vec3 tvec = Sub(origin, a);
         double u = Vec3.Dot(tvec, pvec) * inv;
         if (u < 0.0 || u > 1.0) return false;
 
@@ -277,4 +277,10 @@ public static partial class TriangleTests
         t = Vec3.Dot(e2, qvec) * inv;
         return t > 0.0;
     }
+
+    private static Vec3 Sub(in Vec3 a, in Vec3 b) => new Vec3(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+
+    /// <summary><paramref name="a"/> plus <paramref name="s"/> times <paramref name="d"/>.</summary>
+    private static Vec3 AddScaled(in Vec3 a, in Vec3 d, double s)
+        => new Vec3(a.X + d.X * s, a.Y + d.Y * s, a.Z + d.Z * s);
 }

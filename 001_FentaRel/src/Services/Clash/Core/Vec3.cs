@@ -48,10 +48,7 @@ namespace FentaRel.Services.Clash.Core
             return length > 0.0 ? new Vec3(X / length, Y / length, Z / length) : Zero;
         }
 
-        public static Vec3 operator +(in Vec3 a, in Vec3 b) => new Vec3(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Vec3 operator -(in Vec3 a, in Vec3 b) => new Vec3(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vec3 operator -(in Vec3 a) => new Vec3(-a.X, -a.Y, -a.Z);
-        public static Vec3 operator *(in Vec3 a, double s) => new Vec3(a.X * s, a.Y * s, a.Z * s);
 
         public static double Dot(in Vec3 a, in Vec3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
 
