@@ -58,6 +58,8 @@ namespace FentaRel.Services
             private readonly HangerService _owner;
             internal ProgressScope(HangerService owner) { _owner = owner; }
 
+            public void Report(int runsDone, int placed) => _owner._progress?.Report(runsDone, placed);
+
             /// <summary>
             /// The field is cleared before disposing so a second Dispose, or code reading _progress
             /// during teardown, never sees a disposed reporter.

@@ -342,7 +342,7 @@ namespace FentaRel.Services
         }
 
         /// <summary>One progress window over the whole placing pass, closed again however it ends.</summary>
-        private IDisposable BeginProgress(int runs) {
+        private ProgressScope BeginProgress(int runs) {
             _progress = HangerPlacementProgress.Begin(ShowProgress, runs);
             // The scope closes the progress window when disposed, so it closes on cancel or error
             // too.

@@ -12,6 +12,8 @@ namespace FentaRel.UI
     public sealed class HangerPlacementProgress : IDisposable
     {
         private Form _form;
+        private Label _label;
+        private int _runs;
         private bool _cancel;
 
         public bool CancelRequested => _cancel;
@@ -40,7 +42,8 @@ namespace FentaRel.UI
                 ShowInTaskbar = false,
                 TopMost = true
             };
-            var label = new Label
+            _runs = runs;
+            var label = _label = new Label
             {
                 Text = "Placing hangers on " + runs + " run(s)…",
                 AutoSize = false,
@@ -54,6 +57,18 @@ namespace FentaRel.UI
             _form.Controls.Add(cancel);
             _form.Show();
             Application.DoEvents();
+        }
+
+        /// <summary>Shows how far the pass is: runs done and hangers placed so far.</summary>
+        public void Report(int runsDone, int placed)
+        {
+            if (_form == null || _cancel) return;
+            try
+            {
+                _label.Text = "Placing hangers: run " + runsDone + " of " + _runs + ", " + placed + " placed…";
+                Application.DoEvents();
+            }
+            catch { }
         }
 
         /// <summary>Lets the window take a Cancel click, then tells whether one came.</summary>

@@ -47,6 +47,10 @@ namespace FentaRel.Services.SystemConversion
         WorksetNotApplied = 29,
         ConfigChangedSincePreflight = 30,
         MappingsChangedSincePreflight = 31,
+        FailedToConvert_OpenConnectors = 32,
+        FailedToConvert_OffsetTransitionsOrTaps = 33,
+        ExportInvalidParts = 34,
+        ValidationErrors = 35,
     }
 
     /// <summary>
