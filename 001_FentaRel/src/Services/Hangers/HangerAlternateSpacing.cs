@@ -32,6 +32,8 @@ namespace FentaRel.Services.Hangers
             internal ShortKind Kind;
             internal double From, To, Actual;
             internal double Rule;
+            // The allowed spots inside the stretch that keep clear of the hangers placed.
+            internal List<double> Places = new List<double>();
         }
 
         internal sealed class Result
@@ -190,6 +192,7 @@ namespace FentaRel.Services.Hangers
             {
                 _result.Added.Sort();
                 _result.Shorts.Sort((a, b) => a.From.CompareTo(b.From));
+                foreach (var s in _result.Shorts) s.Places = Spots(s.From, s.To, true).Where(Clear).ToList();
                 return _result;
             }
 
