@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
     public enum HorizontalTextAlignment { Left, Center, Right }
     public enum VerticalTextAlignment { Top, Middle, Bottom }
 
-    public class IndependentTag : Element
+    public partial class IndependentTag : Element
     {
         protected IndependentTag() { }
 
@@ -31,6 +31,7 @@ namespace Autodesk.Revit.DB
             set { if (value == LeaderEndCondition.Attached) Data.Remove("leaderEnd"); else Data["leaderEnd"] = ModelJson.WriteXYZ(TaggedPoint()); }
         }
         public bool IsOrphaned => Document.GetElement(TaggedId) == null;
+        public ElementId MultiReferenceAnnotationId => ModelJson.ReadId(Data["multiReference"]);
 
         // the tag shows the tagged element's mark, or its name
         public string TagText
@@ -103,7 +104,7 @@ namespace Autodesk.Revit.DB
         public double Rotation { get; set; }
     }
 
-    public class TextElement : Element
+    public partial class TextElement : Element
     {
         protected TextElement() { }
         public string Text { get => (string)Data["text"] ?? ""; set => Data["text"] = value; }
@@ -116,7 +117,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class TextNote : TextElement
+    public partial class TextNote : TextElement
     {
         protected TextNote() { }
         public TextNoteType TextNoteType => Document.GetElement(GetTypeId()) as TextNoteType;
@@ -198,7 +199,7 @@ namespace Autodesk.Revit.DB
     }
 
     // A dimension measures its references' positions along its line.
-    public class Dimension : Element
+    public partial class Dimension : Element
     {
         protected Dimension() { }
 

@@ -123,7 +123,8 @@ namespace Autodesk.Revit.DB
 
         internal static Type FindElementClass(string name)
         {
-            var t = typeof(Element).Assembly.GetTypes().FirstOrDefault(x => x.Name == name && typeof(Element).IsAssignableFrom(x) && !x.IsAbstract);
+            // a bare class name, or the full name where two namespaces share one
+            var t = typeof(Element).Assembly.GetTypes().FirstOrDefault(x => (x.Name == name || x.FullName == name) && typeof(Element).IsAssignableFrom(x) && !x.IsAbstract);
             if (t == null) throw new Exceptions.InvalidOperationException("Unknown element class in model file: " + name);
             return t;
         }
@@ -165,7 +166,9 @@ namespace Autodesk.Revit.DB
 
         private static JObject WriteElement(Element e)
         {
-            var o = new JObject { ["id"] = e.Id.Value, ["class"] = e.GetType().Name };
+            var type = e.GetType();
+            bool shared = typeof(Element).Assembly.GetTypes().Count(x => x.Name == type.Name && typeof(Element).IsAssignableFrom(x)) > 1;
+            var o = new JObject { ["id"] = e.Id.Value, ["class"] = shared ? type.FullName : type.Name };
             e.WriteJson(o);
             return o;
         }
@@ -221,6 +224,25 @@ namespace Autodesk.Revit.DB
             var modified = snapshot.Where(p => p.Key != 0 && ElementsById.ContainsKey(p.Key) && !JToken.DeepEquals(p.Value, WriteElement(ElementsById[p.Key])))
                 .Select(p => new ElementId(p.Key)).ToList();
             if (added.Count + deleted.Count + modified.Count > 0) Application?.RaiseCommitted(this, added, modified, deleted, transactionName);
+        }
+
+        // updaters run inside the committing transaction; what they change is part of it
+        internal void RunUpdaters()
+        {
+            var snapshot = Snapshots.Peek();
+            var added = ElementsById.Keys.Where(k => !snapshot.ContainsKey(k)).Select(k => new ElementId(k)).ToList();
+            var deleted = snapshot.Keys.Where(k => k != 0 && !ElementsById.ContainsKey(k)).Select(k => new ElementId(k)).ToList();
+            var now = snapshot.Keys.Where(k => k != 0 && ElementsById.ContainsKey(k)).ToDictionary(k => k, k => WriteElement(ElementsById[k]));
+            var modified = now.Where(p => !JToken.DeepEquals(p.Value, snapshot[p.Key])).Select(p => new ElementId(p.Key)).ToList();
+            if (added.Count + deleted.Count + modified.Count == 0) return;
+            string[] geometryKeys = { "location", "bbox", "connectors", "data" };
+            UpdaterRegistry.Run(this, added, modified, deleted,
+                id => geometryKeys.Any(k => !JToken.DeepEquals(now[id.Value][k], snapshot[id.Value][k])),
+                (id, parameterId) =>
+                {
+                    var p = ElementsById[id.Value].Parameters.FirstOrDefault(x => x.Id == parameterId);
+                    return p != null && !JToken.DeepEquals(now[id.Value]["parameters"]?[p.Definition.Name], snapshot[id.Value]["parameters"]?[p.Definition.Name]);
+                });
         }
 
         internal void PopSnapshot(bool restore)

@@ -27,7 +27,7 @@ namespace Autodesk.Revit.DB
     }
 
     // The stand-in raises no failures of its own: the accessor holds what a transaction posted.
-    public class FailuresAccessor
+    public partial class FailuresAccessor
     {
         private readonly Document _document;
         internal readonly List<FailureMessageAccessor> Messages = new List<FailureMessageAccessor>();
@@ -42,7 +42,7 @@ namespace Autodesk.Revit.DB
         public string GetTransactionName() => "";
     }
 
-    public class FailureMessageAccessor
+    public partial class FailureMessageAccessor
     {
         private readonly FailureSeverity _severity;
         private readonly string _text;
@@ -85,6 +85,7 @@ namespace Autodesk.Revit.DB
             var accessor = new FailuresAccessor(_document);
             var result = _options.Preprocessor?.PreprocessFailures(accessor) ?? FailureProcessingResult.Continue;
             if (result == FailureProcessingResult.ProceedWithRollBack) return RollBack();
+            _document.RunUpdaters();
             _document.OpenTransactions--;
             _document.ReportChanges(Name);
             _document.PopSnapshot(false);

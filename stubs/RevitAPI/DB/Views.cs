@@ -70,13 +70,15 @@ namespace Autodesk.Revit.DB
 
         internal virtual bool Shows(Element element)
         {
-            if (IsElementHidden(element.Id)) return false;
+            if (IsElementHidden(element.Id) || !IsElementVisibleInTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate, element.Id)) return false;
+            var type = element.Category?.CategoryType;
+            if ((AreModelCategoriesHidden && type == CategoryType.Model) || (AreAnnotationCategoriesHidden && type == CategoryType.Annotation)) return false;
             if (element.CategoryKey != BuiltInCategory.INVALID && IsCategoryHidden(new ElementId(element.CategoryKey))) return false;
             return true;
         }
     }
 
-    public class View3D : View
+    public partial class View3D : View
     {
         protected View3D() { }
 
@@ -134,7 +136,7 @@ namespace Autodesk.Revit.DB
         public XYZ ForwardDirection { get; }
     }
 
-    public class ViewPlan : View
+    public partial class ViewPlan : View
     {
         protected ViewPlan() { }
 
@@ -150,7 +152,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewSection : View
+    public partial class ViewSection : View
     {
         protected ViewSection() { }
     }
@@ -168,7 +170,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewSheet : View
+    public partial class ViewSheet : View
     {
         protected ViewSheet() { }
 
@@ -190,7 +192,7 @@ namespace Autodesk.Revit.DB
             Document.ElementsById.Values.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.Id).ToList();
     }
 
-    public class Viewport : Element
+    public partial class Viewport : Element
     {
         protected Viewport() { }
 
@@ -215,7 +217,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewFamilyType : ElementType
+    public partial class ViewFamilyType : ElementType
     {
         protected ViewFamilyType() { }
         public ViewFamily ViewFamily => Data["viewFamily"] == null ? ViewFamily.Invalid : (ViewFamily)Enum.Parse(typeof(ViewFamily), (string)Data["viewFamily"]);
