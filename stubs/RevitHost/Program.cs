@@ -50,12 +50,13 @@ namespace RevitHost
                 try
                 {
                     var app = (IExternalApplication)Activator.CreateInstance(addInAssembly.GetType(addIn.FullClassName, true));
-                    started.Add(app);
                     Console.WriteLine("[RevitHost] OnStartup returned " + app.OnStartup(uiControlled));
+                    // As in Revit, only an application that started is shut down.
+                    started.Add(app);
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("[RevitHost] OnStartup stopped: " + Unwrap(ex));
+                    Console.WriteLine("[RevitHost] OnStartup stopped (OnShutdown will not be called): " + Unwrap(ex));
                 }
                 PrintRibbon(uiApplication);
             }
@@ -106,6 +107,7 @@ namespace RevitHost
             }
 
             uiApplication.RaiseApplicationClosing();
+            uiDocument?.Document.Close(false);
             foreach (var app in started)
             {
                 try { Console.WriteLine("[RevitHost] OnShutdown returned " + app.OnShutdown(uiControlled)); }
@@ -167,7 +169,9 @@ namespace RevitHost
             }
             else
             {
-                var type = addInAssembly?.GetTypes().FirstOrDefault(t => typeof(IExternalCommand).IsAssignableFrom(t) && Matches(t.FullName));
+                // Names are matched first: Mono cannot set up a class that holds a WPF type.
+                var type = addInAssembly?.GetTypes().Where(t => Matches(t.FullName))
+                    .FirstOrDefault(t => typeof(IExternalCommand).IsAssignableFrom(t));
                 if (type == null) { Console.WriteLine("[RevitHost] no command class named " + commandName); return; }
                 className = type.FullName;
                 Console.WriteLine("[RevitHost] " + className + " has no ribbon button (OnStartup built none): running it by class name");
@@ -175,6 +179,21 @@ namespace RevitHost
 
             try
             {
+                if (!string.IsNullOrEmpty(button?.Data.AvailabilityClassName))
+                {
+                    var availability = (IExternalCommandAvailability)Activator.CreateInstance(assembly.GetType(button.Data.AvailabilityClassName, true));
+                    var categories = new CategorySet();
+                    var document = uiApplication.ActiveUIDocument?.Document;
+                    if (document != null)
+                        foreach (var id in uiApplication.ActiveUIDocument.Selection.GetElementIds())
+                            if (document.GetElement(id)?.Category is Category category) categories.Insert(category);
+                    if (!availability.IsCommandAvailable(uiApplication, categories))
+                    {
+                        Console.WriteLine("[RevitHost] " + className + " is not available (" + button.Data.AvailabilityClassName + ")");
+                        return;
+                    }
+                }
+
                 var command = (IExternalCommand)Activator.CreateInstance(assembly.GetType(className, true));
                 string message = "";
                 var elements = new ElementSet();
