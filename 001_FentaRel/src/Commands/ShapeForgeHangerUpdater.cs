@@ -1,88 +1,89 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Autodesk.Revit.DB;
 using FentaRel.MCP;
 using FentaRel.Models;
 using FentaRel.Services;
 
-namespace FentaRel.Commands
+namespace FentaRel.Commands;
+
+/// <summary>
+/// Keeps ShapeForge hangers on their hosts: when a fabrication part or MEP curve that has
+/// cached ShapeForge hanger variants changes geometry, its hangers are placed again along it
+/// (the same re-hang Sync Hangers runs). Off when the hanger settings turn ShapeForge sync off.
+/// </summary>
+public class ShapeForgeHangerUpdater : IUpdater
 {
-    /// <summary>
-    /// Revit updater that keeps ShapeForge hangers with their pipe or duct: when a run that
-    /// carries them moves or changes size, its cached hanger variant is placed again.
-    /// Registered per document; off when the project's hanger settings turn ShapeForge sync off.
-    /// </summary>
-    public class ShapeForgeHangerUpdater : IUpdater
+    // Stable id — the updater is bound to documents by this identity, so never regenerate it.
+    private static readonly UpdaterId _id = new(new AddInId(Channel.AddInGuid),
+        new Guid("8D4F6A20-3C1B-4E75-9F82-6B0D1E7A5C94"));
+
+    public UpdaterId GetUpdaterId() => _id;
+    public string GetUpdaterName() => "ShapeForge Hanger Sync";
+    public string GetAdditionalInformation()
+        => "Re-places ShapeForge hangers when their host pipe, duct or fabrication part moves.";
+    public ChangePriority GetChangePriority() => ChangePriority.MEPAccessoriesFittingsSegmentsWires;
+
+    public void Execute(UpdaterData data)
     {
-        private static readonly UpdaterId _id = new UpdaterId(
-            new AddInId(Channel.AddInGuid), new Guid("c09d30d6-4304-4b66-a2eb-dc9c706a8637"));
-
-        public UpdaterId GetUpdaterId() => _id;
-
-        public string GetUpdaterName() => "ShapeForge Hanger Sync";
-
-        public string GetAdditionalInformation() =>
-            "Re-places ShapeForge hangers when the pipe or duct they hang moves.";
-
-        public ChangePriority GetChangePriority() => ChangePriority.MEPAccessoriesFittingsSegmentsWires;
-
-        public void Execute(UpdaterData data)
+        try
         {
-            try
+            // Expired beta builds do nothing.
+            if (AppRuntimeService.IsBetaBuildExpired())
+                return;
+            Document doc = data.GetDocument();
+            if (doc == null || doc.IsLinked || doc.IsFamilyDocument || !doc.IsModifiable)
+                return;
+            // Only hosts pushed from ShapeForge in this session are in the cache.
+            if (McpRoutes.ShapeForgeManifestByParent.IsEmpty)
+                return;
+            if (!HangerSettings.LoadForProject(doc).settings.ShapeForgeHangerSyncEnabled)
+                return;
+            var warnings = new List<string>();
+            foreach (ElementId id in data.GetModifiedElementIds())
             {
-                if (AppRuntimeService.IsBetaBuildExpired())
-                    return;
-                Document doc = data.GetDocument();
-                // Only runs that ShapeForge hung this session have a cached variant to place.
-                var targets = data.GetModifiedElementIds()
-                    .Where(id => McpRoutes.ShapeForgeParentIdToUid.ContainsKey(id.Value))
-                    .Select(id => doc.GetElement(id))
-                    .Where(e => e != null)
-                    .ToList();
-                if (targets.Count == 0)
-                    return;
-                var (cfg, _) = HangerSettings.LoadForProject(doc);
-                if (!cfg.ShapeForgeHangerSyncEnabled)
-                    return;
-                var warnings = new List<string>();
-                foreach (var target in targets)
-                    McpRoutes.RehangForTarget(doc.Application, doc, target, warnings);
-                foreach (var warning in warnings)
-                    HangerTrace.Log("ShapeForge sync: " + warning);
-            }
-            catch (Autodesk.Revit.Exceptions.RegenerationFailedException) { throw; }
-            catch (Exception ex)
-            {
-                HangerTrace.Log("ShapeForge sync kept the previous hangers: " + ex.Message);
+                Element host = doc.GetElement(id);
+                if (host == null || !McpRoutes.ShapeForgeManifestByParent.ContainsKey(host.UniqueId)) continue;
+                // One host failing leaves the others to be re-hung.
+                try { McpRoutes.RehangForTarget(doc.Application, doc, host, warnings); }
+                catch (Autodesk.Revit.Exceptions.RegenerationFailedException) { throw; }
+                catch { }
             }
         }
+        catch (Autodesk.Revit.Exceptions.RegenerationFailedException) { throw; }
+        catch { /* hanger sync is best-effort and must never block an edit */ }
+    }
 
-        public static void Register(Document doc)
+    /// <summary>
+    /// Register the updater and its trigger in <paramref name="doc"/>.
+    /// Idempotent; failures are swallowed.
+    /// </summary>
+    public static void Register(Document doc)
+    {
+        try
         {
-            try
+            if (doc == null || doc.IsLinked || doc.IsFamilyDocument) return;
+            if (!UpdaterRegistry.IsUpdaterRegistered(_id, doc))
             {
-                if (doc == null || doc.IsLinked || doc.IsFamilyDocument) return;
-                if (UpdaterRegistry.IsUpdaterRegistered(_id, doc))
-                    return;
                 UpdaterRegistry.RegisterUpdater(new ShapeForgeHangerUpdater(), doc, true);
-                UpdaterRegistry.AddTrigger(_id, doc, new ElementClassFilter(typeof(MEPCurve)), Element.GetChangeTypeGeometry());
-                UpdaterRegistry.AddTrigger(_id, doc, new ElementClassFilter(typeof(FabricationPart)), Element.GetChangeTypeGeometry());
-            }
-            catch
-            {
-                // Best-effort.
+                var hosts = new LogicalOrFilter(
+                    new ElementClassFilter(typeof(FabricationPart)),
+                    new ElementClassFilter(typeof(MEPCurve)));
+                UpdaterRegistry.AddTrigger(_id, doc, hosts, Element.GetChangeTypeGeometry());
             }
         }
+        catch { }
+    }
 
-        public static void Unregister(Document doc)
+    /// <summary>Remove the updater from a document.</summary>
+    public static void Unregister(Document doc)
+    {
+        try
         {
-            try
-            {
-                if (doc != null && UpdaterRegistry.IsUpdaterRegistered(_id, doc))
-                    UpdaterRegistry.UnregisterUpdater(_id, doc);
-            }
-            catch { }
+            if (doc == null) return;
+            if (UpdaterRegistry.IsUpdaterRegistered(_id, doc))
+                UpdaterRegistry.UnregisterUpdater(_id, doc);
         }
+        catch { }
     }
 }
