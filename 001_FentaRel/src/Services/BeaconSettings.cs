@@ -5,7 +5,7 @@ namespace FentaRel.Services
 {
     /// <summary>
     /// Per-machine Beacon options, persisted to %AppData%\FentaRel\BeaconSettings.json: whether
-    /// model changes stream live to Momentum, and an explicit project id.
+    /// model changes stream live to Momentum, an explicit project id and the auth header.
     /// </summary>
     public class BeaconSettings
     {
@@ -14,6 +14,8 @@ namespace FentaRel.Services
         public bool LiveToMomentum { get; set; }
         /// <summary>Empty means the project id is derived from the Revit project name.</summary>
         public string ProjectId { get; set; } = "";
+        /// <summary>The Authorization header value (a bearer key) sent to Momentum.</summary>
+        public string AuthHeader { get; set; } = "";
 
         /// <summary>A missing file gives the defaults.</summary>
         public static BeaconSettings Load()

@@ -945,7 +945,7 @@ namespace FentaRel.Services.Electrical
  if (prevDir == null || newDir == null) return 0;
  // Z is included here. Route directions are planar, so for them this is the plan bend.
  double dot = prevDir.X * newDir.X + prevDir.Y * newDir.Y + prevDir.Z * newDir.Z;
- dot = Math.Clamp(dot, -1.0,1.0);
+ dot = Math.Max(-1.0, Math.Min(1.0, dot));
  return Math.Acos(dot) *180.0 / Math.PI;
  }
 

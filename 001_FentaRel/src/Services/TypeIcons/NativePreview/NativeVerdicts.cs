@@ -49,7 +49,7 @@ internal static class NativeVerdicts
 
 	// Reading our own process is cheap, but doing it for every marker each time the
 	// gate loads would be silly. Cached once.
-	private static readonly int ownPid = Environment.ProcessId;
+	private static readonly int ownPid = System.Diagnostics.Process.GetCurrentProcess().Id;
 	private static readonly long ownTicks = StartTicks();
 
 	internal static string Folder => Path.Combine(App.UserDataDir, "NativePreview");
@@ -361,7 +361,7 @@ internal static class NativeVerdicts
 				// The bad file is kept for inspection. If it cannot be moved, Failed is returned
 				// rather than Corrupt, so the store is not overwritten while its content is still
 				// in place.
-				File.Move(path, bad, overwrite: true);
+				File.Copy(path, bad, true); File.Delete(path);
 			}
 			catch
 			{
@@ -771,7 +771,7 @@ internal static class NativeVerdicts
 			Directory.CreateDirectory(Path.GetDirectoryName(path));
 			FileInfo info = new FileInfo(path);
 			if (info.Exists && info.Length > LogLimit)
-				File.Move(path, path + ".1", overwrite: true);
+				{ File.Copy(path, path + ".1", true); File.Delete(path); }
 			File.AppendAllText(path, line + Environment.NewLine);
 		}
 		catch
