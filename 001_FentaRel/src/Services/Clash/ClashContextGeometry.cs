@@ -9,7 +9,7 @@ using Newtonsoft.Json;
 
 namespace FentaRel.Services.Clash;
 
-internal static class ClashContextGeometry
+internal static partial class ClashContextGeometry
 {
     /// <summary>
     /// Finds the pair of neighbouring elevations with lower &lt;= z &lt; upper. Elevations within

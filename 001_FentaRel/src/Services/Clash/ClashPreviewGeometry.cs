@@ -6,7 +6,7 @@ namespace FentaRel.Services.Clash
     /// <summary>
     /// Pure Revit-free geometry normalization used by the interactive preview.
     /// </summary>
-    internal static class ClashPreviewGeometry
+    internal static partial class ClashPreviewGeometry
     {
         internal readonly struct ViewRectangle
         {
