@@ -88,6 +88,50 @@ namespace Autodesk.Revit.DB
                 default: return value.ToString("0.###", CultureInfo.InvariantCulture);
             }
         }
+
+        // the reverse of Format: lengths as feet and inches (a bare number is feet), angles in degrees, slopes in percent
+        public static bool TryParse(Units units, ForgeTypeId specTypeId, string stringToParse, out double value, out string message)
+        {
+            value = 0;
+            message = null;
+            string s = (stringToParse ?? "").Trim();
+            bool parsed;
+            switch (specTypeId.TypeId)
+            {
+                case "spec:length": parsed = TryParseFeet(s, out value); break;
+                case "spec:angle": parsed = TryNumber(s.TrimEnd('°', ' '), out value); value = value * Math.PI / 180; break;
+                case "spec:slope":
+                case "spec:pipingSlope": parsed = TryNumber(s.TrimEnd('%', ' '), out value); value /= 100; break;
+                default: parsed = TryNumber(s, out value); break;
+            }
+            if (!parsed) { value = 0; message = "The value \"" + s + "\" could not be read."; }
+            return parsed;
+        }
+
+        private static bool TryNumber(string s, out double value) => double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+
+        // 3' - 4 1/2", 3'4", 40", 3.5
+        private static bool TryParseFeet(string s, out double feet)
+        {
+            feet = 0;
+            bool negative = s.StartsWith("-");
+            if (negative) s = s.Substring(1).Trim();
+            int mark = s.IndexOf('\'');
+            string feetPart = mark >= 0 ? s.Substring(0, mark) : s.EndsWith("\"") ? "" : s;
+            string inchPart = mark >= 0 ? s.Substring(mark + 1).Trim().TrimStart('-').Trim() : s.EndsWith("\"") ? s : "";
+            double ft = 0, inches = 0;
+            if (feetPart.Trim().Length > 0 && !TryNumber(feetPart, out ft)) return false;
+            foreach (var token in inchPart.TrimEnd('"').Split(new[] { ' ', '-' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var fraction = token.Split('/');
+                double part, denominator = 1;
+                if (!TryNumber(fraction[0], out part) || fraction.Length > 2 || fraction.Length == 2 && (!TryNumber(fraction[1], out denominator) || denominator == 0)) return false;
+                inches += part / denominator;
+            }
+            if (feetPart.Trim().Length == 0 && inchPart.Length == 0) return false;
+            feet = (negative ? -1 : 1) * (ft + inches / 12);
+            return true;
+        }
     }
 
     public class InternalDefinition : Definition

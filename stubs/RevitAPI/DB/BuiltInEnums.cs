@@ -118,6 +118,8 @@ namespace Autodesk.Revit.DB
         OST_Views = -2000112,
         OST_Walls = -2000113,
         OST_Windows = -2000114,
+        OST_GenericModelTags = -2000115,
+        OST_PlumbingFixtureTags = -2000116,
     }
 
     public enum BuiltInParameter

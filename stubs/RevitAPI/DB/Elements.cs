@@ -26,7 +26,7 @@ namespace Autodesk.Revit.DB
         public void Activate() => IsActive = true;
     }
 
-    public partial class FamilyInstance : Element
+    public partial class FamilyInstance : Instance
     {
         protected FamilyInstance() { }
         public FamilySymbol Symbol
@@ -55,15 +55,6 @@ namespace Autodesk.Revit.DB
             return Transform.CreateRotation(XYZ.BasisZ, rotation).OfVector(axis);
         }
 
-        // the instance's frame: its location point turned by its rotation
-        public Transform GetTransform()
-        {
-            var t = Transform.CreateRotation(XYZ.BasisZ, (Location as LocationPoint)?.Rotation ?? 0);
-            t.Origin = (Location as LocationPoint)?.Point ?? XYZ.Zero;
-            return t;
-        }
-
-        public Transform GetTotalTransform() => GetTransform();
     }
 
     public class MEPModel
@@ -102,7 +93,7 @@ namespace Autodesk.Revit.DB
         public bool IsValid => true;
     }
 
-    public class Level : Element
+    public class Level : DatumPlane
     {
         protected Level() { }
         public double Elevation

@@ -205,8 +205,9 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class CopyPasteOptions
+    public class CopyPasteOptions : IDisposable
     {
+        public void Dispose() { }
         internal IDuplicateTypeNamesHandler Handler;
         public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) => Handler = handler;
     }

@@ -23,7 +23,7 @@ namespace Autodesk.Revit.DB
         protected HostObjAttributes() { }
 
         public CompoundStructure GetCompoundStructure() =>
-            Data["layers"] is JArray layers ? new CompoundStructure(layers.OfType<JObject>().Select(l => new CompoundStructureLayer(l)).ToList(), (int?)Data["coreFirst"] ?? 0, (int?)Data["coreLast"] ?? layers.Count - 1) : null;
+            Data["layers"] is JArray layers ? new CompoundStructure(layers.OfType<JObject>().Select(l => new CompoundStructureLayer(l)).ToList(), (int?)Data["coreFirst"] ?? 0, (int?)Data["coreLast"] ?? layers.Count - 1, (int?)Data["variableLayer"] ?? -1) : null;
 
         public double Width => GetCompoundStructure()?.GetWidth() ?? (double?)Data["width"] ?? 0;
     }
@@ -51,11 +51,19 @@ namespace Autodesk.Revit.DB
     }
 
     // layers run from the exterior face to the interior face
-    public class CompoundStructure
+    public class CompoundStructure : IDisposable
     {
         private readonly List<CompoundStructureLayer> _layers;
         private readonly int _coreFirst, _coreLast;
-        internal CompoundStructure(List<CompoundStructureLayer> layers, int coreFirst, int coreLast) { _layers = layers; _coreFirst = coreFirst; _coreLast = coreLast; }
+        internal CompoundStructure(List<CompoundStructureLayer> layers, int coreFirst, int coreLast, int variableLayer)
+        {
+            _layers = layers; _coreFirst = coreFirst; _coreLast = coreLast; VariableLayerIndex = variableLayer;
+        }
+
+        // the model file gives layers only, never vertical regions; a layer may vary in thickness ("variableLayer")
+        public bool IsVerticallyCompound => false;
+        public int VariableLayerIndex { get; }
+        public void Dispose() { }
 
         public IList<CompoundStructureLayer> GetLayers() => _layers.ToList();
         public int LayerCount => _layers.Count;

@@ -117,7 +117,7 @@ namespace Autodesk.Revit.DB
             : (MEPSystemClassification)Enum.Parse(typeof(MEPSystemClassification), (string)Data["systemClassification"]);
     }
 
-    public class ReferencePlane : Element
+    public class ReferencePlane : DatumPlane
     {
         protected ReferencePlane() { }
         public XYZ BubbleEnd => ModelJson.ReadXYZ(Data["bubbleEnd"]) ?? XYZ.Zero;

@@ -238,7 +238,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class RevitLinkInstance : Element
+    public class RevitLinkInstance : Instance
     {
         protected RevitLinkInstance() { }
 
@@ -252,14 +252,6 @@ namespace Autodesk.Revit.DB
             return doc;
         }
 
-        public Transform GetTotalTransform()
-        {
-            var t = Transform.CreateRotation(XYZ.BasisZ, (Location as LocationPoint)?.Rotation ?? 0);
-            t.Origin = (Location as LocationPoint)?.Point ?? XYZ.Zero;
-            return t;
-        }
-
-        public Transform GetTransform() => GetTotalTransform();
     }
 
     public class RevitLinkType : ElementType
