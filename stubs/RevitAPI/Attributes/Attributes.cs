@@ -7,14 +7,15 @@ namespace Autodesk.Revit.Attributes
     public enum RegenerationOption { Manual }
     public enum JournalingMode { UsingCommandData, NoCommandData }
 
-    [AttributeUsage(AttributeTargets.Class)]
+    // a command class made of partial files may carry these on more than one of its parts
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class TransactionAttribute : Attribute
     {
         public TransactionAttribute(TransactionMode mode) { Mode = mode; }
         public TransactionMode Mode { get; }
     }
 
-    [AttributeUsage(AttributeTargets.Class)]
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class RegenerationAttribute : Attribute
     {
         public RegenerationAttribute(RegenerationOption option) { Option = option; }

@@ -89,7 +89,7 @@ namespace Autodesk.Revit.DB
                 return set;
             }
         }
-        public Element BaseEquipment => Document.GetElement(ModelJson.ReadId(Data["baseEquipment"]));
+        public FamilyInstance BaseEquipment => Document.GetElement(ModelJson.ReadId(Data["baseEquipment"])) as FamilyInstance;
         public bool IsValid => true;
     }
 

@@ -44,7 +44,7 @@ namespace Autodesk.Revit.DB
     public class Group : Element { protected Group() { } }
     public class Sketch : Element { protected Sketch() { } }
     public class Opening : Element { protected Opening() { } }
-    public class PropertySetElement : Element { protected PropertySetElement() { } }
+    public partial class PropertySetElement : Element { protected PropertySetElement() { } }
     public class BasePoint : Element { protected BasePoint() { } }
     public class InternalOrigin : Element { protected InternalOrigin() { } }
     public class AreaScheme : Element { protected AreaScheme() { } }
@@ -144,6 +144,120 @@ namespace Autodesk.Revit.DB
     public partial class CurveLoop : IDisposable
     {
         public void Dispose() { }
+    }
+
+    public partial class View
+    {
+        // browsers, templates and sheets are not duplicated; dependents are for plans, elevations and sections only
+        public bool CanViewBeDuplicated(ViewDuplicateOption duplicateOption)
+        {
+            if (IsTemplate) return false;
+            switch (ViewType)
+            {
+                case ViewType.FloorPlan: case ViewType.CeilingPlan: case ViewType.EngineeringPlan: case ViewType.AreaPlan:
+                case ViewType.Elevation: case ViewType.Section: case ViewType.Detail:
+                    return true;
+                case ViewType.ThreeD: case ViewType.DraftingView: case ViewType.Legend:
+                    return duplicateOption != ViewDuplicateOption.AsDependent;
+                case ViewType.Schedule: case ViewType.PanelSchedule:
+                    return duplicateOption == ViewDuplicateOption.Duplicate;
+                default:
+                    return false;
+            }
+        }
+    }
+
+    public partial class Material
+    {
+        public int Shininess { get => (int?)Data["shininess"] ?? 0; set => Data["shininess"] = value; }
+        public int Smoothness { get => (int?)Data["smoothness"] ?? 0; set => Data["smoothness"] = value; }
+        public ElementId StructuralAssetId { get => ModelJson.ReadId(Data["structuralAsset"]); set => Data["structuralAsset"] = value.Value; }
+    }
+
+    public enum StructuralAssetClass { Undefined, Concrete }
+
+    public class StructuralAsset
+    {
+        internal StructuralAsset(StructuralAssetClass structuralAssetClass) { StructuralAssetClass = structuralAssetClass; }
+        public StructuralAssetClass StructuralAssetClass { get; }
+    }
+
+    public partial class PropertySetElement
+    {
+        // the asset's class is "assetClass" in the element's data
+        public StructuralAsset GetStructuralAsset() =>
+            new StructuralAsset(Enum.TryParse((string)Data["assetClass"], out StructuralAssetClass c) ? c : StructuralAssetClass.Undefined);
+    }
+
+    public enum AssemblyDetailViewOrientation { ElevationTop, ElevationFront, ElevationRight }
+
+    // assembly views are ordinary views tied to the assembly ("assembly" in their data), framed on its members
+    public static class AssemblyViewUtils
+    {
+        public static ViewSheet CreateSheet(Document document, ElementId assemblyInstanceId, ElementId titleBlockId)
+        {
+            var assembly = Assembly(document, assemblyInstanceId);
+            var sheet = ViewSheet.Create(document, titleBlockId);
+            sheet.Name = assembly.Name;
+            sheet.Data["assembly"] = assembly.Id.Value;
+            return sheet;
+        }
+
+        public static View3D Create3DOrthographic(Document document, ElementId assemblyInstanceId)
+        {
+            var assembly = Assembly(document, assemblyInstanceId);
+            var view = View3D.CreateIsometric(document, ElementId.InvalidElementId);
+            view.Name = assembly.Name + " - 3D Ortho";
+            view.Data["assembly"] = assembly.Id.Value;
+            return view;
+        }
+
+        // a section through the members' box, looking down, from the front (towards +Y) or from the right (towards -X)
+        public static ViewSection CreateDetailSection(Document document, ElementId assemblyInstanceId, AssemblyDetailViewOrientation viewOrientation)
+        {
+            var assembly = Assembly(document, assemblyInstanceId);
+            var boxes = assembly.GetMemberIds().Select(id => document.GetElement(id)?.get_BoundingBox(null)).Where(b => b != null).ToList();
+            if (boxes.Count == 0) throw new Exceptions.ArgumentException("The assembly's members have no extent to frame.");
+            XYZ min = new XYZ(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z));
+            XYZ max = new XYZ(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z));
+            XYZ up = viewOrientation == AssemblyDetailViewOrientation.ElevationTop ? XYZ.BasisY : XYZ.BasisZ;
+            XYZ towardsViewer = viewOrientation == AssemblyDetailViewOrientation.ElevationTop ? XYZ.BasisZ
+                : viewOrientation == AssemblyDetailViewOrientation.ElevationFront ? XYZ.BasisY.Negate() : XYZ.BasisX;
+            var t = Transform.Identity;
+            t.Origin = (min + max) / 2;
+            t.BasisY = up;
+            t.BasisZ = towardsViewer;
+            t.BasisX = up.CrossProduct(towardsViewer);
+            XYZ half = (max - min) / 2;
+            XYZ extent = new XYZ(Math.Abs(half.DotProduct(t.BasisX)), Math.Abs(half.DotProduct(t.BasisY)), Math.Abs(half.DotProduct(t.BasisZ)));
+            var section = ViewSection.CreateSection(document, ElementId.InvalidElementId, new BoundingBoxXYZ { Transform = t, Min = extent.Negate(), Max = extent });
+            section.Data["viewType"] = ViewType.Detail.ToString();
+            section.Name = assembly.Name + " - Detail Section " + viewOrientation.ToString().Replace("Elevation", "");
+            section.Data["assembly"] = assembly.Id.Value;
+            return section;
+        }
+
+        public static ViewSchedule CreatePartList(Document document, ElementId assemblyInstanceId) =>
+            AssemblySchedule(document, assemblyInstanceId, ElementId.InvalidElementId, " - Part List");
+
+        public static ViewSchedule CreateSingleCategorySchedule(Document document, ElementId assemblyInstanceId, ElementId scheduleCategoryId) =>
+            AssemblySchedule(document, assemblyInstanceId, scheduleCategoryId, " - " + (Category.GetCategory(document, scheduleCategoryId)?.Name ?? "Category") + " Schedule");
+
+        private static ViewSchedule AssemblySchedule(Document document, ElementId assemblyInstanceId, ElementId categoryId, string suffix)
+        {
+            var assembly = Assembly(document, assemblyInstanceId);
+            var schedule = ViewSchedule.CreateSchedule(document, categoryId);
+            schedule.Name = assembly.Name + suffix;
+            schedule.Data["assembly"] = assembly.Id.Value;
+            return schedule;
+        }
+
+        private static AssemblyInstance Assembly(Document document, ElementId assemblyInstanceId)
+        {
+            var assembly = document.GetElement(assemblyInstanceId) as AssemblyInstance;
+            if (assembly == null || !assembly.AllowsAssemblyViewCreation()) throw new Exceptions.ArgumentException("The element is not an assembly that views can be made for.");
+            return assembly;
+        }
     }
 
     public partial class FabricationPart

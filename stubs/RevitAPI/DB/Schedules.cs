@@ -170,8 +170,11 @@ namespace Autodesk.Revit.DB
         internal IEnumerable<Element> Rows()
         {
             var category = ModelJson.ReadId((Data["schedule"] as JObject)?["category"]);
+            // an assembly's schedule lists the assembly's members only
+            var assembly = ModelJson.ReadId(Data["assembly"]);
             return Document.ElementsById.Values.Where(e => !(e is ElementType) && e.OwnerViewId == ElementId.InvalidElementId && e.CategoryKey != BuiltInCategory.INVALID
-                && (category == ElementId.InvalidElementId || (long)e.CategoryKey == category.Value));
+                && (category == ElementId.InvalidElementId || (long)e.CategoryKey == category.Value)
+                && (assembly == ElementId.InvalidElementId || e.AssemblyInstanceId == assembly));
         }
 
         internal string Cell(Element element, ScheduleField field)

@@ -51,7 +51,7 @@ namespace Autodesk.Revit.DB
 
         public SketchPlane SketchPlane { get; set; }
         public bool CanBePrinted => !IsTemplate && ViewType != ViewType.Schedule;
-        public bool IsAssemblyView => false;
+        public bool IsAssemblyView => Data["assembly"] != null;
 
         // elements hidden in the view are listed in the model file
         public void HideElements(ICollection<ElementId> elementIds) => Data["hidden"] = new JArray(HiddenIds().Union(elementIds.Select(i => i.Value)).Distinct());
