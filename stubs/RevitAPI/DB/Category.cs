@@ -113,9 +113,10 @@ namespace Autodesk.Revit.DB
     public class Color
     {
         public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
-        public byte Red { get; set; }
-        public byte Green { get; set; }
-        public byte Blue { get; set; }
+        // read as whole numbers by the callers (0-255)
+        public int Red { get; set; }
+        public int Green { get; set; }
+        public int Blue { get; set; }
         public bool IsValid => true;
         public static Color InvalidColorValue => new Color(0, 0, 0);
     }

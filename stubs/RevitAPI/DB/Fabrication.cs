@@ -153,7 +153,15 @@ namespace Autodesk.Revit.DB
         private JObject Dimensions => Data["dimensions"] as JObject ?? (JObject)(Data["dimensions"] = new JObject());
 
         public ConnectorManager ConnectorManager => new ConnectorManager(this);
-        public int ServiceId => (int?)Data["service"] ?? -1;
+        public int ServiceId
+        {
+            get => (int?)Data["service"] ?? -1;
+            set
+            {
+                if (FabricationConfiguration.GetFabricationConfiguration(Document)?.GetService(value) == null) throw new Exceptions.ArgumentException("No such fabrication service is loaded.");
+                Data["service"] = value;
+            }
+        }
         public string ServiceName => Service?.Name ?? "";
         public string ServiceAbbreviation => Service?.Abbreviation ?? "";
         public int PaletteIndex => (int?)Data["palette"] ?? -1;
@@ -283,6 +291,16 @@ namespace Autodesk.Revit.DB
             double rod = (double?)(button.Data["part"]?["rodLength"]) ?? 1.0;
             hanger.Data["rods"] = new JArray(new JObject { ["end"] = ModelJson.WriteXYZ(at + XYZ.BasisZ * rod) });
             if (attachToStructure) hanger.AttachRods();
+            return hanger;
+        }
+
+        // a free hanger on a level, at the project origin until it is moved, with one rod up
+        public static FabricationPart CreateHanger(Document document, FabricationServiceButton button, int condition, ElementId levelId)
+        {
+            if (!button.IsAHanger) throw new Exceptions.ArgumentException("The button is not a hanger.");
+            var hanger = Create(document, button, button.ConditionCount == 0 ? 0 : condition, levelId);
+            double rod = (double?)(button.Data["part"]?["rodLength"]) ?? 1.0;
+            hanger.Data["rods"] = new JArray(new JObject { ["end"] = ModelJson.WriteXYZ(XYZ.BasisZ * rod) });
             return hanger;
         }
 

@@ -112,6 +112,9 @@ namespace Autodesk.Revit.DB
                     Max = new XYZ(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z))
                 };
             }
+            // a hanger's rods go with it
+            if (Data["rods"] is Newtonsoft.Json.Linq.JArray rods)
+                foreach (var rod in rods) if (rod["end"] != null) rod["end"] = ModelJson.WriteXYZ(t.OfPoint(ModelJson.ReadXYZ(rod["end"])));
         }
     }
 }

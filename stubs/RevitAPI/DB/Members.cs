@@ -207,7 +207,7 @@ namespace Autodesk.Revit.DB
 
     public partial class FabricationPart
     {
-        public string MaterialGauge => (string)Data["materialGauge"] ?? "";
+        public int MaterialGauge => (int?)Data["materialGauge"] ?? 0;
         public int Specification { get => (int?)Data["specification"] ?? -1; set => Data["specification"] = value; }
         public Guid VersionGuid => Data["versionGuid"] == null ? Guid.Empty : new Guid((string)Data["versionGuid"]);
         public string CutType => (string)Data["cutType"] ?? "";

@@ -90,7 +90,12 @@ namespace Autodesk.Revit.DB
             return false;
         }
 
-        public void ClearValue() { if (!IsReadOnly) _value = null; }
+        public bool ClearValue()
+        {
+            if (IsReadOnly) return false;
+            _value = null;
+            return true;
+        }
 
         private bool Store(StorageType type, object value)
         {
