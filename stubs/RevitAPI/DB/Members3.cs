@@ -260,6 +260,27 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    public static class DocumentValidation
+    {
+        // the project information stays, and an element another user owns cannot be deleted here
+        public static bool CanDeleteElement(Document document, ElementId elementId)
+        {
+            var e = document.GetElement(elementId);
+            return e != null && !(e is ProjectInfo) && WorksharingUtils.GetCheckoutStatus(document, elementId) != CheckoutStatus.OwnedByOtherUser;
+        }
+    }
+
+    public enum ShapeImporterSourceFormat { Auto, Step }
+
+    // no geometry importer comes with the stand-in: the service says so and converts nothing
+    public class ShapeImporter : IDisposable
+    {
+        public ShapeImporterSourceFormat InputFormat { get; set; }
+        public static bool IsServiceAvailable() => false;
+        public IList<GeometryObject> Convert(Document document, string filename) => throw new Exceptions.InvalidOperationException("The geometry importer is not available.");
+        public void Dispose() { }
+    }
+
     public partial class FabricationPart
     {
         public bool IsAPipe() => CategoryKey == BuiltInCategory.OST_FabricationPipework;
