@@ -148,7 +148,7 @@ namespace FentaRel.Commands
             var entry = _service.ApplyResolution(TargetClash, TargetOption);
             // Recorded even when the entry reports nothing applied; Status then becomes NoFix.
             TargetClash.Applied = TargetOption;
-            TargetClash.Status = entry.Applied ? FabClashStatus.Fixed : FabClashStatus.NoFix;
+            TargetClash.Status = entry.Applied ? FabClashStatus.Approved : FabClashStatus.InReview;
             // The log entry is added before commit, so a failed commit that throws can leave an
             // entry for a fix that was rolled back.
             _session.Log.Add(entry);

@@ -581,7 +581,7 @@ namespace FentaRel.Commands
             return view;
         }
 
-        private static void ApplyNavigatorVisibility(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.View3D view)
+        internal static void ApplyNavigatorVisibility(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.View3D view)
         {
             if (doc == null || view == null) return;
             foreach (var categoryId in NavigatorHiddenCategories)

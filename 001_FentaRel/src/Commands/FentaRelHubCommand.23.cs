@@ -13,8 +13,6 @@ using Newtonsoft.Json.Linq;
 
 namespace FentaRel.Commands
 {
-    [Transaction(TransactionMode.Manual)]
-    [Regeneration(RegenerationOption.Manual)]
     public partial class FentaRelHubCommand : IExternalCommand
     {
         /// <summary>

@@ -12,8 +12,6 @@ using Newtonsoft.Json.Linq;
 namespace FentaRel.Commands
 {
     // Opens the FentaRel Hub WebView2 window.
-    [Transaction(TransactionMode.Manual)]
-    [Regeneration(RegenerationOption.Manual)]
     public partial class FentaRelHubCommand : IExternalCommand
     {
         // Reveal a path in Explorer. File → select it in its folder;

@@ -10,8 +10,6 @@ using Newtonsoft.Json.Linq;
 
 namespace FentaRel.Commands
 {
-    [Transaction(TransactionMode.Manual)]
-    [Regeneration(RegenerationOption.Manual)]
     public partial class FentaRelHubCommand : IExternalCommand
     {
         private static Newtonsoft.Json.Linq.JObject RackBuildFromPick(Autodesk.Revit.UI.UIDocument uidoc)

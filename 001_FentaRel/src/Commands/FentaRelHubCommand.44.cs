@@ -67,7 +67,7 @@ namespace FentaRel.Commands
                     id: "rolling-offset-a",
                     label: "Rolling offset near A · flat run",
                     desc: "Two 45° elbows at the A end transition to B's elevation, then run flat to B. Matches the standard SECTION: MAIN RUN with a tight OFFSET UP at one end.",
-                    build: (a, b) => RollingOffsetPoints(a, b, rollOut: 1.0)));
+                    build: (a, b) => RollingOffsetPoints(a, b, leadInFt: 1.0)));
 
                 // Near-B: flat run at A's elevation almost to B, then two 45° transitions
                 // right before B. Mirror of the near-A option.
@@ -75,7 +75,7 @@ namespace FentaRel.Commands
                     id: "rolling-offset-b",
                     label: "Rolling offset near B · flat run",
                     desc: "Run flat at A's elevation to within ~1 ft of B, then two 45° elbows transition down/up to B. Mirror of the A-end option.",
-                    build: (a, b) => RollingOffsetPointsAtB(a, b, rollOut: 1.0)));
+                    build: (a, b) => RollingOffsetPointsAtB(a, b, leadInFt: 1.0)));
 
                 // Rolling-offset elbow-angle scaled variants. Same shape as the 45°
                 // variants but with 22.5°, 30° or 60° elbows, each only when that angle
@@ -93,12 +93,12 @@ namespace FentaRel.Commands
                         label: $"Rolling offset near A · {ang}° elbows",
                         desc: $"Two {ang}° elbows at the A end transition to B's elevation, then run flat to B. " +
                               (ang < 45 ? "Gentler than 45° — needs more horizontal run, easier wire pull." : "Steeper than 45° — fits in tighter horizontal runs."),
-                        build: (a, b) => RollingOffsetPointsAtAngle(a, b, rollOut: 1.0, elbowAngleDeg: angCapture, nearA: true)));
+                        build: (a, b) => RollingOffsetPointsAtAngle(a, b, leadInFt: 1.0, angleDeg: angCapture, packAtA: true)));
                     opts.Add(BuildBridgeOption(sortedA, sortedB,
                         id: $"rolling-offset-b-{ang.ToString("0.#").Replace(".", "p")}",
                         label: $"Rolling offset near B · {ang}° elbows",
                         desc: $"Mirror — flat at A's elevation, then two {ang}° elbows transition to B at the B end.",
-                        build: (a, b) => RollingOffsetPointsAtAngle(a, b, rollOut: 1.0, elbowAngleDeg: angCapture, nearA: false)));
+                        build: (a, b) => RollingOffsetPointsAtAngle(a, b, leadInFt: 1.0, angleDeg: angCapture, packAtA: false)));
                 }
 
                 // Compound offsets — TWO consecutive 45° offsets in series.
@@ -108,21 +108,21 @@ namespace FentaRel.Commands
                     id: "compound-up-9",
                     label: "Compound offset · 9″ over the top",
                     desc: "Two 45° rolling offsets in series. Ramps up 9″ over the original plane, run flat at the lifted Z, then 45° drop to B. Stays above the original run.",
-                    build: (a, b) => CompoundOffsetPoints(a, b, stageA: 0.75, stageB: 1.0, horizontalOut: 1.0)));
+                    build: (a, b) => CompoundOffsetPoints(a, b, intermediateLiftFt: 0.75, leadInFt: 1.0, flatBetweenFt: 1.0)));
 
                 // Compound UP — smaller stages (6" total)
                 opts.Add(BuildBridgeOption(sortedA, sortedB,
                     id: "compound-up-6",
                     label: "Compound offset · 6″ over the top (tight)",
                     desc: "Tighter version with a 6″ lift — for narrow runs where a deeper compound won't fit. Same two-stage 45° shape.",
-                    build: (a, b) => CompoundOffsetPoints(a, b, stageA: 0.5, stageB: 0.75, horizontalOut: 0.75)));
+                    build: (a, b) => CompoundOffsetPoints(a, b, intermediateLiftFt: 0.5, leadInFt: 0.75, flatBetweenFt: 0.75)));
 
                 // Compound UP — bigger stages (18" total)
                 opts.Add(BuildBridgeOption(sortedA, sortedB,
                     id: "compound-up-18",
                     label: "Compound offset · 18″ over the top",
                     desc: "Generous 18″ lift between the two 45° stages — most clearance for joists or beams across the bridge zone.",
-                    build: (a, b) => CompoundOffsetPoints(a, b, stageA: 1.5, stageB: 1.0, horizontalOut: 1.5)));
+                    build: (a, b) => CompoundOffsetPoints(a, b, intermediateLiftFt: 1.5, leadInFt: 1.0, flatBetweenFt: 1.5)));
 
                 // Compound UP — stages packed near A, then long flat run to B.
                 opts.Add(BuildBridgeOption(sortedA, sortedB,
@@ -228,7 +228,7 @@ namespace FentaRel.Commands
                     id: "perp-roll-45",
                     label: "Rolling 90° · 45° roll [45, 45] + corner",
                     desc: "Climbs from A's elevation to B's on a 45° diagonal along rack A's leg, then a 90° plan corner. Fills the gap when natural-step's middle vertical is too short for elbows. Mark spacing = ΔZ × 1.41 · shrink = ΔZ × 0.375.",
-                    build: (a, b) => PerpendicularLRolling(a, b, capturedDirA, capturedDirB, rollLeftFraction: 0.5)));
+                    build: (a, b) => PerpendicularLRolling(a, b, capturedDirA, capturedDirB, leadInFt: 0.5)));
                 opts.Add(BuildBridgeOption(sortedA, sortedB,
                     id: "perp-roll-30",
                     label: "Rolling 90° · 30° roll + corner — shallow angle",
@@ -279,28 +279,28 @@ namespace FentaRel.Commands
                     id: "perp-L-over-6",
                     label: "Over the top · vertical rise · 6\" lift",
                     desc: "Straight vertical rise off rack A, flat run at 6\" above, vertical drop to B. Classic field shape — most elbows (4× 90°) but zero plan footprint on the diagonal.",
-                    build: (a, b) => PerpendicularLOverTheTop(a, b, capturedDirA, capturedDirB, liftFt: 0.5, descendFt: 0.75)));
+                    build: (a, b) => PerpendicularLOverTheTop(a, b, capturedDirA, capturedDirB, liftFt: 0.5, leadInFt: 0.75)));
                 opts.Add(BuildBridgeOption(sortedA, sortedB,
                     id: "perp-L-over-9",
                     label: "Over the top · vertical rise · 9\" lift",
                     desc: "Vertical rise with 9\" of lift. More clearance for joists or shallow beams at the corner.",
-                    build: (a, b) => PerpendicularLOverTheTop(a, b, capturedDirA, capturedDirB, liftFt: 0.75, descendFt: 1.0)));
+                    build: (a, b) => PerpendicularLOverTheTop(a, b, capturedDirA, capturedDirB, liftFt: 0.75, leadInFt: 1.0)));
                 opts.Add(BuildBridgeOption(sortedA, sortedB,
                     id: "perp-L-over-18",
                     label: "Over the top · vertical rise · 18\" lift",
                     desc: "Maximum 18\" lift — clears most joists and beams at the corner.",
-                    build: (a, b) => PerpendicularLOverTheTop(a, b, capturedDirA, capturedDirB, liftFt: 1.5, descendFt: 1.0)));
+                    build: (a, b) => PerpendicularLOverTheTop(a, b, capturedDirA, capturedDirB, liftFt: 1.5, leadInFt: 1.0)));
 
                 opts.Add(BuildBridgeOption(sortedA, sortedB,
                     id: "perp-L-under-9",
                     label: "Under the bottom · 9\" drop",
                     desc: "Drops 9\" below both racks, flat 90° plan corner at the lowered Z, rises into rack B. Use when structure is above and over-the-top is blocked.",
-                    build: (a, b) => PerpendicularLUnderTheBottom(a, b, capturedDirA, capturedDirB, liftFt: 0.75, descendFt: 1.0)));
+                    build: (a, b) => PerpendicularLUnderTheBottom(a, b, capturedDirA, capturedDirB, dropFt: 0.75, leadInFt: 1.0)));
                 opts.Add(BuildBridgeOption(sortedA, sortedB,
                     id: "perp-L-under-18",
                     label: "Under the bottom · 18\" drop",
                     desc: "18\" drop for corners that need to clear a deep beam or slab above.",
-                    build: (a, b) => PerpendicularLUnderTheBottom(a, b, capturedDirA, capturedDirB, liftFt: 1.5, descendFt: 1.0)));
+                    build: (a, b) => PerpendicularLUnderTheBottom(a, b, capturedDirA, capturedDirB, dropFt: 1.5, leadInFt: 1.0)));
             }
 
             // ── bridge OVER / UNDER options, offered for every alignment ──
@@ -308,17 +308,17 @@ namespace FentaRel.Commands
                 id: "over-tight",
                 label: "Bridge over · 6\" lift",
                 desc: "Rise 6\" → run horizontal → drop. Minimal Z disruption when there's a small obstacle in the way.",
-                build: (a, b) => BridgeJumpPoints(a, b, raiseFt: 0.5)));
+                build: (a, b) => BridgeJumpPoints(a, b, deltaZ: 0.5)));
             opts.Add(BuildBridgeOption(sortedA, sortedB,
                 id: "over-default",
                 label: "Bridge over · 18\" lift",
                 desc: "Rise 1.5 ft → run horizontal → drop. Most clearance for joists or beams in the way.",
-                build: (a, b) => BridgeJumpPoints(a, b, raiseFt: 1.5)));
+                build: (a, b) => BridgeJumpPoints(a, b, deltaZ: 1.5)));
             opts.Add(BuildBridgeOption(sortedA, sortedB,
                 id: "under-default",
                 label: "Bridge under · 18\" drop",
                 desc: "Drop 1.5 ft → run horizontal → rise. Use when above is blocked (suspended ceiling, structure).",
-                build: (a, b) => BridgeJumpPoints(a, b, raiseFt: -1.5)));
+                build: (a, b) => BridgeJumpPoints(a, b, deltaZ: -1.5)));
 
             // FEASIBILITY FILTER — strip options whose actual pair geometry can't
             // accommodate every elbow's required setback.

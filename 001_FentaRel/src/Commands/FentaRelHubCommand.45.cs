@@ -56,8 +56,8 @@ namespace FentaRel.Commands
         private static BridgeOption BuildBridgeOption(
             System.Collections.Generic.List<(Conduit C, XYZ StartBase, Connector Conn)> sortedA,
             System.Collections.Generic.List<(Conduit C, XYZ StartBase, Connector Conn)> sortedB,
-            string id, string name, string description,
-            System.Func<XYZ, XYZ, System.Collections.Generic.List<XYZ>> routeFunc)
+            string id, string label, string desc,
+            System.Func<XYZ, XYZ, System.Collections.Generic.List<XYZ>> build)
         {
             // Only the first min(A, B) conduits are paired; extra picks on the longer rack get no
             // route.
@@ -77,7 +77,7 @@ namespace FentaRel.Commands
             // rack list yields a centerline from (0,0,0).
             XYZ centroidB = Centroid3D(sortedB.Select(s => s.StartBase));
             System.Collections.Generic.List<XYZ> centerRoute =
-                isRackParallelOption ? null : routeFunc(centroidA, centroidB);
+                isRackParallelOption ? null : build(centroidA, centroidB);
 
             for (int i = 0; i < n; i++)
             {
@@ -88,7 +88,7 @@ namespace FentaRel.Commands
                 if (isRackParallelOption)
                 {
                     // Perpendicular bridge: each pair routes its own path.
-                    offsetRoute = routeFunc(aPt, bPt);
+                    offsetRoute = build(aPt, bPt);
                 }
                 else
                 {
@@ -148,7 +148,7 @@ namespace FentaRel.Commands
 
             return new BridgeOption
             {
-                Id = id, Name = name, Description = description,
+                Id = id, Name = label, Description = desc,
                 ElbowCount = totalElbows, TotalLengthFt = totalLen, DeltaZFt = maxDz,
                 SegmentCount = segs, RoutesByPair = routes
             };

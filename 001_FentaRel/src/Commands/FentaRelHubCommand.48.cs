@@ -391,6 +391,12 @@ namespace FentaRel.Commands
             // A strokeIndex in p names that stroke's spine marks (FF_ELEC_SPINE_VIS_<i>).
             int strokeIdx = (int?)p?["strokeIndex"] ?? -1;
             string exactSentinel = strokeIdx >= 0 ? ("FF_ELEC_SPINE_VIS_" + strokeIdx) : null;
+            // A spine mark carries its sentinel in Mark: that stroke's one, or any stroke's.
+            bool SelTagMatch(Element e)
+            {
+                string mark = e.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString();
+                return mark != null && (exactSentinel != null ? mark == exactSentinel : mark.StartsWith("FF_ELEC_SPINE_VIS", StringComparison.Ordinal));
+            }
             using (var t = new Transaction(doc, "FentaRel — Clear Spine Vis"))
             {
                 t.Start();

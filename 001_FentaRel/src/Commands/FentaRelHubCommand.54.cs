@@ -224,7 +224,7 @@ namespace FentaRel.Commands
                 FfClashFile.Header header = FfClashFile.ReadHeader(extraction.FfClashPath);
                 // An empty extraction or one whose header names a different source is rejected
                 // before any earlier entries are touched.
-                if (header.ItemCount == 0 || !SameSourcePath(header.SourcePath, owner.SourcePath))
+                if (header.ItemCount == 0 || !NwdSourceStore.SamePath(header.SourcePath, owner.SourcePath))
                     throw new InvalidOperationException(
                         "The prepared file did not contain geometry from the selected source. Earlier geometry is unchanged.");
                 // Cache identity alone is not durable: a .nwd can be overwritten
@@ -253,7 +253,7 @@ namespace FentaRel.Commands
                     {
                         try
                         {
-                            if (SameSourcePath(FfClashFile.ReadHeader(entry.Path)?.SourcePath, owner.SourcePath))
+                            if (NwdSourceStore.SamePath(FfClashFile.ReadHeader(entry.Path)?.SourcePath, owner.SourcePath))
                             {
                                 replaced.Add(entry.Path);
                                 replacedFrames.Add(NwdSourceStore.NormalizeFrame(entry.Frame));

@@ -15,8 +15,6 @@ using System.Windows.Interop;
 
 namespace FentaRel.Commands
 {
-    [Transaction(TransactionMode.Manual)]
-    [Regeneration(RegenerationOption.Manual)]
     public partial class FentaRelHubCommand : IExternalCommand
     {
         /// <summary>

@@ -164,7 +164,7 @@ public class SyncFromBeaconCommand : IExternalCommand
                 string beforeFFStatus = null;
                 // If this read fails, beforeFFStatus stays null and the part is never
                 // auto-unpinned below.
-                try { beforeFFStatus = FentaRel.MCP.FFParamCompat.GetFF(el, "FF_Status")?.AsString(); } catch { }
+                try { beforeFFStatus = FFParamCompat.GetFF(el, "FF_Status")?.AsString(); } catch { }
 
                 // Beacon's Installed signal wins; otherwise map the spool status.
                 var newDocStatus = beaconInstalled ? "Installed" : MapStatus(beaconStatus);
@@ -275,7 +275,7 @@ public class SyncFromBeaconCommand : IExternalCommand
                 // FFParamCompat tries canonical FF_ first, falls back to legacy
                 // SA_/FFX_ so docs that haven't run the rename migration still
                 // get their spool ID resolved by Sync from Beacon.
-                var p = FentaRel.MCP.FFParamCompat.GetFF(e, n);
+                var p = FFParamCompat.GetFF(e, n);
                 if (p == null) continue;
                 var v = p.StorageType == StorageType.String ? p.AsString() : p.AsValueString();
                 if (!string.IsNullOrWhiteSpace(v)) return v.Trim();
@@ -290,7 +290,7 @@ public class SyncFromBeaconCommand : IExternalCommand
         try
         {
             // FFParamCompat.GetFF resolves the FF_ canonical name or a legacy alias.
-            var p = FentaRel.MCP.FFParamCompat.GetFF(e, name);
+            var p = FFParamCompat.GetFF(e, name);
             if (p != null && !p.IsReadOnly && p.StorageType == StorageType.String) p.Set(value);
         }
         catch { }

@@ -253,7 +253,7 @@ public class TagFabPartsCommand : IExternalCommand
     {
         // FFParamCompat — prefers FF_<x> if present, falls back to legacy names;
         // other names pass through unchanged.
-        Parameter? param = FentaRel.MCP.FFParamCompat.GetFF(elem, paramName);
+        Parameter? param = FFParamCompat.GetFF(elem, paramName);
         if (param is null || param.IsReadOnly) return;
         if (param.StorageType != StorageType.String) return;
         param.Set(value);

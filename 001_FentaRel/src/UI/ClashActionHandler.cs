@@ -121,7 +121,7 @@ namespace FentaRel.UI
                 // View creation, category hiding and link visibility share one transaction, so a
                 // failure rolls all of them back together.
                 view = GetOrCreateNavView(doc);
-                HideClutterCategories(doc, view);
+                FentaRel.Commands.FentaRelHubCommand.ApplyNavigatorVisibility(doc, view);
 
                 // Apply link visibility before zoom
                 if (LinkVisibility != null)

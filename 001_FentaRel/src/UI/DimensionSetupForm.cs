@@ -611,9 +611,9 @@ namespace FentaRel.UI
             // CheckedChanged handlers.
             if (prev.DimensionColor.HasValue)
             {
-                _dimColor = Color.FromArgb(prev.DimensionColor.Value.r,
-                                           prev.DimensionColor.Value.g,
-                                           prev.DimensionColor.Value.b);
+                _dimColor = Color.FromArgb(prev.DimensionColor.Value.R,
+                                           prev.DimensionColor.Value.G,
+                                           prev.DimensionColor.Value.B);
                 _pnlColorSwatch.BackColor = _dimColor;
                 _chkColor.Checked = true;
             }
@@ -803,9 +803,9 @@ namespace FentaRel.UI
                 if (s.DimensionColor.HasValue)
                 {
                     json["color"] = new Newtonsoft.Json.Linq.JArray(
-                        s.DimensionColor.Value.r,
-                        s.DimensionColor.Value.g,
-                        s.DimensionColor.Value.b);
+                        s.DimensionColor.Value.R,
+                        s.DimensionColor.Value.G,
+                        s.DimensionColor.Value.B);
                 }
                 // The folder may not exist yet on first use. CreateDirectory does nothing if it
                 // already exists.

@@ -446,7 +446,7 @@ public class EquipmentBuildForm : Form
         // The supply side takes components with Leg None and the return side takes Leg Return.
         // Pipes are left out because the pipe itself is drawn as a line. Other leg values are not
         // drawn.
-        var suppComps = t.Components.Where(c => c.Leg == PipeLeg.None && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).ToList();
+        var suppComps = t.Components.Where(c => c.Leg == PipeLeg.Supply && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).ToList();
         var retComps = t.Components.Where(c => c.Leg == PipeLeg.Return && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).ToList();
         DrawComponentsAlongPipe(g, suppX1 + 10, suppX2 - 10, pipeY, suppComps);
         DrawComponentsAlongPipe(g, retX1 + 10, retX2 - 10, pipeY, retComps);
@@ -474,7 +474,7 @@ public class EquipmentBuildForm : Form
         DrawPipeLine(g, cx + r, pipeY, b.Width - 20, pipeY);
         DrawPipeLabel(g, b.Width - 100, pipeY - 18, "DISCHARGE", false);
 
-        var suppComps = t.Components.Where(c => c.Leg == PipeLeg.None && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).ToList();
+        var suppComps = t.Components.Where(c => c.Leg == PipeLeg.Supply && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).ToList();
         var retComps = t.Components.Where(c => c.Leg == PipeLeg.Return && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).ToList();
         DrawComponentsAlongPipe(g, 30, cx - r - 10, pipeY, suppComps);
         DrawComponentsAlongPipe(g, cx + r + 10, b.Width - 30, pipeY, retComps);
@@ -516,7 +516,7 @@ public class EquipmentBuildForm : Form
 
         // At most three symbols are drawn on each coil leg so that they fit the short vertical
         // run.
-        var sc = t.Components.Where(c => c.Leg == PipeLeg.None && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).Take(3).ToList();
+        var sc = t.Components.Where(c => c.Leg == PipeLeg.Supply && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).Take(3).ToList();
         var rc = t.Components.Where(c => c.Leg == PipeLeg.Return && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).Take(3).ToList();
         DrawComponentsVertical(g, coilCx - cw/2, coilY + 8, coilY + coilH - 8, sc);
         DrawComponentsVertical(g, coilCx + cw/2, coilY + 8, coilY + coilH - 8, rc);
@@ -545,7 +545,7 @@ public class EquipmentBuildForm : Form
         DrawPipeLine(g, box.Right, pipeY, b.Width - 20, pipeY);
         DrawPipeLabel(g, b.Width - 85, pipeY - 18, "RETURN", false);
 
-        var suppComps = t.Components.Where(c => c.Leg == PipeLeg.None && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).ToList();
+        var suppComps = t.Components.Where(c => c.Leg == PipeLeg.Supply && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).ToList();
         var retComps = t.Components.Where(c => c.Leg == PipeLeg.Return && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).ToList();
         DrawComponentsAlongPipe(g, 30, box.Left - 10, pipeY, suppComps);
         DrawComponentsAlongPipe(g, box.Right + 10, b.Width - 30, pipeY, retComps);
@@ -573,7 +573,7 @@ public class EquipmentBuildForm : Form
         DrawPipeLine(g, cx + boxW / 2, pipeY, b.Width - 20, pipeY);
         DrawPipeLabel(g, b.Width - 100, pipeY - 18, "CW RETURN", false);
 
-        var suppComps = t.Components.Where(c => c.Leg == PipeLeg.None && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).ToList();
+        var suppComps = t.Components.Where(c => c.Leg == PipeLeg.Supply && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).ToList();
         var retComps = t.Components.Where(c => c.Leg == PipeLeg.Return && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).ToList();
         DrawComponentsAlongPipe(g, 30, cx - boxW / 2 - 10, pipeY, suppComps);
         DrawComponentsAlongPipe(g, cx + boxW / 2 + 10, b.Width - 30, pipeY, retComps);
@@ -597,7 +597,7 @@ public class EquipmentBuildForm : Form
         DrawPipeLine(g, retX, box.Bottom, retX, bottomY);
         DrawPipeLabel(g, retX + 6, bottomY - 14, "RETURN", true);
 
-        var suppComps = t.Components.Where(c => c.Leg == PipeLeg.None && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).ToList();
+        var suppComps = t.Components.Where(c => c.Leg == PipeLeg.Supply && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).ToList();
         var retComps = t.Components.Where(c => c.Leg == PipeLeg.Return && c.Type != ComponentType.Pipe).OrderBy(c => c.Order).ToList();
         DrawComponentsVertical(g, suppX, topY + 6, box.Top - 6, suppComps);
         DrawComponentsVertical(g, retX, box.Bottom + 6, bottomY - 6, retComps);

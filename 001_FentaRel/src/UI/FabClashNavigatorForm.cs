@@ -304,7 +304,7 @@ public class FabClashNavigatorForm : Form
         _current = clash;
 
         // Mark in-review
-        if (clash.Status == FabClashStatus.Pending)
+        if (clash.Status == FabClashStatus.Detected)
             clash.Status = FabClashStatus.InReview;
 
         // Falls back to the element id when there is no part description.
@@ -465,7 +465,7 @@ public class FabClashNavigatorForm : Form
                     // show before moving on.
                     ShowClash(_current);
                     // Auto-advance
-                    var next = FlatClashes().FirstOrDefault(c => c.Status == FabClashStatus.Pending || c.Status == FabClashStatus.InReview);
+                    var next = FlatClashes().FirstOrDefault(c => c.Status == FabClashStatus.Detected || c.Status == FabClashStatus.InReview);
                     if (next != null) SelectClashInTree(next);
                 }
                 else ShowError("Apply failed", err);
@@ -496,7 +496,7 @@ public class FabClashNavigatorForm : Form
         _current.Status = FabClashStatus.Skipped;
         RefreshCurrentNode();
         UpdateStatusBar();
-        var next = FlatClashes().FirstOrDefault(c => c.Status == FabClashStatus.Pending || c.Status == FabClashStatus.InReview);
+        var next = FlatClashes().FirstOrDefault(c => c.Status == FabClashStatus.Detected || c.Status == FabClashStatus.InReview);
         if (next != null) SelectClashInTree(next);
         else              ShowClash(_current);
     }
