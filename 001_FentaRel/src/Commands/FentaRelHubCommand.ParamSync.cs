@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace FentaRel.Commands
+{
+    public partial class FentaRelHubCommand : IExternalCommand
+    {
+        // ================= PARAMETER SYNC =================
+
+        /// <summary>Stores the edited profiles (the file LoadParamSyncProfiles reads).</summary>
+        private static JObject ParamSyncSaveProfiles(JObject p)
+        {
+            var profiles = p?["profiles"] as JArray;
+            if (profiles == null || profiles.Count == 0)
+                return new JObject { ["ok"] = false, ["error"] = "No profiles to save." };
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(ParamSyncProfilesPath));
+                File.WriteAllText(ParamSyncProfilesPath, new JObject { ["profiles"] = profiles }.ToString(Formatting.Indented));
+                return new JObject { ["ok"] = true, ["count"] = profiles.Count };
+            }
+            catch (Exception ex)
+            {
+                return new JObject { ["ok"] = false, ["error"] = ex.Message };
+            }
+        }
+
+        // The field map of the profile a request names by id ("from" / "to").
+        private static JObject ParamSyncProfileFields(JObject p, string key)
+        {
+            string id = (string)p?[key];
+            var profile = LoadParamSyncProfiles().OfType<JObject>().FirstOrDefault(x => (string)x["id"] == id);
+            return profile?["fields"] as JObject;
+        }
+
+        // A part's value of one profile field: its parameter, else the field's fallback.
+        private static Parameter ParamSyncParameter(Element part, JObject field)
+        {
+            string name = (string)field?["param"];
+            if (string.IsNullOrEmpty(name)) return null;
+            return FFParamCompat.GetFF(part, name)
+                ?? (field["fallback"] != null ? FFParamCompat.GetFF(part, (string)field["fallback"]) : null);
+        }
+
+        private static string ParamSyncText(Parameter parameter) =>
+            parameter == null ? null
+            : parameter.StorageType == StorageType.String ? parameter.AsString() : parameter.AsValueString();
+
+        /// <summary>
+        /// Walks every fabrication part and, per canonical field, compares the source profile's
+        /// value with the target profile's; with write set, copies the differing values across.
+        /// </summary>
+        private static JObject ParamSyncWalk(Document doc, JObject p, bool write)
+        {
+            if (doc == null) return new JObject { ["ok"] = false, ["error"] = "No active document." };
+            var from = ParamSyncProfileFields(p, "from");
+            var to = ParamSyncProfileFields(p, "to");
+            if (from == null || to == null)
+                return new JObject { ["ok"] = false, ["error"] = "Choose a source and a target profile." };
+            var parts = FentaRel.Helpers.ElementHelper.GetAllFabricationParts(doc) ?? new List<FabricationPart>();
+            var fields = new JObject();
+            int changes = 0, skipped = 0;
+            Transaction t = write ? new Transaction(doc, "FentaRel — Parameter Sync") : null;
+            try
+            {
+                t?.Start();
+                foreach (var property in from.Properties())
+                {
+                    var target = to[property.Name] as JObject;
+                    if (target == null || string.IsNullOrEmpty((string)target["param"]) || (bool?)target["readOnly"] == true) continue;
+                    int differing = 0;
+                    foreach (var part in parts)
+                    {
+                        string value = ParamSyncText(ParamSyncParameter(part, property.Value as JObject));
+                        var destination = ParamSyncParameter(part, target);
+                        if (value == null || destination == null || ParamSyncText(destination) == value) continue;
+                        differing++;
+                        if (!write) continue;
+                        if (destination.IsReadOnly || destination.StorageType != StorageType.String) { skipped++; continue; }
+                        destination.Set(value);
+                        changes++;
+                    }
+                    fields[property.Name] = differing;
+                }
+                t?.Commit();
+            }
+            catch (Exception ex)
+            {
+                if (t != null && t.HasStarted()) t.RollBack();
+                return new JObject { ["ok"] = false, ["error"] = ex.Message };
+            }
+            finally { t?.Dispose(); }
+            return new JObject { ["ok"] = true, ["fabPartCount"] = parts.Count, ["fields"] = fields, ["written"] = changes, ["skipped"] = skipped };
+        }
+
+        private static JObject ParamSyncPreview(Document doc, JObject p) => ParamSyncWalk(doc, p, false);
+
+        private static JObject ParamSyncRun(Document doc, JObject p) => ParamSyncWalk(doc, p, true);
+    }
+}
