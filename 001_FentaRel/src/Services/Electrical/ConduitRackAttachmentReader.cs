@@ -149,6 +149,73 @@ public sealed class ConduitRackAttachmentReader
         }
     }
 
+    /// <summary>
+    /// Measures both rod tops of every station: each rod ray rises from the request's ray start and
+    /// takes the nearest actual solid lower surface of the floors, roofs, framing and columns in
+    /// the selected host/direct-link sources.
+    /// </summary>
+    public JObject Read(JArray requests, JArray sourceKeys, double maxRiseFt)
+    {
+        var stations = new JArray(); var unresolved = new JArray();
+        void Issue(string key, string reason) => unresolved.Add(new JObject { ["key"] = key, ["reason"] = reason });
+        Need(requests != null && requests.All(r => r is JObject), "Support requests must be objects.");
+        Need(sourceKeys != null && sourceKeys.Count > 0 && sourceKeys.Count <= 16 && sourceKeys.All(t => t.Type == JTokenType.String && !string.IsNullOrWhiteSpace((string)t)), "Source keys must be one to sixteen explicit strings.");
+        string[] keys = sourceKeys.Select(t => (string)t).OrderBy(k => k, StringComparer.Ordinal).ToArray();
+        Need(keys.Distinct(StringComparer.Ordinal).Count() == keys.Length, "Source keys must be distinct.");
+        var bodies = new List<(Body Body, Transform Transform)>();
+        var categories = new[] { BuiltInCategory.OST_Floors, BuiltInCategory.OST_Roofs, BuiltInCategory.OST_StructuralFraming, BuiltInCategory.OST_StructuralColumns };
+        foreach (string sourceKey in keys)
+        {
+            Document doc = host; Transform transform = Transform.Identity;
+            if (sourceKey != "host")
+            {
+                var link = new FilteredElementCollector(host).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>().SingleOrDefault(l => l.UniqueId == sourceKey);
+                if (link?.GetLinkDocument() == null) { Issue(sourceKey, "Selected direct source is missing or unloaded."); continue; }
+                doc = link.GetLinkDocument(); transform = link.GetTotalTransform();
+            }
+            foreach (Element element in new FilteredElementCollector(doc).WhereElementIsNotElementType().WherePasses(new ElementMulticategoryFilter(categories)))
+            {
+                var solids = new List<Solid>();
+                Extract(element.get_Geometry(new Options { ComputeReferences = false, DetailLevel = ViewDetailLevel.Fine }), solids, reason => Issue(sourceKey + "|" + element.UniqueId, reason));
+                if (solids.Count == 0) continue;
+                bodies.Add((new Body { Source = sourceKey, Owner = element.UniqueId, Solids = solids, Box = Box(element.get_BoundingBox(null), transform) }, transform));
+            }
+        }
+        foreach (JObject request in requests.OfType<JObject>())
+        {
+            JObject analysis;
+            try { analysis = AnalyzeRequest(request, maxRiseFt); }
+            catch (InvalidOperationException ex) { Issue((string)request["key"], ex.Message); continue; }
+            double start = (double)analysis["startZFt"], end = (double)analysis["endZFt"];
+            var row = new JObject { ["key"] = analysis["key"].DeepClone(), ["analysis"] = analysis };
+            bool both = true;
+            foreach (string side in new[] { "left", "right" })
+            {
+                double x = (double)analysis[side]["x"], y = (double)analysis[side]["y"];
+                var candidates = new JArray();
+                foreach (var (body, transform) in bodies.Where(b => b.Body.Box.Crosses(x, y, start, end)))
+                {
+                    // The host ray is carried into the source's own coordinates; contacts come back
+                    // through the link transform.
+                    Line ray = Line.CreateBound(transform.Inverse.OfPoint(new XYZ(x, y, start)), transform.Inverse.OfPoint(new XYZ(x, y, end)));
+                    foreach (Solid solid in body.Solids)
+                        foreach (Curve inside in solid.IntersectWithCurve(ray, new SolidCurveIntersectionOptions { ResultType = SolidCurveIntersectionMode.CurveSegmentsInside }))
+                        {
+                            double low = Math.Min(transform.OfPoint(inside.GetEndPoint(0)).Z, transform.OfPoint(inside.GetEndPoint(1)).Z);
+                            candidates.Add(new JObject { ["sourceKey"] = body.Source, ["ownerUniqueId"] = body.Owner, ["rayStartsInside"] = low <= start + 1e-7, ["contactZFt"] = low });
+                        }
+                }
+                JObject contact = SelectContact(candidates, start, end);
+                row[side] = contact;
+                if ((string)contact["status"] != "actual-solid-lower-surface-contact-measured") { both = false; Issue((string)analysis["key"] + "|" + side, (string)contact["status"]); continue; }
+                row[side + "TopZFt"] = contact["contactZFt"].DeepClone(); row[side + "SourceKey"] = contact["sourceKey"].DeepClone(); row[side + "OwnerUniqueId"] = contact["ownerUniqueId"].DeepClone();
+            }
+            row["status"] = both ? "both-rod-surface-contacts-measured" : "rod-surface-contact-unresolved";
+            stations.Add(row);
+        }
+        return new JObject { ["ok"] = true, ["complete"] = unresolved.Count == 0 && stations.Count == requests.Count, ["sourceKeys"] = new JArray(keys), ["stations"] = stations, ["unresolved"] = unresolved };
+    }
+
     /// <summary>Reports the coverage status of a nested model reference.</summary>
     public static string NestedCoverageStatus(bool loaded) => !loaded ? "unloaded-reference-outside-selected-loaded-model-scope" : "loaded-nested-unsupported";
 }

@@ -71,6 +71,71 @@ internal static class MultiSystemRouteGeometry
         return centerline;
     }
 
+    /// <summary>
+    /// Offset corner of two legs shifted by lateralFt to their left (plan normal (-y, x)): the
+    /// meeting point of the two shifted lines. Parallel legs keep the first leg's shifted corner.
+    /// </summary>
+    internal static Vec3 MiterCorner(Vec3 spineCorner, Vec3 d1, Vec3 d2, double lateralFt)
+    {
+        if (!spineCorner.IsFinite || !Finite(lateralFt))
+            throw new InvalidOperationException("The route corner is not finite.");
+        Vec3 u1 = PlanUnit(d1), u2 = PlanUnit(d2);
+        double cross = u1.X * u2.Y - u1.Y * u2.X;
+        // Shifted corners: O + n1·lat and O + n2·lat, with n = (-y, x).
+        double ax = -u1.Y * lateralFt, ay = u1.X * lateralFt, bx = -u2.Y * lateralFt, by = u2.X * lateralFt;
+        double t = Math.Abs(cross) < 1e-9 ? 0 : ((bx - ax) * u2.Y - (by - ay) * u2.X) / cross;
+        return new Vec3(spineCorner.X + ax + u1.X * t, spineCorner.Y + ay + u1.Y * t, spineCorner.Z);
+    }
+
+    /// <summary>
+    /// Length from start to end along the leg direction; throws when the end does not lie
+    /// forward of the start.
+    /// </summary>
+    internal static double ForwardLength(Vec3 start, Vec3 end, Vec3 direction)
+    {
+        if (!start.IsFinite || !end.IsFinite)
+            throw new InvalidOperationException("The route leg ends are not finite.");
+        Vec3 u = Unit(direction);
+        double length = Vec3.Dot(new Vec3(end.X - start.X, end.Y - start.Y, end.Z - start.Z), u);
+        if (!Finite(length) || length <= PositionTolerance)
+            throw new InvalidOperationException("The route leg is too short for its corner fittings.");
+        return length;
+    }
+
+    /// <summary>
+    /// Setback along the incoming leg: the measured outlet offset from the miter point is split
+    /// into its incoming-leg and outgoing-leg parts, and the incoming part is returned.
+    /// </summary>
+    internal static double IncomingSetback(Vec3 miterPoint, Vec3 measuredOutlet, Vec3 incoming, Vec3 outgoing)
+    {
+        if (!miterPoint.IsFinite || !measuredOutlet.IsFinite)
+            throw new InvalidOperationException("The corner fitting could not be measured.");
+        Vec3 a = PlanUnit(incoming), b = PlanUnit(outgoing);
+        double cross = a.X * b.Y - a.Y * b.X;
+        if (Math.Abs(cross) < 1e-9)
+            throw new InvalidOperationException("A corner needs two non-parallel legs.");
+        double wx = measuredOutlet.X - miterPoint.X, wy = measuredOutlet.Y - miterPoint.Y;
+        double setback = (wx * b.Y - wy * b.X) / cross;
+        if (!Finite(setback) || setback < -PositionTolerance)
+            throw new InvalidOperationException("The corner fitting setback is not measurable.");
+        return Math.Max(0, setback);
+    }
+
+    /// <summary>
+    /// Signed angle (right-hand about the inlet direction) that turns the outlet direction to
+    /// face the new leg while the inlet axis stays fixed.
+    /// </summary>
+    internal static double DockAxisRotation(Vec3 inletOut, Vec3 outletOut, Vec3 newDirection)
+    {
+        Vec3 axis = Unit(inletOut), o = Unit(outletOut), n = Unit(newDirection);
+        double oa = Vec3.Dot(o, axis), na = Vec3.Dot(n, axis);
+        Vec3 op = new Vec3(o.X - axis.X * oa, o.Y - axis.Y * oa, o.Z - axis.Z * oa);
+        Vec3 np = new Vec3(n.X - axis.X * na, n.Y - axis.Y * na, n.Z - axis.Z * na);
+        if (op.Length < 1e-9 || np.Length < 1e-9 || Math.Abs(oa - na) > PositionTolerance)
+            throw new InvalidOperationException("The elbow outlet cannot be turned about its inlet to face the route.");
+        return Math.Atan2(Vec3.Dot(axis, Vec3.Cross(op, np)), Vec3.Dot(op, np));
+    }
+
     private static Vec3 PlanUnit(Vec3 direction)
     {
         Vec3 u = Unit(direction);

@@ -816,7 +816,7 @@ namespace FentaRel.Services.Electrical
  FabricationServiceButton btn = null;
  var route = FabricationButtonCatalog.GetRoutingHangerChoice(
  hangerSpec.FabServiceId, hangerSpec.PaletteIdx, hangerSpec.ButtonIdx);
- if (route != RoutingHangerChoice.None) {
+ if (route != RoutingHangerChoice.AutomaticRowService) {
  try {
  if (route == RoutingHangerChoice.Invalid) throw new InvalidOperationException("Choose the hanger service, palette and button again.");
  var hso = LoadedFabricationServices.Get(FabricationConfiguration.GetFabricationConfiguration(_doc)).FirstOrDefault(s => s.ServiceId == hangerSpec.FabServiceId.Value)

@@ -456,7 +456,7 @@ namespace FentaRel.Services.Electrical
             // Warn (never refuse) and stamp the Comments so the firestop
             // can be coordinated.
             string ffRating = "";
-            try { ffRating = FentaRel.Services.Electrical.SleeveService.DetectWallRatingCode(wall) ?? ""; }
+            try { ffRating = FentaRel.Services.SleeveService.DetectWallRatingCode(wall) ?? ""; }
             catch { }
             if (!string.IsNullOrEmpty(ffRating))
             {

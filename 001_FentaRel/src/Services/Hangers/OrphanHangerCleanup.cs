@@ -18,6 +18,7 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Lighting;
 using NJson = Newtonsoft.Json.Linq;
+using NWrite = Newtonsoft.Json.Formatting;
 
 namespace FentaRel.Services.Hangers
 {

@@ -52,7 +52,7 @@ internal sealed class SolidHangerBatchHit
     private static bool Close(double[] a,double[] b,double tolerance,int count)
     {
         return a!=null&&b!=null&&a.Length==count&&b.Length==count
-            && Enumerable.Zip(a,b).All(pair=>!double.IsNaN(pair.First)
+            && Enumerable.Zip(a,b,(First,Second)=>(First,Second)).All(pair=>!double.IsNaN(pair.First)
             &&!double.IsInfinity(pair.First)&&!double.IsNaN(pair.Second)
             &&!double.IsInfinity(pair.Second)&&Math.Abs(pair.First-pair.Second)<=tolerance);
     }
@@ -60,7 +60,7 @@ internal sealed class SolidHangerBatchHit
     {
         // The per-axis check is followed by a true Euclidean distance check, so a diagonal offset
         // just under the tolerance on each axis still fails.
-        return Close(a,b,tolerance,3)&&Enumerable.Zip(a,b)
+        return Close(a,b,tolerance,3)&&Enumerable.Zip(a,b,(First,Second)=>(First,Second))
             .Sum(pair=>(pair.First-pair.Second)*(pair.First-pair.Second))<=tolerance*tolerance;
     }
     /// <summary>Strict primitive identity/geometry equality.</summary>
