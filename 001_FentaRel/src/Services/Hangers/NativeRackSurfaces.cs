@@ -190,4 +190,72 @@ internal static class NativeRackSurfaces
         if (evidence.PipeRadius > 0) { start = evidence.PipeStart; end = evidence.PipeEnd; radius = evidence.PipeRadius; return true; }
         return false;
     }
+    /// <summary>
+    /// Splits one open native shell into its connected pieces (triangles sharing a vertex
+    /// position), each an open surface mesh carrying the part's analytic axis and radius.
+    /// </summary>
+    internal static List<ClashMesh> Split(string key, string category, string owner, double[] vertices, int[] indices,
+        Vec3 analyticStart, Vec3 analyticEnd, double analyticRadius)
+    {
+        int triangles = indices.Length / 3;
+        var parent = Enumerable.Range(0, triangles).ToArray();
+        int Root(int t) { while (parent[t] != t) t = parent[t] = parent[parent[t]]; return t; }
+        var firstAt = new Dictionary<(double, double, double), int>();
+        for (int t = 0; t < triangles; t++)
+            for (int v = 0; v < 3; v++)
+            {
+                int i = indices[t * 3 + v] * 3;
+                var position = (vertices[i], vertices[i + 1], vertices[i + 2]);
+                if (firstAt.TryGetValue(position, out int other)) parent[Root(t)] = Root(other);
+                else firstAt.Add(position, t);
+            }
+        var result = new List<ClashMesh>();
+        foreach (var piece in Enumerable.Range(0, triangles).GroupBy(Root))
+        {
+            var pieceVertices = new List<double>(); var pieceIndices = new List<int>();
+            foreach (int t in piece)
+                for (int v = 0; v < 3; v++)
+                {
+                    int i = indices[t * 3 + v] * 3;
+                    pieceIndices.Add(pieceVertices.Count / 3);
+                    pieceVertices.Add(vertices[i]); pieceVertices.Add(vertices[i + 1]); pieceVertices.Add(vertices[i + 2]);
+                }
+            var mesh = ClashMesh.Create(key + ":" + result.Count, "Revit", category, pieceVertices.ToArray(), pieceIndices.ToArray(), false, false, 0);
+            mesh.Tag = new Evidence { Owner = owner, PipeStart = analyticStart, PipeEnd = analyticEnd, PipeRadius = analyticRadius };
+            result.Add(mesh);
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Decides a pair from analytic envelopes where it can: two cylinders by their axis gap, a
+    /// cylinder and a closed solid by the axis-to-surface gap. Anything else stays undecided.
+    /// </summary>
+    internal static string AnalyticPair(ClashMesh envelope, ClashMesh obstacle, double clearanceFt, out bool decided)
+    {
+        decided = false;
+        bool first = Analytic(envelope, out var s1, out var e1, out double r1);
+        bool second = Analytic(obstacle, out var s2, out var e2, out double r2);
+        double gap;
+        if (first && second)
+            gap = System.Math.Sqrt(TriangleTests.ClosestPtSegmentSegment(s1, e1, s2, e2, out _, out _)) - r1 - r2;
+        else if (first != second && (first ? obstacle : envelope).ParityTrusted)
+        {
+            var solid = first ? obstacle : envelope;
+            Vec3 s = first ? s1 : s2, e = first ? e1 : e2; double r = first ? r1 : r2;
+            // An axis running inside the closed solid is an intersection whatever its surface gap.
+            if (solid.GetBvh().ContainsPoint(s) || solid.GetBvh().ContainsPoint(e)) { decided = true; return "intersects the proposed support."; }
+            double nearest = double.PositiveInfinity;
+            for (int t = 0; t < solid.TriangleCount; t++)
+            {
+                solid.GetTriangle(t, out var a, out var b, out var c);
+                nearest = System.Math.Min(nearest, TriangleTests.SegmentTriangleDistance(s, e, a, b, c, out _, out _));
+            }
+            gap = nearest - r;
+        }
+        else return null;
+        decided = true;
+        if (gap < 0) return "intersects the proposed support.";
+        return gap < clearanceFt ? "falls within the required clearance." : null;
+    }
 }

@@ -51,7 +51,7 @@ namespace FentaRel.Services.Hangers
         { if(rods==null||rods.Count==0||!start.IsFinite||!end.IsFinite||!TrapezeNwcGeometry.Finite(radius)||radius<=0||!TrapezeNwcGeometry.Finite(clearance)||clearance<0)return "The actual rod-to-pipe surface clearance is unreadable.";
           // One unmeasurable rod fails the whole check rather than being skipped.
           foreach(var m in rods){ if(m==null||!m.ParityTrusted)return "A physical rod body could not be measured.";
-            for(int t=0;t<m.TriangleCount;t++){m.GetTriangle(t,out var a,out var b,out var c); if(SegmentTriangleDistance(start,end,a,b,c)<radius+clearance-JoinTolerance)return "An actual rod surface falls within the requested clearance of a pipe or its insulation. The native bearer and rods need a wider span.";}}
+            for(int t=0;t<m.TriangleCount;t++){m.GetTriangle(t,out var a,out var b,out var c); if(TriangleTests.SegmentTriangleDistance(start,end,a,b,c,out _,out _)<radius+clearance-JoinTolerance)return "An actual rod surface falls within the requested clearance of a pipe or its insulation. The native bearer and rods need a wider span.";}}
           return null; }
         /// <summary>
         /// Radius is the farthest crossing of the section plane from centre, so an insulated or

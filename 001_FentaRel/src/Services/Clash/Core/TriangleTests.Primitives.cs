@@ -212,7 +212,7 @@ public static partial class TriangleTests
     /// triangle in <paramref name="pt"/>. Zero when the segment pierces the
     /// triangle.
     /// </summary>
-    private static double SegmentTriangleDistance(in Vec3 s, in Vec3 e,
+    internal static double SegmentTriangleDistance(in Vec3 s, in Vec3 e,
                                                   in Vec3 t0, in Vec3 t1, in Vec3 t2,
                                                   out Vec3 ps, out Vec3 pt)
     {
