@@ -1,0 +1,79 @@
+using System;
+using System.Linq;
+using FentaRel.Services.Electrical;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace FentaRel.Tests
+{
+    public class ElectricalTests
+    {
+        // Five right-angle bends in plan: 450 degrees in all.
+        static JArray Zigzag() => new JArray(new[] { 0, 0, 10, 0, 10, 10, 20, 10, 20, 20, 30, 20, 30, 30 }
+            .Select((v, i) => new { v, i }).GroupBy(x => x.i / 2).Select(g => new JArray(g.First().v, g.Last().v, 0)));
+
+        static JObject Pull(params JObject[] paths) => ConduitPullPlanner.Plan(new JObject { ["paths"] = new JArray(paths) });
+
+        [Fact]
+        public void PullPlanProposesABoxBeforeTheBendThatPassesThreeSixty()
+        {
+            var plan = Pull(new JObject { ["key"] = "c1", ["points"] = Zigzag() });
+            Assert.True((bool)plan["ok"]);
+            var box = (JObject)plan["pullBoxes"].Single();
+            Assert.Equal(new[] { 25.0, 20, 0 }, new[] { (double)box["position"]["x"], (double)box["position"]["y"], (double)box["position"]["z"] });
+            var path = plan["paths"][0];
+            Assert.Equal(450, (double)path["totalBendDegrees"], 6);
+            Assert.Equal(new[] { 360.0, 90 }, path["sections"].Select(s => Math.Round((double)s["bendDegrees"], 6)));
+            Assert.False((bool)plan["canApply"]);
+        }
+
+        [Fact]
+        public void AVerifiedPullPointResetsTheBendCount()
+        {
+            var plan = Pull(new JObject { ["key"] = "c1", ["points"] = Zigzag(), ["existingPullPoints"] = new JArray(new JObject { ["pointIndex"] = 3, ["verified"] = true, ["key"] = "pb-7" }) });
+            Assert.Empty(plan["pullBoxes"]);
+            Assert.Equal("pb-7", (string)plan["paths"][0]["sections"][0]["endPullPointKey"]);
+            var unverified = Pull(new JObject { ["key"] = "c1", ["points"] = Zigzag(), ["existingPullPoints"] = new JArray(new JObject { ["pointIndex"] = 3, ["verified"] = "true", ["key"] = "pb-7" }) });
+            Assert.Single(unverified["pullBoxes"]);
+            Assert.Single(unverified["unresolved"]);
+        }
+
+        [Fact]
+        public void PullPlanRejectsRepeatedKeysAndUnmeasurablePaths()
+        {
+            var plan = Pull(new JObject { ["key"] = "a", ["points"] = Zigzag() }, new JObject { ["key"] = "a", ["points"] = Zigzag() },
+                new JObject { ["key"] = "b", ["points"] = new JArray(new JArray(1, 1, 1), new JArray(1, 1, 1)) },
+                new JObject { ["key"] = "c", ["points"] = new JArray(new JArray(0, 0, 0), new JObject { ["x"] = 1, ["y"] = "2", ["z"] = 0 }) });
+            Assert.False((bool)plan["ok"]);
+            Assert.Equal(4, ((JArray)plan["unresolved"]).Count);
+            Assert.Equal("paths", (string)Pull()["unresolved"][0]["key"]);
+        }
+
+        [Theory]
+        [InlineData("  ", "Space")]
+        [InlineData("demand (kva)", "FooterRollup")]
+        [InlineData("PANEL L2A VIA T-2", "SubPanel panel=L2A")]
+        [InlineData("SAT-125", "SatOutlet mark=SAT-125 cat=DATA rooms=[125]")]
+        [InlineData("LTG-CORR. 125, 129, ETC.", "RoomLighting cat=LTG sub=CORR rooms=[125,129]")]
+        [InlineData("HAND DRYER RM. 163, 168 VEST", "RoomDeviceTyped sub=VEST rooms=[163,168] eq=HAND DRYER")]
+        [InlineData("RECEPT RM CORR 5", "RoomReceptacles cat=RECEPT sub=CORR rooms=[5]")]
+        [InlineData("ELEC 164 MAIN PANEL; EAST WALL", "EquipmentRoomGrouped cat=ELEC rooms=[164]")]
+        [InlineData("UH/F1 - JANITOR LIGHTS", "EquipmentMark mark=UH/F1")]
+        [InlineData("ddc panel", "GenericSystem mark=DDC PANEL")]
+        public void ServingTextIsReadByTheFirstPatternThatFits(string text, string intent) => Assert.Equal(intent, new ServingTextParser().Parse(text).ToString());
+
+        [Fact]
+        public void RoutingLevelFollowsTheViewOrAnExplicitChoice()
+        {
+            var levels = new[] { new RoutingLevelPolicy.LevelChoice { Id = 5, ProjectElevation = 10 }, new RoutingLevelPolicy.LevelChoice { Id = 6, ProjectElevation = double.NaN } };
+            Assert.Equal(5, RoutingLevelPolicy.Resolve(levels, 5, "active-view", 6).Id);
+            Assert.Equal(5, RoutingLevelPolicy.Resolve(levels, null, "explicit", 5).Id);
+            Assert.Contains("no associated plan level", Assert.Throws<InvalidOperationException>(() => RoutingLevelPolicy.Resolve(levels, null, "active-view", 5)).Message);
+            Assert.Throws<InvalidOperationException>(() => RoutingLevelPolicy.Resolve(levels, 5, "explicit", 6));
+            Assert.Throws<InvalidOperationException>(() => RoutingLevelPolicy.Resolve(levels, 5, "Explicit", 5));
+            RoutingLevelPolicy.ValidateContext("doc", 1, "doc", 2, false);
+            Assert.Throws<InvalidOperationException>(() => RoutingLevelPolicy.ValidateContext("doc", 1, "doc", 2, true));
+            Assert.Throws<InvalidOperationException>(() => RoutingLevelPolicy.AbsoluteElevation(double.MaxValue, double.MaxValue));
+        }
+    }
+}
