@@ -327,7 +327,7 @@ namespace FentaRel.Services.Hangers
             data["schedules"] = scheduleValues;
 
             var genericModels = new FilteredElementCollector(document).OfClass(typeof(DirectShape))
-                .Cast<DirectShape>().Where(shape => shape.ApplicationId == SolidCatalogHangerService.ApplicationId)
+                .Cast<DirectShape>().Where(shape => shape.ApplicationId == SolidCatalogHangerService.AppId)
                 .OrderBy(shape => shape.Id.Value).Take(MaxGenericModels + 2).ToList();
             Need(genericModels.Count <= MaxGenericModels,
                 "This project has too many hanger records for a safe bounded cleanup. No fields were changed.");
