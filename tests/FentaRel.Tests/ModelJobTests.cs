@@ -3,6 +3,8 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using FentaRel.Commands;
 using FentaRel.Services;
+using FentaRel.Services.Sheets;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace FentaRel.Tests
@@ -58,6 +60,36 @@ namespace FentaRel.Tests
             Assert.Equal("1", Mark(doc, 11));
             Assert.Equal(1, Renumber(doc, new RenumberService.Settings { ParameterName = "FF_Spool", Suffix = "a" }, 12, 10));
             Assert.Equal("1a", doc.GetElement(new ElementId(12)).LookupParameter("SHOP_Spool").AsString());
+        }
+
+        const string Sheets = @"{ ""info"": {}, ""elements"": [
+            { ""id"": 20, ""class"": ""ViewSheet"", ""uniqueId"": ""sheet-a1"", ""name"": ""Plan"", ""data"": { ""sheetNumber"": ""A1"" } },
+            { ""id"": 21, ""class"": ""ViewSheet"", ""uniqueId"": ""sheet-a2"", ""name"": ""Roof"", ""data"": { ""sheetNumber"": ""A2"" } } ] }";
+
+        static string Number(Document doc, long id) => ((ViewSheet)doc.GetElement(new ElementId(id))).SheetNumber;
+
+        [Fact]
+        public void SheetRenameRoutePreviewsThenAppliesTheReviewedShiftOnce()
+        {
+            var doc = Open(Sheets);
+            var preview = SheetRenameService.Preview(doc, JObject.Parse(@"{ ""ids"": [""sheet-a2"", ""sheet-a1""], ""field"": ""number"", ""mode"": ""sequence"", ""template"": ""A{N}"", ""start"": 2 }"));
+            Assert.True((bool)preview["ok"], (string)preview["error"]);
+            Assert.Equal(2, (int)preview["changed"]);
+            var applied = SheetRenameService.Apply(doc, new JObject { ["previewId"] = preview["previewId"] });
+            Assert.True((bool)applied["ok"], (string)applied["error"]);
+            Assert.Equal(new[] { "A2", "A3" }, new[] { Number(doc, 20), Number(doc, 21) });
+            Assert.False((bool)SheetRenameService.Apply(doc, new JObject { ["previewId"] = preview["previewId"] })["ok"]);
+        }
+
+        [Fact]
+        public void SheetRenameRouteRefusesBadIdsAndLegacyCallsMapSheetNumbers()
+        {
+            var doc = Open(Sheets);
+            Assert.Equal("Select the sheets to rename.", (string)SheetRenameService.Preview(doc, JObject.Parse(@"{ ""ids"": [20] }"))["error"]);
+            Assert.False((bool)SheetRenameService.Preview(null, new JObject())["ok"]);
+            var legacy = SheetRenameService.LegacyPreview(doc, JObject.Parse(@"{ ""ids"": [""A1""], ""template"": ""M-{NN}"" }"));
+            Assert.Equal("M-01", (string)legacy["pairs"][0]["newNumber"]);
+            Assert.Equal("sheet-a1", (string)legacy["pairs"][0]["id"]);
         }
 
         [Fact]
