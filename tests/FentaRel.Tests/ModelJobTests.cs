@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using FentaRel.Commands;
+using FentaRel.MCP;
 using FentaRel.Services;
 using FentaRel.Services.Sheets;
 using Newtonsoft.Json.Linq;
@@ -90,6 +91,40 @@ namespace FentaRel.Tests
             var legacy = SheetRenameService.LegacyPreview(doc, JObject.Parse(@"{ ""ids"": [""A1""], ""template"": ""M-{NN}"" }"));
             Assert.Equal("M-01", (string)legacy["pairs"][0]["newNumber"]);
             Assert.Equal("sheet-a1", (string)legacy["pairs"][0]["id"]);
+        }
+
+        [Fact]
+        public void KeynoteRoutesLoadAFileListItAndWriteItBack()
+        {
+            var doc = Open();
+            string folder = Path.Combine(Path.GetTempPath(), "FentaRelTests_" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                string source = Path.Combine(folder, "keynotes.txt");
+                File.WriteAllText(source, "A\tArchitectural\n# note\nA10\tWall\tA\n\tno key\n");
+                var applied = JObject.Parse(KeynoteMcpRoutes.Handle("POST", "/keynote/apply", null, new JObject { ["file"] = source, ["rebuild_legend"] = false }.ToString(), doc));
+                Assert.True((bool)applied["ok"], (string)applied["message"]);
+                Assert.Equal(2, (int)applied["count"]);
+                Assert.Single(applied["warnings"]);
+                var list = JObject.Parse(KeynoteMcpRoutes.Handle("GET", "/keynote/list", null, null, doc));
+                Assert.Equal("A", (string)list["entries"][1]["parent_key"]);
+                string written = Path.Combine(folder, "out", "dump.txt");
+                KeynoteMcpRoutes.Handle("POST", "/keynote/extract", null, new JObject { ["out_path"] = written }.ToString(), doc);
+                Assert.Equal("A\tArchitectural\t\r\nA10\tWall\tA\r\n", File.ReadAllText(written));
+            }
+            finally { Directory.Delete(folder, true); }
+        }
+
+        [Fact]
+        public void KeynoteRoutesAnswerErrorsAsJson()
+        {
+            var doc = Open();
+            Assert.Equal("no active document", (string)JObject.Parse(KeynoteMcpRoutes.Handle("GET", "/keynote/list", null, null, null))["error"]);
+            Assert.StartsWith("unknown keynote route", (string)JObject.Parse(KeynoteMcpRoutes.Handle("DELETE", "/keynote/list", null, null, doc))["error"]);
+            Assert.StartsWith("bad JSON", (string)JObject.Parse(KeynoteMcpRoutes.Handle("POST", "/keynote/apply", null, "{", doc))["error"]);
+            Assert.Contains("required", (string)JObject.Parse(KeynoteMcpRoutes.Handle("POST", "/keynote/apply", null, "{}", doc))["error"]);
+            Assert.False((bool)JObject.Parse(KeynoteMcpRoutes.Handle("POST", "/keynote/apply", null, @"{ ""file"": ""/nowhere/k.txt"" }", doc))["ok"]);
         }
 
         [Fact]
