@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.Windows.Threading;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Analytics;
 using Autodesk.Revit.DB.Fabrication;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;

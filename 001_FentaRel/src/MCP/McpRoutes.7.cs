@@ -3,7 +3,6 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
-using Autodesk.Revit.DB.Lighting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
