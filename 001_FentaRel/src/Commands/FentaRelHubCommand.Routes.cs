@@ -72,5 +72,89 @@ namespace FentaRel.Commands
                 return new JObject { ["ok"] = false, ["error"] = ex.Message };
             }
         }
+
+        /// <summary>
+        /// The 3D view an owned conduit assembly preview is shown in: one shared preview view,
+        /// cleared of template, filters and temporary hiding so the ghosts always show, and made
+        /// the active view.
+        /// </summary>
+        private static View3D ConduitAssemblyPreviewView(UIDocument uidoc, JObject request)
+        {
+            Document doc = uidoc.Document;
+            View3D view;
+            using (var tx = new Transaction(doc, "FentaRel conduit assembly preview view"))
+            {
+                tx.Start();
+                var sweep = FentaRel.Services.Electrical.RoutingFailurePreprocessor.Apply(tx);
+                view = ClashNavigatorViews.GetOrCreate(doc, "FentaRel — Conduit Assembly Preview", out _);
+                view.ViewTemplateId = ElementId.InvalidElementId;
+                foreach (ElementId filter in view.GetFilters().ToList()) view.RemoveFilter(filter);
+                if (view.IsTemporaryHideIsolateActive()) view.DisableTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate);
+                view.AreModelCategoriesHidden = false;
+                view.DetailLevel = ViewDetailLevel.Fine;
+                view.DisplayStyle = DisplayStyle.Shading;
+                sweep.CommitOrThrow(tx, "conduit assembly preview view");
+            }
+            if (uidoc.ActiveView?.Id != view.Id) uidoc.RequestViewChange(view);
+            return view;
+        }
+
+        /// <summary>
+        /// electrical/strut-families — the strut (trapeze / unistrut / channel) family types in the
+        /// project, by StrutPlacementService's name rules, MEP categories left out.
+        /// </summary>
+        private static JObject ElectricalStrutFamilies(Document doc)
+        {
+            if (doc == null) return new JObject { ["ok"] = false, ["error"] = "No active document." };
+            var items = new JArray();
+            foreach (var s in new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
+                .Where(s => !FentaRel.Services.Electrical.StrutPlacementService.IsMep(s))
+                .OrderBy(s => s.Family?.Name ?? "", StringComparer.OrdinalIgnoreCase).ThenBy(s => s.Name, StringComparer.OrdinalIgnoreCase))
+            {
+                string n = (s.Family?.Name ?? "").ToLowerInvariant();
+                if (!(n.Contains("atkore") || n.Contains("trapeze") || n.Contains("unistrut") || n.Contains("strut") || n.Contains("channel"))) continue;
+                items.Add(new JObject { ["familyName"] = s.Family?.Name ?? "", ["typeName"] = s.Name ?? "", ["symbolId"] = s.Id.Value });
+            }
+            return new JObject { ["ok"] = true, ["families"] = items };
+        }
+
+        /// <summary>
+        /// pcag-hierarchy/load — the hierarchy rule pack in force (tiers by rank, each with the
+        /// tiers it cannot move around) and the project's recent hierarchy log lines.
+        /// </summary>
+        private static JObject PcagHierarchyLoad(Document doc)
+        {
+            try
+            {
+                var rules = FentaRel.Pcag.PcagHierarchyRulePack.LoadOrDefault();
+                var ranked = Enum.GetValues(typeof(FentaRel.Pcag.PcagSystemTier)).Cast<FentaRel.Pcag.PcagSystemTier>()
+                    .Where(t => t != FentaRel.Pcag.PcagSystemTier.Unknown)
+                    .Select(t => new { Tier = t, Rank = rules.RankOf(t) })
+                    .OrderBy(x => x.Rank).ToList();
+                var log = new JArray();
+                if (doc != null)
+                    foreach (string line in FentaRel.Pcag.PcagHierarchyLog.ReadTail(doc, 100))
+                    {
+                        try { log.Add(JToken.Parse(line)); } catch { }
+                    }
+                return new JObject
+                {
+                    ["ok"] = true,
+                    ["version"] = rules.Version,
+                    ["overridePath"] = FentaRel.Pcag.PcagHierarchyRulePack.OverridePath(),
+                    ["ranking"] = new JArray(ranked.Select(x => new JObject
+                    {
+                        ["tier"] = x.Tier.ToString(),
+                        ["rank"] = x.Rank,
+                        ["cannotMoveAround"] = new JArray(ranked.Where(o => o.Rank > x.Rank).Select(o => o.Tier.ToString()))
+                    })),
+                    ["log"] = log
+                };
+            }
+            catch (Exception ex)
+            {
+                return new JObject { ["ok"] = false, ["error"] = ex.Message };
+            }
+        }
     }
 }

@@ -10,6 +10,7 @@ using FentaRel.Helpers;
 using FentaRel.Models;
 using FentaRel.Services;
 using Color = System.Drawing.Color;
+using Point = System.Drawing.Point;
 using UITheme = FentaRel.Helpers.UITheme;
 
 namespace FentaRel.UI

@@ -10,6 +10,7 @@ using Autodesk.Revit.DB;
 using FentaRel.Helpers;
 using FentaRel.Models;
 using Color = System.Drawing.Color;
+using Point = System.Drawing.Point;
 
 namespace FentaRel.UI
 {

@@ -8,6 +8,7 @@ using FentaRel.Helpers;
 using FentaRel.Models;
 using FentaRel.Services;
 using Color = System.Drawing.Color;
+using Point = System.Drawing.Point;
 
 namespace FentaRel.UI
 {

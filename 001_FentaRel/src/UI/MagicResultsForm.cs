@@ -9,6 +9,7 @@ using Autodesk.Revit.UI;
 using FentaRel.Helpers;
 using FentaRel.Models;
 using Color = System.Drawing.Color;
+using Point = System.Drawing.Point;
 using UITheme = FentaRel.Helpers.UITheme;
 
 namespace FentaRel.UI

@@ -10,6 +10,7 @@ using FentaRel.Services.Logging;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Color = System.Drawing.Color;
+using Point = System.Drawing.Point;
 using UITheme = FentaRel.Helpers.UITheme;
 using View = Autodesk.Revit.DB.View;
 

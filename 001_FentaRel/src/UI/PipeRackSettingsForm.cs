@@ -9,6 +9,7 @@ using Autodesk.Revit.DB;
 using FentaRel.Models;
 using FentaRel.Services;
 using Color = System.Drawing.Color;
+using Point = System.Drawing.Point;
 
 namespace FentaRel.UI
 {

@@ -6,6 +6,7 @@ using System.Drawing;
 using Autodesk.Revit.DB;
 using FentaRel.Commands;
 using Color = System.Drawing.Color;
+using Point = System.Drawing.Point;
 
 namespace FentaRel.UI
 {
