@@ -72,7 +72,7 @@ namespace FentaRel.Commands
                 //   else low
                 // Clearance is distance-based: under about 1" is med, else low.
                 string severity;
-                if (c.Kind == ClashKind.Interference)
+                if (c.Kind == ClashKind.Hard)
                 {
                     severity = c.ClashVolume > 0.5 ? "high"
                              : c.ClashVolume > 0.05 ? "med" : "low";

@@ -137,7 +137,7 @@ namespace FentaRel.Commands
                 // The builder only writes stamps inside the transaction opened below; if BuildAll
                 // throws, the using block disposes the transaction uncommitted and no partial
                 // stamps remain.
-                var builder = new MepNetworkBuilder(doc, stamp: true, "Hub MEP Network · Stamp");
+                var builder = new MepNetworkBuilder(doc, stampUnstamped: true, "Hub MEP Network · Stamp");
                 IList<MepNetwork> nets;
                 using (var tx = new Transaction(doc, "FentaRel — Stamp MEP Network"))
                 {
@@ -388,7 +388,7 @@ namespace FentaRel.Commands
             {
                 // stamp: false and no transaction, so this pass only reads the model; a write here
                 // would throw because no transaction is open.
-                var builder = new MepNetworkBuilder(doc, stamp: false, "Hub MEP Network · Inspect");
+                var builder = new MepNetworkBuilder(doc, stampUnstamped: false, "Hub MEP Network · Inspect");
                 var nets = builder.BuildAll();
                 int totalNodes = 0, totalRuns = 0;
                 foreach (var n in nets) { totalRuns += n.Runs.Count; totalNodes += n.NodeCount; }
