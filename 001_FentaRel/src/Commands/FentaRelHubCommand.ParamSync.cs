@@ -102,5 +102,29 @@ namespace FentaRel.Commands
         private static JObject ParamSyncPreview(Document doc, JObject p) => ParamSyncWalk(doc, p, false);
 
         private static JObject ParamSyncRun(Document doc, JObject p) => ParamSyncWalk(doc, p, true);
+
+        /// <summary>
+        /// param-sync/sync-fentarel — binds FentaRel's spool shared parameters in the project and
+        /// lists the names newly bound.
+        /// </summary>
+        private static JObject ParamSyncBindFentaRel(Document doc)
+        {
+            if (doc == null || doc.IsReadOnly) return new JObject { ["ok"] = false, ["error"] = "Open an editable Revit project first." };
+            try
+            {
+                List<string> bound;
+                using (var t = new Transaction(doc, "FentaRel — Bind spool parameters"))
+                {
+                    t.Start();
+                    bound = new FentaRel.Services.SpoolParameterService(doc.Application, doc).EnsureSpoolParametersBound();
+                    t.Commit();
+                }
+                return new JObject { ["ok"] = true, ["bound"] = new JArray(bound) };
+            }
+            catch (Exception ex)
+            {
+                return new JObject { ["ok"] = false, ["error"] = ex.Message };
+            }
+        }
     }
 }

@@ -156,5 +156,76 @@ namespace FentaRel.Commands
                 return new JObject { ["ok"] = false, ["error"] = ex.Message };
             }
         }
+
+        /// <summary>
+        /// The project's own spools, in the spool manager's row shape: fabrication parts grouped by
+        /// FF_Spool, with their area, status, count and centreline length. Null when no part
+        /// carries a spool, so the manager falls back to the shared list.
+        /// </summary>
+        private static JArray RealSpoolList(Document doc)
+        {
+            if (doc == null) return null;
+            var parts = FentaRel.Helpers.ElementHelper.GetAllFabricationParts(doc) ?? new List<FabricationPart>();
+            string Read(Element e, string name) => FFParamCompat.GetFF(e, name)?.AsString();
+            var spools = parts
+                .Select(p => new { Part = p, Spool = Read(p, "FF_Spool") })
+                .Where(x => !string.IsNullOrWhiteSpace(x.Spool))
+                .GroupBy(x => x.Spool.Trim(), StringComparer.OrdinalIgnoreCase)
+                .OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase)
+                .ToList();
+            if (spools.Count == 0) return null;
+            var rows = new JArray();
+            foreach (var g in spools)
+            {
+                double length = 0;
+                foreach (var x in g) { try { length += x.Part.CenterlineLength; } catch { } }
+                rows.Add(new JObject
+                {
+                    ["id"] = g.Key,
+                    ["number"] = g.Key,
+                    ["area"] = g.Select(x => Read(x.Part, "FF_PackageArea")).FirstOrDefault(v => !string.IsNullOrWhiteSpace(v)) ?? "",
+                    ["partCount"] = g.Count(),
+                    ["lengthFeet"] = Math.Round(length, 2),
+                    ["status"] = g.Select(x => Read(x.Part, "FF_Status")).FirstOrDefault(v => !string.IsNullOrWhiteSpace(v)) ?? "",
+                    ["assignedTo"] = "",
+                    ["updated"] = ""
+                });
+            }
+            return rows;
+        }
+
+        /// <summary>
+        /// hangers/update-existing — rebuilds every solid catalog hanger of the project with the
+        /// current hanger settings. A hanger that cannot be rebuilt keeps its geometry and is
+        /// marked for review.
+        /// </summary>
+        private static JObject UpdateExistingSolidHangers(Document doc)
+        {
+            if (doc == null || doc.IsFamilyDocument || doc.IsReadOnly)
+                return new JObject { ["ok"] = false, ["error"] = "Open an editable Revit project to update hangers." };
+            try
+            {
+                var settings = FentaRel.Models.HangerSettings.LoadForProject(doc).settings;
+                var shapes = new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Cast<DirectShape>()
+                    .Where(s => s.ApplicationId == Services.Hangers.SolidCatalogHangerService.AppId).ToList();
+                int updated = 0;
+                var errors = new JArray();
+                using (var t = new Transaction(doc, "FentaRel — Update solid hangers"))
+                {
+                    t.Start();
+                    foreach (var shape in shapes)
+                    {
+                        if (Services.Hangers.SolidCatalogHangerService.RefreshOwned(doc, shape, settings, out string error, explicitUpdate: true)) updated++;
+                        else errors.Add(new JObject { ["id"] = shape.Id.Value, ["error"] = error });
+                    }
+                    t.Commit();
+                }
+                return new JObject { ["ok"] = true, ["found"] = shapes.Count, ["updated"] = updated, ["failed"] = errors.Count, ["errors"] = errors };
+            }
+            catch (Exception ex)
+            {
+                return new JObject { ["ok"] = false, ["error"] = ex.Message };
+            }
+        }
     }
 }
