@@ -103,7 +103,7 @@ namespace FentaRel.Helpers
 
         /// <summary>True when the element is a FentaRel sleeve — a sleeve family instance or a
         /// DirectShape whose mark starts with "FentaRel|Sleeve|".</summary>
-        public static bool IsSleeve(Element e)
+        public static bool IsSleeve(this Element e)
         {
             if (e is FamilyInstance fi) return IsSleeve(fi);
             if (e is DirectShape)

@@ -271,7 +271,7 @@ namespace FentaRel.Pcag
                 var oc = _classifier.Classify(o.Key);
                 // Unclassified obstacles and obstacles in the run's own tier are not arbitrated
                 // here.
-                if (oc == null || oc.Tier == PcagSystemTier.Unclassified || oc.Tier == myClass.Tier) continue;
+                if (oc == null || oc.Tier == PcagSystemTier.Unknown || oc.Tier == myClass.Tier) continue;
 
                 var v = _resolver.Resolve(myClass, oc, "coordinate");
                 if (v?.Mover == null) continue;                  // no rule → unknown → leave it

@@ -252,7 +252,7 @@ namespace FentaRel.Services
             // Each service id is looked up in the configuration only once, however many parts use
             // it. Ids of zero or less are ignored.
             var seen   = new HashSet<int>();
-            var result = new List<(int, FabricationService)>();
+            var result = new List<(int ServiceId, FabricationService Service)>();
             try
             {
                 foreach (var p in new FilteredElementCollector(_doc)

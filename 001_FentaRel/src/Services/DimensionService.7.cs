@@ -122,7 +122,7 @@ namespace FentaRel.Services
                         AddDatumReference(item, line.Reference, link);
                         // Coplanar anchors are added only when they run along the datum at the
                         // same position across it.
-                        foreach (AnchorGeometry coplanar in datumAnchors.Where(anchor => anchor.Kind == Autodesk.Revit.DB.Structure.ModelPlaneKind.Coplanar))
+                        foreach (AnchorGeometry coplanar in datumAnchors.Where(anchor => anchor.Kind == AnchorGeometryKind.Plane))
                         {
                             XYZ coplanarDirection = transform.OfVector(coplanar.Direction).Normalize();
                             XYZ coplanarPoint = transform.OfPoint(coplanar.Point);

@@ -162,11 +162,11 @@ public partial class DimensionService
             var opts = new DimensionLayoutPlanner.Options { RowStep = rowStep };
 
             // Elevation range covered by the dimensioned points.
-            double? low = null, high = null;
+            XYZ low = null, high = null;
             void Cover(XYZ p)
             {
-                low  = low.HasValue  ? Math.Min(low.Value, p.Z)  : p.Z;
-                high = high.HasValue ? Math.Max(high.Value, p.Z) : p.Z;
+                low  = low  != null ? new XYZ(Math.Min(low.X, p.X),  Math.Min(low.Y, p.Y),  Math.Min(low.Z, p.Z))  : p;
+                high = high != null ? new XYZ(Math.Max(high.X, p.X), Math.Max(high.Y, p.Y), Math.Max(high.Z, p.Z)) : p;
             }
 
             var items = new List<DimensionLayoutPlanner.Item>();

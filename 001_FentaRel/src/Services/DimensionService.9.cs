@@ -610,7 +610,7 @@ public partial class DimensionService
 
         if (runs.Count != 0)
         {
-            return ArrangeDimensions(runs, normal, right, up, GetDimensionTypeId(), reset: true);
+            return ArrangeDimensions(runs, normal, right, up, GetDimensionTypeId(), refit: true);
         }
 
         return 0;

@@ -55,7 +55,7 @@ namespace FentaRel.Services
         // ── "Existing" accounting ──────────────────────────────────────
         private int _saidByExisting;
         private RunLeg _legInWork;
-        private List<(XYZ direction, List<double> positions, XYZ anchor)> _existingTicks;
+        private List<(XYZ Along, List<double> Coords, XYZ Min)> _existingTicks;
         private const double RunLineTolerance = MinDimLength;
 
         // ── Modern spacing helpers ──
@@ -237,7 +237,7 @@ namespace FentaRel.Services
         }
 
         // ── Dimension the target parts against the datums, optionally via layout points ────
-        private int CreateLayoutPointDimensions(DimensionSettings settings)
+        public int CreateFabricationDimensions(DimensionSettings settings)
         {
             LastDiagnostics = new DimensionDiagnostics();
             _helperRefCache.Clear();

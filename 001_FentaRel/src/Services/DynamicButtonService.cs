@@ -269,7 +269,7 @@ namespace FentaRel.Services
 
             // A Shortcut button runs its compiled DLL directly, but only while that file exists.
             // Otherwise it falls back to the built-in runner command.
-            if (btn.Mode == Models.CustomButtonMode.Shortcut &&
+            if (btn.Mode == Models.CustomButtonMode.Script &&
                 System.IO.File.Exists(btn.CompiledDllPath))
             {
                 assemblyPath = btn.CompiledDllPath;

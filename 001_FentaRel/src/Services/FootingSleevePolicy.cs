@@ -86,6 +86,8 @@ namespace FentaRel.Services
         /// Matches a whole pipe-separated token ignoring case, so "Kind:footing" embedded inside
         /// another token is not counted.
         /// </summary>
+        internal static bool HasCompleteIdentity(Autodesk.Revit.DB.Element sleeve) =>
+            TryParseIdentity(sleeve?.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString(), out _);
         internal static bool IsFootingComments(string comments) => (comments ?? "").Split('|').Any(x => string.Equals(x, "Kind:footing", StringComparison.OrdinalIgnoreCase));
         internal static string BuildTrackingComments(string parentUid, string hostUid, string linkUid, double startFt, double endFt)
         {

@@ -302,16 +302,16 @@ namespace FentaRel.Services
             double align = _cfg.AlignWithNeighbours ? _cfg.AlignToleranceInches : 0.0;
             return new HangerWholeRunLayout.Options
             {
-                AlignTolerance = !double.IsFinite(align) || align <= 0.0
+                AlignTolerance = !FootingSleevePolicy.Finite(align) || align <= 0.0
                     ? 0.0 : Math.Max(1.0, Math.Min(60.0, align)) / 12.0,
                 Elbows = string.Equals(_cfg.ElbowSupport, "bothArms", StringComparison.OrdinalIgnoreCase)
                     ? HangerWholeRunLayout.ElbowSupport.BothArms
                     : string.Equals(_cfg.ElbowSupport, "off", StringComparison.OrdinalIgnoreCase)
                         ? HangerWholeRunLayout.ElbowSupport.Off
-                        : HangerWholeRunLayout.ElbowSupport.LongestArm,
+                        : HangerWholeRunLayout.ElbowSupport.OneArm,
                 Even = string.Equals(_cfg.HangerSpacingStyle, "even", StringComparison.OrdinalIgnoreCase),
-                FittingDistance = !double.IsFinite(fitting) || fitting < 0.5 ? 0.5 : fitting,
-                MaxEndOverhang = !double.IsFinite(overhang) || overhang <= 0.0 ? 0.0 : Math.Max(0.5, overhang),
+                FittingDistance = !FootingSleevePolicy.Finite(fitting) || fitting < 0.5 ? 0.5 : fitting,
+                MaxEndOverhang = !FootingSleevePolicy.Finite(overhang) || overhang <= 0.0 ? 0.0 : Math.Max(0.5, overhang),
                 ElbowsHeldOutside = new Dictionary<long, double>(),
             };
         }

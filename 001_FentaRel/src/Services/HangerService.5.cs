@@ -564,7 +564,7 @@ namespace FentaRel.Services
                     var piece = PieceAt(run, x);
                     if (piece == null)
                     {
-                        refused.Add(Key(x));
+                        refused.Add(ToMicroUnits(x));
                         requestRejected = true;
                     }
                     else if (piece.ContextOnly)
@@ -579,8 +579,8 @@ namespace FentaRel.Services
                     }
                     else
                     {
-                        refused.Add(Key(x));
-                        why[Key(x)] = (x, AlternateWhy.Build);
+                        refused.Add(ToMicroUnits(x));
+                        why[ToMicroUnits(x)] = (x, AlternateWhy.Build);
                         firstFailure = failure ?? firstFailure;
                         requestRejected = true;
                     }
@@ -609,7 +609,7 @@ namespace FentaRel.Services
             int failureCountBefore = LastPlacementReport.Failures.Count;
             foreach (var item in result.Shorts)
             {
-                var hostIds = AlternateHostIds(item);
+                var hostIds = AlternateHostIds(run, item);
                 if (hostIds.Count == 0) continue;
                 string reason = AlternateReason(why, item, firstFailure);
                 string message = AlternateMessage(item, reason);

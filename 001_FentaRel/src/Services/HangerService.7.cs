@@ -69,7 +69,7 @@ public partial class HangerService
                 || damaged.Contains(host.Id.Value)) continue;
             // Refreshed with commit off, so the write belongs to the caller's open transaction.
             if (!SolidCatalogHangerService.RefreshOwned(_doc, support, _cfg,
-                    out string failure, commit: false))
+                    out string failure))
             {
                 LastPlacementReport.Fail(host.Id, "Existing catalog support "
                     + "could not be refreshed: " + failure);
@@ -544,7 +544,7 @@ public partial class HangerService
                                     rule.DirectShapeAutoFit);
                             // A None outcome stops the whole pass, not just this host, and the
                             // finally block still records the trace.
-                            if (outcome == SolidCatalogHangerService.Premeasured.None) return;
+                            if (outcome == SolidCatalogHangerService.Premeasured.Off) return;
                             measurements++;
                             // An anchor-constrained rule (e.g. anchorStrut) is
                             // measured identically on a deck/shell as on a beam,

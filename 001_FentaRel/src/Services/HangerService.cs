@@ -79,7 +79,7 @@ namespace FentaRel.Services
         private HashSet<long> _supportUnplaced;
         private Dictionary<(long, int), HangerService.RunEndWalk> _runEndWalks;
         private bool _wholeRunKeptPartial;
-        private Dictionary<long, (long, double)> _elbowHolders;
+        private Dictionary<long, (long element, double off)> _elbowHolders;
 
         private IList<ElementId> GetEnabledStructuralCategoryIds()
         {

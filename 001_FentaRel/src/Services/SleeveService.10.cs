@@ -182,7 +182,7 @@ namespace FentaRel.Services
             if (box == null) return false;
             // The box is sized with width as overrideD and height as overrideH; a failed solid
             // deletes the new shape so no empty element is left.
-            if (!SetSleeveDsGeometry(box, center, a3, forceSizes: false, overallTrimFt: 0, overrideD: w1, overrideH: w2, lengthOverrideFt: w3))
+            if (!SetSleeveDsGeometry(box, center, a3, false, 0, w1, w2, w3))
             {
                 DiagLog("Gang: no box solid could be made, so the sleeves stay as they are.");
                 try { _doc.Delete(box.Id); } catch { }
@@ -250,7 +250,7 @@ namespace FentaRel.Services
                     // a survivor forces the rollback.
                     foreach (ElementId id in ids)
                         if (_doc.GetElement(id) != null) throw new InvalidOperationException("element " + id.Value + " is still in the model");
-                    DeleteLayoutPointsFor(_doc, uids, clearCuts: true);
+                    DeleteLayoutPointsFor(_doc, uids, strict: true);
                     dead.Commit();
                     return true;
                 }

@@ -501,7 +501,7 @@ namespace FentaRel.Services
                 {
                     // Without Replace, only add candidates whose host and
                     // geometry are not already present.
-                    candidates = candidates.Where(candidate => !existingFootingSleeves.Any(s => { var d = FootingSleevePolicy.Describe(s); return FootingSleevePolicy.SameFootingIdentity(d, candidate.Identity) && ApproxEqual(d.StartPoint, candidate.Start) && ApproxEqual(d.EndPoint, candidate.End); })).ToList();
+                    candidates = candidates.Where(candidate => !existingFootingSleeves.Any(s => FootingDuplicate(s, candidate))).ToList();
                 }
                 // With Replace and no candidates, the loop still goes on while owned sleeves
                 // exist. The old sleeves are then deleted and none are added, which covers a pipe

@@ -581,7 +581,7 @@ public partial class SleeveService
             bool moved = exactType != null && AssignSleeveTypeId(ds, exactType);
             // When no type could be assigned, the type data is dropped from the stored state so
             // the sleeve is not tracked against the old type.
-            WriteOccurrenceState(ds, OccurrenceFromInstance(ds, occ.HostDepthFt, occ.UserPicked, discardTypeData: !moved));
+            WriteOccurrenceState(ds, OccurrenceFromInstance(ds, occ.HostDepthFt, occ.UserPicked, apart: !moved));
             SetTypeStatus(type, Missed($"It kept its size{(moved ? $" on type '{exactType!.Name}'" : "")}. {refusal}"));
         }
     }

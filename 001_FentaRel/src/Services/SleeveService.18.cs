@@ -305,6 +305,14 @@ namespace FentaRel.Services
             }
             DiagLog("Sleeve " + id + " kept its chosen size on type '" + owner.Name + "'.");
             return true;
+
+            // Marks the carried type for review and leaves the sleeve to be typed at its automatic size.
+            bool ShelveGiantSleeve(DirectShape sleeve, string why)
+            {
+                SetTypeStatus(type, FentaRel.Services.Sleeves.SleeveTypeRules.NeedsReview("Sleeve " + id + " was re-placed at its automatic size. " + why));
+                DiagLog("Sleeve " + id + " did not keep chosen type '" + type.Name + "': " + why);
+                return false;
+            }
         }
 
         // A fresh wall or floor sleeve first takes over a carried user size; otherwise a
@@ -336,7 +344,7 @@ namespace FentaRel.Services
             bool gang = gangMembers != null && gangMembers.Count > 0;
             // Gangs always get wall or floor sleeves, even when a member is a damper.
             var kind = !gang && mep != null && IsFireSmokeDamper(mep)
-                ? FentaRel.Services.Sleeves.SleeveTypeKind.Fire
+                ? FentaRel.Services.Sleeves.SleeveTypeKind.Damper
                 : (floor ? FentaRel.Services.Sleeves.SleeveTypeKind.Floor : FentaRel.Services.Sleeves.SleeveTypeKind.Wall);
             TypeNewSleeve(ds, SpecFromInstance(ds, kind), mep, center, axis, geomLengthFt, hostDepthFt, gangMembers, gang);
         }

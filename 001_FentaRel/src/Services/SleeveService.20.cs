@@ -16,7 +16,7 @@ namespace FentaRel.Services
     /// </summary>
     public partial class SleeveService
     {
-        private void ExtractFootingHostsFromDoc(
+        private void AppendFootingHosts(
             Document document, Transform transform, string linkUid, List<FootingHost> result)
         {
             var cats = new List<BuiltInCategory> {

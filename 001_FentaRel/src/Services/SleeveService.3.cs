@@ -378,7 +378,7 @@ namespace FentaRel.Services
                 // the same as a full crossing.
                 if (verdict != Crossing.NotThrough)
                 {
-                    why = "part " + p.Id.Value + (verdict == Crossing.Full ? " passes through it" : " could not be measured against it");
+                    why = "part " + p.Id.Value + (verdict == Crossing.Through ? " passes through it" : " could not be measured against it");
                     return true;
                 }
             }

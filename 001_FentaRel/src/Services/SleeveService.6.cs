@@ -229,7 +229,7 @@ namespace FentaRel.Services
             if (!p.Floor) return false;
             // A null member list falls back to the parent uid. An empty list yields false, because
             // `any` stays unset.
-            IEnumerable<string> uids = p.Members ?? new[] { p.ParentUid };
+            IEnumerable<string> uids = p.Members ?? (IEnumerable<string>)new[] { p.ParentUid };
             bool any = false;
             foreach (string u in uids)
             {
@@ -557,7 +557,7 @@ namespace FentaRel.Services
                     }
                     // A curved run keeps only the tessellated points within reach. If none are, hi
                     // stays below lo and the result is false.
-                    XYZ[] pts = lc.Curve.Tessellate();
+                    IList<XYZ> pts = lc.Curve.Tessellate();
                     foreach (XYZ q in pts)
                     {
                         double dx = q.X - at.X, dy = q.Y - at.Y;

@@ -98,7 +98,7 @@ namespace FentaRel.Services
                 if (pens == null || sleeve == null || mep == null) return;
                 if (_settings == null || !_settings.GangPipesEnabled) return;
                 MepTrade trade = ClassifyMepTrade(mep);
-                if (trade != MepTrade.Pipe && trade != MepTrade.MechPipe) return;
+                if (trade != MepTrade.PlumbingPipe && trade != MepTrade.MechPipe) return;
                 // BBox captured now: writing the anchor as a comment can move it.
                 BoundingBoxXYZ bb = null;
                 try { bb = sleeve.get_BoundingBox(null); } catch { }
@@ -278,7 +278,7 @@ namespace FentaRel.Services
                     var mep = _doc.GetElement(uid);
                     if (mep == null) continue;
                     MepTrade trade = ClassifyMepTrade(mep);
-                    if (trade != MepTrade.Pipe && trade != MepTrade.MechPipe) continue;
+                    if (trade != MepTrade.PlumbingPipe && trade != MepTrade.MechPipe) continue;
                     // Pipes that run along the slab rather than through it are never ganged.
                     if (RunsAlongSlab(mep, out double zOnSlab)) continue;
                     // A floor sleeve crosses the slab, so its axis is Z.

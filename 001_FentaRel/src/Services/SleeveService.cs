@@ -176,7 +176,7 @@ namespace FentaRel.Services
             if (replaceExisting)
             {
                 beforeReplacePts = CollectExistingSleevePoints();
-                DeleteExistingSleevesScoped(mepElements, minZFt, maxZFt);
+                DeleteExistingSleevesScoped(mepElements, minZFt, maxZFt, false);
                 existingPts = CollectExistingSleevePoints();
             }
             else existingPts = CollectExistingSleevePoints();
@@ -249,7 +249,7 @@ namespace FentaRel.Services
 
                 bool round      = !isDamper && IsRoundMEP(mep);
                 MepTrade trade  = ClassifyMepTrade(mep);
-                bool plumbMech  = trade == MepTrade.Plumbing || trade == MepTrade.MechPipe;
+                bool plumbMech  = trade == MepTrade.PlumbingPipe || trade == MepTrade.MechPipe;
                 FamilySymbol wallSym;
                 if (!round)
                     wallSym = !isDamper ? (wallSquareSym ?? wallRoundSym ?? approvedSym)

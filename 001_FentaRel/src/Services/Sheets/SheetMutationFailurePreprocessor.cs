@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Fabrication;
 
 namespace FentaRel.Services.Sheets
 {
@@ -11,6 +12,9 @@ namespace FentaRel.Services.Sheets
     internal sealed class SheetMutationFailurePreprocessor : IFailuresPreprocessor
     {
         public string Message { get; private set; }
+        /// <summary>Exact part numbering compares every field but the item number itself.</summary>
+        internal static readonly IList<FabricationPartCompareType> ExactPartNumberingIgnoredFields =
+            new[] { FabricationPartCompareType.ItemNumber };
         public FailureProcessingResult PreprocessFailures(FailuresAccessor accessor)
         {
             IList<FailureMessageAccessor> failures = accessor.GetFailureMessages();
