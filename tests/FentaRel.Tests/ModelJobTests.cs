@@ -1,0 +1,143 @@
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using FentaRel.Commands;
+using FentaRel.MCP;
+using FentaRel.Services;
+using FentaRel.Services.Sheets;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace FentaRel.Tests
+{
+    public class ModelJobTests
+    {
+        // Four boxes: unmarked, already marked, read-only mark, and one keeping the spool in the legacy SHOP_Spool.
+        const string Model = @"{ ""info"": {}, ""elements"": [
+            { ""id"": 1, ""class"": ""ProjectInfo"", ""name"": ""Project Information"", ""parameters"": { ""PROJECT_NAME"": "" Tower B "" } },
+            { ""id"": 10, ""class"": ""FamilyInstance"", ""name"": ""A"", ""category"": ""OST_GenericModel"" },
+            { ""id"": 11, ""class"": ""FamilyInstance"", ""name"": ""B"", ""category"": ""OST_GenericModel"", ""parameters"": { ""ALL_MODEL_MARK"": ""kept"" } },
+            { ""id"": 12, ""class"": ""FamilyInstance"", ""name"": ""C"", ""category"": ""OST_GenericModel"", ""parameters"": { ""ALL_MODEL_MARK"": { ""value"": """", ""readOnly"": true }, ""SHOP_Spool"": """" } },
+            { ""id"": 13, ""class"": ""FamilyInstance"", ""name"": ""D"", ""category"": ""OST_GenericModel"" } ] }";
+
+        static Document Open(string json = Model)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "FentaRelTests_" + System.Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(path, json);
+            try { return new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(path); }
+            finally { File.Delete(path); }
+        }
+
+        static string Mark(Document doc, long id) => doc.GetElement(new ElementId(id)).get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString();
+
+        static int Renumber(Document doc, RenumberService.Settings settings, params long[] ids)
+        {
+            // As the Renumber Elements command runs it: one transaction around the service.
+            using (var tx = new Transaction(doc, "Renumber Elements"))
+            {
+                tx.Start();
+                int stamped = new RenumberService(doc).Apply(ids.Select(id => new ElementId(id)).ToList(), settings);
+                tx.Commit();
+                return stamped;
+            }
+        }
+
+        [Fact]
+        public void RenumberStampsPaddedNumbersAndSkippedElementsKeepTheirSlot()
+        {
+            var doc = Open();
+            var settings = new RenumberService.Settings { Prefix = "H-", Start = 5, Step = 5, PadWidth = 3, SkipIfValueSet = true };
+            Assert.Equal(2, Renumber(doc, settings, 10, 11, 12, 99, 13));
+            Assert.Equal("H-005", Mark(doc, 10));
+            Assert.Equal("kept", Mark(doc, 11));
+            Assert.Equal("H-015", Mark(doc, 13));
+        }
+
+        [Fact]
+        public void RenumberFindsMarkAndLegacySharedNames()
+        {
+            var doc = Open();
+            Assert.Equal(1, Renumber(doc, new RenumberService.Settings { ParameterName = " MARK " }, 11));
+            Assert.Equal("1", Mark(doc, 11));
+            Assert.Equal(1, Renumber(doc, new RenumberService.Settings { ParameterName = "FF_Spool", Suffix = "a" }, 12, 10));
+            Assert.Equal("1a", doc.GetElement(new ElementId(12)).LookupParameter("SHOP_Spool").AsString());
+        }
+
+        const string Sheets = @"{ ""info"": {}, ""elements"": [
+            { ""id"": 20, ""class"": ""ViewSheet"", ""uniqueId"": ""sheet-a1"", ""name"": ""Plan"", ""data"": { ""sheetNumber"": ""A1"" } },
+            { ""id"": 21, ""class"": ""ViewSheet"", ""uniqueId"": ""sheet-a2"", ""name"": ""Roof"", ""data"": { ""sheetNumber"": ""A2"" } } ] }";
+
+        static string Number(Document doc, long id) => ((ViewSheet)doc.GetElement(new ElementId(id))).SheetNumber;
+
+        [Fact]
+        public void SheetRenameRoutePreviewsThenAppliesTheReviewedShiftOnce()
+        {
+            var doc = Open(Sheets);
+            var preview = SheetRenameService.Preview(doc, JObject.Parse(@"{ ""ids"": [""sheet-a2"", ""sheet-a1""], ""field"": ""number"", ""mode"": ""sequence"", ""template"": ""A{N}"", ""start"": 2 }"));
+            Assert.True((bool)preview["ok"], (string)preview["error"]);
+            Assert.Equal(2, (int)preview["changed"]);
+            var applied = SheetRenameService.Apply(doc, new JObject { ["previewId"] = preview["previewId"] });
+            Assert.True((bool)applied["ok"], (string)applied["error"]);
+            Assert.Equal(new[] { "A2", "A3" }, new[] { Number(doc, 20), Number(doc, 21) });
+            Assert.False((bool)SheetRenameService.Apply(doc, new JObject { ["previewId"] = preview["previewId"] })["ok"]);
+        }
+
+        [Fact]
+        public void SheetRenameRouteRefusesBadIdsAndLegacyCallsMapSheetNumbers()
+        {
+            var doc = Open(Sheets);
+            Assert.Equal("Select the sheets to rename.", (string)SheetRenameService.Preview(doc, JObject.Parse(@"{ ""ids"": [20] }"))["error"]);
+            Assert.False((bool)SheetRenameService.Preview(null, new JObject())["ok"]);
+            var legacy = SheetRenameService.LegacyPreview(doc, JObject.Parse(@"{ ""ids"": [""A1""], ""template"": ""M-{NN}"" }"));
+            Assert.Equal("M-01", (string)legacy["pairs"][0]["newNumber"]);
+            Assert.Equal("sheet-a1", (string)legacy["pairs"][0]["id"]);
+        }
+
+        [Fact]
+        public void KeynoteRoutesLoadAFileListItAndWriteItBack()
+        {
+            var doc = Open();
+            string folder = Path.Combine(Path.GetTempPath(), "FentaRelTests_" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                string source = Path.Combine(folder, "keynotes.txt");
+                File.WriteAllText(source, "A\tArchitectural\n# note\nA10\tWall\tA\n\tno key\n");
+                var applied = JObject.Parse(KeynoteMcpRoutes.Handle("POST", "/keynote/apply", null, new JObject { ["file"] = source, ["rebuild_legend"] = false }.ToString(), doc));
+                Assert.True((bool)applied["ok"], (string)applied["message"]);
+                Assert.Equal(2, (int)applied["count"]);
+                Assert.Single(applied["warnings"]);
+                var list = JObject.Parse(KeynoteMcpRoutes.Handle("GET", "/keynote/list", null, null, doc));
+                Assert.Equal("A", (string)list["entries"][1]["parent_key"]);
+                string written = Path.Combine(folder, "out", "dump.txt");
+                KeynoteMcpRoutes.Handle("POST", "/keynote/extract", null, new JObject { ["out_path"] = written }.ToString(), doc);
+                Assert.Equal("A\tArchitectural\t\r\nA10\tWall\tA\r\n", File.ReadAllText(written));
+            }
+            finally { Directory.Delete(folder, true); }
+        }
+
+        [Fact]
+        public void KeynoteRoutesAnswerErrorsAsJson()
+        {
+            var doc = Open();
+            Assert.Equal("no active document", (string)JObject.Parse(KeynoteMcpRoutes.Handle("GET", "/keynote/list", null, null, null))["error"]);
+            Assert.StartsWith("unknown keynote route", (string)JObject.Parse(KeynoteMcpRoutes.Handle("DELETE", "/keynote/list", null, null, doc))["error"]);
+            Assert.StartsWith("bad JSON", (string)JObject.Parse(KeynoteMcpRoutes.Handle("POST", "/keynote/apply", null, "{", doc))["error"]);
+            Assert.Contains("required", (string)JObject.Parse(KeynoteMcpRoutes.Handle("POST", "/keynote/apply", null, "{}", doc))["error"]);
+            Assert.False((bool)JObject.Parse(KeynoteMcpRoutes.Handle("POST", "/keynote/apply", null, @"{ ""file"": ""/nowhere/k.txt"" }", doc))["ok"]);
+        }
+
+        [Fact]
+        public void BeaconProjectNameSlugAndConnectionClass()
+        {
+            Assert.Equal("Tower B", ExportToBeaconCommand.GetRevitProjectName(Open()));
+            Assert.Equal("tower-b-level-3", ExportToBeaconCommand.SlugifyDocTitle("Tower B – Level 3!"));
+            Assert.Equal("", ExportToBeaconCommand.SlugifyDocTitle("  "));
+            Assert.Equal("", ExportToBeaconCommand.GetRevitProjectName(null));
+            Assert.Equal("flanged", ExportToBeaconCommand.ClassifyConnection("Flange 150#"));
+            Assert.Equal("threaded", ExportToBeaconCommand.ClassifyConnection("2in NPT male"));
+            Assert.Equal("other", ExportToBeaconCommand.ClassifyConnection("Input"));
+            Assert.Equal("other", ExportToBeaconCommand.ClassifyConnection(null));
+        }
+    }
+}
