@@ -12,11 +12,8 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.DB.Fabrication;
-using Autodesk.Revit.DB.Analysis;
-using Autodesk.Revit.DB.Analytical;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Lighting;
 using NJson = Newtonsoft.Json.Linq;
 using NWrite = Newtonsoft.Json.Formatting;
 

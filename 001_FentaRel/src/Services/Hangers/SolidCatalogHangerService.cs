@@ -423,7 +423,7 @@ namespace FentaRel.Services.Hangers
                 var id = d.IsPainted(owner.Id, f) ? d.GetPaintedMaterial(owner.Id, f) : f.MaterialElementId;
                 var m = d.GetElement(id) as Material;
                 Need(m != null && m.Transparency == 0, "Catalog hardware has missing or transparent material.");
-                return new int[] { m.Color.Red, m.Color.Green, m.Color.Blue };
+                return new[] { m.Color.Red, m.Color.Green, m.Color.Blue };
             }).ToList();
             Need(colors.Select(v => string.Join(",", v)).Distinct().Count() == 1,
                 "A catalog solid has multiple face colors; its material map must be explicit before runtime placement.");
