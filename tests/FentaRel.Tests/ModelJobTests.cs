@@ -128,6 +128,25 @@ namespace FentaRel.Tests
         }
 
         [Fact]
+        public void RenumberCommandStopsBeforeTheFormWhenNothingIsPicked()
+        {
+            var doc = Open();
+            var ui = new Autodesk.Revit.UI.UIApplication(doc.Application);
+            ui.Activate(doc);
+            var data = new Autodesk.Revit.UI.ExternalCommandData { Application = ui };
+            var input = System.Console.In;
+            // Picks come from standard input in the stand-in: an unpickable id, then Esc.
+            System.Console.SetIn(new StringReader("99\n\n"));
+            try
+            {
+                string message = null;
+                Assert.Equal(Autodesk.Revit.UI.Result.Cancelled, new RenumberElementsCommand().Execute(data, ref message, null));
+                Assert.Null(message);
+            }
+            finally { System.Console.SetIn(input); }
+        }
+
+        [Fact]
         public void BeaconProjectNameSlugAndConnectionClass()
         {
             Assert.Equal("Tower B", ExportToBeaconCommand.GetRevitProjectName(Open()));
