@@ -3,6 +3,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using FentaRel.Commands;
 using FentaRel.MCP;
+using FentaRel.Models;
 using FentaRel.Services;
 using FentaRel.Services.Sheets;
 using Newtonsoft.Json.Linq;
@@ -18,7 +19,9 @@ namespace FentaRel.Tests
             { ""id"": 10, ""class"": ""FamilyInstance"", ""name"": ""A"", ""category"": ""OST_GenericModel"" },
             { ""id"": 11, ""class"": ""FamilyInstance"", ""name"": ""B"", ""category"": ""OST_GenericModel"", ""parameters"": { ""ALL_MODEL_MARK"": ""kept"" } },
             { ""id"": 12, ""class"": ""FamilyInstance"", ""name"": ""C"", ""category"": ""OST_GenericModel"", ""parameters"": { ""ALL_MODEL_MARK"": { ""value"": """", ""readOnly"": true }, ""SHOP_Spool"": """" } },
-            { ""id"": 13, ""class"": ""FamilyInstance"", ""name"": ""D"", ""category"": ""OST_GenericModel"" } ] }";
+            { ""id"": 13, ""class"": ""FamilyInstance"", ""name"": ""D"", ""category"": ""OST_GenericModel"" },
+            { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } },
+            { ""id"": 3, ""class"": ""Level"", ""name"": ""L2"", ""parameters"": { ""Elevation"": 12.0 } } ] }";
 
         static Document Open(string json = Model)
         {
@@ -144,6 +147,22 @@ namespace FentaRel.Tests
                 Assert.Null(message);
             }
             finally { System.Console.SetIn(input); }
+        }
+
+        static BoundingBoxXYZ Between(double low, double high) => new BoundingBoxXYZ { Min = new XYZ(0, 0, low), Max = new XYZ(1, 1, high) };
+
+        [Fact]
+        public void ClashLevelBandRunsFromTwoFeetBelowToTheHeadroomAbove()
+        {
+            var band = ClashLevelFilter.FromLevels(Open(), new[] { new ElementId(3), new ElementId(10), new ElementId(2) });
+            Assert.Equal(new[] { "L2", "L1" }, band.LevelNames);
+            Assert.Equal("L2, L1  [Z -2.0′ → 32.0′]", band.ToString());
+            Assert.True(band.BoxInBand(Between(-5, -2)));
+            Assert.False(band.BoxInBand(Between(32.01, 40)));
+            Assert.False(band.BoxInBand(null));
+            var none = ClashLevelFilter.FromLevels(Open(), new[] { new ElementId(10) });
+            Assert.False(none.IsEnabled);
+            Assert.True(none.BoxInBand(Between(500, 600)));
         }
 
         [Fact]
