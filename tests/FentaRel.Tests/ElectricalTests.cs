@@ -62,6 +62,31 @@ namespace FentaRel.Tests
         [InlineData("ddc panel", "GenericSystem mark=DDC PANEL")]
         public void ServingTextIsReadByTheFirstPatternThatFits(string text, string intent) => Assert.Equal(intent, new ServingTextParser().Parse(text).ToString());
 
+        static JObject Circuit(string key, string role, string panel = "P1") => new JObject
+        {
+            ["key"] = key, ["panelKey"] = panel, ["uniqueId"] = "u-" + key, ["circuitType"] = "Circuit", ["loadRole"] = role, ["members"] = new JArray(1)
+        };
+
+        [Fact]
+        public void CircuitColorsFollowTheirRoleAndBanksMustAgree()
+        {
+            var circuits = new JArray(Circuit("S1|P1|1", "branch-load"), Circuit("S1|P1|2", "branch-load"), Circuit("S1|P1|3", "equipment-feed"), Circuit("S1|P2|4", "branch-load", "P2"),
+                new JObject { ["key"] = "S1|P1|9", ["circuitType"] = "Spare" });
+            var colors = ConduitSystemColorPolicy.Create(circuits, new JObject { ["branch"] = "#00ff7f" });
+            Assert.True((bool)colors["ok"]);
+            var rows = (JArray)colors["circuits"];
+            Assert.Equal(4, rows.Count);
+            Assert.Equal(new object[] { "#00FF7F", 0, 255, 127, "S1" }, new object[] { (string)rows[0]["colorHex"], (int)rows[0]["r"], (int)rows[0]["g"], (int)rows[0]["b"], (string)rows[0]["sourceKey"] });
+            Assert.Equal("#9333EA", (string)rows[2]["colorHex"]);
+            Assert.True((bool)ConduitSystemColorPolicy.ForBank(new JArray("S1|P1|1", "S1|P1|2"), rows)["ok"]);
+            Assert.Contains("mix native source/panel", (string)ConduitSystemColorPolicy.ForBank(new JArray("S1|P1|1", "S1|P2|4"), rows)["error"]);
+            Assert.Contains("mix actual", (string)ConduitSystemColorPolicy.ForBank(new JArray("S1|P1|1", "S1|P1|3"), rows)["error"]);
+            Assert.False((bool)ConduitSystemColorPolicy.ForBank(new JArray("S1|P1|1", "S1|P1|1"), rows)["ok"]);
+            Assert.False((bool)ConduitSystemColorPolicy.Create(new JArray(Circuit("S1|P1|1", "lighting")))["ok"]);
+            Assert.False((bool)ConduitSystemColorPolicy.Create(new JArray(Circuit("S1|P1|1", "branch-load"), Circuit("S1|P1|1", "branch-load")))["ok"]);
+            Assert.False((bool)ConduitSystemColorPolicy.Create(circuits, new JObject { ["branch"] = "blue" })["ok"]);
+        }
+
         [Fact]
         public void RoutingLevelFollowsTheViewOrAnExplicitChoice()
         {
