@@ -165,6 +165,49 @@ namespace FentaRel.Tests
             Assert.True(none.BoxInBand(Between(500, 600)));
         }
 
+        // Three fabrication pipes: 30 (6", service 1) meets 31 (3", service 2), which meets 32 (3", service 2); 30 has an open end.
+        const string Fabrication = @"{ ""info"": {}, ""elements"": [
+            { ""id"": 30, ""class"": ""FabricationPart"", ""name"": ""Pipe"", ""data"": { ""service"": 1 }, ""connectors"": [
+                { ""id"": 0, ""radius"": 0.25, ""connectedTo"": [[31, 0]] }, { ""id"": 1, ""origin"": [10, 0, 0], ""radius"": 0.25 } ] },
+            { ""id"": 31, ""class"": ""FabricationPart"", ""name"": ""Reducer"", ""data"": { ""service"": 2 }, ""connectors"": [
+                { ""id"": 0, ""radius"": 0.125, ""connectedTo"": [[30, 0]] }, { ""id"": 1, ""radius"": 0.125, ""connectedTo"": [[32, 0]] } ] },
+            { ""id"": 32, ""class"": ""FabricationPart"", ""name"": ""Pipe"", ""data"": { ""service"": 2 }, ""connectors"": [
+                { ""id"": 0, ""radius"": 0.125, ""connectedTo"": [[31, 1]] }, { ""id"": 1, ""type"": ""Logical"" } ] } ] }";
+
+        [Fact]
+        public void ConnectorValidationFindsOpenEndsSizeAndServiceMismatches()
+        {
+            var doc = Open(Fabrication);
+            var parts = new FilteredElementCollector(doc).OfClass(typeof(FabricationPart)).Cast<FabricationPart>().ToList();
+            var issues = new ITMService(doc).ValidateConnectors(parts).Select(i => i.Part.Id.Value + " " + i.Issue + (i.IsError ? "" : " (warning)")).ToList();
+            Assert.Equal(new[]
+            {
+                "30 Size mismatch: 6.00\" ≠ 3.00\"", "30 Service mismatch: service 1 → service 2 (warning)", "30 Open connector at (120.0\", 0.0\", 0.0\")",
+                "31 Size mismatch: 3.00\" ≠ 6.00\"", "31 Service mismatch: service 2 → service 1 (warning)"
+            }, issues);
+            Assert.Single(new ITMService(doc).ValidateConnectors(null));
+        }
+
+        [Fact]
+        public void ValidateConnectorsCommandReportsACleanModelWithoutAForm()
+        {
+            var doc = Open();
+            var ui = new Autodesk.Revit.UI.UIApplication(doc.Application);
+            ui.Activate(doc);
+            var input = System.Console.In;
+            var shown = new StringWriter();
+            var output = System.Console.Out;
+            System.Console.SetIn(new StringReader(""));
+            System.Console.SetOut(shown);
+            try
+            {
+                string message = null;
+                Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, new ValidateConnectorsCommand().Execute(new Autodesk.Revit.UI.ExternalCommandData { Application = ui }, ref message, null));
+            }
+            finally { System.Console.SetIn(input); System.Console.SetOut(output); }
+            Assert.Contains("No connector issues found in 0 fabrication part(s).", shown.ToString());
+        }
+
         [Fact]
         public void BeaconProjectNameSlugAndConnectionClass()
         {
