@@ -3,6 +3,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using FentaRel.Commands;
 using FentaRel.MCP;
+using FentaRel.Models;
 using FentaRel.Services;
 using FentaRel.Services.Sheets;
 using Newtonsoft.Json.Linq;
@@ -18,7 +19,9 @@ namespace FentaRel.Tests
             { ""id"": 10, ""class"": ""FamilyInstance"", ""name"": ""A"", ""category"": ""OST_GenericModel"" },
             { ""id"": 11, ""class"": ""FamilyInstance"", ""name"": ""B"", ""category"": ""OST_GenericModel"", ""parameters"": { ""ALL_MODEL_MARK"": ""kept"" } },
             { ""id"": 12, ""class"": ""FamilyInstance"", ""name"": ""C"", ""category"": ""OST_GenericModel"", ""parameters"": { ""ALL_MODEL_MARK"": { ""value"": """", ""readOnly"": true }, ""SHOP_Spool"": """" } },
-            { ""id"": 13, ""class"": ""FamilyInstance"", ""name"": ""D"", ""category"": ""OST_GenericModel"" } ] }";
+            { ""id"": 13, ""class"": ""FamilyInstance"", ""name"": ""D"", ""category"": ""OST_GenericModel"" },
+            { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } },
+            { ""id"": 3, ""class"": ""Level"", ""name"": ""L2"", ""parameters"": { ""Elevation"": 12.0 } } ] }";
 
         static Document Open(string json = Model)
         {
@@ -125,6 +128,84 @@ namespace FentaRel.Tests
             Assert.StartsWith("bad JSON", (string)JObject.Parse(KeynoteMcpRoutes.Handle("POST", "/keynote/apply", null, "{", doc))["error"]);
             Assert.Contains("required", (string)JObject.Parse(KeynoteMcpRoutes.Handle("POST", "/keynote/apply", null, "{}", doc))["error"]);
             Assert.False((bool)JObject.Parse(KeynoteMcpRoutes.Handle("POST", "/keynote/apply", null, @"{ ""file"": ""/nowhere/k.txt"" }", doc))["ok"]);
+        }
+
+        [Fact]
+        public void RenumberCommandStopsBeforeTheFormWhenNothingIsPicked()
+        {
+            var doc = Open();
+            var ui = new Autodesk.Revit.UI.UIApplication(doc.Application);
+            ui.Activate(doc);
+            var data = new Autodesk.Revit.UI.ExternalCommandData { Application = ui };
+            var input = System.Console.In;
+            // Picks come from standard input in the stand-in: an unpickable id, then Esc.
+            System.Console.SetIn(new StringReader("99\n\n"));
+            try
+            {
+                string message = null;
+                Assert.Equal(Autodesk.Revit.UI.Result.Cancelled, new RenumberElementsCommand().Execute(data, ref message, null));
+                Assert.Null(message);
+            }
+            finally { System.Console.SetIn(input); }
+        }
+
+        static BoundingBoxXYZ Between(double low, double high) => new BoundingBoxXYZ { Min = new XYZ(0, 0, low), Max = new XYZ(1, 1, high) };
+
+        [Fact]
+        public void ClashLevelBandRunsFromTwoFeetBelowToTheHeadroomAbove()
+        {
+            var band = ClashLevelFilter.FromLevels(Open(), new[] { new ElementId(3), new ElementId(10), new ElementId(2) });
+            Assert.Equal(new[] { "L2", "L1" }, band.LevelNames);
+            Assert.Equal("L2, L1  [Z -2.0′ → 32.0′]", band.ToString());
+            Assert.True(band.BoxInBand(Between(-5, -2)));
+            Assert.False(band.BoxInBand(Between(32.01, 40)));
+            Assert.False(band.BoxInBand(null));
+            var none = ClashLevelFilter.FromLevels(Open(), new[] { new ElementId(10) });
+            Assert.False(none.IsEnabled);
+            Assert.True(none.BoxInBand(Between(500, 600)));
+        }
+
+        // Three fabrication pipes: 30 (6", service 1) meets 31 (3", service 2), which meets 32 (3", service 2); 30 has an open end.
+        const string Fabrication = @"{ ""info"": {}, ""elements"": [
+            { ""id"": 30, ""class"": ""FabricationPart"", ""name"": ""Pipe"", ""data"": { ""service"": 1 }, ""connectors"": [
+                { ""id"": 0, ""radius"": 0.25, ""connectedTo"": [[31, 0]] }, { ""id"": 1, ""origin"": [10, 0, 0], ""radius"": 0.25 } ] },
+            { ""id"": 31, ""class"": ""FabricationPart"", ""name"": ""Reducer"", ""data"": { ""service"": 2 }, ""connectors"": [
+                { ""id"": 0, ""radius"": 0.125, ""connectedTo"": [[30, 0]] }, { ""id"": 1, ""radius"": 0.125, ""connectedTo"": [[32, 0]] } ] },
+            { ""id"": 32, ""class"": ""FabricationPart"", ""name"": ""Pipe"", ""data"": { ""service"": 2 }, ""connectors"": [
+                { ""id"": 0, ""radius"": 0.125, ""connectedTo"": [[31, 1]] }, { ""id"": 1, ""type"": ""Logical"" } ] } ] }";
+
+        [Fact]
+        public void ConnectorValidationFindsOpenEndsSizeAndServiceMismatches()
+        {
+            var doc = Open(Fabrication);
+            var parts = new FilteredElementCollector(doc).OfClass(typeof(FabricationPart)).Cast<FabricationPart>().ToList();
+            var issues = new ITMService(doc).ValidateConnectors(parts).Select(i => i.Part.Id.Value + " " + i.Issue + (i.IsError ? "" : " (warning)")).ToList();
+            Assert.Equal(new[]
+            {
+                "30 Size mismatch: 6.00\" ≠ 3.00\"", "30 Service mismatch: service 1 → service 2 (warning)", "30 Open connector at (120.0\", 0.0\", 0.0\")",
+                "31 Size mismatch: 3.00\" ≠ 6.00\"", "31 Service mismatch: service 2 → service 1 (warning)"
+            }, issues);
+            Assert.Single(new ITMService(doc).ValidateConnectors(null));
+        }
+
+        [Fact]
+        public void ValidateConnectorsCommandReportsACleanModelWithoutAForm()
+        {
+            var doc = Open();
+            var ui = new Autodesk.Revit.UI.UIApplication(doc.Application);
+            ui.Activate(doc);
+            var input = System.Console.In;
+            var shown = new StringWriter();
+            var output = System.Console.Out;
+            System.Console.SetIn(new StringReader(""));
+            System.Console.SetOut(shown);
+            try
+            {
+                string message = null;
+                Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, new ValidateConnectorsCommand().Execute(new Autodesk.Revit.UI.ExternalCommandData { Application = ui }, ref message, null));
+            }
+            finally { System.Console.SetIn(input); System.Console.SetOut(output); }
+            Assert.Contains("No connector issues found in 0 fabrication part(s).", shown.ToString());
         }
 
         [Fact]
