@@ -87,6 +87,36 @@ namespace FentaRel.Tests
             Assert.False((bool)ConduitSystemColorPolicy.Create(circuits, new JObject { ["branch"] = "blue" })["ok"]);
         }
 
+        static JObject Route(string status) => new JObject { ["status"] = status, ["executionComplete"] = true };
+
+        static JObject Shared(bool finished = true, int planned = 5, int retained = 5, int verified = 5, string error = null, bool cancelled = false) => new JObject
+        {
+            ["finished"] = finished, ["cancelled"] = cancelled, ["applicable"] = true, ["complete"] = true, ["error"] = error,
+            ["plannedStationCount"] = planned, ["retainedStationCount"] = retained, ["verifiedStationCount"] = verified
+        };
+
+        [Fact]
+        public void AProjectRouteCompletesOnlyWhenItsSharedSupportsAreAllVerified()
+        {
+            var done = ConduitProjectPhasePolicy.Apply(Route("completed"), Shared(), false);
+            Assert.Equal("completed", (string)done["status"]);
+            Assert.True((bool)done["executionComplete"]);
+            var short1 = ConduitProjectPhasePolicy.Apply(Route("completed"), Shared(verified: 4), false);
+            Assert.Equal("blocked", (string)short1["status"]);
+            Assert.False((bool)short1["executionComplete"]);
+            Assert.Equal("running", (string)ConduitProjectPhasePolicy.Apply(Route("completed"), Shared(finished: false), false)["status"]);
+            Assert.Equal("blocked", (string)ConduitProjectPhasePolicy.Apply(Route("completed"), Shared(error: "rod clash"), false)["status"]);
+            Assert.Equal("cancelled", (string)ConduitProjectPhasePolicy.Apply(Route("completed"), Shared(cancelled: true), false)["status"]);
+            var fatal = ConduitProjectPhasePolicy.Apply(Route("running"), Shared(), true);
+            Assert.Equal("paused", (string)fatal["status"]);
+            Assert.False((bool)fatal["canResume"]);
+            Assert.False((bool)ConduitProjectPhasePolicy.Apply(Route("running"), Shared(), false)["executionComplete"]);
+            Assert.True(ConduitProjectPhasePolicy.IsActive(Route("completed"), Shared(finished: false), false));
+            Assert.False(ConduitProjectPhasePolicy.IsActive(Route("paused"), Shared(finished: false), false));
+            Assert.Throws<InvalidOperationException>(() => ConduitProjectPhasePolicy.Apply(Route("completed"), Shared(retained: 6), false));
+            Assert.Throws<InvalidOperationException>(() => ConduitProjectPhasePolicy.Apply(Route("done"), Shared(), false));
+        }
+
         [Fact]
         public void RoutingLevelFollowsTheViewOrAnExplicitChoice()
         {
