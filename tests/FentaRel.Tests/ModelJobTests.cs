@@ -209,6 +209,27 @@ namespace FentaRel.Tests
         }
 
         [Fact]
+        public void InsertDetailsRemovesTheViewOfAFailedImportAndSkipsMissingFiles()
+        {
+            var doc = Open(@"{ ""info"": {}, ""elements"": [ { ""id"": 40, ""class"": ""ViewFamilyType"", ""name"": ""Drafting View"", ""data"": { ""viewFamily"": ""Drafting"" } } ] }");
+            string dwg = Path.Combine(Path.GetTempPath(), "{A}:B " + System.Guid.NewGuid().ToString("N").Substring(0, 6) + ".dwg");
+            File.WriteAllText(dwg, "not a drawing");
+            try
+            {
+                // The stand-in imports nothing, so the drawing takes the failure path.
+                var result = DetailInserter.Insert(doc, new[] { dwg, "/nowhere/x.dwg", " " }, ImportUnit.Default);
+                Assert.Equal(0, result.Ok);
+                Assert.Equal(1, result.Fail);
+                Assert.EndsWith(" — import returned false", result.Failed.Single());
+                Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(ViewDrafting)).ToElements());
+            }
+            finally { File.Delete(dwg); }
+            Assert.Throws<System.InvalidOperationException>(() => DetailInserter.Insert(Open(), new[] { "a.dwg" }, ImportUnit.Default));
+            Assert.Equal("A--B", DetailInserter.SanitizeViewName(" {A}:B "));
+            Assert.Equal("Detail", DetailInserter.SanitizeViewName("[]"));
+        }
+
+        [Fact]
         public void BeaconProjectNameSlugAndConnectionClass()
         {
             Assert.Equal("Tower B", ExportToBeaconCommand.GetRevitProjectName(Open()));
