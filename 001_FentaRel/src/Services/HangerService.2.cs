@@ -322,7 +322,7 @@ namespace FentaRel.Services
                     var earlyRule = _cfg.GetRule(category, sizeInches, system, shape, solidNominalSizeInches);
                     bool earlyCatalog = earlyRule?.UsesSolidCatalog == true;
                     // The solid catalog supports horizontal pipe only.
-                    if (earlyCatalog && Math.Abs(lc.Curve.Direction.Z) > 0.00001)
+                    if (earlyCatalog && Math.Abs(((Line)lc.Curve).Direction.Z) > 0.00001)
                     {
                         LastPlacementReport.Fail(elem.Id,
                             "The solid clevis catalog currently supports horizontal pipe; select a dedicated sloped/riser support.");
