@@ -69,6 +69,8 @@ namespace Autodesk.Revit.DB
                 case BuiltInParameter.INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM:
                 case BuiltInParameter.FABRICATION_LEVEL_PARAM:
                     return LevelId == ElementId.InvalidElementId ? null : new Parameter(this, key, StorageType.ElementId, LevelId, false);
+                case BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM:
+                    return this is ElementType || GetTypeId() == ElementId.InvalidElementId ? null : new Parameter(this, key, StorageType.ElementId, GetTypeId(), true);
                 // text parameters every model element carries, empty until set
                 case BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS:
                 case BuiltInParameter.ALL_MODEL_MARK:

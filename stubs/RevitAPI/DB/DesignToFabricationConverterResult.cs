@@ -1,8 +1,10 @@
 // Stand-in for the Revit API: how a design-to-fabrication conversion went.
-namespace Autodesk.Revit.DB.Fabrication
+namespace Autodesk.Revit.DB
 {
     public enum DesignToFabricationConverterResult
     {
-        Success
+        Success,
+        PartialSuccess,
+        Failure
     }
 }
