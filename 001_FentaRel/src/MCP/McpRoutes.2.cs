@@ -329,7 +329,7 @@ namespace FentaRel.MCP
                                 // any other value leaves it off.
                                 if (hangersOnly == "true" && !p.IsAHanger()) return false;
                                 if (!string.IsNullOrEmpty(svcFilter) &&
-                                    !(p.ServiceName ?? "").Contains(svcFilter, StringComparison.OrdinalIgnoreCase)) return false;
+                                    (p.ServiceName ?? "").IndexOf(svcFilter, StringComparison.OrdinalIgnoreCase) < 0) return false;
                                 return true;
                             })
                             .Select(p =>

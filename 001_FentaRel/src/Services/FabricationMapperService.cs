@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Fabrication;
 using FentaRel.Models;
 using FentaRel.Services.Logging;
 using FentaRel.Services.Pipeline;
