@@ -209,6 +209,5 @@ namespace Autodesk.Revit.DB
         WALL_BASE_CONSTRAINT = -1000081,
         WALL_KEY_REF_PARAM = -1000082,
         ALL_MODEL_TYPE_IMAGE = -1000083,
-        ELEM_FAMILY_AND_TYPE_PARAM = -1000084,
     }
 }

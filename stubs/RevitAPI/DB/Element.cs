@@ -64,8 +64,6 @@ namespace Autodesk.Revit.DB
                 case BuiltInParameter.CURVE_ELEM_LENGTH:
                     var lc = Location as LocationCurve;
                     return lc == null ? null : new Parameter(this, key, StorageType.Double, lc.Curve.Length, true);
-                case BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM:
-                    return GetTypeId() == ElementId.InvalidElementId ? null : new Parameter(this, key, StorageType.ElementId, GetTypeId(), true);
                 case BuiltInParameter.FAMILY_LEVEL_PARAM:
                 case BuiltInParameter.RBS_START_LEVEL_PARAM:
                 case BuiltInParameter.INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM:
