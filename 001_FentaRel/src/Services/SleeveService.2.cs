@@ -80,7 +80,7 @@ namespace FentaRel.Services
 
             int damperKept = 0, damperElsewhere = 0;
 
-            List<ExcludedBox> excludedBoxes = null;
+            List<BoundingBoxXYZ> excludedBoxes = null;
             bool excludedBoxesRead = false;
 
             // For a floor run: the dampers whose slab is read, and the box of the run's other parts:
@@ -113,6 +113,9 @@ namespace FentaRel.Services
                     oXX = Math.Max(oXX, db.Max.X); oXY = Math.Max(oXY, db.Max.Y); oXZ = Math.Max(oXZ, db.Max.Z);
                 }
 
+            var run = new ReplaceScope { MinZFt = minZFt, LoZ = loZ, HiZ = hiZ, Any = any, NX = nX, XX = xX, NY = nY, XY = xY, NZ = nZ, XZ = xZ,
+                AnyOther = anyOther, ONX = oNX, OXX = oXX, ONY = oNY, OXY = oXY, ONZ = oNZ, OXZ = oXZ, PickUids = pickUids, RunUids = runUids,
+                DamperSlab = damperSlab, FloorKind = floorKind, DampersInRun = dampersInRun, PickedDampers = pickedDampers };
             var victims = new List<ElementId>();
             var kept = new int[5];
             using (Measuring())
@@ -133,18 +136,17 @@ namespace FentaRel.Services
                         // A sleeve on a picked damper's slab follows the damper path. Any other
                         // sleeve must pass the exclusion and height checks, and be an opening or
                         // damper sleeve.
-                        DamperSlabRead taken = ReadDamperSlab(e, in pickedDampers);
+                        DamperSlabRead taken = PickedDamperAt(e, run);
                         DamperSlabRead elsewhere = null;
                         if (taken == null)
                         {
-                            if (!ReadExcluded(e, ref outside, ref outsideRead, ref excludedBoxes, ref excludedBoxesRead, any, nZ, xZ)) continue;
-                            elsewhere = IsOpeningSleeve(e);
-                            if (elsewhere == null && !IsDamperSleeve(e)) continue;
+                            if (!InRunBand(e, run)) continue;
+                            elsewhere = DamperSlabOfParent(e, run);
+                            if (elsewhere == null ? !InOtherRunWindow(e, run) : !ShouldReplaceForDamper(e, elsewhere, run)) continue;
                         }
-                        else if (!OffAndBeyond(e, taken, pickedDampers)) continue;
+                        else if (!ShouldReplaceForDamper(e, taken, run)) continue;
 
-                        (int Code, string Detail)? keep = PartPasses(e, taken, dampersInRun, anyOther, ref oNX, ref oNY, ref oNZ, ref oXX, ref oXY, ref oXZ,
-                                                      minZFt, maxZFt, pickUids, damperKept, ref outside, ref outsideRead);
+                        (int Code, string Detail)? keep = WhyKeepSleeve(e, run, taken);
                         // Only a sleeve nothing else keeps is checked for edit rights, so code 4
                         // never hides an earlier reason.
                         if (keep == null)
@@ -177,6 +179,7 @@ namespace FentaRel.Services
                     catch { }
                 }
 
+                damperKept = run.DamperKept; damperElsewhere = run.DamperElsewhere;
                 if (kept[0] > 0)
                     DiagLog("Replace kept " + kept[0] + " sleeve(s) whose parts are outside this run.");
                 var keptParts = new List<string>();
