@@ -11,7 +11,7 @@ namespace FentaRel.Services
         /// Writes one sleeve diagnostic line: to DiagnosticWriterOverride when one is set, else
         /// appended to %AppData%\FentaRel\Logs\SleeveDiagnostics.log. Never throws.
         /// </summary>
-        private static void DiagLog(string message)
+        internal static void DiagLog(string message)
         {
             try
             {
