@@ -17,17 +17,17 @@ namespace FentaRel.Services
         const string FieldName     = "Json";
         const string DataStorageName = "FentaRel Rack Settings";
 
-        static Schema GetOrCreateSchema()
+        static Schema GetOrCreateSchema(Guid schemaGuid, string schemaName)
         {
             try
             {
-                var schema = Schema.Lookup(SchemaGuid);
+                var schema = Schema.Lookup(schemaGuid);
                 // A schema can be registered only once per session, so an existing one is reused
                 // before a new one is built.
                 if (schema != null) return schema;
 
-                var builder = new SchemaBuilder(SchemaGuid);
-                builder.SetSchemaName(SchemaName);
+                var builder = new SchemaBuilder(schemaGuid);
+                builder.SetSchemaName(schemaName);
                 builder.SetReadAccessLevel(AccessLevel.Public);
                 builder.SetWriteAccessLevel(AccessLevel.Public);
                 builder.SetVendorId("FentaRel");
@@ -37,7 +37,7 @@ namespace FentaRel.Services
             catch { return null; }
         }
 
-        static DataStorage FindStorage(Document doc)
+        static DataStorage FindStorage(Document doc, string dataStorageName = DataStorageName)
         {
             try
             {
@@ -46,20 +46,26 @@ namespace FentaRel.Services
                 return new FilteredElementCollector(doc)
                     .OfClass(typeof(DataStorage))
                     .Cast<DataStorage>()
-                    .FirstOrDefault(d => string.Equals(d.Name, DataStorageName, StringComparison.Ordinal));
+                    .FirstOrDefault(d => string.Equals(d.Name, dataStorageName, StringComparison.Ordinal));
             }
             catch { return null; }
         }
 
         /// <summary>Read stored JSON, or null if nothing saved.</summary>
-        public static string Read(Document doc)
+        public static string Read(Document doc) => Read(doc, SchemaGuid, SchemaName, DataStorageName);
+
+        /// <summary>
+        /// Reads the JSON kept under another schema and storage name (the hanger settings use the
+        /// same layout).
+        /// </summary>
+        internal static string Read(Document doc, Guid schemaGuid, string schemaName, string dataStorageName)
         {
             if (doc == null) return null;
             try
             {
-                var schema = GetOrCreateSchema();
+                var schema = GetOrCreateSchema(schemaGuid, schemaName);
                 if (schema == null) return null;
-                var ds = FindStorage(doc);
+                var ds = FindStorage(doc, dataStorageName);
                 if (ds == null) return null;
                 var entity = ds.GetEntity(schema);
                 // Storage with no entity for this schema returns null instead of an empty string.
@@ -70,22 +76,25 @@ namespace FentaRel.Services
         }
 
         /// <summary>Write JSON to the document — creates the DataStorage element if needed.</summary>
-        public static void Write(Document doc, string json)
+        public static void Write(Document doc, string json) => Write(doc, json, SchemaGuid, SchemaName, DataStorageName);
+
+        /// <summary>Writes JSON under another schema and storage name.</summary>
+        internal static void Write(Document doc, string json, Guid schemaGuid, string schemaName, string dataStorageName)
         {
             if (doc == null) return;
             // Schema lookup or creation happens outside the try, and DataStorage.Create and
             // SetEntity need an open transaction, so any failure here reaches the caller.
-            var schema = GetOrCreateSchema();
+            var schema = GetOrCreateSchema(schemaGuid, schemaName);
             if (schema == null) return;
 
-            var ds = FindStorage(doc);
+            var ds = FindStorage(doc, dataStorageName);
             if (ds == null)
             {
                 ds = DataStorage.Create(doc);
             }
             // A failed rename is ignored, but FindStorage looks elements up by this name, so an
             // element left unnamed would not be found again.
-            try { ds.Name = DataStorageName; } catch { }
+            try { ds.Name = dataStorageName; } catch { }
 
             var entity = new Entity(schema);
             // Null JSON is stored as an empty object so that later reads give parseable text.
