@@ -709,7 +709,7 @@ namespace FentaRel
                 UpdaterRegistry.UnregisterUpdater(
                     new UpdaterId(
                         new AddInId(Channel.AddInGuid),
-                        new Guid("C3D4E5F6-A7B8-9012-CDEF-012345678901")));
+                        new Guid("5B8E2C41-7D3A-4F96-B1E0-9A6C4D2F8E13")));
             }
             catch { /* tooling isolation */ }
             return Result.Succeeded;

@@ -58,7 +58,7 @@ namespace FentaRel.Tests
         [InlineData("HAND DRYER RM. 163, 168 VEST", "RoomDeviceTyped sub=VEST rooms=[163,168] eq=HAND DRYER")]
         [InlineData("RECEPT RM CORR 5", "RoomReceptacles cat=RECEPT sub=CORR rooms=[5]")]
         [InlineData("ELEC 164 MAIN PANEL; EAST WALL", "EquipmentRoomGrouped cat=ELEC rooms=[164]")]
-        [InlineData("UH/F1 - JANITOR LIGHTS", "EquipmentMark mark=UH/F1")]
+        [InlineData("MECH-F1-UH-F1 - JANITOR LIGHTS", "EquipmentMark mark=MECH-F1-UH-F1")]
         [InlineData("ddc panel", "GenericSystem mark=DDC PANEL")]
         public void ServingTextIsReadByTheFirstPatternThatFits(string text, string intent) => Assert.Equal(intent, new ServingTextParser().Parse(text).ToString());
 

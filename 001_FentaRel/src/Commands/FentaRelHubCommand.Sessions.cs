@@ -169,6 +169,19 @@ namespace FentaRel.Commands
             public List<PreflightReport> Reports;
         }
 
+        /// <summary>
+        /// Fills the hub's read-only lists. The canonical fields are the keys every parameter-sync
+        /// profile maps; no file names schedule presets, handing or routing-class values, so those
+        /// lists start empty.
+        /// </summary>
+        static FentaRelHubCommand()
+        {
+            CanonicalFields = new[] { "Spool", "PackageArea", "Status", "Description", "ScheduleNumber" };
+            SchedulePresets = new SchedulePreset[0];
+            HandingValues = new string[0];
+            RoutingClasses = new string[0];
+        }
+
         private sealed class SchedulePreset
         {
             public string Id;

@@ -52,10 +52,10 @@ public class ServingTextParser
     // ---- mark + descriptor ----
     // MECH-F1-UH-F1 - JANITOR LIGHTS, OVERHEAD DOOR HEAT, CEILING FAN
     private static readonly Regex MarkDescRx = new(
-        @"^\s*(?<mark>[A-Z][A-Z0-9]*[-/][\w\.]+)\s*[-—]\s*(?<desc>.+?)\s*$", Opts);
+        @"^\s*(?<mark>[A-Z][A-Z0-9]*(?:[-/][\w\.]+)+)\s*[-—]\s*(?<desc>.+?)\s*$", Opts);
     // MECH-F7-MU4 - STANDALONE
     private static readonly Regex MarkRx = new(
-        @"^\s*(?<mark>[A-Z][A-Z0-9]*[-/][\w\.]+)\s*$", Opts);
+        @"^\s*(?<mark>[A-Z][A-Z0-9]*(?:[-/][\w\.]+)+)\s*$", Opts);
 
     // ---- satellite: SAT-125 or SAT-127 ----
     private static readonly Regex SatRx = new(
