@@ -10,7 +10,7 @@ namespace FentaRel.Commands
     /// its slug (the Beacon project id), the trade category ids, and connection classes read
     /// from fabrication connector names.
     /// </summary>
-    internal static class ExportToBeaconCommand
+    internal static partial class ExportToBeaconCommand
     {
         internal static readonly ElementId PipeworkCatId = new ElementId(BuiltInCategory.OST_FabricationPipework);
         internal static readonly ElementId DuctworkCatId = new ElementId(BuiltInCategory.OST_FabricationDuctwork);
@@ -45,6 +45,23 @@ namespace FentaRel.Commands
         {
             if (string.IsNullOrWhiteSpace(title)) return "";
             return NonSlug.Replace(title.Trim().ToLowerInvariant(), "-").Trim('-');
+        }
+
+        /// <summary>
+        /// The part type Beacon's material and cost reports group by: "hanger", "pipe" or
+        /// "pipe-fitting", "duct" or "duct-fitting", "equipment", "flex"; null for anything else.
+        /// </summary>
+        internal static string GuessPartType(Element e)
+        {
+            var cat = e?.Category?.Id;
+            if (cat == null) return null;
+            var fab = e as FabricationPart;
+            if (fab != null && fab.IsAHanger()) return "hanger";
+            if (cat == PipeworkCatId) return fab != null && fab.IsAStraight() ? "pipe" : "pipe-fitting";
+            if (cat == DuctworkCatId) return fab != null && fab.IsAStraight() ? "duct" : "duct-fitting";
+            if (cat == MechEquipCatId) return "equipment";
+            if (cat == FlexPipeCatId || cat == FlexDuctCatId) return "flex";
+            return null;
         }
 
         /// <summary>

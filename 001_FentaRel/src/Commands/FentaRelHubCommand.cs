@@ -51,7 +51,8 @@ namespace FentaRel.Commands
         static readonly FentaRel.Services.BeaconDocumentLifetime<Document> LinkedIssueDocument =
             new FentaRel.Services.BeaconDocumentLifetime<Document>(
                 document => LinkedIssues.ShutdownDocument(
-                    FentaRel.Services.DocumentSessionIdentity.GetToken(document)));
+                    FentaRel.Services.DocumentSessionIdentity.GetToken(document)),
+                FentaRel.Services.DocumentSessionIdentity.SameOpenDocument);
 
         /// <summary>
         /// Wraps one assembly-sheet call with a log trace and progress forwarding to the pane. Both
