@@ -13,8 +13,12 @@ namespace FentaRel.Commands
     /// go to the Momentum project as one model per package plus the project overview model and
     /// manifest, all in the project's pinned origin.
     /// </summary>
-    internal static partial class ExportToBeaconCommand
+    [Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
+    public partial class ExportToBeaconCommand : IExternalCommand
     {
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+            => RunInteractive(commandData.Application, out message);
+
         /// <summary>
         /// The selection, or every fab part visible in the active view, with its complete
         /// packages, to the project named after the model.

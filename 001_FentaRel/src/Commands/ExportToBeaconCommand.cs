@@ -10,7 +10,7 @@ namespace FentaRel.Commands
     /// its slug (the Beacon project id), the trade category ids, and connection classes read
     /// from fabrication connector names.
     /// </summary>
-    internal static partial class ExportToBeaconCommand
+    public partial class ExportToBeaconCommand
     {
         internal static readonly ElementId PipeworkCatId = new ElementId(BuiltInCategory.OST_FabricationPipework);
         internal static readonly ElementId DuctworkCatId = new ElementId(BuiltInCategory.OST_FabricationDuctwork);
