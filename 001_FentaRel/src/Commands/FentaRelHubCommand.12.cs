@@ -73,7 +73,7 @@ namespace FentaRel.Commands
                         // Revit failures raised during the build are captured so the commit step
                         // can throw instead of silently accepting a degraded result.
                         RoutingFailurePreprocessor rejected = RoutingFailurePreprocessor.Apply(tx);
-                        using (RouteAutoHangerScope scope = RouteAutoHangerScope.Enter(doc))
+                        using (var scope = RouteAutoHangerScope.Enter(doc))
                         {
                             built = new ConduitRackSupportBuilder(doc).Build(request);
                             // The clearance reader expects a receipt holding a "supports" array,
