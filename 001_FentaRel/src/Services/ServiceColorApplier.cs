@@ -146,6 +146,119 @@ namespace FentaRel.Services
             }
         }
 
+        private static readonly BuiltInCategory[] FabricationCategories =
+        {
+            BuiltInCategory.OST_FabricationDuctwork,
+            BuiltInCategory.OST_FabricationPipework,
+            BuiltInCategory.OST_FabricationContainment,
+            BuiltInCategory.OST_FabricationHangers,
+        };
+
+        /// <summary>
+        /// The services of the model come from its fabrication parts, as in the Project Setup list.
+        /// </summary>
+        internal static Result Apply(Document doc, View view, IReadOnlyDictionary<int, System.Drawing.Color> colorMap, bool assignMaterials)
+            => Apply(doc, view, new ConnectorDefaultService(doc).GetAllServices(), colorMap, assignMaterials);
+
+        /// <summary>
+        /// Runs inside the caller's transaction. Each service in the map gets its "FF · " filter
+        /// with a solid colour override in the view and, when asked, its "FF - " material on every
+        /// part. A service that fails is reported in Errors and the others still go on.
+        /// </summary>
+        internal static Result Apply(Document doc, View view, IList<(int ServiceId, FabricationService Service)> services,
+            IReadOnlyDictionary<int, System.Drawing.Color> colorMap, bool assignMaterials)
+        {
+            var result = new Result();
+            var names = services.ToDictionary(s => s.ServiceId, s => s.Service?.Name);
+            var parts = new FilteredElementCollector(doc).OfClass(typeof(FabricationPart)).Cast<FabricationPart>()
+                .Where(p => colorMap.ContainsKey(p.ServiceId)).ToLookup(p => p.ServiceId);
+            var filters = new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement))
+                .Cast<ParameterFilterElement>().ToDictionary(f => f.Name, f => f, StringComparer.OrdinalIgnoreCase);
+            var materials = new FilteredElementCollector(doc).OfClass(typeof(Material))
+                .Cast<Material>().ToDictionary(m => m.Name, m => m, StringComparer.OrdinalIgnoreCase);
+
+            // A solid fill is preferred for the surface colour; without one only the colours are set.
+            ElementId solidFillId = new FilteredElementCollector(doc).OfClass(typeof(FillPatternElement))
+                .Cast<FillPatternElement>().FirstOrDefault(f => f.GetFillPattern().IsSolidFill)?.Id ?? ElementId.InvalidElementId;
+            var options = new Options { DetailLevel = ViewDetailLevel.Fine };
+
+            foreach (var entry in colorMap.OrderBy(e => e.Key))
+            {
+                int serviceId = entry.Key;
+                string name = names.TryGetValue(serviceId, out var n) && !string.IsNullOrWhiteSpace(n) ? n : "Service " + serviceId;
+                List<FabricationPart> serviceParts = parts[serviceId].ToList();
+                if (serviceParts.Count == 0)
+                {
+                    result.Errors.Add($"{name}: no fabrication parts use this service.");
+                    continue;
+                }
+
+                try
+                {
+                    var color = new Autodesk.Revit.DB.Color(entry.Value.R, entry.Value.G, entry.Value.B);
+                    var rule = MatchValue(serviceParts[0].LookupParameter("Fabrication Service"));
+                    var categories = serviceParts.Select(p => p.Category?.Id).Where(id => id != null
+                        && FabricationCategories.Any(c => (long)c == id.Value)).Distinct().ToList();
+                    if (categories.Count == 0)
+                        throw new InvalidOperationException("its parts are in no supported fabrication category.");
+
+                    string filterName = FilterName(name, serviceId);
+                    if (filters.TryGetValue(filterName, out var filter))
+                    {
+                        filter.SetCategories(categories);
+                        filter.SetElementFilter(new ElementParameterFilter(rule));
+                    }
+                    else
+                    {
+                        filter = ParameterFilterElement.Create(doc, filterName, categories, new ElementParameterFilter(rule));
+                        filters[filterName] = filter;
+                    }
+
+                    var settings = new OverrideGraphicSettings();
+                    settings.SetProjectionLineColor(color);
+                    settings.SetSurfaceForegroundPatternVisible(true);
+                    settings.SetSurfaceForegroundPatternColor(color);
+                    if (solidFillId != ElementId.InvalidElementId) settings.SetSurfaceForegroundPatternId(solidFillId);
+                    // AddFilter rejects a filter the view already has.
+                    if (!view.GetFilters().Contains(filter.Id)) view.AddFilter(filter.Id);
+                    view.SetFilterOverrides(filter.Id, settings);
+                    result.FiltersApplied++;
+
+                    if (!assignMaterials) continue;
+                    string materialName = MaterialName(name, serviceId);
+                    if (!materials.TryGetValue(materialName, out var material))
+                    {
+                        material = (Material)doc.GetElement(Material.Create(doc, materialName));
+                        materials[materialName] = material;
+                        result.MaterialsCreated++;
+                    }
+                    material.Color = color;
+                    foreach (FabricationPart part in serviceParts)
+                    {
+                        if (!AssignMaterial(doc, part, material.Id, options)) result.PartsWithoutMaterial++;
+                    }
+                }
+                catch (Exception ex) when (ex is InvalidOperationException || ex is Autodesk.Revit.Exceptions.ArgumentException
+                    || ex is Autodesk.Revit.Exceptions.InvalidOperationException)
+                {
+                    result.Errors.Add($"{name}: {ex.Message}");
+                }
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Same rule as MaterialName, with the "FF · " prefix of the service filters.
+        /// </summary>
+        private static string FilterName(string name, int serviceId)
+        {
+            string filterName = "FF · " + name;
+            return Autodesk.Revit.DB.NamingUtils.IsValidName(filterName)
+                ? filterName
+                : $"FF · {CleanName(name)} ({serviceId})";
+        }
+
         internal sealed class Result
         {
             public int FiltersApplied;
