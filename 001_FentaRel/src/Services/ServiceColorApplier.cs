@@ -196,7 +196,7 @@ namespace FentaRel.Services
                 try
                 {
                     var color = new Autodesk.Revit.DB.Color(entry.Value.R, entry.Value.G, entry.Value.B);
-                    var rule = MatchValue(serviceParts[0].LookupParameter("Fabrication Service"));
+                    var rule = MatchValue(serviceParts[0].LookupParameter("Fabrication Service Name"));
                     var categories = serviceParts.Select(p => p.Category?.Id).Where(id => id != null
                         && FabricationCategories.Any(c => (long)c == id.Value)).Distinct().ToList();
                     if (categories.Count == 0)
