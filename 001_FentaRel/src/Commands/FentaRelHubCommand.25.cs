@@ -156,7 +156,7 @@ namespace FentaRel.Commands
                 // Only size mismatches marked as fixable are counted here. If there are none, the
                 // transaction and progress dialog are skipped entirely.
                 int applied = session.Mismatches.Count(m =>
-                    m.Status == Models.ConnectorMatchStatus.SizeMismatch && m.CanBeFixed);
+                    m.Status == Models.ConnectorApplyStatus.Pending && m.CanBeFixed);
                 if (applied == 0)
                 {
                     return new JObject { ["ok"] = true, ["mismatches"] = session.Mismatches.Count, ["applied"] = 0 };

@@ -284,6 +284,32 @@ namespace FentaRel.Services
             return null;
         }
 
+        /// <summary>Electrical fixtures, lighting fixtures and lighting devices, with the panel and circuit each is wired to.</summary>
+        public List<FixtureInfo> ListFixtures()
+        {
+            var fixtures = new List<FixtureInfo>();
+            var cats = new[]
+            {
+                BuiltInCategory.OST_ElectricalFixtures,
+                BuiltInCategory.OST_LightingFixtures,
+                BuiltInCategory.OST_LightingDevices
+            };
+            foreach (var cat in cats)
+            {
+                var all = new FilteredElementCollector(_doc)
+                    .OfCategory(cat)
+                    .WhereElementIsNotElementType()
+                    .OfType<FamilyInstance>()
+                    .ToList();
+                foreach (var fi in all)
+                {
+                    try { fixtures.Add(BuildFixtureInfo(fi, cat)); }
+                    catch { /* skip an element that fails to introspect */ }
+                }
+            }
+            return fixtures.OrderBy(f => f.LevelName ?? string.Empty).ThenBy(f => f.Name ?? string.Empty).ToList();
+        }
+
         private FixtureInfo BuildFixtureInfo(FamilyInstance fi, BuiltInCategory cat)
         {
             string level = null;

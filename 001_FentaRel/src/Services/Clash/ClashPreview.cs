@@ -38,6 +38,53 @@ namespace FentaRel.Services.Clash
             Release(); _cachedDocument = doc; _reportId = reportId; _application = doc.Application;
             _application.DocumentChanged += Changed; _application.DocumentClosing += Closing;
         }
+        /// <summary>
+        /// The floor context of a clash: the plan extent of the host and linked model on the storey
+        /// between the levels around the clash point, grown to take in the clash and the preview.
+        /// Without a storey, or with no reliable extent, a frame near the clash with a warning.
+        /// </summary>
+        internal static Result Resolve(Document doc, FentaRel.Models.ClashResult clash, BoundingBoxXYZ previewBounds, string reportId)
+        {
+            Observe(doc, reportId);
+            var required = World(clash.ClashBounds, Transform.Identity);
+            var preview = World(previewBounds, Transform.Identity);
+            if (ClashContextGeometry.Valid(preview)) { if (ClashContextGeometry.Valid(required)) required.Include(preview); else required = preview; }
+            var point = clash.ClashPoint;
+            if (point == null && ClashContextGeometry.Valid(required))
+                point = new XYZ((required.MinX + required.MaxX) / 2, (required.MinY + required.MaxY) / 2, (required.MinZ + required.MaxZ) / 2);
+            if (point == null) throw new InvalidOperationException("The clash has no location.");
+            var levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().ToList();
+            if (!ClashContextGeometry.TryFloorBand(levels.Select(l => l.ProjectElevation), point.Z, out double lower, out double upper))
+                return Expand(new Result { Label = "Clash area", Warning = "No storey was found around the clash; the view shows the area near it." }, point, required);
+            string key = lower.ToString("R") + "|" + upper.ToString("R");
+            if (Cache.TryGetValue(key, out var cached)) return Expand(cached, point, required);
+            var level = levels.OrderBy(l => Math.Abs(l.ProjectElevation - lower)).First();
+            var context = new Result { Label = "Floor: " + level.Name };
+            try
+            {
+                var floor = ClashContextGeometry.Floor(StoreyBoxes(doc), lower, upper, new Vec3(point.X, point.Y, point.Z), required);
+                context.Bounds = Box(floor);
+            }
+            catch (ArgumentException ex) { context.Warning = ex.Message + " The view shows the area near the clash."; }
+            Cache[key] = context;
+            return Expand(context, point, required);
+        }
+        /// <summary>World boxes of the host's model elements and of every loaded link's.</summary>
+        private static IEnumerable<Aabb> StoreyBoxes(Document doc)
+        {
+            foreach (var e in new FilteredElementCollector(doc).WhereElementIsNotElementType())
+            {
+                if (e is RevitLinkInstance link)
+                {
+                    var linked = link.GetLinkDocument();
+                    if (linked == null) continue;
+                    var toHost = link.GetTotalTransform();
+                    foreach (var l in new FilteredElementCollector(linked).WhereElementIsNotElementType())
+                        if (l.Category?.CategoryType == CategoryType.Model) yield return World(l.get_BoundingBox(null), toHost);
+                }
+                else if (e.Category?.CategoryType == CategoryType.Model) yield return World(e.get_BoundingBox(null), Transform.Identity);
+            }
+        }
         internal static void Release()
         {
             if (_application != null)

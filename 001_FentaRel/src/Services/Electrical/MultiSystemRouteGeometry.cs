@@ -136,6 +136,33 @@ internal static class MultiSystemRouteGeometry
         return Math.Atan2(Vec3.Dot(axis, Vec3.Cross(op, np)), Vec3.Dot(op, np));
     }
 
+    /// <summary>
+    /// The next pick snapped onto the plan axis (the view's right or up, flattened to plan) it
+    /// lies within tolDeg of, as seen from the previous pick; Z is kept. A pick within tolerance
+    /// of neither axis, or on top of the previous one, comes back unchanged.
+    /// </summary>
+    internal static Vec3 SnapToPlanAxes(Vec3 prev, Vec3 next, Vec3 right, Vec3 up, double tolDeg)
+    {
+        if (!prev.IsFinite || !next.IsFinite || !Finite(tolDeg) || tolDeg <= 0) return next;
+        Vec3 r = new Vec3(right.X, right.Y, 0), u = new Vec3(up.X, up.Y, 0);
+        // A view without a usable plan axis (an elevation's up, say) snaps to the project axes.
+        if (!r.IsFinite || r.Length < 1e-9) r = new Vec3(1, 0, 0);
+        r = r.Normalized();
+        if (!u.IsFinite || u.Length < 1e-9 || Math.Abs(Vec3.Dot(r, u.Normalized())) > 0.99) u = new Vec3(-r.Y, r.X, 0);
+        u = u.Normalized();
+        double dx = next.X - prev.X, dy = next.Y - prev.Y;
+        double along = dx * r.X + dy * r.Y, across = dx * u.X + dy * u.Y;
+        if (Math.Sqrt(along * along + across * across) < 1e-9) return next;
+        double angle = Math.Atan2(Math.Abs(across), Math.Abs(along));
+        double tol = tolDeg * Math.PI / 180.0;
+        // The nearer axis wins; at a tie, the right axis.
+        if (angle <= tol && angle <= Math.PI / 2 - angle)
+            return new Vec3(prev.X + r.X * along, prev.Y + r.Y * along, next.Z);
+        if (Math.PI / 2 - angle <= tol)
+            return new Vec3(prev.X + u.X * across, prev.Y + u.Y * across, next.Z);
+        return next;
+    }
+
     private static Vec3 PlanUnit(Vec3 direction)
     {
         Vec3 u = Unit(direction);
