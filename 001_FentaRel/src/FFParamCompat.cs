@@ -18,7 +18,7 @@ public static class FFParamCompat
     /// the new name is a key, so passing a legacy name gets no reverse lookup. Each legacy value
     /// must be unique per key or two new names would resolve to one parameter.
     /// </summary>
-    static readonly Dictionary<string, string> Legacy = new(StringComparer.OrdinalIgnoreCase)
+    internal static readonly Dictionary<string, string> Legacy = new(StringComparer.OrdinalIgnoreCase)
     {
         ["FF_Spool"]               = "SHOP_Spool",
         ["FF_ScheduleNumber"]      = "SHOP_ScheduleNumber",

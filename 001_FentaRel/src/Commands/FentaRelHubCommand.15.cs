@@ -418,7 +418,7 @@ case "clash/nwd/set-trades":
                 // ---- Project Analysis ----
                 case "project-analysis/list-floors":    return ProjectAnalysisListFloors(doc);
                 case "project-analysis/load-floor":     return ProjectAnalysisLoadFloor(doc, payload);
-                case "project-analysis/place-sleeves":  return ProjectAnalysisPlaceSleeves(uidoc, doc, payload);
+                case "project-analysis/place-sleeves":  return SleevesPlace(uidoc, doc, payload);
                 case "project-analysis/list-dampers":   return ProjectAnalysisListDampers(doc);
                 case "project-analysis/scan-crossings": return ProjectAnalysisScanCrossings(doc, payload);
                 case "project-analysis/place-dampers":  return ProjectAnalysisPlaceDampers(uidoc, doc, payload);

@@ -165,6 +165,33 @@ namespace FentaRel.Commands
             return BeginNavisModels(doc, payload);
         }
 
+        /// <summary>
+        /// The clash page's opening state: the kept report of this model, in the shape ClashRun
+        /// answers, or no runs when this model has none.
+        /// </summary>
+        private static JObject ClashLoad(Document doc)
+        {
+            if (doc == null)
+                return new JObject { ["ok"] = false, ["error"] = "No document open." };
+            var report = _lastClashReport;
+            if (report == null || _lastClashReportId == null
+                || !DocumentSessionIdentity.SameOpenDocument(_lastClashDocument, doc))
+                return new JObject { ["ok"] = true, ["runs"] = new JArray(), ["clashes"] = new JArray() };
+            var age = DateTime.Now - _lastClashRunAt;
+            string when = age.TotalMinutes < 1 ? "just now"
+                : age.TotalHours < 1 ? (int)age.TotalMinutes + " min ago"
+                : _lastClashRunAt.ToString("g");
+            return new JObject
+            {
+                ["ok"] = true,
+                ["found"] = report.Clashes.Count,
+                ["runs"] = new JArray { new JObject { ["id"] = "r-last", ["name"] = _lastClashLabel, ["when"] = when, ["total"] = report.Clashes.Count, ["resolved"] = report.Clashes.Count(c => c.IsResolved) } },
+                ["clashes"] = ClashesAsJson(report),
+                ["reportId"] = _lastClashReportId,
+                ["warnings"] = new JArray(report.Warnings ?? new List<string>())
+            };
+        }
+
         private static JObject ClashRun(Document doc, JObject payload)
         {
             // Any open review and resolver preview belong to the previous report, so they are

@@ -126,5 +126,54 @@ namespace FentaRel.Commands
                 return new JObject { ["ok"] = false, ["error"] = ex.Message };
             }
         }
+
+        /// <summary>
+        /// param-sync/migrate-ff — copies each legacy SHOP_* / FentaRel_* value into its FF_*
+        /// successor on every element that carries both and whose FF_ one is still empty.
+        /// </summary>
+        private static JObject ParamSyncMigrateFF(Document doc)
+        {
+            if (doc == null || doc.IsReadOnly) return new JObject { ["ok"] = false, ["error"] = "Open an editable Revit project first." };
+            try
+            {
+                int elements = 0, copied = 0, withoutTarget = 0;
+                var byParameter = new JObject();
+                using (var t = new Transaction(doc, "FentaRel — Migrate parameters to FF_"))
+                {
+                    t.Start();
+                    foreach (var e in new FilteredElementCollector(doc).WhereElementIsNotElementType())
+                    {
+                        bool touched = false;
+                        foreach (var pair in FFParamCompat.Legacy)
+                        {
+                            var legacy = e.LookupParameter(pair.Value);
+                            if (legacy == null || !legacy.HasValue) continue;
+                            var target = e.LookupParameter(pair.Key);
+                            if (target == null) { withoutTarget++; continue; }
+                            bool empty = !target.HasValue || (target.StorageType == StorageType.String && string.IsNullOrEmpty(target.AsString()));
+                            if (!empty || target.IsReadOnly || target.StorageType != legacy.StorageType) continue;
+                            switch (legacy.StorageType)
+                            {
+                                case StorageType.String: target.Set(legacy.AsString()); break;
+                                case StorageType.Double: target.Set(legacy.AsDouble()); break;
+                                case StorageType.Integer: target.Set(legacy.AsInteger()); break;
+                                case StorageType.ElementId: target.Set(legacy.AsElementId()); break;
+                                default: continue;
+                            }
+                            copied++;
+                            touched = true;
+                            byParameter[pair.Key] = ((int?)byParameter[pair.Key] ?? 0) + 1;
+                        }
+                        if (touched) elements++;
+                    }
+                    t.Commit();
+                }
+                return new JObject { ["ok"] = true, ["elements"] = elements, ["copied"] = copied, ["withoutTarget"] = withoutTarget, ["byParameter"] = byParameter };
+            }
+            catch (Exception ex)
+            {
+                return new JObject { ["ok"] = false, ["error"] = ex.Message };
+            }
+        }
     }
 }

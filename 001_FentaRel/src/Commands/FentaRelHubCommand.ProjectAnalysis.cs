@@ -42,6 +42,135 @@ namespace FentaRel.Commands
             }
         }
 
+        // The saved standards (the object project-standards/save stores), else the defaults.
+        private static Models.ProjectStandardsSettings ProjectStandardsSettingsFor(Document doc)
+        {
+            Models.ProjectStandardsSettings settings = null;
+            try
+            {
+                string json = ProjectStandardsStorage.Read(doc);
+                if (!string.IsNullOrWhiteSpace(json)) settings = JToken.Parse(json).ToObject<Models.ProjectStandardsSettings>();
+            }
+            catch { }
+            settings = settings ?? Models.ProjectStandardsSettings.CreateDefault();
+            settings.Normalize();
+            return settings;
+        }
+
+        /// <summary>
+        /// Checks MEP clearance to walls (and, with a service clearance, equipment access) in the
+        /// chosen scope, with the request's values over the project standards; keeps the result
+        /// for highlight-plan.
+        /// </summary>
+        private static JObject ProjectStandardsCheckWallClearance(UIDocument uidoc, Document doc, JObject p)
+        {
+            if (uidoc == null || doc == null) return new JObject { ["ok"] = false, ["error"] = "No active document." };
+            try
+            {
+                var standards = ProjectStandardsSettingsFor(doc);
+                string scopeText = ((string)p?["scope"] ?? "").Replace("-", "").Replace("_", "");
+                if (!Enum.TryParse(scopeText, true, out ClearanceCheckService.CheckScope scope))
+                    scope = uidoc.Selection.GetElementIds().Count > 0 ? ClearanceCheckService.CheckScope.Selection : ClearanceCheckService.CheckScope.ActiveView;
+                double clearance = (double?)p?["clearanceInches"] ?? standards.MinWallClearanceInches;
+                bool linked = (bool?)p?["includeLinkedWalls"] ?? standards.IncludeLinkedWalls;
+                double serviceAccess = (double?)p?["serviceAccessInches"] ?? standards.MinServiceClearanceInches;
+                var svc = new ClearanceCheckService(uidoc);
+                var result = svc.CheckWallClearance(scope, clearance, linked, serviceAccess);
+                if (!result.Ok) return new JObject { ["ok"] = false, ["error"] = result.Error ?? result.Message ?? "The clearance check failed." };
+                _lastClearance = result;
+                _lastClearanceDoc = DocumentSessionIdentity.GetToken(doc);
+                _lastClearanceAt = DateTime.Now;
+                if ((bool?)p?["select"] ?? standards.AutoSelectViolations) svc.SelectViolations(result.AllViolations);
+                return new JObject
+                {
+                    ["ok"] = true,
+                    ["message"] = result.Message ?? "",
+                    ["scope"] = scope.ToString(),
+                    ["checked"] = result.Checked,
+                    ["violations"] = result.Violations,
+                    ["tooClose"] = result.TooCloseCount,
+                    ["penetrationsExcluded"] = result.PenetrationExcludedCount,
+                    ["overWall"] = result.OverWallCount,
+                    ["serviceAccess"] = result.ServiceAccessCount,
+                    ["requiredInches"] = result.RequiredInches,
+                    ["serviceAccessInches"] = result.ServiceAccessInches,
+                    ["includeLinkedWalls"] = result.IncludeLinkedWalls,
+                    ["equipmentChecked"] = result.EquipmentChecked,
+                    ["equipmentTotal"] = result.EquipmentTotal,
+                    ["capped"] = result.Capped,
+                    ["timeCapped"] = result.TimeCapped,
+                    ["top"] = JArray.FromObject(result.TopViolations)
+                };
+            }
+            catch (Exception ex)
+            {
+                return new JObject { ["ok"] = false, ["error"] = ex.Message };
+            }
+        }
+
+        /// <summary>
+        /// Colours the kept check's offending elements by violation type in the active view, after
+        /// clearing an earlier highlight.
+        /// </summary>
+        private static JObject ProjectStandardsHighlightPlan(UIDocument uidoc, Document doc, JObject p)
+        {
+            if (uidoc == null || doc == null) return new JObject { ["ok"] = false, ["error"] = "No active document." };
+            if (_lastClearance == null || _lastClearanceDoc != DocumentSessionIdentity.GetToken(doc))
+                return new JObject { ["ok"] = false, ["error"] = "Run the wall clearance check in this model first." };
+            var view = doc.ActiveView;
+            if (view == null || view.IsTemplate) return new JObject { ["ok"] = false, ["error"] = "Open a view to highlight in." };
+            try
+            {
+                var svc = new ClearanceCheckService(uidoc);
+                int colored;
+                using (var t = new Transaction(doc, "FentaRel — Highlight Clearance"))
+                {
+                    t.Start();
+                    ClearClearanceHighlight(doc, svc);
+                    colored = svc.ColorViolations(view, _lastClearance.AllViolations);
+                    t.Commit();
+                }
+                _lastClearanceViewId = view.Id.Value;
+                foreach (var v in _lastClearance.AllViolations) _lastColoredIds.Add(v.ElementId);
+                return new JObject { ["ok"] = true, ["colored"] = colored, ["viewId"] = view.Id.Value, ["viewName"] = view.Name };
+            }
+            catch (Exception ex)
+            {
+                return new JObject { ["ok"] = false, ["error"] = ex.Message };
+            }
+        }
+
+        /// <summary>Removes the clearance highlight from the view it was drawn in.</summary>
+        private static JObject ProjectStandardsClearHighlight(UIDocument uidoc, Document doc, JObject p)
+        {
+            if (uidoc == null || doc == null) return new JObject { ["ok"] = false, ["error"] = "No active document." };
+            try
+            {
+                int cleared;
+                using (var t = new Transaction(doc, "FentaRel — Clear Clearance Highlight"))
+                {
+                    t.Start();
+                    cleared = ClearClearanceHighlight(doc, new ClearanceCheckService(uidoc));
+                    t.Commit();
+                }
+                return new JObject { ["ok"] = true, ["cleared"] = cleared };
+            }
+            catch (Exception ex)
+            {
+                return new JObject { ["ok"] = false, ["error"] = ex.Message };
+            }
+        }
+
+        // Clears the kept highlight (inside the caller's transaction) and forgets it.
+        private static int ClearClearanceHighlight(Document doc, ClearanceCheckService svc)
+        {
+            var view = _lastClearanceViewId > 0 ? doc.GetElement(new ElementId(_lastClearanceViewId)) as View : null;
+            int cleared = view == null ? 0 : svc.ClearColors(new List<View> { view }, _lastColoredIds.ToList());
+            _lastColoredIds.Clear();
+            _lastClearanceViewId = -1;
+            return cleared;
+        }
+
         // ================= PROJECT ANALYSIS =================
 
         static List<DamperPlacementService.RatedCrossing> _lastDamperCrossings;

@@ -271,5 +271,93 @@ namespace FentaRel.Commands
                 return new JObject { ["ok"] = false, ["error"] = ex.Message };
             }
         }
+
+        /// <summary>
+        /// Adds to the rules of the settings on the page (else the project's) a support for each
+        /// loaded fabrication service that offers one of a rule's hanger buttons. Nothing is saved:
+        /// the page shows the result and saves it.
+        /// </summary>
+        private static JObject SyncHangerServices(Document doc, JObject p)
+        {
+            if (doc == null) return new JObject { ["ok"] = false, ["error"] = "No active document." };
+            try
+            {
+                var cfg = p != null && p.HasValues ? HangerSettingsFromPayload(p) : HangerSettings.LoadForProject(doc).settings;
+                var loaded = HangerService.GetFabricationSupportServices(doc);
+                int added = cfg.SyncSupportsFromLoadedServices(loaded);
+                return new JObject
+                {
+                    ["ok"] = true,
+                    ["added"] = added,
+                    ["settings"] = JObject.FromObject(cfg),
+                    ["loadedServices"] = new JArray(loaded.Select(s => new JObject
+                    {
+                        ["serviceName"] = s.ServiceName ?? "",
+                        ["buttonNames"] = new JArray(s.ButtonNames ?? new List<string>())
+                    }))
+                };
+            }
+            catch (Exception ex)
+            {
+                return new JObject { ["ok"] = false, ["error"] = ex.Message };
+            }
+        }
+
+        // SMACNA HVAC-DCS Table 5-1, as the compliance check reads it: round duct up to 60 in
+        // every 12 ft, larger round and all rectangular duct every 8 ft.
+        private static JObject SeedDuctRules(Document doc) => SeedHangerRules(doc, new[]
+        {
+            new HangerRule { Name = "SMACNA round", Category = "Round Duct", MinSizeInches = 0, MaxSizeInches = 60, MaxSpanFeet = 12, HangerSource = "Palette" },
+            new HangerRule { Name = "SMACNA round", Category = "Round Duct", MinSizeInches = 60, MaxSizeInches = 200, MaxSpanFeet = 8, HangerSource = "Palette" },
+            new HangerRule { Name = "SMACNA rectangular", Category = "Rectangular Duct", MinSizeInches = 0, MaxSizeInches = 200, MaxSpanFeet = 8, HangerSource = "Palette" },
+        });
+
+        // MSS SP-58 maximum spans for steel pipe in water service, by nominal size.
+        private static JObject SeedPipeRules(Document doc) => SeedHangerRules(doc, new[]
+        {
+            (0.0, 1.0, 7.0), (1.0, 1.5, 9.0), (1.5, 2.0, 10.0), (2.0, 2.5, 11.0), (2.5, 3.0, 12.0),
+            (3.0, 4.0, 14.0), (4.0, 6.0, 17.0), (6.0, 8.0, 19.0), (8.0, 10.0, 22.0), (10.0, 12.0, 23.0), (12.0, 100.0, 25.0)
+        }.Select(b => new HangerRule { Name = "MSS SP-58 steel", Category = "Pipe", MinSizeInches = b.Item1, MaxSizeInches = b.Item2, MaxSpanFeet = b.Item3, HangerSource = "Palette" }).ToArray());
+
+        // IPC Table 308.5 horizontal spacing: copper water pipe up to 1-1/4 in every 6 ft and
+        // larger every 10 ft; cast-iron drainage every 5 ft.
+        private static JObject SeedPlumbingRules(Document doc) => SeedHangerRules(doc, new[]
+        {
+            new HangerRule { Name = "IPC copper", Category = "Pipe", SystemNameFilter = "Domestic", MinSizeInches = 0, MaxSizeInches = 1.25, MaxSpanFeet = 6, HangerSource = "Palette" },
+            new HangerRule { Name = "IPC copper", Category = "Pipe", SystemNameFilter = "Domestic", MinSizeInches = 1.25, MaxSizeInches = 100, MaxSpanFeet = 10, HangerSource = "Palette" },
+            new HangerRule { Name = "IPC cast iron", Category = "Pipe", SystemNameFilter = "Sanitary", MinSizeInches = 0, MaxSizeInches = 100, MaxSpanFeet = 5, HangerSource = "Palette" },
+            new HangerRule { Name = "IPC cast iron", Category = "Pipe", SystemNameFilter = "Vent", MinSizeInches = 0, MaxSizeInches = 100, MaxSpanFeet = 5, HangerSource = "Palette" },
+            new HangerRule { Name = "IPC cast iron", Category = "Pipe", SystemNameFilter = "Storm", MinSizeInches = 0, MaxSizeInches = 100, MaxSpanFeet = 5, HangerSource = "Palette" },
+        });
+
+        /// <summary>
+        /// The project's hanger settings with the given rules added where no rule of the same
+        /// category, filter and size band is there yet. Nothing is saved: the page shows the result
+        /// and saves it.
+        /// </summary>
+        private static JObject SeedHangerRules(Document doc, HangerRule[] seeds)
+        {
+            if (doc == null) return new JObject { ["ok"] = false, ["error"] = "No active document." };
+            try
+            {
+                var (cfg, scope) = HangerSettings.LoadForProject(doc);
+                int added = 0;
+                foreach (var seed in seeds)
+                {
+                    bool present = cfg.Rules.Any(r => r != null
+                        && string.Equals(r.Category, seed.Category, StringComparison.OrdinalIgnoreCase)
+                        && string.Equals(r.SystemNameFilter ?? "", seed.SystemNameFilter ?? "", StringComparison.OrdinalIgnoreCase)
+                        && Math.Abs(r.MinSizeInches - seed.MinSizeInches) < 0.005 && Math.Abs(r.MaxSizeInches - seed.MaxSizeInches) < 0.005);
+                    if (present) continue;
+                    cfg.Rules.Add(seed);
+                    added++;
+                }
+                return new JObject { ["ok"] = true, ["added"] = added, ["scope"] = scope.ToString(), ["settings"] = JObject.FromObject(cfg) };
+            }
+            catch (Exception ex)
+            {
+                return new JObject { ["ok"] = false, ["error"] = ex.Message };
+            }
+        }
     }
 }
