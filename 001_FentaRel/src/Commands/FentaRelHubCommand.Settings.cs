@@ -305,42 +305,46 @@ namespace FentaRel.Commands
 
         // SMACNA HVAC-DCS Table 5-1, as the compliance check reads it: round duct up to 60 in
         // every 12 ft, larger round and all rectangular duct every 8 ft.
-        private static JObject SeedDuctRules(Document doc) => SeedHangerRules(doc, new[]
-        {
-            new HangerRule { Name = "SMACNA round", Category = "Round Duct", MinSizeInches = 0, MaxSizeInches = 60, MaxSpanFeet = 12, HangerSource = "Palette" },
-            new HangerRule { Name = "SMACNA round", Category = "Round Duct", MinSizeInches = 60, MaxSizeInches = 200, MaxSpanFeet = 8, HangerSource = "Palette" },
-            new HangerRule { Name = "SMACNA rectangular", Category = "Rectangular Duct", MinSizeInches = 0, MaxSizeInches = 200, MaxSpanFeet = 8, HangerSource = "Palette" },
-        });
+        private static JObject SeedDuctRules(Document doc) => SeedHangerRules(doc,
+            SizeBands("SMACNA round", "Round Duct", "", (60, 12), (200, 8))
+            .Concat(SizeBands("SMACNA rectangular", "Rectangular Duct", "", (200, 8))));
 
         // MSS SP-58 maximum spans for steel pipe in water service, by nominal size.
-        private static JObject SeedPipeRules(Document doc) => SeedHangerRules(doc, new[]
-        {
-            (0.0, 1.0, 7.0), (1.0, 1.5, 9.0), (1.5, 2.0, 10.0), (2.0, 2.5, 11.0), (2.5, 3.0, 12.0),
-            (3.0, 4.0, 14.0), (4.0, 6.0, 17.0), (6.0, 8.0, 19.0), (8.0, 10.0, 22.0), (10.0, 12.0, 23.0), (12.0, 100.0, 25.0)
-        }.Select(b => new HangerRule { Name = "MSS SP-58 steel", Category = "Pipe", MinSizeInches = b.Item1, MaxSizeInches = b.Item2, MaxSpanFeet = b.Item3, HangerSource = "Palette" }).ToArray());
+        private static JObject SeedPipeRules(Document doc) => SeedHangerRules(doc,
+            SizeBands("MSS SP-58 steel", "Pipe", "", (1.25, 7), (1.5, 9), (2, 10), (2.5, 11), (3, 12), (3.5, 13),
+                (4, 14), (5, 16), (6, 17), (8, 19), (10, 22), (12, 23), (14, 25), (16, 27), (18, 28), (20, 30), (24, 32), (100, 33)));
 
-        // IPC Table 308.5 horizontal spacing: copper water pipe up to 1-1/4 in every 6 ft and
-        // larger every 10 ft; cast-iron drainage every 5 ft.
-        private static JObject SeedPlumbingRules(Document doc) => SeedHangerRules(doc, new[]
+        // IPC Table 308.5 horizontal spacing: copper water tubing up to 1-1/4 in every 6 ft and
+        // larger every 10 ft; cast-iron drainage and vent every 5 ft.
+        private static JObject SeedPlumbingRules(Document doc) => SeedHangerRules(doc,
+            SizeBands("IPC copper", "Pipe", "Domestic", (1.25, 6), (100, 10))
+            .Concat(new[] { "Sanitary", "Vent", "Storm" }.SelectMany(system => SizeBands("IPC cast iron", "Pipe", system, (100, 5)))));
+
+        // Rules for consecutive size bands, each given by its largest size and its span; a band
+        // starts just above the one before, so a nominal size falls in one band only.
+        private static IEnumerable<HangerRule> SizeBands(string name, string category, string system, params (double MaxSizeInches, double SpanFeet)[] bands)
         {
-            new HangerRule { Name = "IPC copper", Category = "Pipe", SystemNameFilter = "Domestic", MinSizeInches = 0, MaxSizeInches = 1.25, MaxSpanFeet = 6, HangerSource = "Palette" },
-            new HangerRule { Name = "IPC copper", Category = "Pipe", SystemNameFilter = "Domestic", MinSizeInches = 1.25, MaxSizeInches = 100, MaxSpanFeet = 10, HangerSource = "Palette" },
-            new HangerRule { Name = "IPC cast iron", Category = "Pipe", SystemNameFilter = "Sanitary", MinSizeInches = 0, MaxSizeInches = 100, MaxSpanFeet = 5, HangerSource = "Palette" },
-            new HangerRule { Name = "IPC cast iron", Category = "Pipe", SystemNameFilter = "Vent", MinSizeInches = 0, MaxSizeInches = 100, MaxSpanFeet = 5, HangerSource = "Palette" },
-            new HangerRule { Name = "IPC cast iron", Category = "Pipe", SystemNameFilter = "Storm", MinSizeInches = 0, MaxSizeInches = 100, MaxSpanFeet = 5, HangerSource = "Palette" },
-        });
+            double min = 0;
+            foreach (var band in bands)
+            {
+                yield return new HangerRule { Name = name, Category = category, SystemNameFilter = system, MinSizeInches = min,
+                    MaxSizeInches = band.MaxSizeInches, MaxSpanFeet = band.SpanFeet, HangerSource = "Palette" };
+                min = band.MaxSizeInches + 0.01;
+            }
+        }
 
         /// <summary>
         /// The project's hanger settings with the given rules added where no rule of the same
         /// category, filter and size band is there yet. Nothing is saved: the page shows the result
         /// and saves it.
         /// </summary>
-        private static JObject SeedHangerRules(Document doc, HangerRule[] seeds)
+        private static JObject SeedHangerRules(Document doc, IEnumerable<HangerRule> seeds)
         {
             if (doc == null) return new JObject { ["ok"] = false, ["error"] = "No active document." };
             try
             {
                 var (cfg, scope) = HangerSettings.LoadForProject(doc);
+                cfg.Rules = cfg.Rules ?? new List<HangerRule>();
                 int added = 0;
                 foreach (var seed in seeds)
                 {
