@@ -271,5 +271,97 @@ namespace FentaRel.Commands
                 return new JObject { ["ok"] = false, ["error"] = ex.Message };
             }
         }
+
+        /// <summary>
+        /// Adds to the rules of the settings on the page (else the project's) a support for each
+        /// loaded fabrication service that offers one of a rule's hanger buttons. Nothing is saved:
+        /// the page shows the result and saves it.
+        /// </summary>
+        private static JObject SyncHangerServices(Document doc, JObject p)
+        {
+            if (doc == null) return new JObject { ["ok"] = false, ["error"] = "No active document." };
+            try
+            {
+                var cfg = p != null && p.HasValues ? HangerSettingsFromPayload(p) : HangerSettings.LoadForProject(doc).settings;
+                var loaded = HangerService.GetFabricationSupportServices(doc);
+                int added = cfg.SyncSupportsFromLoadedServices(loaded);
+                return new JObject
+                {
+                    ["ok"] = true,
+                    ["added"] = added,
+                    ["settings"] = JObject.FromObject(cfg),
+                    ["loadedServices"] = new JArray(loaded.Select(s => new JObject
+                    {
+                        ["serviceName"] = s.ServiceName ?? "",
+                        ["buttonNames"] = new JArray(s.ButtonNames ?? new List<string>())
+                    }))
+                };
+            }
+            catch (Exception ex)
+            {
+                return new JObject { ["ok"] = false, ["error"] = ex.Message };
+            }
+        }
+
+        // SMACNA HVAC-DCS Table 5-1, as the compliance check reads it: round duct up to 60 in
+        // every 12 ft, larger round and all rectangular duct every 8 ft.
+        private static JObject SeedDuctRules(Document doc) => SeedHangerRules(doc,
+            SizeBands("SMACNA round", "Round Duct", "", (60, 12), (200, 8))
+            .Concat(SizeBands("SMACNA rectangular", "Rectangular Duct", "", (200, 8))));
+
+        // MSS SP-58 maximum spans for steel pipe in water service, by nominal size.
+        private static JObject SeedPipeRules(Document doc) => SeedHangerRules(doc,
+            SizeBands("MSS SP-58 steel", "Pipe", "", (1.25, 7), (1.5, 9), (2, 10), (2.5, 11), (3, 12), (3.5, 13),
+                (4, 14), (5, 16), (6, 17), (8, 19), (10, 22), (12, 23), (14, 25), (16, 27), (18, 28), (20, 30), (24, 32), (100, 33)));
+
+        // IPC Table 308.5 horizontal spacing: copper water tubing up to 1-1/4 in every 6 ft and
+        // larger every 10 ft; cast-iron drainage and vent every 5 ft.
+        private static JObject SeedPlumbingRules(Document doc) => SeedHangerRules(doc,
+            SizeBands("IPC copper", "Pipe", "Domestic", (1.25, 6), (100, 10))
+            .Concat(new[] { "Sanitary", "Vent", "Storm" }.SelectMany(system => SizeBands("IPC cast iron", "Pipe", system, (100, 5)))));
+
+        // Rules for consecutive size bands, each given by its largest size and its span; a band
+        // starts just above the one before, so a nominal size falls in one band only.
+        private static IEnumerable<HangerRule> SizeBands(string name, string category, string system, params (double MaxSizeInches, double SpanFeet)[] bands)
+        {
+            double min = 0;
+            foreach (var band in bands)
+            {
+                yield return new HangerRule { Name = name, Category = category, SystemNameFilter = system, MinSizeInches = min,
+                    MaxSizeInches = band.MaxSizeInches, MaxSpanFeet = band.SpanFeet, HangerSource = "Palette" };
+                min = band.MaxSizeInches + 0.01;
+            }
+        }
+
+        /// <summary>
+        /// The project's hanger settings with the given rules added where no rule of the same
+        /// category, filter and size band is there yet. Nothing is saved: the page shows the result
+        /// and saves it.
+        /// </summary>
+        private static JObject SeedHangerRules(Document doc, IEnumerable<HangerRule> seeds)
+        {
+            if (doc == null) return new JObject { ["ok"] = false, ["error"] = "No active document." };
+            try
+            {
+                var (cfg, scope) = HangerSettings.LoadForProject(doc);
+                cfg.Rules = cfg.Rules ?? new List<HangerRule>();
+                int added = 0;
+                foreach (var seed in seeds)
+                {
+                    bool present = cfg.Rules.Any(r => r != null
+                        && string.Equals(r.Category, seed.Category, StringComparison.OrdinalIgnoreCase)
+                        && string.Equals(r.SystemNameFilter ?? "", seed.SystemNameFilter ?? "", StringComparison.OrdinalIgnoreCase)
+                        && Math.Abs(r.MinSizeInches - seed.MinSizeInches) < 0.005 && Math.Abs(r.MaxSizeInches - seed.MaxSizeInches) < 0.005);
+                    if (present) continue;
+                    cfg.Rules.Add(seed);
+                    added++;
+                }
+                return new JObject { ["ok"] = true, ["added"] = added, ["scope"] = scope.ToString(), ["settings"] = JObject.FromObject(cfg) };
+            }
+            catch (Exception ex)
+            {
+                return new JObject { ["ok"] = false, ["error"] = ex.Message };
+            }
+        }
     }
 }
