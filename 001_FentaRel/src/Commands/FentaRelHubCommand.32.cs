@@ -274,7 +274,7 @@ namespace FentaRel.Commands
                     if (placeLayoutPoints && placed.Count > 0)
                     {
                         var points = new PointLayoutService(doc);
-                        var report = points.PlaceLayoutPointsForSleeves(placed, includeDuct: true);
+                        var report = points.PlaceLayoutPointsForSleeves(placed);
                         // A null report counts as zero points.
                         deltaPointCount = report?.PointsPlaced ?? 0;
                     }

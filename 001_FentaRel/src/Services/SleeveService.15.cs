@@ -406,6 +406,14 @@ namespace FentaRel.Services
             catch { return false; }
         }
 
+        // Footing sleeves take only straight pipes and fabrication pipework.
+        internal static bool SupportsFootingSleeve(Autodesk.Revit.DB.Element element)
+        {
+            return element is Autodesk.Revit.DB.Plumbing.Pipe || (element is Autodesk.Revit.DB.FabricationPart
+                && element.Category?.Id is Autodesk.Revit.DB.ElementId categoryId
+                && ElementIdCompat.IntegerValueCompat(categoryId) == (long)Autodesk.Revit.DB.BuiltInCategory.OST_FabricationPipework);
+        }
+
         public bool LastFootingHasWarnings { get; private set; }
 
         public IList<Autodesk.Revit.DB.ElementId> PlaceFootingSleeves(IList<Autodesk.Revit.DB.Element> pipes, bool replaceExisting = false, Action<int, string, string> progress = null)

@@ -393,8 +393,9 @@ namespace FentaRel.Services
         }
 
         // strict: a failure, or a layout point still in the model afterwards, is thrown instead of
-        // logged.
-        internal static void DeleteLayoutPointsFor(Document doc, List<string> sleeveUids, bool strict = false)
+        // logged. logLayoutHealth: false leaves a non-strict failure unlogged.
+        internal static void DeleteLayoutPointsFor(Document doc, List<string> sleeveUids, bool strict = false,
+            bool logLayoutHealth = true)
         {
             if (doc == null || sleeveUids == null || sleeveUids.Count == 0) return;
             try
@@ -414,7 +415,8 @@ namespace FentaRel.Services
                 // In strict mode the error passes on to the caller; otherwise it is only logged
                 // and the deletion of the batch may be incomplete.
                 if (strict) throw;
-                DiagLog("Layout points of removed sleeves could not be deleted: " + e.Message);
+                if (logLayoutHealth)
+                    DiagLog("Layout points of removed sleeves could not be deleted: " + e.Message);
             }
         }
 

@@ -76,7 +76,7 @@ namespace FentaRel.Services
             }
 
             return PlaceSlabPenetrations(all, replaceExisting, progress, minZFt: levelZ, maxZFt: nextLevelZ,
-                targetLevelId: levelId, includeLinkedFloors: true, levelPlaneFallback: false);
+                scopeLevelId: levelId, includeLinkedFloors: true, selectionMode: false);
         }
 
         /// <summary>
@@ -109,8 +109,8 @@ namespace FentaRel.Services
         public IList<ElementId> PlaceSlabPenetrations(
             IList<Element>? mepElements = null, bool replaceExisting = false,
             Action<int, string, string>? progress = null,
-            double? minZFt = null, double? maxZFt = null, ElementId? targetLevelId = null,
-            bool includeLinkedFloors = true, bool levelPlaneFallback = false)
+            double? minZFt = null, double? maxZFt = null, ElementId? scopeLevelId = null,
+            bool includeLinkedFloors = true, bool selectionMode = false, bool allowHostFallback = true)
         {
             void Step(int pct, string message, string detail) => progress?.Invoke(pct, message, detail);
 
@@ -180,12 +180,12 @@ namespace FentaRel.Services
             List<FloorEntry> floors = CollectAllFloors(includeLinkedFloors, minZFt, maxZFt);
             mepElements = mepElements ?? WithDesignDampers(_doc, ElementHelper.GetAllMEPCurves(_doc));
             DiagLog($"PlaceSlabPenetrations: floors={floors.Count} meps={mepElements.Count} " +
-                    $"dsMode={UseDirectShapeSleeves} band={(minZFt.HasValue ? "Y" : "N")} planeFallback={levelPlaneFallback}");
+                    $"dsMode={UseDirectShapeSleeves} band={(minZFt.HasValue ? "Y" : "N")} planeFallback={selectionMode}");
 
             _lastDamperNote = "";
-            SlabDamperRun cleaner = new SlabDamperRun(this, mepElements, floors, minZFt, maxZFt, levelPlaneFallback);
+            SlabDamperRun cleaner = new SlabDamperRun(this, mepElements, floors, minZFt, maxZFt, selectionMode);
 
-            if (mepElements.Count == 0 || (floors.Count == 0 && !levelPlaneFallback))
+            if (mepElements.Count == 0 || (floors.Count == 0 && !selectionMode))
             {
                 DiagLog("PlaceSlabPenetrations: EARLY-OUT (0 floors or 0 meps in scope) → placed 0");
                 _lastDamperNote = cleaner.EarlyOut();
@@ -240,7 +240,7 @@ namespace FentaRel.Services
 
             cleaner.PrePass(SymbolFor, direct, existingSleeveTriples, placed, gangPens, alongSlab);
 
-            if (levelPlaneFallback && minZFt.HasValue && mepElements != null)
+            if (selectionMode && minZFt.HasValue && mepElements != null)
             {
                 Step(5, "Placing selected slab sleeves…", "Projecting selected MEP to the level plane");
                 int done = 0;
@@ -268,7 +268,8 @@ namespace FentaRel.Services
                     if (!direct && sym == null) continue;
 
                     FloorEntry host = FindFloorEntryNearLevelPoint(floors, center, minZFt.Value)
-                        ?? CreateSyntheticLevelFloorEntry(minZFt.Value);
+                        ?? (allowHostFallback ? CreateSyntheticLevelFloorEntry(minZFt.Value) : null);
+                    if (host == null) continue;
                     double diameter = GetDiameter(mep);
                     XYZ sleevePoint = center;
                     if (IsSplitFloorSymbol(sym))

@@ -517,7 +517,6 @@ namespace FentaRel.UI
                     tx.Start();
                     var ids = sleeveService.PlaceFootingSleeves(
                         footingParts,
-                        curatedBimOnly: false,
                         progress: (pct, phase, detail) =>
                             FloatingHud.PostProgress(pct, "Footings: " + phase));
                     // Count what ACTUALLY landed, not the requested run length:
@@ -555,14 +554,14 @@ namespace FentaRel.UI
             {
                 tx.Start();
                 if (doWalls)
-                    w = sleeveService.PlaceSleeves(selected, selectedOnly: false,
+                    w = sleeveService.PlaceSleeves(selected,
                         // Give the pass its own 0–100% range so the HUD bar
                         // doesn't fill, reset, and fill again running two passes.
                         progress: (pct, phase, detail) =>
                             FloatingHud.PostProgress(doFloors ? pct / 2 : pct,
                                 "Walls: " + phase))?.Count ?? 0;
                 if (doFloors)
-                    f = sleeveService.PlaceSlabPenetrations(selected, selectedOnly: false,
+                    f = sleeveService.PlaceSlabPenetrations(selected, selectionMode: false,
                         progress: (pct, phase, detail) =>
                             FloatingHud.PostProgress(doWalls ? 50 + pct / 2 : pct,
                                 "Floors: " + phase))?.Count ?? 0;

@@ -68,7 +68,7 @@ namespace FentaRel.Services.Hangers
             length = info.Length;
         }
 
-        internal static (bool AutoPlace, bool AnySolidCatalog) For(Document doc)
+        internal static (bool NeedsService, bool AnySolidCatalog) For(Document doc)
         {
             try
             {
