@@ -12,7 +12,7 @@ namespace FentaRel.Commands
     /// </summary>
     internal static class HubPanelLauncher
     {
-        public static Result Open(UIApplication uiapp, string section, ref string message)
+        public static Result Open(UIApplication uiapp, string section, ref string message, string initialTool = null)
         {
             try
             {
@@ -24,7 +24,7 @@ namespace FentaRel.Commands
                 pane.Bind(uiapp, (UIApplication app, string action, JObject payload) =>
                     FentaRelHubCommand.Route(app?.ActiveUIDocument?.Document, app?.ActiveUIDocument, action, payload),
                     "/" + section);
-                if (!pane.OpenPanel(section, uiapp.MainWindowHandle))
+                if (!pane.OpenPanel(section, uiapp.MainWindowHandle, initialTool))
                 {
                     message = "The FentaRel panel could not open. Reopen the FentaRel Hub and try again.";
                     return Result.Failed;
