@@ -98,7 +98,7 @@ namespace FentaRel.Commands
                         foreach (var c in ConnectorHelper.GetConnectors(x.Element))
                             foreach (var other in c.AllRefs.OfType<Connector>().ToList())
                                 if (other.Owner != null && !pickedIds.Contains(other.Owner.Id)
-                                    && other.Owner.Id != x.Element.Id && !(other.Owner is InsulationLiningBase))
+                                    && other.Owner.Id != x.Element.Id && !(other.Owner is InsulationLiningBase) && !(other.Owner is MEPSystem))
                                 {
                                     c.DisconnectFrom(other);
                                     disconnected++;

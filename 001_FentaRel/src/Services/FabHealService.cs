@@ -150,7 +150,7 @@ namespace FentaRel.Services
 
             XYZ start = outer[0].Origin, finish = outer[1].Origin;
             var mates = outer.Select(c => c.AllRefs.OfType<Connector>()
-                    .Where(m => m.Owner != null && m.Owner.Id != c.Owner.Id && !inRun.Contains(m.Owner.Id))
+                    .Where(m => m.Owner is FabricationPart && m.Owner.Id != c.Owner.Id && !inRun.Contains(m.Owner.Id))
                     .Select(m => (Owner: m.Owner.Id, Connector: m.Id, At: c.Origin)).ToList())
                 .SelectMany(x => x).ToList();
 

@@ -29,7 +29,6 @@ namespace FentaRel.Services.Routing
             public bool Success { get; set; }
             public string Reason { get; set; } = "";
             public List<string> Warnings { get; } = new List<string>();
-            public List<ElementId> NewElementIds { get; } = new List<ElementId>();
         }
 
         internal FabRerouteResult JogOverUnder(FabricationPart straight, bool up, double offsetFt, double kickFraction, int? expectedServiceId)
@@ -96,7 +95,6 @@ namespace FentaRel.Services.Routing
                         FabRerouteServiceSelection.RequirePart(elbow, selection.ServiceId);
                         CopySize(straight, elbow);
                         elbows.Add(elbow);
-                        result.NewElementIds.Add(elbow.Id);
                     }
                     var elbowEnds = ConnectorHelper.GetEndConnectors(elbows[0]);
                     if (elbowEnds.Count != 2 || !ConnectorHelper.IsShapeCompatible(elbowEnds[0], ends[0]))
@@ -127,7 +125,6 @@ namespace FentaRel.Services.Routing
                         var elbowOut = ConnectorHelper.GetEndConnectors(elbows[i]).First(c => c.Id != elbowIn.Id);
 
                         var leg = (FabricationPart)_doc.GetElement(ElementTransformUtils.CopyElement(_doc, straight.Id, XYZ.Zero).First());
-                        result.NewElementIds.Add(leg.Id);
                         leg.SetDimensionValue(ConnectorHelper.FindLengthDimension(leg) ?? lengthDim, legs[i + 1]);
                         _doc.Regenerate();
                         var legIn = ConnectorHelper.GetEndConnectors(leg)[0];
