@@ -170,7 +170,10 @@ namespace RevitHost
             else
             {
                 // Names are matched first: Mono cannot set up a class that holds a WPF type.
-                var type = addInAssembly?.GetTypes().Where(t => Matches(t.FullName))
+                Type[] types;
+                try { types = addInAssembly?.GetTypes() ?? new Type[0]; }
+                catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
+                var type = types.Where(t => Matches(t.FullName))
                     .FirstOrDefault(t => typeof(IExternalCommand).IsAssignableFrom(t));
                 if (type == null) { Console.WriteLine("[RevitHost] no command class named " + commandName); return; }
                 className = type.FullName;
