@@ -23,7 +23,7 @@ namespace FentaRel.Tests
             { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } },
             { ""id"": 3, ""class"": ""Level"", ""name"": ""L2"", ""parameters"": { ""Elevation"": 12.0 } } ] }";
 
-        static Document Open(string json = Model)
+        internal static Document Open(string json = Model)
         {
             string path = Path.Combine(Path.GetTempPath(), "FentaRelTests_" + System.Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(path, json);
