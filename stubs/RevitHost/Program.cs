@@ -162,6 +162,8 @@ namespace RevitHost
                 .FirstOrDefault(b => Matches(b.Data.ClassName));
             Assembly assembly = addInAssembly;
             string className;
+            // Without a button the add-in's availability classes all apply, so a run never passes a check a button would make.
+            var availabilityClasses = new List<string>();
             if (button != null)
             {
                 assembly = Assembly.LoadFrom(button.Data.AssemblyName);
@@ -177,14 +179,16 @@ namespace RevitHost
                     .FirstOrDefault(t => typeof(IExternalCommand).IsAssignableFrom(t));
                 if (type == null) { Console.WriteLine("[RevitHost] no command class named " + commandName); return; }
                 className = type.FullName;
+                availabilityClasses.AddRange(types.Where(t => { try { return typeof(IExternalCommandAvailability).IsAssignableFrom(t) && !t.IsAbstract; } catch (TypeLoadException) { return false; } }).Select(t => t.FullName));
                 Console.WriteLine("[RevitHost] " + className + " has no ribbon button (OnStartup built none): running it by class name");
             }
 
             try
             {
-                if (!string.IsNullOrEmpty(button?.Data.AvailabilityClassName))
+                if (!string.IsNullOrEmpty(button?.Data.AvailabilityClassName)) availabilityClasses.Add(button.Data.AvailabilityClassName);
+                foreach (var availabilityClass in availabilityClasses)
                 {
-                    var availability = (IExternalCommandAvailability)Activator.CreateInstance(assembly.GetType(button.Data.AvailabilityClassName, true));
+                    var availability = (IExternalCommandAvailability)Activator.CreateInstance(assembly.GetType(availabilityClass, true));
                     var categories = new CategorySet();
                     var document = uiApplication.ActiveUIDocument?.Document;
                     if (document != null)
@@ -192,7 +196,7 @@ namespace RevitHost
                             if (document.GetElement(id)?.Category is Category category) categories.Insert(category);
                     if (!availability.IsCommandAvailable(uiApplication, categories))
                     {
-                        Console.WriteLine("[RevitHost] " + className + " is not available (" + button.Data.AvailabilityClassName + ")");
+                        Console.WriteLine("[RevitHost] " + className + " is not available (" + availabilityClass + ")");
                         return;
                     }
                 }
