@@ -1,0 +1,231 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using FentaRel.MCP;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace FentaRel.Tests
+{
+    public class McpServerTests
+    {
+        // A level and three generic models: one on the level, one plain, one with a read-only mark.
+        const string Model = @"{ ""info"": {}, ""elements"": [
+            { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } },
+            { ""id"": 10, ""class"": ""FamilyInstance"", ""name"": ""A"", ""category"": ""OST_GenericModel"",
+              ""parameters"": { ""FAMILY_LEVEL_PARAM"": { ""id"": 2 }, ""Comments"": ""old"", ""Count"": 3 } },
+            { ""id"": 11, ""class"": ""FamilyInstance"", ""name"": ""B"", ""category"": ""OST_GenericModel"" },
+            { ""id"": 12, ""class"": ""FamilyInstance"", ""name"": ""C"", ""category"": ""OST_GenericModel"",
+              ""parameters"": { ""Locked"": { ""value"": ""x"", ""readOnly"": true } } } ] }";
+
+        // The Revit session with the model as its active document, as the host opens it.
+        static UIApplication Session(Document doc)
+        {
+            var ui = new UIApplication(doc.Application);
+            ui.Activate(doc);
+            return ui;
+        }
+
+        // One request from an MCP client on 127.0.0.1; meanwhile the test thread plays Revit's idle
+        // loop, so external events the server raises run on it.
+        static (int status, JObject body) Send(McpHttpServer server, UIApplication ui, string method, string path,
+            string body = null, params string[] headers)
+        {
+            var request = (HttpWebRequest)WebRequest.Create($"http://127.0.0.1:{server.Port}{path}");
+            request.Method = method;
+            request.Proxy = null;
+            request.KeepAlive = false;
+            for (int i = 0; i < headers.Length; i += 2) request.Headers[headers[i]] = headers[i + 1];
+            var call = Task.Run(() =>
+            {
+                if (body != null)
+                    using (var stream = request.GetRequestStream()) { var bytes = Encoding.UTF8.GetBytes(body); stream.Write(bytes, 0, bytes.Length); }
+                HttpWebResponse response;
+                try { response = (HttpWebResponse)request.GetResponse(); }
+                catch (WebException ex) when (ex.Response != null) { response = (HttpWebResponse)ex.Response; }
+                using (response)
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                    return ((int)response.StatusCode, JObject.Parse(reader.ReadToEnd()));
+            });
+            while (!call.Wait(10)) ui?.Idle();
+            return call.Result;
+        }
+
+        // As App.OnStartup starts it, with the session's version; stopped whatever the test does.
+        static void WithServer(System.Action<McpHttpServer> test)
+        {
+            var server = new McpHttpServer();
+            try
+            {
+                Assert.StartsWith("MCP server started on port", server.Start("2025"));
+                test(server);
+            }
+            finally { server.Stop(); }
+        }
+
+        static JObject Route(UIApplication ui, string method, string path, string body = null, params string[] query)
+        {
+            var q = new Dictionary<string, string>();
+            for (int i = 0; i < query.Length; i += 2) q[query[i]] = query[i + 1];
+            return JObject.Parse(new McpRoutes().Handle(method, path, q, body, ui));
+        }
+
+        [Fact]
+        public void ServerAnswersStatusOnRevitsIdleTurnAndItsCapabilitiesWithoutIt()
+        {
+            var ui = Session(ModelJobTests.Open(Model));
+            WithServer(server =>
+            {
+                Assert.InRange(server.Port, McpHttpServer.BasePort, McpHttpServer.BasePort + McpHttpServer.PortRange - 1);
+                Assert.Equal("Already running.", server.Start("2025"));
+                var (status, answer) = Send(server, ui, "GET", "/status");
+                Assert.Equal(200, status);
+                Assert.Equal("running", (string)answer["status"]);
+                Assert.Equal(ui.ActiveUIDocument.Document.Title, (string)answer["title"]);
+                Assert.Equal("2025", (string)answer["revit_version"]);
+                var (_, capabilities) = Send(server, null, "GET", "/project-control/v1/capabilities", null, "X-FentaRel-Project-Control", "1");
+                Assert.True((bool)capabilities["readOnly"]);
+                Assert.Contains("elements", capabilities["routes"].ToObject<List<string>>());
+            });
+        }
+
+        [Fact]
+        public void StopFreesThePortAndAStoppedServerStartsAgain()
+        {
+            var server = new McpHttpServer();
+            try
+            {
+                server.Start("2025");
+                int port = server.Port;
+                server.Stop();
+                Assert.False(server.IsRunning);
+                Assert.Equal("Stopped", server.Status);
+                var refused = Assert.Throws<WebException>(() => { var r = (HttpWebRequest)WebRequest.Create($"http://127.0.0.1:{port}/status"); r.Proxy = null; r.Timeout = 5000; r.GetResponse(); });
+                Assert.NotEqual(WebExceptionStatus.Success, refused.Status);
+                Assert.StartsWith("MCP server started", server.Start("2025"));
+                Assert.True(server.IsRunning);
+            }
+            finally { server.Stop(); }
+        }
+
+        [Fact]
+        public void ToolRoutesOverHttpStayBehindTheBetaGate()
+        {
+            var ui = Session(ModelJobTests.Open(Model));
+            WithServer(server =>
+            {
+                var (_, answer) = Send(server, ui, "POST", "/modify_parameter", @"{ ""element_id"": 10, ""parameter_name"": ""Comments"", ""value"": ""new"" }");
+                Assert.True((bool)answer["accessDenied"]);
+                Assert.Contains("expired", (string)answer["error"]);
+                Assert.Equal("old", ui.ActiveUIDocument.Document.GetElement(new ElementId(10L)).LookupParameter("Comments").AsString());
+            });
+        }
+
+        [Fact]
+        public void HttpRefusesBrowsersUnheaderedControlCallsUnknownControlRoutesAndStaleTargets()
+        {
+            var ui = Session(ModelJobTests.Open(Model));
+            WithServer(server =>
+            {
+                var (status, answer) = Send(server, ui, "GET", "/status", null, "Origin", "http://example.com");
+                Assert.Equal(403, status);
+                Assert.Contains("Browser", (string)answer["error"]);
+                Assert.Equal(403, Send(server, ui, "GET", "/project-control/v1/capabilities").status);
+                Assert.Equal(400, Send(server, ui, "GET", "/project-control/v1/views", null, "X-FentaRel-Project-Control", "1").status);
+                Assert.Equal(404, Send(server, ui, "GET", "/assembly-control/nowhere", null, "X-FentaRel-Assembly-Control", "1").status);
+                // A read aimed at another bridge goes through Revit's queue and comes back refused.
+                (status, answer) = Send(server, ui, "GET", "/project-control/v1/context?expectedBridgeInstanceId=old&expectedRevitVersion=2025",
+                    null, "X-FentaRel-Project-Control", "1");
+                Assert.Equal(200, status);
+                Assert.False((bool)answer["ok"]);
+                Assert.Contains("bridge instance changed", (string)answer["error"]);
+            });
+        }
+
+        [Fact]
+        public void AssemblyJobsRunOnRevitsTurnOnlyAgainstTheExpectedProject()
+        {
+            var ui = Session(ModelJobTests.Open(Model));
+            WithServer(server =>
+            {
+                var (_, capabilities) = Send(server, null, "GET", "/assembly-control/capabilities", null, "X-FentaRel-Assembly-Control", "1");
+                var envelope = new JObject { ["requestId"] = System.Guid.NewGuid().ToString(), ["operation"] = "load",
+                    ["expectedBridgeInstanceId"] = capabilities["bridgeInstanceId"], ["expectedRevitVersion"] = "2025",
+                    ["expectedProjectTitle"] = "Another project", ["payload"] = new JObject() };
+                var (_, submitted) = Send(server, ui, "POST", "/assembly-control/jobs", envelope.ToString(), "X-FentaRel-Assembly-Control", "1");
+                string id = (string)submitted["job"]["id"];
+                ui.Idle();
+                var (_, job) = Send(server, null, "GET", "/assembly-control/jobs/" + id, null, "X-FentaRel-Assembly-Control", "1");
+                Assert.Equal("failed", (string)job["job"]["state"]);
+                Assert.Contains("not the expected project", (string)job["job"]["error"]);
+            });
+        }
+
+        [Fact]
+        public void ElementsAndParametersRoutesReadTheActiveModel()
+        {
+            var ui = Session(ModelJobTests.Open(Model));
+            var elements = Route(ui, "GET", "/elements", null, "category", "generic models", "limit", "2");
+            Assert.Equal(3, (int)elements["total_in_model"]);
+            Assert.Equal(2, (int)elements["returned"]);
+            Assert.Equal("L1", (string)elements["elements"][0]["level"]);
+            Assert.Null((string)elements["elements"][1]["level"]);
+            var parameters = Route(ui, "GET", "/parameters", null, "element_id", "10");
+            Assert.Contains(parameters["parameters"], p => (string)p["name"] == "Comments" && (string)p["value"] == "old");
+            Assert.Contains(parameters["parameters"], p => (string)p["name"] == "Count" && (int)p["value"] == 3);
+        }
+
+        [Theory]
+        [InlineData("/nowhere", null, "Unknown endpoint: GET /nowhere")]
+        [InlineData("/elements", "Bogus", "Unknown category: Bogus")]
+        [InlineData("/parameters", "ten", "Provide element_id as an integer.")]
+        [InlineData("/parameters", "99", "Element 99 not found.")]
+        public void RoutesAnswerBadArgumentsAndUnknownPathsWithAnError(string path, string argument, string error)
+        {
+            var ui = Session(ModelJobTests.Open(Model));
+            Assert.StartsWith(error, (string)Route(ui, "GET", path, null, "category", argument, "element_id", argument)["error"]);
+        }
+
+        [Fact]
+        public void PcagRunsAreReadBackAndOnlyActOnTheDocumentTheyWereMadeFrom()
+        {
+            var ui = Session(ModelJobTests.Open(Model));
+            var run = Route(ui, "POST", "/pcag/run", "{}");
+            string id = (string)run["runId"];
+            Assert.NotNull(id);
+            Assert.Equal(ui.ActiveUIDocument.Document.Title, (string)run["hostDocTitle"]);
+            Assert.Equal(id, (string)Route(ui, "GET", "/pcag/run/" + id)["runId"]);
+            var other = Session(ModelJobTests.Open(Model));
+            Assert.Contains("was made against", (string)Route(other, "POST", "/pcag/run/" + id + "/conflicts")["error"]);
+            Assert.Equal("bad run id", (string)Route(ui, "GET", "/pcag/run/x")["error"]);
+            Assert.Equal("run not in cache", (string)Route(ui, "POST", "/pcag/run/" + System.Guid.NewGuid() + "/convert", "{}")["error"]);
+            Assert.StartsWith("unknown PCAG route", (string)Route(ui, "DELETE", "/pcag/run")["error"]);
+            Assert.Equal("no active document", (string)Route(new UIApplication(new Autodesk.Revit.ApplicationServices.Application()), "GET", "/pcag/spaces")["error"]);
+        }
+
+        [Fact]
+        public void ModelRoutesNeedADocumentAndStatusSaysNoneIsOpen()
+        {
+            var ui = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
+            Assert.Equal("No document open.", (string)Route(ui, "GET", "/elements")["error"]);
+            Assert.Equal("(no document open)", (string)Route(ui, "GET", "/status")["title"]);
+        }
+
+        [Fact]
+        public void ARequestWhoseClientTimedOutIsNotRun()
+        {
+            var doc = ModelJobTests.Open(Model);
+            var queue = new ConcurrentQueue<McpRequest>();
+            var request = new McpRequest { Method = "POST", Path = "/modify_parameter", Body = @"{ ""element_id"": 10, ""parameter_name"": ""Comments"", ""value"": ""late"" }", Cancelled = true };
+            queue.Enqueue(request);
+            new McpEventHandler(queue, new McpRoutes()).Execute(Session(doc));
+            Assert.StartsWith("Request cancelled", (string)JObject.Parse(request.Tcs.Task.Result)["error"]);
+            Assert.Equal("old", doc.GetElement(new ElementId(10L)).LookupParameter("Comments").AsString());
+        }
+    }
+}
