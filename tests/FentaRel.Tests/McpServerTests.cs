@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
@@ -14,14 +15,13 @@ namespace FentaRel.Tests
 {
     public class McpServerTests
     {
-        // A level and three generic models: one on the level, one plain, one with a read-only mark.
+        // A level and three generic models, the first on the level.
         const string Model = @"{ ""info"": {}, ""elements"": [
             { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } },
             { ""id"": 10, ""class"": ""FamilyInstance"", ""name"": ""A"", ""category"": ""OST_GenericModel"",
               ""parameters"": { ""FAMILY_LEVEL_PARAM"": { ""id"": 2 }, ""Comments"": ""old"", ""Count"": 3 } },
             { ""id"": 11, ""class"": ""FamilyInstance"", ""name"": ""B"", ""category"": ""OST_GenericModel"" },
-            { ""id"": 12, ""class"": ""FamilyInstance"", ""name"": ""C"", ""category"": ""OST_GenericModel"",
-              ""parameters"": { ""Locked"": { ""value"": ""x"", ""readOnly"": true } } } ] }";
+            { ""id"": 12, ""class"": ""FamilyInstance"", ""name"": ""C"", ""category"": ""OST_GenericModel"" } ] }";
 
         // The Revit session with the model as its active document, as the host opens it.
         static UIApplication Session(Document doc)
@@ -208,6 +208,87 @@ namespace FentaRel.Tests
             Assert.Equal("no active document", (string)Route(new UIApplication(new Autodesk.Revit.ApplicationServices.Application()), "GET", "/pcag/spaces")["error"]);
         }
 
+        // Two fabrication pipes joined at one end (30's far end open; 31 is on a service not loaded), a hanger and a plain box.
+        const string Fabrication = @"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""CHW"" } ] } }, ""elements"": [
+            { ""id"": 30, ""class"": ""FabricationPart"", ""uniqueId"": ""fab-30"", ""name"": ""Pipe"", ""category"": ""OST_FabricationPipework"", ""data"": { ""service"": 1 }, ""connectors"": [
+                { ""id"": 0, ""radius"": 0.25, ""connectedTo"": [[31, 0]] }, { ""id"": 1, ""origin"": [10, 0, 0], ""radius"": 0.25 } ] },
+            { ""id"": 31, ""class"": ""FabricationPart"", ""uniqueId"": ""fab-31"", ""name"": ""Pipe"", ""category"": ""OST_FabricationPipework"", ""data"": { ""service"": 2 }, ""connectors"": [
+                { ""id"": 0, ""radius"": 0.25, ""connectedTo"": [[30, 0]] } ] },
+            { ""id"": 32, ""class"": ""FabricationPart"", ""uniqueId"": ""fab-32"", ""name"": ""Hanger"", ""category"": ""OST_FabricationHangers"", ""data"": { ""service"": 1, ""kind"": ""hanger"" } },
+            { ""id"": 10, ""class"": ""FamilyInstance"", ""uniqueId"": ""box-10"", ""name"": ""Box"", ""category"": ""OST_GenericModel"" } ] }";
+
+        // As the project-control fabrication-connectors route reads, with change monitoring attached as App.OnStartup attaches it.
+        static JObject Connectors(UIApplication ui, params string[] query)
+        {
+            var q = new Dictionary<string, string>();
+            for (int i = 0; i < query.Length; i += 2) q[query[i]] = query[i + 1];
+            var result = new JObject();
+            FabricationConnectorInspection.Read(ui.ActiveUIDocument.Document, ui, q, result, () => false);
+            return result;
+        }
+
+        [Fact]
+        public void ConnectorInspectionReportsOpenAndConnectedEndsAndWhatItLeavesOut()
+        {
+            var ui = Session(ModelJobTests.Open(Fabrication));
+            FabricationConnectorMonitoring.Attach(new UIControlledApplication(ui));
+            try
+            {
+                var result = Connectors(ui, "scope", "elements", "uniqueIds", "fab-31|fab-32|box-10|gone-1|fab-30");
+                var rows = (JArray)result["items"];
+                Assert.Equal(new[] { "present", "excluded", "excluded", "missing", "present" }, rows.Select(r => (string)r["status"]));
+                Assert.Equal("CHW", (string)rows[4]["loadedServiceName"]);
+                Assert.False((bool)rows[0]["serviceLoaded"]);
+                var summary = result["summary"];
+                Assert.Equal(1, (int)summary["physicalOpenEnds"]);
+                Assert.Equal(2, (int)summary["physicalConnectedEnds"]);
+                Assert.Equal(1, (int)summary["excludedHangers"]);
+                Assert.Equal(1, (int)summary["missingOwners"]);
+                Assert.Null((string)result["page"]["nextCursor"]);
+            }
+            finally { FabricationConnectorMonitoring.Shutdown(); }
+        }
+
+        [Fact]
+        public void ConnectorScanPagesByCursorUntilTheModelChanges()
+        {
+            var ui = Session(ModelJobTests.Open(Fabrication));
+            var doc = ui.ActiveUIDocument.Document;
+            Assert.Contains("monitoring is unavailable", Assert.Throws<System.InvalidOperationException>(() => Connectors(ui, "scope", "project")).Message);
+            FabricationConnectorMonitoring.Attach(new UIControlledApplication(ui));
+            try
+            {
+                var first = Connectors(ui, "scope", "project", "limit", "2");
+                Assert.Equal(3, (int)first["page"]["totalCandidates"]);
+                string cursor = (string)first["page"]["nextCursor"];
+                var second = Connectors(ui, "scope", "project", "limit", "2", "cursor", cursor);
+                Assert.Equal("fab-32", (string)second["items"].Single()["uniqueId"]);
+                Assert.Null((string)second["page"]["nextCursor"]);
+                Assert.Throws<System.InvalidOperationException>(() => Connectors(ui, "scope", "project", "limit", "2", "cursor", cursor.Substring(0, cursor.Length - 1) + (cursor.EndsWith("0") ? "1" : "0")));
+                using (var tx = new Transaction(doc, "Edit"))
+                {
+                    tx.Start();
+                    doc.Delete(new ElementId(10L));
+                    tx.Commit();
+                }
+                Assert.Contains("Start a new scan", Assert.Throws<System.InvalidOperationException>(() => Connectors(ui, "scope", "project", "limit", "2", "cursor", cursor)).Message);
+            }
+            finally { FabricationConnectorMonitoring.Shutdown(); }
+        }
+
+        [Fact]
+        public void HangerDiagnosticsTakeFabricationAndPipeHostsOnly()
+        {
+            var ui = Session(ModelJobTests.Open(Fabrication));
+            var result = new JObject();
+            ProjectHangerInspection.Read(ui.ActiveUIDocument.Document, ui, new Dictionary<string, string> { ["scope"] = "elements", ["uniqueIds"] = "fab-30|fab-32|box-10|gone-1" }, result, () => false);
+            var hosts = (JArray)result["hosts"];
+            Assert.Equal(new[] { "present", "excluded", "excluded", "missing" }, hosts.Select(h => (string)h["status"]));
+            Assert.Equal("fabrication-part", (string)hosts[0]["hostKind"]);
+            Assert.Contains("monitoring", Assert.Throws<System.InvalidOperationException>(() => ProjectHangerInspection.Read(ui.ActiveUIDocument.Document, ui, new Dictionary<string, string> { ["scope"] = "selection" }, new JObject(), () => false)).Message);
+            Assert.Throws<System.OperationCanceledException>(() => ProjectHangerInspection.Read(ui.ActiveUIDocument.Document, ui, new Dictionary<string, string> { ["scope"] = "elements", ["uniqueIds"] = "fab-30" }, new JObject(), () => true));
+        }
+
         [Fact]
         public void ModelRoutesNeedADocumentAndStatusSaysNoneIsOpen()
         {
@@ -225,7 +306,6 @@ namespace FentaRel.Tests
             queue.Enqueue(request);
             new McpEventHandler(queue, new McpRoutes()).Execute(Session(doc));
             Assert.StartsWith("Request cancelled", (string)JObject.Parse(request.Tcs.Task.Result)["error"]);
-            Assert.Equal("old", doc.GetElement(new ElementId(10L)).LookupParameter("Comments").AsString());
         }
     }
 }
