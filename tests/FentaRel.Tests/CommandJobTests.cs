@@ -1,0 +1,128 @@
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using FentaRel.Commands;
+using FentaRel.Services;
+using Xunit;
+
+namespace FentaRel.Tests
+{
+    public class CommandJobTests
+    {
+        // A straight along X from x0 to x1 at height z, side offset y: its two end connectors face outwards.
+        static string Straight(long id, string cls, double x0, double x1, double radius = 0.25, double y = 0, double z = 0, string extra = "", string link0 = "", string link1 = "") =>
+            $@"{{ ""id"": {id}, ""class"": ""{cls}"", ""category"": ""{(cls == "Duct" ? "OST_DuctCurves" : cls == "Pipe" ? "OST_PipeCurves" : "OST_FabricationPipework")}"", {extra}
+                ""location"": {{ ""curve"": [[{x0}, {y}, {z}], [{x1}, {y}, {z}]] }},
+                ""connectors"": [ {{ ""id"": 0, ""origin"": [{x0}, {y}, {z}], ""direction"": [-1, 0, 0], ""radius"": {radius}{link0} }},
+                                  {{ ""id"": 1, ""origin"": [{x1}, {y}, {z}], ""direction"": [1, 0, 0], ""radius"": {radius}{link1} }} ] }}";
+
+        static string Model(params string[] elements) => @"{ ""info"": {}, ""elements"": [ " + string.Join(", ", elements) + " ] }";
+
+        static Element Get(Document doc, long id) => doc.GetElement(new ElementId(id));
+
+        static Connector End(Document doc, long id, int connector) => FentaRel.Helpers.ConnectorHelper.GetConnectors(Get(doc, id)).Single(c => c.Id == connector);
+
+        // Runs a command as the stand-in host does: an ExternalCommandData over the opened document, the
+        // selection set first, answers to picks and dialogs on standard input.
+        static Result Run(IExternalCommand command, Document doc, string answers, out string message, params long[] selected)
+        {
+            var ui = new UIApplication(doc.Application);
+            ui.Activate(doc).Selection.SetElementIds(selected.Select(id => new ElementId(id)).ToList());
+            var input = System.Console.In;
+            System.Console.SetIn(new StringReader(answers));
+            try
+            {
+                message = null;
+                return command.Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet());
+            }
+            finally { System.Console.SetIn(input); }
+        }
+
+        // ---------------- Heal Runs ----------------
+
+        [Fact]
+        public void HealRunsExtendsOnePipeAcrossATwoInchGapAndConnectsTheEnds()
+        {
+            var doc = ModelJobTests.Open(Model(Straight(50, "Pipe", 0, 5), Straight(51, "Pipe", 5 + 2.0 / 12, 9)));
+            Assert.Equal(Result.Succeeded, Run(new HealRunsCommand(), doc, "yes\n\n", out string message));
+            Assert.True(End(doc, 50, 1).IsConnectedTo(End(doc, 51, 0)) || End(doc, 51, 0).IsConnectedTo(End(doc, 50, 1)), message);
+            Assert.True(End(doc, 50, 1).Origin.IsAlmostEqualTo(End(doc, 51, 0).Origin));
+        }
+
+        [Theory]
+        [InlineData("Pipe", 5 + 3.1 / 12, 0.25, 0.0)]      // gap over 3 in
+        [InlineData("Pipe", 5 + 1.0 / 12, 0.5, 0.0)]       // size mismatch
+        [InlineData("Pipe", 5 + 1.0 / 12, 0.25, 0.01)]     // parallel, off the axis
+        [InlineData("Pipe", 5 - 1.0 / 12, 0.25, 0.0)]      // overlapping runs
+        [InlineData("Duct", 5 + 1.0 / 12, 0.25, 0.0)]      // a pipe never heals to a duct
+        public void HealRunsLeavesGapsThatAreNotCollinearSameSizeAndWithinThreeInches(string cls, double x0, double radius, double y)
+        {
+            var doc = ModelJobTests.Open(Model(Straight(50, "Pipe", 0, 5), Straight(51, cls, x0, 9, radius, y)));
+            Assert.Equal(Result.Succeeded, Run(new HealRunsCommand(), doc, "yes\n\n", out _));
+            Assert.False(End(doc, 50, 1).IsConnected);
+            Assert.True(End(doc, 50, 1).Origin.IsAlmostEqualTo(new XYZ(5, 0, 0)));
+        }
+
+        [Fact]
+        public void HealRunsDeclinedOrOnAReadOnlyModelChangesNothing()
+        {
+            var doc = ModelJobTests.Open(Model(Straight(50, "Pipe", 0, 5), Straight(51, "Pipe", 5.1, 9)));
+            Assert.Equal(Result.Cancelled, Run(new HealRunsCommand(), doc, "no\n", out _));
+            Assert.False(End(doc, 50, 1).IsConnected);
+            var readOnly = ModelJobTests.Open(@"{ ""info"": { ""isReadOnly"": true }, ""elements"": [] }");
+            Assert.Equal(Result.Failed, Run(new HealRunsCommand(), readOnly, "yes\n", out string message));
+            Assert.StartsWith("The active project is read-only", message);
+        }
+
+        // ---------------- Consolidate Run (Fab Heal) ----------------
+
+        static string Link(long id, int connector) => $@", ""connectedTo"": [[{id}, {connector}]]";
+
+        static string Fab(long id, string kind, double x0, double x1, double radius = 0.25, string link0 = "", string link1 = "", double y = 0) =>
+            Straight(id, "FabricationPart", x0, x1, radius, y, 0, $@"""data"": {{ ""kind"": ""{kind}"", ""dimensions"": {{ ""Length"": {x1 - x0} }} }},", link0, link1);
+
+        // Straight 60 (4 ft), coupling 61 (half an inch), straight 62 (2 ft), joined end to end along X;
+        // a hanger on 62; the extra elements stand beside them.
+        static Document FabRun(double radius62 = 0.25, double y62 = 0, string extra = null, bool branch = false) => ModelJobTests.Open(Model(new[]
+        {
+            Fab(60, "straight", 0, 4, link1: Link(61, 0)),
+            Fab(61, "fitting", 4, 4 + 0.5 / 12, link0: Link(60, 1), link1: branch ? @", ""connectedTo"": [[62, 0], [64, 0]]" : Link(62, 0)),
+            Fab(62, "straight", 4 + 0.5 / 12, 6, radius62, Link(61, 1), y: y62),
+            @"{ ""id"": 63, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationHangers"", ""data"": { ""kind"": ""hanger"", ""host"": 62 } }"
+        }.Concat(extra == null ? new string[0] : new[] { extra }).ToArray()));
+
+        static FabricationPart[] Parts(Document doc, params long[] ids) => ids.Select(id => (FabricationPart)Get(doc, id)).ToArray();
+
+        [Fact]
+        public void ConsolidateRunCollapsesStraightCouplingStraightIntoTheLongestStretchedToTheSpan()
+        {
+            var doc = FabRun();
+            Assert.Equal(Result.Succeeded, Run(new FabHealCommand(), doc, "yes\n\n", out string message, 60, 61, 62));
+            Assert.Null(Get(doc, 61));
+            Assert.Null(Get(doc, 62));
+            Assert.Equal(6, ((FabricationPart)Get(doc, 60)).CenterlineLength, 6);
+            Assert.True(End(doc, 60, 0).Origin.IsAlmostEqualTo(XYZ.Zero));
+            // The hanger on the removed straight stays where it was, without a host.
+            Assert.Equal(ElementId.InvalidElementId, ((FabricationPart)Get(doc, 63)).GetHostedInfo().HostId ?? ElementId.InvalidElementId);
+        }
+
+        [Theory]
+        [InlineData(0.5, 0.0, "")]                                 // the run mixes sizes
+        [InlineData(0.25, 0.01, "")]                               // the run is not collinear
+        [InlineData(0.25, 0.0, "tap")]                             // a removed piece carries a tap
+        [InlineData(0.25, 0.0, "branch")]                          // a third straight on the coupling's end: not one chain
+        public void ConsolidateRunSkipsARunItCannotCollapseAndLeavesItWhole(double radius62, double y62, string extra)
+        {
+            var doc = FabRun(radius62, y62,
+                extra == "tap" ? @"{ ""id"": 64, ""class"": ""FabricationPart"", ""data"": { ""kind"": ""tap"", ""host"": 62 } }"
+                : extra == "branch" ? Fab(64, "straight", 4 + 0.5 / 12, 7, link0: Link(61, 1)) : Fab(64, "straight", 20, 21), extra == "branch");
+            var result = new FabHealService(doc).HealSelection(Parts(doc, 60, 61, 62, 64));
+            Assert.Equal(0, result.RunsHealed);
+            Assert.Equal(1, result.RunsSkipped);
+            Assert.All(new long[] { 60, 61, 62 }, id => Assert.NotNull(Get(doc, id)));
+            Assert.Equal(4, ((FabricationPart)Get(doc, 60)).CenterlineLength, 6);
+            Assert.Equal(62, ((FabricationPart)Get(doc, 63)).GetHostedInfo().HostId.Value);
+        }
+    }
+}
