@@ -124,5 +124,104 @@ namespace FentaRel.Tests
             Assert.Equal(4, ((FabricationPart)Get(doc, 60)).CenterlineLength, 6);
             Assert.Equal(62, ((FabricationPart)Get(doc, 63)).GetHostedInfo().HostId.Value);
         }
+
+        // ---------------- DS Hangers ----------------
+
+        static string Hanger(long id, string comments, bool geometry = true) =>
+            $@"{{ ""id"": {id}, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationHangers"", ""uniqueId"": ""h-{id}"", ""data"": {{ ""kind"": ""hanger"" }}"
+            + (comments == null ? "" : $@", ""parameters"": {{ ""ALL_MODEL_INSTANCE_COMMENTS"": ""{comments}"" }}")
+            + (geometry ? @", ""bbox"": { ""min"": [0, 0, 8], ""max"": [0.5, 0.5, 9] }" : "") + " }";
+
+        static DirectShape[] Mirrors(Document doc) => new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Cast<DirectShape>().ToArray();
+
+        [Fact]
+        public void DsHangersReplacesTheSelectedFabHangerByAGenericModelMirrorKeepingItsTag()
+        {
+            var doc = ModelJobTests.Open(Model(Hanger(70, "FentaRel|Hanger|pipe-a"), Fab(73, "straight", 0, 4)));
+            Assert.Equal(Result.Succeeded, Run(new ConvertHangersToDsCommand(), doc, "\n", out string message, 70, 73));
+            Assert.Null(Get(doc, 70));
+            var mirror = Assert.Single(Mirrors(doc));
+            Assert.Equal("pipe-a", mirror.ApplicationDataId);
+            Assert.Equal(BuiltInCategory.OST_GenericModel, (BuiltInCategory)mirror.Category.Id.Value);
+            Assert.Equal("FentaRel|Hanger|pipe-a", mirror.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString());
+            Assert.NotNull(Get(doc, 73));
+        }
+
+        [Fact]
+        public void DsHangersKeysAnUntaggedHangerByItsOwnIdAndLeavesOneWithoutGeometry()
+        {
+            var doc = ModelJobTests.Open(Model(Hanger(71, null), Hanger(72, "FentaRel|Hanger|pipe-b", geometry: false), Fab(73, "straight", 0, 4)));
+            using (var tx = new Transaction(doc, "Convert Hangers to DirectShape"))
+            {
+                tx.Start();
+                Assert.Equal(1, HangerAutoUpdater.ConvertFabHangersToDs(doc, Parts(doc, 71, 72)));
+                tx.Commit();
+            }
+            Assert.Equal("h-71", Assert.Single(Mirrors(doc)).ApplicationDataId);
+            Assert.NotNull(Get(doc, 72));
+            // A selection without fab hangers stops before any change.
+            Assert.Equal(Result.Cancelled, Run(new ConvertHangersToDsCommand(), doc, "\n", out _, 73));
+        }
+
+        // ---------------- Align Bottom of Insulation ----------------
+
+        // Fills the WinForms dialog with the given title once it shows (on the Xvfb display), then acts on it.
+        static void WhenShown(string title, System.Action<System.Windows.Forms.Form> act)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title && f.Visible);
+                if (form == null) return;
+                timer.Stop();
+                act(form);
+            };
+            timer.Start();
+        }
+
+        static T[] All<T>(System.Windows.Forms.Control parent) where T : System.Windows.Forms.Control =>
+            parent.Controls.Cast<System.Windows.Forms.Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(All<T>(c))).ToArray();
+
+        static void Click(System.Windows.Forms.Form form, string button) => All<System.Windows.Forms.Button>(form).First(b => b.Text == button).PerformClick();
+
+        static double Bottom(Document doc, long id) => Get(doc, id).get_BoundingBox(null).Min.Z;
+
+        // Pipe 80 at z 0 joined to pipe 82 beyond it; fab straight 81 at z 2 with 1 in of insulation (all 6 in).
+        static Document AlignModel() => ModelJobTests.Open(Model(
+            Straight(80, "Pipe", 0, 5, link1: Link(82, 0)),
+            Straight(82, "Pipe", 5, 9, link0: Link(80, 1)),
+            Straight(81, "FabricationPart", 0, 5, z: 2, extra: @"""data"": { ""kind"": ""straight"", ""insulation"": 0.0833333333 },")));
+
+        [Fact]
+        public void AlignBottomSnapsThePicksBottomOfInsulationToTheTypedElevationAndReleasesOutsideJoins()
+        {
+            var doc = AlignModel();
+            WhenShown("Align Bottom of Insulation", form =>
+            {
+                All<System.Windows.Forms.TextBox>(form)[0].Text = "1";
+                Click(form, "OK");
+            });
+            Assert.Equal(Result.Succeeded, Run(new AlignBottomInsulationCommand(), doc, "\n", out string message, 80, 81));
+            Assert.Equal(1, Bottom(doc, 80), 6);
+            Assert.Equal(1 + 1.0 / 12, Bottom(doc, 81), 6);
+            Assert.Equal(-0.25, Bottom(doc, 82), 6);
+            Assert.False(End(doc, 82, 0).IsConnected);
+        }
+
+        [Fact]
+        public void AlignBottomStacksFromTheLowestBottomWithTheGapBetweenInsulations()
+        {
+            var doc = AlignModel();
+            WhenShown("Align Bottom of Insulation", form =>
+            {
+                All<System.Windows.Forms.RadioButton>(form).First(r => r.Text.StartsWith("Stack")).Checked = true;
+                All<System.Windows.Forms.TextBox>(form)[1].Text = "2";
+                Click(form, "OK");
+            });
+            Assert.Equal(Result.Succeeded, Run(new AlignBottomInsulationCommand(), doc, "\n", out _, 81, 80));
+            Assert.Equal(-0.25, Bottom(doc, 80), 6);
+            // Pipe 80 takes 6 in; fab 81's insulation starts 2 in above it.
+            Assert.Equal(-0.25 + 0.5 + 2.0 / 12 + 1.0 / 12, Bottom(doc, 81), 6);
+        }
     }
 }
