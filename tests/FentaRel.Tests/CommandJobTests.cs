@@ -223,5 +223,37 @@ namespace FentaRel.Tests
             // Pipe 80 takes 6 in; fab 81's insulation starts 2 in above it.
             Assert.Equal(-0.25 + 0.5 + 2.0 / 12 + 1.0 / 12, Bottom(doc, 81), 6);
         }
+
+        // ---------------- Add Custom Parameter ----------------
+
+        static Result AddParameter(Document doc, string name, bool uncheckAll, out string message)
+        {
+            WhenShown("Add Custom Parameter", form =>
+            {
+                All<System.Windows.Forms.TextBox>(form)[0].Text = name;
+                var categories = All<System.Windows.Forms.CheckedListBox>(form).Single();
+                if (uncheckAll) for (int i = 0; i < categories.Items.Count; i++) categories.SetItemChecked(i, false);
+                Click(form, "Add");
+            });
+            return Run(new AddCustomParameterCommand(), doc, "\n", out message);
+        }
+
+        [Fact]
+        public void AddCustomParameterBindsTheNamedSharedParameterToThePickedCategories()
+        {
+            var doc = ModelJobTests.Open(Model(Fab(73, "straight", 0, 4)));
+            Assert.Equal(Result.Succeeded, AddParameter(doc, " FF_TestNote ", false, out string message));
+            Assert.NotNull(Get(doc, 73).LookupParameter("FF_TestNote"));
+        }
+
+        [Fact]
+        public void AddCustomParameterRefusesAnEmptyNameAndStopsWithoutACategory()
+        {
+            var doc = ModelJobTests.Open(Model(Fab(73, "straight", 0, 4)));
+            Assert.Equal(Result.Failed, AddParameter(doc, "  ", false, out string message));
+            Assert.Equal("Parameter name cannot be empty.", message);
+            Assert.Equal(Result.Cancelled, AddParameter(doc, "FF_TestNote", true, out _));
+            Assert.Null(Get(doc, 73).LookupParameter("FF_TestNote"));
+        }
     }
 }
