@@ -4,6 +4,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using FentaRel.Commands;
 using FentaRel.Services;
+using FentaRel.Services.Routing;
 using Xunit;
 
 namespace FentaRel.Tests
@@ -254,6 +255,70 @@ namespace FentaRel.Tests
             Assert.Equal("Parameter name cannot be empty.", message);
             Assert.Equal(Result.Cancelled, AddParameter(doc, "FF_TestNote", true, out _));
             Assert.Null(Get(doc, 73).LookupParameter("FF_TestNote"));
+        }
+
+        // ---------------- PCAG fab detour (FabRerouteService) ----------------
+
+        // Service 1 has a 90° elbow (3 in take-off, 6 in bore); straight 90 runs 10 ft along X, fitting 91 sits on its far end.
+        const string Elbow = @"{ ""name"": ""90 Elbow"", ""part"": { ""connectors"": [
+            { ""id"": 0, ""origin"": [0, 0, 0], ""direction"": [-1, 0, 0], ""radius"": 0.25 }, { ""id"": 1, ""origin"": [0.25, 0, 0.25], ""direction"": [0, 0, 1], ""radius"": 0.25 } ] } }";
+
+        static Document JogModel(string button = Elbow) => ModelJobTests.Open(
+            @"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""Water"", ""palettes"": [ { ""name"": ""Fittings"", ""buttons"": [ " + button + @" ] } ] } ] } }, ""elements"": [ "
+            + Straight(90, "FabricationPart", 0, 10, extra: @"""data"": { ""kind"": ""straight"", ""service"": 1, ""dimensions"": { ""Length"": 10.0 } },", link1: Link(91, 0)) + ", "
+            + Straight(91, "FabricationPart", 10, 10 + 0.5 / 12, extra: @"""data"": { ""kind"": ""fitting"", ""service"": 1 },", link0: Link(90, 1)) + " ] }");
+
+        static FabRerouteService.FabRerouteResult Jog(Document doc, double offsetFt, double kick = 0.2, int? service = 1, bool inTransaction = true)
+        {
+            // As PCAG Coordinate's Apply calls it: inside its transaction, with the service id Inspect recorded.
+            using (var tx = new Transaction(doc, "PCAG Coordinate"))
+            {
+                if (inTransaction) tx.Start();
+                var result = new FabRerouteService(doc).JogOverUnder((FabricationPart)Get(doc, 90), true, offsetFt, kick, service);
+                if (inTransaction) tx.Commit();
+                return result;
+            }
+        }
+
+        static FabricationPart[] FabParts(Document doc) => new FilteredElementCollector(doc).OfClass(typeof(FabricationPart)).Cast<FabricationPart>().ToArray();
+
+        [Fact]
+        public void FabDetourJogsTheStraightOverByFiveLegsAndFourElbowsAndRejoinsTheFarFitting()
+        {
+            var doc = JogModel();
+            var result = Jog(doc, 2);
+            Assert.True(result.Success, result.Reason);
+            Assert.Equal(10, FabParts(doc).Length);
+            Assert.Equal(4, FabParts(doc).Count(p => p.Name == "90 Elbow"));
+            Assert.Equal(2, FabParts(doc).SelectMany(p => FentaRel.Helpers.ConnectorHelper.GetConnectors(p)).Max(c => c.Origin.Z), 6);
+            var rejoined = Assert.Single(End(doc, 91, 0).AllRefs.Cast<Connector>());
+            Assert.True(rejoined.Origin.IsAlmostEqualTo(new XYZ(10, 0, 0)));
+            Assert.Equal(1.75, ((FabricationPart)Get(doc, 90)).CenterlineLength, 6);
+        }
+
+        [Theory]
+        [InlineData(0.0, 0.2, 1, true, "Offset must be positive.")]
+        [InlineData(2.0, 0.5, 1, true, "Kick fraction must be in (0, 0.5).")]
+        [InlineData(2.0, 0.2, 2, true, "The run's fabrication service changed after preview. Run Inspect again.")]
+        [InlineData(2.0, 0.2, 1, false, "The jog needs an open Revit transaction. Nothing was changed.")]
+        [InlineData(0.3, 0.2, 1, true, "The offset or kick is too short for the service's elbows. The fabrication straight was left as it was.")]
+        public void FabDetourRefusesBadOffsetsKicksAndServicesAndLeavesTheStraightAsItWas(double offset, double kick, int service, bool inTransaction, string reason)
+        {
+            var doc = JogModel();
+            var result = Jog(doc, offset, kick, service, inTransaction);
+            Assert.False(result.Success);
+            Assert.Equal(reason, result.Reason);
+            Assert.Equal(2, FabParts(doc).Length);
+            Assert.Equal(10, ((FabricationPart)Get(doc, 90)).CenterlineLength, 6);
+            Assert.True(End(doc, 90, 1).IsConnectedTo(End(doc, 91, 0)));
+        }
+
+        [Fact]
+        public void FabDetourNeedsANinetyDegreeElbowInTheRunsOwnService()
+        {
+            var result = Jog(JogModel(Elbow.Replace("90 Elbow", "45 Elbow")), 2);
+            Assert.False(result.Success);
+            Assert.StartsWith("The run's loaded fabrication service (ID 1) has no matching 90° elbow.", result.Reason);
         }
     }
 }

@@ -353,7 +353,7 @@ namespace Autodesk.Revit.DB
         internal static void Move(Element part, Transform t)
         {
             if (part.Location is LocationPoint lp) { lp.Point = t.OfPoint(lp.Point); }
-            else if (part.Location is LocationCurve lc) { lc.Curve = lc.Curve.CreateTransformed(t); }
+            else if (part.Location is LocationCurve lc) { lc.TransformCurve(t); }
             part.MoveOwned(t);
         }
 

@@ -70,6 +70,9 @@ namespace Autodesk.Revit.DB
             }
         }
 
+        // the curve alone; the caller moves the owner's connectors once, through MoveOwned
+        internal void TransformCurve(Transform t) => _curve = _curve.CreateTransformed(t);
+
         public override bool Move(XYZ translation)
         {
             _curve = _curve.CreateTransformed(Transform.CreateTranslation(translation));
