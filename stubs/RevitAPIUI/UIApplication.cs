@@ -24,7 +24,20 @@ namespace Autodesk.Revit.UI
 
         public Application Application { get; }
         public UIDocument ActiveUIDocument { get; private set; }
-        public IntPtr MainWindowHandle => IntPtr.Zero;
+        public IntPtr MainWindowHandle => MainWindow();
+
+        // Revit's main window: a hidden top-level window, made when first asked for; zero where no display can hold one.
+        private static readonly object MainWindowLock = new object();
+        private static IntPtr _mainWindow;
+        private static IntPtr MainWindow()
+        {
+            lock (MainWindowLock)
+            {
+                if (_mainWindow == IntPtr.Zero)
+                    try { _mainWindow = new System.Windows.Forms.Form { Text = "Revit", ShowInTaskbar = false }.Handle; } catch { }
+                return _mainWindow;
+            }
+        }
 
         public event EventHandler<IdlingEventArgs> Idling;
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;

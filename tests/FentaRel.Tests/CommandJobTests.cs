@@ -320,5 +320,37 @@ namespace FentaRel.Tests
             Assert.False(result.Success);
             Assert.StartsWith("The run's loaded fabrication service (ID 1) has no matching 90° elbow.", result.Reason);
         }
+
+        // ---------------- Spool Manager ----------------
+
+        static string Spooled(long id, double length, string spool, string area = "", string status = "") =>
+            Straight(id, "FabricationPart", 0, length, extra: $@"""data"": {{ ""kind"": ""straight"" }}, ""parameters"": {{ ""FF_Spool"": ""{spool}"", ""FF_PackageArea"": ""{area}"", ""FF_Status"": ""{status}"" }},");
+
+        [Fact]
+        public void SpoolManagerOpensOnTheProjectsSpoolsAndItsQueuedEditsStopOnAnExpiredBeta()
+        {
+            var doc = ModelJobTests.Open(Model(Spooled(100, 4, "S-2", "A1"), Spooled(101, 2.5, " s-2 ", "", "Shop"), Spooled(102, 1, "S-1"), Spooled(103, 1, " ")));
+            Assert.Equal(Result.Succeeded, Run(new SpoolManagerCommand(), doc, "\n", out string message));
+            var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Single(f => f.Text == "Spool Manager");
+            try
+            {
+                var grid = All<System.Windows.Forms.DataGridView>(form).Single();
+                var rows = grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Select(r => string.Join("|", r.Cells.Cast<System.Windows.Forms.DataGridViewCell>().Select(c => c.Value))).ToArray();
+                Assert.Equal(new[] { "S-1||1|1|", "S-2|A1|2|6.5|Shop" }, rows);
+
+                // Set Status is queued on the handler and runs when Revit raises the event; an expired beta drops it.
+                grid.ClearSelection();
+                grid.Rows[1].Selected = true;
+                All<System.Windows.Forms.TextBox>(form).Single().Text = "Cut";
+                Click(form, "Set Status");
+                var input = System.Console.In;
+                System.Console.SetIn(new StringReader("\n"));
+                try { Assert.Equal(1, UIApplication.Current.Idle()); }
+                finally { System.Console.SetIn(input); }
+                Assert.Equal("", Get(doc, 100).LookupParameter("FF_Status").AsString());
+            }
+            finally { Click(form, "Close"); }
+            Assert.DoesNotContain(System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>(), f => f.Text == "Spool Manager");
+        }
     }
 }
