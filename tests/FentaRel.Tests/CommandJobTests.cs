@@ -327,7 +327,7 @@ namespace FentaRel.Tests
             Straight(id, "FabricationPart", 0, length, extra: $@"""data"": {{ ""kind"": ""straight"" }}, ""parameters"": {{ ""FF_Spool"": ""{spool}"", ""FF_PackageArea"": ""{area}"", ""FF_Status"": ""{status}"" }},");
 
         [Fact]
-        public void SpoolManagerOpensOnTheProjectsSpoolsAndItsQueuedEditsStopOnAnExpiredBeta()
+        public void SpoolManagerOpensOnTheProjectsSpoolsGroupedByFfSpoolAndCloses()
         {
             var doc = ModelJobTests.Open(Model(Spooled(100, 4, "S-2", "A1"), Spooled(101, 2.5, " s-2 ", "", "Shop"), Spooled(102, 1, "S-1"), Spooled(103, 1, " ")));
             Assert.Equal(Result.Succeeded, Run(new SpoolManagerCommand(), doc, "\n", out string message));
@@ -337,20 +337,43 @@ namespace FentaRel.Tests
                 var grid = All<System.Windows.Forms.DataGridView>(form).Single();
                 var rows = grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Select(r => string.Join("|", r.Cells.Cast<System.Windows.Forms.DataGridViewCell>().Select(c => c.Value))).ToArray();
                 Assert.Equal(new[] { "S-1||1|1|", "S-2|A1|2|6.5|Shop" }, rows);
-
-                // Set Status is queued on the handler and runs when Revit raises the event; an expired beta drops it.
-                grid.ClearSelection();
-                grid.Rows[1].Selected = true;
-                All<System.Windows.Forms.TextBox>(form).Single().Text = "Cut";
-                Click(form, "Set Status");
-                var input = System.Console.In;
-                System.Console.SetIn(new StringReader("\n"));
-                try { Assert.Equal(1, UIApplication.Current.Idle()); }
-                finally { System.Console.SetIn(input); }
-                Assert.Equal("", Get(doc, 100).LookupParameter("FF_Status").AsString());
             }
             finally { Click(form, "Close"); }
             Assert.DoesNotContain(System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>(), f => f.Text == "Spool Manager");
+        }
+
+        // ---------------- Export to Beacon ----------------
+
+        [Fact]
+        public void BeaconExportAndPreviewAreRefusedOnAnExpiredBetaBeforeAnyKeyOrModelIsRead()
+        {
+            var doc = ModelJobTests.Open(Model(Fab(73, "straight", 0, 4)));
+            var ui = new UIApplication(doc.Application);
+            ui.Activate(doc);
+            var export = ExportToBeaconCommand.RunHeadless(ui, "Tower B", null, false, false, null, "view", true, false, 1, null);
+            var preview = ExportToBeaconCommand.PreviewExport(ui, "view", true, false, 1, null);
+            foreach (var refused in new[] { export, preview })
+            {
+                Assert.False((bool)refused["ok"]);
+                Assert.True((bool)refused["accessDenied"]);
+                Assert.Equal("This beta build has expired. Download the latest FentaRel beta installer to continue.", (string)refused["error"]);
+            }
+        }
+
+        [Theory]
+        [InlineData("FabricationPart", "OST_FabricationHangers", "hanger", "hanger")]
+        [InlineData("FabricationPart", "OST_FabricationPipework", "straight", "pipe")]
+        [InlineData("FabricationPart", "OST_FabricationPipework", "fitting", "pipe-fitting")]
+        [InlineData("FabricationPart", "OST_FabricationDuctwork", "straight", "duct")]
+        [InlineData("FabricationPart", "OST_FabricationDuctwork", "tap", "duct-fitting")]
+        [InlineData("FamilyInstance", "OST_MechanicalEquipment", "", "equipment")]
+        [InlineData("FlexPipe", "OST_FlexPipeCurves", "", "flex")]
+        [InlineData("FlexDuct", "OST_FlexDuctCurves", "", "flex")]
+        [InlineData("Pipe", "OST_PipeCurves", "", null)]
+        public void BeaconGroupsPartsByTradeAndStraightness(string cls, string category, string kind, string expected)
+        {
+            var doc = ModelJobTests.Open(Model($@"{{ ""id"": 5, ""class"": ""{cls}"", ""category"": ""{category}"", ""data"": {{ ""kind"": ""{kind}"" }} }}"));
+            Assert.Equal(expected, ExportToBeaconCommand.GuessPartType(Get(doc, 5)));
         }
     }
 }
