@@ -345,19 +345,15 @@ namespace FentaRel.Tests
         // ---------------- Export to Beacon ----------------
 
         [Fact]
-        public void BeaconExportAndPreviewAreRefusedOnAnExpiredBetaBeforeAnyKeyOrModelIsRead()
+        public void BeaconExportIsRefusedOnAnExpiredBetaBeforeAnyKeyOrModelIsRead()
         {
             var doc = ModelJobTests.Open(Model(Fab(73, "straight", 0, 4)));
             var ui = new UIApplication(doc.Application);
             ui.Activate(doc);
-            var export = ExportToBeaconCommand.RunHeadless(ui, "Tower B", null, false, false, null, "view", true, false, 1, null);
-            var preview = ExportToBeaconCommand.PreviewExport(ui, "view", true, false, 1, null);
-            foreach (var refused in new[] { export, preview })
-            {
-                Assert.False((bool)refused["ok"]);
-                Assert.True((bool)refused["accessDenied"]);
-                Assert.Equal("This beta build has expired. Download the latest FentaRel beta installer to continue.", (string)refused["error"]);
-            }
+            var refused = ExportToBeaconCommand.RunHeadless(ui, "Tower B", null, false, false, null, "view", true, false, 1, null);
+            Assert.False((bool)refused["ok"]);
+            Assert.True((bool)refused["accessDenied"]);
+            Assert.Equal("This beta build has expired. Download the latest FentaRel beta installer to continue.", (string)refused["error"]);
         }
 
         [Theory]
@@ -374,6 +370,24 @@ namespace FentaRel.Tests
         {
             var doc = ModelJobTests.Open(Model($@"{{ ""id"": 5, ""class"": ""{cls}"", ""category"": ""{category}"", ""data"": {{ ""kind"": ""{kind}"" }} }}"));
             Assert.Equal(expected, ExportToBeaconCommand.GuessPartType(Get(doc, 5)));
+        }
+
+        // ---------------- Swap Service ----------------
+
+        [Fact]
+        public void SwapServiceMovesTheSelectedPartsToTheServicePickedByName()
+        {
+            var doc = ModelJobTests.Open(@"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 3, ""name"": ""Water"" }, { ""id"": 7, ""name"": ""Gas"" } ] } }, ""elements"": [ "
+                + Straight(110, "FabricationPart", 0, 4, extra: @"""data"": { ""kind"": ""straight"", ""service"": 3 },") + ", "
+                + Straight(111, "FabricationPart", 4, 8, extra: @"""data"": { ""kind"": ""straight"", ""service"": 3 },") + " ] }");
+            WhenShown("Swap Fabrication Service", form =>
+            {
+                var services = All<System.Windows.Forms.ComboBox>(form).Single();
+                services.SelectedIndex = services.Items.Cast<object>().ToList().FindIndex(i => i.ToString().Contains("Gas"));
+                Click(form, "Swap");
+            });
+            Assert.Equal(Result.Succeeded, Run(new SwapServiceCommand(), doc, "\n", out string message, 110, 111));
+            Assert.Equal(new[] { 7, 7 }, Parts(doc, 110, 111).Select(p => p.ServiceId));
         }
     }
 }

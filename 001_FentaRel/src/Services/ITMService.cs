@@ -338,12 +338,13 @@ namespace FentaRel.Services
             var config = GetConfig();
             if (config == null) return dict;
             var services = config.GetAllServices();
-            // Keys here are positions in the GetAllServices list, not the ServiceId stored on
-            // parts.
+            // Keys are the ServiceId stored on parts, which callers hand back to SwapService and
+            // GetService.
             for (int i = 0; i < services.Count; i++)
             {
                 var svc = services[i];
-                dict[i] = svc?.Name ?? $"Service {i}";
+                if (svc == null) continue;
+                dict[svc.ServiceId] = svc.Name ?? $"Service {svc.ServiceId}";
             }
             return dict;
         }
