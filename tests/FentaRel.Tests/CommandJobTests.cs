@@ -389,5 +389,36 @@ namespace FentaRel.Tests
             Assert.Equal(Result.Succeeded, Run(new SwapServiceCommand(), doc, "\n", out string message, 110, 111));
             Assert.Equal(new[] { 7, 7 }, Parts(doc, 110, 111).Select(p => p.ServiceId));
         }
+
+        // ---------------- Fab Reconnect ----------------
+
+        static string OnService(long id, double x0, double x1, int service, string link0 = "", string link1 = "") =>
+            Straight(id, "FabricationPart", x0, x1, extra: $@"""data"": {{ ""kind"": ""straight"", ""service"": {service} }},", link0: link0, link1: link1);
+
+        [Fact]
+        public void FabReconnectClosesAHalfInchGapBetweenFacingEndsOfOneServiceModelWide()
+        {
+            var doc = ModelJobTests.Open(Model(OnService(120, 0, 4, 1), OnService(121, 4 + 0.5 / 12, 8, 1)));
+            Assert.Equal(Result.Succeeded, Run(new FabReconnectCommand(), doc, "yes\n\n", out _));
+            Assert.True(End(doc, 120, 1).IsConnectedTo(End(doc, 121, 0)));
+            Assert.True(End(doc, 120, 1).Origin.IsAlmostEqualTo(End(doc, 121, 0).Origin));
+        }
+
+        [Theory]
+        [InlineData(4 + 1.1 / 12, 1, false)]   // farther than an inch
+        [InlineData(4 + 0.5 / 12, 2, false)]   // another service
+        [InlineData(4 + 0.5 / 12, 1, true)]    // both parts held by other runs: neither is dragged
+        public void FabReconnectLeavesEndsBeyondAnInchOnAnotherServiceOrHeldAtBothSides(double x0, int service, bool held)
+        {
+            var doc = ModelJobTests.Open(held
+                ? Model(OnService(120, 0, 4, 1, link0: Link(119, 1)), OnService(121, x0, 8, service, link1: Link(122, 0)),
+                        OnService(119, -4, 0, 1, link1: Link(120, 0)), OnService(122, 8, 12, 1, link0: Link(121, 1)))
+                : Model(OnService(120, 0, 4, 1), OnService(121, x0, 8, service)));
+            var result = new FabReconnectService(doc).ReconnectAll();
+            Assert.Equal(0, result.Connected);
+            Assert.Equal(held ? 1 : 0, result.Skipped);
+            Assert.False(End(doc, 120, 1).IsConnected);
+            Assert.True(End(doc, 121, 0).Origin.IsAlmostEqualTo(new XYZ(x0, 0, 0)));
+        }
     }
 }

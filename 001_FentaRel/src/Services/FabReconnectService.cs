@@ -51,6 +51,7 @@ namespace FentaRel.Services
                 .SelectMany(p => OpenEnds(p).Select(c => (Part: p, Connector: c)))
                 .ToList();
             var used = new HashSet<string>(StringComparer.Ordinal);
+            var skipped = new HashSet<string>(StringComparer.Ordinal);
             Transaction own = _doc.IsModifiable ? null : new Transaction(_doc, "FentaRel — Fab Reconnect");
             try
             {
@@ -72,7 +73,9 @@ namespace FentaRel.Services
                         used.Add(Key(part, connector));
                         used.Add(Key(partner.Part, partner.Connector));
                     }
-                    else result.Skipped++;
+                    // The same pair comes up again from the partner's end; it counts once.
+                    else if (skipped.Add(string.Join("|", new[] { Key(part, connector), Key(partner.Part, partner.Connector) }
+                                 .OrderBy(k => k, StringComparer.Ordinal)))) result.Skipped++;
                 }
                 own?.Commit();
             }
