@@ -146,5 +146,191 @@ namespace FentaRel.Tests
             Assert.Equal(new[] { 2, 0 }, new[] { again.FiltersApplied, again.MaterialsCreated });
             Assert.Equal(2, new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).GetElementCount());
         }
+            const string Linked = @"{ ""info"": {}, ""elements"": [
+            { ""id"": 10, ""class"": ""FamilyInstance"", ""name"": ""A"", ""category"": ""OST_GenericModel"", ""uniqueId"": ""u-10"" },
+            { ""id"": 11, ""class"": ""FamilyInstance"", ""name"": ""B"", ""category"": ""OST_GenericModel"", ""uniqueId"": ""u-11"" } ] }";
+
+        static JObject Issue(params object[] ids) => new JObject { ["projectId"] = "tower-b", ["modelIdentity"] = "m1", ["elementUniqueIds"] = new JArray(ids) };
+
+        [Fact]
+        public void ABeaconIssueSelectsOnlyItsOwnElementsInTheOpenModel()
+        {
+            var doc = ModelJobTests.Open(Linked);
+            var other = ModelJobTests.Open(Linked);
+            // As the hub's beacon/issues/select resolves them: an element of another document has no own unique id here.
+            List<Element> Resolve(JObject issue, Document from) => BeaconLinkedIssueGuard.ResolveAll(issue, "tower-b", "m1",
+                uid => from.GetElement(uid), element => element.IsValidObject && element.Document.Equals(doc) ? element.UniqueId : null);
+            Assert.Equal(new[] { 11L, 10 }, Resolve(Issue("u-11", "u-10", "u-11", " ", 10, "u-99"), doc).Select(e => e.Id.Value));
+            Assert.Contains("no longer in the list", Assert.Throws<InvalidOperationException>(() => Resolve(null, doc)).Message);
+            var moved = Issue("u-10");
+            moved["modelIdentity"] = "m2";
+            Assert.Contains("another model", Assert.Throws<InvalidOperationException>(() => Resolve(moved, doc)).Message);
+            Assert.Contains("None of this issue's", Assert.Throws<InvalidOperationException>(() => Resolve(Issue("u-10"), other)).Message);
+        }
+
+        [Fact]
+        public void ABeaconIssueLoadIsPolledInItsOwnScopeAndFailsWithoutTheService()
+        {
+            var client = new BeaconLinkedIssueClient();
+            string id = (string)client.Start("p1", "tower-b", "m1", "source", null)["requestId"];
+            JObject state = client.State("p1", id);
+            for (int i = 0; i < 600 && (string)state["status"] == "loading"; i++) { System.Threading.Thread.Sleep(100); state = client.State("p1", id); }
+            // The service can't be reached from here: the load ends failed, with the reason.
+            Assert.Equal("failed", (string)state["status"]);
+            Assert.False((bool)state["ok"]);
+            Assert.Contains("Check the connection", (string)state["error"]);
+            Assert.Contains("still loading", Assert.Throws<InvalidOperationException>(() => client.Issue("p1", id, "i1")).Message);
+            Assert.Contains("no longer current", Assert.Throws<InvalidOperationException>(() => client.State("p2", id)).Message);
+            Assert.True(client.ShutdownDocument("doc"));
+            Assert.False(client.ShutdownDocument(null));
+            Assert.Throws<InvalidOperationException>(() => client.State("p1", id));
+        }
+
+        [Fact]
+        public void TheFirebaseGatewaySendsUnderItsBaseAddressAndThrowsOnAFailedStatus()
+        {
+            var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            port.Start();
+            string prefix = "http://127.0.0.1:" + ((System.Net.IPEndPoint)port.LocalEndpoint).Port + "/gw/";
+            port.Stop();
+            var seen = new List<string>();
+            using (var server = new System.Net.HttpListener())
+            {
+                server.Prefixes.Add(prefix);
+                server.Start();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    for (int i = 0; i < 3; i++)
+                    {
+                        var context = server.GetContext();
+                        string body = new System.IO.StreamReader(context.Request.InputStream).ReadToEnd();
+                        seen.Add(context.Request.HttpMethod + " " + context.Request.RawUrl + " " + body);
+                        bool down = context.Request.RawUrl.Contains("parts");
+                        context.Response.StatusCode = down ? 503 : 200;
+                        byte[] reply = System.Text.Encoding.UTF8.GetBytes(down ? "down" : @"{ ""ok"": true }");
+                        context.Response.OutputStream.Write(reply, 0, reply.Length);
+                        context.Response.Close();
+                    }
+                });
+                var gateway = new FentaRel.Services.Firebase.FirebaseTransport(new Uri(prefix));
+                Assert.True((bool)gateway.GetHealth()["ok"]);
+                Assert.True((bool)gateway.UpdateSpoolStatus("SP 1", "shipped")["ok"]);
+                Assert.Equal("Firebase gateway HTTP 503: down", Assert.Throws<InvalidOperationException>(() => gateway.ListParts("a&b")).Message);
+            }
+            Assert.Equal(new[] { "GET /gw/health ", @"POST /gw/spools/SP%201/status {""status"":""shipped""}", "GET /gw/parts?filter=a%26b " }, seen);
+        }
+
+        static BeaconScopeMember Member(long id, string group) => new BeaconScopeMember { Id = id, Group = group };
+
+        [Fact]
+        public void ABeaconExportWidensToCompletePackagesOnlyWhenAsked()
+        {
+            var members = new[] { Member(1, "SP-1"), Member(2, "sp-1"), Member(3, "SP-2"), Member(4, " "), Member(5, "SP-1") };
+            var narrow = BeaconExportScope.Plan(members, new long[] { 1, 4, 99 }, false);
+            Assert.Equal(new[] { 1L, 4 }, narrow.Included.OrderBy(i => i));
+            Assert.Equal(2, narrow.MissingGroups["SP-1"]);
+            Assert.Equal(new[] { 2, 0, 2 }, new[] { narrow.MissingCount, narrow.AddedCount, narrow.RemainingMissingCount });
+            var wide = BeaconExportScope.Plan(members, new long[] { 1, 4 }, true);
+            Assert.Equal(new[] { 1L, 2, 4, 5 }, wide.Included.OrderBy(i => i));
+            Assert.Equal(new[] { 2, 0 }, new[] { wide.AddedCount, wide.RemainingMissingCount });
+            Assert.False(wide.Complete);
+            Assert.True(BeaconExportScope.Plan(members, new long[] { 1, 3, 4 }, true).Complete);
+            Assert.False(BeaconExportScope.Plan(null, new long[] { 1 }, true).Complete);
+            Assert.Throws<ArgumentException>(() => BeaconExportScope.Plan(new[] { Member(1, "a"), Member(1, "b") }, null, false));
+        }
+
+        [Fact]
+        public void TheBeaconExportPreviewStopsBehindTheBetaExpiry()
+        {
+            var doc = ModelJobTests.Open(Linked);
+            var ui = new Autodesk.Revit.UI.UIApplication(doc.Application);
+            ui.Activate(doc);
+            var preview = FentaRel.Commands.ExportToBeaconCommand.PreviewExport(ui, "project", true, false, 0, "Tower B");
+            Assert.True((bool)preview["accessDenied"]);
+            Assert.Contains("beta build has expired", (string)preview["error"]);
+            Assert.Null(preview["previewToken"]);
+        }
+            // L1 at 0 and L2 at 12; a wall on L1 spans 50 x 20 ft, a pipe crosses it at 5 ft; a duct on L2 lies far off.
+        const string Storeys = @"{ ""info"": {}, ""elements"": [
+            { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } },
+            { ""id"": 3, ""class"": ""Level"", ""name"": ""L2"", ""parameters"": { ""Elevation"": 12.0 } },
+            { ""id"": 70, ""class"": ""FamilyInstance"", ""name"": ""Block"", ""category"": ""OST_GenericModel"", ""bbox"": { ""min"": [0.0, 0.0, 0.0], ""max"": [50.0, 20.0, 3.0] } },
+            { ""id"": 71, ""class"": ""Pipe"", ""name"": ""Pipe"", ""category"": ""OST_PipeCurves"", ""uniqueId"": ""pipe-71"", ""bbox"": { ""min"": [0.0, -0.25, 4.75], ""max"": [10.0, 0.25, 5.25] } },
+            { ""id"": 72, ""class"": ""FamilyInstance"", ""name"": ""Duct"", ""category"": ""OST_DuctCurves"", ""bbox"": { ""min"": [500.0, 0.0, 14.0], ""max"": [510.0, 1.0, 15.0] } } ] }";
+
+        static FentaRel.Models.ClashResult ClashAt(double x, double y, double z) => new FentaRel.Models.ClashResult
+        {
+            ClashPoint = new XYZ(x, y, z), ClashBounds = new BoundingBoxXYZ { Min = new XYZ(x - 1, y - 1, z - 1), Max = new XYZ(x + 1, y + 1, z + 1) }
+        };
+
+        static double[] Corners(BoundingBoxXYZ box) => new[] { box.Min.X, box.Min.Y, box.Min.Z, box.Max.X, box.Max.Y, box.Max.Z }.Select(v => Math.Round(v, 6)).ToArray();
+
+        [Fact]
+        public void AClashIsFramedOnItsStoreyUntilTheModelChanges()
+        {
+            var doc = ModelJobTests.Open(Storeys);
+            FentaRel.Services.Clash.ClashFloorContext.Release();
+            try
+            {
+                // As the hub's clash zoom asks for it: the clash, no preview, the report id.
+                var floor = FentaRel.Services.Clash.ClashFloorContext.Resolve(doc, ClashAt(10, 10, 5), null, "r1");
+                Assert.Equal("Floor: L1", floor.Label);
+                Assert.Null(floor.Warning);
+                Assert.Equal(new[] { -5, -5.25, -1.25, 55, 25, 12.24 }, Corners(floor.Bounds));
+                var above = FentaRel.Services.Clash.ClashFloorContext.Resolve(doc, ClashAt(10, 10, 30), null, "r1");
+                Assert.StartsWith("No storey", above.Warning);
+                Assert.Equal(new[] { -20, -20, 20, 40, 40, 40.0 }, Corners(above.Bounds));
+                using (var tx = new Transaction(doc, "Delete"))
+                {
+                    tx.Start();
+                    doc.Delete(new ElementId(70));
+                    tx.Commit();
+                }
+                // The edit emptied the cache: the storey is measured again, from the pipe alone.
+                Assert.Equal(new[] { -5, -5.25, -1.25, 16, 16, 12.24 }, Corners(FentaRel.Services.Clash.ClashFloorContext.Resolve(doc, ClashAt(10, 10, 5), null, "r1").Bounds));
+                Assert.Throws<InvalidOperationException>(() => FentaRel.Services.Clash.ClashFloorContext.Resolve(doc, new FentaRel.Models.ClashResult(), null, "r1"));
+            }
+            finally { FentaRel.Services.Clash.ClashFloorContext.Release(); }
+        }
+
+        // A closed box as an exported Navisworks item (12 outward triangles).
+        static FentaRel.Services.Clash.FfClashFile.Item Beam(string key, double x0, double y0, double z0, double x1, double y1, double z1)
+        {
+            var v = new List<float>();
+            for (int i = 0; i < 8; i++) v.AddRange(new[] { (float)((i & 1) == 0 ? x0 : x1), (float)((i >> 1 & 1) == 0 ? y0 : y1), (float)((i >> 2 & 1) == 0 ? z0 : z1) });
+            return new FentaRel.Services.Clash.FfClashFile.Item
+            {
+                Key = key, Path = "L1 > Framing > " + key, TradeFile = "S.nwc", Category = "Structural Framing", Vertices = v.ToArray(),
+                Indices = new[] { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5 },
+                MinX = (float)x0, MinY = (float)y0, MinZ = (float)z0, MaxX = (float)x1, MaxY = (float)y1, MaxZ = (float)z1
+            };
+        }
+
+        [Fact]
+        public void NavisworksExportsAreClashedAgainstTheHostElements()
+        {
+            var doc = ModelJobTests.Open(Storeys);
+            string export = System.IO.Path.GetTempFileName(), broken = System.IO.Path.GetTempFileName();
+            try
+            {
+                using (var writer = new FentaRel.Services.Clash.FfClashFile.Writer(export, new FentaRel.Services.Clash.FfClashFile.Header { SourcePath = "s.nwd" }))
+                {
+                    writer.Write(Beam("b1", 4, -2, 4.5, 6, 2, 5.5));
+                    writer.Write(Beam("b2", 100, 100, 0, 101, 101, 1));
+                }
+                System.IO.File.WriteAllText(broken, "not an export");
+                // As the clash run hands on to it: the host MEP elements and the project's staged exports.
+                var hosts = new List<Element> { doc.GetElement(new ElementId(71)), doc.GetElement(new ElementId(72)) };
+                var outcome = FentaRel.Services.Clash.NwdClashRunner.Run(doc, hosts, new[] { broken, export }, 0, null, null);
+                var clash = outcome.Clashes.Single();
+                Assert.Equal(new object[] { 71L, "b1", "NWD: S.nwc", FentaRel.Models.ClashKind.Hard }, new object[] { clash.HostElementId.Value, clash.LinkedKey, clash.LinkedDocTitle, clash.Kind });
+                Assert.Equal(5, clash.ClashPoint.X, 6);
+                Assert.True(clash.ClashVolume > 0);
+                Assert.Equal(new[] { 1, 2, 2 }, new[] { outcome.Files, outcome.Items, outcome.HostMeshes });
+                Assert.StartsWith("Navisworks export skipped: " + System.IO.Path.GetFileName(broken), outcome.Warnings[0]);
+                Assert.Empty(FentaRel.Services.Clash.NwdClashRunner.Run(doc, hosts, new string[0], 0, null, null).Warnings);
+            }
+            finally { System.IO.File.Delete(export); System.IO.File.Delete(broken); }
+        }
     }
 }
