@@ -332,5 +332,90 @@ namespace FentaRel.Tests
             }
             finally { System.IO.File.Delete(export); System.IO.File.Delete(broken); }
         }
+            [Fact]
+        public void TheClashRunFindsHostPipesThroughLinkedDuctsAndNamesUnloadedLinks()
+        {
+            string linked = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "FentaRelTests_" + Guid.NewGuid().ToString("N") + ".json");
+            System.IO.File.WriteAllText(linked, @"{ ""info"": {}, ""elements"": [
+                { ""id"": 5, ""class"": ""FamilyInstance"", ""name"": ""Duct"", ""category"": ""OST_DuctCurves"", ""bbox"": { ""min"": [4.0, -2.0, 4.5], ""max"": [6.0, 2.0, 5.5] } } ] }");
+            try
+            {
+                var doc = ModelJobTests.Open(Storeys.Replace(@"""elements"": [", @"""elements"": [
+                    { ""id"": 80, ""class"": ""RevitLinkInstance"", ""name"": ""Mech"", ""data"": { ""path"": """ + linked.Replace("\\", "\\\\") + @""" } },
+                    { ""id"": 81, ""class"": ""RevitLinkType"", ""name"": ""Gone.rvt"" },
+                    { ""id"": 82, ""class"": ""RevitLinkInstance"", ""name"": ""Gone"", ""type"": 81, ""data"": { ""path"": ""/nowhere/gone.json"" } },"));
+                // As the hub's clash run calls it: every host MEP element, no level band, no clearance, the chosen groups.
+                var report = new ClashService(doc).DetectClashes(null, null, null, null, 0, null);
+                var clash = report.Clashes.Single();
+                Assert.Equal(new object[] { 71L, 5L, 80L, FentaRel.Models.ClashKind.Hard }, new object[] { clash.HostElementId.Value, clash.LinkedElementId.Value, clash.LinkInstanceId.Value, clash.Kind });
+                Assert.Equal(0.5, clash.ClashVolume, 6);
+                Assert.Equal(new[] { 5.0, 0, 5 }, new[] { clash.ClashPoint.X, clash.ClashPoint.Y, clash.ClashPoint.Z });
+                Assert.Contains(report.Warnings, w => w.StartsWith("Unloaded / missing link skipped: Gone.rvt."));
+                Assert.Empty(new ClashService(doc).DetectClashes(null, null, null, null, 0, new[] { "conduits" }).Clashes);
+            }
+            finally { System.IO.File.Delete(linked); }
+        }
+
+        [Fact]
+        public void AFailedNavisworksHelperIsExplainedFromItsReportThenItsLog()
+        {
+            string report = System.IO.Path.GetTempFileName(), log = System.IO.Path.GetTempFileName();
+            try
+            {
+                System.IO.File.WriteAllText(report, @"{ ""fatal"": ""late"", ""error"": { ""message"": ""Open  failed\t"", ""inner"": { ""message"": ""file\nlocked"" } } }");
+                System.IO.File.WriteAllText(log, "start\n[12:00] FAILED: first\n[12:01] FAILED: last one\nexit\n");
+                Assert.Equal("Export. Open failed file locked Log: " + log, FentaRel.Services.Clash.NwdExporter.FailureMessage("Export", report, log, 3));
+                System.IO.File.WriteAllText(report, @"{ ""error"": ""x"" } trailing");
+                Assert.Equal("Export. last one Log: " + log, FentaRel.Services.Clash.NwdExporter.FailureMessage("Export", report, log, 3));
+                Assert.Equal("Export. The Navisworks helper exited with code 3 without the expected output.", FentaRel.Services.Clash.NwdExporter.FailureMessage("Export", "/nowhere/r.json", null, 3));
+            }
+            finally { System.IO.File.Delete(report); System.IO.File.Delete(log); }
+        }
+            // A workshared model is known by its central model's GUID.
+        static string Central(string json, int central) => json.Replace(@"""info"": {}", @"""info"": { ""isWorkshared"": true, ""centralGuid"": ""00000000-0000-0000-0000-00000000000" + central + @""" }");
+
+        [Fact]
+        public void TheCoordinationHeartbeatDescribesTheOpenModelAndItsLoadedLinks()
+        {
+            string linked = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "FentaRelTests_" + Guid.NewGuid().ToString("N") + ".json");
+            System.IO.File.WriteAllText(linked, Central(@"{ ""info"": {}, ""elements"": [] }", 2));
+            try
+            {
+                var doc = ModelJobTests.Open(Central(Linked, 1).Replace(@"""elements"": [", @"""elements"": [
+                    { ""id"": 80, ""class"": ""RevitLinkInstance"", ""name"": ""Mech"", ""uniqueId"": ""link-80"", ""data"": { ""path"": """ + linked.Replace("\\", "\\\\") + @""" } },
+                    { ""id"": 82, ""class"": ""RevitLinkInstance"", ""name"": ""Gone"", ""uniqueId"": ""link-82"", ""data"": { ""path"": ""/nowhere/gone.json"" } },"));
+                var ui = new Autodesk.Revit.UI.UIApplication(doc.Application);
+                ui.Activate(doc);
+                // As the heartbeat reads the host: the active model, then each loaded link under it.
+                var host = FentaRel.Services.Coordination.CoordinationInbox.Capture(ui);
+                Assert.True(host.HasOpenDocument);
+                Assert.StartsWith("fentarel-v1:", host.DocumentKey);
+                Assert.Equal(2, host.Models.Count);
+                var link = host.Models[1];
+                Assert.Equal(new object[] { true, "link-80", host.DocumentKey }, new object[] { link.IsLinked, link.LinkInstanceUniqueId, link.OwnerDocumentKey });
+                Assert.StartsWith(host.Revision + ":", link.Revision);
+                Assert.Same(host, FentaRel.Services.Coordination.CoordinationInbox.Current(ui));
+                ui.Activate(ModelJobTests.Open(Central(Linked, 3)));
+                var next = FentaRel.Services.Coordination.CoordinationInbox.Current(ui);
+                Assert.NotEqual(host.DocumentKey, next.DocumentKey);
+                Assert.Single(next.Models);
+                // An unsaved model that is not workshared has no identity and lists no models.
+                ui.Activate(ModelJobTests.Open(Linked));
+                Assert.Empty(FentaRel.Services.Coordination.CoordinationInbox.Current(ui).Models);
+            }
+            finally { System.IO.File.Delete(linked); }
+        }
+
+        [Theory]
+        [InlineData(1, 0, 0, true)]
+        [InlineData(0, 0, 0, false)]
+        [InlineData(double.NaN, 0, 0, false)]
+        [InlineData(1, 2e8, 0, false)]
+        public void OnlyAFiniteUsableLinkPlacementIsReported(double scale, double originX, double originY, bool usable)
+        {
+            var t = Transform.CreateTranslation(new XYZ(originX, originY, 0));
+            t.BasisX = new XYZ(scale, 0, 0);
+            Assert.Equal(usable, FentaRel.Services.Coordination.CoordinationInbox.ValidTransform(t));
+        }
     }
 }
