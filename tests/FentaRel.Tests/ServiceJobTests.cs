@@ -417,5 +417,46 @@ namespace FentaRel.Tests
             t.BasisX = new XYZ(scale, 0, 0);
             Assert.Equal(usable, FentaRel.Services.Coordination.CoordinationInbox.ValidTransform(t));
         }
+            // A 6 in wall along Y at x = 0, two conduits 1 ft apart through it at 8 ft, one more 8 ft along, and the rect sleeve family.
+        const string Rack = @"{ ""info"": {}, ""elements"": [
+            { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } },
+            { ""id"": 90, ""class"": ""Family"", ""name"": ""FentaRel_Sleeve_SQ"" },
+            { ""id"": 91, ""class"": ""FamilySymbol"", ""name"": ""Rect"", ""category"": ""OST_GenericModel"", ""data"": { ""family"": 90, ""familyName"": ""FentaRel_Sleeve_SQ"" } },
+            { ""id"": 95, ""class"": ""Wall"", ""name"": ""Basic Wall"", ""category"": ""OST_Walls"", ""data"": { ""width"": 0.5 },
+              ""location"": { ""curve"": [[0.0, -10.0, 0.0], [0.0, 10.0, 0.0]] }, ""bbox"": { ""min"": [-0.25, -10.0, 0.0], ""max"": [0.25, 10.0, 10.0] } },
+            { ""id"": 100, ""class"": ""Conduit"", ""category"": ""OST_Conduit"", ""location"": { ""curve"": [[-5.0, 0.0, 8.0], [5.0, 0.0, 8.0]] }, ""parameters"": { ""RBS_CONDUIT_OUTER_DIAM_PARAM"": 0.1 } },
+            { ""id"": 101, ""class"": ""Conduit"", ""category"": ""OST_Conduit"", ""location"": { ""curve"": [[-5.0, 1.0, 8.0], [5.0, 1.0, 8.0]] }, ""parameters"": { ""RBS_CONDUIT_OUTER_DIAM_PARAM"": 0.1 } },
+            { ""id"": 102, ""class"": ""Conduit"", ""category"": ""OST_Conduit"", ""location"": { ""curve"": [[-5.0, 8.0, 8.0], [5.0, 8.0, 8.0]] } } ] }";
+
+        static RackOpeningService.Result Openings(Document doc, double? bottom, double? top)
+        {
+            // As the hub's rack openings run it: the picked conduits, the level band, one transaction.
+            var conduits = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Conduit).ToElements();
+            using (var tx = new Transaction(doc, "Place Rack Wall Openings"))
+            {
+                tx.Start();
+                var result = new RackOpeningService(doc).PlaceOpenings(conduits, bottom, top, null);
+                tx.Commit();
+                return result;
+            }
+        }
+
+        [Fact]
+        public void RackOpeningsGroupNearbyConduitsIntoOneOpeningOnTheWall()
+        {
+            var doc = ModelJobTests.Open(Rack);
+            var placed = Openings(doc, 0, 10);
+            Assert.True(placed.Ok, placed.Error);
+            Assert.Equal(new[] { 3, 2, 2 }, new[] { placed.ConduitsConsidered, placed.WallsHit, placed.OpeningsPlaced });
+            var first = (LocationPoint)doc.GetElement(new ElementId(placed.OpeningIds[0])).Location;
+            Assert.Equal(new[] { 0, 0.5, 8 }, new[] { first.Point.X, first.Point.Y, first.Point.Z }.Select(v => Math.Round(v, 9)));
+            Assert.Equal(Math.PI / 2, first.Rotation, 9);
+            var outside = Openings(ModelJobTests.Open(Rack), 9, 10);
+            Assert.True(outside.Ok);
+            Assert.Equal(0, outside.OpeningsPlaced);
+            Assert.StartsWith("No wall crossings", outside.Warnings.Single());
+            Assert.StartsWith("No rect sleeve family", Openings(ModelJobTests.Open(Rack.Replace("FentaRel_Sleeve_SQ", "Other")), null, null).Error);
+            Assert.Equal("No conduits supplied.", new RackOpeningService(doc).PlaceOpenings(new List<Element>()).Error);
+        }
     }
 }
