@@ -458,5 +458,31 @@ namespace FentaRel.Tests
             Assert.StartsWith("No rect sleeve family", Openings(ModelJobTests.Open(Rack.Replace("FentaRel_Sleeve_SQ", "Other")), null, null).Error);
             Assert.Equal("No conduits supplied.", new RackOpeningService(doc).PlaceOpenings(new List<Element>()).Error);
         }
+            // A loaded 1.5 in conduit box type with a port on each side, 1 ft cube.
+        const string Box = @"{ ""info"": {}, ""elements"": [
+            { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""uniqueId"": ""level-1"", ""parameters"": { ""Elevation"": 0.0 } },
+            { ""id"": 90, ""class"": ""Family"", ""name"": ""Pull Box"" },
+            { ""id"": 91, ""class"": ""FamilySymbol"", ""name"": ""PB-1"", ""uniqueId"": ""box-1"", ""category"": ""OST_ConduitFitting"", ""data"": { ""family"": 90 },
+              ""bbox"": { ""min"": [-0.5, -0.5, -0.5], ""max"": [0.5, 0.5, 0.5] }, ""connectors"": [
+                { ""id"": 1, ""origin"": [-0.5, 0.0, 0.0], ""direction"": [-1.0, 0.0, 0.0], ""shape"": ""Round"", ""radius"": 0.0625, ""domain"": ""DomainCableTrayConduit"", ""type"": ""End"" },
+                { ""id"": 2, ""origin"": [0.5, 0.0, 0.0], ""direction"": [1.0, 0.0, 0.0], ""shape"": ""Round"", ""radius"": 0.0625, ""domain"": ""DomainCableTrayConduit"", ""type"": ""End"" } ] } ] }";
+
+        [Fact]
+        public void ABoxProfileIsMeasuredOnAProbeThatIsRolledBack()
+        {
+            var doc = ModelJobTests.Open(Box);
+            int before = new FilteredElementCollector(doc).WhereElementIsNotElementType().GetElementCount();
+            // As the hub's conduit sizing asks for it: the box type, the level, the nominal size.
+            JObject Read(string symbol, double nominal) => new ConduitBoxProfileReader(doc).Read(new JObject { ["symbolUniqueId"] = symbol, ["levelUniqueId"] = "level-1", ["nominalDiameterFt"] = nominal });
+            var measured = Read("box-1", 0.125);
+            Assert.True((bool)measured["ok"], measured.ToString());
+            Assert.True((bool)measured["probeRolledBack"]);
+            var profile = measured["profile"];
+            Assert.Equal(new[] { -0.5, 0, 0, 0.5, 0, 0 }, profile["ports"].SelectMany(p => new[] { (double)p["origin"]["x"], (double)p["origin"]["y"], (double)p["origin"]["z"] }).Select(v => Math.Round(v, 9)));
+            Assert.Equal(-0.5, (double)profile["boundsLocal"]["minimum"]["z"], 9);
+            Assert.Equal(before, new FilteredElementCollector(doc).WhereElementIsNotElementType().GetElementCount());
+            Assert.Contains("lacks enough distinct round conduit ports", (string)Read("box-1", 0.1)["unresolved"][0]["reason"]);
+            Assert.Contains("required", (string)Read("nothing", 0.125)["unresolved"][0]["reason"]);
+        }
     }
 }

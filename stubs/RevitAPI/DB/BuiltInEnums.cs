@@ -14,7 +14,7 @@ namespace Autodesk.Revit.DB
         OST_CommunicationDevices = -2000008,
         OST_Conduit = -2000009,
         OST_ConduitCenterLine = -2000010,
-        OST_ConduitFitting = -2000011,
+        OST_ConduitFitting = -2008128, // the add-in compares this id (ConduitNativePathBuilder.ConduitFittingCategoryId)
         OST_ConduitFittingCenterLine = -2000012,
         OST_ConduitFittingTags = -2000013,
         OST_ConduitTags = -2000014,
