@@ -422,7 +422,7 @@ namespace FentaRel.Tests
             { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } },
             { ""id"": 90, ""class"": ""Family"", ""name"": ""FentaRel_Sleeve_SQ"" },
             { ""id"": 91, ""class"": ""FamilySymbol"", ""name"": ""Rect"", ""category"": ""OST_GenericModel"", ""data"": { ""family"": 90, ""familyName"": ""FentaRel_Sleeve_SQ"" } },
-            { ""id"": 95, ""class"": ""Wall"", ""name"": ""Basic Wall"", ""category"": ""OST_Walls"", ""data"": { ""width"": 0.5 },
+            { ""id"": 95, ""class"": ""Wall"", ""uniqueId"": ""wall-95"", ""name"": ""Basic Wall"", ""category"": ""OST_Walls"", ""data"": { ""width"": 0.5 },
               ""location"": { ""curve"": [[0.0, -10.0, 0.0], [0.0, 10.0, 0.0]] }, ""bbox"": { ""min"": [-0.25, -10.0, 0.0], ""max"": [0.25, 10.0, 10.0] } },
             { ""id"": 100, ""class"": ""Conduit"", ""category"": ""OST_Conduit"", ""location"": { ""curve"": [[-5.0, 0.0, 8.0], [5.0, 0.0, 8.0]] }, ""parameters"": { ""RBS_CONDUIT_OUTER_DIAM_PARAM"": 0.1 } },
             { ""id"": 101, ""class"": ""Conduit"", ""category"": ""OST_Conduit"", ""location"": { ""curve"": [[-5.0, 1.0, 8.0], [5.0, 1.0, 8.0]] }, ""parameters"": { ""RBS_CONDUIT_OUTER_DIAM_PARAM"": 0.1 } },
@@ -483,6 +483,53 @@ namespace FentaRel.Tests
             Assert.Equal(before, new FilteredElementCollector(doc).WhereElementIsNotElementType().GetElementCount());
             Assert.Contains("lacks enough distinct round conduit ports", (string)Read("box-1", 0.1)["unresolved"][0]["reason"]);
             Assert.Contains("required", (string)Read("nothing", 0.125)["unresolved"][0]["reason"]);
+        }
+            // A conduit the assembly owns, run through the Rack wall at 8 ft.
+        static Document Owned(string model) => ModelJobTests.Open(model.Replace(@"""elements"": [", @"""elements"": [
+            { ""id"": 110, ""class"": ""Conduit"", ""category"": ""OST_Conduit"", ""uniqueId"": ""c-110"", ""bbox"": { ""min"": [-5.0, 4.9, 7.9], ""max"": [5.0, 5.1, 8.1] } },"));
+
+        static JObject Clearance(Document doc, double clearance) => new ConduitAssemblyClearanceReader(doc).Check(
+            new JObject { ["clearanceFt"] = clearance, ["sourceKeys"] = new JArray("host") },
+            new JObject { ["createdElements"] = new JArray(new JObject { ["id"] = 110, ["uniqueId"] = "c-110", ["kind"] = "conduit" }) });
+
+        [Fact]
+        public void AnAssemblyIsClearOnlyWhenNoOutsideSolidCutsItsOwnedParts()
+        {
+            var blocked = Clearance(Owned(Rack), 0);
+            Assert.False((bool)blocked["complete"]);
+            var hit = blocked["collisions"].Single();
+            Assert.Equal("wall-95", (string)hit["obstacleUID"]);
+            Assert.Equal(0.02, (double)hit["volumeFt3"], 9);
+            var clear = Clearance(Owned(Rack.Replace(@"""min"": [-0.25, -10.0, 0.0], ""max"": [0.25, 10.0, 10.0]", @"""min"": [-0.25, -10.0, 0.0], ""max"": [0.25, 10.0, 7.0]")), 0);
+            Assert.True((bool)clear["complete"], clear.ToString());
+            Assert.Empty(clear["collisions"]);
+            Assert.Contains("between zero and ten feet", (string)Clearance(Owned(Rack), 11)["unresolved"][0]["reason"]);
+        }
+
+        const string AssemblyRequest = @"{ ""levelUniqueId"": ""level-1"", ""options"": { ""terminationMode"": ""coordination-stubs"" },
+            ""bankPlan"": { ""ok"": true, ""complete"": true, ""nodes"": [], ""sections"": [ { ""key"": ""s1"", ""conduitTypeUniqueId"": ""t"", ""nominalDiameterFt"": 0.0625,
+                ""points"": [ { ""x"": 0, ""y"": 0, ""z"": 10 }, { ""x"": 10, ""y"": 0, ""z"": 10 }, { ""x"": 10, ""y"": 10, ""z"": 10 } ] } ] } }";
+
+        // The checks an assembly build makes before it places anything: one value of a good request changed.
+        [Theory]
+        [InlineData("options.terminationMode", @"""coordination-stubs""", null)]
+        [InlineData("bankPlan.complete", "false", "A complete current bank plan")]
+        [InlineData("options.terminationMode", @"""logical""", "Choose explicit open coordination stubs")]
+        [InlineData("options.installationMode", @"""underground""", "Underground conduits cannot create overhead rack supports")]
+        [InlineData("levelUniqueId", "5", "An exact project level")]
+        [InlineData("bankPlan.sections[0].points[2]", @"{ ""x"": -5, ""y"": 0, ""z"": 10 }", "A reversing path")]
+        [InlineData("bankPlan.sections[0].points[1]", @"{ ""x"": 0.001, ""y"": 0, ""z"": 10 }", "A native route leg is below the safe short-curve threshold")]
+        public void AnAssemblyRequestIsCheckedWholeBeforeAnythingIsBuilt(string path, string value, string refusal)
+        {
+            var request = JObject.Parse(AssemblyRequest);
+            int dot = path.LastIndexOf('.');
+            var parent = dot < 0 ? request : request.SelectToken(path.Substring(0, dot));
+            string last = path.Substring(dot + 1);
+            if (last.EndsWith("]")) parent[last.Substring(0, last.IndexOf('['))][int.Parse(last.Substring(last.IndexOf('[') + 1).TrimEnd(']'))] = JToken.Parse(value);
+            else parent[last] = JToken.Parse(value);
+            var error = Record.Exception(() => ConduitAssemblyBuilder.Analyze(request, 0.01));
+            if (refusal == null) Assert.Null(error);
+            else Assert.StartsWith(refusal, Assert.IsType<InvalidOperationException>(error).Message);
         }
     }
 }
