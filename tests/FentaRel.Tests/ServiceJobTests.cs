@@ -531,5 +531,31 @@ namespace FentaRel.Tests
             if (refusal == null) Assert.Null(error);
             else Assert.StartsWith(refusal, Assert.IsType<InvalidOperationException>(error).Message);
         }
+            const string FabRack = @"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""CW"", ""palettes"": [ { ""name"": ""Pipework"", ""buttons"": [ { ""name"": ""Pipe"", ""part"": { ""straight"": true, ""dimensions"": { ""Length"": 1.0 }, ""connectors"": [
+                { ""id"": 0, ""origin"": [0.0, 0.0, 0.0], ""direction"": [-1.0, 0.0, 0.0], ""shape"": ""Round"", ""radius"": 0.0833, ""type"": ""End"", ""domain"": ""DomainPiping"" },
+                { ""id"": 1, ""origin"": [1.0, 0.0, 0.0], ""direction"": [1.0, 0.0, 0.0], ""shape"": ""Round"", ""radius"": 0.0833, ""type"": ""End"", ""domain"": ""DomainPiping"" } ] } } ] } ] } ] } },
+            ""elements"": [ { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } } ] }";
+
+        [Fact]
+        public void AFabRackIsPlacedAlongItsSpineOrNotAtAll()
+        {
+            var doc = ModelJobTests.Open(FabRack);
+            var rows = new List<MultiSystemRouter.RowSpec> { new MultiSystemRouter.RowSpec { FabServiceId = 1, ElevationFt = 10 } };
+            var spine = new List<List<XYZ>> { new List<XYZ> { new XYZ(0, 0, 10), new XYZ(20, 0, 10) } };
+            var placed = new MultiSystemRouter(doc).Place(spine, rows, new ElementId(2), null, false);
+            Assert.True(placed.Ok, placed.Error);
+            Assert.Equal(1, placed.PipesPlaced);
+            var pipe = (FabricationPart)doc.GetElement(new ElementId(placed.PlacedIds.Single()));
+            Assert.Equal(new[] { "0,0,10", "20,0,10" }, pipe.ConnectorManager.Connectors.Cast<Connector>().Select(c => $"{c.Origin.X},{c.Origin.Y},{c.Origin.Z}"));
+            int parts = new FilteredElementCollector(doc).OfClass(typeof(FabricationPart)).GetElementCount();
+            string Refusal(IList<List<XYZ>> strokes, int service, int button) => new MultiSystemRouter(doc).Place(strokes,
+                new List<MultiSystemRouter.RowSpec> { new MultiSystemRouter.RowSpec { FabServiceId = service, PipeButtonIdx = button, ElevationFt = 10 } }, new ElementId(2), null, false).Error;
+            Assert.Equal("No spine — pick a path first.", Refusal(new List<List<XYZ>>(), 1, 0));
+            Assert.Equal("Service id 2 is not loaded.", Refusal(spine, 2, 0));
+            Assert.Equal("Button 0/1 was not found in service CW.", Refusal(spine, 1, 1));
+            Assert.Equal("No complete route was placed.", Refusal(new List<List<XYZ>> { new List<XYZ> { new XYZ(0, 0, 10) } }, 1, 0));
+            Assert.StartsWith("The route leg is too short", Refusal(new List<List<XYZ>> { new List<XYZ> { new XYZ(0, 5, 10), new XYZ(20, 5, 10), new XYZ(20, 5, 10.0001) } }, 1, 0));
+            Assert.Equal(parts, new FilteredElementCollector(doc).OfClass(typeof(FabricationPart)).GetElementCount());
+        }
     }
 }
