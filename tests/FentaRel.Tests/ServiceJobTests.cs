@@ -557,5 +557,35 @@ namespace FentaRel.Tests
             Assert.StartsWith("The route leg is too short", Refusal(new List<List<XYZ>> { new List<XYZ> { new XYZ(0, 5, 10), new XYZ(20, 5, 10), new XYZ(20, 5, 10.0001) } }, 1, 0));
             Assert.Equal(parts, new FilteredElementCollector(doc).OfClass(typeof(FabricationPart)).GetElementCount());
         }
+            // A 3/4 in EMT conduit type with its elbow, and the level the assembly is built on.
+        const string Conduits = @"{ ""info"": { ""conduitSizes"": { ""EMT"": [ { ""nominal"": 0.0625, ""inner"": 0.07, ""outer"": 0.0775 } ] } }, ""elements"": [
+            { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""uniqueId"": ""level-1"", ""parameters"": { ""Elevation"": 0.0 } },
+            { ""id"": 120, ""class"": ""ConduitType"", ""name"": ""EMT"", ""uniqueId"": ""ct-1"", ""parameters"": { ""CONDUIT_SIZES_SETTINGS"": ""EMT"" } },
+            { ""id"": 121, ""class"": ""FamilySymbol"", ""name"": ""EMT Elbow"", ""category"": ""OST_ConduitFitting"", ""data"": { ""partType"": ""Elbow"" } } ] }";
+
+        [Fact]
+        public void AConduitAssemblyIsBuiltAsOwnedOpenStubsInTheCallersTransaction()
+        {
+            var doc = ModelJobTests.Open(Conduits);
+            var request = JObject.Parse(AssemblyRequest.Replace(@"""t""", @"""ct-1""").Replace(@", { ""x"": 10, ""y"": 10, ""z"": 10 }", ""));
+            request["bankPlan"]["nodes"] = JArray.Parse(@"[ { ""key"": ""a"", ""kind"": ""device"" }, { ""key"": ""b"", ""kind"": ""device"" } ]");
+            request["bankPlan"]["banks"] = JArray.Parse(@"[ { ""key"": ""b1"", ""tierIndex"": 0, ""nominalDiameterFt"": 0.0625 } ]");
+            request["bankPlan"]["sections"][0]["bankKey"] = "b1"; request["bankPlan"]["sections"][0]["fromNodeKey"] = "a"; request["bankPlan"]["sections"][0]["toNodeKey"] = "b";
+            // As the hub's project package builds it: inside its transaction, with route auto-hangers held off.
+            JObject built;
+            using (var tx = new Transaction(doc, "FentaRel native conduit package"))
+            {
+                tx.Start();
+                using (RouteAutoHangerScope.Enter(doc)) built = new ConduitAssemblyBuilder(doc).Build(request);
+                tx.Commit();
+            }
+            Assert.True((bool)built["canAccept"], built["unresolved"].ToString());
+            Assert.Equal(new[] { 1, 0, 0 }, new[] { (int)built["counts"]["conduits"], (int)built["counts"]["fittings"], (int)built["counts"]["boxes"] });
+            var conduit = (Autodesk.Revit.DB.Electrical.Conduit)doc.GetElement(new ElementId((long)built["createdElements"].Single()["id"]));
+            Assert.Equal(0.0625, conduit.Diameter, 9);
+            Assert.Equal(10.0, ((LocationCurve)conduit.Location).Curve.Length, 9);
+            Assert.StartsWith("Open coordination stubs", (string)built["terminationStatus"]);
+            Assert.StartsWith("Assembly construction requires the caller's transaction", Assert.Throws<InvalidOperationException>(() => new ConduitAssemblyBuilder(doc).Build(request)).Message);
+        }
     }
 }

@@ -102,6 +102,9 @@ namespace Autodesk.Revit.DB
             if (type != StorageType) return false;
             if (IsReadOnly) throw new Exceptions.InvalidOperationException("The parameter is read-only.");
             _value = value;
+            // a pipe's or conduit's diameter is the size of its round ends
+            if (Element is MEPCurve && value is double diameter && (Definition.Name == "RBS_PIPE_DIAMETER_PARAM" || Definition.Name == "RBS_CONDUIT_DIAMETER_PARAM" || Definition.Name == "RBS_CURVE_DIAMETER_PARAM"))
+                foreach (var end in Element.ConnectorList) if (end.Shape == ConnectorProfileType.Round) end.Radius = diameter / 2;
             return true;
         }
 
