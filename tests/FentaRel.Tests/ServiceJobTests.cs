@@ -563,14 +563,21 @@ namespace FentaRel.Tests
             { ""id"": 120, ""class"": ""ConduitType"", ""name"": ""EMT"", ""uniqueId"": ""ct-1"", ""parameters"": { ""CONDUIT_SIZES_SETTINGS"": ""EMT"" } },
             { ""id"": 121, ""class"": ""FamilySymbol"", ""name"": ""EMT Elbow"", ""category"": ""OST_ConduitFitting"", ""data"": { ""partType"": ""Elbow"" } } ] }";
 
-        [Fact]
-        public void AConduitAssemblyIsBuiltAsOwnedOpenStubsInTheCallersTransaction()
+        // One straight 3/4 in section between two devices, left as open coordination stubs.
+        static JObject StraightAssembly()
         {
-            var doc = ModelJobTests.Open(Conduits);
             var request = JObject.Parse(AssemblyRequest.Replace(@"""t""", @"""ct-1""").Replace(@", { ""x"": 10, ""y"": 10, ""z"": 10 }", ""));
             request["bankPlan"]["nodes"] = JArray.Parse(@"[ { ""key"": ""a"", ""kind"": ""device"" }, { ""key"": ""b"", ""kind"": ""device"" } ]");
             request["bankPlan"]["banks"] = JArray.Parse(@"[ { ""key"": ""b1"", ""tierIndex"": 0, ""nominalDiameterFt"": 0.0625 } ]");
             request["bankPlan"]["sections"][0]["bankKey"] = "b1"; request["bankPlan"]["sections"][0]["fromNodeKey"] = "a"; request["bankPlan"]["sections"][0]["toNodeKey"] = "b";
+            return request;
+        }
+
+        [Fact]
+        public void AConduitAssemblyIsBuiltAsOwnedOpenStubsInTheCallersTransaction()
+        {
+            var doc = ModelJobTests.Open(Conduits);
+            var request = StraightAssembly();
             // As the hub's project package builds it: inside its transaction, with route auto-hangers held off.
             JObject built;
             using (var tx = new Transaction(doc, "FentaRel native conduit package"))
@@ -586,6 +593,28 @@ namespace FentaRel.Tests
             Assert.Equal(10.0, ((LocationCurve)conduit.Location).Curve.Length, 9);
             Assert.StartsWith("Open coordination stubs", (string)built["terminationStatus"]);
             Assert.StartsWith("Assembly construction requires the caller's transaction", Assert.Throws<InvalidOperationException>(() => new ConduitAssemblyBuilder(doc).Build(request)).Message);
+        }
+            [Fact]
+        public void AnAssemblyPreviewIsAnOwnedGhostUntilItIsDiscardedOrAccepted()
+        {
+            var doc = ModelJobTests.Open(Conduits.Replace(@"""elements"": [", @"""elements"": [ { ""id"": 5, ""class"": ""ViewPlan"", ""name"": ""L1"", ""data"": { ""viewType"": ""FloorPlan"" } },"));
+            var view = (View)doc.GetElement(new ElementId(5));
+            int count() => new FilteredElementCollector(doc).WhereElementIsNotElementType().GetElementCount();
+            int before = count();
+            // As the hub's conduit assembly preview runs it: the request, the window that owns it, the source it was read from.
+            var preview = new ConduitAssemblyPreviewService(doc).Preview(StraightAssembly(), "window-1", "source-1", view);
+            Assert.True((bool)preview["canAccept"]);
+            var ghost = doc.GetElement((string)preview["ghostElements"][0]["uniqueId"]);
+            Assert.IsType<DirectShape>(ghost);
+            Assert.Equal(before + 1, count());
+            Assert.Throws<InvalidOperationException>(() => new ConduitAssemblyPreviewService(doc).Discard((string)preview["sessionId"], "window-2"));
+            Assert.Equal("Discarded", (string)new ConduitAssemblyPreviewService(doc).Discard((string)preview["sessionId"], "window-1")["state"]);
+            Assert.Equal(before, count());
+            var again = new ConduitAssemblyPreviewService(doc).Preview(StraightAssembly(), "window-1", "source-1", view);
+            var accepted = new ConduitAssemblyPreviewService(doc).Accept((string)again["sessionId"], "window-1", "source-1", (string)again["requestFingerprint"]);
+            Assert.Equal("Accepted", (string)accepted["state"]);
+            Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Electrical.Conduit)).ToElements());
+            Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).ToElements());
         }
     }
 }
