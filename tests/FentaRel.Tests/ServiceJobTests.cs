@@ -616,5 +616,38 @@ namespace FentaRel.Tests
             Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Electrical.Conduit)).ToElements());
             Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).ToElements());
         }
+            const string Views = @"{ ""info"": {}, ""activeView"": 6, ""elements"": [
+            { ""id"": 5, ""class"": ""ViewPlan"", ""name"": ""L1"", ""data"": { ""viewType"": ""FloorPlan"" } },
+            { ""id"": 6, ""class"": ""View3D"", ""name"": ""{3D}"", ""data"": { ""viewType"": ""ThreeD"", ""displayStyle"": ""Shading"" } } ] }";
+
+        [Fact]
+        public void AClashSolutionGhostIsServedOnlyInItsOwn3DView()
+        {
+            var doc = ModelJobTests.Open(Views);
+            var ui = new Autodesk.Revit.UI.UIApplication(doc.Application);
+            var uidoc = ui.Activate(doc);
+            var view = (View)doc.GetElement(new ElementId(6));
+            var service = (Autodesk.Revit.DB.ExternalService.MultiServerService)Autodesk.Revit.DB.ExternalService.ExternalServiceRegistry.GetService(
+                Autodesk.Revit.DB.ExternalService.ExternalServices.BuiltInExternalServices.DirectContext3DService);
+            var v = new List<double>();
+            for (int i = 0; i < 8; i++) v.AddRange(new double[] { i & 1, i >> 1 & 1, i >> 2 & 1 });
+            var box = ClashMesh.Create("pipe", "host", "Pipes", v.ToArray(), new[] { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5 });
+            using (var ghost = new FentaRel.Services.Clash.ClashGhostPreview())
+            {
+                // As the riser centering preview shows it: the extracted mesh moved by the proposed shift.
+                Assert.True(ghost.Show(uidoc, box, new XYZ(2, 0, 0)), ghost.Error);
+                Assert.Contains(ghost.GetServerId(), service.GetActiveServerIds());
+                Assert.True(ghost.CanExecute(view));
+                Assert.False(ghost.CanExecute((View)doc.GetElement(new ElementId(5))));
+                Assert.Equal(2 - 0.001, ghost.GetBoundingBox(view).MinimumPoint.X, 9);
+                ghost.RenderScene(view, DisplayStyle.Wireframe);
+                Assert.StartsWith("Choose a shaded", ghost.Error);
+                ghost.Clear();
+                Assert.DoesNotContain(ghost.GetServerId(), service.GetActiveServerIds());
+                Assert.False(ghost.CanExecute(view));
+                Assert.False(ghost.Show(ui.Activate(ModelJobTests.Open(Views.Replace(@"""activeView"": 6", @"""activeView"": 5"))), box, null));
+                Assert.Equal("Open a 3D view to preview this solution.", ghost.Error);
+            }
+        }
     }
 }
