@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Fabrication;
 using FentaRel.Services;
 using FentaRel.Services.Clash.Core;
 using FentaRel.Services.Electrical;
@@ -78,7 +76,7 @@ namespace FentaRel.Tests
             Assert.Equal(before, p?.ToString());
         }
 
-        // A slab 10..11 ft over a 10 ft run along X, and one that fills the band.
+        // A slab over a 10 ft run along X, from bottom to top.
         static Document Slab(double bottom, double top) => ModelJobTests.Open(@"{ ""info"": {}, ""elements"": [
             { ""id"": 60, ""class"": ""Floor"", ""name"": ""Slab"", ""category"": ""OST_Floors"", ""bbox"": { ""min"": [-5.0, -5.0, " + bottom + @"], ""max"": [15.0, 5.0, " + top + @"] } } ] }");
 
@@ -146,7 +144,8 @@ namespace FentaRel.Tests
             Assert.Equal(new[] { 2, 0 }, new[] { again.FiltersApplied, again.MaterialsCreated });
             Assert.Equal(2, new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).GetElementCount());
         }
-            const string Linked = @"{ ""info"": {}, ""elements"": [
+
+        const string Linked = @"{ ""info"": {}, ""elements"": [
             { ""id"": 10, ""class"": ""FamilyInstance"", ""name"": ""A"", ""category"": ""OST_GenericModel"", ""uniqueId"": ""u-10"" },
             { ""id"": 11, ""class"": ""FamilyInstance"", ""name"": ""B"", ""category"": ""OST_GenericModel"", ""uniqueId"": ""u-11"" } ] }";
 
@@ -250,7 +249,8 @@ namespace FentaRel.Tests
             Assert.Contains("beta build has expired", (string)preview["error"]);
             Assert.Null(preview["previewToken"]);
         }
-            // L1 at 0 and L2 at 12; a wall on L1 spans 50 x 20 ft, a pipe crosses it at 5 ft; a duct on L2 lies far off.
+
+        // L1 at 0 and L2 at 12; a block on L1 spans 50 x 20 ft, a pipe runs above it at 5 ft; a duct on L2 lies far off.
         const string Storeys = @"{ ""info"": {}, ""elements"": [
             { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } },
             { ""id"": 3, ""class"": ""Level"", ""name"": ""L2"", ""parameters"": { ""Elevation"": 12.0 } },
@@ -332,7 +332,8 @@ namespace FentaRel.Tests
             }
             finally { System.IO.File.Delete(export); System.IO.File.Delete(broken); }
         }
-            [Fact]
+
+        [Fact]
         public void TheClashRunFindsHostPipesThroughLinkedDuctsAndNamesUnloadedLinks()
         {
             string linked = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "FentaRelTests_" + Guid.NewGuid().ToString("N") + ".json");
@@ -371,7 +372,8 @@ namespace FentaRel.Tests
             }
             finally { System.IO.File.Delete(report); System.IO.File.Delete(log); }
         }
-            // A workshared model is known by its central model's GUID.
+
+        // A workshared model is known by its central model's GUID.
         static string Central(string json, int central) => json.Replace(@"""info"": {}", @"""info"": { ""isWorkshared"": true, ""centralGuid"": ""00000000-0000-0000-0000-00000000000" + central + @""" }");
 
         [Fact]
@@ -417,11 +419,12 @@ namespace FentaRel.Tests
             t.BasisX = new XYZ(scale, 0, 0);
             Assert.Equal(usable, FentaRel.Services.Coordination.CoordinationInbox.ValidTransform(t));
         }
-            // A 6 in wall along Y at x = 0, two conduits 1 ft apart through it at 8 ft, one more 8 ft along, and the rect sleeve family.
+
+        // A 6 in wall along Y at x = 0, two conduits 1 ft apart through it at 8 ft, one more 8 ft along, and the rect sleeve family.
         const string Rack = @"{ ""info"": {}, ""elements"": [
             { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } },
             { ""id"": 90, ""class"": ""Family"", ""name"": ""FentaRel_Sleeve_SQ"" },
-            { ""id"": 91, ""class"": ""FamilySymbol"", ""name"": ""Rect"", ""category"": ""OST_GenericModel"", ""data"": { ""family"": 90, ""familyName"": ""FentaRel_Sleeve_SQ"" } },
+            { ""id"": 91, ""class"": ""FamilySymbol"", ""name"": ""Rect"", ""category"": ""OST_GenericModel"", ""data"": { ""family"": 90 } },
             { ""id"": 95, ""class"": ""Wall"", ""uniqueId"": ""wall-95"", ""name"": ""Basic Wall"", ""category"": ""OST_Walls"", ""data"": { ""width"": 0.5 },
               ""location"": { ""curve"": [[0.0, -10.0, 0.0], [0.0, 10.0, 0.0]] }, ""bbox"": { ""min"": [-0.25, -10.0, 0.0], ""max"": [0.25, 10.0, 10.0] } },
             { ""id"": 100, ""class"": ""Conduit"", ""category"": ""OST_Conduit"", ""location"": { ""curve"": [[-5.0, 0.0, 8.0], [5.0, 0.0, 8.0]] }, ""parameters"": { ""RBS_CONDUIT_OUTER_DIAM_PARAM"": 0.1 } },
@@ -458,7 +461,8 @@ namespace FentaRel.Tests
             Assert.StartsWith("No rect sleeve family", Openings(ModelJobTests.Open(Rack.Replace("FentaRel_Sleeve_SQ", "Other")), null, null).Error);
             Assert.Equal("No conduits supplied.", new RackOpeningService(doc).PlaceOpenings(new List<Element>()).Error);
         }
-            // A loaded 1.5 in conduit box type with a port on each side, 1 ft cube.
+
+        // A loaded 1.5 in conduit box type with a port on each side, 1 ft cube.
         const string Box = @"{ ""info"": {}, ""elements"": [
             { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""uniqueId"": ""level-1"", ""parameters"": { ""Elevation"": 0.0 } },
             { ""id"": 90, ""class"": ""Family"", ""name"": ""Pull Box"" },
@@ -484,7 +488,8 @@ namespace FentaRel.Tests
             Assert.Contains("lacks enough distinct round conduit ports", (string)Read("box-1", 0.1)["unresolved"][0]["reason"]);
             Assert.Contains("required", (string)Read("nothing", 0.125)["unresolved"][0]["reason"]);
         }
-            // A conduit the assembly owns, run through the Rack wall at 8 ft.
+
+        // A conduit the assembly owns, run through the Rack wall at 8 ft.
         static Document Owned(string model) => ModelJobTests.Open(model.Replace(@"""elements"": [", @"""elements"": [
             { ""id"": 110, ""class"": ""Conduit"", ""category"": ""OST_Conduit"", ""uniqueId"": ""c-110"", ""bbox"": { ""min"": [-5.0, 4.9, 7.9], ""max"": [5.0, 5.1, 8.1] } },"));
 
@@ -531,7 +536,8 @@ namespace FentaRel.Tests
             if (refusal == null) Assert.Null(error);
             else Assert.StartsWith(refusal, Assert.IsType<InvalidOperationException>(error).Message);
         }
-            const string FabRack = @"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""CW"", ""palettes"": [ { ""name"": ""Pipework"", ""buttons"": [ { ""name"": ""Pipe"", ""part"": { ""straight"": true, ""dimensions"": { ""Length"": 1.0 }, ""connectors"": [
+
+        const string FabRack = @"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""CW"", ""palettes"": [ { ""name"": ""Pipework"", ""buttons"": [ { ""name"": ""Pipe"", ""part"": { ""straight"": true, ""dimensions"": { ""Length"": 1.0 }, ""connectors"": [
                 { ""id"": 0, ""origin"": [0.0, 0.0, 0.0], ""direction"": [-1.0, 0.0, 0.0], ""shape"": ""Round"", ""radius"": 0.0833, ""type"": ""End"", ""domain"": ""DomainPiping"" },
                 { ""id"": 1, ""origin"": [1.0, 0.0, 0.0], ""direction"": [1.0, 0.0, 0.0], ""shape"": ""Round"", ""radius"": 0.0833, ""type"": ""End"", ""domain"": ""DomainPiping"" } ] } } ] } ] } ] } },
             ""elements"": [ { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } } ] }";
@@ -557,11 +563,11 @@ namespace FentaRel.Tests
             Assert.StartsWith("The route leg is too short", Refusal(new List<List<XYZ>> { new List<XYZ> { new XYZ(0, 5, 10), new XYZ(20, 5, 10), new XYZ(20, 5, 10.0001) } }, 1, 0));
             Assert.Equal(parts, new FilteredElementCollector(doc).OfClass(typeof(FabricationPart)).GetElementCount());
         }
-            // A 3/4 in EMT conduit type with its elbow, and the level the assembly is built on.
+
+        // A 3/4 in EMT conduit type and the level the assembly is built on.
         const string Conduits = @"{ ""info"": { ""conduitSizes"": { ""EMT"": [ { ""nominal"": 0.0625, ""inner"": 0.07, ""outer"": 0.0775 } ] } }, ""elements"": [
             { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""uniqueId"": ""level-1"", ""parameters"": { ""Elevation"": 0.0 } },
-            { ""id"": 120, ""class"": ""ConduitType"", ""name"": ""EMT"", ""uniqueId"": ""ct-1"", ""parameters"": { ""CONDUIT_SIZES_SETTINGS"": ""EMT"" } },
-            { ""id"": 121, ""class"": ""FamilySymbol"", ""name"": ""EMT Elbow"", ""category"": ""OST_ConduitFitting"", ""data"": { ""partType"": ""Elbow"" } } ] }";
+            { ""id"": 120, ""class"": ""ConduitType"", ""name"": ""EMT"", ""uniqueId"": ""ct-1"", ""parameters"": { ""CONDUIT_SIZES_SETTINGS"": ""EMT"" } } ] }";
 
         // One straight 3/4 in section between two devices, left as open coordination stubs.
         static JObject StraightAssembly()
@@ -594,7 +600,8 @@ namespace FentaRel.Tests
             Assert.StartsWith("Open coordination stubs", (string)built["terminationStatus"]);
             Assert.StartsWith("Assembly construction requires the caller's transaction", Assert.Throws<InvalidOperationException>(() => new ConduitAssemblyBuilder(doc).Build(request)).Message);
         }
-            [Fact]
+
+        [Fact]
         public void AnAssemblyPreviewIsAnOwnedGhostUntilItIsDiscardedOrAccepted()
         {
             var doc = ModelJobTests.Open(Conduits.Replace(@"""elements"": [", @"""elements"": [ { ""id"": 5, ""class"": ""ViewPlan"", ""name"": ""L1"", ""data"": { ""viewType"": ""FloorPlan"" } },"));
@@ -616,7 +623,8 @@ namespace FentaRel.Tests
             Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Electrical.Conduit)).ToElements());
             Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).ToElements());
         }
-            const string Views = @"{ ""info"": {}, ""activeView"": 6, ""elements"": [
+
+        const string Views = @"{ ""info"": {}, ""activeView"": 6, ""elements"": [
             { ""id"": 5, ""class"": ""ViewPlan"", ""name"": ""L1"", ""data"": { ""viewType"": ""FloorPlan"" } },
             { ""id"": 6, ""class"": ""View3D"", ""name"": ""{3D}"", ""data"": { ""viewType"": ""ThreeD"", ""displayStyle"": ""Shading"" } } ] }";
 
