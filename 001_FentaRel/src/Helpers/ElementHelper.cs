@@ -102,13 +102,13 @@ namespace FentaRel.Helpers
         }
 
         /// <summary>True when the element is a FentaRel sleeve — a sleeve family instance or a
-        /// DirectShape whose mark starts with "FentaRel|Sleeve|".</summary>
+        /// DirectShape whose comments start with "FentaRel|Sleeve|" (the stamp the sleeve service writes).</summary>
         public static bool IsSleeve(this Element e)
         {
             if (e is FamilyInstance fi) return IsSleeve(fi);
             if (e is DirectShape)
             {
-                try { return (e.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() ?? "")
+                try { return (e.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString() ?? "")
                         .StartsWith("FentaRel|Sleeve|", StringComparison.OrdinalIgnoreCase); }
                 catch { return false; }
             }

@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using FentaRel.Commands;
+using FentaRel.Models;
+using FentaRel.Services;
+using Xunit;
+
+namespace FentaRel.Tests
+{
+    public class SleeveHangerJobTests
+    {
+        // A 4" pipe (id 8) on level L1; the rest of each model is put around it.
+        const string Pipe = @"{ ""id"": 7, ""class"": ""PipeType"", ""name"": ""Std"", ""data"": { ""diameter"": 0.3333 } },
+            { ""id"": 8, ""class"": ""Pipe"", ""name"": ""P"", ""category"": ""OST_PipeCurves"", ""level"": 2, ""type"": 7, ""parameters"": { ""RBS_PIPE_DIAMETER_PARAM"": 0.3333 },
+              ""location"": { ""curve"": [[A], [B]] }, ""connectors"": [ { ""id"": 0, ""origin"": [A], ""radius"": 0.1667 }, { ""id"": 1, ""origin"": [B], ""radius"": 0.1667 } ] }";
+        const string Levels = @"{ ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } },
+            { ""id"": 3, ""class"": ""Level"", ""name"": ""L2"", ""parameters"": { ""Elevation"": 10.0 } }";
+
+        static Document Model(string others, string a, string b, string info = "{}") =>
+            ModelJobTests.Open(@"{ ""info"": " + info + @", ""elements"": [ " + Levels + ", " + Pipe.Replace("[A]", "[" + a + "]").Replace("[B]", "[" + b + "]") + (others.Length > 0 ? ", " + others : "") + " ] }");
+
+        // An 8" wall along Y at x = 5, 10 ft high; the pipe crosses it level at z = 4.
+        const string Wall = @"{ ""id"": 5, ""class"": ""WallType"", ""name"": ""Basic 8"", ""category"": ""OST_Walls"", ""data"": { ""width"": 0.6667 } },
+            { ""id"": 6, ""class"": ""Wall"", ""name"": ""W"", ""category"": ""OST_Walls"", ""level"": 2, ""type"": 5, ""location"": { ""curve"": [[5, -10, 0], [5, 10, 0]] } }";
+        static Document WallModel(string info = "{}") => Model(Wall, "0, 0, 4", "10, 0, 4", info);
+
+        // An 8" slab whose top is level L2; the pipe rises through it.
+        const string Slab = @"{ ""id"": 4, ""class"": ""FloorType"", ""name"": ""Slab 8"" },
+            { ""id"": 6, ""class"": ""Floor"", ""name"": ""F"", ""category"": ""OST_Floors"", ""level"": 3, ""type"": 4, ""bbox"": { ""min"": [-10, -10, 9.3333], ""max"": [10, 10, 10] } }";
+
+        static Element E(Document doc, long id) => doc.GetElement(new ElementId(id));
+        static List<Element> Sleeves(Document doc) => new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).ToElements().ToList();
+        static string Comments(Element e) => e.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString() ?? "";
+
+        static T InTransaction<T>(Document doc, Func<T> run)
+        {
+            using (var tx = new Transaction(doc, "test"))
+            {
+                tx.Start();
+                T result = run();
+                tx.Commit();
+                return result;
+            }
+        }
+
+        static string RunCommand(IExternalCommand command, Document doc, out Result result)
+        {
+            var ui = new UIApplication(doc.Application);
+            ui.Activate(doc);
+            TextReader input = Console.In;
+            TextWriter output = Console.Out;
+            var shown = new StringWriter();
+            Console.SetIn(new StringReader(""));
+            Console.SetOut(shown);
+            try
+            {
+                string message = null;
+                result = command.Execute(new ExternalCommandData { Application = ui }, ref message, null);
+                return shown + (message ?? "");
+            }
+            finally { Console.SetIn(input); Console.SetOut(output); }
+        }
+
+        [Fact]
+        public void ModelSleevesPutsOneDirectShapeSleeveInTheWallAndRunsTwiceWithoutDoubling()
+        {
+            var doc = WallModel();
+            Assert.Contains("Placed 1 sleeve(s) at wall penetration(s).", RunCommand(new SleeveModelerCommand(), doc, out Result result));
+            Assert.Equal(Result.Succeeded, result);
+            var sleeve = Sleeves(doc).Single();
+            var box = sleeve.get_BoundingBox(null);
+            Assert.Equal(5, (box.Min.X + box.Max.X) / 2, 3);
+            Assert.True(box.Max.X - box.Min.X >= 0.6667, "the sleeve runs through the whole wall");
+            Assert.Equal(4, (box.Min.Z + box.Max.Z) / 2, 3);
+            Assert.StartsWith("FentaRel|Sleeve|" + E(doc, 8).UniqueId + "|Kind:wall", Comments(sleeve));
+            Assert.Contains("No new penetrations found", RunCommand(new SleeveModelerCommand(), doc, out result));
+            Assert.Single(Sleeves(doc));
+        }
+
+        [Fact]
+        public void SlabPenetrationsForALevelSleeveTheRiserThroughTheSlabStandingProud()
+        {
+            var doc = Model(Slab, "0, 0, 5", "0, 0, 15");
+            var svc = new SleeveService(doc);
+            // As the hub's level scan calls it: the level band, the level as scope, the host fallback on.
+            var placed = InTransaction(doc, () => svc.PlaceSlabPenetrations(new List<Element> { E(doc, 8) }, false, null, 0, 10,
+                scopeLevelId: new ElementId(2), allowHostFallback: true, selectionMode: false));
+            var box = doc.GetElement(placed.Single()).get_BoundingBox(null);
+            Assert.Equal(0, (box.Min.X + box.Max.X) / 2, 3);
+            Assert.Equal(9.3333 - svc.Settings.SlabProudInches / 12, box.Min.Z, 3);
+            Assert.Equal(10 + svc.Settings.SlabProudUpInches / 12, box.Max.Z, 3);
+            Assert.Empty(InTransaction(doc, () => new SleeveService(doc).PlaceSlabPenetrations(new List<Element> { E(doc, 8) }, false, null, 0, 10,
+                scopeLevelId: new ElementId(2), allowHostFallback: true, selectionMode: false)));
+        }
+
+        [Theory]
+        [InlineData(true, 1)]
+        [InlineData(false, 0)]
+        public void SelectedRisersWithoutASlabAreSleevedAtTheLevelOnlyWithTheHostFallback(bool allowHostFallback, int placed)
+        {
+            var doc = Model("", "0, 0, 5", "0, 0, 15");
+            var ids = InTransaction(doc, () => new SleeveService(doc).PlaceSlabPenetrations(new List<Element> { E(doc, 8) }, false, null, 10, 20,
+                scopeLevelId: new ElementId(3), allowHostFallback: allowHostFallback, selectionMode: true));
+            Assert.Equal(placed, ids.Count);
+            Assert.Empty(InTransaction(doc, () => new SleeveService(doc).PlaceSlabPenetrations(new List<Element> { E(doc, 8) }, false, null, 10, 20,
+                scopeLevelId: new ElementId(3), allowHostFallback: true, selectionMode: false)));
+        }
+
+        [Fact]
+        public void FamilySleevesNeedALoadedFamily()
+        {
+            var doc = WallModel();
+            var svc = new SleeveService(doc) { Settings = new SleeveSettings { SleeveStyle = "Family" } };
+            var error = Assert.Throws<InvalidOperationException>(() => InTransaction(doc, () => svc.PlaceSleeves()));
+            Assert.StartsWith("No sleeve family is loaded in the project.", error.Message);
+            Assert.Throws<InvalidOperationException>(() => InTransaction(doc, () => svc.PlaceSlabPenetrations()));
+            Assert.Empty(Sleeves(doc));
+        }
+    }
+}
