@@ -120,5 +120,73 @@ namespace FentaRel.Tests
             Assert.Throws<InvalidOperationException>(() => InTransaction(doc, () => svc.PlaceSlabPenetrations()));
             Assert.Empty(Sleeves(doc));
         }
+
+        [Fact]
+        public void RefreshTagTextRewritesEachSleeveFromItsPipeSizeAndElevation()
+        {
+            // A project where FentaRel's tag parameters are already bound to Generic Models.
+            var doc = WallModel(@"{ ""bindings"": [ { ""name"": ""FF_TagText"", ""spec"": ""spec:text"", ""group"": """", ""type"": false, ""categories"": [""OST_GenericModel""] },
+                { ""name"": ""FF_CenterlineElev"", ""spec"": ""spec:length"", ""group"": """", ""type"": false, ""categories"": [""OST_GenericModel""] } ] }");
+            var sleeve = doc.GetElement(InTransaction(doc, () => new SleeveService(doc).PlaceSleeves()).Single());
+            var tag = sleeve.LookupParameter("FF_TagText");
+            Assert.StartsWith("Ø", tag.AsString());
+            InTransaction(doc, () => tag.Set("stale"));
+            // As the hub's sleeves/refresh-tag-text route calls it, outside a transaction.
+            Assert.Equal(1, new SleeveService(doc).RefreshAllSleeveTagText());
+            // 4" pipe, no insulation: 0.5" clearance each side.
+            Assert.StartsWith("Ø 5\"\nCL+ ", tag.AsString());
+        }
+
+        [Fact]
+        public void DeferredRespawnSleevesTheQueuedRunsAndSkipsUnknownOnes()
+        {
+            var doc = WallModel();
+            var settings = new SleeveSettings { AutoPlaceEnabled = true };
+            Assert.False(SleeveAutoUpdater.SleeveRespawnQueue.Respawn(doc, new[] { "no-such-element" }, settings));
+            Assert.True(SleeveAutoUpdater.SleeveRespawnQueue.Respawn(doc, new[] { E(doc, 8).UniqueId }, settings));
+            Assert.Single(Sleeves(doc));
+            Assert.Equal(new[] { Sleeves(doc)[0].Id }, SleeveService.CollectStaleSleeveInstances(doc, new long[] { 8, 999 }));
+            Assert.Empty(SleeveService.CollectStaleSleeveInstances(doc, new long[] { 6 }));
+        }
+
+        [Fact]
+        public void LayoutPointsOfRemovedSleevesGoWithThem()
+        {
+            var doc = ModelJobTests.Open(@"{ ""info"": {}, ""elements"": [
+                { ""id"": 20, ""class"": ""FamilyInstance"", ""name"": ""LP"", ""category"": ""OST_GenericModel"", ""parameters"": { ""ALL_MODEL_INSTANCE_COMMENTS"": ""FentaRel|LpPoint|sleeve-a|1"" } },
+                { ""id"": 21, ""class"": ""FamilyInstance"", ""name"": ""LP"", ""category"": ""OST_GenericModel"", ""parameters"": { ""ALL_MODEL_INSTANCE_COMMENTS"": ""FentaRel|LpPoint|sleeve-b|1"" } },
+                { ""id"": 22, ""class"": ""FamilyInstance"", ""name"": ""LP"", ""category"": ""OST_GenericModel"", ""parameters"": { ""ALL_MODEL_INSTANCE_COMMENTS"": ""sleeve-a"" } } ] }");
+            InTransaction(doc, () => { SleeveService.DeleteLayoutPointsFor(doc, new List<string> { "sleeve-a" }, strict: true); return 0; });
+            Assert.Null(E(doc, 20));
+            Assert.NotNull(E(doc, 21));
+            Assert.NotNull(E(doc, 22));
+            SleeveService.DeleteLayoutPointsFor(doc, new List<string>(), strict: true);
+            Assert.NotNull(E(doc, 21));
+        }
+
+        [Fact]
+        public void FootingSleevesRefuseAnEmptySelectionABadExtensionAndNoTransaction()
+        {
+            var doc = Model("", "0, 0, -5", "0, 0, 3");
+            var svc = new SleeveService(doc);
+            Assert.Empty(svc.PlaceFootingSleeves(new List<Element>()));
+            Assert.True(svc.LastFootingHasWarnings);
+            Assert.StartsWith("Select straight plumbing or piping segments first", svc.LastFootingNote);
+            var pipes = new List<Element> { E(doc, 8) };
+            Assert.Contains("active Revit transaction", Assert.Throws<InvalidOperationException>(() => svc.PlaceFootingSleeves(pipes)).Message);
+            svc.Settings = new SleeveSettings { FootingExtensionInches = 49 };
+            Assert.Contains("between 0 and 48 inches", Assert.Throws<InvalidOperationException>(() => InTransaction(doc, () => svc.PlaceFootingSleeves(pipes))).Message);
+        }
+
+        [Theory]
+        [InlineData(@"{ ""id"": 9, ""class"": ""FabricationPart"", ""name"": ""Pipe"", ""category"": ""OST_FabricationPipework"" }", true)]
+        [InlineData(@"{ ""id"": 9, ""class"": ""FabricationPart"", ""name"": ""Duct"", ""category"": ""OST_FabricationDuctwork"" }", false)]
+        [InlineData(@"{ ""id"": 9, ""class"": ""FamilyInstance"", ""name"": ""Fitting"", ""category"": ""OST_PipeFitting"" }", false)]
+        public void FootingSleevesTakeOnlyPipesAndFabricationPipework(string part, bool supported)
+        {
+            var doc = Model(part, "0, 0, -5", "0, 0, 3");
+            Assert.True(SleeveService.SupportsFootingSleeve(E(doc, 8)));
+            Assert.Equal(supported, SleeveService.SupportsFootingSleeve(E(doc, 9)));
+        }
     }
 }
