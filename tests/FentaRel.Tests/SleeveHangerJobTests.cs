@@ -7,6 +7,7 @@ using Autodesk.Revit.UI;
 using FentaRel.Commands;
 using FentaRel.Models;
 using FentaRel.Services;
+using FentaRel.Services.Hangers;
 using Xunit;
 
 namespace FentaRel.Tests
@@ -47,10 +48,11 @@ namespace FentaRel.Tests
             }
         }
 
-        static string RunCommand(IExternalCommand command, Document doc, out Result result)
+        static string RunCommand(IExternalCommand command, Document doc, out Result result, params long[] selected)
         {
             var ui = new UIApplication(doc.Application);
             ui.Activate(doc);
+            ui.ActiveUIDocument.Selection.SetElementIds(selected.Select(id => new ElementId(id)).ToList());
             TextReader input = Console.In;
             TextWriter output = Console.Out;
             var shown = new StringWriter();
@@ -187,6 +189,87 @@ namespace FentaRel.Tests
             var doc = Model(part, "0, 0, -5", "0, 0, 3");
             Assert.True(SleeveService.SupportsFootingSleeve(E(doc, 8)));
             Assert.Equal(supported, SleeveService.SupportsFootingSleeve(E(doc, 9)));
+        }
+
+        // A 20 ft 4" pipe level at z = 9 under level L2 (z = 10).
+        static Document HorizontalPipe() => Model("", "0, 0, 9", "20, 0, 9");
+
+        static List<Element> Hangers(Document doc) => Sleeves(doc).Where(d => ((DirectShape)d).ApplicationId == "FentaRel.DirectShapeHanger").ToList();
+
+        [Fact]
+        public void SpawnDirectShapeHangersHangsRodAndClevisPairsAlongTheRunAndRegeneratesThem()
+        {
+            var doc = HorizontalPipe();
+            string shown = RunCommand(new SpawnDirectShapeHangersCommand(), doc, out Result result, 8);
+            Assert.Equal(Result.Succeeded, result);
+            var hangers = Hangers(doc);
+            Assert.Contains("Placed " + hangers.Count + " DirectShape hanger element(s) on 1 host(s).", shown);
+            var rods = hangers.Where(h => ((DirectShape)h).ApplicationDataId.StartsWith("HANGER_ROD")).Select(h => h.get_BoundingBox(null)).OrderBy(b => b.Min.X).ToList();
+            Assert.Equal(hangers.Count / 2, rods.Count);
+            Assert.All(hangers, h => Assert.Contains("|HOST=8|", ((DirectShape)h).ApplicationDataId));
+            var stations = rods.Select(b => (b.Min.X + b.Max.X) / 2).ToList();
+            Assert.Equal(0.5, stations.First(), 6);
+            Assert.Equal(19.5, stations.Last(), 6);
+            Assert.All(stations.Zip(stations.Skip(1), (a, b) => b - a), gap => Assert.InRange(gap, 1, 10));
+            Assert.All(rods, b => Assert.True(b.Min.Z >= 9 - 1e-6, "rods hang from above the pipe's centre"));
+            RunCommand(new SpawnDirectShapeHangersCommand(), doc, out result, 8);
+            Assert.Equal(hangers.Count, Hangers(doc).Count);
+            Assert.Empty(hangers.Where(h => doc.GetElement(h.Id) != null));
+        }
+
+        [Fact]
+        public void AutomaticHangerRefreshKeepsThePreviousSupportsWhenARunCannotBeHung()
+        {
+            var doc = HorizontalPipe();
+            InTransaction(doc, () => new DirectShapeHangerService(doc, new HangerSettings(), null, null, new HangerCatalog()).RegenerateForHosts(new[] { E(doc, 8) }));
+            int before = Hangers(doc).Count;
+            Assert.True(before > 0);
+            // The default rules name a fabrication hanger button this project doesn't have.
+            var error = Assert.Throws<InvalidOperationException>(() => InTransaction(doc,
+                () => HangerAutoUpdater.RefreshOwnedHangers(doc, new List<Element> { E(doc, 8) }, new HangerSettings())));
+            Assert.Contains("The saved hanger button is unavailable", error.Message);
+            Assert.Equal(before, Hangers(doc).Count);
+        }
+
+        [Fact]
+        public void AutomaticHangerTargetsAreStraightRunsOnly()
+        {
+            var doc = Model(@"{ ""id"": 9, ""class"": ""Pipe"", ""name"": ""Bent"", ""category"": ""OST_PipeCurves"", ""location"": { ""arc"": [[0, 0, 0], [2, 0, 0], [1, 1, 0]] } },
+                { ""id"": 10, ""class"": ""FabricationPart"", ""name"": ""Hanger"", ""category"": ""OST_FabricationHangers"", ""location"": { ""curve"": [[0, 0, 0], [0, 0, 1]] }, ""data"": { ""kind"": ""hanger"" } },
+                { ""id"": 11, ""class"": ""FabricationPart"", ""name"": ""Pipe"", ""category"": ""OST_FabricationPipework"", ""location"": { ""curve"": [[0, 0, 0], [5, 0, 0]] }, ""data"": { ""kind"": ""straight"" } },
+                { ""id"": 12, ""class"": ""FabricationPart"", ""name"": ""Elbow"", ""category"": ""OST_FabricationPipework"", ""location"": { ""curve"": [[0, 0, 0], [1, 0, 0]] }, ""data"": { ""kind"": ""fitting"" } }", "0, 0, 9", "20, 0, 9");
+            Assert.Equal(new long[] { 8, 11 }, new long[] { 8, 9, 10, 11, 12, 2 }.Where(id => HangerAutoUpdater.IsAutomaticHangerTarget(E(doc, id))));
+        }
+
+        [Fact]
+        public void TheAutoPlaceProbeReadsTheProjectSettingsAndNoticesWhenTheyChange()
+        {
+            var doc = HorizontalPipe();
+            Assert.Equal((true, true), HangerAutoPlaceProbe.For(null));
+            Assert.Equal((false, false), HangerAutoPlaceProbe.For(doc));
+            var settings = new HangerSettings { AutoPlaceEnabled = true };
+            settings.Rules.Add(new HangerRule { Category = "Pipe", HangerSource = "DirectShape", DirectShapeId = "clevis-4" });
+            InTransaction(doc, () => { HangerSettingsStorage.Write(doc, Newtonsoft.Json.JsonConvert.SerializeObject(settings)); return 0; });
+            Assert.Equal((true, true), HangerAutoPlaceProbe.For(doc));
+            settings.Rules.RemoveAt(settings.Rules.Count - 1);
+            InTransaction(doc, () => { HangerSettingsStorage.Write(doc, Newtonsoft.Json.JsonConvert.SerializeObject(settings)); return 0; });
+            Assert.Equal((true, false), HangerAutoPlaceProbe.For(doc));
+        }
+
+        [Fact]
+        public void TheHangerCatalogKeepsOneEntryPerShapeIdWhateverItsCase()
+        {
+            var catalog = new HangerCatalog();
+            catalog.Upsert(new HangerCatalogEntry { ShapeId = "CLEVIS", Category = "Pipe", Source = "fab" });
+            catalog.Upsert(new HangerCatalogEntry { ShapeId = "clevis", Category = "Pipe", Source = "user" });
+            catalog.Upsert(new HangerCatalogEntry { ShapeId = "", Category = "Pipe" });
+            catalog.Upsert(new HangerCatalogEntry { ShapeId = "TRAPEZE", Category = "Duct", Source = "fab" });
+            Assert.Equal("user", catalog.FindById("Clevis").Source);
+            Assert.Equal(2, catalog.Entries.Count);
+            Assert.Single(catalog.ByCategory("pipe"));
+            Assert.Equal(1, catalog.RemoveBySource("FAB"));
+            Assert.False(catalog.Remove("TRAPEZE"));
+            Assert.Null(catalog.FindById("nothing"));
         }
     }
 }
