@@ -8,6 +8,7 @@ using FentaRel.Commands;
 using FentaRel.Models;
 using FentaRel.Services;
 using FentaRel.Services.Hangers;
+using FentaRel.Services.SystemConversion;
 using Xunit;
 
 namespace FentaRel.Tests
@@ -270,6 +271,92 @@ namespace FentaRel.Tests
             Assert.Equal(1, catalog.RemoveBySource("FAB"));
             Assert.False(catalog.Remove("TRAPEZE"));
             Assert.Null(catalog.FindById("nothing"));
+        }
+
+        // A design elbow (family Elbow, type Std) in piping system 20, and a fabrication service holding a 90° elbow button.
+        const string FabConfig = @"{ ""fabrication"": { ""name"": ""Cfg"", ""services"": [ { ""id"": 1, ""name"": ""Plumbing"", ""palettes"": [ { ""name"": ""Fittings"", ""buttons"": [
+            { ""name"": ""90 Elbow"", ""conditions"": [ { ""description"": ""All"", ""lower"": 0.0, ""upper"": 100.0 } ], ""part"": { ""category"": ""OST_FabricationPipework"",
+              ""connectors"": [ { ""id"": 0, ""origin"": [0, 0, 0], ""direction"": [-1, 0, 0], ""radius"": 0.1667 }, { ""id"": 1, ""origin"": [0.5, 0.5, 0], ""direction"": [0, 1, 0], ""radius"": 0.1667 } ] } } ] } ] } ] } }";
+        const string Elbow = @"{ ""id"": 20, ""class"": ""PipingSystem"", ""name"": ""DCW 1"" },
+            { ""id"": 3, ""class"": ""Family"", ""name"": ""Elbow"" },
+            { ""id"": 4, ""class"": ""FamilySymbol"", ""name"": ""Std"", ""category"": ""OST_PipeFitting"", ""data"": { ""family"": 3 } },
+            { ""id"": 5, ""class"": ""FamilyInstance"", ""name"": ""E"", ""category"": ""OST_PipeFitting"", ""type"": 4, ""level"": 2, ""location"": { ""point"": [10, 0, 5] }, ""data"": { ""system"": 20 },
+              ""connectors"": [ { ""id"": 0, ""origin"": [9.5, 0, 5], ""direction"": [-1, 0, 0], ""radius"": 0.1667 }, { ""id"": 1, ""origin"": [10, 0.5, 5], ""direction"": [0, 1, 0], ""radius"": 0.1667 } ] }";
+        static Document ElbowModel(bool withConfig) => Model(Elbow, "0, 0, 9", "1, 0, 9", withConfig ? FabConfig : "{}");
+        static PartMapping ElbowMapping => new PartMapping { FamilyName = "Elbow", TypeName = "Std", ServiceId = 1, ServiceName = "Plumbing" };
+        static List<FabricationPart> FabParts(Document doc) => new FilteredElementCollector(doc).OfClass(typeof(FabricationPart)).Cast<FabricationPart>().ToList();
+
+        [Fact]
+        public void ConvertElementsRunsTheConversionPipelineAndReplacesTheDesignPart()
+        {
+            var doc = ElbowModel(true);
+            var mappings = new List<PartMapping> { ElbowMapping, new PartMapping { FamilyName = "Tee", TypeName = "Std", ServiceId = 1 } };
+            var result = InTransaction(doc, () => new FabricationMapperService(doc).ConvertElements(mappings, new PipelineSettings()));
+            Assert.Equal(1, result.TotalConverted);
+            Assert.Equal(0, result.TotalFailed);
+            Assert.Equal("No element of this family and type was found.", result.WarningsSnapshot.Single().Item2);
+            var part = FabParts(doc).Single();
+            Assert.Equal("90 Elbow", part.Name);
+            Assert.True(new XYZ(10, 0, 5).IsAlmostEqualTo(((LocationPoint)part.Location).Point));
+            Assert.Null(E(doc, 5));
+        }
+
+        [Fact]
+        public void WithoutAMatchingServiceThePipelineLeavesTheDesignPartAndCountsAFailure()
+        {
+            var doc = ElbowModel(true);
+            var mapping = ElbowMapping;
+            mapping.ServiceId = 9;
+            var result = InTransaction(doc, () => new FabricationMapperService(doc).ConvertElements(new[] { mapping }, null));
+            Assert.Equal(0, result.TotalConverted);
+            Assert.Equal(1, result.TotalFailed);
+            Assert.StartsWith("Element 5: ", result.ErrorsSnapshot.Single().Item2);
+            Assert.NotNull(E(doc, 5));
+            Assert.Empty(FabParts(doc));
+        }
+
+        [Fact]
+        public void SystemPreflightPassesTheMappedElbowAndFullConvertTurnsItIntoFabrication()
+        {
+            var doc = ElbowModel(true);
+            // As the hub's system-converter routes call them: resolve the system, preflight it, convert the report.
+            var scope = new SystemScopeResolver(doc).Resolve(new ElementId(20));
+            Assert.Equal("Pipe", scope.Domain);
+            var report = new ConversionPreflightService(doc, new FabricationMapperService(doc)).Run(scope, new List<PartMapping> { ElbowMapping });
+            Assert.Equal(0, report.BlockCount);
+            Assert.Equal(new long[] { 5 }, report.CleanIds);
+            var converted = new FullSystemConverterService(doc).Convert(report, new FullSystemConvertOptions());
+            Assert.Equal(1, converted.Converted);
+            Assert.Null(E(doc, 5));
+            Assert.Single(FabParts(doc));
+            Assert.DoesNotContain(converted.Findings, f => f.Severity == FindingSeverity.Block);
+        }
+
+        [Fact]
+        public void PreflightAndConvertRefuseAProjectWithoutAFabricationConfiguration()
+        {
+            var doc = ElbowModel(false);
+            var scope = new SystemScopeResolver(doc).Resolve(new ElementId(20));
+            var report = new ConversionPreflightService(doc, new FabricationMapperService(doc)).Run(scope, new List<PartMapping> { ElbowMapping });
+            Assert.Contains(report.Findings, f => f.Code == FindingCode.NoFabConfig && f.Severity == FindingSeverity.Block);
+            var converted = new FullSystemConverterService(doc).Convert(report, null);
+            Assert.Equal(0, converted.Converted);
+            Assert.Contains(converted.Findings, f => f.Code == FindingCode.NoFabConfig && f.Message.EndsWith("conversion refused."));
+            Assert.NotNull(E(doc, 5));
+        }
+
+        [Fact]
+        public void FullConvertRefusesAReportTakenWithoutConfigurationOnceOneIsLoadedAndConvertsNothingWhenAllIsExcluded()
+        {
+            var doc = ElbowModel(true);
+            var scope = new SystemScopeResolver(doc).Resolve(new ElementId(20));
+            var clean = new ConversionPreflightService(doc, new FabricationMapperService(doc)).Run(scope, new List<PartMapping> { ElbowMapping });
+            var none = new FullSystemConverterService(doc).Convert(clean, new FullSystemConvertOptions { ExcludeIds = new HashSet<long> { 5 } });
+            Assert.Equal("Nothing to convert: every convertible element is blocked or excluded.", none.Findings.Last().Message);
+            var stale = new ConversionPreflightService(ElbowModel(false), new FabricationMapperService(doc)).Run(scope, new List<PartMapping> { ElbowMapping });
+            stale.Findings.RemoveAll(f => f.Code != FindingCode.NoFabConfig);
+            Assert.Contains(new FullSystemConverterService(doc).Convert(stale, null).Findings, f => f.Code == FindingCode.ConfigChangedSincePreflight);
+            Assert.NotNull(E(doc, 5));
         }
     }
 }

@@ -166,7 +166,8 @@ namespace FentaRel.Services
             foreach (var mapping in mappings)
             {
                 if (mapping == null) continue;
-                var matched = elements.Where(e => (scopedIds == null || scopedIds.Contains(e.Id.Value))
+                // An earlier mapping's conversion may have deleted some of the listed parts.
+                var matched = elements.Where(e => e.IsValidObject && (scopedIds == null || scopedIds.Contains(e.Id.Value))
                     && string.Equals(GetFamilyNamePublic(e), mapping.FamilyName, StringComparison.OrdinalIgnoreCase)
                     && string.Equals(GetTypeNamePublic(e), mapping.TypeName, StringComparison.OrdinalIgnoreCase)).ToList();
                 if (matched.Count == 0)
