@@ -8,6 +8,7 @@ using FentaRel.Commands;
 using FentaRel.Models;
 using FentaRel.Services;
 using FentaRel.Services.Hangers;
+using FentaRel.Services.Routing;
 using FentaRel.Services.SystemConversion;
 using Xunit;
 
@@ -357,6 +358,60 @@ namespace FentaRel.Tests
             stale.Findings.RemoveAll(f => f.Code != FindingCode.NoFabConfig);
             Assert.Contains(new FullSystemConverterService(doc).Convert(stale, null).Findings, f => f.Code == FindingCode.ConfigChangedSincePreflight);
             Assert.NotNull(E(doc, 5));
+        }
+
+        // A 24" x 12" fabrication duct main at z = 11 along X and a diffuser 2.5 ft below it; the supply service's round buttons.
+        static Document DropModel(string straightButton)
+        {
+            string Round(string name, string extra, string outlet) => @"{ ""name"": """ + name + @""", ""part"": { ""category"": ""OST_FabricationDuctwork"", " + extra + @"""connectors"": [
+                { ""id"": 0, ""origin"": [0, 0, 0], ""direction"": [" + (extra.Contains("tap") ? "0, 0, 1" : "-1, 0, 0") + @"], ""radius"": 0.3333, ""domain"": ""DomainHvac"" },
+                { ""id"": 1, ""origin"": [" + outlet + @"], ""radius"": 0.3333, ""domain"": ""DomainHvac"" } ] } }";
+            string buttons = string.Join(", ", Round("Conical Tap", @"""tap"": true, ", @"0, 0, -0.5], ""direction"": [0, 0, -1"),
+                Round(straightButton, @"""straight"": true, ""dimensions"": { ""Length"": 1.0 }, ", @"1, 0, 0], ""direction"": [1, 0, 0"),
+                Round("90 Elbow", "", @"0.5, 0.5, 0], ""direction"": [0, 1, 0"));
+            const string Main = @"""shape"": ""Rectangular"", ""width"": 2.0, ""height"": 1.0, ""domain"": ""DomainHvac""";
+            return ModelJobTests.Open(@"{ ""info"": { ""fabrication"": { ""name"": ""Cfg"", ""services"": [ { ""id"": 1, ""name"": ""Supply"", ""palettes"": [ { ""name"": ""Round"", ""buttons"": [ " + buttons + @" ] } ] } ] } },
+              ""elements"": [ " + Levels + @",
+                { ""id"": 5, ""class"": ""FamilyInstance"", ""name"": ""Diffuser"", ""category"": ""OST_DuctTerminal"", ""level"": 2, ""location"": { ""point"": [5, 0, 8] },
+                  ""connectors"": [ { ""id"": 0, ""origin"": [5, 0, 8.5], ""direction"": [0, 0, 1], ""radius"": 0.3333, ""domain"": ""DomainHvac"" } ] },
+                { ""id"": 6, ""class"": ""FabricationPart"", ""name"": ""Main"", ""category"": ""OST_FabricationDuctwork"", ""level"": 2, ""location"": { ""curve"": [[0, 0, 11], [20, 0, 11]] }, ""data"": { ""kind"": ""straight"", ""service"": 1 },
+                  ""connectors"": [ { ""id"": 0, ""origin"": [0, 0, 11], ""direction"": [-1, 0, 0], " + Main + @" }, { ""id"": 1, ""origin"": [20, 0, 11], ""direction"": [1, 0, 0], " + Main + @" } ] } ] }");
+        }
+
+        static TerminalDropRouteService.RouteResult Drop(Document doc)
+        {
+            var ui = new UIApplication(doc.Application);
+            ui.Activate(doc);
+            TextReader input = Console.In;
+            // The picks as a user makes them: the diffuser, the tap point on the main's underside, then Esc.
+            Console.SetIn(new StringReader("5\n6 5,0,10.5\n\n"));
+            try { return new TerminalDropRouteService(doc).RunInteractive(ui.ActiveUIDocument, new TerminalDropRouteService.Options()); }
+            finally { Console.SetIn(input); }
+        }
+
+        [Fact]
+        public void TerminalDropTapsTheMainAndRunsRigidDuctDownToTheDiffuser()
+        {
+            var doc = DropModel("Spiral Duct");
+            var result = Drop(doc);
+            Assert.Equal((1, 1, 0), (result.TerminalsProcessed, result.RoutesCreated, result.Failed));
+            Assert.Equal(new[] { "Conical Tap", "Spiral Duct" }, result.CreatedPartIds.Select(id => doc.GetElement(id).Name));
+            var straight = (FabricationPart)doc.GetElement(result.CreatedPartIds[1]);
+            var ends = straight.ConnectorManager.Connectors.Cast<Connector>().Select(c => c.Origin).OrderBy(p => p.Z).ToList();
+            Assert.True(new XYZ(5, 0, 8.5).IsAlmostEqualTo(ends[0]), "the runout ends at the diffuser's connector: " + ends[0]);
+            Assert.Equal(5, ends[1].X, 6);
+            Assert.True(ends[1].Z < 10.5 + 1e-6 && ends[1].Z > 8.5);
+        }
+
+        [Fact]
+        public void TerminalDropRollsBackATerminalItCannotFinishAndSaysWhichButtonIsMissing()
+        {
+            var doc = DropModel("Rectangular Straight");
+            var result = Drop(doc);
+            Assert.Equal((1, 0, 1), (result.TerminalsProcessed, result.RoutesCreated, result.Failed));
+            Assert.Empty(result.CreatedPartIds);
+            Assert.StartsWith("Terminal 5: FAIL: no round straight button in service 'Supply'.", result.Warnings[0]);
+            Assert.Single(FabParts(doc));
         }
     }
 }
