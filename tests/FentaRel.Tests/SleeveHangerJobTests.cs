@@ -413,5 +413,47 @@ namespace FentaRel.Tests
             Assert.StartsWith("Terminal 5: FAIL: no round straight button in service 'Supply'.", result.Warnings[0]);
             Assert.Single(FabParts(doc));
         }
+
+        // Two straight fabrication pipes on a floor plan, and a pipework tag family.
+        static Document TagModel()
+        {
+            string Part(int id, double x0, double x1) => @"{ ""id"": " + id + @", ""class"": ""FabricationPart"", ""name"": ""Pipe"", ""category"": ""OST_FabricationPipework"", ""level"": 2,
+                ""location"": { ""curve"": [[" + x0 + @", 0, 9], [" + x1 + @", 0, 9]] }, ""data"": { ""kind"": ""straight"", ""service"": 1 },
+                ""connectors"": [ { ""id"": 0, ""origin"": [" + x0 + @", 0, 9], ""radius"": 0.1667 }, { ""id"": 1, ""origin"": [" + x1 + @", 0, 9], ""radius"": 0.1667 } ] }";
+            return ModelJobTests.Open(@"{ ""info"": { ""fabrication"": { ""name"": ""Cfg"", ""services"": [ { ""id"": 1, ""name"": ""Plumbing"" } ] } }, ""elements"": [ " + Levels + @",
+                { ""id"": 30, ""class"": ""ViewPlan"", ""name"": ""L1 Plan"", ""level"": 2, ""data"": { ""viewType"": ""FloorPlan"", ""scale"": 48 } },
+                { ""id"": 31, ""class"": ""View3D"", ""name"": ""3D"", ""data"": { ""viewType"": ""ThreeD"" } },
+                { ""id"": 4, ""class"": ""Family"", ""name"": ""FF Pipe Tag"" },
+                { ""id"": 5, ""class"": ""FamilySymbol"", ""name"": ""Size"", ""category"": ""OST_FabricationPipeworkTags"", ""data"": { ""family"": 4 } },
+                " + Part(10, 0, 10) + ", " + Part(11, 20, 30) + " ] }");
+        }
+
+        static FabTagPlacementService.Result ApplyPreset(Document doc, long viewId, string family = "FF Pipe Tag") =>
+            InTransaction(doc, () => new FabTagPlacementService(doc).ApplyPreset((View)E(doc, viewId), new List<ElementId> { new ElementId(10), new ElementId(11) },
+                new FabTagPreset { Family = family, Type = "Size", Service = 1 }));
+
+        [Fact]
+        public void ATagPresetTagsEachSelectedPartAboveItOnceOnly()
+        {
+            var doc = TagModel();
+            var result = ApplyPreset(doc, 30);
+            Assert.Equal((2, "Size"), (result.Tagged, result.ChosenType));
+            var tags = new FilteredElementCollector(doc).OfClass(typeof(IndependentTag)).Cast<IndependentTag>().OrderBy(t => t.TagHeadPosition.X).ToList();
+            Assert.Equal(new long[] { 10, 11 }, tags.Select(t => t.GetTaggedLocalElementIds().Single().Value));
+            Assert.Equal(new double[] { 5, 25 }, tags.Select(t => Math.Round(t.TagHeadPosition.X, 6)));
+            Assert.All(tags, t => Assert.True(t.TagHeadPosition.Y > 0.1667, "the head sits above the pipe"));
+            var again = ApplyPreset(doc, 30);
+            Assert.Equal((0, 2), (again.Tagged, again.SkippedDuplicates));
+        }
+
+        [Fact]
+        public void ATagPresetNeedsATaggableViewAndItsTagFamily()
+        {
+            var doc = TagModel();
+            Assert.Equal("Lock the 3D view (Save Orientation and Lock View) before tagging in it.", ApplyPreset(doc, 31).Warning);
+            Assert.Equal("Tag family 'Missing Tag' is not loaded in this model.", ApplyPreset(doc, 30, "Missing Tag").Warning);
+            Assert.Throws<InvalidOperationException>(() => new FabTagPlacementService(doc).ApplyPreset((View)E(doc, 30), null, new FabTagPreset()));
+            Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(IndependentTag)).ToElements());
+        }
     }
 }
