@@ -7,9 +7,11 @@ using Autodesk.Revit.UI;
 using FentaRel.Commands;
 using FentaRel.Models;
 using FentaRel.Services;
+using FentaRel.Services.AssemblySheets;
 using FentaRel.Services.Hangers;
 using FentaRel.Services.Routing;
 using FentaRel.Services.SystemConversion;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace FentaRel.Tests
@@ -454,6 +456,36 @@ namespace FentaRel.Tests
             Assert.Equal("Tag family 'Missing Tag' is not loaded in this model.", ApplyPreset(doc, 30, "Missing Tag").Warning);
             Assert.Throws<InvalidOperationException>(() => new FabTagPlacementService(doc).ApplyPreset((View)E(doc, 30), null, new FabTagPreset()));
             Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(IndependentTag)).ToElements());
+        }
+
+        [Fact]
+        public void AssemblySheetDesignerLoadsAssembliesAndMeasuresTitleBlocksWithoutChangingTheModel()
+        {
+            // Two instances of one spool type, only the first holding members; one 36" x 24" title block.
+            var doc = ModelJobTests.Open(@"{ ""info"": {}, ""elements"": [ " + Levels + @",
+                { ""id"": 3, ""class"": ""Family"", ""name"": ""TB"" },
+                { ""id"": 4, ""class"": ""FamilySymbol"", ""name"": ""24x36"", ""category"": ""OST_TitleBlocks"", ""data"": { ""family"": 3, ""width"": 3.0, ""height"": 2.0 } },
+                { ""id"": 20, ""class"": ""AssemblyInstance"", ""name"": ""SP-1"" },
+                { ""id"": 21, ""class"": ""AssemblyInstance"", ""name"": ""SP-1"" },
+                { ""id"": 10, ""class"": ""FabricationPart"", ""name"": ""Pipe"", ""category"": ""OST_FabricationPipework"", ""assembly"": 20, ""location"": { ""curve"": [[0, 0, 9], [10, 0, 9]] } } ] }");
+            var ui = new UIApplication(doc.Application);
+            ui.Activate(doc);
+            ui.ActiveUIDocument.Selection.SetElementIds(new List<ElementId> { new ElementId(10) });
+            int before = new FilteredElementCollector(doc).ToElements().Count;
+            var loaded = AssemblySheetService.Load(ui.ActiveUIDocument);
+            Assert.True((bool)loaded["ok"], (string)loaded["error"]);
+            Assert.Equal(new[] { "SP-1 (20)|1|True|True", "SP-1 (21)|0|False|False" },
+                loaded["assemblies"].Select(a => (string)a["name"] + "|" + a["memberCount"] + "|" + a["selected"] + "|" + a["canCreateViews"]));
+            Assert.StartsWith("Another instance of this assembly type owns", (string)loaded["assemblies"][1]["reason"]);
+            var block = loaded["titleBlocks"].Single();
+            Assert.Equal(("TB : 24x36", 3.0, 2.0), ((string)block["name"], (double)block["widthFt"], (double)block["heightFt"]));
+            Assert.Equal(before, new FilteredElementCollector(doc).ToElements().Count);
+            Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).ToElements());
+            // A create needs the current session and an accepted preview.
+            Assert.Equal("The project or designer session changed. Reload the assembly sheet designer.",
+                (string)AssemblySheetService.Create(ui.ActiveUIDocument, new JObject { ["sessionId"] = "old" })["error"]);
+            Assert.StartsWith("This preview is no longer current.",
+                (string)AssemblySheetService.Create(ui.ActiveUIDocument, new JObject { ["sessionId"] = loaded["sessionId"], ["previewId"] = "none" })["error"]);
         }
     }
 }

@@ -186,7 +186,7 @@ namespace Autodesk.Revit.DB
     public partial class ElementType : Element
     {
         protected ElementType() { }
-        public string FamilyName => (string)Data["familyName"] ?? "";
+        public string FamilyName => (string)Data["familyName"] ?? (this as FamilySymbol)?.Family?.Name ?? "";
         public ElementType Duplicate(string name)
         {
             var copy = Document.CopyElement(this);
