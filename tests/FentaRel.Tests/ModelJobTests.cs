@@ -11,6 +11,7 @@ using Xunit;
 
 namespace FentaRel.Tests
 {
+    [Collection(ConsoleCollection.Name)]
     public class ModelJobTests
     {
         // Four boxes: unmarked, already marked, read-only mark, and one keeping the spool in the legacy SHOP_Spool.

@@ -16,6 +16,12 @@ using Xunit;
 
 namespace FentaRel.Tests
 {
+    // Tests that answer picks and dialogs through the console, or read what a command shows there,
+    // run one at a time: the console is shared by the whole test run.
+    [CollectionDefinition(Name)]
+    public class ConsoleCollection { public const string Name = "Console input and output"; }
+
+    [Collection(ConsoleCollection.Name)]
     public class SleeveHangerJobTests
     {
         // A 4" pipe (id 8) on level L1; the rest of each model is put around it.
@@ -486,6 +492,19 @@ namespace FentaRel.Tests
                 (string)AssemblySheetService.Create(ui.ActiveUIDocument, new JObject { ["sessionId"] = "old" })["error"]);
             Assert.StartsWith("This preview is no longer current.",
                 (string)AssemblySheetService.Create(ui.ActiveUIDocument, new JObject { ["sessionId"] = loaded["sessionId"], ["previewId"] = "none" })["error"]);
+        }
+
+        [Fact]
+        public void SlabClashScanSleevesVerticalFabricationRisersNearThePickedLevel()
+        {
+            var doc = Model(Slab + @", { ""id"": 9, ""class"": ""FabricationPart"", ""name"": ""Riser"", ""category"": ""OST_FabricationPipework"", ""level"": 2,
+                ""location"": { ""curve"": [[3, 3, 5], [3, 3, 15]] }, ""data"": { ""kind"": ""straight"" },
+                ""connectors"": [ { ""id"": 0, ""origin"": [3, 3, 5], ""radius"": 0.1667 }, { ""id"": 1, ""origin"": [3, 3, 15], ""radius"": 0.1667 } ] }", "0, 0, 5", "0, 0, 15");
+            var svc = new SleeveService(doc);
+            Assert.Contains("Pick a level", Assert.Throws<InvalidOperationException>(() => InTransaction(doc, () => svc.PlaceSlabClashSleeves(ElementId.InvalidElementId, false))).Message);
+            // Only the fabrication riser is scanned; the design pipe beside it is left alone.
+            var box = doc.GetElement(InTransaction(doc, () => svc.PlaceSlabClashSleeves(new ElementId(3), false)).Single()).get_BoundingBox(null);
+            Assert.Equal((3.0, 3.0), (Math.Round((box.Min.X + box.Max.X) / 2, 3), Math.Round((box.Min.Y + box.Max.Y) / 2, 3)));
         }
     }
 }
