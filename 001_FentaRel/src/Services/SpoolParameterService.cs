@@ -9,7 +9,23 @@ namespace FentaRel.Services
 {
     public class SpoolParameterService
     {
-        private static readonly SharedParamDef[] CanonicalParams;
+        // The FF_ parameters FFParamCompat maps, in its order, numbered in the GUID series the
+        // code names members of (aa07 FF_RodLength, aa16 FF_WallMaterial, aa22 FF_SystemRating).
+        private static readonly SharedParamDef[] CanonicalParams = new[]
+        {
+            Canon(1, "FF_Spool"), Canon(2, "FF_ScheduleNumber"), Canon(3, "FF_Status"), Canon(4, "FF_PackageArea"),
+            Canon(5, "FF_Type"), Canon(6, "FF_StrutLength", true), Canon(7, "FF_RodLength", true), Canon(8, "FF_RodLength2", true),
+            Canon(9, "FF_SleeveLength", true), Canon(10, "FF_WallRating"), Canon(11, "FF_CenterlineElev", true),
+            Canon(12, "FF_BottomElev", true), Canon(13, "FF_TagText"), Canon(14, "FF_SleeveDiameter", true),
+            Canon(15, "FF_SleeveWidth", true), Canon(16, "FF_WallMaterial"), Canon(17, "FF_SleeveHeight", true),
+            Canon(18, "FF_AnnularSpace", true), Canon(19, "FF_PenetrantOD", true), Canon(20, "FF_HiltiProduct"),
+            Canon(21, "FF_HiltiAssembly"), Canon(22, "FF_SystemRating"), Canon(23, "FF_FirestopNotes"), Canon(24, "FF_PairID"),
+            Canon(25, "FF_Insulation"), Canon(26, "FF_System"), Canon(27, "FF_PillNumber"),
+        };
+
+        private static SharedParamDef Canon(int number, string name, bool length = false) =>
+            new SharedParamDef("9c2b1a01-4a8e-4c11-9a6c-fa2e0011aa" + number.ToString("00"), name, "FentaRel",
+                length ? SpecTypeId.Length : SpecTypeId.String.Text, "FentaRel " + name);
 
         // Shared-parameter GUIDs for the sleeve Type Properties. Bound to the built-in
         // "Generic Models" category as type parameters.
