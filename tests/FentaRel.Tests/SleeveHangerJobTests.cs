@@ -201,6 +201,49 @@ namespace FentaRel.Tests
             Assert.Equal(supported, SleeveService.SupportsFootingSleeve(E(doc, 9)));
         }
 
+        // A 4' square, 2' deep footing (z -3 to -1) the pipe, 4.5" OD, runs down through from a to b.
+        const string Footing = @"{ ""id"": 9, ""class"": ""FamilyInstance"", ""name"": ""Pad"", ""category"": ""OST_StructuralFoundation"", ""bbox"": { ""min"": [-2, -2, -3], ""max"": [2, 2, -1] } }";
+        static Document FootingModel(string a = "0, 0, -5", string b = "0, 0, 3") => ModelJobTests.Open(@"{ ""info"": {}, ""elements"": [ " + Levels + ", " + Footing + ", "
+            + Pipe.Replace("[A]", "[" + a + "]").Replace("[B]", "[" + b + "]").Replace("0.3333 }", @"0.3333, ""RBS_PIPE_OUTER_DIAMETER"": 0.375 }") + " ] }");
+
+        [Fact]
+        public void FootingSleevesSleeveAPipeThroughAFootingOnceWithItsExtension()
+        {
+            var doc = FootingModel();
+            var svc = new SleeveService(doc);
+            svc.Settings.FootingExtensionInches = 2;
+            // As the hub's sleeves/place-footing route calls it: the selected pipes, no replace, in one transaction.
+            var placed = InTransaction(doc, () => svc.PlaceFootingSleeves(new List<Element> { E(doc, 8) }, false, null));
+            Assert.False(svc.LastFootingHasWarnings, svc.LastFootingNote);
+            Assert.StartsWith("1 footing/grade-beam sleeves placed;", svc.LastFootingNote);
+            var sleeve = E(doc, placed.Single().Value);
+            var box = sleeve.get_BoundingBox(null);
+            Assert.Equal((-3.1667, -0.8333), (Math.Round(box.Min.Z, 4), Math.Round(box.Max.Z, 4)));
+            Assert.StartsWith("FentaRel|Sleeve|" + E(doc, 8).UniqueId + "|Kind:footing|FH:" + E(doc, 9).UniqueId, Comments(sleeve));
+            Assert.Equal((0.5, 2.333333), (sleeve.LookupParameter("FF_SleeveDiameter").AsDouble(), Math.Round(sleeve.LookupParameter("FF_SleeveLength").AsDouble(), 6)));
+            var again = new SleeveService(doc) { Settings = svc.Settings };
+            Assert.Empty(InTransaction(doc, () => again.PlaceFootingSleeves(new List<Element> { E(doc, 8) })));
+            Assert.False(again.LastFootingHasWarnings, again.LastFootingNote);
+            Assert.StartsWith("0 footing/grade-beam sleeves placed; 0 previous sleeves replaced; 1 already present;", again.LastFootingNote);
+        }
+
+        [Fact]
+        public void FootingSleevesOfChangedSizeAreFlaggedAndOnlyReplaceSwapsThem()
+        {
+            var doc = FootingModel();
+            var pipes = new List<Element> { E(doc, 8) };
+            var old = InTransaction(doc, () => new SleeveService(doc).PlaceFootingSleeves(pipes)).Single();
+            var svc = new SleeveService(doc);
+            svc.Settings.FootingExtensionInches = 6;
+            Assert.Empty(InTransaction(doc, () => svc.PlaceFootingSleeves(pipes)));
+            Assert.True(svc.LastFootingHasWarnings);
+            Assert.Contains("1 existing sleeves have different sizes or positions; use Replace", svc.LastFootingNote);
+            var sleeve = E(doc, InTransaction(doc, () => svc.PlaceFootingSleeves(pipes, replaceExisting: true)).Single().Value);
+            Assert.Contains("1 previous sleeves replaced;", svc.LastFootingNote);
+            Assert.Null(doc.GetElement(old));
+            Assert.Equal(3, sleeve.LookupParameter("FF_SleeveLength").AsDouble(), 6);
+        }
+
         // A 20 ft 4" pipe level at z = 9 under level L2 (z = 10).
         static Document HorizontalPipe() => Model("", "0, 0, 9", "20, 0, 9");
 

@@ -509,7 +509,15 @@ namespace FentaRel.Services
                 {
                     // Without Replace, only add candidates whose host and
                     // geometry are not already present.
-                    candidates = candidates.Where(candidate => !existingFootingSleeves.Any(s => FootingDuplicate(s, candidate))).ToList();
+                    candidates = candidates.Where(candidate =>
+                    {
+                        var existing = existingFootingSleeves.FirstOrDefault(s => FootingDuplicate(s, candidate));
+                        if (existing == null) return true;
+                        duplicates++;
+                        var point = ElementHelper.GetSleevePoint(existing);
+                        if (point == null || point.DistanceTo(candidate.Center) > FootingTolerance || Math.Abs(ReadFt(existing, "FF_SleeveDiameter") - candidate.Diameter) > FootingTolerance || Math.Abs(ReadFt(existing, "FF_SleeveLength") - candidate.Length) > FootingTolerance) staleSize++;
+                        return false;
+                    }).ToList();
                 }
                 // With Replace and no candidates, the loop still goes on while owned sleeves
                 // exist. The old sleeves are then deleted and none are added, which covers a pipe

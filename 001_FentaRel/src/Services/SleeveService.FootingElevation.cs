@@ -39,7 +39,7 @@ namespace FentaRel.Services
             if(!FootingSleevePolicy.IsFinitePositive(req)||req*12>2147483645d)throw new InvalidOperationException("The required sleeve diameter is invalid.");
             // The snap works in inches, so a 0.3 ft requirement goes in as 3.6 in and its snapped
             // value is divided back by 12.
-            double rounded=SnapRoundSleeveInches(req*12)/12;
+            double rounded=SnapRoundSleeveInches(req*12)/12.0;
             if(!FootingSleevePolicy.IsFinitePositive(rounded))throw new InvalidOperationException("The required sleeve diameter is unavailable.");
             return rounded;
         }
