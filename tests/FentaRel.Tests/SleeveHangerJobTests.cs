@@ -201,6 +201,42 @@ namespace FentaRel.Tests
             Assert.Equal(supported, SleeveService.SupportsFootingSleeve(E(doc, 9)));
         }
 
+        // One generic model, which takes FentaRel's parameters once they are bound.
+        static Document GenericModel(string info = "{}") => ModelJobTests.Open(@"{ ""info"": " + info + @", ""elements"": [
+            { ""id"": 10, ""class"": ""FamilyInstance"", ""name"": ""Box"", ""category"": ""OST_GenericModel"" } ] }");
+
+        // As App's DocumentOpened handler calls it, outside a transaction.
+        static void BindOnOpen(Document doc) => new SpoolParameterService(doc.Application, doc).EnsureSpoolParametersOnOpen();
+
+        [Fact]
+        public void OpeningADocumentBindsTheCanonicalFfParametersOnce()
+        {
+            var doc = GenericModel();
+            BindOnOpen(doc);
+            Assert.All(SpoolParameterService.CanonicalGuidNamePairs, p => Assert.Equal(p.Key, E(doc, 10).LookupParameter(p.Value).GUID));
+            Assert.Equal(StorageType.Double, E(doc, 10).LookupParameter("FF_SleeveLength").StorageType);
+            BindOnOpen(doc);
+            Assert.Empty(new SpoolParameterService(doc.Application, doc).EnsureSpoolParametersBound());
+            var readOnly = GenericModel(@"{ ""isReadOnly"": true }");
+            BindOnOpen(readOnly);
+            Assert.Null(E(readOnly, 10).LookupParameter("FF_Spool"));
+        }
+
+        [Fact]
+        public void OpeningADocumentRenamesAStaleSharedParameterFileRowHoldingACanonicalGuid()
+        {
+            BindOnOpen(GenericModel());
+            string path = SpoolParameterService.DefaultParamFilePath, stale = path + ".stale";
+            File.WriteAllText(stale, File.ReadAllText(path).Replace("\tFF_Spool\t", "\tFF_SpoolOld\t"));
+            File.Replace(stale, path, null);
+            Assert.Contains("\tFF_SpoolOld\t", File.ReadAllText(path));
+            var doc = GenericModel();
+            BindOnOpen(doc);
+            Assert.Equal(new Guid("9c2b1a01-4a8e-4c11-9a6c-fa2e0011aa01"), E(doc, 10).LookupParameter("FF_Spool").GUID);
+            Assert.Null(E(doc, 10).LookupParameter("FF_SpoolOld"));
+            Assert.DoesNotContain("FF_SpoolOld", File.ReadAllText(path));
+        }
+
         // A 4' square, 2' deep footing (z -3 to -1) the pipe, 4.5" OD, runs down through from a to b.
         const string Footing = @"{ ""id"": 9, ""class"": ""FamilyInstance"", ""name"": ""Pad"", ""category"": ""OST_StructuralFoundation"", ""bbox"": { ""min"": [-2, -2, -3], ""max"": [2, 2, -1] } }";
         static Document FootingModel(string a = "0, 0, -5", string b = "0, 0, 3") => ModelJobTests.Open(@"{ ""info"": {}, ""elements"": [ " + Levels + ", " + Footing + ", "
@@ -242,6 +278,38 @@ namespace FentaRel.Tests
             Assert.Contains("1 previous sleeves replaced;", svc.LastFootingNote);
             Assert.Null(doc.GetElement(old));
             Assert.Equal(3, sleeve.LookupParameter("FF_SleeveLength").AsDouble(), 6);
+        }
+
+        [Theory]
+        [InlineData("0, 0, -5", "0, 0, -2")]
+        [InlineData("0, 0, -2", "0, 0, 3")]
+        public void APipeEndingInsideTheFootingIsNotAThroughCrossing(string a, string b)
+        {
+            var doc = FootingModel(a, b);
+            var svc = new SleeveService(doc);
+            Assert.Empty(InTransaction(doc, () => svc.PlaceFootingSleeves(new List<Element> { E(doc, 8) })));
+            Assert.Contains("; 1 selected pipes had no verified through-crossing;", svc.LastFootingNote);
+        }
+
+        [Fact]
+        public void ReplaceRemovesTheSleeveOfAPipeMovedOffItsFootingButKeepsOneWhoseFootingIsGone()
+        {
+            var moved = FootingModel();
+            var old = InTransaction(moved, () => new SleeveService(moved).PlaceFootingSleeves(new List<Element> { E(moved, 8) })).Single();
+            InTransaction(moved, () => E(moved, 8).Location.Move(new XYZ(5, 0, 0)));
+            var svc = new SleeveService(moved);
+            Assert.Empty(InTransaction(moved, () => svc.PlaceFootingSleeves(new List<Element> { E(moved, 8) }, replaceExisting: true)));
+            Assert.Contains("1 previous sleeves replaced;", svc.LastFootingNote);
+            Assert.Null(moved.GetElement(old));
+
+            var bare = FootingModel();
+            old = InTransaction(bare, () => new SleeveService(bare).PlaceFootingSleeves(new List<Element> { E(bare, 8) })).Single();
+            InTransaction(bare, () => bare.Delete(new ElementId(9)));
+            svc = new SleeveService(bare);
+            Assert.Empty(InTransaction(bare, () => svc.PlaceFootingSleeves(new List<Element> { E(bare, 8) }, replaceExisting: true)));
+            Assert.True(svc.LastFootingHasWarnings);
+            Assert.Contains("1 previous sleeves had out-of-scope or missing hosts and were retained.", svc.LastFootingNote);
+            Assert.NotNull(bare.GetElement(old));
         }
 
         // A 20 ft 4" pipe level at z = 9 under level L2 (z = 10).
