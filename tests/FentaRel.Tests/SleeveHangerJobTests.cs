@@ -239,7 +239,7 @@ namespace FentaRel.Tests
 
         // A 4' square, 2' deep footing (z -3 to -1) the pipe, 4.5" OD, runs down through from a to b.
         const string Footing = @"{ ""id"": 9, ""class"": ""FamilyInstance"", ""name"": ""Pad"", ""category"": ""OST_StructuralFoundation"", ""bbox"": { ""min"": [-2, -2, -3], ""max"": [2, 2, -1] } }";
-        static Document FootingModel(string a = "0, 0, -5", string b = "0, 0, 3") => ModelJobTests.Open(@"{ ""info"": {}, ""elements"": [ " + Levels + ", " + Footing + ", "
+        static Document FootingModel(string a = "0, 0, -5", string b = "0, 0, 3", string host = Footing) => ModelJobTests.Open(@"{ ""info"": {}, ""elements"": [ " + Levels + ", " + host + ", "
             + Pipe.Replace("[A]", "[" + a + "]").Replace("[B]", "[" + b + "]").Replace("0.3333 }", @"0.3333, ""RBS_PIPE_OUTER_DIAMETER"": 0.375 }") + " ] }");
 
         [Fact]
@@ -291,6 +291,22 @@ namespace FentaRel.Tests
             Assert.Contains("; 1 selected pipes had no verified through-crossing;", svc.LastFootingNote);
         }
 
+        // A grade beam where the footing stood: structural framing, sleeved only when asked for and made of concrete.
+        [Theory]
+        [InlineData(true, "Concrete", 1)]
+        [InlineData(false, "Concrete", 0)]
+        [InlineData(true, "Undefined", 0)]
+        public void GradeBeamsAreSleevedOnlyWhenIncludedAndConcrete(bool includeGradeBeams, string assetClass, int placed)
+        {
+            var doc = FootingModel(host: @"{ ""id"": 30, ""class"": ""PropertySetElement"", ""name"": ""Asset"", ""data"": { ""assetClass"": """ + assetClass + @""" } },
+                { ""id"": 31, ""class"": ""Material"", ""name"": ""Concrete"", ""data"": { ""structuralAsset"": 30 } },
+                { ""id"": 9, ""class"": ""FamilyInstance"", ""name"": ""Grade Beam"", ""category"": ""OST_StructuralFraming"", ""parameters"": { ""STRUCTURAL_MATERIAL_PARAM"": { ""id"": 31 } },
+                  ""data"": { ""structuralType"": ""Beam"", ""structuralMaterialType"": ""Concrete"" }, ""bbox"": { ""min"": [-10, -1, -3], ""max"": [10, 1, -1] } }");
+            var svc = new SleeveService(doc);
+            svc.Settings.FootingIncludeGradeBeams = includeGradeBeams;
+            Assert.Equal(placed, InTransaction(doc, () => svc.PlaceFootingSleeves(new List<Element> { E(doc, 8) })).Count);
+        }
+
         [Fact]
         public void ReplaceRemovesTheSleeveOfAPipeMovedOffItsFootingButKeepsOneWhoseFootingIsGone()
         {
@@ -310,6 +326,21 @@ namespace FentaRel.Tests
             Assert.True(svc.LastFootingHasWarnings);
             Assert.Contains("1 previous sleeves had out-of-scope or missing hosts and were retained.", svc.LastFootingNote);
             Assert.NotNull(bare.GetElement(old));
+        }
+
+        [Fact]
+        public void ReplaceKeepsTheSleevesWhenARequestedStructuralLinkIsNotLoaded()
+        {
+            var doc = FootingModel();
+            var old = InTransaction(doc, () => new SleeveService(doc).PlaceFootingSleeves(new List<Element> { E(doc, 8) })).Single();
+            var svc = new SleeveService(doc);
+            // As the hub passes includeLinkedFootings and linkedFootingScope: a link title this model doesn't hold.
+            svc.Settings.IncludeLinkedFootings = true;
+            svc.Settings.LinkedFootingScope = "Structure";
+            Assert.Empty(InTransaction(doc, () => svc.PlaceFootingSleeves(new List<Element> { E(doc, 8) }, replaceExisting: true)));
+            Assert.True(svc.LastFootingHasWarnings);
+            Assert.Contains("A requested structural link is unloaded", svc.LastFootingNote);
+            Assert.NotNull(doc.GetElement(old));
         }
 
         // A 20 ft 4" pipe level at z = 9 under level L2 (z = 10).
