@@ -24,14 +24,12 @@ namespace Autodesk.Revit.UI
 
         public Application Application { get; }
         public UIDocument ActiveUIDocument { get; private set; }
-        public IntPtr MainWindowHandle => MainWindow();
-
-        // Revit's main window: a hidden top-level window, made when first asked for; zero where no display can hold one.
-        private static readonly object MainWindowLock = new object();
-        private static IntPtr _mainWindow;
-        private static IntPtr MainWindow()
+        // Revit's main window, owned by the thread that runs the API (Revit has one; WinForms wants an owner on the
+        // same thread): a hidden top-level window made when first asked for; zero where no display can hold one.
+        [ThreadStatic] private static IntPtr _mainWindow;
+        public IntPtr MainWindowHandle
         {
-            lock (MainWindowLock)
+            get
             {
                 if (_mainWindow == IntPtr.Zero)
                     try { _mainWindow = new System.Windows.Forms.Form { Text = "Revit", ShowInTaskbar = false }.Handle; } catch { }

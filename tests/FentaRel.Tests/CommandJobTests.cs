@@ -34,10 +34,43 @@ namespace FentaRel.Tests
             System.Console.SetIn(new StringReader(answers));
             try
             {
-                message = null;
-                return command.Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet());
+                string said = null;
+                var result = OnRevitThread(() =>
+                {
+                    if (_pendingDialog != null) StartDialogTimer(_pendingDialog.Value.Title, _pendingDialog.Value.Act);
+                    _pendingDialog = null;
+                    return command.Execute(new ExternalCommandData { Application = ui }, ref said, new ElementSet());
+                });
+                message = said;
+                return result;
             }
             finally { System.Console.SetIn(input); }
+        }
+
+        // Revit runs commands and owns its windows on one UI thread; WinForms under Mono wants the same,
+        // so commands (and the forms they open) run on one thread here too.
+        static readonly System.Collections.Concurrent.BlockingCollection<System.Action> RevitThreadWork = StartRevitThread();
+
+        static System.Collections.Concurrent.BlockingCollection<System.Action> StartRevitThread()
+        {
+            var work = new System.Collections.Concurrent.BlockingCollection<System.Action>();
+            var thread = new System.Threading.Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+            thread.SetApartmentState(System.Threading.ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
+        static T OnRevitThread<T>(System.Func<T> job)
+        {
+            T result = default(T);
+            System.Exception error = null;
+            using (var done = new System.Threading.ManualResetEventSlim())
+            {
+                RevitThreadWork.Add(() => { try { result = job(); } catch (System.Exception ex) { error = ex; } finally { done.Set(); } });
+                done.Wait();
+            }
+            if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+            return result;
         }
 
         // ---------------- Heal Runs ----------------
@@ -166,19 +199,26 @@ namespace FentaRel.Tests
 
         // ---------------- Align Bottom of Insulation ----------------
 
-        // Fills the WinForms dialog with the given title once it shows (on the Xvfb display), then acts on it.
-        static void WhenShown(string title, System.Action<System.Windows.Forms.Form> act)
+        // Fills the WinForms dialog with the given title once the next command shows it (on the Xvfb display).
+        static (string Title, System.Action<System.Windows.Forms.Form> Act)? _pendingDialog;
+
+        static void WhenShown(string title, System.Action<System.Windows.Forms.Form> act) => _pendingDialog = (title, act);
+
+        static void StartDialogTimer(string title, System.Action<System.Windows.Forms.Form> act)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
-                var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title && f.Visible);
-                if (form == null) return;
+                var form = OpenForm(title);
+                if (form == null || !form.Visible) return;
                 timer.Stop();
                 act(form);
             };
             timer.Start();
         }
+
+        static System.Windows.Forms.Form OpenForm(string title) =>
+            System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title);
 
         static T[] All<T>(System.Windows.Forms.Control parent) where T : System.Windows.Forms.Control =>
             parent.Controls.Cast<System.Windows.Forms.Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(All<T>(c))).ToArray();
@@ -331,15 +371,18 @@ namespace FentaRel.Tests
         {
             var doc = ModelJobTests.Open(Model(Spooled(100, 4, "S-2", "A1"), Spooled(101, 2.5, " s-2 ", "", "Shop"), Spooled(102, 1, "S-1"), Spooled(103, 1, " ")));
             Assert.Equal(Result.Succeeded, Run(new SpoolManagerCommand(), doc, "\n", out string message));
-            var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Single(f => f.Text == "Spool Manager");
-            try
+            var rows = OnRevitThread(() =>
             {
-                var grid = All<System.Windows.Forms.DataGridView>(form).Single();
-                var rows = grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Select(r => string.Join("|", r.Cells.Cast<System.Windows.Forms.DataGridViewCell>().Select(c => c.Value))).ToArray();
-                Assert.Equal(new[] { "S-1||1|1|", "S-2|A1|2|6.5|Shop" }, rows);
-            }
-            finally { Click(form, "Close"); }
-            Assert.DoesNotContain(System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>(), f => f.Text == "Spool Manager");
+                var form = OpenForm("Spool Manager");
+                try
+                {
+                    return All<System.Windows.Forms.DataGridView>(form).Single().Rows.Cast<System.Windows.Forms.DataGridViewRow>()
+                        .Select(r => string.Join("|", r.Cells.Cast<System.Windows.Forms.DataGridViewCell>().Select(c => c.Value))).ToArray();
+                }
+                finally { Click(form, "Close"); }
+            });
+            Assert.Equal(new[] { "S-1||1|1|", "S-2|A1|2|6.5|Shop" }, rows);
+            Assert.Null(OnRevitThread(() => OpenForm("Spool Manager")));
         }
 
         // ---------------- Export to Beacon ----------------
