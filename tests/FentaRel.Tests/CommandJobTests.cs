@@ -9,6 +9,12 @@ using Xunit;
 
 namespace FentaRel.Tests
 {
+    // The commands open WinForms dialogs on the Xvfb display; Mono's WinForms crashes now and then when other
+    // tests make forms on other threads at the same time, so these run alone.
+    [CollectionDefinition(nameof(CommandJobTests), DisableParallelization = true)]
+    public class CommandJobsRunAlone { }
+
+    [Collection(nameof(CommandJobTests))]
     public class CommandJobTests
     {
         // A straight along X from x0 to x1 at height z, side offset y: its two end connectors face outwards.
@@ -462,6 +468,72 @@ namespace FentaRel.Tests
             Assert.Equal(held ? 1 : 0, result.Skipped);
             Assert.False(End(doc, 120, 1).IsConnected);
             Assert.True(End(doc, 121, 0).Origin.IsAlmostEqualTo(new XYZ(x0, 0, 0)));
+        }
+
+        // ---------------- Smart Tag All MEP (Tag Optimizer) ----------------
+
+        // Pipes 140 and 141 share a type and lie within 2 ft of each other; pipe 142 is far off. View 30 is a plan, 31 a template.
+        static Document TagModel(bool tagType = true) => ModelJobTests.Open(@"{ ""info"": {}, ""activeView"": 30, ""elements"": [
+            { ""id"": 30, ""class"": ""ViewPlan"", ""name"": ""L1"", ""data"": { ""viewType"": ""FloorPlan"", ""scale"": 48 } },
+            { ""id"": 31, ""class"": ""ViewPlan"", ""name"": ""Template"", ""data"": { ""viewType"": ""FloorPlan"", ""isTemplate"": true } },
+            { ""id"": 7, ""class"": ""PipeType"", ""name"": ""Standard"" },"
+            + (tagType ? @"{ ""id"": 4, ""class"": ""Family"", ""name"": ""Pipe Tag"" }, { ""id"": 5, ""class"": ""FamilySymbol"", ""name"": ""Size"", ""category"": ""OST_PipeTags"", ""data"": { ""family"": 4 } }," : "")
+            + Straight(140, "Pipe", 0, 4, extra: @"""type"": 7,") + ", " + Straight(141, "Pipe", 0.5, 4.5, y: 1, extra: @"""type"": 7,") + ", "
+            + Straight(142, "Pipe", 20, 24, extra: @"""type"": 7,") + " ] }");
+
+        static long[] Tagged(Document doc) => new FilteredElementCollector(doc).OfClass(typeof(IndependentTag)).Cast<IndependentTag>()
+            .SelectMany(t => t.GetTaggedLocalElementIds()).Select(id => id.Value).OrderBy(id => id).ToArray();
+
+        [Fact]
+        public void SmartTagTagsEachMepRunOfTheViewOnceAndOneOfAClusterOfTheSameType()
+        {
+            var doc = TagModel();
+            Assert.Equal(Result.Succeeded, Run(new TagOptimizerCommand(), doc, "\n", out _));
+            Assert.Equal(new long[] { 140, 142 }, Tagged(doc));
+            Assert.Equal(Result.Succeeded, Run(new TagOptimizerCommand(), doc, "\n", out _));
+            Assert.Equal(new long[] { 140, 142 }, Tagged(doc));
+        }
+
+        [Fact]
+        public void SmartTagStopsInAViewTemplateAndPlacesNothingWithoutATagType()
+        {
+            var doc = TagModel();
+            var ui = new UIApplication(doc.Application);
+            ui.Activate(doc).ActiveView = (View)Get(doc, 31);
+            string message = null;
+            Assert.Equal(Result.Cancelled, OnRevitThread(() => new TagOptimizerCommand().Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet())));
+            Assert.Empty(Tagged(doc));
+            var untyped = TagModel(tagType: false);
+            Assert.Equal(Result.Succeeded, Run(new TagOptimizerCommand(), untyped, "\n", out _));
+            Assert.Empty(Tagged(untyped));
+        }
+
+        // ---------------- Pipe rack settings (rack page's load and save) ----------------
+
+        [Fact]
+        public void RackSettingsSavedInAProjectReplaceTheDefaultRulesAndWinOverTheUserFile()
+        {
+            string userFile = FentaRel.Models.PipeRackSettings.UserWritePath;
+            string kept = File.Exists(userFile) ? File.ReadAllText(userFile) : null;
+            try
+            {
+                var project = ModelJobTests.Open();
+                var saved = PipeRackSettingsBetaCommand.SaveFromBridge(project, Newtonsoft.Json.Linq.JObject.Parse(
+                    @"{ ""settings"": { ""RodToStructureClearanceInches"": 3.5, ""Rules"": [ { ""Name"": ""Wide"", ""MaxSizeInches"": 24.0 } ] } }"));
+                Assert.True((bool)saved["ok"], (string)saved["error"]);
+                PipeRackSettingsBetaCommand.SaveFromBridge(ModelJobTests.Open(), Newtonsoft.Json.Linq.JObject.Parse(@"{ ""settings"": { ""RodToStructureClearanceInches"": 4.0 } }"));
+                var loaded = PipeRackSettingsBetaCommand.LoadForBridge(project);
+                Assert.True((bool)loaded["savedInProject"]);
+                Assert.Equal(3.5, (double)loaded["settings"]["RodToStructureClearanceInches"]);
+                Assert.Equal("Wide", (string)((Newtonsoft.Json.Linq.JArray)loaded["settings"]["Rules"]).Single()["Name"]);
+                Assert.Equal("No rack settings to save.", (string)PipeRackSettingsBetaCommand.SaveFromBridge(project, new Newtonsoft.Json.Linq.JObject())["error"]);
+                Assert.Equal("No active document.", (string)PipeRackSettingsBetaCommand.LoadForBridge(null)["error"]);
+            }
+            finally
+            {
+                if (kept != null) File.WriteAllText(userFile, kept);
+                else File.Delete(userFile);
+            }
         }
     }
 }

@@ -114,7 +114,9 @@ namespace FentaRel.Services
             }
 
             var made = new List<ElementId>();
-            var placedCenters = new List<(ElementId Type, XYZ Center)>();
+            // An element already tagged in the view stands for its cluster too, so a second pass adds none.
+            var placedCenters = tagged.Select(id => _doc.GetElement(new ElementId(id))).Where(e => e != null && Center(e) != null)
+                .Select(e => (Type: e.GetTypeId(), Center: Center(e))).ToList();
             foreach (var el in elements.Where(e => e != null && e.IsValidObject))
             {
                 if (tagged.Contains(el.Id.Value)) { result.SkippedDuplicates++; continue; }
