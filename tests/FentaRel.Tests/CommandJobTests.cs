@@ -535,5 +535,39 @@ namespace FentaRel.Tests
                 else File.Delete(userFile);
             }
         }
+
+        // ---------------- Parts Mapper ----------------
+
+        // A mitered duct elbow (150), a steel tee (151), an 11.25° pipe elbow (153) and a fab fitting (152); service 1 offers a rectangular elbow.
+        static Document AdjacencyModel() => ModelJobTests.Open(@"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""Duct"",
+                ""palettes"": [ { ""name"": ""Rectangular Fittings"", ""buttons"": [ { ""name"": ""Rect Elbow"" }, { ""name"": ""Radius Ell"" } ] } ] } ] } }, ""elements"": [
+            { ""id"": 4, ""class"": ""Family"", ""name"": ""Rectangular Elbow"" }, { ""id"": 5, ""class"": ""FamilySymbol"", ""name"": ""Mitered"", ""category"": ""OST_DuctFitting"", ""data"": { ""family"": 4 } },
+            { ""id"": 6, ""class"": ""Family"", ""name"": ""Tee - Steel"" }, { ""id"": 7, ""class"": ""FamilySymbol"", ""name"": ""Standard"", ""category"": ""OST_PipeFitting"", ""data"": { ""family"": 6 } },
+            { ""id"": 8, ""class"": ""Family"", ""name"": ""Elbow - Generic"" }, { ""id"": 9, ""class"": ""FamilySymbol"", ""name"": ""Standard"", ""category"": ""OST_PipeFitting"", ""data"": { ""family"": 8 } },
+            { ""id"": 150, ""class"": ""FamilyInstance"", ""category"": ""OST_DuctFitting"", ""type"": 5 },
+            { ""id"": 151, ""class"": ""FamilyInstance"", ""category"": ""OST_PipeFitting"", ""type"": 7 },
+            { ""id"": 153, ""class"": ""FamilyInstance"", ""category"": ""OST_PipeFitting"", ""type"": 9, ""parameters"": { ""Angle"": 0.19634954084936207 } },
+            { ""id"": 152, ""class"": ""FabricationPart"", ""name"": ""Elbow"", ""category"": ""OST_FabricationDuctwork"", ""data"": { ""kind"": ""fitting"" } } ] }");
+
+        [Fact]
+        public void PartsMapperClassifiesTheModelsFittingsAndSuggestsTheCatalogButtonThatScoresHighest()
+        {
+            var doc = AdjacencyModel();
+            // With nothing selected the command scans the whole model, as here.
+            var candidates = new AdjacencyDetectorService(doc).Detect(new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElementIds().ToList());
+            Assert.Equal(new[] { "153 Low-Angle Elbow", "150 Mitered Elbow" }, candidates.Select(c => c.OriginalElementId.Value + " " + c.PatternLabel));
+            Assert.Equal("Rectangular Fittings / Rect Elbow", candidates[1].SuggestedRule.DisplayName);
+            Assert.Single(candidates[1].AvailableRules);
+            Assert.Same(candidates[1].SuggestedRule, candidates[1].ChosenRule);
+        }
+
+        [Fact]
+        public void PartsMapperOpensItsMatchingFormOnTheSelectionAndCloses()
+        {
+            var doc = AdjacencyModel();
+            WhenShown("Parts Matching", form => form.Close());
+            Assert.Equal(Result.Succeeded, Run(new PartsMapperCommand(), doc, "\n", out string message, 150));
+            Assert.Null(message);
+        }
     }
 }

@@ -57,8 +57,8 @@ namespace FentaRel.Services
                 if (!seen.Add(eid)) continue;
                 var el = _doc.GetElement(eid);
                 // Fabrication parts and flex duct or pipe are skipped because only non-fabrication
-                // fittings get replacement suggestions.
-                if (el == null || el is FabricationPart) continue;
+                // fittings get replacement suggestions; a loaded family is no placed fitting.
+                if (el == null || el is FabricationPart || el is Family) continue;
                 if (IsFlex(el)) continue;
 
                 string fam = GetFamilyName(el);
