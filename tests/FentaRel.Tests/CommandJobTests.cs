@@ -9,6 +9,12 @@ using Xunit;
 
 namespace FentaRel.Tests
 {
+    // The commands open WinForms dialogs on the Xvfb display; Mono's WinForms crashes now and then when other
+    // tests make forms on other threads at the same time, so these run alone.
+    [CollectionDefinition(nameof(CommandJobTests), DisableParallelization = true)]
+    public class CommandJobsRunAlone { }
+
+    [Collection(nameof(CommandJobTests))]
     public class CommandJobTests
     {
         // A straight along X from x0 to x1 at height z, side offset y: its two end connectors face outwards.
@@ -34,10 +40,43 @@ namespace FentaRel.Tests
             System.Console.SetIn(new StringReader(answers));
             try
             {
-                message = null;
-                return command.Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet());
+                string said = null;
+                var result = OnRevitThread(() =>
+                {
+                    if (_pendingDialog != null) StartDialogTimer(_pendingDialog.Value.Title, _pendingDialog.Value.Act);
+                    _pendingDialog = null;
+                    return command.Execute(new ExternalCommandData { Application = ui }, ref said, new ElementSet());
+                });
+                message = said;
+                return result;
             }
             finally { System.Console.SetIn(input); }
+        }
+
+        // Revit runs commands and owns its windows on one UI thread; WinForms under Mono wants the same,
+        // so commands (and the forms they open) run on one thread here too.
+        static readonly System.Collections.Concurrent.BlockingCollection<System.Action> RevitThreadWork = StartRevitThread();
+
+        static System.Collections.Concurrent.BlockingCollection<System.Action> StartRevitThread()
+        {
+            var work = new System.Collections.Concurrent.BlockingCollection<System.Action>();
+            var thread = new System.Threading.Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+            thread.SetApartmentState(System.Threading.ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
+        static T OnRevitThread<T>(System.Func<T> job)
+        {
+            T result = default(T);
+            System.Exception error = null;
+            using (var done = new System.Threading.ManualResetEventSlim())
+            {
+                RevitThreadWork.Add(() => { try { result = job(); } catch (System.Exception ex) { error = ex; } finally { done.Set(); } });
+                done.Wait();
+            }
+            if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+            return result;
         }
 
         // ---------------- Heal Runs ----------------
@@ -166,19 +205,26 @@ namespace FentaRel.Tests
 
         // ---------------- Align Bottom of Insulation ----------------
 
-        // Fills the WinForms dialog with the given title once it shows (on the Xvfb display), then acts on it.
-        static void WhenShown(string title, System.Action<System.Windows.Forms.Form> act)
+        // Fills the WinForms dialog with the given title once the next command shows it (on the Xvfb display).
+        static (string Title, System.Action<System.Windows.Forms.Form> Act)? _pendingDialog;
+
+        static void WhenShown(string title, System.Action<System.Windows.Forms.Form> act) => _pendingDialog = (title, act);
+
+        static void StartDialogTimer(string title, System.Action<System.Windows.Forms.Form> act)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
-                var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title && f.Visible);
-                if (form == null) return;
+                var form = OpenForm(title);
+                if (form == null || !form.Visible) return;
                 timer.Stop();
                 act(form);
             };
             timer.Start();
         }
+
+        static System.Windows.Forms.Form OpenForm(string title) =>
+            System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title);
 
         static T[] All<T>(System.Windows.Forms.Control parent) where T : System.Windows.Forms.Control =>
             parent.Controls.Cast<System.Windows.Forms.Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(All<T>(c))).ToArray();
@@ -331,15 +377,18 @@ namespace FentaRel.Tests
         {
             var doc = ModelJobTests.Open(Model(Spooled(100, 4, "S-2", "A1"), Spooled(101, 2.5, " s-2 ", "", "Shop"), Spooled(102, 1, "S-1"), Spooled(103, 1, " ")));
             Assert.Equal(Result.Succeeded, Run(new SpoolManagerCommand(), doc, "\n", out string message));
-            var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Single(f => f.Text == "Spool Manager");
-            try
+            var rows = OnRevitThread(() =>
             {
-                var grid = All<System.Windows.Forms.DataGridView>(form).Single();
-                var rows = grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Select(r => string.Join("|", r.Cells.Cast<System.Windows.Forms.DataGridViewCell>().Select(c => c.Value))).ToArray();
-                Assert.Equal(new[] { "S-1||1|1|", "S-2|A1|2|6.5|Shop" }, rows);
-            }
-            finally { Click(form, "Close"); }
-            Assert.DoesNotContain(System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>(), f => f.Text == "Spool Manager");
+                var form = OpenForm("Spool Manager");
+                try
+                {
+                    return All<System.Windows.Forms.DataGridView>(form).Single().Rows.Cast<System.Windows.Forms.DataGridViewRow>()
+                        .Select(r => string.Join("|", r.Cells.Cast<System.Windows.Forms.DataGridViewCell>().Select(c => c.Value))).ToArray();
+                }
+                finally { Click(form, "Close"); }
+            });
+            Assert.Equal(new[] { "S-1||1|1|", "S-2|A1|2|6.5|Shop" }, rows);
+            Assert.Null(OnRevitThread(() => OpenForm("Spool Manager")));
         }
 
         // ---------------- Export to Beacon ----------------
@@ -419,6 +468,106 @@ namespace FentaRel.Tests
             Assert.Equal(held ? 1 : 0, result.Skipped);
             Assert.False(End(doc, 120, 1).IsConnected);
             Assert.True(End(doc, 121, 0).Origin.IsAlmostEqualTo(new XYZ(x0, 0, 0)));
+        }
+
+        // ---------------- Smart Tag All MEP (Tag Optimizer) ----------------
+
+        // Pipes 140 and 141 share a type and lie within 2 ft of each other; pipe 142 is far off. View 30 is a plan, 31 a template.
+        static Document TagModel(bool tagType = true) => ModelJobTests.Open(@"{ ""info"": {}, ""activeView"": 30, ""elements"": [
+            { ""id"": 30, ""class"": ""ViewPlan"", ""name"": ""L1"", ""data"": { ""viewType"": ""FloorPlan"", ""scale"": 48 } },
+            { ""id"": 31, ""class"": ""ViewPlan"", ""name"": ""Template"", ""data"": { ""viewType"": ""FloorPlan"", ""isTemplate"": true } },
+            { ""id"": 7, ""class"": ""PipeType"", ""name"": ""Standard"" },"
+            + (tagType ? @"{ ""id"": 4, ""class"": ""Family"", ""name"": ""Pipe Tag"" }, { ""id"": 5, ""class"": ""FamilySymbol"", ""name"": ""Size"", ""category"": ""OST_PipeTags"", ""data"": { ""family"": 4 } }," : "")
+            + Straight(140, "Pipe", 0, 4, extra: @"""type"": 7,") + ", " + Straight(141, "Pipe", 0.5, 4.5, y: 1, extra: @"""type"": 7,") + ", "
+            + Straight(142, "Pipe", 20, 24, extra: @"""type"": 7,") + " ] }");
+
+        static long[] Tagged(Document doc) => new FilteredElementCollector(doc).OfClass(typeof(IndependentTag)).Cast<IndependentTag>()
+            .SelectMany(t => t.GetTaggedLocalElementIds()).Select(id => id.Value).OrderBy(id => id).ToArray();
+
+        [Fact]
+        public void SmartTagTagsEachMepRunOfTheViewOnceAndOneOfAClusterOfTheSameType()
+        {
+            var doc = TagModel();
+            Assert.Equal(Result.Succeeded, Run(new TagOptimizerCommand(), doc, "\n", out _));
+            Assert.Equal(new long[] { 140, 142 }, Tagged(doc));
+            Assert.Equal(Result.Succeeded, Run(new TagOptimizerCommand(), doc, "\n", out _));
+            Assert.Equal(new long[] { 140, 142 }, Tagged(doc));
+        }
+
+        [Fact]
+        public void SmartTagStopsInAViewTemplateAndPlacesNothingWithoutATagType()
+        {
+            var doc = TagModel();
+            var ui = new UIApplication(doc.Application);
+            ui.Activate(doc).ActiveView = (View)Get(doc, 31);
+            string message = null;
+            Assert.Equal(Result.Cancelled, OnRevitThread(() => new TagOptimizerCommand().Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet())));
+            Assert.Empty(Tagged(doc));
+            var untyped = TagModel(tagType: false);
+            Assert.Equal(Result.Succeeded, Run(new TagOptimizerCommand(), untyped, "\n", out _));
+            Assert.Empty(Tagged(untyped));
+        }
+
+        // ---------------- Pipe rack settings (rack page's load and save) ----------------
+
+        [Fact]
+        public void RackSettingsSavedInAProjectReplaceTheDefaultRulesAndWinOverTheUserFile()
+        {
+            string userFile = FentaRel.Models.PipeRackSettings.UserWritePath;
+            string kept = File.Exists(userFile) ? File.ReadAllText(userFile) : null;
+            try
+            {
+                var project = ModelJobTests.Open();
+                var saved = PipeRackSettingsBetaCommand.SaveFromBridge(project, Newtonsoft.Json.Linq.JObject.Parse(
+                    @"{ ""settings"": { ""RodToStructureClearanceInches"": 3.5, ""Rules"": [ { ""Name"": ""Wide"", ""MaxSizeInches"": 24.0 } ] } }"));
+                Assert.True((bool)saved["ok"], (string)saved["error"]);
+                PipeRackSettingsBetaCommand.SaveFromBridge(ModelJobTests.Open(), Newtonsoft.Json.Linq.JObject.Parse(@"{ ""settings"": { ""RodToStructureClearanceInches"": 4.0 } }"));
+                var loaded = PipeRackSettingsBetaCommand.LoadForBridge(project);
+                Assert.True((bool)loaded["savedInProject"]);
+                Assert.Equal(3.5, (double)loaded["settings"]["RodToStructureClearanceInches"]);
+                Assert.Equal("Wide", (string)((Newtonsoft.Json.Linq.JArray)loaded["settings"]["Rules"]).Single()["Name"]);
+                Assert.Equal("No rack settings to save.", (string)PipeRackSettingsBetaCommand.SaveFromBridge(project, new Newtonsoft.Json.Linq.JObject())["error"]);
+                Assert.Equal("No active document.", (string)PipeRackSettingsBetaCommand.LoadForBridge(null)["error"]);
+            }
+            finally
+            {
+                if (kept != null) File.WriteAllText(userFile, kept);
+                else File.Delete(userFile);
+            }
+        }
+
+        // ---------------- Parts Mapper ----------------
+
+        // A mitered duct elbow (150), a steel tee (151), an 11.25° pipe elbow (153) and a fab fitting (152); service 1 offers a rectangular elbow.
+        static Document AdjacencyModel() => ModelJobTests.Open(@"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""Duct"",
+                ""palettes"": [ { ""name"": ""Rectangular Fittings"", ""buttons"": [ { ""name"": ""Rect Elbow"" }, { ""name"": ""Radius Ell"" } ] } ] } ] } }, ""elements"": [
+            { ""id"": 4, ""class"": ""Family"", ""name"": ""Rectangular Elbow"" }, { ""id"": 5, ""class"": ""FamilySymbol"", ""name"": ""Mitered"", ""category"": ""OST_DuctFitting"", ""data"": { ""family"": 4 } },
+            { ""id"": 6, ""class"": ""Family"", ""name"": ""Tee - Steel"" }, { ""id"": 7, ""class"": ""FamilySymbol"", ""name"": ""Standard"", ""category"": ""OST_PipeFitting"", ""data"": { ""family"": 6 } },
+            { ""id"": 8, ""class"": ""Family"", ""name"": ""Elbow - Generic"" }, { ""id"": 9, ""class"": ""FamilySymbol"", ""name"": ""Standard"", ""category"": ""OST_PipeFitting"", ""data"": { ""family"": 8 } },
+            { ""id"": 150, ""class"": ""FamilyInstance"", ""category"": ""OST_DuctFitting"", ""type"": 5 },
+            { ""id"": 151, ""class"": ""FamilyInstance"", ""category"": ""OST_PipeFitting"", ""type"": 7 },
+            { ""id"": 153, ""class"": ""FamilyInstance"", ""category"": ""OST_PipeFitting"", ""type"": 9, ""parameters"": { ""Angle"": 0.19634954084936207 } },
+            { ""id"": 152, ""class"": ""FabricationPart"", ""name"": ""Elbow"", ""category"": ""OST_FabricationDuctwork"", ""data"": { ""kind"": ""fitting"" } } ] }");
+
+        [Fact]
+        public void PartsMapperClassifiesTheModelsFittingsAndSuggestsTheCatalogButtonThatScoresHighest()
+        {
+            var doc = AdjacencyModel();
+            // With nothing selected the command scans the whole model, as here.
+            var candidates = new AdjacencyDetectorService(doc).Detect(new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElementIds().ToList());
+            Assert.Equal(new[] { "153 Low-Angle Elbow", "150 Mitered Elbow" }, candidates.Select(c => c.OriginalElementId.Value + " " + c.PatternLabel));
+            Assert.Equal("Rectangular Fittings / Rect Elbow", candidates[1].SuggestedRule.DisplayName);
+            Assert.Single(candidates[1].AvailableRules);
+            Assert.Same(candidates[1].SuggestedRule, candidates[1].ChosenRule);
+        }
+
+        [Fact]
+        public void PartsMapperOpensItsMatchingFormOnTheSelectionAndCloses()
+        {
+            var doc = AdjacencyModel();
+            WhenShown("Parts Matching", form => form.Close());
+            Assert.Equal(Result.Succeeded, Run(new PartsMapperCommand(), doc, "\n", out string message, 150));
+            Assert.Null(message);
         }
     }
 }
