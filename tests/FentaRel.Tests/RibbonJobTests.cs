@@ -1,0 +1,228 @@
+using System;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using System.Windows.Forms;
+using FentaRel.UI;
+using View = Autodesk.Revit.DB.View;
+using FentaRel.Commands;
+using Xunit;
+
+namespace FentaRel.Tests
+{
+    public class RibbonJobTests
+    {
+        static string Model(string info, params string[] elements) => @"{ ""info"": {" + info + @"}, ""elements"": [ " + string.Join(", ", elements) + " ] }";
+
+        static Element Get(Document doc, long id) => doc.GetElement(new ElementId(id));
+
+        // Runs a command as Revit does on a button press: the active document, its selection, answers to
+        // dialogs on standard input; returns what the command's TaskDialogs printed.
+        static string Run(IExternalCommand command, Document doc, out Result result, out string message, params long[] selected)
+        {
+            var ui = new UIApplication(doc.Application);
+            ui.Activate(doc).Selection.SetElementIds(selected.Select(id => new ElementId(id)).ToList());
+            var input = Console.In;
+            var output = Console.Out;
+            var shown = new StringWriter();
+            Console.SetIn(new StringReader(""));
+            Console.SetOut(shown);
+            try
+            {
+                message = null;
+                result = command.Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet());
+            }
+            finally { Console.SetIn(input); Console.SetOut(output); }
+            return shown.ToString();
+        }
+
+        // Answers the next dialog of type T once it shows, as a user would.
+        static void WhenShown<T>(Action<T> answer) where T : Form
+        {
+            EventHandler idle = null;
+            idle = (s, e) =>
+            {
+                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if (form == null) return;
+                Application.Idle -= idle;
+                answer(form);
+            };
+            Application.Idle += idle;
+        }
+
+        static System.Collections.Generic.IEnumerable<Control> All(Control root) =>
+            root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        static void Click(Control root, string text) => All(root).OfType<Button>().First(b => b.Text == text).PerformClick();
+
+        // ---------------- Embed Layout ----------------
+
+        const string Hanger = @"{ ""id"": 20, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationHangers"", ""uniqueId"": ""hanger-20"",
+                ""location"": { ""point"": [5.0, 0.0, 9.0] }, ""data"": { ""kind"": ""hanger"", ""rods"": [ { ""end"": [5.0, 0.0, 12.0] } ] } }";
+        const string PointFamily = @"{ ""id"": 30, ""class"": ""Family"", ""name"": ""FF_Point"" },
+            { ""id"": 31, ""class"": ""FamilySymbol"", ""name"": ""Point"", ""category"": ""OST_GenericModel"", ""data"": { ""family"": 30 } }";
+
+        [Fact]
+        public void EmbedLayoutMarksEachRodAnchorOnceAnInchBelowIt()
+        {
+            var doc = ModelJobTests.Open(Model("", Hanger, PointFamily));
+            string shown = Run(new GenerateEmbedLayoutCommand(), doc, out Result result, out string message);
+            Assert.True(result == Result.Succeeded, message + shown);
+            var point = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Single();
+            Assert.True(((LocationPoint)point.Location).Point.IsAlmostEqualTo(new XYZ(5, 0, 12 - 1.0 / 12)));
+            Assert.StartsWith("FentaRel|LpPoint|", point.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString());
+            shown = Run(new GenerateEmbedLayoutCommand(), doc, out result, out _);
+            Assert.Contains("Points placed: 0\nAlready present: 1", shown);
+            Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).ToElements());
+        }
+
+        [Fact]
+        public void EmbedLayoutNeedsAnEditableProjectAndAPointFamily()
+        {
+            var readOnly = ModelJobTests.Open(Model(@"""isReadOnly"": true", Hanger, PointFamily));
+            Run(new GenerateEmbedLayoutCommand(), readOnly, out Result result, out string message);
+            Assert.Equal((Result.Failed, "Open an editable Revit project to add hanger layout points."), (result, message));
+            var noFamily = ModelJobTests.Open(Model("", Hanger));
+            string shown = Run(new GenerateEmbedLayoutCommand(), noFamily, out result, out _);
+            Assert.Equal(Result.Failed, result);
+            Assert.Contains("Hanger 20, rod 1: Load a layout-point family before adding hanger points.", shown);
+            Assert.Empty(new FilteredElementCollector(noFamily).OfClass(typeof(FamilyInstance)).ToElements());
+        }
+
+        // ---------------- Rod Re-extend ----------------
+
+        static string Clevis(long id, double x, string rod) => $@"{{ ""id"": {id}, ""class"": ""FamilyInstance"", ""category"": ""OST_PipeAccessory"", ""type"": 41,
+                ""location"": {{ ""point"": [{x}, 0.0, 9.0] }}, ""parameters"": {{ {rod} }} }}";
+
+        [Fact]
+        public void RodReextendReachesTheSlabAboveLessTheClearanceWithinTheRodLimits()
+        {
+            var doc = ModelJobTests.Open(Model("",
+                @"{ ""id"": 2, ""class"": ""View3D"", ""name"": ""3D"", ""data"": { ""viewType"": ""ThreeD"" } }",
+                @"{ ""id"": 3, ""class"": ""Floor"", ""category"": ""OST_Floors"", ""bbox"": { ""min"": [-1.0, -5.0, 12.0], ""max"": [25.0, 5.0, 13.0] } }",
+                @"{ ""id"": 40, ""class"": ""Family"", ""name"": ""Clevis Hanger"" }",
+                @"{ ""id"": 41, ""class"": ""FamilySymbol"", ""name"": ""Std"", ""category"": ""OST_PipeAccessory"", ""data"": { ""family"": 40 } }",
+                Clevis(50, 0, @"""Rod Length"": 1.0"), Clevis(51, 5, @"""Height"": 2.75"), Clevis(52, 10, ""), Clevis(53, 40, @"""Length"": 1.0")));
+            string shown = Run(new HangerRodExtendCommand(), doc, out Result result, out string message);
+            Assert.True(result == Result.Succeeded, message);
+            // 12 ft slab, 9 ft hanger, 3 in clearance: 2.75 ft.
+            Assert.Equal(2.75, Get(doc, 50).LookupParameter("Rod Length").AsDouble(), 9);
+            Assert.Contains("4 hanger(s) checked.", shown);
+            Assert.Contains("Updated: 1\nUnchanged: 1\nNo Rod Param: 1\nNo Structure: 1", shown);
+            Assert.Equal(1.0, Get(doc, 53).LookupParameter("Length").AsDouble());
+        }
+
+        [Fact]
+        public void RodReextendNeedsAThreeDimensionalView()
+        {
+            var doc = ModelJobTests.Open(Model("", @"{ ""id"": 40, ""class"": ""Family"", ""name"": ""Clevis Hanger"" }",
+                @"{ ""id"": 41, ""class"": ""FamilySymbol"", ""name"": ""Std"", ""data"": { ""family"": 40 } }", Clevis(50, 0, @"""Rod Length"": 1.0")));
+            Assert.Contains("No hangers were re-measured", Run(new HangerRodExtendCommand(), doc, out _, out _));
+            Assert.Equal(1.0, Get(doc, 50).LookupParameter("Rod Length").AsDouble());
+        }
+
+        // ---------------- Fix Unsupported Lengths ----------------
+
+        static string LongPipe(long id, double length) => $@"{{ ""id"": {id}, ""class"": ""Pipe"", ""category"": ""OST_PipeCurves"", ""parameters"": {{ ""RBS_PIPE_DIAMETER_PARAM"": 0.0833 }},
+                ""location"": {{ ""curve"": [[0.0, {id}.0, 9.0], [{length}, {id}.0, 9.0]] }},
+                ""connectors"": [ {{ ""id"": 0, ""origin"": [0.0, {id}.0, 9.0], ""direction"": [-1, 0, 0], ""radius"": 0.0417 }}, {{ ""id"": 1, ""origin"": [{length}, {id}.0, 9.0], ""direction"": [1, 0, 0], ""radius"": 0.0417 }} ] }}";
+
+        [Fact]
+        public void FixUnsupportedLengthsBreaksAnOverSpanPipeHalfTheTypedSpanFromItsStart()
+        {
+            var doc = ModelJobTests.Open(Model("", LongPipe(60, 30)));
+            WhenShown<FixLengthsForm>(form =>
+            {
+                All(form).OfType<NumericUpDown>().Single().Value = 10;
+                Click(form, "Split");
+            });
+            string shown = Run(new FixUnsupportedLengthsCommand(), doc, out Result result, out string message);
+            Assert.True(result == Result.Succeeded, message + shown);
+            Assert.Contains("1 of 1 segment(s) split.", shown);
+            var lengths = new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Plumbing.Pipe)).Cast<MEPCurve>()
+                .Select(p => Math.Round(((LocationCurve)p.Location).Curve.Length, 6)).OrderBy(l => l);
+            Assert.Equal(new[] { 5.0, 25 }, lengths);
+        }
+
+        [Fact]
+        public void FixUnsupportedLengthsStopsOnAShortRunOrACancelledDialog()
+        {
+            var doc = ModelJobTests.Open(Model("", LongPipe(60, 3)));
+            Assert.Contains("No over-span segments found.", Run(new FixUnsupportedLengthsCommand(), doc, out Result result, out _));
+            Assert.Equal(Result.Succeeded, result);
+            doc = ModelJobTests.Open(Model("", LongPipe(60, 30)));
+            WhenShown<FixLengthsForm>(form => Click(form, "Cancel"));
+            Run(new FixUnsupportedLengthsCommand(), doc, out result, out _);
+            Assert.Equal(Result.Cancelled, result);
+            Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Plumbing.Pipe)).ToElements());
+        }
+
+        // ---------------- Equipment Builder ----------------
+
+        [Fact]
+        public void EquipmentBuilderOpensOnTheFirstTemplateAndClosesOnBuild()
+        {
+            var doc = ModelJobTests.Open(Model(""));
+            EquipmentBuildForm shownForm = null;
+            string nav = null;
+            WhenShown<EquipmentBuildForm>(form =>
+            {
+                shownForm = form;
+                nav = string.Join("|", All(form).OfType<Label>().Select(l => l.Text));
+                Click(form, "Build Assembly");
+            });
+            Run(new EquipmentBuildCommand(), doc, out Result result, out string message);
+            Assert.True(result == Result.Succeeded, message);
+            Assert.Contains("(1 / ", nav);
+            Assert.NotNull(shownForm.Config.Template);
+            Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is EquipmentBuildForm);
+        }
+
+        // ---------------- Arrange Tags / Fix Overlaps ----------------
+
+        static void InTransaction(Document doc, Action run)
+        {
+            using (var tx = new Transaction(doc, "test")) { tx.Start(); run(); tx.Commit(); }
+        }
+
+        // Two straight fabrication pipes on a floor plan, tagged by a FentaRel preset (which stamps each tag).
+        static Document TaggedModel()
+        {
+            string Part(int id, double x0, double x1) => $@"{{ ""id"": {id}, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationPipework"", ""level"": 2,
+                ""location"": {{ ""curve"": [[{x0}, 0, 9], [{x1}, 0, 9]] }}, ""data"": {{ ""kind"": ""straight"", ""service"": 1 }},
+                ""connectors"": [ {{ ""id"": 0, ""origin"": [{x0}, 0, 9], ""radius"": 0.1667 }}, {{ ""id"": 1, ""origin"": [{x1}, 0, 9], ""radius"": 0.1667 }} ] }}";
+            var doc = ModelJobTests.Open(Model(@"""fabrication"": { ""name"": ""Cfg"", ""services"": [ { ""id"": 1, ""name"": ""Plumbing"" } ] }",
+                @"{ ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } }",
+                @"{ ""id"": 30, ""class"": ""ViewPlan"", ""name"": ""L1 Plan"", ""level"": 2, ""data"": { ""viewType"": ""FloorPlan"", ""scale"": 48 } }",
+                @"{ ""id"": 31, ""class"": ""View3D"", ""name"": ""3D"", ""data"": { ""viewType"": ""ThreeD"" } }",
+                @"{ ""id"": 4, ""class"": ""Family"", ""name"": ""FF Pipe Tag"" }",
+                @"{ ""id"": 5, ""class"": ""FamilySymbol"", ""name"": ""Size"", ""category"": ""OST_FabricationPipeworkTags"", ""data"": { ""family"": 4 } }",
+                Part(10, 0, 10), Part(11, 20, 30)).Replace(@"""info"": {", @"""activeView"": 30, ""info"": {"));
+            InTransaction(doc, () => new FentaRel.Services.FabTagPlacementService(doc).ApplyPreset((View)Get(doc, 30), null,
+                new FentaRel.Models.FabTagPreset { Family = "FF Pipe Tag", Type = "Size", Service = 1 }));
+            return doc;
+        }
+
+        static IndependentTag TagOf(Document doc, long host) =>
+            new FilteredElementCollector(doc).OfClass(typeof(IndependentTag)).Cast<IndependentTag>().Single(t => t.GetTaggedLocalElementIds().Single().Value == host);
+
+        [Fact]
+        public void ArrangeTagsCarriesATagLeftBehindByItsHostAndKeepsOneMovedByHand()
+        {
+            var doc = TaggedModel();
+            XYZ head10 = TagOf(doc, 10).TagHeadPosition, head11 = TagOf(doc, 11).TagHeadPosition;
+            InTransaction(doc, () =>
+            {
+                ElementTransformUtils.MoveElement(doc, new ElementId(10), new XYZ(0, 3, 0));
+                TagOf(doc, 11).TagHeadPosition = head11 + new XYZ(2, 0, 0);
+            });
+            string shown = Run(new ArrangeTagsCommand(), doc, out Result result, out string message);
+            Assert.True(result == Result.Succeeded, message + shown);
+            Assert.Contains("Moved 1 tag(s). Left in place: 1. Unresolved: 0.", shown);
+            Assert.Contains("1 moved by hand since FentaRel placed it", shown);
+            Assert.Equal(head10.Y + 3, TagOf(doc, 10).TagHeadPosition.Y, 6);
+            Assert.True(TagOf(doc, 11).TagHeadPosition.IsAlmostEqualTo(head11 + new XYZ(2, 0, 0)));
+        }
+    }
+}
