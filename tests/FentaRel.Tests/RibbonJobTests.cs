@@ -187,7 +187,7 @@ namespace FentaRel.Tests
         }
 
         // Two straight fabrication pipes on a floor plan, tagged by a FentaRel preset (which stamps each tag).
-        static Document TaggedModel()
+        static Document TaggedModel(long activeView = 30)
         {
             string Part(int id, double x0, double x1) => $@"{{ ""id"": {id}, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationPipework"", ""level"": 2,
                 ""location"": {{ ""curve"": [[{x0}, 0, 9], [{x1}, 0, 9]] }}, ""data"": {{ ""kind"": ""straight"", ""service"": 1 }},
@@ -198,7 +198,7 @@ namespace FentaRel.Tests
                 @"{ ""id"": 31, ""class"": ""View3D"", ""name"": ""3D"", ""data"": { ""viewType"": ""ThreeD"" } }",
                 @"{ ""id"": 4, ""class"": ""Family"", ""name"": ""FF Pipe Tag"" }",
                 @"{ ""id"": 5, ""class"": ""FamilySymbol"", ""name"": ""Size"", ""category"": ""OST_FabricationPipeworkTags"", ""data"": { ""family"": 4 } }",
-                Part(10, 0, 10), Part(11, 20, 30)).Replace(@"""info"": {", @"""activeView"": 30, ""info"": {"));
+                Part(10, 0, 10), Part(11, 20, 30)).Replace(@"""info"": {", $@"""activeView"": {activeView}, ""info"": {{"));
             InTransaction(doc, () => new FentaRel.Services.FabTagPlacementService(doc).ApplyPreset((View)Get(doc, 30), null,
                 new FentaRel.Models.FabTagPreset { Family = "FF Pipe Tag", Type = "Size", Service = 1 }));
             return doc;
@@ -223,6 +223,96 @@ namespace FentaRel.Tests
             Assert.Contains("1 moved by hand since FentaRel placed it", shown);
             Assert.Equal(head10.Y + 3, TagOf(doc, 10).TagHeadPosition.Y, 6);
             Assert.True(TagOf(doc, 11).TagHeadPosition.IsAlmostEqualTo(head11 + new XYZ(2, 0, 0)));
+        }
+
+        [Fact]
+        public void ArrangeTagsAsksForTagsWhenTheSelectionHoldsNone()
+        {
+            var doc = TaggedModel();
+            XYZ head10 = TagOf(doc, 10).TagHeadPosition;
+            InTransaction(doc, () => ElementTransformUtils.MoveElement(doc, new ElementId(10), new XYZ(0, 3, 0)));
+            string shown = Run(new ArrangeTagsCommand(), doc, out Result result, out _, 10);
+            Assert.Equal(Result.Succeeded, result);
+            Assert.Contains("Select the tags to arrange, or clear the selection to arrange unchanged FentaRel tags.", shown);
+            Assert.True(TagOf(doc, 10).TagHeadPosition.IsAlmostEqualTo(head10));
+        }
+
+        [Fact]
+        public void FixOverlapsSeparatesTheSelectedTagsLyingOnEachOther()
+        {
+            var doc = TaggedModel();
+            InTransaction(doc, () => TagOf(doc, 11).TagHeadPosition = TagOf(doc, 10).TagHeadPosition);
+            string shown = Run(new FixTagOverlapsCommand(), doc, out Result result, out string message, TagOf(doc, 10).Id.Value, TagOf(doc, 11).Id.Value);
+            Assert.True(result == Result.Succeeded, message + shown);
+            Assert.Contains("Repositioned 1 tag(s).", shown);
+            Assert.False(TagOf(doc, 11).TagHeadPosition.IsAlmostEqualTo(TagOf(doc, 10).TagHeadPosition));
+        }
+
+        [Fact]
+        public void FixOverlapsRefusesAnUnlockedThreeDimensionalViewBeforeAnyTransaction()
+        {
+            var doc = TaggedModel(31);
+            string shown = Run(new FixTagOverlapsCommand(), doc, out Result result, out _);
+            Assert.Equal(Result.Cancelled, result);
+            Assert.Contains("Lock the 3D view (Save Orientation and Lock View) before tagging in it.", shown);
+        }
+
+        // ---------------- Auto-Spool ----------------
+
+        static string Spoolable(long id, double x0, string spool = @"""""", string link0 = "", string link1 = "") =>
+            $@"{{ ""id"": {id}, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationPipework"", ""data"": {{ ""kind"": ""straight"", ""service"": 1 }},
+                ""parameters"": {{ ""FF_Spool"": {spool}, ""FF_ScheduleNumber"": """" }}, ""location"": {{ ""curve"": [[{x0}, 0, 9], [{x0 + 5}, 0, 9]] }},
+                ""connectors"": [ {{ ""id"": 0, ""origin"": [{x0}, 0, 9], ""radius"": 0.1667{link0} }}, {{ ""id"": 1, ""origin"": [{x0 + 5}, 0, 9], ""radius"": 0.1667{link1} }} ] }}";
+
+        static readonly string[] TwoRuns =
+        {
+            Spoolable(100, 0, link1: @", ""connectedTo"": [[101, 0]]"), Spoolable(101, 5, link0: @", ""connectedTo"": [[100, 1]]"), Spoolable(102, 20)
+        };
+
+        // Answers the spool settings as a user would: the grouping picked by name, no assemblies or colour map.
+        static void AnswerSpoolSettings(string grouping) => WhenShown<SpoolSettingsForm>(form =>
+        {
+            var box = All(form).OfType<ComboBox>().Single(c => c.Items.Contains(grouping));
+            box.SelectedItem = grouping;
+            foreach (var check in All(form).OfType<CheckBox>().Where(c => c.Text.StartsWith("Create")))
+                check.Checked = false;
+            Click(form, "Generate");
+        });
+
+        static string Spool(Document doc, long id) => Get(doc, id).LookupParameter("FF_Spool").AsString();
+
+        [Fact]
+        public void AutoSpoolNumbersEachConnectedRunAndItsScheduleNumber()
+        {
+            var doc = ModelJobTests.Open(Model("", TwoRuns));
+            AnswerSpoolSettings("By Run");
+            string shown = Run(new AutoSpoolCommand(), doc, out Result result, out string message);
+            Assert.True(result == Result.Succeeded, message + shown);
+            Assert.Contains("Created 2 spool group(s).", shown);
+            Assert.Equal(new[] { "M-SPL-001", "M-SPL-001", "M-SPL-002" }, new[] { Spool(doc, 100), Spool(doc, 101), Spool(doc, 102) });
+            Assert.Equal("002", Get(doc, 102).LookupParameter("FF_ScheduleNumber").AsString());
+        }
+
+        [Fact]
+        public void AutoSpoolRollsEveryStampBackWhenOneCannotBeWritten()
+        {
+            var doc = ModelJobTests.Open(Model("", TwoRuns[0], TwoRuns[1], Spoolable(102, 20, @"{ ""value"": """", ""readOnly"": true }")));
+            AnswerSpoolSettings("By Service");
+            Run(new AutoSpoolCommand(), doc, out Result result, out string message);
+            Assert.Equal((Result.Failed, "A spool assignment could not be written. The operation was rolled back."), (result, message));
+            Assert.Equal("", Spool(doc, 100));
+        }
+
+        [Fact]
+        public void AutoSpoolBySelectionNeedsASelection()
+        {
+            var doc = ModelJobTests.Open(Model("", TwoRuns));
+            AnswerSpoolSettings("By Selection");
+            Assert.Contains("No elements selected.", Run(new AutoSpoolCommand(), doc, out Result result, out _));
+            Assert.Equal(Result.Cancelled, result);
+            AnswerSpoolSettings("By Selection");
+            Run(new AutoSpoolCommand(), doc, out result, out _, 102);
+            Assert.Equal((Result.Succeeded, "", "M-SPL-001"), (result, Spool(doc, 100), Spool(doc, 102)));
         }
     }
 }
