@@ -34,19 +34,23 @@ namespace FentaRel.Tests
                 result = command.Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet());
             }
             finally { Console.SetIn(input); Console.SetOut(output); }
+            if (answerFailed != null) { var failed = answerFailed; answerFailed = null; throw new InvalidOperationException("The dialog could not be answered.", failed); }
             return shown.ToString();
         }
 
+        [ThreadStatic] static Exception answerFailed;
+
         // Answers the next dialog of type T once it shows, as a user would.
-        static void WhenShown<T>(Action<T> answer) where T : Form
+        static void WhenShown<T>(Action<T> answer, Func<T, bool> which = null) where T : Form
         {
             EventHandler idle = null;
             idle = (s, e) =>
             {
-                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (which == null || which(f)));
                 if (form == null) return;
                 Application.Idle -= idle;
-                answer(form);
+                try { answer(form); }
+                catch (Exception ex) { answerFailed = ex; form.Close(); }
             };
             Application.Idle += idle;
         }
@@ -313,6 +317,87 @@ namespace FentaRel.Tests
             AnswerSpoolSettings("By Selection");
             Run(new AutoSpoolCommand(), doc, out result, out _, 102);
             Assert.Equal((Result.Succeeded, "", "M-SPL-001"), (result, Spool(doc, 100), Spool(doc, 102)));
+        }
+
+        // ---------------- ITM Editor ----------------
+
+        static string Status(Document doc, long id) => Get(doc, id).LookupParameter("FF_Status").AsString();
+
+        // Types a new FF_Status into the editor's parameter grid and stages it for every part (closing the note that says so).
+        static void StageStatus(ITMEditorForm form, string value)
+        {
+            var grid = All(form).OfType<DataGridView>().Single(g => g.Columns.Cast<DataGridViewColumn>().Any(c => c.HeaderText == "Parameter"));
+            grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[0].Value == "FF_Status").Cells[1].Value = value;
+            WhenShown<Form>(note => note.Close(), note => note.Text == "ITM Editor" && !(note is ITMEditorForm));
+            Click(form, "Apply to All Parts");
+        }
+
+        [Fact]
+        public void ItmEditorAppliesAnEditedValueToEveryPartAndReportsTheOnesItCannotChange()
+        {
+            var doc = ModelJobTests.Open(Model("", Spoolable(100, 0).Replace(@"""FF_Spool""", @"""FF_Status"": ""Design"", ""FF_Spool"""),
+                Spoolable(101, 5).Replace(@"""FF_Spool""", @"""FF_Status"": { ""value"": ""Design"", ""readOnly"": true }, ""FF_Spool"""), Spoolable(102, 20)));
+            WhenShown<ITMEditorForm>(form =>
+            {
+                StageStatus(form, "Shop");
+                Click(form, "OK");
+            });
+            string shown = Run(new ITMEditorCommand(), doc, out Result result, out string message, 100, 101, 102);
+            Assert.True(result == Result.Succeeded, message + shown);
+            Assert.Equal(new[] { "Shop", "Design" }, new[] { Status(doc, 100), Status(doc, 101) });
+            Assert.Contains("Part 101, FF_Status: FF_Status is read-only.\n1 part(s) do not have FF_Status.", shown);
+        }
+
+        [Fact]
+        public void ItmEditorNeedsSelectedFabricationPartsAndACancelChangesNothing()
+        {
+            var doc = ModelJobTests.Open(Model("", Spoolable(100, 0).Replace(@"""FF_Spool""", @"""FF_Status"": ""Design"", ""FF_Spool""")));
+            Assert.Contains("Select one or more fabrication parts first.", Run(new ITMEditorCommand(), doc, out Result result, out _));
+            Assert.Equal(Result.Cancelled, result);
+            WhenShown<ITMEditorForm>(form =>
+            {
+                StageStatus(form, "Shop");
+                Click(form, "Cancel");
+            });
+            Run(new ITMEditorCommand(), doc, out result, out _, 100);
+            Assert.Equal((Result.Cancelled, "Design"), (result, Status(doc, 100)));
+        }
+
+        // ---------------- Connector Defaults ----------------
+
+        static string Connectors(long id, double x0, string slot1) => Spoolable(id, x0).Replace(@"""FF_Spool""", $@"""eM_Connector 1"": {slot1}, ""eM_Connector 2"": ""Groove"", ""FF_Spool""");
+
+        static string Slot(Document doc, long id) => Get(doc, id).LookupParameter("eM_Connector 1").AsString();
+
+        [Fact]
+        public void ConnectorDefaultsRewritesEachConnectorThatMissesTheServiceRuleOnceTheAuditIsApplied()
+        {
+            var doc = ModelJobTests.Open(Model(@"""fabrication"": { ""name"": ""Cfg"", ""services"": [ { ""id"": 1, ""name"": ""Plumbing"" } ] }",
+                Connectors(100, 0, @"""Plain End"""), Connectors(101, 20, @"{ ""value"": ""Plain End"", ""readOnly"": true }")));
+            WhenShown<ConnectorDefaultForm>(form =>
+            {
+                Click(form, "+ Add Rule");
+                var combos = All(form).OfType<ComboBox>().ToList();
+                var service = combos.Single(c => c.Items.Cast<object>().Any(i => i.ToString().Contains("Plumbing")));
+                service.SelectedItem = service.Items.Cast<object>().First(i => i.ToString().Contains("Plumbing"));
+                combos.Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = "Groove";
+                Click(form, "Save");
+                Click(form, "Run Scan  →");
+                Click(form, "Apply Fixes  →");
+            });
+            string shown = Run(new ConnectorDefaultCommand(), doc, out Result result, out string message);
+            Assert.True(result == Result.Succeeded, message + shown);
+            Assert.Contains("1 connector fix(es) applied.", shown);
+            Assert.Equal(new[] { "Groove", "Plain End" }, new[] { Slot(doc, 100), Slot(doc, 101) });
+        }
+
+        [Fact]
+        public void ConnectorDefaultsClosedWithoutApplyingChangesNothing()
+        {
+            var doc = ModelJobTests.Open(Model(@"""fabrication"": { ""name"": ""Cfg"", ""services"": [ { ""id"": 1, ""name"": ""Plumbing"" } ] }", Connectors(100, 0, @"""Plain End""")));
+            WhenShown<ConnectorDefaultForm>(form => form.Close());
+            Run(new ConnectorDefaultCommand(), doc, out Result result, out _);
+            Assert.Equal((Result.Cancelled, "Plain End"), (result, Slot(doc, 100)));
         }
     }
 }
