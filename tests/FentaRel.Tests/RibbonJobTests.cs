@@ -399,5 +399,47 @@ namespace FentaRel.Tests
             Run(new ConnectorDefaultCommand(), doc, out Result result, out _);
             Assert.Equal((Result.Cancelled, "Plain End"), (result, Slot(doc, 100)));
         }
+
+        // ---------------- Insert Details ----------------
+
+        // Picks a folder in the folder browser as a user would: down from My Computer, one folder at a time.
+        static void PickFolder(Form dialog, string path)
+        {
+            var tree = All(dialog).OfType<TreeView>().Single();
+            var segments = path.Trim('/').Split('/');
+            var computer = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "My Computer");
+            computer.Expand();
+            var node = computer.Nodes.Cast<TreeNode>().First(n => { n.Expand(); return n.Nodes.Cast<TreeNode>().Any(c => c.Text == segments[0]); });
+            foreach (string segment in segments)
+            {
+                node.Expand();
+                node = node.Nodes.Cast<TreeNode>().Single(c => c.Text == segment);
+            }
+            tree.SelectedNode = node;
+            Click(dialog, "OK");
+        }
+
+        [Fact]
+        public void InsertDetailsTakesEachDrawingOnceFromTheFolderAndItsSubfoldersPreferringTheDwg()
+        {
+            var doc = ModelJobTests.Open(Model("", @"{ ""id"": 40, ""class"": ""ViewFamilyType"", ""name"": ""Drafting View"", ""data"": { ""viewFamily"": ""Drafting"" } }"));
+            string folder = Path.Combine(Path.GetTempPath(), "FentaRelTests_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            try
+            {
+                foreach (string file in new[] { "sub/A.DXF", "sub/A.dwg", "b.dxf", "c.txt" })
+                    File.WriteAllText(Path.Combine(folder, file), "0\nEOF\n");
+                WhenShown<Form>(dialog => PickFolder(dialog, folder), dialog => dialog.Text == "Browse For Folder");
+                string shown = Run(new InsertDetailsCommand(), doc, out Result result, out string message);
+                Assert.True(result == Result.Succeeded, message + shown);
+                // The stand-in imports no drawing, so each one picked is listed as failed.
+                Assert.Contains("0 detail(s) inserted as Drafting Views.\n\n2 failed:\nb.dxf — import returned false\nA.dwg — import returned false", shown);
+                foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories)) File.Delete(file);
+                WhenShown<Form>(dialog => PickFolder(dialog, folder), dialog => dialog.Text == "Browse For Folder");
+                Assert.Contains("No DWG or DXF files in that folder.", Run(new InsertDetailsCommand(), doc, out result, out _));
+                Assert.Equal(Result.Cancelled, result);
+            }
+            finally { Directory.Delete(folder, true); }
+        }
     }
 }
