@@ -28,6 +28,134 @@ namespace FentaRel.Tests
             finally { System.Console.SetIn(input); }
         }
 
+        // Acts on the WinForms dialog with the given title once it shows (on the Xvfb display).
+        static void WhenShown(string title, System.Action<System.Windows.Forms.Form> act)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title && f.Visible);
+                if (form == null) return;
+                timer.Stop();
+                act(form);
+            };
+            timer.Start();
+        }
+
+        static T[] All<T>(System.Windows.Forms.Control parent) where T : System.Windows.Forms.Control =>
+            parent.Controls.Cast<System.Windows.Forms.Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(All<T>(c))).ToArray();
+
+        static void Click(System.Windows.Forms.Form form, string button) => All<System.Windows.Forms.Button>(form).First(b => b.Text == button).PerformClick();
+
+        // ---------------- Parametrize Family Type ----------------
+
+        // Clevis Hanger has two types with an empty FF_Type; Strut A is already tagged.
+        const string Families = @"{ ""info"": {}, ""elements"": [
+            { ""id"": 30, ""class"": ""Family"", ""name"": ""Clevis Hanger"" },
+            { ""id"": 31, ""class"": ""FamilySymbol"", ""name"": ""2in"", ""category"": ""OST_GenericModel"", ""data"": { ""family"": 30 }, ""parameters"": { ""FF_Type"": """" } },
+            { ""id"": 32, ""class"": ""FamilySymbol"", ""name"": ""4in"", ""category"": ""OST_GenericModel"", ""data"": { ""family"": 30 }, ""parameters"": { ""FF_Type"": """" } },
+            { ""id"": 33, ""class"": ""Family"", ""name"": ""Strut A"" },
+            { ""id"": 34, ""class"": ""FamilySymbol"", ""name"": ""A"", ""category"": ""OST_GenericModel"", ""data"": { ""family"": 33 }, ""parameters"": { ""FF_Type"": ""Strut"" } } ] }";
+
+        static string FfType(Document doc, long id) => Get(doc, id).LookupParameter("FF_Type").AsString();
+
+        static Result Parametrize(Document doc, string family, string tag)
+        {
+            WhenShown("Parametrize Family Type", form =>
+            {
+                var grid = All<System.Windows.Forms.DataGridView>(form).Single();
+                foreach (System.Windows.Forms.DataGridViewRow row in grid.Rows)
+                    if ((string)row.Cells["Family"].Value == family) row.Cells["Tag"].Value = tag;
+                Click(form, "Parametrize");
+            });
+            return Run(new ParametrizeFamilyTypeCommand(), doc, "\n", out _);
+        }
+
+        [Fact]
+        public void ParametrizeFamilyTypeStampsThePickedTagOnEveryTypeOfTheFamily()
+        {
+            var doc = ModelJobTests.Open(Families);
+            Assert.Equal(Result.Succeeded, Parametrize(doc, "Clevis Hanger", "PipeHanger"));
+            Assert.Equal("PipeHanger", FfType(doc, 31));
+            Assert.Equal("PipeHanger", FfType(doc, 32));
+            Assert.Equal("Strut", FfType(doc, 34));
+        }
+
+        [Fact]
+        public void ParametrizeFamilyTypeWritesNothingWhenNoRowDiffersFromItsTag()
+        {
+            // Strut A shows its own tag; choosing it again is no change.
+            var doc = ModelJobTests.Open(Families);
+            Assert.Equal(Result.Cancelled, Parametrize(doc, "Strut A", "strut"));
+            Assert.Equal("", FfType(doc, 31));
+            Assert.Equal("Strut", FfType(doc, 34));
+        }
+
+        // ---------------- Migrate Services ----------------
+
+        static string Service(int id, string name, bool loaded, string button = "Pipe") =>
+            $@"{{ ""id"": {id}, ""name"": ""{name}"", ""loaded"": {(loaded ? "true" : "false")}, ""palettes"": [ {{ ""name"": ""P"", ""buttons"": [ {{ ""name"": ""{button}"" }} ] }} ] }}";
+
+        static string OnService(long id, int service) =>
+            $@"{{ ""id"": {id}, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationPipework"", ""data"": {{ ""kind"": ""straight"", ""service"": {service}, ""palette"": 0, ""button"": 0 }} }}";
+
+        static string Migration(string services, params string[] parts) =>
+            @"{ ""info"": { ""fabrication"": { ""services"": [ " + services + @" ] } }, ""elements"": [ " + string.Join(", ", parts) + " ] }";
+
+        static int ServiceOf(Document doc, long id) => ((FabricationPart)Get(doc, id)).ServiceId;
+
+        static Result Migrate(Document doc, out string message)
+        {
+            // The suggested targets are taken as they stand.
+            WhenShown("Migrate Fabrication Services", form => Click(form, "Migrate"));
+            return Run(new MigrateServicesCommand(), doc, "\n", out message);
+        }
+
+        [Fact]
+        public void MigrateServicesMovesTheOldServicesPartsToTheLoadedServiceItsNameSuggests()
+        {
+            // Parts 50 and 51 sit on an unloaded service; 52 on an id the database doesn't know.
+            var doc = ModelJobTests.Open(Migration(Service(1, "IP7_CS_PIPING", false) + ", " + Service(2, "CHW_PIPING", true) + ", " + Service(3, "IP7_RF_PIPING", true),
+                OnService(50, 1), OnService(51, 1), OnService(52, 9)));
+            Assert.True(Result.Succeeded == Migrate(doc, out string message), message);
+            Assert.Equal(3, ServiceOf(doc, 50));
+            Assert.Equal(3, ServiceOf(doc, 51));
+            Assert.Equal(9, ServiceOf(doc, 52));
+        }
+
+        [Theory]
+        [InlineData("IP7_CS_PIPING", "ip7-rf-piping", 2)]   // two shared words, case and separators aside
+        [InlineData("IP7_CS_PIPING", "RF_PIPING", 1)]       // one shared word is no suggestion
+        [InlineData("A_B_PIPING", "A_B_DUCT", 1)]           // one-letter pieces don't count
+        public void MigrateServicesSuggestsATargetOnlyForTwoSharedWords(string oldName, string target, int serviceAfter)
+        {
+            var doc = ModelJobTests.Open(Migration(Service(1, oldName, false) + ", " + Service(2, target, true), OnService(50, 1)));
+            Assert.Equal(Result.Succeeded, Migrate(doc, out _));
+            Assert.Equal(serviceAfter, ServiceOf(doc, 50));
+        }
+
+        [Fact]
+        public void MigrateServicesCountsAPartTheTargetHasNoButtonForAsNotMovedAndReconnectsNothing()
+        {
+            var doc = ModelJobTests.Open(Migration(Service(1, "IP7_CS_PIPING", false) + ", " + Service(2, "IP7_RF_PIPING", true, "Elbow"), OnService(50, 1)));
+            var ui = new UIApplication(doc.Application);
+            WhenShown("Migrate Fabrication Services", form => Click(form, "Migrate"));
+            var outcome = MigrateServicesCommand.Run(ui.Activate(doc), ui.MainWindowHandle);
+            Assert.Null(outcome.Error);
+            Assert.Equal(0, outcome.Migrated);
+            Assert.Equal(1, outcome.TotalParts);
+            Assert.Equal(-1, outcome.ReconnectCandidates);
+        }
+
+        [Theory]
+        [InlineData(@"{ ""info"": {}, ""elements"": [] }")]
+        [InlineData(@"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""A"", ""loaded"": false } ] } }, ""elements"": [ { ""id"": 50, ""class"": ""FabricationPart"", ""data"": { ""service"": 1 } } ] }")]
+        [InlineData(@"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""A"" } ] } }, ""elements"": [] }")]
+        public void MigrateServicesStopsWithoutAConfigurationALoadedServiceOrAPart(string model)
+        {
+            Assert.Equal(Result.Cancelled, Run(new MigrateServicesCommand(), ModelJobTests.Open(model), "\n", out _));
+        }
+
         // ---------------- Clean Orphaned Hangers ----------------
 
         const string SourceGone = "0d9f3c1e-2b4a-4c5d-8e6f-7a8b9c0d1e2f-00000063";
