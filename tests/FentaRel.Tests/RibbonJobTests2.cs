@@ -47,6 +47,55 @@ namespace FentaRel.Tests
 
         static void Click(System.Windows.Forms.Form form, string button) => All<System.Windows.Forms.Button>(form).First(b => b.Text == button).PerformClick();
 
+        // Runs a command as Run does and gives what its dialogs printed.
+        static string Shown(IExternalCommand command, Document doc, out Result result, params long[] selected)
+        {
+            var output = System.Console.Out;
+            var printed = new StringWriter();
+            System.Console.SetOut(printed);
+            try { result = Run(command, doc, "\n\n", out string message, selected); }
+            finally { System.Console.SetOut(output); }
+            return printed.ToString();
+        }
+
+        static string Straight(long id, string cls, string category, double x0, double x1, double z, string extra = "", string link0 = "", string link1 = "") =>
+            $@"{{ ""id"": {id}, ""class"": ""{cls}"", ""category"": ""{category}"", {extra}
+                ""location"": {{ ""curve"": [[{x0}, 0, {z}], [{x1}, 0, {z}]] }},
+                ""connectors"": [ {{ ""id"": 0, ""origin"": [{x0}, 0, {z}], ""direction"": [-1, 0, 0], ""radius"": 0.1{link0} }},
+                                  {{ ""id"": 1, ""origin"": [{x1}, 0, {z}], ""direction"": [1, 0, 0], ""radius"": 0.1{link1} }} ] }}";
+
+        // ---------------- Quality Control ----------------
+
+        [Fact]
+        public void QualityControlReportsEachCheckFindingsBySeverity()
+        {
+            // Fab straights 60 and 61 joined across two services; pipe 70 runs 40 ft, 3.6 in above level 1.
+            var doc = ModelJobTests.Open(Model(
+                @"{ ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } }",
+                Straight(60, "FabricationPart", "OST_FabricationPipework", 0, 4, 5, @"""data"": { ""kind"": ""straight"", ""service"": 1 },", link1: @", ""connectedTo"": [[61, 0]]"),
+                Straight(61, "FabricationPart", "OST_FabricationPipework", 4, 8, 5, @"""data"": { ""kind"": ""straight"", ""service"": 2 },", link0: @", ""connectedTo"": [[60, 1]]"),
+                Straight(70, "Pipe", "OST_PipeCurves", 0, 40, 0.3)));
+            string shown = Shown(new QualityControlCommand(), doc, out Result result);
+            Assert.Equal(Result.Succeeded, result);
+            Assert.Contains("4 issue(s) found:\n\nError  UnsupportedLength: 1\nWarning  MismatchedService: 2\nWarning  WrongElevation: 1\n", shown.Replace("\r", ""));
+        }
+
+        [Theory]
+        [InlineData(0.25, 0)]
+        [InlineData(0.3, 1)]
+        [InlineData(-0.45, 1)]
+        [InlineData(0.5, 0)]
+        public void QualityControlFlagsAnElevationBetweenThreeAndSixInchesOffTheNearestLevel(double offset, int flagged)
+        {
+            var doc = ModelJobTests.Open(Model(
+                @"{ ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } }",
+                @"{ ""id"": 3, ""class"": ""Level"", ""name"": ""L2"", ""parameters"": { ""Elevation"": 10.0 } }",
+                Straight(70, "Pipe", "OST_PipeCurves", 0, 4, 10 + offset)));
+            var report = new FentaRel.Models.QCReport();
+            new FentaRel.Services.QualityControlService(doc, new FentaRel.Models.HangerSettings()).CheckWrongElevations(report);
+            Assert.Equal(flagged, report.Issues.Count);
+        }
+
         // ---------------- Parametrize Family Type ----------------
 
         // Clevis Hanger has two types with an empty FF_Type; Strut A is already tagged.
