@@ -29,7 +29,7 @@ namespace FentaRel.Tests
         }
 
         // Acts on the WinForms dialog with the given title once it shows (on the Xvfb display).
-        static void WhenShown(string title, System.Action<System.Windows.Forms.Form> act)
+        static System.Windows.Forms.Timer WhenShown(string title, System.Action<System.Windows.Forms.Form> act)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (s, e) =>
@@ -40,6 +40,7 @@ namespace FentaRel.Tests
                 act(form);
             };
             timer.Start();
+            return timer;
         }
 
         static T[] All<T>(System.Windows.Forms.Control parent) where T : System.Windows.Forms.Control =>
@@ -63,6 +64,66 @@ namespace FentaRel.Tests
                 ""location"": {{ ""curve"": [[{x0}, 0, {z}], [{x1}, 0, {z}]] }},
                 ""connectors"": [ {{ ""id"": 0, ""origin"": [{x0}, 0, {z}], ""direction"": [-1, 0, 0], ""radius"": 0.1{link0} }},
                                   {{ ""id"": 1, ""origin"": [{x1}, 0, {z}], ""direction"": [1, 0, 0], ""radius"": 0.1{link1} }} ] }}";
+
+        // ---------------- Tag Fab Parts ----------------
+
+        // A floor plan (or the given active view) with a pipework tag type; fab pipes 10 (10 ft, level), 11 (vertical) and 12 (6 in long).
+        static Document TagModel(string view = @"""class"": ""ViewPlan"", ""data"": { ""viewType"": ""FloorPlan"" }") => ModelJobTests.Open(
+            @"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""Plumbing"" } ] } }, ""activeView"": 30, ""elements"": [
+                { ""id"": 30, ""name"": ""View"", " + view + @" },
+                { ""id"": 4, ""class"": ""Family"", ""name"": ""FF Pipe Tag"" },
+                { ""id"": 5, ""class"": ""FamilySymbol"", ""name"": ""Size"", ""category"": ""OST_FabricationPipeworkTags"", ""data"": { ""family"": 4 } },
+                " + Straight(10, "FabricationPart", "OST_FabricationPipework", 0, 10, 9, @"""data"": { ""kind"": ""straight"", ""service"": 1, ""itemCustomId"": 7 }, ""parameters"": { ""SHOP_Service"": """" },") + @",
+                { ""id"": 11, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationPipework"", ""data"": { ""kind"": ""straight"", ""service"": 1 }, ""location"": { ""curve"": [[20, 0, 0], [20, 0, 10]] } },
+                " + Straight(12, "FabricationPart", "OST_FabricationPipework", 30, 30.5, 9, @"""data"": { ""kind"": ""straight"", ""service"": 1 },") + " ] }");
+
+        static long[] Tagged(Document doc) => new FilteredElementCollector(doc).OfClass(typeof(IndependentTag)).Cast<IndependentTag>()
+            .SelectMany(t => t.GetTaggedLocalElementIds()).Select(id => id.Value).OrderBy(id => id).ToArray();
+
+        // Runs Tag Fab Parts with its settings file kept as it was.
+        static string TagFabParts(Document doc, System.Action<System.Windows.Forms.Form> settings, out Result result)
+        {
+            string path = FentaRel.Models.TagFabSettings.DefaultPath;
+            byte[] kept = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            try
+            {
+                using (WhenShown("Tag Fab Parts — Settings", settings))
+                    return Shown(new TagFabPartsCommand(), doc, out result);
+            }
+            finally
+            {
+                if (kept != null) File.WriteAllBytes(path, kept); else File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void TagFabPartsTagsThePartsPassingTheFiltersAndStampsTheirService()
+        {
+            var doc = TagModel();
+            string shown = TagFabParts(doc, form =>
+            {
+                All<System.Windows.Forms.TextBox>(form)[2].Text = "1";
+                All<System.Windows.Forms.CheckBox>(form).Single(c => c.Text.StartsWith("Skip vertical")).Checked = true;
+                All<System.Windows.Forms.CheckBox>(form).Single(c => c.Text.StartsWith("Write SHOP")).Checked = true;
+                Click(form, "OK");
+            }, out Result result);
+            Assert.True(result == Result.Succeeded, shown);
+            Assert.Equal(new long[] { 10 }, Tagged(doc));
+            Assert.Equal("Plumbing", Get(doc, 10).LookupParameter("SHOP_Service").AsString());
+        }
+
+        [Theory]
+        [InlineData(@"""class"": ""ViewSheet"", ""data"": { ""sheetNumber"": ""A1"" }", "Tags need a model view")]
+        [InlineData(@"""class"": ""View3D"", ""data"": { ""viewType"": ""ThreeD"" }", "Lock the 3D view")]
+        [InlineData(@"""class"": ""ViewPlan"", ""data"": { ""viewType"": ""FloorPlan"", ""isTemplate"": true }", "A view template cannot hold tags")]
+        public void TagFabPartsRefusesAViewThatCannotHoldTagsBeforeItsSettings(string view, string reason)
+        {
+            var doc = TagModel(view);
+            string shown = TagFabParts(doc, form => Click(form, "OK"), out Result result);
+            Assert.Equal(Result.Cancelled, result);
+            Assert.Contains(reason, shown);
+            Assert.Empty(Tagged(doc));
+        }
 
         // ---------------- Quality Control ----------------
 
