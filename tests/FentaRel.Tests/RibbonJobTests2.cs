@@ -125,6 +125,67 @@ namespace FentaRel.Tests
             Assert.Empty(Tagged(doc));
         }
 
+        // ---------------- Spawn Hanger ----------------
+
+        // A library hanger: one 4 x 2 x 1 in box mesh (in metres), hung every 5 ft.
+        const string Manifest = @"{ ""project"": { ""name"": ""Tests"" }, ""objects"": [ { ""kind"": ""Hanger"", ""name"": ""Clevis"", ""hanger"": { ""spacingFt"": 5 }, ""transform"": { ""position"": [0, 0, 0] },
+            ""subMeshes"": [ { ""id"": ""clevis"", ""vertices"": [0,0,0, 0.1,0,0, 0.1,0.05,0, 0,0.05,0, 0,0,0.025, 0.1,0,0.025, 0.1,0.05,0.025, 0,0.05,0.025],
+                ""indices"": [0,2,1, 0,3,2, 4,5,6, 4,6,7, 0,1,5, 0,5,4, 1,2,6, 1,6,5, 2,3,7, 2,7,6, 3,0,4, 3,4,7] } ] } ] }";
+
+        static Result SpawnHanger(Document doc, string manifest, out string message, params long[] selected)
+        {
+            Directory.CreateDirectory(FentaRel.MCP.McpRoutes.HangerLibraryDir);
+            string path = Path.Combine(FentaRel.MCP.McpRoutes.HangerLibraryDir, "tests_" + System.Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(path, manifest);
+            try
+            {
+                // Spawn when the dialog allows it, else Cancel.
+                WhenShown("Spawn Hanger", form =>
+                {
+                    var spawn = All<System.Windows.Forms.Button>(form).Single(b => b.Text == "Spawn");
+                    (spawn.Enabled ? spawn : All<System.Windows.Forms.Button>(form).Single(b => b.Text == "Cancel")).PerformClick();
+                });
+                return Run(new SpawnHangerCommand(), doc, "\n", out message, selected);
+            }
+            finally { File.Delete(path); }
+        }
+
+        [Fact]
+        public void SpawnHangerPlacesTheLibraryHangerAlongTheSelectedPipe()
+        {
+            var doc = ModelJobTests.Open(Model(Straight(70, "Pipe", "OST_PipeCurves", 0, 20, 10, @"""parameters"": { ""RBS_PIPE_DIAMETER_PARAM"": 0.5 },")));
+            Assert.True(Result.Succeeded == SpawnHanger(doc, Manifest, out string message, 70), message);
+            // 20 ft at 5 ft spacing, as equipment naming their pipe; spawning again replaces them.
+            var hangers = new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Cast<DirectShape>().ToList();
+            Assert.Equal(4, hangers.Count);
+            Assert.All(hangers, h => Assert.Equal(BuiltInCategory.OST_MechanicalEquipment, (BuiltInCategory)h.Category.Id.Value));
+            Assert.All(hangers, h => Assert.Equal(Get(doc, 70).UniqueId, h.LookupParameter("FentaRel_ParentId")?.AsString()));
+            Assert.Equal(Result.Succeeded, SpawnHanger(doc, Manifest, out _, 70));
+            Assert.Equal(4, new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Count());
+            Assert.All(hangers, h => Assert.False(h.IsValidObject));
+        }
+
+        [Theory]
+        [InlineData(new long[0])]
+        [InlineData(new long[] { 71 })]     // a fab hanger is never a host
+        [InlineData(new long[] { 72 })]     // nor a pipe without a centre line
+        public void SpawnHangerPlacesNothingWithoutAHangableSelection(long[] selected)
+        {
+            var doc = ModelJobTests.Open(Model(
+                @"{ ""id"": 71, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationHangers"", ""data"": { ""kind"": ""hanger"" }, ""location"": { ""curve"": [[0, 0, 0], [1, 0, 0]] } }",
+                @"{ ""id"": 72, ""class"": ""Pipe"", ""category"": ""OST_PipeCurves"" }"));
+            Assert.Equal(Result.Cancelled, SpawnHanger(doc, Manifest, out _, selected));
+            Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(DirectShape)));
+        }
+
+        [Fact]
+        public void SpawnHangerFailsWhenTheLibraryEntryHoldsNoHanger()
+        {
+            var doc = ModelJobTests.Open(Model(Straight(70, "Pipe", "OST_PipeCurves", 0, 20, 10)));
+            Assert.Equal(Result.Failed, SpawnHanger(doc, Manifest.Replace(@"""kind"": ""Hanger""", @"""kind"": ""Strut"""), out string message, 70));
+            Assert.Equal("No hangers created.", message);
+        }
+
         // ---------------- Quality Control ----------------
 
         [Fact]

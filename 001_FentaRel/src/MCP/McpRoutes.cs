@@ -54,7 +54,7 @@ namespace FentaRel.MCP
             "PARAM\taf000001-f16e-4e00-9000-000000000009\tFentaRel_Vendor\tTEXT\t\t1\t1\tManufacturer hint (Unistrut, B-Line, Hilti, Atkore, etc.).\t1\t1\r\n" +
             "PARAM\taf000001-f16e-4e00-9000-00000000000a\tFentaRel_Spacing\tLENGTH\t\t1\t1\tAlong-the-duct spacing between consecutive hangers.\t1\t1\r\n";
 
-        private static readonly BuiltInCategory[] FentaRelParamCategories;
+        private static readonly BuiltInCategory[] FentaRelParamCategories = { BuiltInCategory.OST_MechanicalEquipment, BuiltInCategory.OST_GenericModel };
 
         public static string JsonError(string msg) =>
             JsonConvert.SerializeObject(new { error = msg }, Formatting.Indented);
