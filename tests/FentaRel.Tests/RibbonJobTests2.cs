@@ -186,6 +186,69 @@ namespace FentaRel.Tests
             Assert.Equal("No hangers created.", message);
         }
 
+        // ---------------- Sync Hanger Palette ----------------
+
+        // One service: a hanger palette (a keyword name, a part-number name), a fittings palette (an
+        // elbow, a button that only placing shows to be a hanger, a straight).
+        const string Palette = @"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""Pipe Supports"", ""palettes"": [
+                { ""name"": ""Hangers"", ""buttons"": [ { ""name"": ""Clevis 4\"""" }, { ""name"": ""X-220"" } ] },
+                { ""name"": ""Fittings"", ""buttons"": [ { ""name"": ""Elbow 90"" }, { ""name"": ""PS-17"", ""hanger"": true }, { ""name"": ""Pipe"", ""straight"": true } ] } ] } ] } },
+            ""elements"": [ { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } } ] }";
+
+        // Runs the action with the hanger catalog file kept as it was.
+        static T KeepingCatalog<T>(System.Func<T> act)
+        {
+            string path = FentaRel.Services.Hangers.HangerCatalog.CatalogPath;
+            byte[] kept = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            try { return act(); }
+            finally { if (kept != null) File.WriteAllBytes(path, kept); else File.Delete(path); }
+        }
+
+        static string[] FabEntries() => FentaRel.Services.Hangers.HangerCatalog.Load().Entries
+            .Where(e => e.Source == "fab-palette").Select(e => e.DisplayName + ":" + e.Category).OrderBy(e => e).ToArray();
+
+        [Fact]
+        public void SyncHangerPaletteImportsTheHangerButtonsIntoTheCatalogOnceAndLeavesTheModel()
+        {
+            var doc = ModelJobTests.Open(Palette);
+            var entries = KeepingCatalog(() =>
+            {
+                Assert.Equal(Result.Succeeded, Run(new SyncFabPaletteHangersCommand(), doc, "Yes\n\n", out _));
+                Assert.Equal(Result.Succeeded, Run(new SyncFabPaletteHangersCommand(), doc, "Yes\n\n", out _));
+                return FabEntries();
+            });
+            Assert.Equal(new[] { "Clevis 4\":Clevis", "PS-17:Hanger", "X-220:Hanger" }, entries);
+            Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(FabricationPart)));
+        }
+
+        [Fact]
+        public void SyncHangerPaletteDeclinedLeavesTheCatalogAlone()
+        {
+            var doc = ModelJobTests.Open(Palette);
+            var entries = KeepingCatalog(() =>
+            {
+                File.Delete(FentaRel.Services.Hangers.HangerCatalog.CatalogPath);
+                Assert.Equal(Result.Cancelled, Run(new SyncFabPaletteHangersCommand(), doc, "No\n", out _));
+                return FabEntries();
+            });
+            Assert.Empty(entries);
+        }
+
+        [Theory]
+        [InlineData("Riser Clamp 2\"", "Riser Clamp")]
+        [InlineData("Trapeze 24", "Strut")]
+        [InlineData("3/8 threaded rod", "Rod")]
+        [InlineData("Tee and Clamp", null)]
+        [InlineData("Flange Support", null)]
+        [InlineData("Product", null)]
+        public void SyncHangerPaletteFilesAButtonByTheWordsOfItsName(string button, string category)
+        {
+            var doc = ModelJobTests.Open(Palette.Replace(@"""name"": ""Hangers""", @"""name"": ""Misc""").Replace("X-220", button.Replace("\"", "\\\"")));
+            var catalog = new FentaRel.Services.Hangers.HangerCatalog();
+            KeepingCatalog(() => FentaRel.Services.Hangers.FabPaletteHangerSync.Sync(doc, catalog));
+            Assert.Equal(category, catalog.Entries.SingleOrDefault(e => e.DisplayName == button)?.Category);
+        }
+
         // ---------------- Quality Control ----------------
 
         [Fact]
