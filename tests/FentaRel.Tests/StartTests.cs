@@ -3,6 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using Xunit;
 
+// Commands share the console (TaskDialog) and WinForms, which Mono runs safely on one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace FentaRel.Tests
 {
     public class StartTests
