@@ -7,6 +7,12 @@ using Xunit;
 
 namespace FentaRel.Tests
 {
+    // The commands open WinForms dialogs on the Xvfb display and keep user files (settings, the hanger catalog)
+    // as they were; they run alone, so no other test makes forms or reads those files meanwhile.
+    [CollectionDefinition(nameof(RibbonJobTests2), DisableParallelization = true)]
+    public class RibbonJobs2RunAlone { }
+
+    [Collection(nameof(RibbonJobTests2))]
     public class RibbonJobTests2
     {
         static string Model(params string[] elements) => @"{ ""info"": {}, ""elements"": [ " + string.Join(", ", elements) + " ] }";
@@ -247,6 +253,22 @@ namespace FentaRel.Tests
             var catalog = new FentaRel.Services.Hangers.HangerCatalog();
             KeepingCatalog(() => FentaRel.Services.Hangers.FabPaletteHangerSync.Sync(doc, catalog));
             Assert.Equal(category, catalog.Entries.SingleOrDefault(e => e.DisplayName == button)?.Category);
+        }
+
+        // ---------------- Sync from Beacon ----------------
+
+        [Fact]
+        public void SyncFromBeaconStopsWithoutASignedInKeyAndChangesNoPart()
+        {
+            // No Momentum key is kept on this machine (the sign-in stays in force).
+            Assert.Null(FentaRel.Services.BeaconUploader.TryReadMomentumApiKey());
+            var doc = ModelJobTests.Open(@"{ ""info"": {}, ""activeView"": 30, ""elements"": [ { ""id"": 30, ""class"": ""ViewPlan"", ""name"": ""L1"", ""data"": { ""viewType"": ""FloorPlan"" } },
+                { ""id"": 10, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationPipework"", ""parameters"": { ""FF_Status"": ""Designed"", ""FF_Spool"": ""S-1"" } } ] }");
+            string shown = Shown(new SyncFromBeaconCommand(), doc, out Result result);
+            Assert.Equal(Result.Cancelled, result);
+            Assert.Contains("No Momentum API key found", shown);
+            Assert.Equal("Designed", Get(doc, 10).LookupParameter("FF_Status").AsString());
+            Assert.False(Get(doc, 10).Pinned);
         }
 
         // ---------------- Quality Control ----------------
