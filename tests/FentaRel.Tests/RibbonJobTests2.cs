@@ -271,6 +271,60 @@ namespace FentaRel.Tests
             Assert.False(Get(doc, 10).Pinned);
         }
 
+        // ---------------- My Buttons (Manage Custom Buttons, New Blueprint) ----------------
+
+        // Runs the action with the saved custom buttons kept as they were, starting from the given ones.
+        static T KeepingButtons<T>(string saved, System.Func<T> act)
+        {
+            string path = Path.Combine(FentaRel.Models.CustomButtonDef.DefaultStoragePath, "buttons.json");
+            byte[] kept = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            try
+            {
+                File.WriteAllText(path, saved);
+                return act();
+            }
+            finally { if (kept != null) File.WriteAllBytes(path, kept); else File.Delete(path); }
+        }
+
+        [Fact]
+        public void NewBlueprintSavesTheChainBuiltInTheEditorBesideTheSavedButtons()
+        {
+            var doc = ModelJobTests.Open(Model());
+            string chosen = null;
+            var saved = KeepingButtons(@"[ { ""Id"": ""a1"", ""Mode"": 1, ""Name"": ""Kept"" } ]", () =>
+            {
+                WhenShown("Blueprint Editor — Custom Button", form =>
+                {
+                    var chain = All<System.Windows.Forms.TabControl>(form).Single().TabPages[2];
+                    All<System.Windows.Forms.TabControl>(form).Single().SelectedTab = chain;
+                    var available = All<System.Windows.Forms.ListBox>(chain)[0];
+                    available.SelectedIndex = 0;
+                    chosen = ((FentaRel.Models.AvailableCommand)available.SelectedItem).FullClassName;
+                    All<System.Windows.Forms.Button>(chain)[0].PerformClick();
+                    Click(form, "💾 Save & Add to Ribbon");
+                });
+                Assert.True(Result.Succeeded == Run(new NewBlueprintCommand(), doc, "\n", out string message), message);
+                return new FentaRel.Services.DynamicButtonService().LoadAll();
+            });
+            Assert.Equal(2, saved.Count);
+            Assert.Equal("Kept", saved[0].Name);
+            Assert.Equal(FentaRel.Models.CustomButtonMode.Chain, saved[1].Mode);
+            Assert.Equal(new[] { chosen }, saved[1].CommandChain);
+        }
+
+        [Fact]
+        public void NewBlueprintCancelledSavesNothing()
+        {
+            var doc = ModelJobTests.Open(Model());
+            var saved = KeepingButtons("[]", () =>
+            {
+                WhenShown("Blueprint Editor — Custom Button", form => Click(form, "Cancel"));
+                Assert.Equal(Result.Cancelled, Run(new NewBlueprintCommand(), doc, "\n", out _));
+                return new FentaRel.Services.DynamicButtonService().LoadAll();
+            });
+            Assert.Empty(saved);
+        }
+
         // ---------------- Quality Control ----------------
 
         [Fact]
