@@ -325,6 +325,24 @@ namespace FentaRel.Tests
             Assert.Empty(saved);
         }
 
+        // ---------------- PCAG Awareness ----------------
+
+        [Fact]
+        public void PcagAwarenessReportsTheScansCounts()
+        {
+            // Fab straights 60 and 61 joined end to end and a loose pipe 70.
+            var doc = ModelJobTests.Open(Model(
+                @"{ ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } }",
+                Straight(60, "FabricationPart", "OST_FabricationPipework", 0, 4, 5, @"""data"": { ""kind"": ""straight"", ""service"": 1 },", link1: @", ""connectedTo"": [[61, 0]]"),
+                Straight(61, "FabricationPart", "OST_FabricationPipework", 4, 8, 5, @"""data"": { ""kind"": ""straight"", ""service"": 1 },", link0: @", ""connectedTo"": [[60, 1]]"),
+                Straight(70, "Pipe", "OST_PipeCurves", 0, 40, 0.3)));
+            string shown = Shown(new PcagAwarenessCommand(), doc, out Result result).Replace("\r", "");
+            Assert.Equal(Result.Succeeded, result);
+            // Three MEP elements, the one joint between 60 and 61 counted once, no spaces in the model.
+            Assert.Contains("Spaces: 0\nElements: 3\nConnections: 1\n", shown);
+            Assert.Contains("Blocking: 0\nWarnings: 0\nInfo: 3", shown);
+        }
+
         // ---------------- Quality Control ----------------
 
         [Fact]
