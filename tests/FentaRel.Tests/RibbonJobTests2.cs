@@ -133,8 +133,8 @@ namespace FentaRel.Tests
 
         // ---------------- Spawn Hanger ----------------
 
-        // A library hanger: one 4 x 2 x 1 in box mesh (in metres), hung every 5 ft.
-        const string Manifest = @"{ ""project"": { ""name"": ""Tests"" }, ""objects"": [ { ""kind"": ""Hanger"", ""name"": ""Clevis"", ""hanger"": { ""spacingFt"": 5 }, ""transform"": { ""position"": [0, 0, 0] },
+        // A library hanger: one 4 x 2 x 1 in box mesh (in metres), hung every 5 ft; no transform yet (placing gives it one).
+        const string Manifest = @"{ ""project"": { ""name"": ""Tests"" }, ""objects"": [ { ""kind"": ""Hanger"", ""name"": ""Clevis"", ""hanger"": { ""spacingFt"": 5 },
             ""subMeshes"": [ { ""id"": ""clevis"", ""vertices"": [0,0,0, 0.1,0,0, 0.1,0.05,0, 0,0.05,0, 0,0,0.025, 0.1,0,0.025, 0.1,0.05,0.025, 0,0.05,0.025],
                 ""indices"": [0,2,1, 0,3,2, 4,5,6, 4,6,7, 0,1,5, 0,5,4, 1,2,6, 1,6,5, 2,3,7, 2,7,6, 3,0,4, 3,4,7] } ] } ] }";
 
@@ -161,9 +161,11 @@ namespace FentaRel.Tests
         {
             var doc = ModelJobTests.Open(Model(Straight(70, "Pipe", "OST_PipeCurves", 0, 20, 10, @"""parameters"": { ""RBS_PIPE_DIAMETER_PARAM"": 0.5 },")));
             Assert.True(Result.Succeeded == SpawnHanger(doc, Manifest, out string message, 70), message);
-            // 20 ft at 5 ft spacing, as equipment naming their pipe; spawning again replaces them.
+            // 20 ft at 5 ft spacing, centred on the pipe, half an inch wider than it each side, as equipment
+            // naming their pipe; spawning again replaces them.
             var hangers = new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Cast<DirectShape>().ToList();
-            Assert.Equal(4, hangers.Count);
+            Assert.Equal(new[] { 2.5, 7.5, 12.5, 17.5 }, hangers.Select(h => System.Math.Round((h.get_BoundingBox(null).Min.X + h.get_BoundingBox(null).Max.X) / 2, 6)).OrderBy(x => x));
+            Assert.All(hangers, h => Assert.Equal(0.5 + 1.0 / 12, h.get_BoundingBox(null).Max.Y - h.get_BoundingBox(null).Min.Y, 6));
             Assert.All(hangers, h => Assert.Equal(BuiltInCategory.OST_MechanicalEquipment, (BuiltInCategory)h.Category.Id.Value));
             Assert.All(hangers, h => Assert.Equal(Get(doc, 70).UniqueId, h.LookupParameter("FentaRel_ParentId")?.AsString()));
             Assert.Equal(Result.Succeeded, SpawnHanger(doc, Manifest, out _, 70));

@@ -520,7 +520,7 @@ namespace FentaRel.MCP
                 if (scaleArr != null && scaleArr.Count >= 3)
                 { scaleArr[0] = sx; scaleArr[1] = sy; scaleArr[2] = sz; }
                 else
-                { obj["transform"]["scale"] = new JArray(sx, sy, sz); }
+                { if (!(obj["transform"] is JObject)) obj["transform"] = new JObject(); obj["transform"]["scale"] = new JArray(sx, sy, sz); }
 
                 // World footprint center after scaling
                 double scaledMidX = ((minX + maxX) / 2.0) * sx;
