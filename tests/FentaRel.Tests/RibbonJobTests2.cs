@@ -28,25 +28,72 @@ namespace FentaRel.Tests
             System.Console.SetIn(new StringReader(answers));
             try
             {
-                message = null;
-                return command.Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet());
+                string said = null;
+                var result = WithDialog(() => command.Execute(new ExternalCommandData { Application = ui }, ref said, new ElementSet()));
+                message = said;
+                return result;
             }
             finally { System.Console.SetIn(input); }
         }
 
-        // Acts on the WinForms dialog with the given title once it shows (on the Xvfb display).
-        static System.Windows.Forms.Timer WhenShown(string title, System.Action<System.Windows.Forms.Form> act)
+        // Revit runs commands and owns their windows on one UI thread; WinForms under Mono wants the same, so the
+        // commands (and the dialogs they open) run on one thread here.
+        static readonly System.Collections.Concurrent.BlockingCollection<System.Action> RevitThread = StartRevitThread();
+
+        static System.Collections.Concurrent.BlockingCollection<System.Action> StartRevitThread()
         {
-            var timer = new System.Windows.Forms.Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
+            var work = new System.Collections.Concurrent.BlockingCollection<System.Action>();
+            var thread = new System.Threading.Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+            thread.SetApartmentState(System.Threading.ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
+        static string _dialogTitle;
+        static System.Action<System.Windows.Forms.Form> _dialogAct;
+
+        // Acts on the WinForms dialog with the given title once the next command shows it (on the Xvfb display).
+        static void WhenShown(string title, System.Action<System.Windows.Forms.Form> act)
+        {
+            _dialogTitle = title;
+            _dialogAct = act;
+        }
+
+        // Runs the job on the Revit thread, watching for the awaited dialog until the job ends.
+        static T WithDialog<T>(System.Func<T> job)
+        {
+            string title = _dialogTitle;
+            var act = _dialogAct;
+            _dialogTitle = null;
+            _dialogAct = null;
+            T result = default(T);
+            System.Exception error = null;
+            using (var done = new System.Threading.ManualResetEventSlim())
             {
-                var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title && f.Visible);
-                if (form == null) return;
-                timer.Stop();
-                act(form);
-            };
-            timer.Start();
-            return timer;
+                RevitThread.Add(() =>
+                {
+                    try
+                    {
+                        using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+                        {
+                            timer.Tick += (s, e) =>
+                            {
+                                var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title && f.Visible);
+                                if (form == null) return;
+                                timer.Stop();
+                                act(form);
+                            };
+                            if (act != null) timer.Start();
+                            result = job();
+                        }
+                    }
+                    catch (System.Exception ex) { error = ex; }
+                    finally { done.Set(); }
+                });
+                done.Wait();
+            }
+            if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+            return result;
         }
 
         static T[] All<T>(System.Windows.Forms.Control parent) where T : System.Windows.Forms.Control =>
@@ -93,8 +140,8 @@ namespace FentaRel.Tests
             byte[] kept = File.Exists(path) ? File.ReadAllBytes(path) : null;
             try
             {
-                using (WhenShown("Tag Fab Parts — Settings", settings))
-                    return Shown(new TagFabPartsCommand(), doc, out result);
+                WhenShown("Tag Fab Parts — Settings", settings);
+                return Shown(new TagFabPartsCommand(), doc, out result);
             }
             finally
             {
@@ -470,7 +517,7 @@ namespace FentaRel.Tests
             var doc = ModelJobTests.Open(Migration(Service(1, "IP7_CS_PIPING", false) + ", " + Service(2, "IP7_RF_PIPING", true, "Elbow"), OnService(50, 1)));
             var ui = new UIApplication(doc.Application);
             WhenShown("Migrate Fabrication Services", form => Click(form, "Migrate"));
-            var outcome = MigrateServicesCommand.Run(ui.Activate(doc), ui.MainWindowHandle);
+            var outcome = WithDialog(() => MigrateServicesCommand.Run(ui.Activate(doc), ui.MainWindowHandle));
             Assert.Null(outcome.Error);
             Assert.Equal(0, outcome.Migrated);
             Assert.Equal(1, outcome.TotalParts);
