@@ -166,6 +166,27 @@ namespace FentaRel.Tests
         }
 
         [Theory]
+        [InlineData("3", "0", false)]     // pipe 10 is 2.4 in across: under a 3 in minimum
+        [InlineData("0", "2", false)]     // over a 2 in maximum
+        [InlineData("2", "3", true)]
+        public void TagFabPartsTagsOnlyPartsWithinTheSizeRange(string min, string max, bool tagged)
+        {
+            var doc = TagModel();
+            string shown = TagFabParts(doc, form =>
+            {
+                var boxes = All<System.Windows.Forms.TextBox>(form);
+                boxes[0].Text = min;
+                boxes[1].Text = max;
+                boxes[2].Text = "1";
+                All<System.Windows.Forms.CheckBox>(form).Single(c => c.Text.StartsWith("Skip vertical")).Checked = true;
+                Click(form, "OK");
+            }, out Result result);
+            Assert.Equal(tagged ? Result.Succeeded : Result.Cancelled, result);
+            Assert.Equal(tagged ? new long[] { 10 } : new long[0], Tagged(doc));
+            if (!tagged) Assert.Contains("3 fabrication part(s) found, but none match", shown);
+        }
+
+        [Theory]
         [InlineData(@"""class"": ""ViewSheet"", ""data"": { ""sheetNumber"": ""A1"" }", "Tags need a model view")]
         [InlineData(@"""class"": ""View3D"", ""data"": { ""viewType"": ""ThreeD"" }", "Lock the 3D view")]
         [InlineData(@"""class"": ""ViewPlan"", ""data"": { ""viewType"": ""FloorPlan"", ""isTemplate"": true }", "A view template cannot hold tags")]
@@ -406,6 +427,19 @@ namespace FentaRel.Tests
             string shown = Shown(new QualityControlCommand(), doc, out Result result);
             Assert.Equal(Result.Succeeded, result);
             Assert.Contains("4 issue(s) found:\n\nError  UnsupportedLength: 1\nWarning  MismatchedService: 2\nWarning  WrongElevation: 1\n", shown.Replace("\r", ""));
+        }
+
+        [Fact]
+        public void QualityControlCallsAnOpenBranchConnectorBrokenButNotAnOpenEnd()
+        {
+            // Pipe 70's two ends are open; tee 80 has one joined end and an open curve connector (a tap).
+            var doc = ModelJobTests.Open(Model(Straight(70, "Pipe", "OST_PipeCurves", 0, 4, 0),
+                @"{ ""id"": 80, ""class"": ""FamilyInstance"", ""category"": ""OST_PipeFitting"", ""connectors"": [
+                    { ""id"": 0, ""origin"": [4, 0, 0], ""type"": ""End"", ""radius"": 0.1, ""connectedTo"": [[70, 1]] },
+                    { ""id"": 1, ""origin"": [5, 0, 0], ""type"": ""Curve"", ""radius"": 0.1 } ] }"));
+            var report = new FentaRel.Models.QCReport();
+            new FentaRel.Services.QualityControlService(doc, new FentaRel.Models.HangerSettings()).CheckBrokenConnectors(report);
+            Assert.Equal(80, Assert.Single(report.Issues).ElementId.Value);
         }
 
         [Theory]
