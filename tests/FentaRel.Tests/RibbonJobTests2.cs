@@ -602,12 +602,13 @@ namespace FentaRel.Tests
         [InlineData(@"""data"": { ""kind"": ""hanger"", ""host"": 42 },", "FentaRel|Hanger|" + SourceGone, "An existing source or native host still supports this element.")]
         [InlineData("", "FentaRel|Hanger|0d9f3c1e-00000063", "The source identity is missing or malformed.")]
         [InlineData("", "hung by hand", "No exact FentaRel support ownership record.")]
-        public void CleanOrphanedHangersKeepsAHangerThatIsProtectedHostedOrNotProvablyOurs(string extra, string comments, string reason)
+        [InlineData("", "FentaRel|Hanger|" + SourceGone, "Linked models are present and this legacy source location cannot be verified.", true)]
+        public void CleanOrphanedHangersKeepsAHangerThatIsProtectedHostedUnderALinkOrNotProvablyOurs(string extra, string comments, string reason, bool linked = false)
         {
             string hanger = $@"{{ ""id"": 40, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationHangers"", {extra} ""parameters"": {{ ""ALL_MODEL_INSTANCE_COMMENTS"": ""{comments}"" }} }}";
             if (!extra.Contains("data")) hanger = hanger.Replace(@"""parameters""", @"""data"": { ""kind"": ""hanger"" }, ""parameters""");
             var doc = ModelJobTests.Open(Model(hanger, @"{ ""id"": 1, ""class"": ""ProjectInfo"", ""name"": ""Project Information"" }",
-                @"{ ""id"": 42, ""class"": ""Pipe"", ""category"": ""OST_PipeCurves"" }"));
+                linked ? @"{ ""id"": 42, ""class"": ""RevitLinkType"", ""name"": ""Arch.rvt"" }" : @"{ ""id"": 42, ""class"": ""Pipe"", ""category"": ""OST_PipeCurves"" }"));
             var preview = FentaRel.Services.Hangers.OrphanHangerCleanup.Preview(doc);
             Assert.Equal(0, (int)preview["candidateCount"]);
             Assert.Equal(reason, (string)preview["rows"][0]["reason"]);
