@@ -7,6 +7,12 @@ using Xunit;
 
 namespace FentaRel.Tests
 {
+    // The commands open WinForms dialogs on the Xvfb display and keep user files (settings, the hanger catalog)
+    // as they were; they run alone, so no other test makes forms or reads those files meanwhile.
+    [CollectionDefinition(nameof(RibbonJobTests2), DisableParallelization = true)]
+    public class RibbonJobs2RunAlone { }
+
+    [Collection(nameof(RibbonJobTests2))]
     public class RibbonJobTests2
     {
         static string Model(params string[] elements) => @"{ ""info"": {}, ""elements"": [ " + string.Join(", ", elements) + " ] }";
@@ -22,25 +28,72 @@ namespace FentaRel.Tests
             System.Console.SetIn(new StringReader(answers));
             try
             {
-                message = null;
-                return command.Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet());
+                string said = null;
+                var result = WithDialog(() => command.Execute(new ExternalCommandData { Application = ui }, ref said, new ElementSet()));
+                message = said;
+                return result;
             }
             finally { System.Console.SetIn(input); }
         }
 
-        // Acts on the WinForms dialog with the given title once it shows (on the Xvfb display).
-        static System.Windows.Forms.Timer WhenShown(string title, System.Action<System.Windows.Forms.Form> act)
+        // Revit runs commands and owns their windows on one UI thread; WinForms under Mono wants the same, so the
+        // commands (and the dialogs they open) run on one thread here.
+        static readonly System.Collections.Concurrent.BlockingCollection<System.Action> RevitThread = StartRevitThread();
+
+        static System.Collections.Concurrent.BlockingCollection<System.Action> StartRevitThread()
         {
-            var timer = new System.Windows.Forms.Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
+            var work = new System.Collections.Concurrent.BlockingCollection<System.Action>();
+            var thread = new System.Threading.Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+            thread.SetApartmentState(System.Threading.ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
+        static string _dialogTitle;
+        static System.Action<System.Windows.Forms.Form> _dialogAct;
+
+        // Acts on the WinForms dialog with the given title once the next command shows it (on the Xvfb display).
+        static void WhenShown(string title, System.Action<System.Windows.Forms.Form> act)
+        {
+            _dialogTitle = title;
+            _dialogAct = act;
+        }
+
+        // Runs the job on the Revit thread, watching for the awaited dialog until the job ends.
+        static T WithDialog<T>(System.Func<T> job)
+        {
+            string title = _dialogTitle;
+            var act = _dialogAct;
+            _dialogTitle = null;
+            _dialogAct = null;
+            T result = default(T);
+            System.Exception error = null;
+            using (var done = new System.Threading.ManualResetEventSlim())
             {
-                var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title && f.Visible);
-                if (form == null) return;
-                timer.Stop();
-                act(form);
-            };
-            timer.Start();
-            return timer;
+                RevitThread.Add(() =>
+                {
+                    try
+                    {
+                        using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+                        {
+                            timer.Tick += (s, e) =>
+                            {
+                                var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title && f.Visible);
+                                if (form == null) return;
+                                timer.Stop();
+                                act(form);
+                            };
+                            if (act != null) timer.Start();
+                            result = job();
+                        }
+                    }
+                    catch (System.Exception ex) { error = ex; }
+                    finally { done.Set(); }
+                });
+                done.Wait();
+            }
+            if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+            return result;
         }
 
         static T[] All<T>(System.Windows.Forms.Control parent) where T : System.Windows.Forms.Control =>
@@ -87,8 +140,8 @@ namespace FentaRel.Tests
             byte[] kept = File.Exists(path) ? File.ReadAllBytes(path) : null;
             try
             {
-                using (WhenShown("Tag Fab Parts — Settings", settings))
-                    return Shown(new TagFabPartsCommand(), doc, out result);
+                WhenShown("Tag Fab Parts — Settings", settings);
+                return Shown(new TagFabPartsCommand(), doc, out result);
             }
             finally
             {
@@ -113,6 +166,27 @@ namespace FentaRel.Tests
         }
 
         [Theory]
+        [InlineData("3", "0", false)]     // pipe 10 is 2.4 in across: under a 3 in minimum
+        [InlineData("0", "2", false)]     // over a 2 in maximum
+        [InlineData("2", "3", true)]
+        public void TagFabPartsTagsOnlyPartsWithinTheSizeRange(string min, string max, bool tagged)
+        {
+            var doc = TagModel();
+            string shown = TagFabParts(doc, form =>
+            {
+                var boxes = All<System.Windows.Forms.TextBox>(form);
+                boxes[0].Text = min;
+                boxes[1].Text = max;
+                boxes[2].Text = "1";
+                All<System.Windows.Forms.CheckBox>(form).Single(c => c.Text.StartsWith("Skip vertical")).Checked = true;
+                Click(form, "OK");
+            }, out Result result);
+            Assert.Equal(tagged ? Result.Succeeded : Result.Cancelled, result);
+            Assert.Equal(tagged ? new long[] { 10 } : new long[0], Tagged(doc));
+            if (!tagged) Assert.Contains("3 fabrication part(s) found, but none match", shown);
+        }
+
+        [Theory]
         [InlineData(@"""class"": ""ViewSheet"", ""data"": { ""sheetNumber"": ""A1"" }", "Tags need a model view")]
         [InlineData(@"""class"": ""View3D"", ""data"": { ""viewType"": ""ThreeD"" }", "Lock the 3D view")]
         [InlineData(@"""class"": ""ViewPlan"", ""data"": { ""viewType"": ""FloorPlan"", ""isTemplate"": true }", "A view template cannot hold tags")]
@@ -127,8 +201,8 @@ namespace FentaRel.Tests
 
         // ---------------- Spawn Hanger ----------------
 
-        // A library hanger: one 4 x 2 x 1 in box mesh (in metres), hung every 5 ft.
-        const string Manifest = @"{ ""project"": { ""name"": ""Tests"" }, ""objects"": [ { ""kind"": ""Hanger"", ""name"": ""Clevis"", ""hanger"": { ""spacingFt"": 5 }, ""transform"": { ""position"": [0, 0, 0] },
+        // A library hanger: one 4 x 2 x 1 in box mesh (in metres), hung every 5 ft; no transform yet (placing gives it one).
+        const string Manifest = @"{ ""project"": { ""name"": ""Tests"" }, ""objects"": [ { ""kind"": ""Hanger"", ""name"": ""Clevis"", ""hanger"": { ""spacingFt"": 5 },
             ""subMeshes"": [ { ""id"": ""clevis"", ""vertices"": [0,0,0, 0.1,0,0, 0.1,0.05,0, 0,0.05,0, 0,0,0.025, 0.1,0,0.025, 0.1,0.05,0.025, 0,0.05,0.025],
                 ""indices"": [0,2,1, 0,3,2, 4,5,6, 4,6,7, 0,1,5, 0,5,4, 1,2,6, 1,6,5, 2,3,7, 2,7,6, 3,0,4, 3,4,7] } ] } ] }";
 
@@ -155,9 +229,11 @@ namespace FentaRel.Tests
         {
             var doc = ModelJobTests.Open(Model(Straight(70, "Pipe", "OST_PipeCurves", 0, 20, 10, @"""parameters"": { ""RBS_PIPE_DIAMETER_PARAM"": 0.5 },")));
             Assert.True(Result.Succeeded == SpawnHanger(doc, Manifest, out string message, 70), message);
-            // 20 ft at 5 ft spacing, as equipment naming their pipe; spawning again replaces them.
+            // 20 ft at 5 ft spacing, centred on the pipe, half an inch wider than it each side, as equipment
+            // naming their pipe; spawning again replaces them.
             var hangers = new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Cast<DirectShape>().ToList();
-            Assert.Equal(4, hangers.Count);
+            Assert.Equal(new[] { 2.5, 7.5, 12.5, 17.5 }, hangers.Select(h => System.Math.Round((h.get_BoundingBox(null).Min.X + h.get_BoundingBox(null).Max.X) / 2, 6)).OrderBy(x => x));
+            Assert.All(hangers, h => Assert.Equal(0.5 + 1.0 / 12, h.get_BoundingBox(null).Max.Y - h.get_BoundingBox(null).Min.Y, 6));
             Assert.All(hangers, h => Assert.Equal(BuiltInCategory.OST_MechanicalEquipment, (BuiltInCategory)h.Category.Id.Value));
             Assert.All(hangers, h => Assert.Equal(Get(doc, 70).UniqueId, h.LookupParameter("FentaRel_ParentId")?.AsString()));
             Assert.Equal(Result.Succeeded, SpawnHanger(doc, Manifest, out _, 70));
@@ -249,6 +325,94 @@ namespace FentaRel.Tests
             Assert.Equal(category, catalog.Entries.SingleOrDefault(e => e.DisplayName == button)?.Category);
         }
 
+        // ---------------- Sync from Beacon ----------------
+
+        [Fact]
+        public void SyncFromBeaconStopsWithoutASignedInKeyAndChangesNoPart()
+        {
+            // No Momentum key is kept on this machine (the sign-in stays in force).
+            Assert.Null(FentaRel.Services.BeaconUploader.TryReadMomentumApiKey());
+            var doc = ModelJobTests.Open(@"{ ""info"": {}, ""activeView"": 30, ""elements"": [ { ""id"": 30, ""class"": ""ViewPlan"", ""name"": ""L1"", ""data"": { ""viewType"": ""FloorPlan"" } },
+                { ""id"": 10, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationPipework"", ""parameters"": { ""FF_Status"": ""Designed"", ""FF_Spool"": ""S-1"" } } ] }");
+            string shown = Shown(new SyncFromBeaconCommand(), doc, out Result result);
+            Assert.Equal(Result.Cancelled, result);
+            Assert.Contains("No Momentum API key found", shown);
+            Assert.Equal("Designed", Get(doc, 10).LookupParameter("FF_Status").AsString());
+            Assert.False(Get(doc, 10).Pinned);
+        }
+
+        // ---------------- My Buttons (Manage Custom Buttons, New Blueprint) ----------------
+
+        // Runs the action with the saved custom buttons kept as they were, starting from the given ones.
+        static T KeepingButtons<T>(string saved, System.Func<T> act)
+        {
+            string path = Path.Combine(FentaRel.Models.CustomButtonDef.DefaultStoragePath, "buttons.json");
+            byte[] kept = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            try
+            {
+                File.WriteAllText(path, saved);
+                return act();
+            }
+            finally { if (kept != null) File.WriteAllBytes(path, kept); else File.Delete(path); }
+        }
+
+        [Fact]
+        public void NewBlueprintSavesTheChainBuiltInTheEditorBesideTheSavedButtons()
+        {
+            var doc = ModelJobTests.Open(Model());
+            string chosen = null;
+            var saved = KeepingButtons(@"[ { ""Id"": ""a1"", ""Mode"": 1, ""Name"": ""Kept"" } ]", () =>
+            {
+                WhenShown("Blueprint Editor — Custom Button", form =>
+                {
+                    var chain = All<System.Windows.Forms.TabControl>(form).Single().TabPages[2];
+                    All<System.Windows.Forms.TabControl>(form).Single().SelectedTab = chain;
+                    var available = All<System.Windows.Forms.ListBox>(chain)[0];
+                    available.SelectedIndex = 0;
+                    chosen = ((FentaRel.Models.AvailableCommand)available.SelectedItem).FullClassName;
+                    All<System.Windows.Forms.Button>(chain)[0].PerformClick();
+                    Click(form, "💾 Save & Add to Ribbon");
+                });
+                Assert.True(Result.Succeeded == Run(new NewBlueprintCommand(), doc, "\n", out string message), message);
+                return new FentaRel.Services.DynamicButtonService().LoadAll();
+            });
+            Assert.Equal(2, saved.Count);
+            Assert.Equal("Kept", saved[0].Name);
+            Assert.Equal(FentaRel.Models.CustomButtonMode.Chain, saved[1].Mode);
+            Assert.Equal(new[] { chosen }, saved[1].CommandChain);
+        }
+
+        [Fact]
+        public void NewBlueprintCancelledSavesNothing()
+        {
+            var doc = ModelJobTests.Open(Model());
+            var saved = KeepingButtons("[]", () =>
+            {
+                WhenShown("Blueprint Editor — Custom Button", form => Click(form, "Cancel"));
+                Assert.Equal(Result.Cancelled, Run(new NewBlueprintCommand(), doc, "\n", out _));
+                return new FentaRel.Services.DynamicButtonService().LoadAll();
+            });
+            Assert.Empty(saved);
+        }
+
+        // ---------------- PCAG Awareness ----------------
+
+        [Fact]
+        public void PcagAwarenessReportsTheScansCounts()
+        {
+            // Fab straights 60 and 61 joined end to end and a loose pipe 70.
+            var doc = ModelJobTests.Open(Model(
+                @"{ ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } }",
+                Straight(60, "FabricationPart", "OST_FabricationPipework", 0, 4, 5, @"""data"": { ""kind"": ""straight"", ""service"": 1 },", link1: @", ""connectedTo"": [[61, 0]]"),
+                Straight(61, "FabricationPart", "OST_FabricationPipework", 4, 8, 5, @"""data"": { ""kind"": ""straight"", ""service"": 1 },", link0: @", ""connectedTo"": [[60, 1]]"),
+                Straight(70, "Pipe", "OST_PipeCurves", 0, 40, 0.3)));
+            string shown = Shown(new PcagAwarenessCommand(), doc, out Result result).Replace("\r", "");
+            Assert.Equal(Result.Succeeded, result);
+            // Three MEP elements, the one joint between 60 and 61 counted once, no spaces in the model.
+            Assert.Contains("Spaces: 0\nElements: 3\nConnections: 1\n", shown);
+            Assert.Contains("Blocking: 0\nWarnings: 0\nInfo: 3", shown);
+        }
+
         // ---------------- Quality Control ----------------
 
         [Fact]
@@ -263,6 +427,19 @@ namespace FentaRel.Tests
             string shown = Shown(new QualityControlCommand(), doc, out Result result);
             Assert.Equal(Result.Succeeded, result);
             Assert.Contains("4 issue(s) found:\n\nError  UnsupportedLength: 1\nWarning  MismatchedService: 2\nWarning  WrongElevation: 1\n", shown.Replace("\r", ""));
+        }
+
+        [Fact]
+        public void QualityControlCallsAnOpenBranchConnectorBrokenButNotAnOpenEnd()
+        {
+            // Pipe 70's two ends are open; tee 80 has one joined end and an open curve connector (a tap).
+            var doc = ModelJobTests.Open(Model(Straight(70, "Pipe", "OST_PipeCurves", 0, 4, 0),
+                @"{ ""id"": 80, ""class"": ""FamilyInstance"", ""category"": ""OST_PipeFitting"", ""connectors"": [
+                    { ""id"": 0, ""origin"": [4, 0, 0], ""type"": ""End"", ""radius"": 0.1, ""connectedTo"": [[70, 1]] },
+                    { ""id"": 1, ""origin"": [5, 0, 0], ""type"": ""Curve"", ""radius"": 0.1 } ] }"));
+            var report = new FentaRel.Models.QCReport();
+            new FentaRel.Services.QualityControlService(doc, new FentaRel.Models.HangerSettings()).CheckBrokenConnectors(report);
+            Assert.Equal(80, Assert.Single(report.Issues).ElementId.Value);
         }
 
         [Theory]
@@ -374,7 +551,7 @@ namespace FentaRel.Tests
             var doc = ModelJobTests.Open(Migration(Service(1, "IP7_CS_PIPING", false) + ", " + Service(2, "IP7_RF_PIPING", true, "Elbow"), OnService(50, 1)));
             var ui = new UIApplication(doc.Application);
             WhenShown("Migrate Fabrication Services", form => Click(form, "Migrate"));
-            var outcome = MigrateServicesCommand.Run(ui.Activate(doc), ui.MainWindowHandle);
+            var outcome = WithDialog(() => MigrateServicesCommand.Run(ui.Activate(doc), ui.MainWindowHandle));
             Assert.Null(outcome.Error);
             Assert.Equal(0, outcome.Migrated);
             Assert.Equal(1, outcome.TotalParts);
@@ -425,12 +602,13 @@ namespace FentaRel.Tests
         [InlineData(@"""data"": { ""kind"": ""hanger"", ""host"": 42 },", "FentaRel|Hanger|" + SourceGone, "An existing source or native host still supports this element.")]
         [InlineData("", "FentaRel|Hanger|0d9f3c1e-00000063", "The source identity is missing or malformed.")]
         [InlineData("", "hung by hand", "No exact FentaRel support ownership record.")]
-        public void CleanOrphanedHangersKeepsAHangerThatIsProtectedHostedOrNotProvablyOurs(string extra, string comments, string reason)
+        [InlineData("", "FentaRel|Hanger|" + SourceGone, "Linked models are present and this legacy source location cannot be verified.", true)]
+        public void CleanOrphanedHangersKeepsAHangerThatIsProtectedHostedUnderALinkOrNotProvablyOurs(string extra, string comments, string reason, bool linked = false)
         {
             string hanger = $@"{{ ""id"": 40, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationHangers"", {extra} ""parameters"": {{ ""ALL_MODEL_INSTANCE_COMMENTS"": ""{comments}"" }} }}";
             if (!extra.Contains("data")) hanger = hanger.Replace(@"""parameters""", @"""data"": { ""kind"": ""hanger"" }, ""parameters""");
             var doc = ModelJobTests.Open(Model(hanger, @"{ ""id"": 1, ""class"": ""ProjectInfo"", ""name"": ""Project Information"" }",
-                @"{ ""id"": 42, ""class"": ""Pipe"", ""category"": ""OST_PipeCurves"" }"));
+                linked ? @"{ ""id"": 42, ""class"": ""RevitLinkType"", ""name"": ""Arch.rvt"" }" : @"{ ""id"": 42, ""class"": ""Pipe"", ""category"": ""OST_PipeCurves"" }"));
             var preview = FentaRel.Services.Hangers.OrphanHangerCleanup.Preview(doc);
             Assert.Equal(0, (int)preview["candidateCount"]);
             Assert.Equal(reason, (string)preview["rows"][0]["reason"]);
