@@ -1,13 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using System.Windows.Forms;
-using FentaRel.UI;
-using View = Autodesk.Revit.DB.View;
 using FentaRel.Commands;
+using FentaRel.UI;
 using Xunit;
+using View = Autodesk.Revit.DB.View;
 
 namespace FentaRel.Tests
 {
@@ -33,12 +34,20 @@ namespace FentaRel.Tests
                 message = null;
                 result = command.Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet());
             }
-            finally { Console.SetIn(input); Console.SetOut(output); }
+            finally
+            {
+                Console.SetIn(input);
+                Console.SetOut(output);
+                // A dialog the command never showed is not answered in a later run.
+                foreach (var idle in unanswered) Application.Idle -= idle;
+                unanswered.Clear();
+            }
             if (answerFailed != null) { var failed = answerFailed; answerFailed = null; throw new InvalidOperationException("The dialog could not be answered.", failed); }
             return shown.ToString();
         }
 
         [ThreadStatic] static Exception answerFailed;
+        static readonly List<EventHandler> unanswered = new List<EventHandler>();
 
         // Answers the next dialog of type T once it shows, as a user would.
         static void WhenShown<T>(Action<T> answer, Func<T, bool> which = null) where T : Form
@@ -53,9 +62,10 @@ namespace FentaRel.Tests
                 catch (Exception ex) { answerFailed = ex; form.Close(); }
             };
             Application.Idle += idle;
+            unanswered.Add(idle);
         }
 
-        static System.Collections.Generic.IEnumerable<Control> All(Control root) =>
+        static IEnumerable<Control> All(Control root) =>
             root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
         static void Click(Control root, string text) => All(root).OfType<Button>().First(b => b.Text == text).PerformClick();
@@ -107,13 +117,16 @@ namespace FentaRel.Tests
                 @"{ ""id"": 3, ""class"": ""Floor"", ""category"": ""OST_Floors"", ""bbox"": { ""min"": [-1.0, -5.0, 12.0], ""max"": [25.0, 5.0, 13.0] } }",
                 @"{ ""id"": 40, ""class"": ""Family"", ""name"": ""Clevis Hanger"" }",
                 @"{ ""id"": 41, ""class"": ""FamilySymbol"", ""name"": ""Std"", ""category"": ""OST_PipeAccessory"", ""data"": { ""family"": 40 } }",
-                Clevis(50, 0, @"""Rod Length"": 1.0"), Clevis(51, 5, @"""Height"": 2.75"), Clevis(52, 10, ""), Clevis(53, 40, @"""Length"": 1.0")));
+                @"{ ""id"": 4, ""class"": ""Floor"", ""category"": ""OST_Floors"", ""bbox"": { ""min"": [30.0, -5.0, 30.0], ""max"": [35.0, 5.0, 31.0] } }",
+                Clevis(50, 0, @"""Rod Length"": 1.0"), Clevis(51, 5, @"""Height"": 2.75"), Clevis(52, 10, ""), Clevis(53, 40, @"""Length"": 1.0"), Clevis(54, 32, @"""Rod Length"": 1.0")));
             string shown = Run(new HangerRodExtendCommand(), doc, out Result result, out string message);
             Assert.True(result == Result.Succeeded, message);
             // 12 ft slab, 9 ft hanger, 3 in clearance: 2.75 ft.
             Assert.Equal(2.75, Get(doc, 50).LookupParameter("Rod Length").AsDouble(), 9);
-            Assert.Contains("4 hanger(s) checked.", shown);
-            Assert.Contains("Updated: 1\nUnchanged: 1\nNo Rod Param: 1\nNo Structure: 1", shown);
+            // A slab 21 ft above: the rod stops at the 8 ft maximum.
+            Assert.Equal(8.0, Get(doc, 54).LookupParameter("Rod Length").AsDouble(), 9);
+            Assert.Contains("5 hanger(s) checked.", shown);
+            Assert.Contains("Updated: 2\nUnchanged: 1\nNo Rod Param: 1\nNo Structure: 1", shown);
             Assert.Equal(1.0, Get(doc, 53).LookupParameter("Length").AsDouble());
         }
 
