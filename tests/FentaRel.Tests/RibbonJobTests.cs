@@ -454,5 +454,58 @@ namespace FentaRel.Tests
             }
             finally { Directory.Delete(folder, true); }
         }
+
+        // ---------------- Detail Browser (the panel is WPF; its hub actions load) ----------------
+
+        [Fact]
+        public void DetailBrowserListsAndInsertsOnlyDrawingsInsideTheLibrary()
+        {
+            var tree = DetailBrowserActions.Tree();
+            Assert.True((bool)tree["ok"], (string)tree["error"]);
+            string name = "FentaRelTests_" + Guid.NewGuid().ToString("N");
+            string folder = Path.Combine((string)tree["root"], name);
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            try
+            {
+                foreach (string file in new[] { "b.DXF", "a.dwg", "c.txt" })
+                    File.WriteAllText(Path.Combine(folder, file), "0\nEOF\n");
+                Assert.Contains(DetailBrowserActions.Tree()["tree"]["children"], c => (string)c["path"] == name && (string)c["children"][0]["path"] == name + "/sub");
+                var list = DetailBrowserActions.List(new Newtonsoft.Json.Linq.JObject { ["folder"] = name });
+                Assert.Equal(new[] { name + "/a.dwg", name + "/b.DXF" }, list["files"].Select(f => (string)f["path"]));
+                Assert.Equal("That folder is not in the detail library.", (string)DetailBrowserActions.List(new Newtonsoft.Json.Linq.JObject { ["folder"] = "../" })["error"]);
+                var doc = ModelJobTests.Open(Model("", @"{ ""id"": 40, ""class"": ""ViewFamilyType"", ""name"": ""Drafting View"", ""data"": { ""viewFamily"": ""Drafting"" } }"));
+                var refused = DetailBrowserActions.Insert(doc, Newtonsoft.Json.Linq.JObject.Parse($@"{{ ""files"": [ ""{name}/c.txt"", ""../{name}/a.dwg"", ""{name}/../../x.dwg"" ] }}"));
+                Assert.Equal("Choose at least one drawing.", (string)refused["error"]);
+                var inserted = DetailBrowserActions.Insert(doc, Newtonsoft.Json.Linq.JObject.Parse($@"{{ ""files"": [ ""{name}/a.dwg"" ] }}"));
+                // The stand-in imports no drawing.
+                Assert.Equal((false, 0, 1), ((bool)inserted["ok"], (int)inserted["inserted"], (int)inserted["failed"]));
+            }
+            finally { Directory.Delete(folder, true); }
+        }
+
+        // ---------------- Submittal importer (the panel is WPF; its service loads) ----------------
+
+        [Fact]
+        public void EquipmentImporterWritesEachSubmittalRowOntoTheUnitWithItsMark()
+        {
+            string Unit(long id, string mark, string make) => $@"{{ ""id"": {id}, ""class"": ""FamilyInstance"", ""category"": ""OST_MechanicalEquipment"",
+                ""parameters"": {{ ""ALL_MODEL_MARK"": ""{mark}"", ""Manufacturer"": {make} }} }}";
+            var doc = ModelJobTests.Open(Model("", Unit(10, "AHU-1", @"""""" ), Unit(11, "AHU-2", @"{ ""value"": """", ""readOnly"": true }"), Unit(12, "AHU-3", @"""""")));
+            var rows = Newtonsoft.Json.Linq.JArray.Parse(@"[ { ""Mark"": ""ahu-1"", ""Make"": ""Trane"", ""Volts"": 460 }, { ""Mark"": ""AHU-2"", ""Make"": ""Carrier"" }, { ""Mark"": ""RTU-9"", ""Make"": ""York"" } ]");
+            // As the hub's equipment-importer/commit action calls it.
+            var columns = new List<FentaRel.Services.EquipmentImportService.ColumnMap>
+            {
+                new FentaRel.Services.EquipmentImportService.ColumnMap { Header = "Make", ParamName = "Manufacturer", Scope = "Instance" },
+                new FentaRel.Services.EquipmentImportService.ColumnMap { Header = "Volts", ParamName = "Voltage", Scope = "Instance" }
+            };
+            var preview = new FentaRel.Services.EquipmentImportService().PreviewMatch(doc, rows, columns, "Mark");
+            Assert.Equal(new[] { "RTU-9" }, preview.UnmatchedRows.Select(r => r.Key));
+            Assert.Equal(new[] { "AHU-3" }, preview.UnmatchedEquipment.Select(e => e.Mark));
+            var report = new FentaRel.Services.EquipmentImportService().Commit(doc, rows, columns, "Mark");
+            Assert.Equal((2, 1, 2), (report.Matched, report.ParamsWritten, report.ParamsSkipped));
+            Assert.Equal(new[] { "Trane", "" }, new[] { 10L, 11L }.Select(id => Get(doc, id).LookupParameter("Manufacturer").AsString()));
+            Assert.Equal(new[] { "Voltage: param missing", "Manufacturer: read-only" }, report.Outcomes.SelectMany(o => o.SkipReasons));
+            Assert.Equal("No matched rows. Check the key column and that equipment is placed.", new FentaRel.Services.EquipmentImportService().Commit(doc, rows, columns, "Tag").Error);
+        }
     }
 }
