@@ -507,5 +507,28 @@ namespace FentaRel.Tests
             Assert.Equal(new[] { "Voltage: param missing", "Manufacturer: read-only" }, report.Outcomes.SelectMany(o => o.SkipReasons));
             Assert.Equal("No matched rows. Check the key column and that equipment is placed.", new FentaRel.Services.EquipmentImportService().Commit(doc, rows, columns, "Tag").Error);
         }
+
+        // ---------------- CAD Ingest (the panel is WPF; its service loads) ----------------
+
+        [Theory]
+        [InlineData("M-401 Equipment.dwg", "M-401", "Schedule")]
+        [InlineData("S-301.dxf", "S-301", "Detail")]
+        [InlineData("../../plan M-101.dwg", "M-101", "Plan")]
+        [InlineData("notes.txt", null, "Spec")]
+        public void CadIngestStagesAnUploadInsideItsSessionAndClassifiesItBySheetNumber(string name, string sheet, string role)
+        {
+            // As the hub's cad-ingest/upload action calls it.
+            var ingest = new FentaRel.Services.CadIngestService();
+            string session = ingest.CreateSession() + "-" + Guid.NewGuid().ToString("N");
+            try
+            {
+                string path = ingest.StageFile(session, name, System.Text.Encoding.ASCII.GetBytes("0\nEOF\n"));
+                Assert.Equal(Path.GetFullPath(ingest.SessionDir(session)), Path.GetDirectoryName(Path.GetFullPath(path)));
+                var classified = ingest.Classify(path);
+                Assert.Equal((sheet, role), (classified.SheetNumber, classified.Role.ToString()));
+                Assert.Throws<ArgumentException>(() => ingest.SessionDir("../" + session));
+            }
+            finally { ingest.DeleteSession(session); }
+        }
     }
 }
