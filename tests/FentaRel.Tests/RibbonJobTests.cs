@@ -1,13 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using System.Windows.Forms;
-using FentaRel.UI;
-using View = Autodesk.Revit.DB.View;
 using FentaRel.Commands;
+using FentaRel.UI;
 using Xunit;
+using View = Autodesk.Revit.DB.View;
 
 namespace FentaRel.Tests
 {
@@ -33,12 +34,20 @@ namespace FentaRel.Tests
                 message = null;
                 result = command.Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet());
             }
-            finally { Console.SetIn(input); Console.SetOut(output); }
+            finally
+            {
+                Console.SetIn(input);
+                Console.SetOut(output);
+                // A dialog the command never showed is not answered in a later run.
+                foreach (var idle in unanswered) Application.Idle -= idle;
+                unanswered.Clear();
+            }
             if (answerFailed != null) { var failed = answerFailed; answerFailed = null; throw new InvalidOperationException("The dialog could not be answered.", failed); }
             return shown.ToString();
         }
 
         [ThreadStatic] static Exception answerFailed;
+        static readonly List<EventHandler> unanswered = new List<EventHandler>();
 
         // Answers the next dialog of type T once it shows, as a user would.
         static void WhenShown<T>(Action<T> answer, Func<T, bool> which = null) where T : Form
@@ -53,9 +62,10 @@ namespace FentaRel.Tests
                 catch (Exception ex) { answerFailed = ex; form.Close(); }
             };
             Application.Idle += idle;
+            unanswered.Add(idle);
         }
 
-        static System.Collections.Generic.IEnumerable<Control> All(Control root) =>
+        static IEnumerable<Control> All(Control root) =>
             root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
         static void Click(Control root, string text) => All(root).OfType<Button>().First(b => b.Text == text).PerformClick();
@@ -107,13 +117,16 @@ namespace FentaRel.Tests
                 @"{ ""id"": 3, ""class"": ""Floor"", ""category"": ""OST_Floors"", ""bbox"": { ""min"": [-1.0, -5.0, 12.0], ""max"": [25.0, 5.0, 13.0] } }",
                 @"{ ""id"": 40, ""class"": ""Family"", ""name"": ""Clevis Hanger"" }",
                 @"{ ""id"": 41, ""class"": ""FamilySymbol"", ""name"": ""Std"", ""category"": ""OST_PipeAccessory"", ""data"": { ""family"": 40 } }",
-                Clevis(50, 0, @"""Rod Length"": 1.0"), Clevis(51, 5, @"""Height"": 2.75"), Clevis(52, 10, ""), Clevis(53, 40, @"""Length"": 1.0")));
+                @"{ ""id"": 4, ""class"": ""Floor"", ""category"": ""OST_Floors"", ""bbox"": { ""min"": [30.0, -5.0, 30.0], ""max"": [35.0, 5.0, 31.0] } }",
+                Clevis(50, 0, @"""Rod Length"": 1.0"), Clevis(51, 5, @"""Height"": 2.75"), Clevis(52, 10, ""), Clevis(53, 40, @"""Length"": 1.0"), Clevis(54, 32, @"""Rod Length"": 1.0")));
             string shown = Run(new HangerRodExtendCommand(), doc, out Result result, out string message);
             Assert.True(result == Result.Succeeded, message);
             // 12 ft slab, 9 ft hanger, 3 in clearance: 2.75 ft.
             Assert.Equal(2.75, Get(doc, 50).LookupParameter("Rod Length").AsDouble(), 9);
-            Assert.Contains("4 hanger(s) checked.", shown);
-            Assert.Contains("Updated: 1\nUnchanged: 1\nNo Rod Param: 1\nNo Structure: 1", shown);
+            // A slab 21 ft above: the rod stops at the 8 ft maximum.
+            Assert.Equal(8.0, Get(doc, 54).LookupParameter("Rod Length").AsDouble(), 9);
+            Assert.Contains("5 hanger(s) checked.", shown);
+            Assert.Contains("Updated: 2\nUnchanged: 1\nNo Rod Param: 1\nNo Structure: 1", shown);
             Assert.Equal(1.0, Get(doc, 53).LookupParameter("Length").AsDouble());
         }
 
@@ -440,6 +453,82 @@ namespace FentaRel.Tests
                 Assert.Equal(Result.Cancelled, result);
             }
             finally { Directory.Delete(folder, true); }
+        }
+
+        // ---------------- Detail Browser (the panel is WPF; its hub actions load) ----------------
+
+        [Fact]
+        public void DetailBrowserListsAndInsertsOnlyDrawingsInsideTheLibrary()
+        {
+            var tree = DetailBrowserActions.Tree();
+            Assert.True((bool)tree["ok"], (string)tree["error"]);
+            string name = "FentaRelTests_" + Guid.NewGuid().ToString("N");
+            string folder = Path.Combine((string)tree["root"], name);
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            try
+            {
+                foreach (string file in new[] { "b.DXF", "a.dwg", "c.txt" })
+                    File.WriteAllText(Path.Combine(folder, file), "0\nEOF\n");
+                Assert.Contains(DetailBrowserActions.Tree()["tree"]["children"], c => (string)c["path"] == name && (string)c["children"][0]["path"] == name + "/sub");
+                var list = DetailBrowserActions.List(new Newtonsoft.Json.Linq.JObject { ["folder"] = name });
+                Assert.Equal(new[] { name + "/a.dwg", name + "/b.DXF" }, list["files"].Select(f => (string)f["path"]));
+                Assert.Equal("That folder is not in the detail library.", (string)DetailBrowserActions.List(new Newtonsoft.Json.Linq.JObject { ["folder"] = "../" })["error"]);
+                var doc = ModelJobTests.Open(Model("", @"{ ""id"": 40, ""class"": ""ViewFamilyType"", ""name"": ""Drafting View"", ""data"": { ""viewFamily"": ""Drafting"" } }"));
+                var refused = DetailBrowserActions.Insert(doc, Newtonsoft.Json.Linq.JObject.Parse($@"{{ ""files"": [ ""{name}/c.txt"", ""../{name}/a.dwg"", ""{name}/../../x.dwg"" ] }}"));
+                Assert.Equal("Choose at least one drawing.", (string)refused["error"]);
+                var inserted = DetailBrowserActions.Insert(doc, Newtonsoft.Json.Linq.JObject.Parse($@"{{ ""files"": [ ""{name}/a.dwg"" ] }}"));
+                // The stand-in imports no drawing.
+                Assert.Equal((false, 0, 1), ((bool)inserted["ok"], (int)inserted["inserted"], (int)inserted["failed"]));
+            }
+            finally { Directory.Delete(folder, true); }
+        }
+
+        // ---------------- Submittal importer (the panel is WPF; its service loads) ----------------
+
+        [Fact]
+        public void EquipmentImporterWritesEachSubmittalRowOntoTheUnitWithItsMark()
+        {
+            string Unit(long id, string mark, string make) => $@"{{ ""id"": {id}, ""class"": ""FamilyInstance"", ""category"": ""OST_MechanicalEquipment"",
+                ""parameters"": {{ ""ALL_MODEL_MARK"": ""{mark}"", ""Manufacturer"": {make} }} }}";
+            var doc = ModelJobTests.Open(Model("", Unit(10, "AHU-1", @"""""" ), Unit(11, "AHU-2", @"{ ""value"": """", ""readOnly"": true }"), Unit(12, "AHU-3", @"""""")));
+            var rows = Newtonsoft.Json.Linq.JArray.Parse(@"[ { ""Mark"": ""ahu-1"", ""Make"": ""Trane"", ""Volts"": 460 }, { ""Mark"": ""AHU-2"", ""Make"": ""Carrier"" }, { ""Mark"": ""RTU-9"", ""Make"": ""York"" } ]");
+            // As the hub's equipment-importer/commit action calls it.
+            var columns = new List<FentaRel.Services.EquipmentImportService.ColumnMap>
+            {
+                new FentaRel.Services.EquipmentImportService.ColumnMap { Header = "Make", ParamName = "Manufacturer", Scope = "Instance" },
+                new FentaRel.Services.EquipmentImportService.ColumnMap { Header = "Volts", ParamName = "Voltage", Scope = "Instance" }
+            };
+            var preview = new FentaRel.Services.EquipmentImportService().PreviewMatch(doc, rows, columns, "Mark");
+            Assert.Equal(new[] { "RTU-9" }, preview.UnmatchedRows.Select(r => r.Key));
+            Assert.Equal(new[] { "AHU-3" }, preview.UnmatchedEquipment.Select(e => e.Mark));
+            var report = new FentaRel.Services.EquipmentImportService().Commit(doc, rows, columns, "Mark");
+            Assert.Equal((2, 1, 2), (report.Matched, report.ParamsWritten, report.ParamsSkipped));
+            Assert.Equal(new[] { "Trane", "" }, new[] { 10L, 11L }.Select(id => Get(doc, id).LookupParameter("Manufacturer").AsString()));
+            Assert.Equal(new[] { "Voltage: param missing", "Manufacturer: read-only" }, report.Outcomes.SelectMany(o => o.SkipReasons));
+            Assert.Equal("No matched rows. Check the key column and that equipment is placed.", new FentaRel.Services.EquipmentImportService().Commit(doc, rows, columns, "Tag").Error);
+        }
+
+        // ---------------- CAD Ingest (the panel is WPF; its service loads) ----------------
+
+        [Theory]
+        [InlineData("M-401 Equipment.dwg", "M-401", "Schedule")]
+        [InlineData("S-301.dxf", "S-301", "Detail")]
+        [InlineData("../../plan M-101.dwg", "M-101", "Plan")]
+        [InlineData("notes.txt", null, "Spec")]
+        public void CadIngestStagesAnUploadInsideItsSessionAndClassifiesItBySheetNumber(string name, string sheet, string role)
+        {
+            // As the hub's cad-ingest/upload action calls it.
+            var ingest = new FentaRel.Services.CadIngestService();
+            string session = ingest.CreateSession() + "-" + Guid.NewGuid().ToString("N");
+            try
+            {
+                string path = ingest.StageFile(session, name, System.Text.Encoding.ASCII.GetBytes("0\nEOF\n"));
+                Assert.Equal(Path.GetFullPath(ingest.SessionDir(session)), Path.GetDirectoryName(Path.GetFullPath(path)));
+                var classified = ingest.Classify(path);
+                Assert.Equal((sheet, role), (classified.SheetNumber, classified.Role.ToString()));
+                Assert.Throws<ArgumentException>(() => ingest.SessionDir("../" + session));
+            }
+            finally { ingest.DeleteSession(session); }
         }
     }
 }
