@@ -9,8 +9,8 @@ using Xunit;
 
 namespace FentaRel.Tests
 {
-    // The commands open WinForms dialogs on the Xvfb display; Mono's WinForms crashes now and then when other
-    // tests make forms on other threads at the same time, so these run alone.
+    // The commands open WinForms dialogs on the Xvfb display from one thread, as Revit does; they run alone so
+    // that no other test makes forms meanwhile.
     [CollectionDefinition(nameof(CommandJobTests), DisableParallelization = true)]
     public class CommandJobsRunAlone { }
 
@@ -568,6 +568,44 @@ namespace FentaRel.Tests
             WhenShown("Parts Matching", form => form.Close());
             Assert.Equal(Result.Succeeded, Run(new PartsMapperCommand(), doc, "\n", out string message, 150));
             Assert.Null(message);
+        }
+
+        // ---------------- Heal Pipe (connector repair) ----------------
+
+        static string Healable(long id, double x0, double x1, int service = 1) =>
+            Straight(id, "FabricationPart", x0, x1, extra: $@"""uniqueId"": ""p-{id}"", ""data"": {{ ""kind"": ""straight"", ""service"": {service}, ""dimensions"": {{ ""Length"": {x1 - x0} }} }},")
+                .Replace(@"""radius"": 0.25", @"""radius"": 0.25, ""domain"": ""DomainPiping"", ""data"": { ""bodyConnector"": 1 }");
+
+        [Fact]
+        public void HealPipeJoinsTheSelectedPartsTouchingOpposedEndsOfOneLoadedService()
+        {
+            var doc = ModelJobTests.Open(@"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""Water"" } ] } }, ""elements"": [ "
+                + Healable(160, 0, 4) + ", " + Healable(161, 4, 8) + " ] }");
+            // As the Heal Pipe command hands its selection on once access is granted: review, then apply.
+            var service = new FabricationHealConnectionsService(doc);
+            var review = service.Inspect(Parts(doc, 160, 161));
+            Assert.Single(review.Pairs);
+            var result = service.Apply(review);
+            Assert.Equal(1, result.ConnectedPairs);
+            Assert.True(End(doc, 160, 1).IsConnectedTo(End(doc, 161, 0)));
+        }
+
+        [Theory]
+        [InlineData(4 + 0.5 / 12, 1, 1)]   // a half-inch gap: the free straight is extended to close it
+        [InlineData(4, 2, 0)]              // the other part's service is not loaded: no pair
+        [InlineData(4 + 0.5 / 12, 1, 0)]   // …unless a hanger hangs on each straight, which extending would move
+        public void HealPipeExtendsAFreeStraightAcrossASmallGapAndPairsOnlyLoadedServices(double x0, int service, int pairs)
+        {
+            bool hung = pairs == 0 && service == 1;
+            var doc = ModelJobTests.Open(@"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""Water"" } ] } }, ""elements"": [ "
+                + Healable(160, 0, 4) + ", " + Healable(161, x0, 8, service)
+                + (hung ? @", { ""id"": 62, ""class"": ""FabricationPart"", ""data"": { ""kind"": ""hanger"", ""host"": 160 } }, { ""id"": 63, ""class"": ""FabricationPart"", ""data"": { ""kind"": ""hanger"", ""host"": 161 } }" : "") + " ] }");
+            var heal = new FabricationHealConnectionsService(doc);
+            var review = heal.Inspect(Parts(doc, 160, 161));
+            Assert.Equal(service == 1 ? 1 : 0, review.Pairs.Count);
+            if (review.Pairs.Count > 0) Assert.Equal(pairs, heal.Apply(review).ConnectedPairs);
+            Assert.Equal(pairs == 1, End(doc, 160, 1).IsConnected);
+            Assert.Throws<System.InvalidOperationException>(() => heal.Inspect(Parts(doc, 160)));
         }
     }
 }
