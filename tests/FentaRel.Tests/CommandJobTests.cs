@@ -105,6 +105,16 @@ namespace FentaRel.Tests
         }
 
         [Fact]
+        public void HealRunsBridgesTheNearestEndFirstAndEachEndOnce()
+        {
+            // Pipes 51 and 52 both lie on 50's axis beyond its open end, 2 in and 1 in away.
+            var doc = ModelJobTests.Open(Model(Straight(50, "Pipe", 0, 5), Straight(51, "Pipe", 5 + 2.0 / 12, 9), Straight(52, "Pipe", 5 + 1.0 / 12, 8)));
+            Assert.Equal(Result.Succeeded, Run(new HealRunsCommand(), doc, "yes\n\n", out _));
+            Assert.True(End(doc, 50, 1).IsConnectedTo(End(doc, 52, 0)) || End(doc, 52, 0).IsConnectedTo(End(doc, 50, 1)));
+            Assert.False(End(doc, 51, 0).IsConnected);
+        }
+
+        [Fact]
         public void HealRunsDeclinedOrOnAReadOnlyModelChangesNothing()
         {
             var doc = ModelJobTests.Open(Model(Straight(50, "Pipe", 0, 5), Straight(51, "Pipe", 5.1, 9)));
