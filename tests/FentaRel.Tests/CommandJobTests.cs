@@ -281,6 +281,24 @@ namespace FentaRel.Tests
             Assert.Equal(-0.25 + 0.5 + 2.0 / 12 + 1.0 / 12, Bottom(doc, 81), 6);
         }
 
+        [Fact]
+        public void AlignBottomKeepsItsDialogOpenOnAnUnreadableElevationAndCancelMovesNothing()
+        {
+            var doc = AlignModel();
+            bool stayedOpen = false;
+            WhenShown("Align Bottom of Insulation", form =>
+            {
+                All<System.Windows.Forms.TextBox>(form)[0].Text = "1,5";
+                Click(form, "OK");
+                stayedOpen = form.Visible;
+                Click(form, "Cancel");
+            });
+            Assert.Equal(Result.Cancelled, Run(new AlignBottomInsulationCommand(), doc, "\n", out _, 80, 81));
+            Assert.True(stayedOpen);
+            Assert.Equal(-0.25, Bottom(doc, 80), 6);
+            Assert.True(End(doc, 82, 0).IsConnected);
+        }
+
         // ---------------- Add Custom Parameter ----------------
 
         static Result AddParameter(Document doc, string name, bool uncheckAll, out string message)
