@@ -9,6 +9,12 @@ using Xunit;
 
 namespace FentaRel.Tests
 {
+    // The commands open WinForms dialogs on the Xvfb display from one thread, as Revit does; they run alone so
+    // that no other test makes forms meanwhile.
+    [CollectionDefinition(nameof(CommandJobTests), DisableParallelization = true)]
+    public class CommandJobsRunAlone { }
+
+    [Collection(nameof(CommandJobTests))]
     public class CommandJobTests
     {
         // A straight along X from x0 to x1 at height z, side offset y: its two end connectors face outwards.
@@ -34,10 +40,43 @@ namespace FentaRel.Tests
             System.Console.SetIn(new StringReader(answers));
             try
             {
-                message = null;
-                return command.Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet());
+                string said = null;
+                var result = OnRevitThread(() =>
+                {
+                    if (_pendingDialog != null) StartDialogTimer(_pendingDialog.Value.Title, _pendingDialog.Value.Act);
+                    _pendingDialog = null;
+                    return command.Execute(new ExternalCommandData { Application = ui }, ref said, new ElementSet());
+                });
+                message = said;
+                return result;
             }
             finally { System.Console.SetIn(input); }
+        }
+
+        // Revit runs commands and owns its windows on one UI thread; WinForms under Mono wants the same,
+        // so commands (and the forms they open) run on one thread here too.
+        static readonly System.Collections.Concurrent.BlockingCollection<System.Action> RevitThreadWork = StartRevitThread();
+
+        static System.Collections.Concurrent.BlockingCollection<System.Action> StartRevitThread()
+        {
+            var work = new System.Collections.Concurrent.BlockingCollection<System.Action>();
+            var thread = new System.Threading.Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+            thread.SetApartmentState(System.Threading.ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
+        static T OnRevitThread<T>(System.Func<T> job)
+        {
+            T result = default(T);
+            System.Exception error = null;
+            using (var done = new System.Threading.ManualResetEventSlim())
+            {
+                RevitThreadWork.Add(() => { try { result = job(); } catch (System.Exception ex) { error = ex; } finally { done.Set(); } });
+                done.Wait();
+            }
+            if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+            return result;
         }
 
         // ---------------- Heal Runs ----------------
@@ -63,6 +102,16 @@ namespace FentaRel.Tests
             Assert.Equal(Result.Succeeded, Run(new HealRunsCommand(), doc, "yes\n\n", out _));
             Assert.False(End(doc, 50, 1).IsConnected);
             Assert.True(End(doc, 50, 1).Origin.IsAlmostEqualTo(new XYZ(5, 0, 0)));
+        }
+
+        [Fact]
+        public void HealRunsBridgesTheNearestEndFirstAndEachEndOnce()
+        {
+            // Pipes 51 and 52 both lie on 50's axis beyond its open end, 2 in and 1 in away.
+            var doc = ModelJobTests.Open(Model(Straight(50, "Pipe", 0, 5), Straight(51, "Pipe", 5 + 2.0 / 12, 9), Straight(52, "Pipe", 5 + 1.0 / 12, 8)));
+            Assert.Equal(Result.Succeeded, Run(new HealRunsCommand(), doc, "yes\n\n", out _));
+            Assert.True(End(doc, 50, 1).IsConnectedTo(End(doc, 52, 0)) || End(doc, 52, 0).IsConnectedTo(End(doc, 50, 1)));
+            Assert.False(End(doc, 51, 0).IsConnected);
         }
 
         [Fact]
@@ -166,19 +215,26 @@ namespace FentaRel.Tests
 
         // ---------------- Align Bottom of Insulation ----------------
 
-        // Fills the WinForms dialog with the given title once it shows (on the Xvfb display), then acts on it.
-        static void WhenShown(string title, System.Action<System.Windows.Forms.Form> act)
+        // Fills the WinForms dialog with the given title once the next command shows it (on the Xvfb display).
+        static (string Title, System.Action<System.Windows.Forms.Form> Act)? _pendingDialog;
+
+        static void WhenShown(string title, System.Action<System.Windows.Forms.Form> act) => _pendingDialog = (title, act);
+
+        static void StartDialogTimer(string title, System.Action<System.Windows.Forms.Form> act)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
-                var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title && f.Visible);
-                if (form == null) return;
+                var form = OpenForm(title);
+                if (form == null || !form.Visible) return;
                 timer.Stop();
                 act(form);
             };
             timer.Start();
         }
+
+        static System.Windows.Forms.Form OpenForm(string title) =>
+            System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title);
 
         static T[] All<T>(System.Windows.Forms.Control parent) where T : System.Windows.Forms.Control =>
             parent.Controls.Cast<System.Windows.Forms.Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(All<T>(c))).ToArray();
@@ -223,6 +279,24 @@ namespace FentaRel.Tests
             Assert.Equal(-0.25, Bottom(doc, 80), 6);
             // Pipe 80 takes 6 in; fab 81's insulation starts 2 in above it.
             Assert.Equal(-0.25 + 0.5 + 2.0 / 12 + 1.0 / 12, Bottom(doc, 81), 6);
+        }
+
+        [Fact]
+        public void AlignBottomKeepsItsDialogOpenOnAnUnreadableElevationAndCancelMovesNothing()
+        {
+            var doc = AlignModel();
+            bool stayedOpen = false;
+            WhenShown("Align Bottom of Insulation", form =>
+            {
+                All<System.Windows.Forms.TextBox>(form)[0].Text = "1,5";
+                Click(form, "OK");
+                stayedOpen = form.Visible;
+                Click(form, "Cancel");
+            });
+            Assert.Equal(Result.Cancelled, Run(new AlignBottomInsulationCommand(), doc, "\n", out _, 80, 81));
+            Assert.True(stayedOpen);
+            Assert.Equal(-0.25, Bottom(doc, 80), 6);
+            Assert.True(End(doc, 82, 0).IsConnected);
         }
 
         // ---------------- Add Custom Parameter ----------------
@@ -331,15 +405,18 @@ namespace FentaRel.Tests
         {
             var doc = ModelJobTests.Open(Model(Spooled(100, 4, "S-2", "A1"), Spooled(101, 2.5, " s-2 ", "", "Shop"), Spooled(102, 1, "S-1"), Spooled(103, 1, " ")));
             Assert.Equal(Result.Succeeded, Run(new SpoolManagerCommand(), doc, "\n", out string message));
-            var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Single(f => f.Text == "Spool Manager");
-            try
+            var rows = OnRevitThread(() =>
             {
-                var grid = All<System.Windows.Forms.DataGridView>(form).Single();
-                var rows = grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Select(r => string.Join("|", r.Cells.Cast<System.Windows.Forms.DataGridViewCell>().Select(c => c.Value))).ToArray();
-                Assert.Equal(new[] { "S-1||1|1|", "S-2|A1|2|6.5|Shop" }, rows);
-            }
-            finally { Click(form, "Close"); }
-            Assert.DoesNotContain(System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>(), f => f.Text == "Spool Manager");
+                var form = OpenForm("Spool Manager");
+                try
+                {
+                    return All<System.Windows.Forms.DataGridView>(form).Single().Rows.Cast<System.Windows.Forms.DataGridViewRow>()
+                        .Select(r => string.Join("|", r.Cells.Cast<System.Windows.Forms.DataGridViewCell>().Select(c => c.Value))).ToArray();
+                }
+                finally { Click(form, "Close"); }
+            });
+            Assert.Equal(new[] { "S-1||1|1|", "S-2|A1|2|6.5|Shop" }, rows);
+            Assert.Null(OnRevitThread(() => OpenForm("Spool Manager")));
         }
 
         // ---------------- Export to Beacon ----------------
@@ -419,6 +496,144 @@ namespace FentaRel.Tests
             Assert.Equal(held ? 1 : 0, result.Skipped);
             Assert.False(End(doc, 120, 1).IsConnected);
             Assert.True(End(doc, 121, 0).Origin.IsAlmostEqualTo(new XYZ(x0, 0, 0)));
+        }
+
+        // ---------------- Smart Tag All MEP (Tag Optimizer) ----------------
+
+        // Pipes 140 and 141 share a type and lie within 2 ft of each other; pipe 142 is far off. View 30 is a plan, 31 a template.
+        static Document TagModel(bool tagType = true) => ModelJobTests.Open(@"{ ""info"": {}, ""activeView"": 30, ""elements"": [
+            { ""id"": 30, ""class"": ""ViewPlan"", ""name"": ""L1"", ""data"": { ""viewType"": ""FloorPlan"", ""scale"": 48 } },
+            { ""id"": 31, ""class"": ""ViewPlan"", ""name"": ""Template"", ""data"": { ""viewType"": ""FloorPlan"", ""isTemplate"": true } },
+            { ""id"": 7, ""class"": ""PipeType"", ""name"": ""Standard"" },"
+            + (tagType ? @"{ ""id"": 4, ""class"": ""Family"", ""name"": ""Pipe Tag"" }, { ""id"": 5, ""class"": ""FamilySymbol"", ""name"": ""Size"", ""category"": ""OST_PipeTags"", ""data"": { ""family"": 4 } }," : "")
+            + Straight(140, "Pipe", 0, 4, extra: @"""type"": 7,") + ", " + Straight(141, "Pipe", 0.5, 4.5, y: 1, extra: @"""type"": 7,") + ", "
+            + Straight(142, "Pipe", 20, 24, extra: @"""type"": 7,") + " ] }");
+
+        static long[] Tagged(Document doc) => new FilteredElementCollector(doc).OfClass(typeof(IndependentTag)).Cast<IndependentTag>()
+            .SelectMany(t => t.GetTaggedLocalElementIds()).Select(id => id.Value).OrderBy(id => id).ToArray();
+
+        [Fact]
+        public void SmartTagTagsEachMepRunOfTheViewOnceAndOneOfAClusterOfTheSameType()
+        {
+            var doc = TagModel();
+            Assert.Equal(Result.Succeeded, Run(new TagOptimizerCommand(), doc, "\n", out _));
+            Assert.Equal(new long[] { 140, 142 }, Tagged(doc));
+            Assert.Equal(Result.Succeeded, Run(new TagOptimizerCommand(), doc, "\n", out _));
+            Assert.Equal(new long[] { 140, 142 }, Tagged(doc));
+        }
+
+        [Fact]
+        public void SmartTagStopsInAViewTemplateAndPlacesNothingWithoutATagType()
+        {
+            var doc = TagModel();
+            var ui = new UIApplication(doc.Application);
+            ui.Activate(doc).ActiveView = (View)Get(doc, 31);
+            string message = null;
+            Assert.Equal(Result.Cancelled, OnRevitThread(() => new TagOptimizerCommand().Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet())));
+            Assert.Empty(Tagged(doc));
+            var untyped = TagModel(tagType: false);
+            Assert.Equal(Result.Succeeded, Run(new TagOptimizerCommand(), untyped, "\n", out _));
+            Assert.Empty(Tagged(untyped));
+        }
+
+        // ---------------- Pipe rack settings (rack page's load and save) ----------------
+
+        [Fact]
+        public void RackSettingsSavedInAProjectReplaceTheDefaultRulesAndWinOverTheUserFile()
+        {
+            string userFile = FentaRel.Models.PipeRackSettings.UserWritePath;
+            string kept = File.Exists(userFile) ? File.ReadAllText(userFile) : null;
+            try
+            {
+                var project = ModelJobTests.Open();
+                var saved = PipeRackSettingsBetaCommand.SaveFromBridge(project, Newtonsoft.Json.Linq.JObject.Parse(
+                    @"{ ""settings"": { ""RodToStructureClearanceInches"": 3.5, ""Rules"": [ { ""Name"": ""Wide"", ""MaxSizeInches"": 24.0 } ] } }"));
+                Assert.True((bool)saved["ok"], (string)saved["error"]);
+                PipeRackSettingsBetaCommand.SaveFromBridge(ModelJobTests.Open(), Newtonsoft.Json.Linq.JObject.Parse(@"{ ""settings"": { ""RodToStructureClearanceInches"": 4.0 } }"));
+                var loaded = PipeRackSettingsBetaCommand.LoadForBridge(project);
+                Assert.True((bool)loaded["savedInProject"]);
+                Assert.Equal(3.5, (double)loaded["settings"]["RodToStructureClearanceInches"]);
+                Assert.Equal("Wide", (string)((Newtonsoft.Json.Linq.JArray)loaded["settings"]["Rules"]).Single()["Name"]);
+                Assert.Equal("No rack settings to save.", (string)PipeRackSettingsBetaCommand.SaveFromBridge(project, new Newtonsoft.Json.Linq.JObject())["error"]);
+                Assert.Equal("No active document.", (string)PipeRackSettingsBetaCommand.LoadForBridge(null)["error"]);
+            }
+            finally
+            {
+                if (kept != null) File.WriteAllText(userFile, kept);
+                else File.Delete(userFile);
+            }
+        }
+
+        // ---------------- Parts Mapper ----------------
+
+        // A mitered duct elbow (150), a steel tee (151), an 11.25° pipe elbow (153) and a fab fitting (152); service 1 offers a rectangular elbow.
+        static Document AdjacencyModel() => ModelJobTests.Open(@"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""Duct"",
+                ""palettes"": [ { ""name"": ""Rectangular Fittings"", ""buttons"": [ { ""name"": ""Rect Elbow"" }, { ""name"": ""Radius Ell"" } ] } ] } ] } }, ""elements"": [
+            { ""id"": 4, ""class"": ""Family"", ""name"": ""Rectangular Elbow"" }, { ""id"": 5, ""class"": ""FamilySymbol"", ""name"": ""Mitered"", ""category"": ""OST_DuctFitting"", ""data"": { ""family"": 4 } },
+            { ""id"": 6, ""class"": ""Family"", ""name"": ""Tee - Steel"" }, { ""id"": 7, ""class"": ""FamilySymbol"", ""name"": ""Standard"", ""category"": ""OST_PipeFitting"", ""data"": { ""family"": 6 } },
+            { ""id"": 8, ""class"": ""Family"", ""name"": ""Elbow - Generic"" }, { ""id"": 9, ""class"": ""FamilySymbol"", ""name"": ""Standard"", ""category"": ""OST_PipeFitting"", ""data"": { ""family"": 8 } },
+            { ""id"": 150, ""class"": ""FamilyInstance"", ""category"": ""OST_DuctFitting"", ""type"": 5 },
+            { ""id"": 151, ""class"": ""FamilyInstance"", ""category"": ""OST_PipeFitting"", ""type"": 7 },
+            { ""id"": 153, ""class"": ""FamilyInstance"", ""category"": ""OST_PipeFitting"", ""type"": 9, ""parameters"": { ""Angle"": 0.19634954084936207 } },
+            { ""id"": 152, ""class"": ""FabricationPart"", ""name"": ""Elbow"", ""category"": ""OST_FabricationDuctwork"", ""data"": { ""kind"": ""fitting"" } } ] }");
+
+        [Fact]
+        public void PartsMapperClassifiesTheModelsFittingsAndSuggestsTheCatalogButtonThatScoresHighest()
+        {
+            var doc = AdjacencyModel();
+            // With nothing selected the command scans the whole model, as here.
+            var candidates = new AdjacencyDetectorService(doc).Detect(new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElementIds().ToList());
+            Assert.Equal(new[] { "153 Low-Angle Elbow", "150 Mitered Elbow" }, candidates.Select(c => c.OriginalElementId.Value + " " + c.PatternLabel));
+            Assert.Equal("Rectangular Fittings / Rect Elbow", candidates[1].SuggestedRule.DisplayName);
+            Assert.Single(candidates[1].AvailableRules);
+            Assert.Same(candidates[1].SuggestedRule, candidates[1].ChosenRule);
+        }
+
+        [Fact]
+        public void PartsMapperOpensItsMatchingFormOnTheSelectionAndCloses()
+        {
+            var doc = AdjacencyModel();
+            WhenShown("Parts Matching", form => form.Close());
+            Assert.Equal(Result.Succeeded, Run(new PartsMapperCommand(), doc, "\n", out string message, 150));
+            Assert.Null(message);
+        }
+
+        // ---------------- Heal Pipe (connector repair) ----------------
+
+        static string Healable(long id, double x0, double x1, int service = 1) =>
+            Straight(id, "FabricationPart", x0, x1, extra: $@"""uniqueId"": ""p-{id}"", ""data"": {{ ""kind"": ""straight"", ""service"": {service}, ""dimensions"": {{ ""Length"": {x1 - x0} }} }},")
+                .Replace(@"""radius"": 0.25", @"""radius"": 0.25, ""domain"": ""DomainPiping"", ""data"": { ""bodyConnector"": 1 }");
+
+        [Fact]
+        public void HealPipeJoinsTheSelectedPartsTouchingOpposedEndsOfOneLoadedService()
+        {
+            var doc = ModelJobTests.Open(@"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""Water"" } ] } }, ""elements"": [ "
+                + Healable(160, 0, 4) + ", " + Healable(161, 4, 8) + " ] }");
+            // As the Heal Pipe command hands its selection on once access is granted: review, then apply.
+            var service = new FabricationHealConnectionsService(doc);
+            var review = service.Inspect(Parts(doc, 160, 161));
+            Assert.Single(review.Pairs);
+            var result = service.Apply(review);
+            Assert.Equal(1, result.ConnectedPairs);
+            Assert.True(End(doc, 160, 1).IsConnectedTo(End(doc, 161, 0)));
+        }
+
+        [Theory]
+        [InlineData(4 + 0.5 / 12, 1, 1)]   // a half-inch gap: the free straight is extended to close it
+        [InlineData(4, 2, 0)]              // the other part's service is not loaded: no pair
+        [InlineData(4 + 0.5 / 12, 1, 0)]   // …unless a hanger hangs on each straight, which extending would move
+        public void HealPipeExtendsAFreeStraightAcrossASmallGapAndPairsOnlyLoadedServices(double x0, int service, int pairs)
+        {
+            bool hung = pairs == 0 && service == 1;
+            var doc = ModelJobTests.Open(@"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""Water"" } ] } }, ""elements"": [ "
+                + Healable(160, 0, 4) + ", " + Healable(161, x0, 8, service)
+                + (hung ? @", { ""id"": 62, ""class"": ""FabricationPart"", ""data"": { ""kind"": ""hanger"", ""host"": 160 } }, { ""id"": 63, ""class"": ""FabricationPart"", ""data"": { ""kind"": ""hanger"", ""host"": 161 } }" : "") + " ] }");
+            var heal = new FabricationHealConnectionsService(doc);
+            var review = heal.Inspect(Parts(doc, 160, 161));
+            Assert.Equal(service == 1 ? 1 : 0, review.Pairs.Count);
+            if (review.Pairs.Count > 0) Assert.Equal(pairs, heal.Apply(review).ConnectedPairs);
+            Assert.Equal(pairs == 1, End(doc, 160, 1).IsConnected);
+            Assert.Throws<System.InvalidOperationException>(() => heal.Inspect(Parts(doc, 160)));
         }
     }
 }
