@@ -44,8 +44,21 @@ namespace FentaRel.Services
         /// </summary>
         private const long TIME_BUDGET_MS = 120000;
 
-        private static readonly BuiltInCategory[] ObstructionCategories;
-        private static readonly BuiltInCategory[] SubjectCategories;
+        // The first commit declared both lists without values. Subjects are the MEP runs, fittings,
+        // accessories, fabrication parts and equipment checked against walls; whatever stands in
+        // front of an equipment unit (those, walls and structure) blocks its service access.
+        private static readonly BuiltInCategory[] SubjectCategories =
+        {
+            BuiltInCategory.OST_PipeCurves, BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_Conduit, BuiltInCategory.OST_CableTray,
+            BuiltInCategory.OST_FlexPipeCurves, BuiltInCategory.OST_FlexDuctCurves, BuiltInCategory.OST_PipeFitting, BuiltInCategory.OST_DuctFitting,
+            BuiltInCategory.OST_ConduitFitting, BuiltInCategory.OST_CableTrayFitting, BuiltInCategory.OST_PipeAccessory, BuiltInCategory.OST_DuctAccessory,
+            BuiltInCategory.OST_FabricationPipework, BuiltInCategory.OST_FabricationDuctwork, BuiltInCategory.OST_FabricationContainment,
+            BuiltInCategory.OST_MechanicalEquipment, BuiltInCategory.OST_ElectricalEquipment, BuiltInCategory.OST_PlumbingFixtures,
+        };
+        private static readonly BuiltInCategory[] ObstructionCategories = SubjectCategories.Concat(new[]
+        {
+            BuiltInCategory.OST_Walls, BuiltInCategory.OST_Columns, BuiltInCategory.OST_StructuralColumns, BuiltInCategory.OST_StructuralFraming,
+        }).ToArray();
 
         public ClearanceCheckService(UIDocument uidoc)
         {
