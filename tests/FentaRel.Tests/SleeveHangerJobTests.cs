@@ -422,12 +422,13 @@ namespace FentaRel.Tests
             Assert.Single(FabParts(doc));
         }
 
-        // Two straight fabrication pipes on a floor plan, and a pipework tag family.
+        // Two straight fabrication pipes (piping ends facing apart) on a floor plan, and a pipework tag family.
         static Document TagModel()
         {
             string Part(int id, double x0, double x1) => @"{ ""id"": " + id + @", ""class"": ""FabricationPart"", ""name"": ""Pipe"", ""category"": ""OST_FabricationPipework"", ""level"": 2,
                 ""location"": { ""curve"": [[" + x0 + @", 0, 9], [" + x1 + @", 0, 9]] }, ""data"": { ""kind"": ""straight"", ""service"": 1 },
-                ""connectors"": [ { ""id"": 0, ""origin"": [" + x0 + @", 0, 9], ""radius"": 0.1667 }, { ""id"": 1, ""origin"": [" + x1 + @", 0, 9], ""radius"": 0.1667 } ] }";
+                ""connectors"": [ { ""id"": 0, ""origin"": [" + x0 + @", 0, 9], ""direction"": [-1, 0, 0], ""radius"": 0.1667, ""domain"": ""DomainPiping"" },
+                    { ""id"": 1, ""origin"": [" + x1 + @", 0, 9], ""direction"": [1, 0, 0], ""radius"": 0.1667, ""domain"": ""DomainPiping"" } ] }";
             return ModelJobTests.Open(@"{ ""info"": { ""fabrication"": { ""name"": ""Cfg"", ""services"": [ { ""id"": 1, ""name"": ""Plumbing"" } ] } }, ""elements"": [ " + Levels + @",
                 { ""id"": 30, ""class"": ""ViewPlan"", ""name"": ""L1 Plan"", ""level"": 2, ""data"": { ""viewType"": ""FloorPlan"", ""scale"": 48 } },
                 { ""id"": 31, ""class"": ""View3D"", ""name"": ""3D"", ""data"": { ""viewType"": ""ThreeD"" } },

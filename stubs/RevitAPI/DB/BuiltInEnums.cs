@@ -1,6 +1,8 @@
-// Stand-in for the Revit API: built-in categories and parameters the add-in names (own numbering).
+// Stand-in for the Revit API: built-in categories and parameters the add-in names (own numbering, save the ids the add-in compares).
 namespace Autodesk.Revit.DB
 {
+    // A category whose id the add-in compares as a number gets the value the add-in names for it
+    // (the file is noted beside it); the others keep the stand-in's own numbering.
     public enum BuiltInCategory
     {
         INVALID = -1,
@@ -13,9 +15,9 @@ namespace Autodesk.Revit.DB
         OST_Columns = -2000007,
         OST_CommunicationDevices = -2000008,
         OST_Conduit = -2000009,
-        OST_ConduitCenterLine = -2000010,
-        OST_ConduitFitting = -2008128, // the add-in compares this id (ConduitNativePathBuilder.ConduitFittingCategoryId)
-        OST_ConduitFittingCenterLine = -2000012,
+        OST_ConduitCenterLine = -2008139, // ConduitNativePreviewService
+        OST_ConduitFitting = -2008128, // ConduitNativePathBuilder.ConduitFittingCategoryId
+        OST_ConduitFittingCenterLine = -2008141, // ConduitNativePreviewService
         OST_ConduitFittingTags = -2000013,
         OST_ConduitTags = -2000014,
         OST_DataDevices = -2000015,
@@ -24,74 +26,74 @@ namespace Autodesk.Revit.DB
         OST_Dimensions = -2000018,
         OST_DoorTags = -2000019,
         OST_Doors = -2000020,
-        OST_DuctAccessory = -2000021,
-        OST_DuctAccessoryTags = -2000022,
-        OST_DuctCurves = -2000023,
+        OST_DuctAccessory = -2008016, // DimensionService.2 accessories, SleeveService.7 duct trade
+        OST_DuctAccessoryTags = -2008017, // AssemblySheetAnnotations.TagCategories
+        OST_DuctCurves = -2008000, // DimensionService.2 IncludeDucts
         OST_DuctCurvesTemporary = -2000024,
-        OST_DuctFitting = -2000025,
-        OST_DuctFittingTags = -2000026,
+        OST_DuctFitting = -2008010, // DimensionService.2 fittings, SleeveService.7 duct trade
+        OST_DuctFittingTags = -2008061, // AssemblySheetAnnotations.TagCategories
         OST_DuctInsulations = -2000027,
         OST_DuctLinings = -2000028,
         OST_DuctLocationPoints = -2000029,
-        OST_DuctTags = -2000030,
-        OST_DuctTerminal = -2000031,
-        OST_ElectricalCircuit = -2000032,
-        OST_ElectricalEquipment = -2000033,
+        OST_DuctTags = -2008003, // AssemblySheetAnnotations.TagCategories
+        OST_DuctTerminal = -2008013, // SystemScopeResolver.AirTerminalCatId
+        OST_ElectricalCircuit = -2000117,
+        OST_ElectricalEquipment = -2001040, // ConduitRackNetworkReader receiving equipment
         OST_ElectricalFixtures = -2000034,
-        OST_Elevator = -2000035,
-        OST_FabricationContainment = -2000036,
-        OST_FabricationContainmentTags = -2000037,
-        OST_FabricationDuctwork = -2000038,
+        OST_Elevator = -2000118,
+        OST_FabricationContainment = -2008212, // FabTagPlacementService.2
+        OST_FabricationContainmentTags = -2008213, // FabTagPlacementService.2
+        OST_FabricationDuctwork = -2008193, // FabTagPlacementService.2
         OST_FabricationDuctworkInsulation = -2000039,
         OST_FabricationDuctworkLining = -2000040,
-        OST_FabricationDuctworkTags = -2000041,
+        OST_FabricationDuctworkTags = -2008194, // FabTagPlacementService.2
         OST_FabricationHangerAccessory = -2000042,
         OST_FabricationHangerDuctwork = -2000043,
         OST_FabricationHangerPipework = -2000044,
-        OST_FabricationHangerTags = -2000045,
-        OST_FabricationHangers = -2000046,
+        OST_FabricationHangerTags = -2008204, // AssemblySheetAnnotations.TagCategories
+        OST_FabricationHangers = -2008203, // FentaRelHubCommand.57 LayoutHangerPickFilter
         OST_FabricationHydronicPiping = -2000047,
         OST_FabricationHydronicPipingInsulation = -2000048,
-        OST_FabricationPipework = -2000049,
-        OST_FabricationPipeworkInsulation = -2000050,
-        OST_FabricationPipeworkTags = -2000051,
+        OST_FabricationPipework = -2008208, // FabTagPlacementService.2
+        OST_FabricationPipeworkInsulation = -2008221, // FabricationPipeInsulationProof.IsWrapper
+        OST_FabricationPipeworkTags = -2008209, // FabTagPlacementService.2
         OST_FireAlarmDevices = -2000052,
-        OST_FlexDuctCurves = -2000053,
-        OST_FlexPipeCurves = -2000054,
-        OST_Floors = -2000055,
+        OST_FlexDuctCurves = -2008020, // SystemScopeResolver.FlexDuctCatId
+        OST_FlexPipeCurves = -2008050, // SystemScopeResolver.FlexPipeCatId
+        OST_Floors = -2000032, // HangerService.9
         OST_Furniture = -2000056,
         OST_GenericAnnotation = -2000057,
         OST_GenericModel = -2000058,
         OST_Grids = -2000059,
         OST_LegendComponents = -2000060,
         OST_Levels = -2000061,
-        OST_LightingDevices = -2000062,
-        OST_LightingFixtures = -2000063,
+        OST_LightingDevices = -2008087, // ConduitLightingRolePolicy
+        OST_LightingFixtures = -2001120, // ConduitLightingRolePolicy
         OST_Lines = -2000064,
         OST_MEPSpaces = -2000065,
         OST_Mass = -2000066,
-        OST_MechanicalEquipment = -2000067,
+        OST_MechanicalEquipment = -2001140, // SystemScopeResolver.MechanicalEquipmentCatId
         OST_MechanicalEquipmentSet = -2000068,
-        OST_MechanicalEquipmentTags = -2000069,
+        OST_MechanicalEquipmentTags = -2005009, // AssemblySheetAnnotations.TagCategories
         OST_MedicalEquipment = -2000070,
-        OST_MultiCategoryTags = -2000071,
+        OST_MultiCategoryTags = -2005022, // FabTagPlacementService.2
         OST_NoCategory = -2000072,
         OST_NurseCallDevices = -2000073,
         OST_Parts = -2000074,
-        OST_PipeAccessory = -2000075,
-        OST_PipeAccessoryTags = -2000076,
-        OST_PipeCurves = -2000077,
+        OST_PipeAccessory = -2008055, // DimensionService.2 accessories, SleeveService.7 pipe trade
+        OST_PipeAccessoryTags = -2008056, // AssemblySheetAnnotations.TagCategories
+        OST_PipeCurves = -2008044, // DimensionService.2 IncludePipes
         OST_PipeCurvesTemporary = -2000078,
-        OST_PipeFitting = -2000079,
-        OST_PipeFittingTags = -2000080,
+        OST_PipeFitting = -2008049, // DimensionService.2 fittings, SleeveService.7 pipe trade
+        OST_PipeFittingTags = -2008060, // AssemblySheetAnnotations.TagCategories
         OST_PipeInsulations = -2000081,
         OST_PipeSegments = -2000082,
-        OST_PipeTags = -2000083,
+        OST_PipeTags = -2008047, // AssemblySheetAnnotations.TagCategories
         OST_PipeTerminal = -2000084,
         OST_PlaceHolderPipes = -2000085,
-        OST_PlumbingFixtures = -2000086,
+        OST_PlumbingFixtures = -2001160, // SystemScopeResolver.PlumbingFixtureCatId
         OST_Railings = -2000087,
-        OST_Roofs = -2000088,
+        OST_Roofs = -2000035, // HangerService.9
         OST_RoomSeparationLines = -2000089,
         OST_RoomTags = -2000090,
         OST_Rooms = -2000091,
@@ -102,7 +104,7 @@ namespace Autodesk.Revit.DB
         OST_Site = -2000096,
         OST_SpecialityEquipment = -2000097,
         OST_SpecialtyEquipment = -2000098,
-        OST_Sprinklers = -2000099,
+        OST_Sprinklers = -2008099, // SystemScopeResolver.SprinklerCatId
         OST_Stairs = -2000100,
         OST_StairsRailing = -2000101,
         OST_StructuralColumns = -2000102,
@@ -116,10 +118,10 @@ namespace Autodesk.Revit.DB
         OST_TitleBlocks = -2000110,
         OST_Viewports = -2000111,
         OST_Views = -2000112,
-        OST_Walls = -2000113,
+        OST_Walls = -2000011, // FentaRelHubCommand.10
         OST_Windows = -2000114,
         OST_GenericModelTags = -2000115,
-        OST_PlumbingFixtureTags = -2000116,
+        OST_PlumbingFixtureTags = -2005010, // AssemblySheetAnnotations.TagCategories
     }
 
     public enum BuiltInParameter
