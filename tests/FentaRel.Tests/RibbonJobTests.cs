@@ -203,12 +203,13 @@ namespace FentaRel.Tests
             using (var tx = new Transaction(doc, "test")) { tx.Start(); run(); tx.Commit(); }
         }
 
-        // Two straight fabrication pipes on a floor plan, tagged by a FentaRel preset (which stamps each tag).
+        // Two straight fabrication pipes (piping ends facing apart) on a floor plan, tagged by a FentaRel preset (which stamps each tag).
         static Document TaggedModel(long activeView = 30)
         {
             string Part(int id, double x0, double x1) => $@"{{ ""id"": {id}, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationPipework"", ""level"": 2,
                 ""location"": {{ ""curve"": [[{x0}, 0, 9], [{x1}, 0, 9]] }}, ""data"": {{ ""kind"": ""straight"", ""service"": 1 }},
-                ""connectors"": [ {{ ""id"": 0, ""origin"": [{x0}, 0, 9], ""radius"": 0.1667 }}, {{ ""id"": 1, ""origin"": [{x1}, 0, 9], ""radius"": 0.1667 }} ] }}";
+                ""connectors"": [ {{ ""id"": 0, ""origin"": [{x0}, 0, 9], ""direction"": [-1, 0, 0], ""radius"": 0.1667, ""domain"": ""DomainPiping"" }},
+                    {{ ""id"": 1, ""origin"": [{x1}, 0, 9], ""direction"": [1, 0, 0], ""radius"": 0.1667, ""domain"": ""DomainPiping"" }} ] }}";
             var doc = ModelJobTests.Open(Model(@"""fabrication"": { ""name"": ""Cfg"", ""services"": [ { ""id"": 1, ""name"": ""Plumbing"" } ] }",
                 @"{ ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } }",
                 @"{ ""id"": 30, ""class"": ""ViewPlan"", ""name"": ""L1 Plan"", ""level"": 2, ""data"": { ""viewType"": ""FloorPlan"", ""scale"": 48 } }",
