@@ -55,7 +55,7 @@ namespace FentaRel.Tests
 
         // Revit runs commands and owns its windows on one UI thread; WinForms under Mono wants the same,
         // so commands (and the forms they open) run on one thread here too.
-        static readonly System.Collections.Concurrent.BlockingCollection<System.Action> RevitThreadWork = StartRevitThread();
+        internal static readonly System.Collections.Concurrent.BlockingCollection<System.Action> RevitThreadWork = StartRevitThread();
 
         static System.Collections.Concurrent.BlockingCollection<System.Action> StartRevitThread()
         {

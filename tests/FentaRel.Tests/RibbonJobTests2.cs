@@ -38,16 +38,7 @@ namespace FentaRel.Tests
 
         // Revit runs commands and owns their windows on one UI thread; WinForms under Mono wants the same, so the
         // commands (and the dialogs they open) run on one thread here.
-        static readonly System.Collections.Concurrent.BlockingCollection<System.Action> RevitThread = StartRevitThread();
-
-        static System.Collections.Concurrent.BlockingCollection<System.Action> StartRevitThread()
-        {
-            var work = new System.Collections.Concurrent.BlockingCollection<System.Action>();
-            var thread = new System.Threading.Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
-            thread.SetApartmentState(System.Threading.ApartmentState.STA);
-            thread.Start();
-            return work;
-        }
+        static readonly System.Collections.Concurrent.BlockingCollection<System.Action> RevitThread = CommandJobTests.RevitThreadWork;
 
         static string _dialogTitle;
         static System.Action<System.Windows.Forms.Form> _dialogAct;
