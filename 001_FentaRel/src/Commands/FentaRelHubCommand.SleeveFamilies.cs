@@ -1,8 +1,8 @@
 using System;
-using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using FentaRel.Services;
 using Newtonsoft.Json.Linq;
 
 namespace FentaRel.Commands
@@ -13,45 +13,41 @@ namespace FentaRel.Commands
 
         /// <summary>
         /// "Generate Round Sleeve" / "Generate Rect Sleeve": loads FentaRel_Sleeve_RD.rfa or
-        /// FentaRel_Sleeve_SQ.rfa from the bundle (payload shape "round", else rectangular).
+        /// FentaRel_Sleeve_SQ.rfa from the bundle (payload shape "round", else rectangular), through
+        /// the sleeve service's own folder search (user data, bundle R&lt;version&gt;, bundle).
         /// </summary>
         private static JObject SleevesGenerateFamily(UIApplication uiapp, Document doc, JObject p)
-            => LoadBundledSleeveFamily(doc, IsRoundPayload(p) ? "FentaRel_Sleeve_RD" : "FentaRel_Sleeve_SQ", "Sleeves");
+        {
+            string name = IsRoundPayload(p) ? "FentaRel_Sleeve_RD" : "FentaRel_Sleeve_SQ";
+            return LoadSleeveFamily(doc, name, svc =>
+            {
+                svc.TryAutoLoadHiltiFireSleeveFamily(name);
+                return new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>()
+                    .Any(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
+            });
+        }
 
-        /// <summary>Loads the round (pipe) or rectangular (duct) sleeve tag family from the bundle's Tags folder.</summary>
+        /// <summary>Loads the round (pipe) or rectangular (duct) sleeve tag family, as sleeve tagging does.</summary>
         private static JObject SleevesGenerateTagFamily(UIApplication uiapp, Document doc, JObject p)
-            => LoadBundledSleeveFamily(doc, IsRoundPayload(p) ? "FentaRel_PipeSleeveTag" : "FentaRel_DuctSleeveTag", Path.Combine("Sleeves", "Tags"));
+        {
+            bool round = IsRoundPayload(p);
+            return LoadSleeveFamily(doc, round ? "FentaRel_PipeSleeveTag" : "FentaRel_DuctSleeveTag",
+                svc => svc.EnsureSleeveTagSymbol(round) != null);
+        }
 
         private static bool IsRoundPayload(JObject p)
             => string.Equals((string)p?["shape"] ?? "round", "round", StringComparison.OrdinalIgnoreCase);
 
-        /// <summary>
-        /// Searches the user data folder, the bundle's R&lt;version&gt; folder and the bundle folder
-        /// (Families\&lt;sub&gt;) in that order, as the sleeve service does, and loads the first copy
-        /// this document can load. A family already in the project is left as it is.
-        /// </summary>
-        private static JObject LoadBundledSleeveFamily(Document doc, string familyName, string sub)
+        private static JObject LoadSleeveFamily(Document doc, string familyName, Func<SleeveService, bool> load)
         {
             if (doc == null) return new JObject { ["ok"] = false, ["error"] = "No active document." };
-            bool Loaded() => new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>()
-                .Any(f => string.Equals(f.Name, familyName, StringComparison.OrdinalIgnoreCase));
-            if (Loaded()) return new JObject { ["ok"] = true, ["family"] = familyName, ["alreadyLoaded"] = true };
-
-            string bundleDir = Path.Combine(Path.GetDirectoryName(typeof(FentaRelHubCommand).Assembly.Location) ?? "", "Families", sub);
-            string version = doc.Application?.VersionNumber ?? "";
-            var dirs = new[] { Path.Combine(App.UserDataDir, "Families", sub), string.IsNullOrEmpty(version) ? null : Path.Combine(bundleDir, "R" + version), bundleDir };
-            foreach (var dir in dirs.Where(d => d != null))
+            using (var tx = new Transaction(doc, "Load " + familyName))
             {
-                var rfa = Path.Combine(dir, familyName + ".rfa");
-                if (!File.Exists(rfa) || !FentaRel.Helpers.ElementHelper.RfaLoadableIn(rfa, doc)) continue;
-                using (var tx = new Transaction(doc, "Load " + familyName))
-                {
-                    tx.Start();
-                    if (doc.LoadFamily(rfa, out _)) { tx.Commit(); return new JObject { ["ok"] = true, ["family"] = familyName, ["path"] = rfa }; }
-                    tx.RollBack();
-                }
+                tx.Start();
+                if (load(new SleeveService(doc))) { tx.Commit(); return new JObject { ["ok"] = true, ["family"] = familyName }; }
+                tx.RollBack();
             }
-            return new JObject { ["ok"] = false, ["error"] = familyName + ".rfa was not found in the add-in's Families\\" + sub + " folders." };
+            return new JObject { ["ok"] = false, ["error"] = familyName + ".rfa was not found in the add-in's sleeve family folders." };
         }
     }
 }

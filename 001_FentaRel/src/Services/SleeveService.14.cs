@@ -532,7 +532,7 @@ namespace FentaRel.Services
         /// True → the ROUND tag family ("FentaRel_PipeSleeveTag"). False → the
         /// RECTANGULAR tag family ("FF_DuctSleeveTag" or "FentaRel_DuctSleeveTag").
         /// </param>
-        private FamilySymbol EnsureSleeveTagSymbol(bool roundKind)
+        internal FamilySymbol EnsureSleeveTagSymbol(bool roundKind)
         {
             var names = roundKind
                 ? new[] { "FentaRel_PipeSleeveTag" }

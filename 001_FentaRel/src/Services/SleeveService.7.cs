@@ -732,7 +732,7 @@ namespace FentaRel.Services
         /// Loads the Hilti fire-sleeve family when the project lacks it, searching the user data
         /// folder, the version folder of the bundle and the bundle folder (Families/Sleeves).
         /// </summary>
-        private void TryAutoLoadHiltiFireSleeveFamily(string familyName = null)
+        internal void TryAutoLoadHiltiFireSleeveFamily(string familyName = null)
         {
             string wantedName = familyName ?? EffectiveHiltiFireSleeveFamily;
             if (ResolveFirstSleeveSymbolByName(wantedName) != null) return;
