@@ -24,15 +24,15 @@ namespace FentaRel.Tests
                 ""connectors"": [ {{ ""id"": 0, ""origin"": [{x0}, {y}, {z}], ""direction"": [-1, 0, 0], ""radius"": {radius}{link0} }},
                                   {{ ""id"": 1, ""origin"": [{x1}, {y}, {z}], ""direction"": [1, 0, 0], ""radius"": {radius}{link1} }} ] }}";
 
-        static string Model(params string[] elements) => @"{ ""info"": {}, ""elements"": [ " + string.Join(", ", elements) + " ] }";
+        internal static string Model(params string[] elements) => @"{ ""info"": {}, ""elements"": [ " + string.Join(", ", elements) + " ] }";
 
-        static Element Get(Document doc, long id) => doc.GetElement(new ElementId(id));
+        internal static Element Get(Document doc, long id) => doc.GetElement(new ElementId(id));
 
         static Connector End(Document doc, long id, int connector) => FentaRel.Helpers.ConnectorHelper.GetConnectors(Get(doc, id)).Single(c => c.Id == connector);
 
         // Runs a command as the stand-in host does: an ExternalCommandData over the opened document, the
         // selection set first, answers to picks and dialogs on standard input.
-        static Result Run(IExternalCommand command, Document doc, string answers, out string message, params long[] selected)
+        internal static Result Run(IExternalCommand command, Document doc, string answers, out string message, params long[] selected)
         {
             var ui = new UIApplication(doc.Application);
             ui.Activate(doc).Selection.SetElementIds(selected.Select(id => new ElementId(id)).ToList());
@@ -66,7 +66,7 @@ namespace FentaRel.Tests
             return work;
         }
 
-        static T OnRevitThread<T>(System.Func<T> job)
+        internal static T OnRevitThread<T>(System.Func<T> job)
         {
             T result = default(T);
             System.Exception error = null;
@@ -218,7 +218,7 @@ namespace FentaRel.Tests
         // Fills the WinForms dialog with the given title once the next command shows it (on the Xvfb display).
         static (string Title, System.Action<System.Windows.Forms.Form> Act)? _pendingDialog;
 
-        static void WhenShown(string title, System.Action<System.Windows.Forms.Form> act) => _pendingDialog = (title, act);
+        internal static void WhenShown(string title, System.Action<System.Windows.Forms.Form> act) => _pendingDialog = (title, act);
 
         static void StartDialogTimer(string title, System.Action<System.Windows.Forms.Form> act)
         {
@@ -233,13 +233,13 @@ namespace FentaRel.Tests
             timer.Start();
         }
 
-        static System.Windows.Forms.Form OpenForm(string title) =>
+        internal static System.Windows.Forms.Form OpenForm(string title) =>
             System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title);
 
-        static T[] All<T>(System.Windows.Forms.Control parent) where T : System.Windows.Forms.Control =>
+        internal static T[] All<T>(System.Windows.Forms.Control parent) where T : System.Windows.Forms.Control =>
             parent.Controls.Cast<System.Windows.Forms.Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(All<T>(c))).ToArray();
 
-        static void Click(System.Windows.Forms.Form form, string button) => All<System.Windows.Forms.Button>(form).First(b => b.Text == button).PerformClick();
+        internal static void Click(System.Windows.Forms.Form form, string button) => All<System.Windows.Forms.Button>(form).First(b => b.Text == button).PerformClick();
 
         static double Bottom(Document doc, long id) => Get(doc, id).get_BoundingBox(null).Min.Z;
 
