@@ -3,6 +3,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using FentaRel.Services;
+using Newtonsoft.Json.Linq;
 
 namespace FentaRel.Commands
 {
@@ -28,27 +29,38 @@ namespace FentaRel.Commands
                 error = "FentaRel access is required to export to Beacon.";
                 return Result.Cancelled;
             }
+            return Export(uiapp, out error);
+        }
+
+        /// <summary>The export behind the access check; a missing key, origin or structure is refused.</summary>
+        internal static Result Export(UIApplication uiapp, out string error)
+        {
+            error = null;
             var doc = uiapp.ActiveUIDocument?.Document;
             var view = doc?.ActiveView;
-            if (view == null) { error = "Open a project view before exporting the structure."; return Result.Cancelled; }
+            if (view == null) { error = "Open a project view before exporting the structure."; return Result.Failed; }
             string apiKey = BeaconUploader.TryReadMomentumApiKey();
-            if (string.IsNullOrEmpty(apiKey)) { error = "Connect this computer to Momentum, then export again."; return Result.Cancelled; }
-            string projectId = ExportToBeaconCommand.ProjectId(ExportToBeaconCommand.GetRevitProjectName(doc));
-            if (string.IsNullOrEmpty(projectId)) { error = "Name the project before exporting to Beacon."; return Result.Cancelled; }
+            if (string.IsNullOrEmpty(apiKey)) { error = "Connect this computer to Momentum, then export again."; return Result.Failed; }
+            string projectName = ExportToBeaconCommand.GetRevitProjectName(doc);
+            string projectId = ExportToBeaconCommand.ProjectId(projectName);
+            if (string.IsNullOrEmpty(projectId)) { error = "Name the project before exporting to Beacon."; return Result.Failed; }
             try
             {
                 // Without a pinned origin there is nothing to line the structure up with.
                 var origin = BeaconUploader.TryGetProjectOriginFt(projectId, apiKey);
-                if (origin == null) { error = "Run Export to Beacon once for this project, then export the structure."; return Result.Cancelled; }
+                if (origin == null) { error = "Run Export to Beacon once for this project, then export the structure."; return Result.Failed; }
                 var elements = new FilteredElementCollector(doc, view.Id)
                     .WherePasses(new ElementMulticategoryFilter(StructuralCategories.ToList()))
                     .WhereElementIsNotElementType()
                     .ToElements();
-                if (elements.Count == 0) { error = "No structural elements are visible in the active view."; return Result.Cancelled; }
+                if (elements.Count == 0) { error = "No structural elements are visible in the active view."; return Result.Failed; }
                 byte[] glb = GltfExporter.ExportElementsAsBytes(elements, out int triangles, out int bytes, origin);
                 if (glb == null) { error = "Revit returned no 3D geometry for the visible structure."; return Result.Failed; }
-                var up = BeaconUploader.UploadModel(glb, "project", projectId + "-structural", apiKey, "glb");
+                var up = BeaconUploader.UploadModel(glb, "project", projectId, apiKey, "glb");
                 if (!up.Ok) { error = "Upload failed: " + up.Error; return Result.Failed; }
+                var set = BeaconUploader.SetProjectModel(projectId, projectName, up.Url, up.Path, apiKey, "glb",
+                    modelOriginFt: new JObject { ["x"] = origin.X, ["y"] = origin.Y, ["z"] = origin.Z });
+                if (!set.Ok) { error = "Beacon did not accept the project update: " + set.Error; return Result.Failed; }
                 TaskDialog.Show("Export Structure to Beacon",
                     $"Project: {projectId}\n\nElements: {elements.Count} · {triangles} triangles · {bytes / 1024} KB");
                 return Result.Succeeded;
