@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -186,8 +187,16 @@ namespace FentaRel.Commands
                 new JObject { ["x"] = origin.X, ["y"] = origin.Y, ["z"] = origin.Z },
                 Guid.NewGuid().ToString("N"), fullReplace);
             if (!set.Ok) return Fail("Beacon did not accept the project update: " + set.Error);
+            int sheetsSent = 0, sheetsFailed = 0;
             if (exportSheets ?? policy?.IncludeSheets ?? false)
-                warnings.Add("Sheets were not sent: this build has no sheet upload.");
+            {
+                // The sent packages' spool sheets, numbered from the spool number as SpoolingService numbers them.
+                string discipline = BeaconCompanyPolicyClient.CreateSpoolSettings(policy, false).DisciplineCode;
+                var numbers = new HashSet<string>(packages.Select(p => BeaconCompanyPolicy.SheetNumber(discipline, p.Key)), StringComparer.OrdinalIgnoreCase);
+                var sheets = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().Where(s => numbers.Contains(s.SheetNumber)).ToList();
+                if (sheets.Count == 0) warnings.Add("No package has a spool sheet to send.");
+                sheetsSent = UploadSheets(doc, sheets, projectId, apiKey, warnings, out sheetsFailed);
+            }
 
             return new JObject
             {
@@ -199,11 +208,57 @@ namespace FentaRel.Commands
                 ["packagesSent"] = uploaded,
                 ["packagesHeld"] = held,
                 ["packagesFailed"] = failed,
+                ["sheetsSent"] = sheetsSent,
+                ["sheetsFailed"] = sheetsFailed,
                 ["manifestElementCount"] = manifestCount,
                 ["modelUrl"] = model?.Url ?? "",
                 ["replaced"] = fullReplace,
                 ["warnings"] = warnings
             };
+        }
+
+        /// <summary>
+        /// Each sheet as a PDF, sent in batches under Beacon's request ceiling; a batch counts as
+        /// sent only when its receipt confirms every sheet in it. Returns the sheets sent.
+        /// </summary>
+        internal static int UploadSheets(Document doc, List<ViewSheet> sheets, string projectId, string apiKey, JArray warnings,
+            out int failed, string endpoint = null)
+        {
+            failed = 0;
+            int sent = 0;
+            string folder = Path.Combine(Path.GetTempPath(), "FentaRel-Beacon-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                var batches = new List<BeaconPlanUploadBatch> { new BeaconPlanUploadBatch() };
+                foreach (var sheet in sheets)
+                {
+                    try
+                    {
+                        var options = new PDFExportOptions { FileName = "sheet-" + sheet.Id.Value, Combine = true };
+                        if (!doc.Export(folder, new List<ElementId> { sheet.Id }, options)) throw new InvalidOperationException("Revit exported no PDF.");
+                        var plan = BeaconPlanUploadBatch.CreatePlan(sheet.Name, sheet.SheetNumber, File.ReadAllBytes(Path.Combine(folder, options.FileName + ".pdf")));
+                        if (!batches[0].FitsAlone(plan)) throw new InvalidOperationException("The sheet is too large for one Beacon request.");
+                        if (!batches[batches.Count - 1].TryAdd(plan)) { batches.Add(new BeaconPlanUploadBatch()); batches[batches.Count - 1].TryAdd(plan); }
+                    }
+                    catch (Exception ex) { failed++; warnings.Add(sheet.SheetNumber + ": " + ex.Message); }
+                }
+                foreach (var batch in batches.Where(b => b.Count > 0))
+                {
+                    try
+                    {
+                        BeaconPlanUploadBatch.VerifyReceipt(BeaconUploader.UploadPlans(batch.Serialize(), apiKey, endpoint), batch.Plans, projectId);
+                        sent += batch.Count;
+                    }
+                    catch (Exception ex)
+                    {
+                        failed += batch.Count;
+                        warnings.Add("Sheets " + string.Join(", ", batch.Plans.Select(p => (string)p["sheet"])) + ": upload failed: " + ex.Message);
+                    }
+                }
+            }
+            finally { try { Directory.Delete(folder, true); } catch { } }
+            return sent;
         }
 
         /// <summary>An explicit project id in the Beacon settings, else the project name's slug.</summary>

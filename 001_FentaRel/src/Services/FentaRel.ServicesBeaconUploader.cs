@@ -17,6 +17,7 @@ namespace FentaRel.Services
         private const string SetProjectModelEndpoint = "https://setbeaconprojectmodel.beacon.example";
         private const string GetProjectEndpoint = "https://getbeaconproject.beacon.example";
         private const string ProjectStatusEndpoint = "https://getbeaconprojectstatus.beacon.example";
+        private const string PlanUploadEndpoint = "https://uploadbeaconplans.beacon.example";
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(120); // big models can be heavy
 
         /// <summary>Reads the server's reserved package identifiers and the identifiers of
@@ -275,6 +276,27 @@ namespace FentaRel.Services
                 }
             }
             catch (Exception ex) { return new UploadResult { Ok = false, Error = ex.Message }; }
+        }
+
+        /// <summary>
+        /// Posts one batch of sheet plans (BeaconPlanUploadBatch.Serialize's body) and returns
+        /// Beacon's receipt. A failed status throws with the server's text.
+        /// </summary>
+        internal static Newtonsoft.Json.Linq.JObject UploadPlans(string body, string apiKey, string endpoint = null)
+        {
+            System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
+            using (var http = new HttpClient { Timeout = Timeout })
+            {
+                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
+                using (var content = new StringContent(body, Encoding.UTF8, "application/json"))
+                using (var resp = http.PostAsync(endpoint ?? PlanUploadEndpoint, content).GetAwaiter().GetResult())
+                {
+                    var text = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                    if (!resp.IsSuccessStatusCode)
+                        throw new InvalidOperationException($"HTTP {(int)resp.StatusCode}: {Truncate(text, 240)}");
+                    return Newtonsoft.Json.Linq.JObject.Parse(text);
+                }
+            }
         }
 
         public static string TryReadMomentumApiKey()
