@@ -20,7 +20,7 @@ namespace FentaRel.Tests
 
         // Runs a command as Revit does on a button press: the active document, its selection, answers to
         // dialogs on standard input; returns what the command's TaskDialogs printed.
-        static string Run(IExternalCommand command, Document doc, out Result result, out string message, params long[] selected)
+        internal static string Run(IExternalCommand command, Document doc, out Result result, out string message, params long[] selected)
         {
             var ui = new UIApplication(doc.Application);
             ui.Activate(doc).Selection.SetElementIds(selected.Select(id => new ElementId(id)).ToList());
@@ -198,13 +198,13 @@ namespace FentaRel.Tests
 
         // ---------------- Arrange Tags / Fix Overlaps ----------------
 
-        static void InTransaction(Document doc, Action run)
+        internal static void InTransaction(Document doc, Action run)
         {
             using (var tx = new Transaction(doc, "test")) { tx.Start(); run(); tx.Commit(); }
         }
 
         // Two straight fabrication pipes (piping ends facing apart) on a floor plan, tagged by a FentaRel preset (which stamps each tag).
-        static Document TaggedModel(long activeView = 30)
+        internal static Document TaggedModel(long activeView = 30)
         {
             string Part(int id, double x0, double x1) => $@"{{ ""id"": {id}, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationPipework"", ""level"": 2,
                 ""location"": {{ ""curve"": [[{x0}, 0, 9], [{x1}, 0, 9]] }}, ""data"": {{ ""kind"": ""straight"", ""service"": 1 }},

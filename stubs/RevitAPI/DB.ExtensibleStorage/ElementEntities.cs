@@ -1,4 +1,5 @@
-// Stand-in for the Revit API: entities kept on elements; they live in the element's model-file data, so they save, load and roll back with it.
+// Stand-in for the Revit API: entities kept on elements; they live in the element's model-file data, so they save, load and roll back with it,
+// and their schema's definition goes with the document's data, as Revit keeps schemas with the document.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -36,6 +37,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             if (stored == null)
                 element.Data[EntitiesKey] = stored = new JObject();
             stored[entity.Schema.GUID.ToString()] = values;
+            var schemas = element.Document.Info["schemas"] as JObject ?? (JObject)(element.Document.Info["schemas"] = new JObject());
+            schemas[entity.Schema.GUID.ToString()] = new JObject { ["name"] = entity.Schema.SchemaName,
+                ["fields"] = new JObject(entity.Schema.ListFields().Select(field => new JProperty(field.FieldName, field.ValueType.FullName))) };
         }
 
         public static bool DeleteEntity(this Element element, Schema schema)

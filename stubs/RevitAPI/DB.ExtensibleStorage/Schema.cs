@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
@@ -37,6 +38,19 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Field GetField(string fieldName) => fields.FirstOrDefault(field => field.FieldName == fieldName);
 
         public IList<Field> ListFields() => fields.ToList();
+
+        // The schemas a model file holds, registered when it is opened (one already built here is kept).
+        internal static void RegisterStored(JObject schemas)
+        {
+            foreach (var stored in schemas?.Properties() ?? Enumerable.Empty<JProperty>())
+            {
+                var guid = Guid.Parse(stored.Name);
+                lock (Registered)
+                    if (!Registered.ContainsKey(guid))
+                        Registered[guid] = new Schema(guid, (string)stored.Value["name"], null, AccessLevel.Public, AccessLevel.Public,
+                            ((JObject)stored.Value["fields"]).Properties().Select(field => new KeyValuePair<string, Type>(field.Name, Type.GetType((string)field.Value))));
+            }
+        }
 
         internal static Schema Register(Schema schema)
         {

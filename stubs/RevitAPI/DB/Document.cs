@@ -134,6 +134,7 @@ namespace Autodesk.Revit.DB
             var doc = new Document(application) { PathName = Path.GetFullPath(path), Title = Path.GetFileNameWithoutExtension(path) };
             var root = JObject.Parse(File.ReadAllText(path));
             doc.Info = root["info"] as JObject ?? new JObject();
+            ExtensibleStorage.Schema.RegisterStored(doc.Info["schemas"] as JObject);
             if (root["categories"] is JObject names)
                 foreach (var p in names.Properties()) doc.CategoryNames[p.Name] = (string)p.Value;
             foreach (JObject item in (JArray)root["elements"] ?? new JArray())
