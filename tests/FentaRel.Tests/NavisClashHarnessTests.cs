@@ -8,7 +8,7 @@ namespace FentaRel.Tests
 {
     public class NavisClashHarnessTests
     {
-        static readonly string Root = FindRoot();
+        internal static readonly string Root = FindRoot();
 
         static string FindRoot()
         {
@@ -34,7 +34,7 @@ namespace FentaRel.Tests
         }
 
         static string NavisDir => Path.Combine(Root, "stubs", "Navisworks", "bin");
-        static string Sample => Path.Combine(Root, "stubs", "Navisworks", "samples", "overlap.nwd");
+        internal static string Sample => Path.Combine(Root, "stubs", "Navisworks", "samples", "overlap.nwd");
 
         [Fact]
         public void ClashRunReportsTheOverlapOfTheSampleModel()
