@@ -40,11 +40,11 @@ namespace FentaRel.Services
         public static double HeadLossFtPer100(double gpm, double insideDiaIn, Material material)
         {
             if (gpm <= 0 || insideDiaIn <= 0) return 0;
-            // Example: 10 gpm in 1.025 in copper (C 150) gives roughly 2.5 ft per 100 ft.
+            // Example: 10 gpm in 1.025 in copper (C 150) gives roughly 6.2 ft per 100 ft.
             double c = (int)material;
-            // h_f = 4.52 × Q^1.852 / (C^1.852 × d^4.87) × 100
-            return 4.52 * Math.Pow(gpm, 1.852)
-                / (Math.Pow(c, 1.852) * Math.Pow(insideDiaIn, 4.87)) * 100.0;
+            // h_f = 0.2083 × (100/C)^1.852 × Q^1.852 / d^4.8655
+            return 0.2083 * Math.Pow(100.0 / c, 1.852) * Math.Pow(gpm, 1.852)
+                / Math.Pow(insideDiaIn, 4.8655);
         }
 
         /// <summary>Pressure drop in psi per 100 ft of run.</summary>
@@ -60,14 +60,11 @@ namespace FentaRel.Services
             // answer.
             if (gpm <= 0 || targetFtPer100 <= 0) return 0;
             double c = (int)material;
-            // The target arrives per 100 ft, but the rearranged formula expects loss per foot,
-            // hence the division by 100.
-            double midHead = targetFtPer100 / 100.0;
-            // from h_f = 4.52 × Q^1.852 / (C^1.852 × d^4.87), solve d:
-            // d = ( 4.52 × Q^1.852 / (C^1.852 × h_f_per_ft) )^(1/4.87)
+            // from h_f = 0.2083 × (100/C)^1.852 × Q^1.852 / d^4.8655, solve d:
+            // d = ( 0.2083 × (100/C)^1.852 × Q^1.852 / h_f )^(1/4.8655)
             return Math.Pow(
-                4.52 * Math.Pow(gpm, 1.852) / (Math.Pow(c, 1.852) * midHead),
-                1.0 / 4.87);
+                0.2083 * Math.Pow(100.0 / c, 1.852) * Math.Pow(gpm, 1.852) / targetFtPer100,
+                1.0 / 4.8655);
         }
 
         /// <summary>Back-solve the smallest ID that keeps velocity at or
