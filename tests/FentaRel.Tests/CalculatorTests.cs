@@ -18,22 +18,22 @@ namespace FentaRel.Tests
         [Fact]
         public void DuctulatorSizesTheDefaultFlowByTheStricterLimit()
         {
-            // 1000 cfm: 0.08 in.wg asks 10.75 in, 1500 fpm asks 11.06 in; the larger wins.
+            // 1000 cfm: 0.08 in.wg asks 14.84 in, 1500 fpm asks 11.06 in; the larger wins.
             string shown = Shown(new DuctulatorForm());
-            Assert.Contains("Ø 11.06\" (12\" nominal)", shown);
-            Assert.Contains("1500 fpm", shown);
-            Assert.Contains("0.070 in.wg/100ft", shown);
+            Assert.Contains("Ø 14.84\" (15\" nominal)", shown);
+            Assert.Contains("832 fpm", shown);
+            Assert.Contains("0.080 in.wg/100ft", shown);
         }
 
         [Fact]
         public void PipeulatorRoundsTheRequiredBoreUpToAStandardSize()
         {
-            // 20 gpm in copper: 4 ft/100ft asks 1.227 in, 8 fps asks 1.011 in; 1-1/4" is the next size.
+            // 20 gpm in copper: 4 ft/100ft asks 1.460 in, 8 fps asks 1.011 in; 1-1/2" is the next size.
             string shown = Shown(new PipeulatorForm());
-            Assert.Contains("1-1/4\"  (ID 1.265\")", shown);
-            Assert.Contains("5.1 fps", shown);
+            Assert.Contains("1-1/2\"  (ID 1.505\")", shown);
+            Assert.Contains("3.6 fps", shown);
             Assert.Contains("3.45 ft/100ft", shown);
-            Assert.Contains("1.49 psi/100ft", shown);
+            Assert.Contains("1.50 psi/100ft", shown);
         }
 
         [Fact]

@@ -37,7 +37,9 @@ namespace FentaRel.Services
         {
             if (cfm <= 0 || diameterIn <= 0)
                 return 0;
-            return 0.03 * Math.Pow(cfm, 1.82) / Math.Pow(diameterIn, 4.88);
+            // 0.03 × 100 ft × (V/1000)^1.82 / d^1.22 with V = 183.35 × cfm / d², e.g. 1000 cfm in 12 in
+            // gives ≈ 0.22 in.wg per 100 ft.
+            return 0.137 * Math.Pow(cfm, 1.82) / Math.Pow(diameterIn, 4.86);
         }
 
         public static double EquivalentRoundDiameter(double widthIn, double heightIn)
@@ -51,8 +53,8 @@ namespace FentaRel.Services
         {
             if (cfm <= 0 || targetInWgPer100 <= 0)
                 return 0;
-            // Inverse of FrictionRoundInWgPer100: solves 0.03*cfm^1.82/d^4.88 = target for d.
-            return Math.Pow(0.03 * Math.Pow(cfm, 1.82) / targetInWgPer100, 1.0 / 4.88);
+            // Inverse of FrictionRoundInWgPer100: solves 0.137*cfm^1.82/d^4.86 = target for d.
+            return Math.Pow(0.137 * Math.Pow(cfm, 1.82) / targetInWgPer100, 1.0 / 4.86);
         }
 
         public static double RoundDiameterForVelocity(double cfm, double maxFpm)
