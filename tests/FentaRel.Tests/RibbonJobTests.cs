@@ -306,7 +306,7 @@ namespace FentaRel.Tests
             AnswerSpoolSettings("By Run");
             string shown = Run(new AutoSpoolCommand(), doc, out Result result, out string message);
             Assert.True(result == Result.Succeeded, message + shown);
-            Assert.Contains("Created 2 spool group(s).", shown);
+            Assert.Contains("Created 2 spool group(s).\n\n  M-SPL-001 (2 part(s))\n  M-SPL-002 (1 part(s))", shown);
             Assert.Equal(new[] { "M-SPL-001", "M-SPL-001", "M-SPL-002" }, new[] { Spool(doc, 100), Spool(doc, 101), Spool(doc, 102) });
             Assert.Equal("002", Get(doc, 102).LookupParameter("FF_ScheduleNumber").AsString());
         }

@@ -18,5 +18,7 @@ namespace FentaRel.Models
         public ElementId IsoViewId { get; set; }
         public ElementId BOMId { get; set; }
         public ElementId SheetId { get; set; }
+
+        public override string ToString() => $"{SpoolNumber} ({ElementIds.Count} part(s))";
     }
 }
