@@ -171,15 +171,15 @@ namespace FentaRel.Commands
 
         /// <summary>
         /// Fills the hub's read-only lists. The canonical fields are the keys every parameter-sync
-        /// profile maps; no file names schedule presets, handing or routing-class values, so those
-        /// lists start empty.
+        /// profile maps; the routing classes are the ones assembly/auto-classify writes to
+        /// SHOP_Routing; no file names schedule presets or handing values, so those lists start empty.
         /// </summary>
         static FentaRelHubCommand()
         {
             CanonicalFields = new[] { "Spool", "PackageArea", "Status", "Description", "ScheduleNumber" };
             SchedulePresets = new SchedulePreset[0];
             HandingValues = new string[0];
-            RoutingClasses = new string[0];
+            RoutingClasses = new[] { "In-Wall", "Underground", "Overhead" };
         }
 
         private sealed class SchedulePreset
