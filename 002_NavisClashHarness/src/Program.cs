@@ -207,7 +207,7 @@ namespace NavisClashHarness
             var sb = new StringBuilder();
             foreach (var p in Process.GetProcesses())
             {
-                // Under Mono the name of a process that exited since the listing throws; it is skipped.
+                // A process that exited since the listing has no name (reading it throws); it is skipped.
                 string n; try { n = p.ProcessName; } catch (InvalidOperationException) { continue; }
                 // Matches process names containing "Roamer" or "Navisworks", case-insensitive, to
                 // show leftover engine processes before and after.

@@ -44,7 +44,7 @@ namespace FentaRel.Services
         /// </summary>
         private const long TIME_BUDGET_MS = 120000;
 
-        // The first commit declared both lists without values. Subjects are the MEP runs, fittings,
+        // Subjects are the MEP runs, fittings,
         // accessories, fabrication parts and equipment checked against walls; whatever stands in
         // front of an equipment unit (those, walls and structure) blocks its service access.
         private static readonly BuiltInCategory[] SubjectCategories =
