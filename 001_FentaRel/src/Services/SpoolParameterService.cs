@@ -9,8 +9,9 @@ namespace FentaRel.Services
 {
     public class SpoolParameterService
     {
-        // The FF_ parameters FFParamCompat maps, in its order, numbered in the GUID series the
-        // code names members of (aa07 FF_RodLength, aa16 FF_WallMaterial, aa22 FF_SystemRating).
+        // The FF_ parameters FFParamCompat maps, numbered in the GUID series the code names three
+        // members of (aa07 FF_RodLength, aa16 FF_WallMaterial, aa22 FF_SystemRating); the others
+        // take the remaining numbers in FFParamCompat's order.
         private static readonly SharedParamDef[] CanonicalParams = new[]
         {
             Canon(1, "FF_Spool"), Canon(2, "FF_ScheduleNumber"), Canon(3, "FF_Status"), Canon(4, "FF_PackageArea"),
