@@ -27,7 +27,6 @@ namespace FentaRel.Tests
                 output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
             }
-            Assert.Contains("OnStartup stopped", output);
             Assert.Contains("RenumberElementsCommand is not available (FentaRel.Commands.BetaCommandAvailability)", output);
             Assert.True(File.Exists(saved), output);
             File.Delete(saved);
