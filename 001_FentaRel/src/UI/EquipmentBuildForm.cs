@@ -990,7 +990,7 @@ public class EquipmentBuildForm : Form
 
     // ─── UI helpers ───────
 
-    private static Panel MakeSection(string title, string subtitle, int x, int y, int w, int h)
+    internal static Panel MakeSection(string title, string subtitle, int x, int y, int w, int h)
     {
         var pnl = new Panel { Location = new Point(x, y), Size = new Size(w, h), BackColor = UITheme.Surface };
         pnl.Controls.Add(new Label { Text = title, Location = new Point(12, 6), Size = new Size(w - 20, 18), Font = new Font("Segoe UI Semibold", 9.5f), ForeColor = UITheme.Accent, BackColor = Color.Transparent });
@@ -1001,7 +1001,7 @@ public class EquipmentBuildForm : Form
         return pnl;
     }
 
-    private static void SectionLabel(string text, int x, int y, Panel parent)
+    internal static void SectionLabel(string text, int x, int y, Panel parent)
     {
         parent.Controls.Add(new Label
         {
@@ -1010,7 +1010,7 @@ public class EquipmentBuildForm : Form
         });
     }
 
-    private static ComboBox StyledCombo(int x, int y, int w, Panel parent)
+    internal static ComboBox StyledCombo(int x, int y, int w, Panel parent)
     {
         var cmb = new ComboBox
         {
