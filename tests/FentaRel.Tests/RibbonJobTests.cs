@@ -190,7 +190,8 @@ namespace FentaRel.Tests
                 Click(form, "Build Assembly");
             });
             Run(new EquipmentBuildCommand(), doc, out Result result, out string message);
-            Assert.True(result == Result.Succeeded, message);
+            // No base point is picked (Esc), so nothing is built.
+            Assert.True(result == Result.Cancelled, message);
             Assert.Contains("(1 / ", nav);
             Assert.NotNull(shownForm.Config.Template);
             Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is EquipmentBuildForm);
