@@ -44,9 +44,9 @@ namespace FentaRel.Services
         /// </summary>
         private const long TIME_BUDGET_MS = 120000;
 
-        // Subjects are the MEP runs, fittings,
-        // accessories, fabrication parts and equipment checked against walls; whatever stands in
-        // front of an equipment unit (those, walls and structure) blocks its service access.
+        // Subjects are the MEP runs, fittings, accessories, fabrication parts and equipment checked
+        // against walls; whatever stands in front of an equipment unit (those, walls and structure)
+        // blocks its service access.
         private static readonly BuiltInCategory[] SubjectCategories =
         {
             BuiltInCategory.OST_PipeCurves, BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_Conduit, BuiltInCategory.OST_CableTray,
