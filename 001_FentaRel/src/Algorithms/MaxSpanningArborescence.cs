@@ -156,7 +156,7 @@ namespace FentaRel.Algorithms
                 if (!contractedBest.TryGetValue(key, out var existing) || adjustedW > existing.Weight)
                 {
                     contractedBest[key] = new Edge(cu, cv, adjustedW);
-                    if (!fromInCycle && toInCycle)
+                    if (toInCycle)
                     {
                         originalByContractedKey[key] = e;
                     }
@@ -204,7 +204,8 @@ namespace FentaRel.Algorithms
                 }
                 else
                 {
-                    throw new InvalidOperationException("Unexpected supernode-to-supernode edge in arborescence.");
+                    Edge original = originalByContractedKey[(cu, cv)];
+                    result[original.To] = original.From;
                 }
             }
 
@@ -218,6 +219,7 @@ namespace FentaRel.Algorithms
                 foreach (var kv in originalByContractedKey)
                 {
                     if (kv.Key.Item2 == superNodeId
+                        && kv.Key.Item1 == contractedParent[superNodeId]
                         && cycleOf.TryGetValue(kv.Value.To, out int cid)
                         && cid == cycleId)
                     {
