@@ -195,10 +195,12 @@ namespace FentaRel.Commands
             radCenterline = MakeRadio("Centerline",                       12, 80,  grpNormOptions);
 
             MakeLabel("Target elevation in run:", 12, 106, 200, 18, grpNormOptions);
-            radLowest   = MakeRadio("Lowest  (most clearance)",   12, 124, grpNormOptions);
+            var pnlTarget = new Panel { Location = new Point(0, 122), Size = new Size(354, 62) };
+            grpNormOptions.Controls.Add(pnlTarget);
+            radLowest   = MakeRadio("Lowest  (most clearance)",   12, 2,  pnlTarget);
             radLowest.Checked = true;
-            radHighest  = MakeRadio("Highest  (most conservative)", 12, 144, grpNormOptions);
-            radAverage  = MakeRadio("Average",                    12, 164, grpNormOptions);
+            radHighest  = MakeRadio("Highest  (most conservative)", 12, 22, pnlTarget);
+            radAverage  = MakeRadio("Average",                    12, 42, pnlTarget);
 
             pnlContent.Controls.Add(grpAction);
         }
