@@ -511,11 +511,16 @@ namespace FentaRel.Commands
                 // A row is skipped if it is not an object or lacks any one of easting, northing or
                 // elevation. Code and description are optional and default to trimmed empty text.
                 if (obj == null) { skipped++; continue; }
-                // A present but non-numeric coordinate throws here, and that happens outside the
-                // try below, so the exception is not turned into a JSON error.
-                var era = (double?)obj["easting"];
-                var nor = (double?)obj["northing"];
-                var ele = (double?)obj["elevation"];
+                // A present but non-numeric coordinate makes the cast throw, and that row is then
+                // counted as skipped.
+                double? era, nor, ele;
+                try
+                {
+                    era = (double?)obj["easting"];
+                    nor = (double?)obj["northing"];
+                    ele = (double?)obj["elevation"];
+                }
+                catch { skipped++; continue; }
                 if (!era.HasValue || !nor.HasValue || !ele.HasValue) { skipped++; continue; }
                 specs.Add(new PointLayoutService.ControlPointSpec
                 {
