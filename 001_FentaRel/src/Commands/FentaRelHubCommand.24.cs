@@ -280,14 +280,12 @@ namespace FentaRel.Commands
             // Accessories in Revit. Keyword sniffing is a fallback for
             // Revit's "General" bucket, not an override.
             if (cat.Contains("pipe accessory") || cat.Contains("pipe accessories"))
-                return MatchKeyword(name, "valve","strainer","gauge","meter")
-                       ?? "Pipe Accessories";
+                return "Pipe Accessories";
             // These category tests run before the filename keyword list, so a family with an
-            // explicit Revit category is never moved by a filename keyword. The exception is the
-            // two sub-bucket keyword lists on the lines above.
+            // explicit Revit category is never moved by a filename keyword. The same holds for
+            // the two category checks on the lines above.
             if (cat.Contains("mechanical equipment"))
-                return MatchKeyword(name, "pump","tank","expansion","separator")
-                       ?? "Mechanical Equipment";
+                return "Mechanical Equipment";
             if (cat.Contains("plumbing fixture")) return "Plumbing Fixtures";
             if (cat.Contains("sprinkler"))        return "Sprinklers";
             if (cat.Contains("electrical"))       return "Electrical";
