@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Reflection;
 using System.Windows;
@@ -189,7 +190,7 @@ namespace FentaRel.Commands
                                 case StorageType.Double:
                                     // A double is written through Set as given, with no unit
                                     // conversion in this code.
-                                    if (double.TryParse(value, out double dv)) ok = p.Set(dv);
+                                    if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double dv)) ok = p.Set(dv);
                                     break;
                             }
                         }
