@@ -300,9 +300,10 @@ namespace FentaRel.Commands
         // Format feet as e.g. "5'-3 1/2\"" for readable diagnostic suggestions.
         private static string FmtFtIn(double zFt)
         {
-            double totalIn = zFt * 12.0;
-            // Floor, not truncation, so negative elevations still give a non-negative remainder:
-            // −0.5 ft gives −1'-6".
+            string sign = zFt < 0 ? "-" : "";
+            double totalIn = Math.Abs(zFt) * 12.0;
+            // Feet and inches come from the magnitude and the sign is printed in front:
+            // −0.5 ft gives -0'-6".
             int feet = (int)Math.Floor(totalIn / 12.0);
             double remainder = totalIn - feet * 12.0;
             int whole = (int)Math.Floor(remainder);
@@ -310,10 +311,10 @@ namespace FentaRel.Commands
             // rounds to 12″ is not carried into feet.
             int eighths = (int)Math.Round((remainder - whole) * 8.0);
             if (eighths == 8) { whole++; eighths = 0; }
-            if (eighths == 0) return $"{feet}'-{whole}\"";
+            if (eighths == 0) return $"{sign}{feet}'-{whole}\"";
             // Reduces the fraction: 4/8 prints as 1/2 and 6/8 as 3/4.
             int gcd = Gcd(eighths, 8);
-            return $"{feet}'-{whole} {eighths / gcd}/{8 / gcd}\"";
+            return $"{sign}{feet}'-{whole} {eighths / gcd}/{8 / gcd}\"";
         }
         private static int Gcd(int a, int b) => b == 0 ? a : Gcd(b, a % b);
 

@@ -633,13 +633,15 @@ namespace FentaRel.Services
             try
             {
                 string targetName = (target != null ? target.Name : null) ?? targetTypeName;
-                // Floor keeps inches non-negative below zero; e.g. -0.5 ft becomes -1'-6".
-                int feetPart = (int)Math.Floor(elevFeet);
-                int inchPart = (int)Math.Round((elevFeet - feetPart) * 12.0);
+                // Feet and inches come from the magnitude and the sign is printed in front; e.g.
+                // -0.5 ft becomes -0'-6".
+                string sign = elevFeet < 0 ? "-" : "";
+                int feetPart = (int)Math.Floor(Math.Abs(elevFeet));
+                int inchPart = (int)Math.Round((Math.Abs(elevFeet) - feetPart) * 12.0);
                 // Rounding can carry into the next foot; e.g. 9.99 ft gives 11.88 in, rounded to
                 // 12, shown as 10'-0".
                 if (inchPart >= 12) { feetPart++; inchPart -= 12; }
-                string elevStr = feetPart + "'-" + inchPart + "\"";
+                string elevStr = sign + feetPart + "'-" + inchPart + "\"";
                 return clashKind + " with " + targetName + " at elevation " + elevStr;
             }
             catch (Exception)
