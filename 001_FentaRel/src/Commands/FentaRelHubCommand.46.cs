@@ -186,7 +186,7 @@ namespace FentaRel.Commands
 
             var riseEnd = new XYZ(a.X + dirA.X * runA, a.Y + dirA.Y * runA, zTop);
             var corner  = new XYZ(a.X + dirA.X * aFlow, a.Y + dirA.Y * aFlow, zTop);
-            if (riseEnd.DistanceTo(corner) < 0.5)
+            if (runA > aFlow || riseEnd.DistanceTo(corner) < 0.5)
                 return new List<XYZ>();
             // The descent toward b needs runB of plan distance along perpDir, and at least 0.5 of
             // level run has to remain before it.
@@ -343,7 +343,7 @@ namespace FentaRel.Commands
             var kickACorner = new XYZ(a.X + dirA.X * aFlow,
                                       a.Y + dirA.Y * aFlow, zMax);
             // No room for a level run between the kick and the corner.
-            if (kickACorner.DistanceTo(kickA45) < 0.5)
+            if (lateralRun1 > aFlow || kickACorner.DistanceTo(kickA45) < 0.5)
                 return new List<XYZ> { a, b };
 
             // turn2Dir points along dirB toward the side where b lies.
