@@ -111,6 +111,7 @@ namespace FentaRel.Commands
                 localPanel["positionKind"] = "internal-unbuilt-riser-handoff-root";
                 Level levelHost = ProjectHostLevel(document, sourceKey, levelKey[(levelKey.LastIndexOf('|') + 1)..]);
                 JObject levelCorridorSnapshot = new ConduitRackCorridorReader(document).Read(corridorSourceKey, levelHost.ProjectElevation, 2.0);
+                ProjectRequire(levelCorridorSnapshot["ok"]?.Value<bool>() == true && levelCorridorSnapshot["truncated"]?.Value<bool>() != true, "The target-level architecture cannot supply a verified corridor direction.");
                 // Only the corridor direction on this floor is used. The riser XY is the same on
                 // every floor, so lanes line up with the shared spine.
                 ProjectNearestCorridor(levelCorridorSnapshot, spinePoint, out XYZ levelSpineVector);
