@@ -130,6 +130,7 @@ public class SleeveTypeUpdater : IUpdater
                 catch (Exception ex) { Log(doc, $"Sleeve {sm.Id}: {ex.Message}"); }
             }
         }
+        catch (Autodesk.Revit.Exceptions.RegenerationFailedException) { throw; }
         catch (Exception ex)
         {
             Log(doc, ex.ToString());
