@@ -157,7 +157,7 @@ public class SyncFromBeaconCommand : IExternalCommand
                 bool beaconInstalled = installed.Contains(el.Id.ToString());
                 var spoolId = ReadSpoolId(el);
                 string beaconStatus = spoolId != null && spoolStatus.TryGetValue(spoolId, out var bs) ? bs : null;
-                var beaconLocked = beaconInstalled || (beaconStatus != null && LockedStatuses.Contains(beaconStatus));
+                var beaconLocked = beaconInstalled || (beaconStatus != null && LockedStatuses.Contains(MapStatus(beaconStatus) ?? beaconStatus));
 
                 // Capture FF_Status before the sync writes it, so the unpin
                 // check below sees the pre-sync value.
@@ -250,11 +250,16 @@ public class SyncFromBeaconCommand : IExternalCommand
             case "coated":
                 return "Shipped";
             // Post-fab factory states all map to "Fabricated".
+            case "fabricated":
             case "welded":
             case "qa":
             case "fit":
             case "cut":
                 return "Fabricated";
+            case "staged":
+                return "Staged";
+            case "locked":
+                return "Locked";
             case "approved":
                 return "Approved";
             default:
