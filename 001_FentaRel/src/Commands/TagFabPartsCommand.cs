@@ -235,7 +235,7 @@ public class TagFabPartsCommand : IExternalCommand
                 string serviceName = fc is not null
                     ? fc.GetService(part.ServiceId)?.Name ?? $"Service {part.ServiceId}"
                     : $"Service {part.ServiceId}";
-                string itemDesc = part.ItemCustomId.ToString();
+                string itemDesc = part.ProductLongDescription;
                 int itemID = part.ItemCustomId;
                 WriteOrCreateParam(part, "SHOP_Service", serviceName);
                 WriteOrCreateParam(part, "SHOP_ItemDesc", itemDesc);

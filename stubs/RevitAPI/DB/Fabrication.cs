@@ -170,6 +170,7 @@ namespace Autodesk.Revit.DB
         public int ItemCustomId => (int?)Data["itemCustomId"] ?? 0;
         public string ProductCode => (string)Data["productCode"] ?? "";
         public string ProductName => (string)Data["productName"] ?? "";
+        public string ProductLongDescription => (string)Data["productLongDescription"] ?? "";
         public string Alias { get => (string)Data["alias"] ?? ""; set => Data["alias"] = value; }
         public string Notes { get => (string)Data["notes"] ?? ""; set => Data["notes"] = value; }
         public string Spool { get => (string)Data["spool"] ?? ""; set => Data["spool"] = value; }
