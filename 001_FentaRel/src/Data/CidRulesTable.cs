@@ -156,11 +156,13 @@ namespace FentaRel.Data
             string systemType,
             string familyName)
         {
-            // Makes sure the rule list is built before the unlocked read below.
+            // Makes sure the rule list is built before it is read below.
             EnsureLoaded();
+            List<CidRule> rules;
+            lock (_lock) { rules = _allRules; }
             // OrderByDescending is a stable sort, so when priorities tie the earlier rule in the
             // list wins. Returns null when nothing matches.
-            return _allRules
+            return rules
                 .Where(r => Matches(r, category, shape, angleDegrees, systemType, familyName))
                 .OrderByDescending(r => r.Priority)
                 .FirstOrDefault();
