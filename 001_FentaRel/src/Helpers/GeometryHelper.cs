@@ -392,9 +392,9 @@ namespace FentaRel.Helpers
             if (view is ViewPlan)
                 return XYZ.BasisZ;
 
-            // ViewDirection points from the model towards the viewer. It is negated here, and the
-            // 45-degree test compares face normals against the result.
-            try { return -view.ViewDirection; }
+            // ViewDirection points from the model towards the viewer, and the 45-degree test
+            // compares face normals against it.
+            try { return view.ViewDirection; }
             catch { return XYZ.BasisZ; }
         }
 
