@@ -49,15 +49,17 @@ namespace FentaRel.MCP
                     if (p == null) return JsonError("Parameter not found.");
                     if (p.IsReadOnly) return JsonError("Parameter is read-only.");
                     string val = JStr(b, "value", "");
+                    bool modified = false;
                     using (Transaction tx = new Transaction(doc, "MCP Param"))
                     {
                         tx.Start();
-                        if (p.StorageType == StorageType.String) p.Set(val);
-                        else if (p.StorageType == StorageType.Double) p.Set(ParseDouble(val, 0.0));
-                        else if (p.StorageType == StorageType.Integer) p.Set(ParseInt(val, 0));
+                        double dblVal = ParseDouble(val, double.NaN);
+                        if (p.StorageType == StorageType.String) modified = p.Set(val);
+                        else if (p.StorageType == StorageType.Double) { if (!double.IsNaN(dblVal)) modified = p.Set(dblVal); }
+                        else if (p.StorageType == StorageType.Integer) { if (int.TryParse(val, NumberStyles.Integer, CultureInfo.InvariantCulture, out int intVal)) modified = p.Set(intVal); }
                         tx.Commit();
                     }
-                    return Ok(new { modified = true });
+                    return Ok(new { modified = modified });
                 }
 
                 // Swap an element's type in place. The read-back reports the type that
@@ -215,6 +217,12 @@ namespace FentaRel.MCP
                             .OfClass(typeof(PipingSystemType)).Cast<PipingSystemType>()
                             .FirstOrDefault(t => t.Name == sysTypeName);
                         if (pst != null) pSysTypeId = pst.Id;
+                    }
+                    if (pSysTypeId == ElementId.InvalidElementId)
+                    {
+                        PipingSystemType defPst = new FilteredElementCollector(doc)
+                            .OfClass(typeof(PipingSystemType)).Cast<PipingSystemType>().FirstOrDefault();
+                        if (defPst != null) pSysTypeId = defPst.Id;
                     }
                     Pipe pipe;
                     using (Transaction tx = new Transaction(doc, "MCP Pipe"))
