@@ -209,7 +209,7 @@ namespace FentaRel.Pcag
                     var h = conn.Height;
                     // A zero height gives ratio 0, which passes both limits. Example: 48 wide by
                     // 10 high is 4.80, a Warn; 90 by 10 is 9.00, a Block.
-                    var ratio = h > 0 ? (w / h) : 0.0;
+                    var ratio = Math.Min(w, h) > 0 ? (Math.Max(w, h) / Math.Min(w, h)) : 0.0;
                     if (ratio > 8.0)
                         Add(rec, PcagSeverity.Block, "SMACNA.1.6.ASPECT_RATIO_HARD", "SMACNA HVAC-DCS §1.6", $"aspect ratio {ratio:F2} > 8:1");
                     else if (ratio > 4.0)
