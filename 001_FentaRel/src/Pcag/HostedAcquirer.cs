@@ -34,19 +34,18 @@ namespace FentaRel.Pcag
             BuiltInCategory.OST_PipeAccessory, BuiltInCategory.OST_PipeTerminal,
             BuiltInCategory.OST_PipeCurvesTemporary, BuiltInCategory.OST_PipeSegments,
             BuiltInCategory.OST_FabricationPipework, BuiltInCategory.OST_FabricationHangers,
-            BuiltInCategory.OST_FabricationContainment,
         };
         static readonly BuiltInCategory[] ElecCats =
         {
             BuiltInCategory.OST_Conduit, BuiltInCategory.OST_ConduitFitting,
             BuiltInCategory.OST_ElectricalEquipment, BuiltInCategory.OST_ElectricalCircuit,
             BuiltInCategory.OST_ElectricalFixtures, BuiltInCategory.OST_CableTray,
-            BuiltInCategory.OST_CableTrayFitting,
+            BuiltInCategory.OST_CableTrayFitting, BuiltInCategory.OST_FabricationContainment,
         };
         static readonly BuiltInCategory[] MechCats =
         {
             BuiltInCategory.OST_MechanicalEquipment, BuiltInCategory.OST_MechanicalEquipmentSet,
-            BuiltInCategory.OST_MechanicalEquipmentTags, BuiltInCategory.OST_DuctLocationPoints,
+            BuiltInCategory.OST_DuctLocationPoints,
             BuiltInCategory.OST_PlumbingFixtures,
         };
 
