@@ -13,6 +13,7 @@ namespace FentaRel.Pcag
         /// </summary>
         private const double ConvertTolFeet = 0.005208333333333333;
         private readonly Document _doc;
+        private List<KeyValuePair<XYZ, string>> _preConvertSources;
 
         public PcagConversionService(Document doc) => _doc = doc ?? throw new ArgumentNullException(nameof(doc));
 
@@ -29,6 +30,7 @@ namespace FentaRel.Pcag
             // The source pairs are counted before the transaction, so this baseline reflects the
             // geometry before conversion.
             var sourcePairs = CountConnectorPairs(sourceIds);
+            _preConvertSources = CaptureSourceInfos(sourceIds);
 
             using (var tx = new Transaction(_doc, $"PCAG: Convert run {runId}"))
             {
@@ -173,18 +175,7 @@ namespace FentaRel.Pcag
             string runStr = runId.ToString("D");
 
             // Build map: source UniqueId → source bounding box center.
-            var sourceInfos = new List<KeyValuePair<XYZ, string>>();
-            foreach (var id in sourceIds)
-            {
-                var el = _doc.GetElement(id);
-                if (el == null) continue;
-                var bb = el.get_BoundingBox(null);
-                if (bb == null) continue;
-                // Each source is represented only by the center of its bounding box; sources
-                // without a box cannot be matched.
-                var center = 0.5 * (bb.Min + bb.Max);
-                sourceInfos.Add(new KeyValuePair<XYZ, string>(center, el.UniqueId));
-            }
+            var sourceInfos = _preConvertSources ?? CaptureSourceInfos(sourceIds);
 
             foreach (var id in convertedIds)
             {
@@ -214,6 +205,23 @@ namespace FentaRel.Pcag
                 if (bestMatch != null)
                     SetStringParam(el, "FentaRel_PcagSourceUniqueId", bestMatch);
             }
+        }
+
+        private List<KeyValuePair<XYZ, string>> CaptureSourceInfos(ICollection<ElementId> sourceIds)
+        {
+            var sourceInfos = new List<KeyValuePair<XYZ, string>>();
+            foreach (var id in sourceIds)
+            {
+                var el = _doc.GetElement(id);
+                if (el == null) continue;
+                var bb = el.get_BoundingBox(null);
+                if (bb == null) continue;
+                // Each source is represented only by the center of its bounding box; sources
+                // without a box cannot be matched.
+                var center = 0.5 * (bb.Min + bb.Max);
+                sourceInfos.Add(new KeyValuePair<XYZ, string>(center, el.UniqueId));
+            }
+            return sourceInfos;
         }
 
         private static void SetStringParam(Element e, string name, string value)
