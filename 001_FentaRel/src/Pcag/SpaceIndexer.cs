@@ -91,14 +91,14 @@ namespace FentaRel.Pcag
                 var pi = e.get_Parameter(BuiltInParameter.ROOM_PHASE);
                 // A missing phase parameter passes the filter. Only a present, differing phase
                 // rejects the element.
-                if (pi != null && pi.AsElementId() != _filter.PhaseId) return false;
+                if (pi != null && !SameInHost(e.Document, pi.AsElementId(), _filter.PhaseId)) return false;
             }
             // Level filter (opt-in).
             if (_filter.LevelIds != null && _filter.LevelIds.Count > 0)
             {
                 // With a non-empty level list, the link element's own level ids are compared. For
-                // linked models these ids belong to the linked document.
-                if (e.LevelId == null || !_filter.LevelIds.Contains(e.LevelId)) return false;
+                // linked models, levels are matched to host levels by name.
+                if (e.LevelId == null || !_filter.LevelIds.Any(id => SameInHost(e.Document, e.LevelId, id))) return false;
             }
             return true;
         }
@@ -134,13 +134,11 @@ namespace FentaRel.Pcag
             }
 
             // Transform to host.
-            var min = t.OfPoint(bb.Min);
-            var max = t.OfPoint(bb.Max);
-            // Transforming the two corners can swap axes under rotation, so the min and max are
-            // re-sorted per axis. Only two corners are transformed, so a rotated box is not fully
+            // All eight corners are transformed and re-sorted per axis, so a rotated box stays
             // enclosed.
-            var tgt = new XYZ(Math.Min(min.X, max.X), Math.Min(min.Y, max.Y), Math.Min(min.Z, max.Z));
-            var tgt2 = new XYZ(Math.Max(min.X, max.X), Math.Max(min.Y, max.Y), Math.Max(min.Z, max.Z));
+            var tgt = new XYZ(double.MaxValue, double.MaxValue, double.MaxValue);
+            var tgt2 = new XYZ(double.MinValue, double.MinValue, double.MinValue);
+            AddCorners(bb, t, ref tgt, ref tgt2);
 
             // Inflate in feet.
             double infl = Math.Max(0, _filter.BboxInflateFeet);
@@ -171,8 +169,7 @@ namespace FentaRel.Pcag
                     {
                         var b = s.GetBoundingBox();
                         if (b == null) continue;
-                        min = new XYZ(Math.Min(min.X, b.Min.X), Math.Min(min.Y, b.Min.Y), Math.Min(min.Z, b.Min.Z));
-                        max = new XYZ(Math.Max(max.X, b.Max.X), Math.Max(max.Y, b.Max.Y), Math.Max(max.Z, b.Max.Z));
+                        AddCorners(b, b.Transform ?? Transform.Identity, ref min, ref max);
                         any = true;
                     }
                 }
@@ -181,6 +178,26 @@ namespace FentaRel.Pcag
                 return new BoundingBoxXYZ { Min = min, Max = max };
             }
             catch { return null; }
+        }
+
+        private static void AddCorners(BoundingBoxXYZ b, Transform t, ref XYZ min, ref XYZ max)
+        {
+            for (int i = 0; i < 8; i++)
+            {
+                var p = t.OfPoint(new XYZ((i & 1) == 0 ? b.Min.X : b.Max.X,
+                                          (i & 2) == 0 ? b.Min.Y : b.Max.Y,
+                                          (i & 4) == 0 ? b.Min.Z : b.Max.Z));
+                min = new XYZ(Math.Min(min.X, p.X), Math.Min(min.Y, p.Y), Math.Min(min.Z, p.Z));
+                max = new XYZ(Math.Max(max.X, p.X), Math.Max(max.Y, p.Y), Math.Max(max.Z, p.Z));
+            }
+        }
+
+        private bool SameInHost(Document doc, ElementId id, ElementId hostId)
+        {
+            if (doc == null || doc.Equals(_hostDoc)) return id == hostId;
+            var a = doc.GetElement(id);
+            var h = _hostDoc.GetElement(hostId);
+            return a != null && h != null && a.Name == h.Name;
         }
     }
 }
