@@ -140,7 +140,7 @@ namespace FentaRel.Pcag
         private int CountConnectorPairs(ICollection<ElementId> ids)
         {
             int pairs = 0;
-            var seen = new HashSet<long>();
+            var seen = new List<XYZ>();
             foreach (var id in ids)
             {
                 var e = _doc.GetElement(id);
@@ -149,24 +149,12 @@ namespace FentaRel.Pcag
                 foreach (Connector c in cm.Connectors)
                 {
                     if (c == null) continue;
-                    long key = QuantizeOrigin(c.Origin);
-                    // Each origin seen again counts one pair; three connectors at one point count
-                    // as two pairs.
-                    if (!seen.Add(key)) pairs++; // coordinate seen twice = one pair
+                    // Each origin within 1/64 inch of one seen before counts one pair; three
+                    // connectors at one point count as two pairs.
+                    if (seen.Any(o => o.DistanceTo(c.Origin) <= 0.0013020833333333333)) pairs++; else seen.Add(c.Origin);
                 }
             }
             return pairs;
-        }
-
-        private static long QuantizeOrigin(XYZ p)
-        {
-            // Origins are snapped to a 1/64-inch grid, so connectors within rounding distance map
-            // to the same key.
-            double ft = 0.0013020833333333333; // 1/64 inch
-            long qx = (long)Math.Round(p.X / ft), qy = (long)Math.Round(p.Y / ft), qz = (long)Math.Round(p.Z / ft);
-            // FNV-style mixing of the three grid indices; two different points can collide and be
-            // counted as a pair.
-            return (((1469598103934665603L ^ qx) * 1099511628211L ^ qy) * 1099511628211L ^ qz) * 1099511628211L;
         }
 
         private void StampProvenance(IList<ElementId> convertedIds, Guid runId, ICollection<ElementId> sourceIds)

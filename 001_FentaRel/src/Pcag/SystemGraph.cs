@@ -110,15 +110,18 @@ namespace FentaRel.Pcag
             // Connectors: 1/32" tolerance on origin
             foreach (var kv in cache)
             {
-                // Pairwise check within one bucket. Each unordered pair is visited once (j starts
-                // at i + 1), so each match adds one Connector edge in From→To order.
+                // Pairwise check within one bucket and against the buckets of adjacent grid cells.
+                // Each unordered pair is visited once (within a bucket j starts at i + 1, across
+                // buckets only from the lower key), so each match adds one Connector edge in
+                // From→To order.
                 var list = kv.Value;
                 for (int i = 0; i < list.Count; i++)
                 {
-                    for (int j = i + 1; j < list.Count; j++)
+                    var others = LaterCandidates(cache, kv.Key, list, i);
+                    for (int j = 0; j < others.Count; j++)
                     {
                         var ca = list[i];
-                        var cb = list[j];
+                        var cb = others[j];
                         // Two connectors on the same element share an owner key and never form an
                         // edge.
                         if (object.Equals(ca.Owner, cb.Owner)) continue;
@@ -530,15 +533,39 @@ namespace FentaRel.Pcag
 
         /// <summary>
         /// Snaps each coordinate to the 1/32-inch grid and hashes the three integers into one
-        /// bucket key. For example, X = 1.0 ft gives round(1.0 / 0.0013020833) = 768. Only
-        /// connectors whose origins share a key are compared in Build, so the search stays within
-        /// buckets instead of across every pair.
+        /// bucket key. For example, X = 1.0 ft gives round(1.0 / 0.0013020833) = 768. Build
+        /// compares each connector only with those in its own and adjacent cells, so the search
+        /// stays within nearby buckets instead of across every pair.
         /// </summary>
         private static long QuantizeOrigin(XYZ p)
         {
             long qx = (long)Math.Round(p.X / ConnectorTolFeet);
             long qy = (long)Math.Round(p.Y / ConnectorTolFeet);
             long qz = (long)Math.Round(p.Z / ConnectorTolFeet);
+            return HashCell(qx, qy, qz);
+        }
+
+        private static List<ConnectorRef> LaterCandidates(Dictionary<long, List<ConnectorRef>> cache, long key, List<ConnectorRef> list, int i)
+        {
+            var result = new List<ConnectorRef>();
+            var p = list[i].Origin;
+            long qx = (long)Math.Round(p.X / ConnectorTolFeet);
+            long qy = (long)Math.Round(p.Y / ConnectorTolFeet);
+            long qz = (long)Math.Round(p.Z / ConnectorTolFeet);
+            var keys = new HashSet<long>();
+            for (long dx = -1; dx <= 1; dx++)
+                for (long dy = -1; dy <= 1; dy++)
+                    for (long dz = -1; dz <= 1; dz++)
+                    {
+                        long nk = HashCell(qx + dx, qy + dy, qz + dz);
+                        if (nk < key || !keys.Add(nk) || !cache.TryGetValue(nk, out var other)) continue;
+                        for (int j = nk == key ? i + 1 : 0; j < other.Count; j++) result.Add(other[j]);
+                    }
+            return result;
+        }
+
+        private static long HashCell(long qx, long qy, long qz)
+        {
             // The multiplications are meant to wrap. unchecked keeps them from throwing even if
             // the project is built with overflow checking on.
             unchecked
