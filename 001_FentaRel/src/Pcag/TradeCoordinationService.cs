@@ -65,6 +65,7 @@ namespace FentaRel.Pcag
             BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_FabricationDuctwork,
             BuiltInCategory.OST_Conduit, BuiltInCategory.OST_PipeFitting,
             BuiltInCategory.OST_DuctFitting,
+            BuiltInCategory.OST_PipeInsulations, BuiltInCategory.OST_DuctInsulations,
         };
 
         private const int MaxPlanItems = 500;
