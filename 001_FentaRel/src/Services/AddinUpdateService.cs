@@ -184,7 +184,7 @@ namespace FentaRel.Services
                 if (!File.Exists(dest) || !HashMatches(dest, sha256))
                 {
                     string tmp = dest + ".part";
-                    using (var resp = await Http.GetAsync(url).ConfigureAwait(false))
+                    using (var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
                     {
                         resp.EnsureSuccessStatusCode();
                         using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
