@@ -758,8 +758,8 @@ internal static class AssemblySheetAnnotations
             }
             // The leader side follows the placement, which may have switched sides, with the
             // preferred side used when there is no placement.
-            var leader = note.AddLeader((placement?.Left ?? left) ? TextNoteLeaderTypes.TNLT_ARC_L
-                : TextNoteLeaderTypes.TNLT_ARC_R);
+            var leader = note.AddLeader((placement?.Left ?? left) ? TextNoteLeaderTypes.TNLT_ARC_R
+                : TextNoteLeaderTypes.TNLT_ARC_L);
             leader.End = frame.Point(point.X, point.Y);
             if (placement != null) leader.Elbow = placement.Elbow;
             progress("Updating the numbered leader callout.");
