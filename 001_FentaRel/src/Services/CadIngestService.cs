@@ -108,6 +108,7 @@ namespace FentaRel.Services
 
         public void DeleteSession(string sessionId)
         {
+            if (string.IsNullOrEmpty(sessionId)) throw new ArgumentException("sessionId required", nameof(sessionId));
             var dir = SessionDir(sessionId);
             if (Directory.Exists(dir))
             {
