@@ -368,9 +368,10 @@ namespace FentaRel.Services.Clash
 
             public Transform TransformFor(FfClashFile.Item it)
             {
-                // Trade lookup is case-insensitive and a null trade file maps to the empty key; an
-                // item whose trade has no entry falls back to the overall transform T.
-                return it != null && _byTrade.TryGetValue(it.TradeFile ?? "", out Transform t) ? t : T;
+                // Trade lookup is case-insensitive and a null or empty trade file maps to the root
+                // key; an item whose trade has no entry falls back to the overall transform T.
+                return it != null && _byTrade.TryGetValue(string.IsNullOrEmpty(it.TradeFile) ? "(root)" : it.TradeFile,
+                    out Transform t) ? t : T;
             }
 
             public bool AnyTransform
