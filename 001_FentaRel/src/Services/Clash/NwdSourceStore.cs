@@ -98,6 +98,14 @@ namespace FentaRel.Services.Clash
 
         public string StorePath => _storePath;
 
+        // Like Load, but a store that exists and cannot be read or parsed throws, so an edit
+        // never rewrites the file from an empty map.
+        private Dictionary<string, List<Entry>> LoadForEdit()
+        {
+            if (File.Exists(_storePath)) JObject.Parse(File.ReadAllText(_storePath));
+            return Load();
+        }
+
         // Missing or unreadable store behaves as empty. Legacy entries
         // (bare path strings under a docKey) load as plain entries and are
         // rewritten in the new shape on the next save.
@@ -172,7 +180,7 @@ namespace FentaRel.Services.Clash
         public void Add(string docKey, string path)
         {
             if (string.IsNullOrWhiteSpace(path)) return;
-            Dictionary<string, List<Entry>> map = Load();
+            Dictionary<string, List<Entry>> map = LoadForEdit();
             if (!map.TryGetValue(docKey, out List<Entry> list))
                 map[docKey] = list = new List<Entry>();
             if (!list.Any(e => SamePath(e.Path, path)))
@@ -182,7 +190,7 @@ namespace FentaRel.Services.Clash
 
         public void Remove(string docKey, string path)
         {
-            Dictionary<string, List<Entry>> map = Load();
+            Dictionary<string, List<Entry>> map = LoadForEdit();
             if (!map.TryGetValue(docKey, out List<Entry> list)) return;
             list.RemoveAll(e => SamePath(e.Path, path));
             if (list.Count == 0) map.Remove(docKey);
@@ -307,7 +315,7 @@ namespace FentaRel.Services.Clash
         /// </summary>
         public bool SetFrame(string docKey, string path, string frame)
         {
-            Dictionary<string, List<Entry>> map = Load();
+            Dictionary<string, List<Entry>> map = LoadForEdit();
             if (!map.TryGetValue(docKey, out List<Entry> list)) return false;
             Entry e = list.FirstOrDefault(x => SamePath(x.Path, path));
             if (e == null) return false;
@@ -318,7 +326,7 @@ namespace FentaRel.Services.Clash
 
         public bool SetTrades(string docKey, string path, IEnumerable<string> trades)
         {
-            Dictionary<string, List<Entry>> map = Load();
+            Dictionary<string, List<Entry>> map = LoadForEdit();
             if (!map.TryGetValue(docKey, out List<Entry> list)) return false;
             Entry e = list.FirstOrDefault(x => SamePath(x.Path, path));
             if (e == null) return false;
