@@ -587,7 +587,8 @@ namespace FentaRel.Services
         /// Cache of current-project fabrication pipework/ductwork used as clash targets.
         /// Each entry is a LinkedElemInfo with LinkInstanceId = InvalidElementId and
         /// IsHostDocument = true, so the pre-filter compares them against the host MEP set.
-        /// Only fab categories that are part of the active category run are indexed.
+        /// Fab pipework is indexed when pipes are in the active category run, and fab
+        /// ductwork when ducts are.
         /// </summary>
         private List<LinkedElemInfo> BuildHostFabPeerCache(BuiltInCategory[] activeCategories)
         {
@@ -597,9 +598,9 @@ namespace FentaRel.Services
             var activeCategorySet = new HashSet<BuiltInCategory>(activeCategories);
             var peerCategories = new[]
             {
-                BuiltInCategory.OST_FabricationPipework,
-                BuiltInCategory.OST_FabricationDuctwork,
-            }.Where(activeCategorySet.Contains).ToList();
+                (Fab: BuiltInCategory.OST_FabricationPipework, Active: BuiltInCategory.OST_PipeCurves),
+                (Fab: BuiltInCategory.OST_FabricationDuctwork, Active: BuiltInCategory.OST_DuctCurves),
+            }.Where(pc => activeCategorySet.Contains(pc.Active)).Select(pc => pc.Fab).ToList();
             if (peerCategories.Count == 0) return result;
 
             var multiFilter = new ElementMulticategoryFilter(peerCategories);
