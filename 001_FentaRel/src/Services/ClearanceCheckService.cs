@@ -963,8 +963,12 @@ namespace FentaRel.Services
                 // be measured the result is infinity and nothing is reported.
                 if (double.IsInfinity(dCenter)) continue;
                 // Distance to the nearer face is the distance to the centerline minus half the
-                // thickness.
+                // thickness, but never less than the plan distance to the wall box.
                 double d = dCenter - half;
+                double bx = Math.Max(0.0, Math.Max(wall.MinX - p.X, p.X - wall.MaxX));
+                double by = Math.Max(0.0, Math.Max(wall.MinY - p.Y, p.Y - wall.MaxY));
+                double dBox = Math.Sqrt(bx * bx + by * by);
+                if (dBox > d) d = dBox;
                 if (d < 0) d = 0; // inside the wall prism
                 if (d < best) best = d;
                 // Once a sample is inside or touching the wall, no closer result is possible.
