@@ -490,7 +490,7 @@ namespace FentaRel.Services
         {
             if (string.IsNullOrEmpty(s)) return "";
             // Strip inch marks, inch words and spaces so equivalent size spellings group together.
-            return s.Replace("\"", "").Replace(" in", "").Replace("inches", "")
+            return s.Replace("\"", "").Replace("inches", "").Replace(" in", "")
                     .Replace("inch", "").Replace(" ", "").Trim().ToLowerInvariant();
         }
 
@@ -500,7 +500,7 @@ namespace FentaRel.Services
             try
             {
                 if (string.IsNullOrEmpty(s)) return 0;
-                string t = s.Replace("\"", "").Replace(" in", "").Replace("inches", "").Trim();
+                string t = s.Replace("\"", "").Replace("inches", "").Replace(" in", "").Trim();
                 // Handle mixed fractions like "1-1/4" (dash means whole+fraction, not ratio).
                 t = t.Replace('-', ' ');
                 double inches = 0;
