@@ -508,7 +508,7 @@ namespace FentaRel.Services.Coordination
                     catch { }
                     // When retry is true, Settle sets the decision to come up again after five
                     // seconds. Otherwise it is marked settled and MatchInBackground asks no more.
-                    Settle(question.Decision, retry, 5);
+                    Settle(question.Decision, !retry, 5);
                 }
 
                 if (DateTime.UtcNow < _nextHeartbeat) return;
