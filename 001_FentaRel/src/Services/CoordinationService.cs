@@ -561,23 +561,26 @@ namespace FentaRel.Services
 
             if (sameDir)
             {
-                var aStart = curveA.GetEndPoint(0);
+                var aStart = GetFarEndPoint(pipeA, ramp);
                 var bEnd = GetFarEndPoint(pipeB, ramp);
-                if (bEnd == null) return false;
+                if (aStart == null || bEnd == null) return false;
 
-                (pipeA.Location as LocationCurve)!.Curve = Line.CreateBound(aStart, bEnd);
+                bool farIsStart = aStart.DistanceTo(curveA.GetEndPoint(0)) <= aStart.DistanceTo(curveA.GetEndPoint(1));
+                (pipeA.Location as LocationCurve)!.Curve = farIsStart ? Line.CreateBound(aStart, bEnd) : Line.CreateBound(bEnd, aStart);
 
                 var bDetach = GetConnectorAwayFrom(pipeB, ramp);
-                var aAttach = GetConnectorToward(pipeA, pipeB);
-                // The hand-over to B's outer connection must happen before B is deleted, or that
-                // link would be lost with B. If either connector is missing, A is stretched
-                // without reconnecting.
-                if (bDetach != null && aAttach != null)
-                    aAttach.ConnectTo(bDetach);
-
-                // The ramp and B are removed only after A has taken their span.
+                Connector? bOuter = null;
+                if (bDetach != null && bDetach.IsConnected)
+                    foreach (Connector other in bDetach.AllRefs)
+                        if (other.Owner.Id != pipeB.Id) { bOuter = other; break; }
+                var aAttach = connA;
                 _doc.Delete(ramp.Id);
+                // The ramp and B are removed only after A has taken their span.
                 _doc.Delete(pipeB.Id);
+                // A takes over B's outer connection. If either connector is missing, A is
+                // stretched without reconnecting.
+                if (bOuter != null && aAttach != null)
+                    aAttach.ConnectTo(bOuter);
             }
             else
             {
