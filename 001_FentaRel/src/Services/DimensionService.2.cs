@@ -268,6 +268,7 @@ namespace FentaRel.Services
                     return new List<DatumRef>();
 
                 Document linkedDoc = linkInst.GetLinkDocument();
+                if (linkedDoc == null) return new List<DatumRef>();
                 Transform linkTx = linkInst.GetTotalTransform();
 
                 switch (settings.RefType)
