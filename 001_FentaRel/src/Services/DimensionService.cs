@@ -135,7 +135,7 @@ namespace FentaRel.Services
             var right = new XYZ(rightRaw.X, rightRaw.Y, 0);
             var up    = new XYZ(upRaw.X,    upRaw.Y,    0);
             _viewRight = right.IsZeroLength() ? XYZ.BasisX : right.Normalize();
-            _viewUp    = up.IsZeroLength()    ? XYZ.BasisY : up.Normalize();
+            _viewUp    = up.IsZeroLength()    ? new XYZ(-_viewRight.Y, _viewRight.X, 0) : up.Normalize();
         }
 
         /// <summary>
