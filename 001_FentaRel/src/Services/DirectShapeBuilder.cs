@@ -101,8 +101,8 @@ namespace FentaRel.Services
 
                     // Translate geometry to center at pipe
                     XYZ geomCenter = (bboxMin + bboxMax) * 0.5;
-                    // The offset moves the centre of the box onto the target point. Only
-                    // translation is applied, with no rotation toward the pipe direction.
+                    // The offset moves the centre of the box onto the target point. No
+                    // rotation toward the pipe direction is applied.
                     XYZ translation = center - geomCenter;
 
                     // Calculate scale factor based on pipe diameter vs geometry size
@@ -128,7 +128,9 @@ namespace FentaRel.Services
                     }
                     else
                     {
-                        transform = Transform.CreateTranslation(translation);
+                        transform = Transform.CreateTranslation(center)
+                            .Multiply(Transform.Identity.ScaleBasis(scale))
+                            .Multiply(Transform.CreateTranslation(geomCenter.Negate()));
                     }
 
                     // Apply transforms to all solids
