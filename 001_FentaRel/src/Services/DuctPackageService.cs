@@ -495,12 +495,12 @@ namespace FentaRel.Services
         // PILL sequence is per system+level key and continues from the seeded value.
         internal static string NextPill(Dictionary<string, int> pillSeq, string sys, int lvl)
         {
-            // The key is the system code directly followed by the level. For example, "SA" on
-            // level 2 gives key "SA2" and pills "SA2-1", "SA2-2" and so on.
-            string key = sys + lvl;
+            // The key is the system code, "-L" and the level, as seeded. For example, "SA" on
+            // level 2 gives key "SA-L2" and pills "SA-L2-P1", "SA-L2-P2" and so on.
+            string key = (sys + "-L" + lvl).ToUpperInvariant();
             int seq = pillSeq.TryGetValue(key, out int cur) ? cur + 1 : 1;
             pillSeq[key] = seq;
-            return $"{key}-{seq}";
+            return $"{key}-P{seq}";
         }
 
 

@@ -53,7 +53,7 @@ namespace FentaRel.Services
             Dictionary<string, int> pillarCounter = new Dictionary<string, int>();
             // Counters are seeded from the document before any number is drawn, so new numbers
             // follow ones already in use.
-            DuctPackageService.SeedCounters(doc, spoolCounter, pillarCounter);
+            DuctPackageService.SeedCounters(doc, pillarCounter, spoolCounter);
 
             // The system and level of the first member decide the spool and the part numbering for
             // the whole kit.
