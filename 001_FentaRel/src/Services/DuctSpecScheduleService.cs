@@ -200,7 +200,8 @@ namespace FentaRel.Services
             { r.Error = "No TextNoteType in this project."; return r; }
             // A missing or invalid header type falls back to the body type, so header and body
             // share a type when none is given.
-            ElementId headerType = ResolveTextType(doc, opt.HeaderTextTypeId) ?? bodyType;
+            ElementId headerType = doc.GetElement(opt.HeaderTextTypeId ?? ElementId.InvalidElementId) is TextNoteType
+                ? opt.HeaderTextTypeId : bodyType;
             if (headerType == ElementId.InvalidElementId) headerType = bodyType;
 
             // The trimmed title is what gets stored in the tag, and StampedIds compares against
