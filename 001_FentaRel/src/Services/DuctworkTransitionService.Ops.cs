@@ -617,7 +617,7 @@ namespace FentaRel.Services
                 }
 
                 if (offsetDepth != null)
-                    changed |= TrySetDimensionIfDifferent(part, offsetDepth, 0.0, notes, "Offset Depth");
+                    TrySetDimensionIfDifferent(part, offsetDepth, 0.0, notes, "Offset Depth");
             }
             else
             {
@@ -636,10 +636,10 @@ namespace FentaRel.Services
                 }
 
                 if (offsetWidth != null)
-                    changed |= TrySetDimensionIfDifferent(part, offsetWidth, 0.0, notes, "Offset Width");
+                    TrySetDimensionIfDifferent(part, offsetWidth, 0.0, notes, "Offset Width");
             }
 
-            // Returns true when at least one write succeeded, even if the centring write on the
+            // Returns true when the main-axis write succeeded, even if the centring write on the
             // other axis failed.
             if (changed)
             {
@@ -1193,12 +1193,12 @@ namespace FentaRel.Services
                 string[] right = Tokenize(t);
                 if (right.Length == 0)
                     continue;
-                bool hit = false;
+                bool hit = true;
                 foreach (string one in right)
                 {
-                    if (left.Any(x => x.StartsWith(one, StringComparison.OrdinalIgnoreCase)))
+                    if (!left.Any(x => x.StartsWith(one, StringComparison.OrdinalIgnoreCase)))
                     {
-                        hit = true;
+                        hit = false;
                         break;
                     }
                 }
