@@ -62,14 +62,18 @@ namespace FentaRel.Services
         public List<CustomButtonDef> LoadAll()
         {
             // A missing or unreadable index yields an empty list. Saving after such a load would
-            // replace any index that could not be parsed.
+            // replace the index, so one that could not be parsed is first copied to a backup file.
             if (!File.Exists(IndexPath)) return new List<CustomButtonDef>();
             try
             {
                 return JsonConvert.DeserializeObject<List<CustomButtonDef>>(
                     File.ReadAllText(IndexPath)) ?? new List<CustomButtonDef>();
             }
-            catch { return new List<CustomButtonDef>(); }
+            catch
+            {
+                try { File.Copy(IndexPath, IndexPath + ".bak", true); } catch { }
+                return new List<CustomButtonDef>();
+            }
         }
 
         public void SaveAll(List<CustomButtonDef> buttons)
@@ -140,7 +144,7 @@ namespace FentaRel.Services
                         // the user's own line numbers by the lines WrapScript puts in front of the
                         // script. Here the script starts on line 18 of that source.
                         var pos = d.Location.GetLineSpan().StartLinePosition;
-                        int line = pos.Line + 1;
+                        int line = pos.Line + 1 - 17;
                         return $"Line {line}: {d.GetMessage()}";
                     })
                     .ToList();
