@@ -32,7 +32,7 @@ public static class ConduitLightingRolePolicy {
     // A member counts as proof only when it exists, has an integer category, and lists this
     // circuit among its own circuitKeys. One failing member clears proof but the loop keeps
     // counting.
-    if(!membersByKey.TryGetValue(id,out var member)||member["categoryId"] is null||member["categoryId"]!.Type!=JTokenType.Integer||!((member["circuitKeys"] as JArray)?.Values<string>().Contains(circuitKey)??false)){proof=false;continue;}
+    if(id is null||!membersByKey.TryGetValue(id,out var member)||member["categoryId"] is null||member["categoryId"]!.Type!=JTokenType.Integer||!((member["circuitKeys"] as JArray)?.Values<string>().Contains(circuitKey)??false)){proof=false;continue;}
     var category=(long)member["categoryId"]!;
     if(category==LightingFixturesCategoryId||category==LightingDevicesCategoryId)lighting++;
    }
