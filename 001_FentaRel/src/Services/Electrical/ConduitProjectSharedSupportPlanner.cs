@@ -152,8 +152,8 @@ namespace FentaRel.Services.Electrical
                     continue;
                 }
                 seen.Add(uid, canon);
-                double x0 = N(d["start"]?["x"]), y0 = N(d["start"]?["y"]), z0 = N(d["start"]?["z"]);
-                double x1 = N(d["end"]?["x"]), y1 = N(d["end"]?["y"]), z1 = N(d["end"]?["z"]);
+                double x0 = N((d["start"] as JObject)?["x"]), y0 = N((d["start"] as JObject)?["y"]), z0 = N((d["start"] as JObject)?["z"]);
+                double x1 = N((d["end"] as JObject)?["x"]), y1 = N((d["end"] as JObject)?["y"]), z1 = N((d["end"] as JObject)?["z"]);
                 double od = N(d["outerDiameterFt"]);
                 string level = S(d["levelUniqueId"]);
                 if (new [] { x0, y0, z0, x1, y1, z1, od }.Any(v => !Finite(v)) || od <= 0 ||
