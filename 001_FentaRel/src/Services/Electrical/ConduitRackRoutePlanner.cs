@@ -16,7 +16,7 @@ namespace FentaRel.Services.Electrical{
         sealed class E{public int A,B;public double Length;public string Key;public readonly SortedSet<string> Circuits=new SortedSet<string>(StringComparer.Ordinal),Members=new SortedSet<string>(StringComparer.Ordinal);}
         static P At(S s,double t)=>new P(s.A.X+(s.B.X-s.A.X)*t,s.A.Y+(s.B.Y-s.A.Y)*t);static double Dist(P a,P b){return Math.Sqrt((a.X-b.X)*(a.X-b.X)+(a.Y-b.Y)*(a.Y-b.Y));}
         static bool Finite(double x){return !double.IsNaN(x)&&!double.IsInfinity(x);}
-        static double Num(JToken t,double fallback=double.NaN){double v;return t!=null&&double.TryParse(t.ToString(),NumberStyles.Float,CultureInfo.InvariantCulture,out v)&&Finite(v)?v:fallback;}
+        static double Num(JToken t,double fallback=double.NaN){double v;return t!=null&&double.TryParse(t.Type==JTokenType.Float?t.ToString(Formatting.None):t.ToString(),NumberStyles.Float,CultureInfo.InvariantCulture,out v)&&Finite(v)?v:fallback;}
         /// <summary>
         /// Accepts [x,y,z] or {x,y,z}. All three values must be finite, but only X and Y are kept;
         /// Z is read separately where needed.

@@ -1,7 +1,7 @@
 using System; using System.Collections.Generic; using System.Globalization; using System.Linq; using Newtonsoft.Json; using Newtonsoft.Json.Linq;
 namespace FentaRel.Services.Electrical;
 public static class ConduitRackSchedulePlanner{
- private static double Number(JToken token)=>token!=null&&(token.Type==JTokenType.Integer||token.Type==JTokenType.Float)&&double.TryParse(token.ToString(),NumberStyles.Float,CultureInfo.InvariantCulture,out double n)&&!double.IsNaN(n)&&!double.IsInfinity(n)?n:double.NaN;
+ private static double Number(JToken token)=>token!=null&&(token.Type==JTokenType.Integer||token.Type==JTokenType.Float)&&double.TryParse(token.ToString(Formatting.None),NumberStyles.Float,CultureInfo.InvariantCulture,out double n)&&!double.IsNaN(n)&&!double.IsInfinity(n)?n:double.NaN;
  private static bool Positive(double n)=>!double.IsNaN(n)&&!double.IsInfinity(n)&&n>0;
  private static string Text(JToken token)=>token!=null&&token.Type==JTokenType.String?(string)token:null;
  public static JObject Plan(JObject schedule){
