@@ -302,7 +302,7 @@ namespace FentaRel.Services
                 if (string.IsNullOrEmpty(s)) return 0;
                 // The hyphen becomes a space so a whole part and a fraction split into separate
                 // tokens. A token with a zero denominator is ignored rather than dividing by zero.
-                string trimmed = s.Replace("\"", "").Replace("inches", "").Replace(" in", "").Trim().Replace('-', ' ');
+                string trimmed = s.Replace("\"", "").Replace("inches", "").Replace("in", "").Trim().Replace('-', ' ');
                 double inches = 0;
                 foreach (var part in trimmed.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                 {

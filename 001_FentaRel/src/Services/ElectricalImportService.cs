@@ -500,7 +500,7 @@ namespace FentaRel.Services
             try
             {
                 if (string.IsNullOrEmpty(s)) return 0;
-                string t = s.Replace("\"", "").Replace("inches", "").Replace(" in", "").Trim();
+                string t = s.Replace("\"", "").Replace("inches", "").Replace("in", "").Trim();
                 // Handle mixed fractions like "1-1/4" (dash means whole+fraction, not ratio).
                 t = t.Replace('-', ' ');
                 double inches = 0;

@@ -86,7 +86,7 @@ namespace FentaRel.Services.Electrical
                         var dp = probe.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM);
                         // The probe is sized to the nominal before reading OD; otherwise the OD
                         // would be that of the type's default size.
-                        if (dp != null && !dp.IsReadOnly) dp.Set(nominalFt);
+                        if (dp != null && !dp.IsReadOnly) { dp.Set(nominalFt); _doc.Regenerate(); }
                     }
                     catch { }
 
@@ -681,7 +681,7 @@ namespace FentaRel.Services.Electrical
                 if (string.IsNullOrEmpty(s)) return 0;
                 // Hyphens become spaces so "1-1/4" splits into "1" and "1/4", and the parts are
                 // summed to 1.25 inches. Example: "3/4\"" gives 0.75 / 12 = 0.0625 ft.
-                string clean = s.Replace("\"", "").Replace(" in", "").Replace("inches", "").Trim().Replace('-', ' ');
+                string clean = s.Replace("\"", "").Replace("inches", "").Replace("in", "").Trim().Replace('-', ' ');
                 double val = 0;
                 var parts = clean.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var p in parts)
