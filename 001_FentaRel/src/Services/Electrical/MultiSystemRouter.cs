@@ -1622,12 +1622,12 @@ namespace FentaRel.Services.Electrical
  // "up to X", "below X"
  if (d.Contains("below") || d.Contains("up to"))
  {
- double n = ParseDiameterInches(desc);
+ double n = ParseDiameterInches(Regex.Match(desc, @"\d.*").Value);
  if (n > 0) return (0, n);
  }
  if (d.Contains("above") || d.Contains("over"))
  {
- double n = ParseDiameterInches(desc);
+ double n = ParseDiameterInches(Regex.Match(desc, @"\d.*").Value);
  if (n > 0) return (n, 1e6);
  }
  // The d.Trim()=="" test can never match, because blank descriptions have already returned.
