@@ -134,14 +134,14 @@ namespace FentaRel.Services
                     var panelOnTrunk = new XYZ(pp.X, pp.Y, trunkZ);
                     try
                     {
-                        var up = Conduit.Create(_doc, cfId, new XYZ(pp.X, pp.Y, pp.Z), panelOnTrunk, levelId);
+                        var up = pp.DistanceTo(panelOnTrunk) > 0.001 ? Conduit.Create(_doc, cfId, new XYZ(pp.X, pp.Y, pp.Z), panelOnTrunk, levelId) : null;
                         if (up != null)
                         {
                             r.ConduitIds.Add(up.Id.Value);
                             r.SegmentsCreated++;
                         }
                         // The horizontal stub is created only when the panel is off the spine; the
-                        // vertical riser above is always attempted.
+                        // vertical riser above is created only when the panel is off trunk height.
                         if (panelOnTrunk.DistanceTo(tap) > 0.001)
                         {
                             var stub = Conduit.Create(_doc, cfId, panelOnTrunk, tap, levelId);
@@ -188,7 +188,7 @@ namespace FentaRel.Services
                     }
                     // The drop runs from trunk height down or up to the fixture's own point, which
                     // may be a bounding-box centre rather than an insertion point.
-                    var dr = Conduit.Create(_doc, cfId, tapZ, new XYZ(fp.X, fp.Y, fp.Z), levelId);
+                    var dr = fp.DistanceTo(tapZ) > 0.001 ? Conduit.Create(_doc, cfId, tapZ, new XYZ(fp.X, fp.Y, fp.Z), levelId) : null;
                     if (dr != null)
                     {
                         r.ConduitIds.Add(dr.Id.Value);
