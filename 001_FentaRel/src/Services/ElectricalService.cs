@@ -202,7 +202,7 @@ namespace FentaRel.Services
 
             try
             {
-                cb.LoadVA = sys.ApparentLoad;
+                cb.LoadVA = UnitUtils.ConvertFromInternalUnits(sys.ApparentLoad, UnitTypeId.VoltAmperes);
                 // The load string is rounded to whole VA, so 1499.6 VA reads "1500 VA" while
                 // LoadVA keeps the exact value.
                 cb.Load = $"{cb.LoadVA:F0} VA";
@@ -245,7 +245,7 @@ namespace FentaRel.Services
                              ?? string.Empty;
             try
             {
-                var vp = sys.Voltage;
+                var vp = UnitUtils.ConvertFromInternalUnits(sys.Voltage, UnitTypeId.Volts);
                 // A zero or negative voltage leaves Voltage null rather than "0 V"; 119.6 is shown
                 // as "120 V".
                 if (vp > 0) cb.Voltage = $"{Math.Round(vp)} V";

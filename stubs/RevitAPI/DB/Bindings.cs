@@ -49,6 +49,7 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId PoundsMass => new ForgeTypeId("unit:poundsMass");
         public static ForgeTypeId CubicFeetPerMinute => new ForgeTypeId("unit:cubicFeetPerMinute");
         public static ForgeTypeId Volts => new ForgeTypeId("unit:volts");
+        public static ForgeTypeId VoltAmperes => new ForgeTypeId("unit:voltAmperes");
         public static ForgeTypeId Feet => new ForgeTypeId("unit:feet");
         public static ForgeTypeId Inches => new ForgeTypeId("unit:inches");
         public static ForgeTypeId Millimeters => new ForgeTypeId("unit:millimeters");
@@ -60,7 +61,7 @@ namespace Autodesk.Revit.DB
     {
         private static readonly Dictionary<string, double> PerInternal = new Dictionary<string, double>
         {
-            ["unit:poundsMass"] = 1 / 0.45359237, ["unit:cubicFeetPerMinute"] = 60, ["unit:volts"] = 0.09290304,
+            ["unit:poundsMass"] = 1 / 0.45359237, ["unit:cubicFeetPerMinute"] = 60, ["unit:volts"] = 0.09290304, ["unit:voltAmperes"] = 0.09290304,
             ["unit:feet"] = 1, ["unit:inches"] = 12, ["unit:millimeters"] = 304.8, ["unit:degrees"] = 180 / Math.PI
         };
 
