@@ -41,8 +41,8 @@ namespace FentaRel.Services
         public static List<EquipmentTemplate> LoadAll()
         {
             // Any read or parse exception (unreadable file, malformed JSON, type mismatch) is
-            // absorbed here and control falls through to the defaults. A corrupt catalog file is
-            // then overwritten by SaveAll below, and its contents are not kept anywhere.
+            // absorbed here and the built-in defaults are returned for this session without being
+            // saved, so the catalog file on disk is left as it was.
             try
             {
                 // A missing file is the first-run path and is handled by the defaults below.
@@ -60,9 +60,12 @@ namespace FentaRel.Services
                         return loaded;
                 }
             }
-            catch { }
+            catch
+            {
+                return BuildDefaults();
+            }
 
-            // Fall back to built-in defaults if no file or corrupt
+            // Fall back to built-in defaults if no file or an empty list
             var defaults = BuildDefaults();
             // Writing the defaults straight away means the next load reads them back from disk.
             // The images folder also gets created on first use. If this write fails, the defaults

@@ -149,10 +149,9 @@ namespace FentaRel.Services
             if (string.IsNullOrWhiteSpace((string)entry["kind"])) entry["kind"] = "equipment-header";
 
             JArray all;
-            // An unreadable or malformed file is treated as empty, and the write below then
-            // replaces it with just this entry.
-            try { all = File.Exists(UserCatalogPath) ? JArray.Parse(File.ReadAllText(UserCatalogPath)) : new JArray(); }
-            catch { all = new JArray(); }
+            // An unreadable or malformed file fails the save, so the entries it holds are not
+            // replaced by just this entry.
+            all = File.Exists(UserCatalogPath) ? JArray.Parse(File.ReadAllText(UserCatalogPath)) : new JArray();
             // Ids match case-insensitively, the same rule DeleteEntry uses.
             var existing = all.OfType<JObject>().FirstOrDefault(e =>
                 string.Equals((string)e["id"], id, StringComparison.OrdinalIgnoreCase));
