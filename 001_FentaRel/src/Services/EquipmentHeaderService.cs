@@ -57,7 +57,8 @@ namespace FentaRel.Services
                 // The old header is deleted before the new one is built, so each equipment owns at
                 // most one header. The ids stored below always point at the new shape.
                 if (existingHeaderId != ElementId.InvalidElementId
-                    && _doc.GetElement(existingHeaderId) != null)
+                    && _doc.GetElement(existingHeaderId) is DirectShape existingDs
+                    && string.Equals(existingDs.ApplicationId, "FentaRel", StringComparison.Ordinal))
                 {
                     _doc.Delete(existingHeaderId);
                 }
@@ -132,7 +133,9 @@ namespace FentaRel.Services
             try
             {
                 var headerId = ReadHeaderId(equipment);
-                if (headerId != ElementId.InvalidElementId && _doc.GetElement(headerId) != null)
+                if (headerId != ElementId.InvalidElementId
+                    && _doc.GetElement(headerId) is DirectShape headerDs
+                    && string.Equals(headerDs.ApplicationId, "FentaRel", StringComparison.Ordinal))
                     _doc.Delete(headerId);
 
                 WriteHeaderEnabled(equipment, false);
