@@ -156,24 +156,25 @@ namespace FentaRel.Services
             // others end up in UnmatchedEquipment. Marks compare case-insensitively, so "ahu-1"
             // and "AHU-1" fall into one group.
             var byMark = equipment
-                .GroupBy(e => e.Mark ?? "")
+                .GroupBy(e => e.Mark ?? "", StringComparer.OrdinalIgnoreCase)
                 .Where(g => !string.IsNullOrEmpty(g.Key))
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             // A Type Mark usually belongs to many instances of the same type, so a key that
             // matches by Type Mark lands on just one of them: the first enumerated.
             var byTypeMark = equipment
-                .GroupBy(e => e.TypeMark ?? "")
+                .GroupBy(e => e.TypeMark ?? "", StringComparer.OrdinalIgnoreCase)
                 .Where(g => !string.IsNullOrEmpty(g.Key))
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
             var matchedIds = new HashSet<long>();
-            // Counts every JObject row, including those skipped for an empty key, so XlsxRowIndex
-            // stays aligned with xlsxRows when Commit reads the row back by index. A non-object
-            // entry in xlsxRows is not counted, which shifts later indices.
+            // Counts every entry, including non-object entries and rows skipped for an empty key,
+            // so XlsxRowIndex stays aligned with xlsxRows when Commit reads the row back by index.
             int rowIndex = -1;
-            foreach (var r in xlsxRows.OfType<JObject>())
+            foreach (var token in xlsxRows)
             {
                 rowIndex++;
+                var r = token as JObject;
+                if (r == null) continue;
                 var rawKey = r[keyColumn];
                 var key = rawKey == null ? "" : rawKey.ToString().Trim();
                 if (string.IsNullOrEmpty(key)) continue;
@@ -286,9 +287,8 @@ namespace FentaRel.Services
                             continue;
                         }
                         var type = (el as FamilyInstance)?.Symbol;
-                        // The row is fetched by the index PreviewMatch recorded. That index skips
-                        // non-object entries while ElementAtOrDefault counts them, so both only
-                        // agree when every entry is a JObject.
+                        // The row is fetched by the index PreviewMatch recorded. That index counts
+                        // every entry, as ElementAtOrDefault does, so both agree.
                         var xlsxRow = xlsxRows.ElementAtOrDefault(m.XlsxRowIndex) as JObject;
                         if (xlsxRow == null)
                         {
