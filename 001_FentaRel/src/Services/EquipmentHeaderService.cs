@@ -1982,7 +1982,7 @@ namespace FentaRel.Services
                 var byType = symbols.FirstOrDefault(s => string.Equals(s.Name, typeName, StringComparison.OrdinalIgnoreCase));
                 if (byType != null) return byType;
             }
-            return symbols[0];
+            return string.IsNullOrEmpty(typeName) ? symbols[0] : null;
         }
 
         private static List<Connector> GetEndConnectorList(FabricationPart part)

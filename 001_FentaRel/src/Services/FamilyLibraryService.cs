@@ -1210,7 +1210,9 @@ namespace FentaRel.Services
             // ── Already loaded? Resolve from collector first to avoid a redundant
             //    LoadFamily round trip. ──
             var existingSym = ResolveLoadedSymbol(familyName, typeName);
-            if (existingSym != null) return existingSym;
+            if (existingSym != null && (string.IsNullOrEmpty(typeName)
+                || string.Equals(existingSym.Name, typeName, StringComparison.OrdinalIgnoreCase)))
+                return existingSym;
 
             // ── Sweep roots for a matching .rfa. The bundled library is searched first. ──
             string rfaPath = null;
@@ -1223,6 +1225,7 @@ namespace FentaRel.Services
 
             if (rfaPath == null)
             {
+                if (existingSym != null) return existingSym;
                 error = $"AutoLoadByName: '{familyName}.rfa' not found in any configured library root.";
                 return null;
             }
