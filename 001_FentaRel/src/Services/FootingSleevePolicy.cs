@@ -15,7 +15,7 @@ namespace FentaRel.Services
         /// <summary>
         /// A quarter inch expressed in feet, counted once per side when sizing the outer diameter.
         /// </summary>
-        internal const double SleeveWallThicknessFeet = 0.25 / 24.0;
+        internal const double SleeveWallThicknessFeet = 0.25 / 12.0;
         internal static bool Finite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
         internal static bool IsFinitePositive(double value) => Finite(value) && value > 0;
         internal static bool TryRequiredOuterDiameter(double pipeDiameterFeet, double insulationFeet, double clearanceInches, out double outerDiameterFeet)
@@ -24,8 +24,8 @@ namespace FentaRel.Services
             if (!IsFinitePositive(pipeDiameterFeet) || !Finite(insulationFeet) || insulationFeet < 0 ||
                 !Finite(clearanceInches) || clearanceInches < 0) return false;
             // Each side adds insulation, clearance and wall, so the total is doubled. Example: a
-            // 0.5 ft pipe, no insulation and 1" clearance gives 0.5 + 2 × (0 + 0.0833 + 0.0104) ≈
-            // 0.6875 ft.
+            // 0.5 ft pipe, no insulation and 1" clearance gives 0.5 + 2 × (0 + 0.0833 + 0.0208) ≈
+            // 0.7083 ft.
             outerDiameterFeet = pipeDiameterFeet + 2.0 * (insulationFeet + clearanceInches / 12.0 + SleeveWallThicknessFeet);
             // A final finiteness check rejects sums that overflow to infinity even when every
             // input was finite.
