@@ -28,11 +28,11 @@ namespace FentaRel.Services
             var all = (elements ?? Enumerable.Empty<Element>())
                 .Where(e => e != null)
                 .GroupBy(e => e.Id.Value)
-                .Select(g => g.First())
+                .Select(g => g.FirstOrDefault(e => !(e is InsulationLiningBase)) ?? g.First())
                 .OrderBy(e => e.Id.Value)
                 .ToList();
-            // Wrappers share their host's Id, so they are counted before being dropped; dedup by
-            // Id has already kept the first element of each Id, whichever type it was.
+            // Wrappers share their host's Id, so dedup by Id keeps the host of each Id when one
+            // is present; wrappers left without a host are counted here before being dropped.
             excludedWrappers = all.Count(e => e is InsulationLiningBase);
             return all.Where(e => !(e is InsulationLiningBase)).ToList();
         }
