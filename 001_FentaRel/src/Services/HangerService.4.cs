@@ -134,7 +134,7 @@ namespace FentaRel.Services
                         // Evaluate is normalized here, so the distance along the curve is turned
                         // into a 0..1 parameter first; 2 ft on a 10 ft run becomes 0.2.
                         XYZ point = curve.Evaluate(num / length, normalized: true);
-                        double rodLength = GetRodLength(point, default3DView);
+                        double rodLength = GetRodLength(point, default3DView, element.Id);
                         // A non-positive rod length means the rod path is blocked; skip this sample.
                         if (rodLength > 0.0)
                             list.Add((point, rodLength));
@@ -147,9 +147,11 @@ namespace FentaRel.Services
         private FamilySymbol GetSymbolForRule(HangerRule rule, Dictionary<string, FamilySymbol> cache)
         {
             // The cache key is the support service name, otherwise the configured family name,
-            // otherwise a fixed default key. Rules that share a key therefore share one symbol,
-            // even if their button names are different.
+            // otherwise a fixed default key. A bundled-family rule also adds its button name, so
+            // rules that share a key share one symbol only when their button names match.
             string key = (!string.IsNullOrEmpty(rule.FabSupportServiceName) ? rule.FabSupportServiceName : (_cfg.HangerFamilyName ?? "__default__"));
+            if (string.Equals(rule.HangerSource, "RFA", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(rule.FabSupportButtonName))
+                key = "RFA|" + rule.FabSupportButtonName + "|" + key;
             if (cache.TryGetValue(key, out FamilySymbol value))
             {
                 return value;
