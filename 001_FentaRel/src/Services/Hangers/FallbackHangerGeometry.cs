@@ -90,9 +90,9 @@ namespace FentaRel.Services.Hangers
             // Inner arc at outer - thickness, with sweep in the opposite
             // direction so the loop closes back on itself.
             double innerR = r - t;
-            // Start and end angles are swapped against the outer arc so the inner arc runs from +Y
-            // to -Y; Arc.Create with reversed angles is relied on to give that direction.
-            var innerArc = Arc.Create(XYZ.Zero, innerR, 2 * Math.PI, Math.PI, XYZ.BasisY, XYZ.BasisZ);
+            // Start and end angles match the outer arc and the arc is then reversed so the inner
+            // arc runs from +Y to -Y.
+            var innerArc = Arc.Create(XYZ.Zero, innerR, Math.PI, 2 * Math.PI, XYZ.BasisY, XYZ.BasisZ).CreateReversed();
             // Closing line segments at the two ends of the band.
             var closeTopToInner = Line.CreateBound(new XYZ(0,     r, 0.0), new XYZ(0, innerR, 0.0));
             var closeBottomToInner = Line.CreateBound(new XYZ(0, -innerR, 0.0), new XYZ(0,    -r, 0.0));
@@ -133,10 +133,14 @@ namespace FentaRel.Services.Hangers
                                             new XYZ(0, r, earH)));
             profile.Append(Line.CreateBound(new XYZ(0, r, earH),
                                             new XYZ(0, innerR, earH)));
+            profile.Append(Line.CreateBound(new XYZ(0, innerR, earH),
+                                            new XYZ(0, innerR, 0.0)));
             // Inner arc from +Y down through -Z to -Y.
-            profile.Append(Arc.Create(XYZ.Zero, innerR, 2 * Math.PI, Math.PI,
-                                      XYZ.BasisY, XYZ.BasisZ));
+            profile.Append(Arc.Create(XYZ.Zero, innerR, Math.PI, 2 * Math.PI,
+                                      XYZ.BasisY, XYZ.BasisZ).CreateReversed());
             // Right ear riser.
+            profile.Append(Line.CreateBound(new XYZ(0, -innerR, 0.0),
+                                            new XYZ(0, -innerR, earH)));
             profile.Append(Line.CreateBound(new XYZ(0, -innerR, earH),
                                             new XYZ(0, -r, earH)));
             profile.Append(Line.CreateBound(new XYZ(0, -r, earH),
