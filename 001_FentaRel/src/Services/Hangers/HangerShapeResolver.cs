@@ -181,7 +181,8 @@ namespace FentaRel.Services.Hangers
             if (cat == (int)BuiltInCategory.OST_PipeCurves ||
                 cat == (int)BuiltInCategory.OST_FlexPipeCurves) return "Pipe";
             if (cat == (int)BuiltInCategory.OST_DuctCurves ||
-                cat == (int)BuiltInCategory.OST_FlexDuctCurves) return "Duct";
+                cat == (int)BuiltInCategory.OST_FlexDuctCurves ||
+                cat == (int)BuiltInCategory.OST_FabricationDuctwork) return "Duct";
             if (cat == (int)BuiltInCategory.OST_Conduit) return "Conduit";
             // Fallback: inspect fabrication service name
             if (host is FabricationPart fp)
