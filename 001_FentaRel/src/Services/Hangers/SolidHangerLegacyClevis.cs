@@ -102,6 +102,7 @@ internal static class SolidHangerLegacyClevis
         if (pivotZ <= saddleRadius * 0.65)
         {
             pivotZ = saddleRadius + System.Math.Max(lap, pivotDia * 3.0);
+            earTop = pivotZ + pivotDia * 1.4;
         }
         double wing = saddleRadius + strapThickness / 2.0;
         // A caller-supplied rod top wins. Otherwise the rod extends "Rod Extn Above" (12 in when
