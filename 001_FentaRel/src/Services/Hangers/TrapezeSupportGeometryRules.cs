@@ -8,10 +8,10 @@ namespace FentaRel.Services.Hangers
     internal static partial class TrapezeSupportGeometryRules
     {
         /// <summary>
-        /// Quarter-inch contact allowance in feet; a twenty-fourth of the value, so the numerator
-        /// is twice the intended inches over 48.
+        /// Quarter-inch contact allowance in feet; a twelfth of the value, so the numerator
+        /// is the intended inches over 12.
         /// </summary>
-        internal const double ContactTolerance = 0.25 / 24.0;
+        internal const double ContactTolerance = 0.25 / 12.0;
         /// <summary>
         /// Join tolerance of 1/768 ft, about 0.016 in; used to treat faces as flat and surfaces as
         /// touching.
