@@ -179,7 +179,7 @@ namespace FentaRel.Services
                     IList<FailureMessage> failures = loadResults.GetFailureMessages();
                     if (failures != null)
                         foreach (FailureMessage fm in failures)
-                            if (fm != null) result.Warnings.Add(fm.ToString());
+                            if (fm != null) result.Warnings.Add(fm.GetDescriptionText());
                 }
                 catch { /* older Revit / null list */ }
 
