@@ -464,14 +464,18 @@ namespace FentaRel.Services
 
                 if (!BBoxesOverlap(expandedA, bboxB)) return false;
 
-                // Only when the raw boxes touch is a true solid intersection required; boxes
-                // within the clearance band but apart are a clash without Boolean work.
+                // When the raw boxes touch, the solids must intersect or come within the
+                // clearance; boxes within the clearance band but apart are a clash without Boolean work.
                 if (BBoxesOverlap(bboxA, bboxB))
                 {
                     var intersection = TryBooleanIntersect(solidA, solidB);
                     // The 1e-9 cubic-foot threshold ignores touching faces that give a zero or
                     // near-zero volume result.
-                    return intersection != null && intersection.Volume > 1e-9;
+                    if (intersection != null && intersection.Volume > 1e-9) return true;
+                    // Parts joined to each other meet at their ends by design, so only an overlap
+                    // counts for them.
+                    if (ConnectedTo(a, b)) return false;
+                    return PointsNearSolid(solidA, solidB, clearFt) || PointsNearSolid(solidB, solidA, clearFt);
                 }
 
                 return true;
@@ -480,6 +484,42 @@ namespace FentaRel.Services
             {
                 return false;
             }
+        }
+
+        private static bool ConnectedTo(Element a, Element b)
+        {
+            try
+            {
+                var mgr = (a as FabricationPart)?.ConnectorManager;
+                if (mgr == null) return false;
+                foreach (Connector c in mgr.Connectors)
+                    if (c != null && c.IsConnected)
+                        foreach (Connector r in c.AllRefs)
+                            if (r?.Owner != null && r.Owner.Id == b.Id) return true;
+            }
+            catch { }
+            return false;
+        }
+
+        private static bool PointsNearSolid(Solid src, Solid dst, double clearFt)
+        {
+            foreach (Edge e in src.Edges)
+            {
+                foreach (XYZ p in e.Tessellate())
+                {
+                    foreach (Face f in dst.Faces)
+                    {
+                        var r = f.Project(p);
+                        if (r != null && r.Distance < clearFt) return true;
+                    }
+                    foreach (Edge de in dst.Edges)
+                    {
+                        var r = de.AsCurve().Project(p);
+                        if (r != null && r.Distance < clearFt) return true;
+                    }
+                }
+            }
+            return false;
         }
 
         private bool HardClash(Solid partSolid, Element other)
