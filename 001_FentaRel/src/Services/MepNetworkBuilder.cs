@@ -97,20 +97,29 @@ namespace FentaRel.Services
             var networkGuid = Guid.NewGuid();
             var runGuid = Guid.NewGuid();
 
-            var nodes = new List<MepNode>();
+            var identities = new Dictionary<ElementId, MepNodeIdentity>();
             foreach (var el in members)
             {
                 // Reuses a stored NodeGuid when present, so a stamped element keeps its identity
                 // across builds.
                 var identity = MepNetworkStorage.Read(el) ?? new MepNodeIdentity();
                 if (identity.NodeGuid == Guid.Empty) identity.NodeGuid = Guid.NewGuid();
+                identities[el.Id] = identity;
+            }
+
+            var nodes = new List<MepNode>();
+            foreach (var el in members)
+            {
+                var identity = identities[el.Id];
                 identity.RunGuid = runGuid;
                 identity.NetworkGuid = networkGuid;
                 identity.SystemGuid = systemGuid;
                 identity.Role = ResolveRole(el);
-                // Neighbour guids come from storage as it is at this point, so a member that has
-                // not been stamped yet contributes Guid.Empty.
-                identity.NeighborNodeGuids = ResolveNeighborGuids(el, members);
+                // Neighbour guids come from the node guids assigned to the members above.
+                identity.NeighborNodeGuids = GetConnectedNeighbors(el)
+                    .Where(nb => identities.ContainsKey(nb.Id))
+                    .Select(nb => identities[nb.Id].NodeGuid)
+                    .ToList();
                 identity.ConnectorOrigins = SnapshotConnectorOrigins(el);
                 nodes.Add(new MepNode(el, identity));
 
