@@ -469,7 +469,7 @@ namespace FentaRel.Services
             {
                 foreach (var t in materials[matIdx]) pos.Add(t);
                 for (int i = 0; i < materials.Length; i++)
-                    if (i != matIdx) foreach (var t in materials[i]) neg.Add(t);
+                    if (i != matIdx) foreach (var t in materials[i]) if (!blobUpper.Contains(t)) neg.Add(t);
             }
 
             // Pipe schedule/type we're CONVERTING FROM. Pipes use these in
@@ -565,8 +565,9 @@ namespace FentaRel.Services
             // Rules are tried in list order, and the first indicator found in the blob decides the
             // keywords. The specific fittings and valves are placed before PIPE and DUCT so that
             // they win over straight items. An empty result means no button is suggested.
+            string ruleBlob = blobUpper.Replace("STEEL", " ");
             foreach (var (indicator, keywords) in rules)
-                if (blobUpper.Contains(indicator)) return keywords;
+                if (ruleBlob.Contains(indicator)) return keywords;
             return Array.Empty<string>();
         }
 
@@ -621,6 +622,7 @@ namespace FentaRel.Services
             // Heating hot water — specific before container.
             if (sysUpper.Contains("HHWS") || sysUpper.Contains("HWS"))
                                                           return "HEATING HOT WATER SUPPLY";
+            if (sysUpper.Contains("DHWR"))                return "DOMESTIC HOT WATER RETURN";
             if (sysUpper.Contains("HHWR") || sysUpper.Contains("HWR"))
                                                           return "HEATING HOT WATER RETURN";
             if (sysUpper.Contains("HEATING HOT WATER"))   return "HEATING HOT WATER";
