@@ -207,7 +207,7 @@ namespace FentaRel.Services
             if (Has(corp, "expansion", "exp joint", "exp. joint")) return Loose("expansion");
             if (Has(corp, "suction diffuser", "suction-diffuser", "susp diffuser")) return Loose("suction-diffuser");
             if (Has(corp, "gauge", "gage")) return Loose("gauge");
-            if (Has(corp, "thermometer", "thermo")) return Loose("thermometer");
+            if (Has(corp, "thermometer") || (Has(corp, "thermo") && !Has(corp, "thermoplastic"))) return Loose("thermometer");
             if (Has(corp, "air vent", "air-vent", "auto vent", "autovent")) return Loose("air-vent");
             if (Has(corp, "p-t plug", "p/t plug", "pete", "test plug")) return Loose("pt-plug");
             if (PipePackagePlanner.IsFlexIdentity(corp)) return Loose("flex");
