@@ -153,9 +153,8 @@ namespace FentaRel.Services.Pipeline
                 return;
             }
 
-            // Ghosting needs a valid active view. When none is set, the code falls through to
-            // deleting the original.
-            if (cfg.GhostOriginalsInsteadOfDelete && cfg.ActiveViewId != ElementId.InvalidElementId)
+            // Ghosting needs a valid active view. When none is set, the original is kept.
+            if (cfg.GhostOriginalsInsteadOfDelete)
             {
                 try
                 {
