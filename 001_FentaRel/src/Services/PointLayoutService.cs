@@ -1238,7 +1238,9 @@ namespace FentaRel.Services
                     return new ExportResult { Ok = false, Error = "Export failed: " + exDwg.Message, ViewName = dup.Name };
                 }
                 var fullPath = Path.Combine(outDir, fileName);
-                if (!ok || !File.Exists(fullPath))
+                if (!ok)
+                    return new ExportResult { Ok = false, Error = "Export returned no file.", ViewName = dup.Name };
+                if (!File.Exists(fullPath))
                 {
                     // Revit sometimes appends view name to the file; search for any matching prefix
                     var latest = Directory.GetFiles(outDir, fileBase + "*.dwg")
@@ -2198,14 +2200,14 @@ namespace FentaRel.Services
                     code = $"CP{ordinal:D3}";
                 string description = CleanStampToken(pointSpec.Description);
 
-                var shared = new XYZ(pointSpec.Easting, pointSpec.Northing, pointSpec.Elevation);
-                // The shared-to-internal conversion throws instead of falling back. That row is
-                // counted as skipped.
-                var inner = useShared ? SharedToInternal(shared) : shared;
-                var lvl = ResolveLevelForZ(inner.Z);
-
                 try
                 {
+                    var shared = new XYZ(pointSpec.Easting, pointSpec.Northing, pointSpec.Elevation);
+                    // The shared-to-internal conversion throws instead of falling back. That row is
+                    // counted as skipped.
+                    var inner = useShared ? SharedToInternal(shared) : shared;
+                    var lvl = ResolveLevelForZ(inner.Z);
+
                     var lp = PlacePointAtWorld(lpSym, inner, lvl);
                     if (lp == null)
                     {
