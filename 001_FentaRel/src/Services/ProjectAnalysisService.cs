@@ -282,14 +282,15 @@ namespace FentaRel.Services
             if (hostLvl == null) return;
 
             // Find link level matching elevation at host level (1 ft tolerance)
+            double dz = t?.Origin.Z ?? 0;
             var llvl = new FilteredElementCollector(linkDoc).OfClass(typeof(Level))
                 .Cast<Level>()
-                .OrderBy(l => Math.Abs(l.Elevation - hostLvl.ElevationFt))
+                .OrderBy(l => Math.Abs(l.Elevation + dz - hostLvl.ElevationFt))
                 .FirstOrDefault();
             if (llvl == null) { fa.Warnings.Add($"Link '{linkName}': no levels."); return; }
             // The closest link level must be within 1 ft of the host elevation, else the link
             // contributes nothing and a warning explains why.
-            if (Math.Abs(llvl.Elevation - hostLvl.ElevationFt) > 1.0)
+            if (Math.Abs(llvl.Elevation + dz - hostLvl.ElevationFt) > 1.0)
             {
                 fa.Warnings.Add($"Link '{linkName}': no level matching host {hostLvl.Name} within 1 ft (closest = {llvl.Name} at {llvl.Elevation:F2} ft).");
                 return;
