@@ -555,8 +555,9 @@ namespace FentaRel.Services
                     // Link geometry is stored in the link's own coordinates. Mapping the
                     // host-space center, top and bottom through the inverse of the link's total
                     // transform lets the same comparisons run against the link's bounding boxes.
-                    // The depths found are then in link space while topZ stays in host space.
-                    Transform inv = linkInst.GetTotalTransform().Inverse;
+                    // The depths found are mapped back to host space before they are merged.
+                    Transform fwd = linkInst.GetTotalTransform();
+                    Transform inv = fwd.Inverse;
                     XYZ linkCenter = inv.OfPoint(centerXY);
                     // Top and bottom are mapped as separate points at the center XY rather than by
                     // offsetting linkCenter. This keeps the Z values correct when the link
@@ -566,11 +567,28 @@ namespace FentaRel.Services
                     // The instance name is preferred, then the link document title. It only labels
                     // the source string.
                     string lname = linkInst.Name ?? linkDoc.Title ?? "linked";
+                    double? lCeil = null, lSlab = null, lFloor = null;
+                    string lCeilSrc = null, lSlabSrc = null, lFloorSrc = null;
                     FindCeilingsAndFloors(linkDoc, linkCenter, linkTopZ, linkBotZ,
-                        ref ceilZ, ref ceilSrc,
-                        ref slabAboveZ, ref slabAboveSrc,
-                        ref floorBelowZ, ref floorBelowSrc,
+                        ref lCeil, ref lCeilSrc,
+                        ref lSlab, ref lSlabSrc,
+                        ref lFloor, ref lFloorSrc,
                         isLink: true, linkName: lname);
+                    if (lCeil.HasValue)
+                    {
+                        double hz = fwd.OfPoint(new XYZ(linkCenter.X, linkCenter.Y, lCeil.Value)).Z;
+                        if (ceilZ == null || hz < ceilZ.Value) { ceilZ = hz; ceilSrc = lCeilSrc; }
+                    }
+                    if (lSlab.HasValue)
+                    {
+                        double hz = fwd.OfPoint(new XYZ(linkCenter.X, linkCenter.Y, lSlab.Value)).Z;
+                        if (slabAboveZ == null || hz < slabAboveZ.Value) { slabAboveZ = hz; slabAboveSrc = lSlabSrc; }
+                    }
+                    if (lFloor.HasValue)
+                    {
+                        double hz = fwd.OfPoint(new XYZ(linkCenter.X, linkCenter.Y, lFloor.Value)).Z;
+                        if (floorBelowZ == null || hz > floorBelowZ.Value) { floorBelowZ = hz; floorBelowSrc = lFloorSrc; }
+                    }
                 }
             }
             catch { }
