@@ -53,9 +53,9 @@ namespace FentaRel.Services
                 if (cm == null) continue;
                 foreach (Connector c in cm.Connectors)
                 {
-                    // Only non-End connectors that are unconnected are reported, so an open end
-                    // connector never produces an issue here.
-                    if (c.ConnectorType != ConnectorType.End && !c.IsConnected)
+                    // Only End connectors that are unconnected are reported, so an open end
+                    // connector produces an issue here.
+                    if (c.ConnectorType == ConnectorType.End && !c.IsConnected)
                     {
                         report.Issues.Add(new QCIssue
                         {
