@@ -12,6 +12,7 @@ namespace OpenMcdf
     [Flags]
     public enum CFSConfiguration
     {
+        Default = 0,
         LeaveOpen = 1
     }
 

@@ -189,7 +189,7 @@ namespace FentaRel.Services
             {
                 // The file is opened read-only through the compound-file reader, so Revit's
                 // document machinery is never involved.
-                using var cf = new CompoundFile(rfaPath, CFSUpdateMode.ReadOnly, CFSConfiguration.LeaveOpen);
+                using var cf = new CompoundFile(rfaPath, CFSUpdateMode.ReadOnly, CFSConfiguration.Default);
                 var stream = ReadStreamSafe(cf, "BasicFileInfo");
                 if (stream == null || stream.Length == 0) return null;
 
@@ -239,7 +239,7 @@ namespace FentaRel.Services
         {
             try
             {
-                using var cf = new CompoundFile(rfaPath, CFSUpdateMode.ReadOnly, CFSConfiguration.LeaveOpen);
+                using var cf = new CompoundFile(rfaPath, CFSUpdateMode.ReadOnly, CFSConfiguration.Default);
                 // Streams are tried in PreviewStreamNames order. A stream that exists but holds no
                 // PNG signature is skipped, and the next name is tried.
                 foreach (var name in PreviewStreamNames)
