@@ -61,8 +61,12 @@ namespace FentaRel.Services
                 try
                 {
                     // The ray is cast straight up from the hanger's insertion point, and the
-                    // nearest hit is taken as the structure above.
-                    hit = ri.FindNearest(lp.Point, XYZ.BasisZ);
+                    // nearest hit that is not the hanger itself is taken as the structure above.
+                    var own = new HashSet<ElementId>(hanger.GetSubComponentIds()) { hanger.Id };
+                    hit = ri.Find(lp.Point, XYZ.BasisZ)
+                            .Where(r => !own.Contains(r.GetReference().ElementId))
+                            .OrderBy(r => r.Proximity)
+                            .FirstOrDefault();
                 }
                 catch { /* treat a failed ray cast as no hit */ }
 
