@@ -249,7 +249,7 @@ namespace FentaRel.Services.Routing
                 {
                     // A positive Diameter identifies a round duct; any other value is treated as
                     // rectangular or oval and is sized by width and height.
-                    if (like.Diameter > 0)
+                    if (like.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM)?.AsDouble() > 0)
                     {
                         SetParameterIfWritable(stub, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM, like.Diameter);
                     }
