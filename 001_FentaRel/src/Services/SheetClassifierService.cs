@@ -287,6 +287,8 @@ namespace FentaRel.Services
                         // Words shorter than three characters are skipped. For example, "B.O.
                         // STRUCT" tries only "B.O." and "STRUCT".
                         if (word.Length < 3) continue;
+                        // Generic words match every storey, so they cannot pick one level.
+                        if (word == "FLOOR" || word == "LEVEL") continue;
                         var hit = sorted.FirstOrDefault(l =>
                             !string.IsNullOrEmpty(l.Name) && l.Name.ToUpperInvariant().Contains(word));
                         if (hit != null) { matched = hit; break; }
