@@ -642,8 +642,8 @@ namespace FentaRel.Services
                     ? new HashSet<ElementId>(restrictTo) : null;
                 candidates = ElementHelper.GetSleeveElementsInView(_doc, view)
                     .Where(e => picked == null || picked.Contains(e.Id))
-                    .Where(e => includeWallSleeves ? IsRoundSleeveElement(e)
-                                                   : !IsRoundSleeveElement(e))
+                    .Where(e => IsFloorSleeveElement(e) ? includeFloorSleeves
+                                                        : includeWallSleeves)
                     .Select(e => e.Id)
                     .ToList();
             }
@@ -662,6 +662,20 @@ namespace FentaRel.Services
                 return 0;
             }
             return DimensionPlacedSleeves(view, candidates, refKind);
+        }
+
+        /// <summary>
+        /// True when the sleeve's bore runs vertically (a floor sleeve); falls back to
+        /// the floor marker in its comments, then the host element, when no bore axis can be read
+        /// from the geometry.
+        /// </summary>
+        private static bool IsFloorSleeveElement(Element sleeve)
+        {
+            BoundingBoxXYZ bb;
+            XYZ axis;
+            if (TryGetVisibleSleeveSolidBounds(sleeve, out bb, out axis) && axis != null)
+                return Math.Abs(axis.Z) > 0.999;
+            return FloorMarked(CommentsOf(sleeve)) || (sleeve as FamilyInstance)?.Host is Floor;
         }
 
         /// <summary>
