@@ -252,7 +252,7 @@ namespace FentaRel.Services
                 take = CarryOvers
                     .Where(c => c.DocKey == key && c.Gang == gang && c.Uids.Overlaps(uids)
                                 && c.Floor == (Math.Abs(frame.Axis.Z) > 0.9)
-                                && (c.Own != null || (c.Picked && Math.Abs(c.Axis[0] * axis[0] + c.Axis[1] * axis[1] + c.Axis[2] * axis[2]) >= 0.7 && Dist(c.Center, center) <= 0.0833)))
+                                && (c.Own != null || (Math.Abs(c.Axis[0] * axis[0] + c.Axis[1] * axis[1] + c.Axis[2] * axis[2]) >= 0.7 && Dist(c.Center, center) <= 0.0833)))
                     .OrderBy(c => Dist(c.Center, center))
                     .FirstOrDefault();
                 // A record is consumed by the first sleeve that takes it, so it cannot be applied
