@@ -19,9 +19,10 @@ public partial class SleeveService
         needH = unused = 0;
         needW = unused;
         var axis = frame.Axis;
-        // Near-vertical axes take world X as the across direction, because the horizontal
-        // perpendicular (-Y, X, 0) shrinks toward zero length as the axis tilts to vertical.
-        var across = Math.Abs(axis.Z) > 0.9 ? XYZ.BasisX : new XYZ(-axis.Y, axis.X, 0).Normalize();
+        // Near-vertical axes take world X, projected square to the axis, as the across
+        // direction, because the horizontal perpendicular (-Y, X, 0) shrinks toward zero length
+        // as the axis tilts to vertical.
+        var across = Math.Abs(axis.Z) > 0.9 ? (XYZ.BasisX - axis * axis.X).Normalize() : new XYZ(-axis.Y, axis.X, 0).Normalize();
         var up = axis.CrossProduct(across).Normalize();
         foreach (string uid in members)
         {

@@ -272,9 +272,9 @@ public partial class SleeveService
         {
             XYZ n = f.Axis;
             // The in-plane axes u and v are made from the bore axis n. When n is near vertical
-            // (|Z| > 0.9), X is used as u. Otherwise u is n turned a quarter turn in plan, for
-            // example n = (1,0,0) gives u = (0,1,0).
-            XYZ u = Math.Abs(n.Z) > 0.9 ? XYZ.BasisX : new XYZ(-n.Y, n.X, 0).Normalize();
+            // (|Z| > 0.9), X projected square to n is used as u. Otherwise u is n turned a quarter
+            // turn in plan, for example n = (1,0,0) gives u = (0,1,0).
+            XYZ u = Math.Abs(n.Z) > 0.9 ? (XYZ.BasisX - n * n.X).Normalize() : new XYZ(-n.Y, n.X, 0).Normalize();
             XYZ v = n.CrossProduct(u).Normalize();
 
             // Every cylinder must run along the bore. A side branch or a cross-drilled hole would

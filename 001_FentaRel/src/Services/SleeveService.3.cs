@@ -528,10 +528,10 @@ namespace FentaRel.Services
             try
             {
                 var zAxis = box.Axis.Normalize();
-                // A near-vertical box axis takes world X as its cross axis; otherwise the cross
-                // axis is the plan perpendicular of the axis, so width lies level and height
-                // follows from the cross product.
-                var xAxis = Math.Abs(zAxis.Z) > 0.9 ? XYZ.BasisX : new XYZ(-zAxis.Y, zAxis.X, 0).Normalize();
+                // A near-vertical box axis takes world X, projected square to it, as its cross
+                // axis; otherwise the cross axis is the plan perpendicular of the axis, so width
+                // lies level and height follows from the cross product.
+                var xAxis = Math.Abs(zAxis.Z) > 0.9 ? (XYZ.BasisX - zAxis * zAxis.X).Normalize() : new XYZ(-zAxis.Y, zAxis.X, 0).Normalize();
                 var yAxis = zAxis.CrossProduct(xAxis).Normalize();
                 var d = probe - box.Center;
                 // Half the box length plus 0.05 ft, so a probe lying just off either end face

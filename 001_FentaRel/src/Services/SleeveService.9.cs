@@ -23,9 +23,10 @@ namespace FentaRel.Services
             // A missing or zero axis falls back to X so Normalize never divides by zero.
             XYZ a = axis; if (a == null || a.GetLength() < 1e-9) a = XYZ.BasisX;
             a = a.Normalize();
-            // Near-vertical axes take BasisX as the first in-plane direction. Otherwise the
-            // horizontal perpendicular is used, which keeps the profile axis-aligned in plan.
-            XYZ perp = Math.Abs(a.Z) > 0.9 ? XYZ.BasisX : new XYZ(-a.Y, a.X, 0).Normalize();
+            // Near-vertical axes take BasisX projected onto the profile plane as the first
+            // in-plane direction. Otherwise the horizontal perpendicular is used, which keeps the
+            // profile axis-aligned in plan.
+            XYZ perp = Math.Abs(a.Z) > 0.9 ? (XYZ.BasisX - a * a.X).Normalize() : new XYZ(-a.Y, a.X, 0).Normalize();
             XYZ perp2 = a.CrossProduct(perp).Normalize();
             // Loop placed around a point on the solid's axis, so the solid sits evenly about that point.
             CurveLoop CircleLoop(XYZ basePt, double radius)
@@ -486,7 +487,7 @@ namespace FentaRel.Services
         {
             n = (axis == null || axis.GetLength() < 1e-9 ? XYZ.BasisZ : axis).Normalize();
             // The same basis rule as the sleeve solid, so measured and built frames line up.
-            u = Math.Abs(n.Z) > 0.9 ? XYZ.BasisX : new XYZ(-n.Y, n.X, 0).Normalize();
+            u = Math.Abs(n.Z) > 0.9 ? (XYZ.BasisX - n * n.X).Normalize() : new XYZ(-n.Y, n.X, 0).Normalize();
             v = n.CrossProduct(u).Normalize();
         }
     }
