@@ -584,7 +584,7 @@ namespace FentaRel.Services
             try
             {
                 // Round connectors can expose Radius; rectangular ones expose Width/Height
-                if (connector.Radius > 0) return connector.Radius * 2.0;
+                if (connector.Shape == ConnectorProfileType.Round && connector.Radius > 0) return connector.Radius * 2.0;
 
                 double w = connector.Width;
                 double h = connector.Height;
