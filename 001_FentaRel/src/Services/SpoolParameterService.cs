@@ -239,7 +239,12 @@ namespace FentaRel.Services
             try
             {
                 string path = EnsureParamFileExists();
-                BindParams(path, new[] { def }, categories.ToArray());
+                var bound = BindParams(path, new[] { def }, categories.ToArray());
+                if (bound.Count == 0 && !IsBoundByName(def.Name))
+                {
+                    error = "Parameter '" + def.Name + "' could not be bound.";
+                    return false;
+                }
                 return true;
             }
             catch (Exception ex)
@@ -251,6 +256,15 @@ namespace FentaRel.Services
 
         public static string DefaultParamFilePath =>
             Path.Combine(App.UserDataDir, "FentaRel_SharedParameters.txt");
+
+        private bool IsBoundByName(string name)
+        {
+            var it = _doc.ParameterBindings.ForwardIterator();
+            while (it.MoveNext())
+                if (it.Key != null && string.Equals(it.Key.Name, name, StringComparison.Ordinal))
+                    return true;
+            return false;
+        }
 
         // ----- Internals -----
 
