@@ -438,9 +438,8 @@ namespace FentaRel.Services
                         return c.Radius * 2;
                     case ConnectorProfileType.Rectangular:
                     case ConnectorProfileType.Oval:
-                        // The larger side is taken as the width, so the width may come from Height
-                        // on a tall connector.
-                        return Math.Max(c.Width, c.Height);
+                        // Width is read from the same side that SetConnectorDimensionInvariant writes.
+                        return c.Width;
                     default:
                         return 0;
                 }
