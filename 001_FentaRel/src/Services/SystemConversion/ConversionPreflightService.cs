@@ -1539,6 +1539,10 @@ public sealed class ConversionPreflightService
 
             // Fall back to the size parameters of curves and fabrication parts.
             Parameter dia = e.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM);
+            if (dia == null || !dia.HasValue)
+            {
+                dia = e.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM);
+            }
             // Diameter is tried first, then width/height, then the fabrication equal diameter; a
             // value at or below 1E-9 ft counts as absent.
             if (dia != null && dia.HasValue)
