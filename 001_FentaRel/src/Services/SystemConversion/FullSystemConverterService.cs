@@ -379,7 +379,7 @@ public sealed class FullSystemConverterService
                 }
                 else
                 {
-                    summary.ConverterResult = converted.ConverterResult.Value.ToString();
+                    summary.ConverterResult = converted.ConverterResult?.ToString();
                     summary.PartsCreated = converted.ConvertedPartIds.Count;
                     outcome = converted;
 
