@@ -59,6 +59,9 @@ namespace FentaRel.UI.Blueprint
         /// </summary>
         private bool _highlighting;
 
+        // Script text the recorded DLL was built from, or null when there is none.
+        private string? _compiledScript;
+
         // ── Constructor ───────────────────────────────────────────────────
         public BlueprintEditorForm(CustomButtonDef? existing = null)
         {
@@ -153,6 +156,7 @@ namespace FentaRel.UI.Blueprint
 
             tabs.TabPages.AddRange(new[] { tabVisual, tabScript, tabChain });
             Controls.Add(tabs);
+            tabs.BringToFront();
 
             // ── Bottom bar ────────────────────────────────────────────────
             var pnlBottom = new Panel
@@ -292,12 +296,13 @@ namespace FentaRel.UI.Blueprint
             // canvas fills the rest.
             pnlCanvasArea.Controls.AddRange(new Control[] { canvas, pnlToolbar });
             tabVisual.Controls.Add(pnlCanvasArea);
+            pnlCanvasArea.BringToFront();
 
             // Keyboard delete
             this.KeyPreview = true;
-            // KeyPreview lets the form see Delete before the focused child control does, so the
-            // key reaches the canvas from anywhere on the form.
-            this.KeyDown += (_, e) => { if (e.KeyCode == Keys.Delete) canvas.DeleteSelected(); };
+            // KeyPreview lets the form see Delete before the focused child control does. The key
+            // reaches the canvas only on the Visual tab and when no text box has focus.
+            this.KeyDown += (_, e) => { if (e.KeyCode == Keys.Delete && tabs.SelectedTab == tabVisual && !(ActiveControl is TextBoxBase)) canvas.DeleteSelected(); };
         }
 
         // ── Script Tab ────────────────────────────────────────────────────
@@ -307,6 +312,7 @@ namespace FentaRel.UI.Blueprint
             {
                 Dock        = DockStyle.Fill,
                 Orientation = Orientation.Horizontal,
+                Size        = ClientSize,
                 SplitterDistance = 420,
                 BackColor   = Color.FromArgb(22, 22, 34)
             };
@@ -481,6 +487,8 @@ using (var tx = new Autodesk.Revit.DB.Transaction(doc, ""Custom: Tag Fab Parts""
 TaskDialog.Show(""My Script"", $""{tagged} fabrication part(s) tagged."");
 "
                 : btn.ScriptCode;
+            // A stored DLL was built from the stored text, so Save reuses it while that text is unchanged.
+            if (!string.IsNullOrEmpty(btn.CompiledDllPath)) _compiledScript = rtbScript.Text;
 
             // Called directly because the highlighter may be skipped during the Text assignment
             // above when the guard is set.
@@ -536,6 +544,7 @@ TaskDialog.Show(""My Script"", $""{tagged} fabrication part(s) tagged."");
             {
                 rtbCompileOutput.SelectionColor = Color.FromArgb(80, 200, 80);
                 rtbCompileOutput.AppendText("✓ Compiled successfully.\n");
+                _compiledScript = _editing.ScriptCode;
                 rtbCompileOutput.AppendText("  DLL: " + _editing.CompiledDllPath + "\n");
                 rtbCompileOutput.AppendText("  Class: " + _editing.CompiledClass + "\n");
             }
@@ -586,10 +595,9 @@ TaskDialog.Show(""My Script"", $""{tagged} fabrication part(s) tagged."");
             if (_editing.Mode == CustomButtonMode.Script)
             {
                 _editing.ScriptCode = rtbScript.Text;
-                // The script is compiled only when no DLL path has been recorded yet. After a
-                // successful Compile-button run the path is set, so Save reuses that result and
-                // does not compile again.
-                if (string.IsNullOrEmpty(_editing.CompiledDllPath))
+                // The script is compiled unless the recorded DLL was built from this exact text. In
+                // that case Save reuses that result and does not compile again.
+                if (string.IsNullOrEmpty(_editing.CompiledDllPath) || _compiledScript != _editing.ScriptCode)
                 {
                     // CompileScript returns null on success and error text otherwise. On success
                     // it fills CompiledDllPath and CompiledClass on the definition.
