@@ -207,7 +207,8 @@ public class CustomButtonManagerForm : System.Windows.Forms.Form
             encoder.Save(stream);
             // The stream is rewound so that Bitmap reads from the start of the PNG data.
             stream.Seek(0, SeekOrigin.Begin);
-            return new System.Drawing.Bitmap(stream);
+            using var tmp = new System.Drawing.Bitmap(stream);
+            return new System.Drawing.Bitmap(tmp);
         } catch { return null; }
     }
 }
