@@ -204,14 +204,14 @@ public class NodeCanvas : Control
         GfxExt.DrawRoundedRect(g, borderPen, node.X, node.Y, 190f, 64f, radius);
 
         // Title
-        using var titleFont = new Font("Segoe UI Semibold", 8.5f / _zoom);
+        using var titleFont = new Font("Segoe UI Semibold", 8.5f);
         g.DrawString(node.DisplayName, titleFont, Brushes.White,
             new RectangleF(node.X + 10, node.Y + 4, 170, 20));
 
         // Description
         if (!string.IsNullOrEmpty(node.Description))
         {
-            using var descFont = new Font("Segoe UI", 7f / _zoom);
+            using var descFont = new Font("Segoe UI", 7f);
             using var descBrush = new SolidBrush(SubTextColor);
             g.DrawString(TruncDesc(node.Description), descFont, descBrush,
                 new RectangleF(node.X + 10, node.Y + header + 4, 170, 30));
