@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -808,7 +809,7 @@ namespace FentaRel.UI
 
         private static void SetPlaceholder(TextBox tb)
         {
-            if (tb?.Tag is string ph) { tb.Text = ph; tb.ForeColor = UITheme.TextDim; }
+            if (tb?.Tag is string ph) { tb.ForeColor = UITheme.TextDim; tb.Text = ph; }
         }
 
         private static bool IsPlaceholderActive(TextBox tb)
@@ -1158,10 +1159,10 @@ namespace FentaRel.UI
                                 c.LinkedElementId?.Value,
                                 Csv(c.LinkedElementName),
                                 Csv(c.LinkedDocTitle),
-                                (c.ClashPoint?.X * 12.0)?.ToString("F2"),
-                                (c.ClashPoint?.Y * 12.0)?.ToString("F2"),
-                                (c.ClashPoint?.Z * 12.0)?.ToString("F2"),
-                                (c.ClashVolume * 1728.0).ToString("F2"),
+                                (c.ClashPoint?.X * 12.0)?.ToString("F2", CultureInfo.InvariantCulture),
+                                (c.ClashPoint?.Y * 12.0)?.ToString("F2", CultureInfo.InvariantCulture),
+                                (c.ClashPoint?.Z * 12.0)?.ToString("F2", CultureInfo.InvariantCulture),
+                                (c.ClashVolume * 1728.0).ToString("F2", CultureInfo.InvariantCulture),
                                 Csv(c.Suggestion),
                                 c.IsResolved,
                                 c.IsSkipped));
