@@ -202,14 +202,19 @@ namespace FentaRel.UI
                 {
                     // The point is written as three quoted inch values separated by spaces inside
                     // a single field. A missing point gives empty values.
-                    sw.WriteLine($"{c.HostCategory}[{c.HostElementId?.Value}]," +
-                        $"{c.LinkedCategory},{c.LinkedDocTitle}," +
+                    sw.WriteLine($"{Csv($"{c.HostCategory}[{c.HostElementId?.Value}]")}," +
+                        $"{Csv(c.LinkedCategory)},{Csv(c.LinkedDocTitle)}," +
                         $"\"{c.ClashPoint?.X * 12:F1}\" \"{c.ClashPoint?.Y * 12:F1}\" \"{c.ClashPoint?.Z * 12:F1}\"," +
-                        $"\"{c.Suggestion}\",{c.IsResolved}");
+                        $"{Csv(c.Suggestion)},{c.IsResolved}");
                 }
             }
             MessageBox.Show($"Exported to:\n{dlg.FileName}", "Export", MessageBoxButtons.OK,
                 MessageBoxIcon.Information);
+        }
+
+        private static string Csv(object? value)
+        {
+            return "\"" + (value?.ToString() ?? "").Replace("\"", "\"\"") + "\"";
         }
     }
 }
