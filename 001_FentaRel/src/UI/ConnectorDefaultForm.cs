@@ -683,8 +683,8 @@ namespace FentaRel.UI
                 row.Cells["colStatus"].Value  = m.CanBeFixed ? $"{m.StatusIcon} Fixable" : "✗ " + m.SkipReason;
             }
 
-            // Apply Fixes is offered only in Audit mode when at least one mismatch is fixable.
-            _btnApplyFixes.Visible = _radAudit.Checked && Session.FixableCount > 0;
+            // Apply Fixes is offered in either mode when at least one mismatch is fixable.
+            _btnApplyFixes.Visible = Session.FixableCount > 0;
             // Export is hidden when there is nothing to export.
             _btnExport.Visible = Session.TotalCount > 0;
             _pnlResults.Visible = true;
