@@ -22,6 +22,7 @@ public class FabClashNavigatorForm : Form
     private readonly FabClashActionHandler    _handler;
     private readonly FabClashSession          _session;
     private          FabClash?                _current;
+    private          bool                     _busy;
 
     // ── UI ────────────────────────────────────────────────────────────────────
     private TreeView     _tree  = null!;
@@ -317,10 +318,10 @@ public class FabClashNavigatorForm : Form
 
         BuildOptionRadios(clash.Options);
 
-        _btnApprove.Enabled = clash.Options.Any(o => o.IsValid);
-        _btnRetry.Enabled   = clash.Options.Count > 1;
+        _btnApprove.Enabled = !_busy && clash.Options.Any(o => o.IsValid);
+        _btnRetry.Enabled   = !_busy && clash.Options.Count > 1;
         // An approved clash can no longer be skipped. The button is enabled for all other states.
-        _btnSkip.Enabled    = clash.Status != FabClashStatus.Approved;
+        _btnSkip.Enabled    = !_busy && clash.Status != FabClashStatus.Approved;
 
         if (clash.Applied != null)
         {
@@ -542,6 +543,7 @@ public class FabClashNavigatorForm : Form
     /// </summary>
     private void SetBusy(bool busy)
     {
+        _busy               = busy;
         _pbApply.Visible    = busy;
         _btnApprove.Enabled = !busy;
         _btnRetry.Enabled   = !busy;
