@@ -379,6 +379,11 @@ namespace FentaRel.UI
             string source   = _rulesGrid.CurrentRow?.Cells[5].Value?.ToString() ?? "Palette";
             string category = _rulesGrid.CurrentRow?.Cells[0].Value?.ToString() ?? "";
             var options      = OptionsForSource(source, category);
+            // The cell must also hold every offered option, or the chosen value cannot commit.
+            var hangerCell   = _rulesGrid.CurrentCell as DataGridViewComboBoxCell;
+            if (hangerCell != null)
+                foreach (var n in options)
+                    if (!hangerCell.Items.Contains(n)) hangerCell.Items.Add(n);
 
             // Preserve current cell value
             string cur = _rulesGrid.CurrentCell.Value?.ToString() ?? "";
