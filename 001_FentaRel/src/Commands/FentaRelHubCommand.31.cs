@@ -344,7 +344,8 @@ namespace FentaRel.Commands
                     // Dimensions, tags and layout points are created before this commit. An
                     // exception anywhere above disposes the transaction uncommitted, so the whole
                     // run rolls back together.
-                    t.Commit();
+                    if (t.Commit() != TransactionStatus.Committed)
+                        return new JObject { ["ok"] = false, ["error"] = "Revit rolled back sleeve placement; no new sleeves were kept." };
                 }
 
                 return new JObject

@@ -298,7 +298,8 @@ namespace FentaRel.Commands
                         "Finalizing — Revit is committing the placement…",
                         $"{placed.Count} sleeve{(placed.Count == 1 ? "" : "s")} · view regen may take a few seconds");
 
-                    tx.Commit();
+                    if (tx.Commit() != TransactionStatus.Committed)
+                        return new JObject { ["ok"] = false, ["error"] = "Revit rolled back sleeve placement; no new sleeves were kept." };
                 }
 
                 // Sleeves whose rotation failed at commit were deleted; also remove

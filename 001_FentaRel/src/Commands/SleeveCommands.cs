@@ -23,7 +23,11 @@ public class SleeveModelerCommand : IExternalCommand
                 // Placing runs inside one transaction, so if PlaceSleeves throws nothing is
                 // committed and the catch blocks below report the failure.
                 placed = service.PlaceSleeves().Count;
-                tx.Commit();
+                if (tx.Commit() != TransactionStatus.Committed)
+                {
+                    message = "Revit rolled back sleeve placement; no new sleeves were kept.";
+                    return Result.Failed;
+                }
             }
             // A count of zero is reported as success, not failure, since every penetration already
             // carrying a sleeve is a valid end state.

@@ -565,9 +565,13 @@ namespace FentaRel.UI
                         progress: (pct, phase, detail) =>
                             FloatingHud.PostProgress(doWalls ? 50 + pct / 2 : pct,
                                 "Floors: " + phase))?.Count ?? 0;
-                // The commit status is not checked here, so the counts reflect what the services
-                // returned.
-                tx.Commit();
+                // Commit can come back rolled back without throwing. In that case the service
+                // counts would describe sleeves that were not kept, so they are not posted.
+                if (tx.Commit() != TransactionStatus.Committed)
+                {
+                    FloatingHud.PostMessage("Revit rolled back sleeve placement; no new sleeves were kept.");
+                    return;
+                }
             }
             int total = w + f;
             // The split wording is used only when both passes placed something. With Both and one
