@@ -127,7 +127,8 @@ internal static class HudBarVisibility {
             bool legacyShown = LegacyIsShown(application);
             var pane = application.GetDockablePane(HudDockablePane.PaneId);
             bool show;
-            lock (Gate) show = startup ? _policy.ShouldShowDocked(legacyShown) :
+            lock (Gate) show = startup ? _policy.ShouldShowDocked(legacyShown) ||
+                _policy.StartupAction == HudBarStartupAction.PreserveRevit && (legacyShown || pane.IsShown()) :
                 _legacyShowPending && legacyShown || pane.IsShown();
             SetNativeVisibility(application, pane, show);
             bool visible = pane.IsShown();
