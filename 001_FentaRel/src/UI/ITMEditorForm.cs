@@ -261,6 +261,10 @@ namespace FentaRel.UI
             // OK only closes the dialog. Applying PendingChanges and PendingConnectorChanges is
             // left to the caller.
             btnOK.Click += (s, e) => { DialogResult = DialogResult.OK; Close(); };
+            btnApplyToSelected.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            btnApplyToAll.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            btnCancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+            btnOK.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
 
             Controls.AddRange(new Control[]
             {
@@ -474,9 +478,14 @@ namespace FentaRel.UI
             // Choosing the empty entry is ignored. It never stages a removal, and any change
             // already staged for this connector stays as it was.
             if (string.IsNullOrEmpty(newName)) return;
-            // Re-picking the connector's current spec stages nothing. The match ignores case, the
-            // same as the lookup below.
-            if (string.Equals(newName, info.CurrentSpecName, StringComparison.OrdinalIgnoreCase)) return;
+            // Re-picking the connector's current spec stages nothing and drops any change already
+            // staged for this connector. The match ignores case, the same as the lookup below.
+            if (string.Equals(newName, info.CurrentSpecName, StringComparison.OrdinalIgnoreCase))
+            {
+                PendingConnectorChanges.RemoveAll(p =>
+                    p.partId == _currentConnPart.Id && p.connectorIndex == info.Index);
+                return;
+            }
 
             var specs = GetSpecsForService(_currentConnPart.ServiceId);
             var picked = specs.FirstOrDefault(s =>
