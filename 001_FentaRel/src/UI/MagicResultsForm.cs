@@ -191,9 +191,10 @@ namespace FentaRel.UI
 
             tabs.TabPages.Add(tabSmacna);
             tabs.TabPages.Add(tabClash);
-            // The Fill-docked tabs are added after the Top and Bottom panels, so they take
+            // The Fill-docked tabs are brought to the front so they are docked last and take
             // whatever space those panels leave.
             Controls.Add(tabs);
+            tabs.BringToFront();
 
             // Pressing Esc acts like the Close button and returns Cancel, so no fixes are applied.
             CancelButton = _btnClose;
