@@ -493,12 +493,12 @@ namespace FentaRel.UI
                 Text = label, Location = new Point(x, y + 3), AutoSize = true,
                 ForeColor = UITheme.TextPrimary, BackColor = Color.Transparent, Font = UITheme.FontBody
             });
-            // The box sits a fixed 168 px right of x, so a label wider than that runs under the
-            // box. The second column at x = 380 ends at 380 + 168 + 72 = 620, inside the 754-wide
-            // groups.
+            // The box sits 168 px right of x, or closer when that would pass the group's right
+            // edge, so a label wider than the gap runs under the box. The second column at x = 380
+            // ends at 380 + 168 + 72 = 620, inside the 754-wide groups.
             nud = new NumericUpDown
             {
-                Location = new Point(x + 168, y), Size = new Size(72, 22),
+                Location = new Point(Math.Min(x + 168, parent.Width - 72 - 8), y), Size = new Size(72, 22),
                 Minimum = min, Maximum = max, DecimalPlaces = decimals,
                 Value = defVal, Font = UITheme.FontBody, BorderStyle = BorderStyle.FixedSingle
             };
