@@ -1000,6 +1000,7 @@ namespace FentaRel.UI
                 // Changing service invalidates any earlier part, because button keys are only
                 // meaningful within one service.
                 grp.SelectedButtonKey = -1; // Reset selection
+                foreach (int idx in grp.Indices) _candidates[idx].ChosenRule = null;
 
                 if (grp.SelectedServiceId > 0)
                 {
@@ -1023,8 +1024,13 @@ namespace FentaRel.UI
             if (e.ColumnIndex == ColReplacement && grp != null)
             {
                 var replName = row.Cells[ColReplacement].Value as string;
-                // Silently skip placeholders
-                if (string.IsNullOrEmpty(replName) || replName.StartsWith("(Select")) return;
+                // Placeholders clear the group's part choice
+                if (string.IsNullOrEmpty(replName) || replName.StartsWith("(Select"))
+                {
+                    grp.SelectedButtonKey = -1;
+                    foreach (int idx in grp.Indices) _candidates[idx].ChosenRule = null;
+                    return;
+                }
 
                 int svcId = grp.SelectedServiceId;
                 if (svcId <= 0) return;
@@ -1281,9 +1287,9 @@ namespace FentaRel.UI
                                             if (placed != null && placed.IsValidObject)
                                             {
                                                 var placedLoc = placed.Location as LocationPoint;
-                                                placementPlausible = (placedLoc != null)
-                                                    ? placedLoc.Point.DistanceTo(srcOrigin ?? XYZ.Zero) < 10.0
-                                                    : true;
+                                                placementPlausible = srcOrigin != null && ((placedLoc != null)
+                                                    ? placedLoc.Point.DistanceTo(srcOrigin) < 10.0
+                                                    : true);
                                             }
                                         }
                                         catch { }
@@ -1390,10 +1396,10 @@ namespace FentaRel.UI
         private static XYZ GetOrigin(Element e)
         {
             if (e is FamilyInstance fi)
-            { if (fi.Location is LocationPoint lp) return lp.Point; return XYZ.Zero; }
+            { if (fi.Location is LocationPoint lp) return lp.Point; return null; }
             if (e is MEPCurve mc)
             { if (mc.Location is LocationCurve lc && lc.Curve != null) return lc.Curve.Evaluate(0.5, true); }
-            return XYZ.Zero;
+            return null;
         }
 
         // ── Helpers ───────────────────────────────────────────────────────────
