@@ -58,8 +58,10 @@ namespace FentaRel.UI
             _list.DoubleClick += (s, e) =>
             {
                 // Setting DialogResult closes the modal form, but this path skips the OK button's
-                // Click handler, so SelectedPath is not set here.
-                if (_list.SelectedIndex >= 0) DialogResult = DialogResult.OK;
+                // Click handler, so SelectedPath is set here, and only while Spawn is enabled.
+                if (!_btnOk.Enabled || _list.SelectedIndex < 0 || _list.SelectedIndex >= _entries.Count) return;
+                SelectedPath = _entries[_list.SelectedIndex].Path;
+                DialogResult = DialogResult.OK;
             };
 
             _entries = McpRoutes.GetHangerLibraryEntries();
