@@ -192,9 +192,9 @@ namespace FentaRel.UI
             _chkLeaders.Checked     = Settings.AddLeaders;
             // Zero or negative values display as "0", the "no limit" value. "0.##" drops trailing
             // zeros, so 2.50 shows as "2.5" and 0.125 rounds to "0.13".
-            _txtMinSize.Text        = Settings.MinSizeInches  > 0 ? Settings.MinSizeInches.ToString("0.##") : "0";
-            _txtMaxSize.Text        = Settings.MaxSizeInches  > 0 ? Settings.MaxSizeInches.ToString("0.##") : "0";
-            _txtMinLength.Text      = Settings.MinLengthFeet  > 0 ? Settings.MinLengthFeet.ToString("0.##") : "0";
+            _txtMinSize.Text        = Settings.MinSizeInches  > 0 ? Settings.MinSizeInches.ToString("0.##", CultureInfo.InvariantCulture) : "0";
+            _txtMaxSize.Text        = Settings.MaxSizeInches  > 0 ? Settings.MaxSizeInches.ToString("0.##", CultureInfo.InvariantCulture) : "0";
+            _txtMinLength.Text      = Settings.MinLengthFeet  > 0 ? Settings.MinLengthFeet.ToString("0.##", CultureInfo.InvariantCulture) : "0";
             _chkSkipVertical.Checked = Settings.SkipVerticalInPlan;
         }
 
