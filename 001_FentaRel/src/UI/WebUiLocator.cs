@@ -143,9 +143,8 @@ namespace FentaRel.UI
 
         public static void Harden(Microsoft.Web.WebView2.Core.CoreWebView2 core)
         {
-            // The navigation filter is installed only when the remote interface is enabled.
-            // Otherwise navigation is left unfiltered.
-            if (!Channel.RemoteUiEnabled) return;
+            // The navigation filter is always installed; the remote origin is trusted only
+            // when the remote interface is enabled.
             try
             {
                 core.NavigationStarting += (s, e) =>
