@@ -301,7 +301,7 @@ namespace FentaRel.UI
             {
                 if (!WebUiLocator.IsTrustedSource(e.Source)) return;
             }
-            catch { }
+            catch { return; }
 
             string json;
             try

@@ -115,7 +115,7 @@ namespace FentaRel.UI
             {
                 if (!WebUiLocator.IsTrustedSource(e.Source)) return;
             }
-            catch { }
+            catch { return; }
 
             string body;
             try { body = e.TryGetWebMessageAsString(); }

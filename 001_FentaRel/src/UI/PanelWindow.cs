@@ -460,7 +460,7 @@ namespace FentaRel.UI
                     return;
                 }
             }
-            catch { }
+            catch { return; }
             string body;
             // When the message is not a string, the raw JSON text is used instead.
             try { body = e.TryGetWebMessageAsString(); }

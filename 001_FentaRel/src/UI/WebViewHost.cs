@@ -111,8 +111,8 @@ public class WebViewHost : Window
     private void OnWebMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
         // Messages from an untrusted source are dropped. If the check itself throws, the message
-        // is still handled.
-        try { if (!WebUiLocator.IsTrustedSource(e.Source)) return; } catch { }
+        // is dropped too.
+        try { if (!WebUiLocator.IsTrustedSource(e.Source)) return; } catch { return; }
         string raw;
         // String messages are read as they are. Anything else falls back to its JSON text, which
         // JObject.Parse then reads.
