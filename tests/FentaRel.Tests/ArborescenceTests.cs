@@ -27,6 +27,35 @@ namespace FentaRel.Tests
         }
 
         [Fact]
+        public void TheBestEntryIntoACycleMayComeFromAnotherCycle()
+        {
+            var graph = new Dictionary<int, Dictionary<int, double>>
+            {
+                [0] = new Dictionary<int, double> { [1] = 1, [3] = 1 },
+                [1] = new Dictionary<int, double> { [2] = 10 },
+                [2] = new Dictionary<int, double> { [1] = 10, [3] = 9 },
+                [3] = new Dictionary<int, double> { [4] = 10 },
+                [4] = new Dictionary<int, double> { [3] = 10 },
+            };
+            var tree = MaxSpanningArborescence.Compute(graph, 0);
+            Assert.Equal("0>1 1>2 2>3 3>4", Edges(tree));
+        }
+
+        [Fact]
+        public void ACycleIsEnteredAtTheNodeOfTheChosenEdge()
+        {
+            var graph = new Dictionary<int, Dictionary<int, double>>
+            {
+                [0] = new Dictionary<int, double> { [1] = 1, [3] = 10 },
+                [1] = new Dictionary<int, double> { [2] = 10 },
+                [2] = new Dictionary<int, double> { [1] = 10 },
+                [3] = new Dictionary<int, double> { [2] = 9 },
+            };
+            var tree = MaxSpanningArborescence.Compute(graph, 0);
+            Assert.Equal("0>3 2>1 3>2", Edges(tree));
+        }
+
+        [Fact]
         public void ARootOutsideTheGraphOrAnUnreachableVertexFails()
         {
             var graph = new Dictionary<int, Dictionary<int, double>> { [0] = new Dictionary<int, double> { [1] = 1 }, [2] = new Dictionary<int, double>() };

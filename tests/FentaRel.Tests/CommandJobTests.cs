@@ -598,6 +598,38 @@ namespace FentaRel.Tests
             Assert.Null(message);
         }
 
+        [Fact]
+        public void PartsMapperKeepsAnOriginalWhoseLocationItCannotReadWhenOriginalsAreRemoved()
+        {
+            var doc = AdjacencyModel();
+            // Confirms the apply and closes the closing summary, both message boxes over the form.
+            var boxes = new System.Windows.Forms.Timer { Interval = 50 };
+            boxes.Tick += (s, e) =>
+            {
+                var box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>()
+                    .FirstOrDefault(f => f.Visible && !(f is FentaRel.UI.PartsMatchingForm) && (f.Text == "Confirm Apply" || f.Text == "Parts Matching"));
+                if (box == null) return;
+                if (box.Text == "Parts Matching") boxes.Stop();
+                Click(box, "OK");
+            };
+            WhenShown("Parts Matching", form =>
+            {
+                All<System.Windows.Forms.CheckBox>(form).Single(c => c.Text.Contains("Keep Originals")).Checked = false;
+                // The user picks the service and part for the elbow's row and checks it.
+                var row = All<System.Windows.Forms.DataGridView>(form).Single().Rows[0];
+                row.DataGridView.CurrentCell = row.Cells[1];
+                row.Cells[6].Value = "Duct";
+                row.Cells[7].Value = "Rect Elbow";
+                Click(form, "Check All");
+                boxes.Start();
+                Click(form, "▶  Apply Selected");
+            });
+            Assert.Equal(Result.Succeeded, Run(new PartsMapperCommand(), doc, "\n", out string message, 150));
+            // Elbow 150 has no location point, so the new part's placement can't be checked against it.
+            Assert.NotNull(doc.GetElement(new ElementId(150)));
+            Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(FabricationPart)), p => p.Id.Value != 152);
+        }
+
         // ---------------- Heal Pipe (connector repair) ----------------
 
         static string Healable(long id, double x0, double x1, int service = 1) =>

@@ -87,6 +87,41 @@ namespace FentaRel.Tests
             Assert.False((bool)ConduitSystemColorPolicy.Create(circuits, new JObject { ["branch"] = "blue" })["ok"]);
         }
 
+        [Fact]
+        public void ANullLightingMemberIdLeavesTheCircuitUnprovenInsteadOfThrowing()
+        {
+            var circuit = new JObject { ["key"] = "S1|P1|1", ["circuitType"] = "Circuit", ["loadRole"] = "branch-load", ["membershipStatus"] = "read", ["members"] = new JArray(JValue.CreateNull(), "m1") };
+            var member = new JObject { ["key"] = "m1", ["categoryId"] = ConduitLightingRolePolicy.LightingFixturesCategoryId, ["circuitKeys"] = new JArray("S1|P1|1") };
+            var roles = ConduitLightingRolePolicy.Classify(new JArray(circuit), new JArray(member));
+            Assert.True((bool)roles["ok"]);
+            Assert.Equal(("branch-load", "unavailable-native-member-proof"), ((string)roles["roles"][0]["role"], (string)roles["roles"][0]["status"]));
+            Assert.Single(roles["diagnostics"]);
+        }
+
+        [Fact]
+        public void AConduitWithoutALineIsUnresolvedAndTheOthersArePlanned()
+        {
+            JObject End(double x) => new JObject { ["x"] = x, ["y"] = 0, ["z"] = 10 };
+            JObject Run(string uid, JToken start, JToken end) => new JObject { ["uniqueId"] = uid, ["start"] = start, ["end"] = end, ["outerDiameterFt"] = 0.1, ["levelUniqueId"] = "L1" };
+            var policy = new JObject { ["maximumSpacingFt"] = 8, ["endWindowFt"] = 1, ["rodDiameterFt"] = 0.03, ["rodInsetFt"] = 0.1, ["rodClearanceFt"] = 0.05, ["maxWidthFt"] = 2, ["declaredRodLengthFt"] = 2 };
+            var plan = ConduitProjectSharedSupportPlanner.PlanDescriptors(new JArray(Run("a", End(0), End(20)), Run("b", JValue.CreateNull(), JValue.CreateNull())), policy);
+            Assert.Equal("b", (string)plan["unresolved"].Single()["key"]);
+            Assert.NotEmpty(plan["stations"]);
+        }
+
+        [Fact]
+        public void ARackScheduleReadsFractionalFillLimitsUnderACommaCulture()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                var plan = ConduitRackSchedulePlanner.Plan(new JObject { ["scheduleName"] = "S", ["source"] = "user", ["codeEdition"] = "2023", ["fillLimits"] = new JObject { ["one"] = 0.53, ["two"] = 0.31, ["many"] = 0.4 } });
+                Assert.Equal("inventory", (string)plan["diagnostics"].Last()["key"]);
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
         static JObject Route(string status) => new JObject { ["status"] = status, ["executionComplete"] = true };
 
         static JObject Shared(bool finished = true, int planned = 5, int retained = 5, int verified = 5, string error = null, bool cancelled = false) => new JObject

@@ -35,6 +35,17 @@ namespace FentaRel.Tests
         }
 
         [Fact]
+        public void PillNumbersContinueAfterAPillAlreadyWrittenInTheModel()
+        {
+            string pill = DuctPackageService.NextPill(new Dictionary<string, int>(), "SA", 2);
+            var doc = ModelJobTests.Open(@"{ ""info"": {}, ""elements"": [
+                { ""id"": 10, ""class"": ""FamilyInstance"", ""category"": ""OST_DuctCurves"", ""parameters"": { ""FF_PillNumber"": """ + pill + @""" } } ] }");
+            var seeded = new Dictionary<string, int>();
+            DuctPackageService.SeedCounters(doc, seeded, new Dictionary<string, int>());
+            Assert.Equal("SA-L2-P2", DuctPackageService.NextPill(seeded, "SA", 2));
+        }
+
+        [Fact]
         public void PackageNumbersRefuseBadSystemsLevelsAreasAndHugeCounters()
         {
             var numbers = new PackageNumberingAllocator(null);

@@ -407,6 +407,27 @@ namespace FentaRel.Tests
         }
 
         [Fact]
+        public void ConnectorDefaultsOffersTheFixesAfterAScanInApplyModeToo()
+        {
+            var doc = ModelJobTests.Open(Model(@"""fabrication"": { ""name"": ""Cfg"", ""services"": [ { ""id"": 1, ""name"": ""Plumbing"" } ] }", Connectors(100, 0, @"""Plain End""")));
+            WhenShown<ConnectorDefaultForm>(form =>
+            {
+                Click(form, "+ Add Rule");
+                var combos = All(form).OfType<ComboBox>().ToList();
+                var service = combos.Single(c => c.Items.Cast<object>().Any(i => i.ToString().Contains("Plumbing")));
+                service.SelectedItem = service.Items.Cast<object>().First(i => i.ToString().Contains("Plumbing"));
+                combos.Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = "Groove";
+                Click(form, "Save");
+                All(form).OfType<RadioButton>().Single(r => r.Text.StartsWith("Apply")).Checked = true;
+                Click(form, "Run Scan  →");
+                Click(form, "Apply Fixes  →");
+                if (form.Visible) form.Close();
+            });
+            Run(new ConnectorDefaultCommand(), doc, out Result result, out _);
+            Assert.Equal((Result.Succeeded, "Groove"), (result, Slot(doc, 100)));
+        }
+
+        [Fact]
         public void ConnectorDefaultsClosedWithoutApplyingChangesNothing()
         {
             var doc = ModelJobTests.Open(Model(@"""fabrication"": { ""name"": ""Cfg"", ""services"": [ { ""id"": 1, ""name"": ""Plumbing"" } ] }", Connectors(100, 0, @"""Plain End""")));
@@ -508,6 +529,19 @@ namespace FentaRel.Tests
             Assert.Equal(new[] { "Trane", "" }, new[] { 10L, 11L }.Select(id => Get(doc, id).LookupParameter("Manufacturer").AsString()));
             Assert.Equal(new[] { "Voltage: param missing", "Manufacturer: read-only" }, report.Outcomes.SelectMany(o => o.SkipReasons));
             Assert.Equal("No matched rows. Check the key column and that equipment is placed.", new FentaRel.Services.EquipmentImportService().Commit(doc, rows, columns, "Tag").Error);
+        }
+
+        [Fact]
+        public void EquipmentImporterTakesMarksThatDifferInCaseAsOneAndKeepsEachRowOnItsUnit()
+        {
+            string Unit(long id, string mark) => $@"{{ ""id"": {id}, ""class"": ""FamilyInstance"", ""category"": ""OST_MechanicalEquipment"",
+                ""parameters"": {{ ""ALL_MODEL_MARK"": ""{mark}"", ""Manufacturer"": """" }} }}";
+            var doc = ModelJobTests.Open(Model("", Unit(10, "AHU-1"), Unit(11, "ahu-1"), Unit(12, "AHU-2")));
+            var rows = Newtonsoft.Json.Linq.JArray.Parse(@"[ null, { ""Mark"": ""AHU-1"", ""Make"": ""Trane"" }, { ""Mark"": ""AHU-2"", ""Make"": ""Carrier"" } ]");
+            var columns = new List<FentaRel.Services.EquipmentImportService.ColumnMap> { new FentaRel.Services.EquipmentImportService.ColumnMap { Header = "Make", ParamName = "Manufacturer", Scope = "Instance" } };
+            var report = new FentaRel.Services.EquipmentImportService().Commit(doc, rows, columns, "Mark");
+            Assert.Equal((2, 2), (report.Matched, report.ParamsWritten));
+            Assert.Equal(new[] { "Trane", "", "Carrier" }, new[] { 10L, 11L, 12L }.Select(id => Get(doc, id).LookupParameter("Manufacturer").AsString()));
         }
 
         // ---------------- CAD Ingest (the panel is WPF; its service loads) ----------------

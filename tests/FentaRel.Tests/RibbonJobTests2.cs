@@ -177,6 +177,29 @@ namespace FentaRel.Tests
             if (!tagged) Assert.Contains("3 fabrication part(s) found, but none match", shown);
         }
 
+        [Fact]
+        public void TagFabPartsKeepsAFractionalSizeFilterAcceptedUnchangedUnderACommaDecimalCulture()
+        {
+            var doc = TagModel();
+            string path = FentaRel.Models.TagFabSettings.DefaultPath;
+            byte[] kept = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            var culture = CommandJobTests.OnRevitThread(() => System.Threading.Thread.CurrentThread.CurrentCulture);
+            CommandJobTests.OnRevitThread(() => System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE"));
+            try
+            {
+                // Pipe 10 is 2.4 in across: under the saved 2.5 in minimum.
+                new FentaRel.Models.TagFabSettings { TagPipework = true, MinSizeInches = 2.5, MinLengthFeet = 1, SkipVerticalInPlan = true }.Save(path);
+                TagFabParts(doc, form => Click(form, "OK"), out Result result);
+                Assert.Equal(Result.Cancelled, result);
+                Assert.Empty(Tagged(doc));
+            }
+            finally
+            {
+                CommandJobTests.OnRevitThread(() => System.Threading.Thread.CurrentThread.CurrentCulture = culture);
+                if (kept != null) File.WriteAllBytes(path, kept); else File.Delete(path);
+            }
+        }
+
         [Theory]
         [InlineData(@"""class"": ""ViewSheet"", ""data"": { ""sheetNumber"": ""A1"" }", "Tags need a model view")]
         [InlineData(@"""class"": ""View3D"", ""data"": { ""viewType"": ""ThreeD"" }", "Lock the 3D view")]
@@ -386,6 +409,14 @@ namespace FentaRel.Tests
             Assert.Empty(saved);
         }
 
+        [Fact]
+        public void AScriptCompileErrorNamesTheLineOfTheUsersScript()
+        {
+            var button = new FentaRel.Models.CustomButtonDef { Id = "linecheck" + System.Guid.NewGuid().ToString("N"), ScriptCode = "int a = 1;\r\nint b = ;" };
+            string error = new FentaRel.Services.DynamicButtonService().CompileScript(button);
+            Assert.Contains("Line 2:", error);
+        }
+
         // ---------------- PCAG Awareness ----------------
 
         [Fact]
@@ -404,6 +435,50 @@ namespace FentaRel.Tests
             Assert.Contains("Blocking: 0\nWarnings: 0\nInfo: 3", shown);
         }
 
+        [Fact]
+        public void PcagBlocksATallNarrowDuct()
+        {
+            // Duct 80 is 10 in wide and 90 in high: 9:1, past the 8:1 limit.
+            var doc = ModelJobTests.Open(Model(@"{ ""id"": 80, ""class"": ""Duct"", ""category"": ""OST_DuctCurves"", ""location"": { ""curve"": [[0, 0, 9], [10, 0, 9]] },
+                ""connectors"": [ { ""id"": 0, ""origin"": [0, 0, 9], ""direction"": [-1, 0, 0], ""shape"": ""Rectangular"", ""width"": 0.8333333, ""height"": 7.5 } ] }"));
+            var run = new FentaRel.Pcag.PcagEngine(doc).Run(new FentaRel.Pcag.PcagFilter());
+            Assert.Contains(run.Verdicts, v => v.RuleId == "SMACNA.1.6.ASPECT_RATIO_HARD");
+        }
+
+        [Fact]
+        public void PcagJoinsConnectorsWithinToleranceAcrossAGridCellBorder()
+        {
+            // Pipe 70 ends at x = 4.0006 and pipe 71 starts at 4.0007, on either side of a 1/32 in cell border.
+            var doc = ModelJobTests.Open(Model(Straight(70, "Pipe", "OST_PipeCurves", 0, 4.0006, 0.3), Straight(71, "Pipe", "OST_PipeCurves", 4.0007, 8, 0.3)));
+            var run = new FentaRel.Pcag.PcagEngine(doc).Run(new FentaRel.Pcag.PcagFilter());
+            Assert.Single(run.Edges, e => e.Kind == FentaRel.Pcag.PcagEdgeKind.Connector);
+        }
+
+        [Fact]
+        public void PcagHarvestsFabricationContainmentAsElectrical()
+        {
+            var doc = ModelJobTests.Open(Model(Straight(90, "FabricationPart", "OST_FabricationContainment", 0, 4, 5, @"""data"": { ""kind"": ""straight"" },")));
+            var filter = new FentaRel.Pcag.PcagFilter { Disciplines = { FentaRel.Pcag.PcagDiscipline.Electrical } };
+            var run = new FentaRel.Pcag.PcagEngine(doc).Run(filter);
+            Assert.Equal(FentaRel.Pcag.PcagDiscipline.Electrical, Assert.Single(run.Elements).Discipline);
+        }
+
+        [Fact]
+        public void PcagSpaceOutlineEnclosesALinkedSpaceRotatedFortyFiveDegrees()
+        {
+            // Space 5 is 10 x 2 ft; the link turns it 45 degrees, so its far corner (10, 0) lands at (7.07, 7.07).
+            string linked = Path.Combine(Path.GetTempPath(), "FentaRelTests_" + System.Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(linked, Model(@"{ ""id"": 5, ""class"": ""Space"", ""category"": ""OST_MEPSpaces"", ""bbox"": { ""min"": [0.0, 0.0, 0.0], ""max"": [10.0, 2.0, 10.0] } }"));
+            try
+            {
+                var doc = ModelJobTests.Open(Model(@"{ ""id"": 80, ""class"": ""RevitLinkInstance"", ""name"": ""Mech"", ""location"": { ""point"": [0, 0, 0], ""rotation"": 0.7853981633974483 }, ""data"": { ""path"": """ + linked.Replace("\\", "\\\\") + @""" } }"));
+                var spaces = new FentaRel.Pcag.SpaceIndexer(doc, new FentaRel.Pcag.PcagFilter { BboxInflateFeet = 0 });
+                spaces.Run();
+                Assert.Equal(7.0711, Assert.Single(spaces.Records).Outline.MaximumPoint.X, 3);
+            }
+            finally { File.Delete(linked); }
+        }
+
         // ---------------- Quality Control ----------------
 
         [Fact]
@@ -417,11 +492,11 @@ namespace FentaRel.Tests
                 Straight(70, "Pipe", "OST_PipeCurves", 0, 40, 0.3)));
             string shown = Shown(new QualityControlCommand(), doc, out Result result);
             Assert.Equal(Result.Succeeded, result);
-            Assert.Contains("4 issue(s) found:\n\nError  UnsupportedLength: 1\nWarning  MismatchedService: 2\nWarning  WrongElevation: 1\n", shown.Replace("\r", ""));
+            Assert.Contains("8 issue(s) found:\n\nError  BrokenConnector: 4\nError  UnsupportedLength: 1\nWarning  MismatchedService: 2\nWarning  WrongElevation: 1\n", shown.Replace("\r", ""));
         }
 
         [Fact]
-        public void QualityControlCallsAnOpenBranchConnectorBrokenButNotAnOpenEnd()
+        public void QualityControlCallsAnOpenEndBrokenButNotAnOpenBranchConnector()
         {
             // Pipe 70's two ends are open; tee 80 has one joined end and an open curve connector (a tap).
             var doc = ModelJobTests.Open(Model(Straight(70, "Pipe", "OST_PipeCurves", 0, 4, 0),
@@ -430,7 +505,7 @@ namespace FentaRel.Tests
                     { ""id"": 1, ""origin"": [5, 0, 0], ""type"": ""Curve"", ""radius"": 0.1 } ] }"));
             var report = new FentaRel.Models.QCReport();
             new FentaRel.Services.QualityControlService(doc, new FentaRel.Models.HangerSettings()).CheckBrokenConnectors(report);
-            Assert.Equal(80, Assert.Single(report.Issues).ElementId.Value);
+            Assert.Equal(new long[] { 70, 70 }, report.Issues.Select(i => i.ElementId.Value));
         }
 
         [Theory]

@@ -40,11 +40,54 @@ namespace FentaRel.Tests
         }
 
         [Fact]
+        public void AFirstStampedNetworkBuildStoresEachNeighboursNodeGuid()
+        {
+            // Pipes 70 and 71 joined end to end; neither carries a stored identity yet.
+            var doc = ModelJobTests.Open(@"{ ""info"": {}, ""elements"": [
+                { ""id"": 70, ""class"": ""Pipe"", ""category"": ""OST_PipeCurves"", ""location"": { ""curve"": [[0, 0, 0], [4, 0, 0]] },
+                  ""connectors"": [ { ""id"": 0, ""origin"": [0, 0, 0], ""radius"": 0.1 }, { ""id"": 1, ""origin"": [4, 0, 0], ""radius"": 0.1, ""connectedTo"": [[71, 0]] } ] },
+                { ""id"": 71, ""class"": ""Pipe"", ""category"": ""OST_PipeCurves"", ""location"": { ""curve"": [[4, 0, 0], [8, 0, 0]] },
+                  ""connectors"": [ { ""id"": 0, ""origin"": [4, 0, 0], ""radius"": 0.1, ""connectedTo"": [[70, 1]] }, { ""id"": 1, ""origin"": [8, 0, 0], ""radius"": 0.1 } ] } ] }");
+            RibbonJobTests.InTransaction(doc, () => new MepNetworkBuilder(doc, stampUnstamped: true).BuildAll());
+            var a = MepNetworkStorage.Read(doc.GetElement(new ElementId(70L)));
+            var b = MepNetworkStorage.Read(doc.GetElement(new ElementId(71L)));
+            Assert.Equal(new[] { b.NodeGuid }, a.NeighborNodeGuids);
+            Assert.Equal(new[] { a.NodeGuid }, b.NeighborNodeGuids);
+        }
+
+        [Fact]
+        public void AControlPointRowThatCannotBeConvertedIsSkippedAndTheRestArePlaced()
+        {
+            var doc = ModelJobTests.Open(@"{ ""info"": {}, ""elements"": [
+                { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } },
+                { ""id"": 3, ""class"": ""Family"", ""name"": ""FF_Point"" },
+                { ""id"": 4, ""class"": ""FamilySymbol"", ""name"": ""Point"", ""category"": ""OST_GenericModel"", ""data"": { ""family"": 3 } } ] }");
+            var points = new List<PointLayoutService.ControlPointSpec>
+            {
+                new PointLayoutService.ControlPointSpec { Code = "A", Easting = double.NaN, Northing = 0, Elevation = 0 },
+                new PointLayoutService.ControlPointSpec { Code = "B", Easting = 5, Northing = 5, Elevation = 0 },
+            };
+            PointLayoutService.ControlPointPlaceResult result = null;
+            RibbonJobTests.InTransaction(doc, () => result = new PointLayoutService(doc).PlaceControlPointsAtCoordinates(points));
+            Assert.Equal(new[] { 1, 1 }, new[] { result.PointsPlaced, result.PointsSkipped });
+        }
+
+        [Fact]
         public void ElectricalLoadListsFixturesWithTheirCircuitInLevelOrder()
         {
             var fixtures = new ElectricalService(ModelJobTests.Open(Electrical)).ListFixtures();
             Assert.Equal(new[] { "41 Wall Pack  0 ", "40 Troffer L1 20 1" }, fixtures.Select(f => $"{f.Id} {f.Name} {f.LevelName} {f.PanelId} {f.CircuitName}"));
             Assert.Equal("LightingFixtures", fixtures[0].Category);
+        }
+
+        [Fact]
+        public void PanelCircuitsShowTheirLoadAndVoltageInVoltAmperesAndVolts()
+        {
+            // Revit keeps both in internal units: 1000 VA and 120 V read back as 10763.91 and 1291.67.
+            var doc = ModelJobTests.Open(Electrical.Replace(@"""LP-1"" },", @"""LP-1"" }, ""data"": { ""mep"": true },")
+                .Replace(@"""data"": { ""baseEquipment"": 20 }", @"""parameters"": { ""RBS_ELEC_VOLTAGE"": 1291.67 }, ""data"": { ""baseEquipment"": 20, ""apparentLoad"": 10763.91 }"));
+            var circuit = new ElectricalService(doc).ListPanels().Single().Circuits.Single();
+            Assert.Equal(("1000 VA", "120 V"), (circuit.Load, circuit.Voltage));
         }
 
         // Plan picks from (0,0): within 10° of the view's right or up axis they land on it; Z is the pick's own.
@@ -330,6 +373,35 @@ namespace FentaRel.Tests
                 Assert.Empty(FentaRel.Services.Clash.NwdClashRunner.Run(doc, hosts, new string[0], 0, null, null).Warnings);
             }
             finally { System.IO.File.Delete(export); System.IO.File.Delete(broken); }
+        }
+
+        [Fact]
+        public void AnExportWithoutATradeFileIsMovedByItsOwnSharedStamp()
+        {
+            var doc = ModelJobTests.Open(@"{ ""info"": { ""position"": { ""eastWest"": 100.0 } }, ""elements"": [] }");
+            var root = Beam("r1", 104, -2, 4.5, 106, 2, 5.5);
+            root.TradeFile = null; root.ExportCoordinates = "shared";
+            var mech = Beam("m1", 4, -2, 4.5, 6, 2, 5.5);
+            mech.TradeFile = "M.nwc"; mech.ExportCoordinates = "internal";
+            var file = new FentaRel.Services.Clash.FfClashFile.Document { Items = { root, mech } };
+            var frame = FentaRel.Services.Clash.NwdFrameResolver.Resolve(doc, "frame-" + Guid.NewGuid().ToString("N") + ".ffclash", file, "auto");
+            Assert.Equal(4.0, frame.TransformFor(root).OfPoint(new XYZ(104, 0, 5)).X, 6);
+            Assert.Equal(4.0, frame.TransformFor(mech).OfPoint(new XYZ(4, 0, 5)).X, 6);
+        }
+
+        [Fact]
+        public void AnUnreadableNavisworksSourceListIsNotOverwrittenByAnEdit()
+        {
+            string store = System.IO.Path.GetTempFileName();
+            try
+            {
+                System.IO.File.WriteAllText(store, @"{ ""doc"": [ ""a.ffclash"", ");
+                var sources = new FentaRel.Services.Clash.NwdSourceStore(store);
+                Assert.ThrowsAny<Exception>(() => sources.Add("doc", "b.ffclash"));
+                Assert.ThrowsAny<Exception>(() => sources.Remove("doc", "a.ffclash"));
+                Assert.Equal(@"{ ""doc"": [ ""a.ffclash"", ", System.IO.File.ReadAllText(store));
+            }
+            finally { System.IO.File.Delete(store); }
         }
 
         [Fact]
@@ -623,6 +695,24 @@ namespace FentaRel.Tests
             Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).ToElements());
         }
 
+        [Fact]
+        public void APathRouteSkipsOnlyTheZeroLengthRiserAndDropAtTrunkHeight()
+        {
+            // Panel and fixture both sit at the 9 ft trunk height, 5 ft off a 20 ft spine along X.
+            var doc = ModelJobTests.Open(Conduits.Replace(@"""EMT"" } } ] }", @"""EMT"" } },
+                { ""id"": 20, ""class"": ""FamilyInstance"", ""name"": ""Panel"", ""category"": ""OST_ElectricalEquipment"", ""level"": 2, ""location"": { ""point"": [5.0, 5.0, 9.0] } },
+                { ""id"": 40, ""class"": ""FamilyInstance"", ""name"": ""Troffer"", ""category"": ""OST_LightingFixtures"", ""level"": 2, ""location"": { ""point"": [15.0, 5.0, 9.0] } } ] }"));
+            ElectricalPathRouter.PathRouteResult routed;
+            using (var tx = new Transaction(doc, "route"))
+            {
+                tx.Start();
+                routed = new ElectricalPathRouter(doc).RouteAlongPath(new ElementId(20), new List<XYZ> { new XYZ(0, 0, 0), new XYZ(20, 0, 0) }, new List<ElementId> { new ElementId(40) }, new FentaRel.Models.ElectricalSettings());
+                tx.Commit();
+            }
+            Assert.Null(routed.Error);
+            Assert.Equal((3, 1), (routed.SegmentsCreated, routed.FixturesRouted));
+        }
+
         const string Views = @"{ ""info"": {}, ""activeView"": 6, ""elements"": [
             { ""id"": 5, ""class"": ""ViewPlan"", ""name"": ""L1"", ""data"": { ""viewType"": ""FloorPlan"" } },
             { ""id"": 6, ""class"": ""View3D"", ""name"": ""{3D}"", ""data"": { ""viewType"": ""ThreeD"", ""displayStyle"": ""Shading"" } } ] }";
@@ -655,6 +745,24 @@ namespace FentaRel.Tests
                 Assert.False(ghost.Show(ui.Activate(ModelJobTests.Open(Views.Replace(@"""activeView"": 6", @"""activeView"": 5"))), box, null));
                 Assert.Equal("Open a 3D view to preview this solution.", ghost.Error);
             }
+        }
+
+        [Fact]
+        public void MagicClashesFlagASolidWithinClearanceInsideTheBoxButNotTheJoinedPart()
+        {
+            // Duct 60 (0..4 ft) joined to duct 61 (4..6 ft); a slanted column whose box overlaps 60's
+            // while its solid stands half an inch off 60's top edge.
+            var doc = ModelJobTests.Open(CommandJobTests.Model(
+                @"{ ""id"": 60, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationDuctwork"", ""bbox"": { ""min"": [0.0, -0.25, -0.25], ""max"": [4.0, 0.25, 0.25] },
+                    ""connectors"": [ { ""id"": 1, ""origin"": [4.0, 0.0, 0.0], ""direction"": [1, 0, 0], ""radius"": 0.25, ""connectedTo"": [[61, 0]] } ] }",
+                @"{ ""id"": 61, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationDuctwork"", ""bbox"": { ""min"": [4.0, -0.25, -0.25], ""max"": [6.0, 0.25, 0.25] },
+                    ""connectors"": [ { ""id"": 0, ""origin"": [4.0, 0.0, 0.0], ""direction"": [-1, 0, 0], ""radius"": 0.25, ""connectedTo"": [[60, 1]] } ] }",
+                @"{ ""id"": 70, ""class"": ""DirectShape"", ""category"": ""OST_StructuralColumns"", ""bbox"": { ""min"": [1.0, 0.0, 0.0], ""max"": [2.0, 1.0, 1.0] },
+                    ""data"": { ""shape"": [ { ""solid"": [ [[1, 0.559, 0], [1, 0, 0.559], [1, 1, 1]], [[2, 1, 1], [2, 0, 0.559], [2, 0.559, 0]], [[2, 0.559, 0], [2, 0, 0.559], [1, 0, 0.559], [1, 0.559, 0]], [[2, 0, 0.559], [2, 1, 1], [1, 1, 1], [1, 0, 0.559]], [[2, 1, 1], [2, 0.559, 0], [1, 0.559, 0], [1, 1, 1]] ] } ] } }"));
+            var parts = new[] { 60L, 61 }.Select(id => (FabricationPart)CommandJobTests.Get(doc, id)).ToList();
+            var issue = new MagicClashEngine(doc, new FentaRel.Models.ClashResolutionSettings()).DetectClashes(parts).Single();
+            Assert.Equal(60, issue.ElementId.Value);
+            Assert.StartsWith("Clearance violation", issue.Description);
         }
     }
 }

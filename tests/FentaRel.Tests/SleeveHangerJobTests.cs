@@ -109,6 +109,18 @@ namespace FentaRel.Tests
                 scopeLevelId: new ElementId(2), allowHostFallback: true, selectionMode: false)));
         }
 
+        [Fact]
+        public void DimFabOnWallSleevesLeavesTheFloorSleeveOut()
+        {
+            var doc = Model(Slab + @", { ""id"": 9, ""class"": ""ViewPlan"", ""name"": ""L2"", ""data"": { ""viewType"": ""FloorPlan"" } }", "0, 0, 5", "0, 0, 15");
+            InTransaction(doc, () => new SleeveService(doc).PlaceSlabPenetrations(new List<Element> { E(doc, 8) }, false, null, 0, 10,
+                scopeLevelId: new ElementId(2), allowHostFallback: true, selectionMode: false));
+            var svc = new SleeveService(doc);
+            var view = (View)E(doc, 9);
+            svc.DimensionSleevesInView(view, "none", includeWallSleeves: true, includeFloorSleeves: false);
+            Assert.Equal("no dims - no matching sleeves visible in this view", svc.LastDimNote);
+        }
+
         [Theory]
         [InlineData(true, 1)]
         [InlineData(false, 0)]
@@ -453,6 +465,16 @@ namespace FentaRel.Tests
         }
 
         [Fact]
+        public void GhostingWithoutAnActiveViewKeepsTheDesignPart()
+        {
+            var doc = ElbowModel(true);
+            var result = InTransaction(doc, () => new FabricationMapperService(doc).ConvertElements(new[] { ElbowMapping }, new PipelineSettings { GhostOriginalsInsteadOfDelete = true }));
+            Assert.Equal(1, result.TotalConverted);
+            Assert.Single(FabParts(doc));
+            Assert.NotNull(E(doc, 5));
+        }
+
+        [Fact]
         public void WithoutAMatchingServiceThePipelineLeavesTheDesignPartAndCountsAFailure()
         {
             var doc = ElbowModel(true);
@@ -648,6 +670,49 @@ namespace FentaRel.Tests
             // Only the fabrication riser is scanned; the design pipe beside it is left alone.
             var box = doc.GetElement(InTransaction(doc, () => svc.PlaceSlabClashSleeves(new ElementId(3), false)).Single()).get_BoundingBox(null);
             Assert.Equal((3.0, 3.0), (Math.Round((box.Min.X + box.Max.X) / 2, 3), Math.Round((box.Min.Y + box.Max.Y) / 2, 3)));
+        }
+
+        [Fact]
+        public void StrutWidthIsReadFromTheSideItIsWrittenTo()
+        {
+            // A strut hanger whose main connector is 1 ft wide and 1.5 ft tall.
+            var doc = ModelJobTests.Open(CommandJobTests.Model(@"{ ""id"": 7, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationHangers"", ""location"": { ""point"": [0, 0, 9] },
+                ""data"": { ""kind"": ""hanger"", ""rods"": [ { ""end"": [-0.5, 0, 12], ""bearerExtension"": 0.25 }, { ""end"": [0.5, 0, 12], ""bearerExtension"": 0.25 } ] },
+                ""connectors"": [ { ""id"": 0, ""origin"": [0, 0, 9], ""shape"": ""Rectangular"", ""width"": 1.0, ""height"": 1.5 } ] }"));
+            var hanger = (FabricationPart)doc.GetElement(new ElementId(7));
+            Assert.True(InTransaction(doc, () => StrutHangerAdjuster.SetStrutWidth(hanger, 1.5, 1.0)));
+            var main = hanger.ConnectorManager.Connectors.Cast<Connector>().Single();
+            Assert.Equal((1.5, 1.5), (main.Width, main.Height));
+        }
+
+        [Fact]
+        public void RodExtensionMeasuresToTheFloorAboveNotTheHangersOwnBody()
+        {
+            // A generic-model clevis hanger at z = 9 whose body reaches 9.3, and a slab whose underside is at 12.
+            var doc = ModelJobTests.Open(CommandJobTests.Model(
+                @"{ ""id"": 2, ""class"": ""View3D"", ""name"": ""3D"", ""data"": { ""viewType"": ""ThreeD"" } }",
+                @"{ ""id"": 3, ""class"": ""Floor"", ""category"": ""OST_Floors"", ""bbox"": { ""min"": [-5.0, -5.0, 12.0], ""max"": [5.0, 5.0, 13.0] } }",
+                @"{ ""id"": 4, ""class"": ""Family"", ""name"": ""Clevis Hanger"" }, { ""id"": 5, ""class"": ""FamilySymbol"", ""name"": ""Std"", ""category"": ""OST_GenericModel"", ""data"": { ""family"": 4 } }",
+                @"{ ""id"": 6, ""class"": ""FamilyInstance"", ""category"": ""OST_GenericModel"", ""type"": 5, ""location"": { ""point"": [0.0, 0.0, 9.0] },
+                    ""bbox"": { ""min"": [-0.25, -0.25, 8.8], ""max"": [0.25, 0.25, 9.3] }, ""parameters"": { ""Rod Length"": 1.0 } }"));
+            var update = InTransaction(doc, () => new RodExtensionService(doc).RecalculateAll(0.5, 10.0, 0.0)).Single();
+            Assert.Equal("Updated", update.Status);
+            Assert.Equal(3.0, update.NewLength, 6);
+        }
+
+        [Fact]
+        public void TheShapeResolverTakesDuctRulesForAFabricationDuctOfAnyService()
+        {
+            var doc = ModelJobTests.Open(@"{ ""info"": { ""fabrication"": { ""name"": ""Cfg"", ""services"": [ { ""id"": 1, ""name"": ""Supply Air"" } ] } }, ""elements"": [
+                { ""id"": 6, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationDuctwork"", ""location"": { ""curve"": [[0, 0, 11], [10, 0, 11]] }, ""data"": { ""kind"": ""straight"", ""service"": 1 } } ] }");
+            var settings = new HangerSettings();
+            settings.Rules.Clear();
+            settings.Rules.Add(new HangerRule { Category = "Pipe", MinSizeInches = 0, MaxSizeInches = 100, FabSupportButtonName = "Pipe Clevis" });
+            settings.Rules.Add(new HangerRule { Category = "Duct", MinSizeInches = 0, MaxSizeInches = 100, FabSupportButtonName = "Duct Strap" });
+            var catalog = new HangerCatalog();
+            catalog.Entries.Add(new HangerCatalogEntry { ShapeId = "FAB_PIPE", FabButtonName = "Pipe Clevis" });
+            catalog.Entries.Add(new HangerCatalogEntry { ShapeId = "FAB_DUCT", FabButtonName = "Duct Strap" });
+            Assert.Equal("FAB_DUCT", HangerShapeResolver.Resolve(10, doc.GetElement(new ElementId(6)), catalog, settings).AttachmentShapeId);
         }
     }
 }
