@@ -9,14 +9,14 @@ namespace FentaRel.Services
 {
 	public partial class SleeveService
 	{
-		private sealed partial class akl
+		private sealed partial class HostMeasureScan
 		{
 			/// <summary>
 			/// Collects every host element to measure into owner.list, then walks outward through
 			/// whatever cuts those hosts. Returns false with why set on the first element that
 			/// cannot be read; kind is set only for the failures shown here.
 			/// </summary>
-			internal bool jig(Document doc, Transform t)
+			internal bool ScanDocument(Document doc, Transform t)
 			{
 				HostScan scan = new HostScan();
 				scan.owner = this;
@@ -75,7 +75,7 @@ namespace FentaRel.Services
 					if (!item3.Excluded)
 					{
 						ICollection<ElementId> sourceElementOriginalCategoryIds = item3.GetSourceElementOriginalCategoryIds();
-						Func<ElementId, bool> obj = jif ?? (jif = IsMadeCategory);
+						Func<ElementId, bool> obj = madeCategoryFilter ?? (madeCategoryFilter = IsMadeCategory);
 						if (Enumerable.Any(sourceElementOriginalCategoryIds, obj) && !scan.Take(item3.Id))
 						{
 							return false;
@@ -187,7 +187,7 @@ namespace FentaRel.Services
 
 			public Transform t;
 
-			public akl owner;
+			public HostMeasureScan owner;
 
 			public Func<ElementId, bool> partFilter;
 
@@ -245,35 +245,35 @@ namespace FentaRel.Services
 			}
 		}
 
-		private sealed class akv
+		private sealed class SleeveTagSymbolScan
 		{
-			public SleeveService jip;
+			public SleeveService service;
 
 			public string[] names;
 
-			public akv()
+			public SleeveTagSymbolScan()
 			{
 			}
 
-			internal FamilySymbol jiq()
+			internal FamilySymbol Scan()
 			{
 				// Family names are matched case-insensitively. The first symbol in collector order
 				// wins when several match.
-				return Enumerable.FirstOrDefault(Enumerable.Cast<FamilySymbol>(new FilteredElementCollector(jip._doc).OfClass(typeof(FamilySymbol))), (FamilySymbol fs) => Enumerable.Any(names, (string n) => string.Equals(fs.Family?.Name, n, StringComparison.OrdinalIgnoreCase)));
+				return Enumerable.FirstOrDefault(Enumerable.Cast<FamilySymbol>(new FilteredElementCollector(service._doc).OfClass(typeof(FamilySymbol))), (FamilySymbol fs) => Enumerable.Any(names, (string n) => string.Equals(fs.Family?.Name, n, StringComparison.OrdinalIgnoreCase)));
 			}
 		}
 
-		private sealed class akx
+		private sealed class DimSleeveKindFilter
 		{
 			public bool includeFloorSleeves;
 
 			public bool includeWallSleeves;
 
-			public akx()
+			public DimSleeveKindFilter()
 			{
 			}
 
-			internal bool jit(Element e)
+			internal bool Includes(Element e)
 			{
 				// A missing or unreadable comment is treated as empty, which classes the sleeve as
 				// a wall sleeve.
@@ -298,9 +298,9 @@ namespace FentaRel.Services
 			}
 		}
 
-		private sealed class akz
+		private sealed class FootingSleeveScan
 		{
-			public SleeveService jiv;
+			public SleeveService service;
 
 			public List<FootingHost> hosts;
 
@@ -308,20 +308,20 @@ namespace FentaRel.Services
 
 			public int duplicates;
 
-			public Func<Element, bool> jiw;
+			public Func<Element, bool> inServiceDocumentFilter;
 
-			public akz()
+			public FootingSleeveScan()
 			{
 			}
 
-			internal bool jix(Element x)
+			internal bool IsInServiceDocument(Element x)
 			{
 				// Keeps only elements of this service's own document, leaving out those from
 				// linked documents.
-				return x != null && ((object)x.Document).Equals(jiv._doc);
+				return x != null && ((object)x.Document).Equals(service._doc);
 			}
 
-			internal bool jiy(Element s)
+			internal bool BelongsToAHost(Element s)
 			{
 				if (FootingSleevePolicy.TryParseIdentity(s.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString(), out var identity))
 				{
@@ -333,19 +333,19 @@ namespace FentaRel.Services
 			}
 		}
 
-		private sealed class ala
+		private sealed class FootingPipeScan
 		{
 			public Element pipe;
 
 			public List<Element> owned;
 
-			public akz jiz;
+			public FootingSleeveScan scan;
 
-			public ala()
+			public FootingPipeScan()
 			{
 			}
 
-			internal bool jja(Element s)
+			internal bool BelongsToPipe(Element s)
 			{
 				if (s.IsValidObject)
 				{
@@ -355,7 +355,7 @@ namespace FentaRel.Services
 				return false;
 			}
 
-			internal bool jjb(FootingCandidate candidate)
+			internal bool IsNewCandidate(FootingCandidate candidate)
 			{
 				// A candidate that duplicates an owned sleeve is rejected. If that sleeve's
 				// position, diameter or length differs from the candidate by more than
@@ -368,70 +368,70 @@ namespace FentaRel.Services
 					XYZ sleevePoint = ElementHelper.GetSleevePoint(existing);
 					if ((sleevePoint == null || sleevePoint.DistanceTo(candidate.Center) > FootingTolerance || Math.Abs((FFParamCompat.GetFF(existing, "FF_SleeveDiameter")?.AsDouble() ?? 0.0) - candidate.Diameter) > FootingTolerance || Math.Abs((FFParamCompat.GetFF(existing, "FF_SleeveLength")?.AsDouble() ?? 0.0) - candidate.Length) > FootingTolerance))
 					{
-						jiz.staleSize++;
+						scan.staleSize++;
 					}
 				}
 				if (num)
 				{
-					jiz.duplicates++;
+					scan.duplicates++;
 				}
 				return !num;
 			}
 		}
 
-		private sealed class alb
+		private sealed class FootingHostMatch
 		{
 			public FootingSleeveIdentity identity;
 
-			public alb()
+			public FootingHostMatch()
 			{
 			}
 
-			internal bool jjc(FootingHost host)
+			internal bool IsRecordedHost(FootingHost host)
 			{
 				return host.Element.UniqueId == identity.HostUid && host.LinkUid == identity.LinkUid;
 			}
 		}
 
-		private sealed class alc
+		private sealed class FootingDuplicateMatch
 		{
 			public FootingCandidate candidate;
 
-			public alc()
+			public FootingDuplicateMatch()
 			{
 			}
 
-			internal bool jjd(Element old)
+			internal bool Duplicates(Element old)
 			{
 				return SleeveService.FootingDuplicate(old, candidate);
 			}
 		}
 
-		private sealed class als
+		private sealed class PartPathBranches
 		{
 			public XYZ center;
 
-			public als()
+			public PartPathBranches()
 			{
 			}
 
-			internal (XYZ, XYZ) jjq(Connector k)
+			internal (XYZ, XYZ) BranchToPort(Connector k)
 			{
 				return (center, k.Origin);
 			}
 		}
 
-		private sealed class alu
+		private sealed class CarryOverPrune
 		{
 			public Document doc;
 
 			public string key;
 
-			public alu()
+			public CarryOverPrune()
 			{
 			}
 
-			internal bool jjr(CarryOver c)
+			internal bool ShouldRemove(CarryOver c)
 			{
 				// Entries older than 30 minutes always match, so a removal predicate would drop
 				// them regardless of document.
@@ -449,7 +449,7 @@ namespace FentaRel.Services
 			}
 		}
 
-		private sealed class alv
+		private sealed class CarryOverMatch
 		{
 			public string key;
 
@@ -459,7 +459,7 @@ namespace FentaRel.Services
 
 			public HashSet<string> uids;
 
-			public SleeveService jjs;
+			public SleeveService service;
 
 			public double[] center;
 
@@ -469,18 +469,18 @@ namespace FentaRel.Services
 
 			public long id;
 
-			public alv()
+			public CarryOverMatch()
 			{
 			}
 
-			internal bool jjt(CarryOver c)
+			internal bool Matches(CarryOver c)
 			{
 				// A carry-over applies only to a sleeve with the same document, grouping, floor
 				// flag and at least one shared member uid. Its old sleeve must be gone, and it
 				// must lie on the same crossing within 0.25.
 				if (c.DocKey == key && c.Gang == gang && c.Floor == frame.Floor && c.Uids.Overlaps(uids))
 				{
-					if (jjs._doc.GetElement(c.SleeveUid ?? "") == null)
+					if (service._doc.GetElement(c.SleeveUid ?? "") == null)
 					{
 						return SleeveTypeRules.SameCrossing(c.Center, c.Axis, center, axis, 0.25);
 					}
@@ -489,14 +489,14 @@ namespace FentaRel.Services
 				return false;
 			}
 
-			internal double jju(CarryOver c)
+			internal double DistanceFromFrame(CarryOver c)
 			{
 				// Distance from the new frame centre, used to pick the nearest carry-over. Center
 				// must hold at least three values.
 				return frame.Center.DistanceTo(new XYZ(c.Center[0], c.Center[1], c.Center[2]));
 			}
 
-			internal bool jjv(string why)
+			internal bool ShelveGiantSleeve(string why)
 			{
 				// Marks the chosen type for review when the sleeve fell back to its automatic
 				// size. It always returns false so callers can return it directly.
@@ -506,17 +506,17 @@ namespace FentaRel.Services
 			}
 		}
 
-		private sealed class alx
+		private sealed class LayoutPointDeletion
 		{
 			public List<string> sleeveUids;
 
 			public Document doc;
 
-			public alx()
+			public LayoutPointDeletion()
 			{
 			}
 
-			internal bool jjx(FamilyInstance fi)
+			internal bool IsMarkerOfSleeves(FamilyInstance fi)
 			{
 				try
 				{
@@ -535,28 +535,28 @@ namespace FentaRel.Services
 				}
 			}
 
-			internal bool jjy(ElementId id)
+			internal bool StillInModel(ElementId id)
 			{
 				return doc.GetElement(id) != null;
 			}
 		}
 
-		private sealed class aly
+		private sealed class MarkerCommentMatch
 		{
 			public string c;
 
-			public aly()
+			public MarkerCommentMatch()
 			{
 			}
 
-			internal bool jjz(string u)
+			internal bool NamesUid(string u)
 			{
 				return c.IndexOf(u, StringComparison.Ordinal) >= 0;
 			}
 		}
 
 		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-		private struct aji
+		private struct PlaceSleevesLocals
 		{
 			public Action<int, string, string> progress;
 
@@ -566,7 +566,7 @@ namespace FentaRel.Services
 		}
 
 		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-		private struct ajm
+		private struct ScopedDeleteLocals
 		{
 			public double? minZFt;
 
@@ -588,7 +588,7 @@ namespace FentaRel.Services
 
 			public double xZ;
 
-			public SleeveService jhm;
+			public SleeveService service;
 
 			public HashSet<string> pickUids;
 
@@ -630,7 +630,7 @@ namespace FentaRel.Services
 		}
 
 		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-		private struct ajn
+		private struct WhyKeepSleeveLocals
 		{
 			public bool measured;
 
@@ -642,7 +642,7 @@ namespace FentaRel.Services
 		}
 
 		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-		private struct ajo
+		private struct ReplaceForDamperLocals
 		{
 			public DamperSlabRead d;
 
@@ -650,15 +650,15 @@ namespace FentaRel.Services
 		}
 
 		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-		private struct ajy
+		private struct PlaceSleeveLocals
 		{
-			public SleeveService jhu;
+			public SleeveService service;
 
 			public bool fracTag;
 		}
 
 		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-		private struct ako
+		private struct SolidBoxesInFrameLocals
 		{
 			public XYZ u;
 
@@ -670,13 +670,13 @@ namespace FentaRel.Services
 		}
 
 		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-		private struct akp
+		private struct ProjectExtentsDirection
 		{
 			public XYZ dir;
 		}
 
 		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-		private struct akq
+		private struct ProjectExtentsRange
 		{
 			public double min;
 
@@ -686,15 +686,15 @@ namespace FentaRel.Services
 		}
 
 		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-		private struct aks
+		private struct RefreshTagTextLocals
 		{
-			public SleeveService jin;
+			public SleeveService service;
 
 			public bool fracTag2;
 		}
 
 		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-		private struct akt
+		private struct SolidBoundsLocals
 		{
 			public XYZ min;
 
@@ -704,27 +704,27 @@ namespace FentaRel.Services
 		}
 
 		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-		private struct ald
+		private struct FootingHostCollectLocals
 		{
-			public SleeveService jje;
+			public SleeveService service;
 
 			public List<FootingHost> result;
 		}
 
 		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-		private struct ali
+		private struct DirectShapeSleeveLocals
 		{
 			public DirectShape sleeve;
 		}
 
 		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-		private struct alp
+		private struct SleeveIdLocalsA
 		{
 			public long id;
 		}
 
 		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-		private struct alt
+		private struct SleeveIdLocalsB
 		{
 			public long id;
 		}

@@ -11,7 +11,7 @@ namespace FentaRel.Services
         /// world coordinates. Null when one could not be measured; why then says so.</summary>
         private List<MeasureHost> MeasureHosts(out string why)
         {
-            var scan = new akl();
+            var scan = new HostMeasureScan();
             scan.made = new List<BuiltInCategory> { BuiltInCategory.OST_Walls, BuiltInCategory.OST_Floors, BuiltInCategory.OST_StructuralFoundation };
             scan.madeIds = new HashSet<long>(scan.made.Select(c => (long)c));
             var docs = new List<(Document doc, Transform t)> { (_doc, null) };
@@ -23,7 +23,7 @@ namespace FentaRel.Services
                 if (linked != null) docs.Add((linked, link.GetTotalTransform()));
             }
             foreach (var (doc, t) in docs)
-                if (!scan.jig(doc, t))
+                if (!scan.ScanDocument(doc, t))
                 {
                     DiagLog("Sleeve hosts could not be measured: " + scan.why);
                     why = scan.kind ?? Unmeasured;
@@ -33,14 +33,14 @@ namespace FentaRel.Services
             return scan.list;
         }
 
-        private sealed partial class akl
+        private sealed partial class HostMeasureScan
         {
             internal string why;
             internal string kind;
             internal List<MeasureHost> list = new List<MeasureHost>();
             internal List<BuiltInCategory> made;
             internal HashSet<long> madeIds;
-            internal Func<ElementId, bool> jif;
+            internal Func<ElementId, bool> madeCategoryFilter;
         }
     }
 }
