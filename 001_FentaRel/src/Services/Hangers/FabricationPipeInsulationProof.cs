@@ -168,12 +168,12 @@ internal static class FabricationPipeInsulationProof
     internal static PhysicalTriangles Flatten(GeometryElement geometry)
     {
         Need(geometry!=null,"the native jacket has no geometry.");
-        aux state=new aux{vertices=new List<double>(),indices=new List<int>()}; Walk(geometry,Transform.Identity,0,ref state);
+        MeshBuffers state=new MeshBuffers{vertices=new List<double>(),indices=new List<int>()}; Walk(geometry,Transform.Identity,0,ref state);
         // Keys is called on the result here, so each flattened mesh passes through it once when it
         // is first built.
         PhysicalTriangles result=new PhysicalTriangles{Vertices=state.vertices.ToArray(),Indices=state.indices.ToArray()}; ExactNativeTriangleMultiset.Keys(result.Vertices,result.Indices); return result;
     }
-    private static void AddMesh(Mesh mesh,Transform transform,ref aux state)
+    private static void AddMesh(Mesh mesh,Transform transform,ref MeshBuffers state)
     {
         Need(mesh!=null&&mesh.NumTriangles>0,"a physical jacket face or mesh is empty.");
         // The mesh's local indices are shifted by the number of vertices already collected, so
@@ -183,7 +183,7 @@ internal static class FabricationPipeInsulationProof
         // here and not later as a wrong vertex.
         for(int t=0;t<mesh.NumTriangles;t++)for(int n=0;n<3;n++){int local=(int)mesh.get_Triangle(t).get_Index(n); Need(local>=0&&local<mesh.Vertices.Count,"a native mesh index escapes its own source mesh."); state.indices.Add(baseVertex+local);}
     }
-    private static void Walk(GeometryElement current,Transform transform,int depth,ref aux state)
+    private static void Walk(GeometryElement current,Transform transform,int depth,ref MeshBuffers state)
     {
         // Instance nesting deeper than 12 levels is rejected, which keeps recursion bounded.
         Need(depth<=12,"nested jacket geometry exceeds the supported depth.");
@@ -247,5 +247,5 @@ internal static class FabricationPipeInsulationProof
     }
     internal sealed class Proof{internal FabricationPart Owner; internal Element Wrapper; internal GeometryElement Geometry;}
     internal sealed class PhysicalTriangles{internal double[] Vertices; internal int[] Indices;}
-    private struct aux{public List<double> vertices;public List<int> indices;}
+    private struct MeshBuffers{public List<double> vertices;public List<int> indices;}
 }
