@@ -9,13 +9,13 @@ namespace FentaRel.Services.Routing
 {
     public sealed partial class TerminalDropRouteService
     {
-        private sealed partial class asy
+        private sealed partial class RouteOneState
         {
             /// <summary>
             /// Distance in inches between a sizing rule's round size and the target size, so rules
             /// can be ranked by nearest fit.
             /// </summary>
-            internal double kng(FentaRel.Models.CfmSizingRule r)
+            internal double DistanceToTargetIn(FentaRel.Models.CfmSizingRule r)
             {
                 return Math.Abs(r.RoundSizeInches - targetIn);
             }
@@ -24,13 +24,13 @@ namespace FentaRel.Services.Routing
             /// True only when the offset is larger than the loose tolerance yet, converted from
             /// feet to inches, still within the straight-offset tolerance set in the options.
             /// </summary>
-            internal bool knh(XYZ dir, ref ata a, ref atb b)
+            internal bool OffAxisButWithinStraight(XYZ dir, ref OffAxisBearing a, ref OffAxisFlat b)
             {
-                return eba(dir, ref a, ref b) > LooseTolFt
-                    && eba(dir, ref a, ref b) * 12 <= opt.StraightOffsetToleranceInches;
+                return OffAxis(dir, ref a, ref b) > LooseTolFt
+                    && OffAxis(dir, ref a, ref b) * 12 <= opt.StraightOffsetToleranceInches;
             }
 
-            internal bool kni(Connector c)
+            internal bool IsTermConnector(Connector c)
             {
                 return c.Id == termConnId;
             }
@@ -40,12 +40,12 @@ namespace FentaRel.Services.Routing
             /// rolled back without disturbing the outer transaction. When reaim is non-null the tap
             /// is turned first and its outlet is read again.
             /// </summary>
-            internal bool knj(XYZ reaim, out string why, out string stage)
+            internal bool TryRigidRunout(XYZ reaim, out string why, out string stage)
             {
                 why = "";
                 stage = "plan";
                 bool built = false;
-                using (SubTransaction sub = new SubTransaction(kne._doc))
+                using (SubTransaction sub = new SubTransaction(service._doc))
                 {
                     if (sub.Start() != TransactionStatus.Started)
                     {
@@ -59,20 +59,20 @@ namespace FentaRel.Services.Routing
                         Connector from = outlet;
                         if (reaim != null)
                         {
-                            kne.AimOutletAtTerminal(tap, HostConn(), termConn.Origin, hostShape,
+                            service.AimOutletAtTerminal(tap, HostConn(), termConn.Origin, hostShape,
                                 out double _, out double _, out double _, reaim);
                             // Regenerate must come before the outlet is read again, or the
                             // connector would still report its position from before the turn.
-                            kne._doc.Regenerate();
-                            from = kne.GetTapOutletConnector(
-                                kne._doc.GetElement(tap.Id) as FabricationPart ?? tap, HostConn());
+                            service._doc.Regenerate();
+                            from = service.GetTapOutletConnector(
+                                service._doc.GetElement(tap.Id) as FabricationPart ?? tap, HostConn());
                         }
                         // A null outlet is reported as a failure with the reason set, and no
                         // exception is thrown.
                         if (from == null)
                             why = "the tap outlet could not be read after turning it";
                         else
-                            built = kne.RouteRigidOffset(svc, opt, levelId, tid, from, termConn, targetIn, neckIn,
+                            built = service.RouteRigidOffset(svc, opt, levelId, tid, from, termConn, targetIn, neckIn,
                                 mode != "offset-90", mainAxis, agg, out why, out stage);
                     }
                     catch (Exception ex) when (!(ex is Autodesk.Revit.Exceptions.RegenerationFailedException))
@@ -99,16 +99,16 @@ namespace FentaRel.Services.Routing
             /// Undoes what a failed rigid attempt recorded: created part ids and warnings past the
             /// saved marks are trimmed, and trace fields go back to their pre-attempt values.
             /// </summary>
-            internal void knk(ref atc a)
+            internal void RollBackRigid(ref RigidAttemptMarks a)
             {
                 if (agg != null && agg.CreatedPartIds.Count > a.rigidMark)
                     agg.CreatedPartIds.RemoveRange(a.rigidMark, agg.CreatedPartIds.Count - a.rigidMark);
                 if (agg != null && agg.Warnings.Count > a.warnMark)
                 {
-                    atd strip = new atd { pfx = $"Terminal {tid}: " };
+                    WarningPrefixStrip strip = new WarningPrefixStrip { pfx = $"Terminal {tid}: " };
                     // Warnings from the discarded attempt are kept in undone with the "Terminal
                     // {tid}: " prefix removed, so they are not lost when trimmed from agg.
-                    a.undone.AddRange(agg.Warnings.Skip(a.warnMark).Select(strip.kns));
+                    a.undone.AddRange(agg.Warnings.Skip(a.warnMark).Select(strip.Strip));
                     agg.Warnings.RemoveRange(a.warnMark, agg.Warnings.Count - a.warnMark);
                 }
                 trace.ReducerButton = a.redBtn0;
@@ -117,31 +117,31 @@ namespace FentaRel.Services.Routing
                 trace.RigidShort = "";
                 // The tap, outlet and terminal connector are fetched again after rollback. The
                 // previous references are used only when a fresh lookup returns nothing.
-                tap = kne._doc.GetElement(tap.Id) as FabricationPart ?? tap;
-                outlet = kne.GetTapOutletConnector(tap, HostConn()) ?? outlet;
-                termConn = ConnectorHelper.GetConnectors(kne._doc.GetElement(terminal.Id), true)
-                    .FirstOrDefault(kni) ?? termConn;
+                tap = service._doc.GetElement(tap.Id) as FabricationPart ?? tap;
+                outlet = service.GetTapOutletConnector(tap, HostConn()) ?? outlet;
+                termConn = ConnectorHelper.GetConnectors(service._doc.GetElement(terminal.Id), true)
+                    .FirstOrDefault(IsTermConnector) ?? termConn;
             }
 
-            internal bool knl(Connector c)
+            internal bool IsTermConnector2(Connector c)
             {
                 return c.Id == termConnId;
             }
 
-            internal bool knm(ElementId id)
+            internal bool IsFabricationPart(ElementId id)
             {
-                return kne._doc.GetElement(id) is FabricationPart;
+                return service._doc.GetElement(id) is FabricationPart;
             }
 
             /// <summary>
             /// Any failure, including a missing element or one that is not a FabricationPart,
             /// counts as "not a straight".
             /// </summary>
-            internal bool knn(ElementId id)
+            internal bool IsFabricationStraight(ElementId id)
             {
                 try
                 {
-                    return ((FabricationPart)kne._doc.GetElement(id)).IsAStraight();
+                    return ((FabricationPart)service._doc.GetElement(id)).IsAStraight();
                 }
                 catch
                 {
@@ -149,39 +149,39 @@ namespace FentaRel.Services.Routing
                 }
             }
 
-            internal bool kno(Connector c)
+            internal bool IsTermConnector3(Connector c)
             {
                 return c.Id == termConnId;
             }
 
-            internal bool knp(long h)
+            internal bool NotHeldBefore(long h)
             {
                 return !heldBefore.Contains(h);
             }
         }
 
-        private sealed class asz
+        private sealed class OutletSizeRead
         {
             public int outletId;
-            public asy knq;
-            internal double knr()
+            public RouteOneState route;
+            internal double OutletSizeInches()
             {
                 return TerminalDropRouteService.ConnSizeInches(
-                    TerminalDropRouteService.ConnRefresh(knq.tap, outletId));
+                    TerminalDropRouteService.ConnRefresh(route.tap, outletId));
             }
         }
 
-        private struct ata
+        private struct OffAxisBearing
         {
             public XYZ bearing;
         }
 
-        private struct atb
+        private struct OffAxisFlat
         {
             public XYZ flat;
         }
 
-        private struct atc
+        private struct RigidAttemptMarks
         {
             public int rigidMark;
             public int warnMark;
@@ -190,47 +190,47 @@ namespace FentaRel.Services.Routing
             public string redHow0;
         }
 
-        private sealed class atd
+        private sealed class WarningPrefixStrip
         {
             public string pfx;
-            internal string kns(string w)
+            internal string Strip(string w)
             {
                 return w.StartsWith(pfx, StringComparison.Ordinal)
                     ? w.Substring(pfx.Length) : w;
             }
         }
 
-        private sealed class ate
+        private sealed class TidyAddedPartFilter
         {
             public List<ElementId> mine; public long newestOwn;
-            public asy knt;
-            internal bool knu(ElementId id)
+            public RouteOneState route;
+            internal bool IsAddedSinceMark(ElementId id)
             {
                 // Matches only fabrication parts whose id is above newestOwn and not already in
                 // mine, meaning parts created since that mark by something else.
                 return FentaRel.Models.ElementIdCompat.IntegerValueCompat(id) > newestOwn
-                    && !mine.Contains(id) && knt.kne._doc.GetElement(id) is FabricationPart;
+                    && !mine.Contains(id) && route.service._doc.GetElement(id) is FabricationPart;
             }
         }
 
-        private sealed class atp
+        private sealed class StretchAndFitElbow
         {
             public Connector inlet;
             public FabricationPart elbow;
             public int inletId;
             public Connector termConn;
             // The inlet IS on the elbow, so use exclusive membership, never coordinate coincidence.
-            internal bool koq(Connector c)
+            internal bool IsNotInlet(Connector c)
             {
                 return !(c.Id == inlet.Id);
             }
-            internal double kor()
+            internal double InletSizeInches()
             {
                 return TerminalDropRouteService.ConnSizeInches(
                     TerminalDropRouteService.ConnRefresh(elbow, inletId));
             }
 
-            internal bool kos(Connector c)
+            internal bool IsTermConnector(Connector c)
             {
                 return c.Id == termConn.Id;
             }
