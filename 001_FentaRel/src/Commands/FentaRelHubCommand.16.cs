@@ -453,7 +453,7 @@ namespace FentaRel.Commands
                     ClearClashResolver();
 
                 if (action == "clash/resolver/state")
-                    return edz(true, null, _clashResolver == null);
+                    return ClashResolverReply(true, null, _clashResolver == null);
 
                 var sessionId = (string)payload?["sessionId"];
                 if (action == "clash/resolver/cancel")
@@ -462,11 +462,11 @@ namespace FentaRel.Commands
                     // that has already been replaced leaves the current one running.
                     if (_clashResolver != null && sessionId == _clashResolver.Id)
                         ClearClashResolver();
-                    return edz(true, null, false);
+                    return ClashResolverReply(true, null, false);
                 }
 
                 if (uidoc?.Document == null)
-                    return edz(false, "Open a model to review clash solutions.", false);
+                    return ClashResolverReply(false, "Open a model to review clash solutions.", false);
 
                 if (action == "clash/resolver/start")
                 {
@@ -474,7 +474,7 @@ namespace FentaRel.Commands
                         || _lastClashReportId == null
                         || (string)payload?["reportId"] != _lastClashReportId)
                     {
-                        return edz(false, "The model or clash report changed. Run analysis again before reviewing a solution.", false);
+                        return ClashResolverReply(false, "The model or clash report changed. Run analysis again before reviewing a solution.", false);
                     }
 
                     var clashId = (string)payload?["id"];
@@ -484,7 +484,7 @@ namespace FentaRel.Commands
                         || !int.TryParse(clashId.Substring(1), out ordinal)
                         || ordinal < 0 || ordinal >= _lastClashReport.Clashes.Count)
                     {
-                        return edz(false, "This clash is no longer in the current report. Run analysis again.", false);
+                        return ClashResolverReply(false, "This clash is no longer in the current report. Run analysis again.", false);
                     }
 
                     // Only one resolver session exists at a time; the old one is disposed before
@@ -506,7 +506,7 @@ namespace FentaRel.Commands
                         // can dispose it and clear the field together with the marker.
                         _clashResolver = session;
                         session.Start();
-                        return edz(true, null, false);
+                        return ClashResolverReply(true, null, false);
                     }
                     catch
                     {
@@ -518,7 +518,7 @@ namespace FentaRel.Commands
                 }
 
                 if (_clashResolver == null || sessionId != _clashResolver.Id)
-                    return edz(false, "This ghost preview has ended. Select a solution again.", false);
+                    return ClashResolverReply(false, "This ghost preview has ended. Select a solution again.", false);
 
                 switch (action)
                 {
@@ -537,17 +537,17 @@ namespace FentaRel.Commands
                         // Accepting ends the session, so later next or back calls with the same id
                         // fall through to "ghost preview has ended".
                         ClearClashResolver();
-                        var accepted = edz(true, null, true);
+                        var accepted = ClashResolverReply(true, null, true);
                         acceptFollowUp.Classify(uidoc.Document).AddTo(accepted, "info");
                         return accepted;
                     default:
-                        return edz(false, "Unknown solution action.", false);
+                        return ClashResolverReply(false, "Unknown solution action.", false);
                 }
-                return edz(true, null, false);
+                return ClashResolverReply(true, null, false);
             }
             catch (Exception ex)
             {
-                return edz(false, ex.Message, false);
+                return ClashResolverReply(false, ex.Message, false);
             }
         }
 

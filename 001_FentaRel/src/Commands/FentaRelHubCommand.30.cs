@@ -477,7 +477,7 @@ namespace FentaRel.Commands
         /// A level's sleeve band as elevations: [levelElevation, top). The top is
         /// the level's own "Story Above" link when that points higher; else the
         /// nearest level at least 6' up in the same name series ("L1" → "L2");
-        /// else the nearest such level that passes eeo; else the nearest level at
+        /// else the nearest such level that passes IsBuildingStory; else the nearest level at
         /// least 6' up. With none, the band is unbounded above.
         /// </summary>
         private static bool TryResolveLevelBand(Document doc, ElementId levelId,
@@ -537,10 +537,10 @@ namespace FentaRel.Commands
                             && LevelSeriesPrefix(l.Name) == prefix);
                 }
 
-                // Pass 3 — elevation-next: an eeo level at least 6' up, else any
+                // Pass 3 — elevation-next: an IsBuildingStory level at least 6' up, else any
                 // level at least 6' up.
                 if (neighbor == null)
-                    neighbor = above.FirstOrDefault(l => eeo(l) && l.ProjectElevation >= minBand + 6.0)
+                    neighbor = above.FirstOrDefault(l => IsBuildingStory(l) && l.ProjectElevation >= minBand + 6.0)
                         ?? above.FirstOrDefault(l => l.ProjectElevation >= minBand + 6.0);
 
                 // With no neighbour, maxZFt stays +Infinity. SleevesLoad turns that into a null

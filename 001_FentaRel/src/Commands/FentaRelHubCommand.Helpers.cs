@@ -16,7 +16,7 @@ namespace FentaRel.Commands
         /// The reply of a clash resolver action: its outcome, its error, and the current ghost
         /// session (null once no session runs), with a flag asking the pane to refresh its rows.
         /// </summary>
-        private static JObject edz(bool ok, string error, bool refresh)
+        private static JObject ClashResolverReply(bool ok, string error, bool refresh)
         {
             var session = _clashResolver != null && !_clashResolver.IsDisposed
                 ? (JToken)_clashResolver.State() : JValue.CreateNull();
@@ -30,7 +30,7 @@ namespace FentaRel.Commands
         }
 
         /// <summary>A level marked as a building story in Revit.</summary>
-        private static bool eeo(Level level)
+        private static bool IsBuildingStory(Level level)
         {
             try { return level?.LookupParameter("Building Story")?.AsInteger() == 1; }
             catch { return false; }
