@@ -19,7 +19,7 @@ namespace FentaRel.Tests
 
         static (int code, string output) Run(params string[] args)
         {
-            string exe = Path.Combine(Root, "002_NavisClashHarness", "bin", "Debug", "net48", "NavisClashHarness.exe");
+            string exe = Path.Combine(Root, "NavisClashHarness", "bin", "Debug", "net48", "NavisClashHarness.exe");
             var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args))
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root

@@ -17,7 +17,7 @@ namespace FentaRel.Tests
             string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "FentaRel.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
             string saved = Path.Combine(Path.GetTempPath(), "fentarel-host-" + Guid.NewGuid().ToString("N") + ".json");
-            var info = new ProcessStartInfo("mono", "stubs/RevitHost/bin/Debug/net48/RevitHost.exe --addin 001_FentaRel/bin/Debug/net48/FentaRel.addin"
+            var info = new ProcessStartInfo("mono", "stubs/RevitHost/bin/Debug/net48/RevitHost.exe --addin FentaRel/bin/Debug/net48/FentaRel.addin"
                 + " --model stubs/RevitHost/SampleModel.json --select 10 --command RenumberElementsCommand --idle-seconds 0 --save " + saved)
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = root };
             string output;

@@ -40,7 +40,7 @@ namespace FentaRel.Tests
         {
             // The add-in finds the harness by its override; the harness finds Navisworks in HKLM, here the build's Mono registry.
             string root = NavisClashHarnessTests.Root, export = null;
-            Environment.SetEnvironmentVariable(NwdExporter.EnvOverride, Path.Combine(root, "002_NavisClashHarness", "bin", "Debug", "net48", "NavisClashHarness.exe"));
+            Environment.SetEnvironmentVariable(NwdExporter.EnvOverride, Path.Combine(root, "NavisClashHarness", "bin", "Debug", "net48", "NavisClashHarness.exe"));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(root, "stubs", "Navisworks", "bin", "registry"));
             try
             {
