@@ -127,7 +127,7 @@ namespace FentaRel.Commands
             return r;
         }
 
-        /// <summary>cad.ingest.place_labels — core of Phase 1. For every
+        /// <summary>cad.ingest.place_labels. For every
         /// labelled rect/round duct hit, build a Revit MEP Duct between two
         /// endpoints (stub of payload.stubLengthFt, default 4 ft) aligned to
         /// the label's reading angle. Comments param gets the original label text.

@@ -114,14 +114,14 @@ namespace FentaRel.Commands
                     // The JS side waits for this reply before it issues its first load request.
                     return new JObject { ["ok"]=true }; // bridge handshake; JS then asks for load
 
-                // Phase 5: Detail Browser
+                // Detail Browser
                 case "detail-browser/tree":   return DetailBrowserActions.Tree();
                 case "detail-browser/list":   return DetailBrowserActions.List(payload);
                 case "detail-browser/insert":
                     return DetailBrowserActions.Insert(doc, payload);   // legacy direct insert
                 case "detail-browser/open":   return DetailBrowserActions.Open(payload);
 
-                // Phase 6: Keynote authoring hub
+                // Keynote authoring hub
                 case "keynotes/docs":         return KeynoteHubActions.Docs();
                 case "keynotes/load":         return KeynoteHubActions.Load(doc, payload);
                 case "keynotes/extract":      return KeynoteHubActions.Extract(doc, payload);
@@ -181,13 +181,13 @@ namespace FentaRel.Commands
                 case "hanger-settings/seed-plumbing-rules":
                     return SeedPlumbingRules(doc);
 
-                // Phase 6 (Fab-tab discipline): Type Catalog settings page.
+                // Type Catalog settings page (Fab tab).
                 case "type-catalog/read":
                     return Services.TypeIcons.TypeCatalog.HubRead(doc);
                 case "type-catalog/save":
                     return Services.TypeIcons.TypeCatalog.HubSave(doc, payload);
 
-                // Phase 7: Spool numbering hub
+                // Spool numbering hub
                 case "spool/load":
                     return SpoolHubActions.Load(uidoc);
                 case "spool/run":

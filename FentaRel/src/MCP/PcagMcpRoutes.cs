@@ -159,7 +159,7 @@ namespace FentaRel.MCP
             return PcagJson.Serialize(new { nodes = nodeRows, edges });
         }
 
-        // ─── Phase 3 MCP routes (handlers) ──────────────────────────────
+        // ─── MCP routes (handlers) ────────────────────────────────────
 
         private static string PostConvert(Document doc, string path, string? body)
         {

@@ -13,7 +13,7 @@ namespace FentaRel.Services
     public partial class HangerService
     {
         /// <summary>
-        /// The set of hosts hangers may be placed on (DESIGN.md §3.6): every MEP/FabricationPart,
+        /// The set of hosts hangers may be placed on: every MEP/FabricationPart,
         /// EXCLUDING insulation wrappers. An insulation element SHARES the host's Id, so the
         /// unfiltered set was 2× the lines for every insulated run — hangers got stacked twice,
         /// the count doubled, and a side's blocked flag could be set by the wrapper and honored
@@ -144,9 +144,9 @@ namespace FentaRel.Services
 
             // Named button on the host's service only. There is NO any-service search: when
             // the button isn't on the host's service the rule must be SKIPPED, never
-            // re-pointed at another service that merely shares the button's name (docs/
-            // BUG-HUNT.md R2 — the mis-service fallback was the bug class that produced
-            // hangers in the wrong service).
+            // re-pointed at another service that merely shares the button's name (the
+            // mis-service fallback was the bug class that produced hangers in the wrong
+            // service).
             var btn = hasTargetService
                 ? FindButtonInService(cfg, serviceName, support.ButtonName)
                 : null;

@@ -11,14 +11,14 @@ using Newtonsoft.Json.Linq;
 namespace FentaRel.Services
 {
     /// <summary>
-    /// Phase 2.5c-v0.5: placement of real Revit elements from DXF guesses.
-    ///   v0.5 scope:
+    /// Placement of real Revit elements from DXF guesses.
+    ///   Scope:
     ///     - Load + activate families from cache/library using FamilyResolverService resolutions
     ///     - Ensure a Level exists for each detected DXF elevation (create if missing)
     ///     - Place columns with a FamilyInstance at the column's XY and the matching level
     ///     - Footings + generic fixtures supported as FamilyInstance placements
     ///
-    /// Out of scope for v0.5 (kept for v0.5b):
+    /// Out of scope:
     ///     - Bar joist endpoints + top-of-column snap (requires level + column correlation)
     ///     - Walls (need level pair + type match)
     ///     - Slabs (need polygon → CurveLoop + matching FloorType)
