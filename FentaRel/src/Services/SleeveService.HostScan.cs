@@ -75,8 +75,7 @@ namespace FentaRel.Services
 					if (!item3.Excluded)
 					{
 						ICollection<ElementId> sourceElementOriginalCategoryIds = item3.GetSourceElementOriginalCategoryIds();
-						Func<ElementId, bool> obj = madeCategoryFilter ?? (madeCategoryFilter = IsMadeCategory);
-						if (Enumerable.Any(sourceElementOriginalCategoryIds, obj) && !scan.Take(item3.Id))
+						if (Enumerable.Any(sourceElementOriginalCategoryIds, madeCategoryFilter ?? (madeCategoryFilter = IsMadeCategory)) && !scan.Take(item3.Id))
 						{
 							return false;
 						}
@@ -139,8 +138,7 @@ namespace FentaRel.Services
 								IEnumerable<ElementId> enumerable;
 								if (!PartUtils.HasAssociatedParts(scan.doc, item5))
 								{
-									ElementId[] obj2 = new ElementId[1] { item5 };
-									enumerable = obj2;
+									enumerable = new ElementId[1] { item5 };
 								}
 								else
 								{
@@ -318,7 +316,7 @@ namespace FentaRel.Services
 			{
 				// Keeps only elements of this service's own document, leaving out those from
 				// linked documents.
-				return x != null && ((object)x.Document).Equals(service._doc);
+				return x != null && x.Document.Equals(service._doc);
 			}
 
 			internal bool BelongsToAHost(Element s)
@@ -362,7 +360,6 @@ namespace FentaRel.Services
 				// FootingTolerance, it is also counted as stale. A missing parameter reads as 0,
 				// which counts as stale for any non-zero candidate size.
 				Element existing = Enumerable.FirstOrDefault(owned, (Element old) => SleeveService.FootingDuplicate(old, candidate));
-				bool num = existing != null;
 				if (existing != null)
 				{
 					XYZ sleevePoint = ElementHelper.GetSleevePoint(existing);
@@ -371,11 +368,11 @@ namespace FentaRel.Services
 						scan.staleSize++;
 					}
 				}
-				if (num)
+				if (existing != null)
 				{
 					scan.duplicates++;
 				}
-				return !num;
+				return existing == null;
 			}
 		}
 
