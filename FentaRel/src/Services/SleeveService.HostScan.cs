@@ -38,44 +38,44 @@ namespace FentaRel.Services
 				scan.taken = new HashSet<long>();
 				List<ElementId> list = new List<ElementId>();
 				IEnumerable<ElementId> members;
-				foreach (Element item in new FilteredElementCollector(scan.doc).WherePasses(new ElementMulticategoryFilter(made)).WhereElementIsNotElementType())
+				foreach (Element host in new FilteredElementCollector(scan.doc).WherePasses(new ElementMulticategoryFilter(made)).WhereElementIsNotElementType())
 				{
-					members = new ElementId[1] { item.Id };
+					members = new ElementId[1] { host.Id };
 					// Curtain and stacked walls are measured through their panels, mullions or
 					// member walls rather than as one box. When the wall has parts, the parts
 					// stand in for it instead.
-					if (item is Wall wall && wall.CurtainGrid != null && !PartUtils.HasAssociatedParts(scan.doc, item.Id))
+					if (host is Wall wall && wall.CurtainGrid != null && !PartUtils.HasAssociatedParts(scan.doc, host.Id))
 					{
 						members = Enumerable.Concat<ElementId>(wall.CurtainGrid.GetPanelIds(), wall.CurtainGrid.GetMullionIds());
 					}
-					else if (item is Wall wall2 && wall2.IsStackedWall && !PartUtils.HasAssociatedParts(scan.doc, item.Id))
+					else if (host is Wall wall2 && wall2.IsStackedWall && !PartUtils.HasAssociatedParts(scan.doc, host.Id))
 					{
 						members = wall2.GetStackedWallMemberIds();
 					}
 					// The wall itself still seeds the cutter walk even when only its members are
 					// measured.
-					list.Add(item.Id);
-					foreach (ElementId item2 in members)
+					list.Add(host.Id);
+					foreach (ElementId memberId in members)
 					{
-						if (!scan.Take(item2))
+						if (!scan.Take(memberId))
 						{
 							return false;
 						}
 						// Avoids queuing the wall twice when members is just the wall itself.
-						if (item2.Value != item.Id.Value)
+						if (memberId.Value != host.Id.Value)
 						{
-							list.Add(item2);
+							list.Add(memberId);
 						}
 					}
 				}
 				// Parts made from a host category are measured directly. Excluded parts are
 				// skipped because they no longer stand in the model.
-				foreach (Part item3 in Enumerable.Cast<Part>(new FilteredElementCollector(scan.doc).OfClass(typeof(Part))))
+				foreach (Part part in Enumerable.Cast<Part>(new FilteredElementCollector(scan.doc).OfClass(typeof(Part))))
 				{
-					if (!item3.Excluded)
+					if (!part.Excluded)
 					{
-						ICollection<ElementId> sourceElementOriginalCategoryIds = item3.GetSourceElementOriginalCategoryIds();
-						if (Enumerable.Any(sourceElementOriginalCategoryIds, madeCategoryFilter ?? (madeCategoryFilter = IsMadeCategory)) && !scan.Take(item3.Id))
+						ICollection<ElementId> sourceElementOriginalCategoryIds = part.GetSourceElementOriginalCategoryIds();
+						if (Enumerable.Any(sourceElementOriginalCategoryIds, madeCategoryFilter ?? (madeCategoryFilter = IsMadeCategory)) && !scan.Take(part.Id))
 						{
 							return false;
 						}
@@ -96,12 +96,12 @@ namespace FentaRel.Services
 						(ElementId, bool) tuple = work.Dequeue();
 						ElementId what = tuple.Item1;
 						gotOne = tuple.Item2;
-						Element item4 = scan.doc.GetElement(what);
-						if (item4 == null)
+						Element current = scan.doc.GetElement(what);
+						if (current == null)
 						{
 							continue;
 						}
-						if (!SleeveService.CuttersOf(scan.doc, item4, out var cutters))
+						if (!SleeveService.CuttersOf(scan.doc, current, out var cutters))
 						{
 							why = "what cuts element " + what.Value + " in " + scan.doc.Title + " could not be read";
 							if (gotOne)
@@ -110,47 +110,47 @@ namespace FentaRel.Services
 							}
 							return false;
 						}
-						foreach (ElementId item5 in cutters)
+						foreach (ElementId cutterId in cutters)
 						{
 							// Once any cutter has been found, a failure means the hosts were read
 							// but a cutter was not.
 							gotOne = true;
 							// Cuts can form cycles, for example two walls cutting each other, so
 							// each id is expanded only once.
-							if (!seen.Add(item5.Value))
+							if (!seen.Add(cutterId.Value))
 							{
 								continue;
 							}
-							Element element = scan.doc.GetElement(item5);
+							Element element = scan.doc.GetElement(cutterId);
 							if (element == null)
 							{
-								why = "element " + item5.Value + " in " + scan.doc.Title + ", which cuts element " + what.Value + ", could not be found";
+								why = "element " + cutterId.Value + " in " + scan.doc.Title + ", which cuts element " + what.Value + ", could not be found";
 								kind = CutterUnmeasured;
 								return false;
 							}
 							// Cutters are walked too, because what cuts a cutter can also reach
 							// the hosts.
-							work.Enqueue((item5, true));
+							work.Enqueue((cutterId, true));
 							// Cutters of a host category were already measured as hosts, so only
 							// other categories are measured here, with cuts set to true.
 							if (element.Category == null || !madeIds.Contains(element.Category.Id.Value))
 							{
-								IEnumerable<ElementId> enumerable;
-								if (!PartUtils.HasAssociatedParts(scan.doc, item5))
+								IEnumerable<ElementId> measured;
+								if (!PartUtils.HasAssociatedParts(scan.doc, cutterId))
 								{
-									enumerable = new ElementId[1] { item5 };
+									measured = new ElementId[1] { cutterId };
 								}
 								else
 								{
 									// A cutter that has parts is measured through its parts.
 									// Excluded parts are dropped by IsIncludedPart.
-									ICollection<ElementId> associatedParts = PartUtils.GetAssociatedParts(scan.doc, item5, false, true);
+									ICollection<ElementId> associatedParts = PartUtils.GetAssociatedParts(scan.doc, cutterId, false, true);
 									Func<ElementId, bool> predicate = scan.partFilter ?? (scan.partFilter = scan.IsIncludedPart);
-									enumerable = Enumerable.Where(associatedParts, predicate);
+									measured = Enumerable.Where(associatedParts, predicate);
 								}
-								foreach (ElementId item6 in enumerable)
+								foreach (ElementId measuredId in measured)
 								{
-									if (!scan.Take(item6, true))
+									if (!scan.Take(measuredId, true))
 									{
 										kind = CutterUnmeasured;
 										return false;
@@ -216,12 +216,12 @@ namespace FentaRel.Services
 				{
 					return true;
 				}
-				BoundingBoxXYZ val = element.get_BoundingBox(null);
-				if (val != null)
+				BoundingBoxXYZ box = element.get_BoundingBox(null);
+				if (box != null)
 				{
 					// Boxes are stored in world coordinates through t, so hosts from a linked
 					// document line up with the sleeves.
-					owner.list.Add(new MeasureHost{Element=element, Link=t, Box=SleeveService.WorldBounds(val, t), Cuts=cuts });
+					owner.list.Add(new MeasureHost{Element=element, Link=t, Box=SleeveService.WorldBounds(box, t), Cuts=cuts });
 					return true;
 				}
 				SleeveService.PartBody partBody = SleeveService.ReadBody(element);
