@@ -465,7 +465,8 @@ namespace FentaRel.Services
                 if (!BBoxesOverlap(expandedA, bboxB)) return false;
 
                 // When the raw boxes touch, the solids must intersect or come within the
-                // clearance; boxes within the clearance band but apart are a clash without Boolean work.
+                // clearance; boxes within the clearance band but apart are a clash without Boolean
+                // work.
                 if (BBoxesOverlap(bboxA, bboxB))
                 {
                     var intersection = TryBooleanIntersect(solidA, solidB);
