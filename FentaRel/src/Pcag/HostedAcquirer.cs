@@ -212,25 +212,17 @@ namespace FentaRel.Pcag
             if (_filter.PhaseId != null && _filter.PhaseId != ElementId.InvalidElementId)
             {
                 var p = e.get_Parameter(BuiltInParameter.PHASE_CREATED);
-                if (p != null && !SameInHost(e.Document, p.AsElementId(), _filter.PhaseId)) return false;
+                if (p != null && !SpaceIndexer.SameInHost(_hostDoc, e.Document, p.AsElementId(), _filter.PhaseId)) return false;
             }
             if (_filter.LevelIds != null && _filter.LevelIds.Count > 0)
             {
                 // With a level filter active, elements with no level id fail it. Linked levels are
                 // matched to host levels by name.
-                if (e.LevelId == null || !_filter.LevelIds.Exists(id => SameInHost(e.Document, e.LevelId, id))) return false;
+                if (e.LevelId == null || !_filter.LevelIds.Exists(id => SpaceIndexer.SameInHost(_hostDoc, e.Document, e.LevelId, id))) return false;
             }
             if (_filter.WorksetIds != null && _filter.WorksetIds.Count > 0 &&
                 !_filter.WorksetIds.Contains(e.WorksetId.IntegerValue)) return false;
             return true;
-        }
-
-        bool SameInHost(Document doc, ElementId id, ElementId hostId)
-        {
-            if (doc == null || doc.Equals(_hostDoc)) return id == hostId;
-            var a = doc.GetElement(id);
-            var h = _hostDoc.GetElement(hostId);
-            return a != null && h != null && a.Name == h.Name;
         }
 
         static BuiltInCategory ResolveBic(Category c)

@@ -91,14 +91,14 @@ namespace FentaRel.Pcag
                 var pi = e.get_Parameter(BuiltInParameter.ROOM_PHASE);
                 // A missing phase parameter passes the filter. Only a present, differing phase
                 // rejects the element.
-                if (pi != null && !SameInHost(e.Document, pi.AsElementId(), _filter.PhaseId)) return false;
+                if (pi != null && !SameInHost(_hostDoc, e.Document, pi.AsElementId(), _filter.PhaseId)) return false;
             }
             // Level filter (opt-in).
             if (_filter.LevelIds != null && _filter.LevelIds.Count > 0)
             {
                 // With a non-empty level list, the link element's own level ids are compared. For
                 // linked models, levels are matched to host levels by name.
-                if (e.LevelId == null || !_filter.LevelIds.Any(id => SameInHost(e.Document, e.LevelId, id))) return false;
+                if (e.LevelId == null || !_filter.LevelIds.Any(id => SameInHost(_hostDoc, e.Document, e.LevelId, id))) return false;
             }
             return true;
         }
@@ -192,11 +192,15 @@ namespace FentaRel.Pcag
             }
         }
 
-        private bool SameInHost(Document doc, ElementId id, ElementId hostId)
+        /// <summary>
+        /// True when id, an element of doc, stands for hostId of the host document: the same id
+        /// in the host itself, or an element of the same name in a linked document.
+        /// </summary>
+        internal static bool SameInHost(Document hostDoc, Document doc, ElementId id, ElementId hostId)
         {
-            if (doc == null || doc.Equals(_hostDoc)) return id == hostId;
+            if (doc == null || doc.Equals(hostDoc)) return id == hostId;
             var a = doc.GetElement(id);
-            var h = _hostDoc.GetElement(hostId);
+            var h = hostDoc.GetElement(hostId);
             return a != null && h != null && a.Name == h.Name;
         }
     }
