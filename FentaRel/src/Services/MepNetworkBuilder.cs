@@ -248,26 +248,6 @@ namespace FentaRel.Services
             return NodeRole.Unknown;
         }
 
-        private static List<Guid> ResolveNeighborGuids(Element e, IList<Element> networkMembers)
-        {
-            // Cheap reverse-lookup so we only return nodes we actually enumerated.
-            var lookup = new Dictionary<ElementId, Guid>();
-            foreach (var el in networkMembers)
-            {
-                var id = MepNetworkStorage.Read(el);
-                // Members without a stored identity map to Guid.Empty rather than being dropped.
-                lookup[el.Id] = id?.NodeGuid ?? Guid.Empty;
-            }
-
-            var result = new List<Guid>();
-            foreach (var nb in GetConnectedNeighbors(e))
-            {
-                if (lookup.TryGetValue(nb.Id, out var g))
-                    result.Add(g);
-            }
-            return result;
-        }
-
         private static List<XyzSnap> SnapshotConnectorOrigins(Element e)
         {
             var snaps = new List<XyzSnap>();
