@@ -345,7 +345,7 @@ namespace FentaRel.Commands
                     // exception anywhere above disposes the transaction uncommitted, so the whole
                     // run rolls back together.
                     if (t.Commit() != TransactionStatus.Committed)
-                        return new JObject { ["ok"] = false, ["error"] = "Revit rolled back sleeve placement; no new sleeves were kept." };
+                        return new JObject { ["ok"] = false, ["error"] = SleeveService.RolledBackNote };
                 }
 
                 return new JObject

@@ -299,7 +299,7 @@ namespace FentaRel.Commands
                         $"{placed.Count} sleeve{(placed.Count == 1 ? "" : "s")} · view regen may take a few seconds");
 
                     if (tx.Commit() != TransactionStatus.Committed)
-                        return new JObject { ["ok"] = false, ["error"] = "Revit rolled back sleeve placement; no new sleeves were kept." };
+                        return new JObject { ["ok"] = false, ["error"] = SleeveService.RolledBackNote };
                 }
 
                 // Sleeves whose rotation failed at commit were deleted; also remove

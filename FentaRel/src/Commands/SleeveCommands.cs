@@ -25,7 +25,7 @@ public class SleeveModelerCommand : IExternalCommand
                 placed = service.PlaceSleeves().Count;
                 if (tx.Commit() != TransactionStatus.Committed)
                 {
-                    message = "Revit rolled back sleeve placement; no new sleeves were kept.";
+                    message = SleeveService.RolledBackNote;
                     return Result.Failed;
                 }
             }

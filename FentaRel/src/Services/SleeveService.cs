@@ -47,6 +47,9 @@ namespace FentaRel.Services
 
         internal Action<Document> ParameterSetupOverride;
 
+        /// <summary>Told when a sleeve transaction comes back rolled back without throwing.</summary>
+        internal const string RolledBackNote = "Revit rolled back sleeve placement; no new sleeves were kept.";
+
         private const string Unmeasured = "a wall, slab, foundation or sleeve could not be measured";
         private const string CutterUnmeasured = "an element cutting a wall, slab or foundation, directly or through other elements, could not be measured";
         private MeasureScope _measure;

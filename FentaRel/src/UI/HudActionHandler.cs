@@ -569,7 +569,7 @@ namespace FentaRel.UI
                 // counts would describe sleeves that were not kept, so they are not posted.
                 if (tx.Commit() != TransactionStatus.Committed)
                 {
-                    FloatingHud.PostMessage("Revit rolled back sleeve placement; no new sleeves were kept.");
+                    FloatingHud.PostMessage(SleeveService.RolledBackNote);
                     return;
                 }
             }
