@@ -161,6 +161,35 @@ namespace FentaRel.Tests
             Assert.StartsWith("Ø 5\"\nCL+ ", tag.AsString());
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void FirestopRefreshKeepsTheProductOfASleeveInARatedHost(bool floor)
+        {
+            // A 2 hr concrete slab or wall, a catalog listing one system for concrete, and the firestop parameters bound.
+            string bind = string.Join(", ", new[] { "FF_HiltiProduct", "FF_HiltiAssembly", "FF_FirestopNotes", "FF_WallMaterial" }.Select(n =>
+                @"{ ""name"": """ + n + @""", ""spec"": ""spec:text"", ""group"": """", ""type"": false, ""categories"": [""OST_GenericModel""] }"));
+            string info = @"{ ""bindings"": [ " + bind + " ] }";
+            var doc = floor
+                ? Model(Slab.Replace(@"""Slab 8"" }", @"""Concrete Slab 8"", ""parameters"": { ""FIRE_RATING"": ""2 hr"" } }"), "0, 0, 5", "0, 0, 15", info)
+                : Model(Wall.Replace(@"""Basic 8"",", @"""Concrete 8"", ""parameters"": { ""FIRE_RATING"": ""2 hr"" },"), "0, 0, 4", "10, 0, 4", info);
+            string catalog = Path.GetTempFileName();
+            File.WriteAllText(catalog, @"{ ""products"": [ { ""ProductCode"": ""CP 680"", ""UlAssembly"": ""C-AJ-1234"", ""BarrierMaterials"": [""concrete""] } ] }");
+            var settings = new SleeveSettings { ProjectFirestopCatalogPath = catalog };
+            var svc = new SleeveService(doc) { Settings = settings };
+            var placed = InTransaction(doc, () => floor
+                ? svc.PlaceSlabPenetrations(new List<Element> { E(doc, 8) }, false, null, 0, 10, scopeLevelId: new ElementId(2), allowHostFallback: true, selectionMode: false)
+                : svc.PlaceSleeves());
+            var sleeve = doc.GetElement(placed.Single());
+            Assert.Equal("CP 680", sleeve.LookupParameter("FF_HiltiProduct").AsString());
+            // As the hub's sleeves/firestop/refresh-all route calls it, outside a transaction.
+            Assert.Equal((1, 0), new SleeveService(doc) { Settings = settings }.RefreshAllSleeveFirestop());
+            File.Delete(catalog);
+            Assert.Equal("CP 680", sleeve.LookupParameter("FF_HiltiProduct").AsString());
+            Assert.Equal("C-AJ-1234", sleeve.LookupParameter("FF_HiltiAssembly").AsString());
+            Assert.Equal("Concrete", sleeve.LookupParameter("FF_WallMaterial").AsString());
+        }
+
         [Fact]
         public void DeferredRespawnSleevesTheQueuedRunsAndSkipsUnknownOnes()
         {

@@ -701,6 +701,9 @@ namespace FentaRel.Services
                 .WherePasses(SleeveClassFilter())
                 .Where(e => e.IsSleeve())
                 .ToList();
+            // Both host lists are built once, before the loop, for the sleeves that carry no host.
+            var walls = CollectAllWalls();
+            var floors = CollectAllFloors(true);
 
             using (var t = new Transaction(_doc, "FentaRel — Refresh Sleeve Firestop"))
             {
@@ -710,7 +713,7 @@ namespace FentaRel.Services
                 {
                     try
                     {
-                        var r = RefreshOneSleeveFirestop(e);
+                        var r = RefreshOneSleeveFirestop(e, walls, floors);
                         if (r.ok) updated++;
                         if (r.noMatch) noMatch++;
                     }
@@ -722,7 +725,7 @@ namespace FentaRel.Services
             return (updated, noMatch);
         }
 
-        private (bool ok, bool noMatch) RefreshOneSleeveFirestop(Element sleeve)
+        private (bool ok, bool noMatch) RefreshOneSleeveFirestop(Element sleeve, List<WallEntry> walls, List<FloorEntry> floors)
         {
             if (IsFootingSleeve(sleeve)) return (false, false);
             string comments = sleeve?.get_Parameter(
@@ -735,15 +738,23 @@ namespace FentaRel.Services
             Element mep = _doc.GetElement(parentUid);
             if (mep == null) return (false, false);
 
-            // Resolve the host wall, if any.
-            Wall hostWall = null;
-            // Only a family instance hosted on a wall gets a rating. Floor-hosted or DirectShape
-            // sleeves get an empty code here, so unless the penetrant is a damper their firestop
-            // fields are cleared.
-            try { if ((sleeve as FamilyInstance)?.Host is Wall hw) hostWall = hw; }
+            // Resolve the host wall or floor: the one a family instance is hosted on, else (placed
+            // sleeves carry no host) the floor or wall whose box holds the sleeve point, the
+            // nearest box centre first, as StampMissingWallMaterials finds it.
+            Element host = null;
+            try { host = (sleeve as FamilyInstance)?.Host; }
             catch { }
+            XYZ at = ElementHelper.GetSleevePoint(sleeve);
+            if (!(host is Wall) && !(host is Floor))
+                host = FloorMarked(comments)
+                    ? floors.Where(f => BBoxContainsPoint(f.WorldBBox, at, 0.5, 1.5))
+                        .OrderBy(f => ((f.WorldBBox.Min + f.WorldBBox.Max) * 0.5).DistanceTo(at))
+                        .Select(f => (Element)f.Floor).FirstOrDefault()
+                    : walls.Where(w => BBoxContainsPoint(w.WorldBBox, at, 0.5, 0.5))
+                        .OrderBy(w => ((w.WorldBBox.Min + w.WorldBBox.Max) * 0.5).DistanceTo(at))
+                        .Select(w => (Element)w.Wall).FirstOrDefault();
 
-            string ratingCode = hostWall != null ? DetectWallRatingCode(hostWall) : "";
+            string ratingCode = DetectHostRatingCode(host);
 
             // Damper sleeves are matched even when the host has no rating.
             bool isDamperSleeveFF = IsFireSmokeDamper(mep);
@@ -757,11 +768,11 @@ namespace FentaRel.Services
                 return (true, false);
             }
 
-            // Without a host wall, "unknown" is passed as the material, and FF_WallMaterial is
-            // left unchanged below.
-            string hostMat = hostWall != null ? DetectWallMaterial(hostWall) : "unknown";
+            // Without a host, "unknown" is passed as the material, and FF_WallMaterial is left
+            // unchanged below.
+            string hostMat = DetectHostMaterial(host);
             string penetrantMat = DetectPenetrantMaterial(mep);
-            int hours = ParseWallRatingHours(hostWall, ratingCode);
+            int hours = DetectHostRatingHours(host, ratingCode);
 
             bool hasIns = false;
             double insThk = 0.0;
@@ -812,7 +823,7 @@ namespace FentaRel.Services
 
             SetParam(sleeve, "FF_AnnularSpace", hiltiAnnularIn / 12.0);
             SetParam(sleeve, "FF_PenetrantOD", penetrantOdIn / 12.0);
-            if (hostWall != null)
+            if (host != null)
                 SetTextParam(sleeve, "FF_WallMaterial", MaterialDisplayLabel(hostMat));
             SetTextParam(sleeve, "FF_HiltiProduct", fr.ProductCode ?? "");
             SetTextParam(sleeve, "FF_HiltiAssembly", fr.AssemblyNumber ?? "");
