@@ -212,8 +212,11 @@ namespace FentaRel.Services
 
                     if (currentEquipPos != null && headerCurrentPos != null)
                     {
-                        // The header is moved onto the equipment position itself; the configured
-                        // offset from creation is not reapplied.
+                        // Not reached for the DirectShape headers this service makes: their
+                        // Location is neither a point nor a curve, so GetPosition gives null and
+                        // the header stays where it is. A header with a location point or curve
+                        // would be moved onto the equipment position itself, since the configured
+                        // offset from creation is stored nowhere to be reapplied.
                         var delta = currentEquipPos - headerCurrentPos;
                         // Moves shorter than 0.001 ft are skipped, so the count only includes
                         // headers that actually shifted.
