@@ -90,6 +90,20 @@ namespace FentaRel.Tests
             Assert.Equal(("1000 VA", "120 V"), (circuit.Load, circuit.Voltage));
         }
 
+        [Fact]
+        public void APanelScheduleIsLaidOutByTheBranchPanelTemplateWhenASwitchboardTemplateComesFirst()
+        {
+            var doc = ModelJobTests.Open(Electrical.Replace(@"""elements"": [", @"""elements"": [
+                { ""id"": 60, ""class"": ""PanelScheduleTemplate"", ""name"": ""Switchboard"", ""data"": { ""columns"": [""Feeder"", ""Frame""] } },
+                { ""id"": 61, ""class"": ""PanelScheduleTemplate"", ""name"": ""Branch"", ""data"": { ""branchPanel"": true, ""columns"": [""CKT"", ""Circuit Description""] } },"));
+            // As the hub's electrical/create-schedule runs it: the service inside one transaction.
+            ElectricalService.ScheduleResult result = null;
+            RibbonJobTests.InTransaction(doc, () => result = new ElectricalService(doc).CreatePanelSchedule(new ElementId(20L), false));
+            Assert.True(result.Ok, result.Error);
+            var view = (Autodesk.Revit.DB.Electrical.PanelScheduleView)doc.GetElement(new ElementId(result.ViewId));
+            Assert.Equal("CKT", view.GetParamValue(SectionType.Body, 0, 0));
+        }
+
         // Plan picks from (0,0): within 10° of the view's right or up axis they land on it; Z is the pick's own.
         [Theory]
         [InlineData(10, 1, 3, 1, 0, 10, 0, 3)]

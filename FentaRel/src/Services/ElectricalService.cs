@@ -401,15 +401,15 @@ namespace FentaRel.Services
                     }
                 }
 
-                // First panel schedule template, or InvalidElementId if there is none.
+                // First branch panel schedule template, or InvalidElementId if there is none.
                 var templId = new FilteredElementCollector(_doc)
                     .OfClass(typeof(PanelScheduleTemplate))
                     .Cast<PanelScheduleTemplate>()
-                    .FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
+                    .FirstOrDefault(t => t.IsBranchPanelSchedule)?.Id ?? ElementId.InvalidElementId;
 
-                // Passing InvalidElementId when the model has no template leaves the choice of
-                // template to the Revit API. The call changes the model, so the caller must have
-                // an open transaction; without one the exception becomes an error result.
+                // Passing InvalidElementId when the model has no branch panel template leaves the
+                // choice of template to the Revit API. The call changes the model, so the caller
+                // must have an open transaction; without one the exception becomes an error result.
                 var view = PanelScheduleView.CreateInstanceView(_doc, templId, panelId);
                 if (view == null)
                 {

@@ -29,7 +29,7 @@ namespace Autodesk.Revit.DB.Electrical
             var view = document.NewElement<PanelScheduleView>(BuiltInCategory.INVALID, panel.Name);
             view.Data["viewType"] = ViewType.PanelSchedule.ToString();
             view.Data["panel"] = panelId.Value;
-            var rows = new JArray(new JArray(columns));
+            var rows = new JArray { new JArray(columns) };
             for (int slot = 1; slot <= slots; slot++)
                 rows.Add(new JArray(columns.Select((column, index) => index == 0 ? slot.ToString() : "")));
             view.Data["cells"] = rows;
