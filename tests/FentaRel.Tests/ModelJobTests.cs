@@ -242,5 +242,24 @@ namespace FentaRel.Tests
             Assert.Equal("other", ExportToBeaconCommand.ClassifyConnection("Input"));
             Assert.Equal("other", ExportToBeaconCommand.ClassifyConnection(null));
         }
+
+        [Fact]
+        public void ACadIngestDryRunSkipsGridHeadsAsThePlacementDoes()
+        {
+            var doc = Open(@"{ ""info"": {}, ""elements"": [
+                { ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } },
+                { ""id"": 3, ""class"": ""Family"", ""name"": ""W-Column"" },
+                { ""id"": 4, ""class"": ""FamilySymbol"", ""name"": ""W10x33"", ""category"": ""OST_StructuralColumns"", ""data"": { ""family"": 3 } } ] }");
+            // As the hub's CAD ingest generate runs the builder: one column and a grid head seen three times.
+            StructuralModelBuilder.GenerateRequest Request() => new StructuralModelBuilder.GenerateRequest { Doc = doc, Elements =
+            {
+                new CadIngestService.DxfElementGuess { Category = CadIngestService.ElementGuess.SteelColumn, Family = "W-Column", Type = "W10x33", ElementId = "100", X = 120, Count = 1 },
+                new CadIngestService.DxfElementGuess { Category = CadIngestService.ElementGuess.GridHead, Family = "Grid Head", ElementId = "200", Count = 3 }
+            } };
+            var preview = new StructuralModelBuilder().GenerateDryRun(Request());
+            var placed = new StructuralModelBuilder().GenerateReal(Request());
+            Assert.Equal((1, 3), (placed.Placed, placed.Skipped));
+            Assert.Equal((placed.Placed, placed.Skipped), (preview.Placed, preview.Skipped));
+        }
     }
 }

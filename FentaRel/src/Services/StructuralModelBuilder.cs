@@ -98,7 +98,6 @@ namespace FentaRel.Services
                     case CadIngestService.ElementGuess.UnknownColumn:
                     case CadIngestService.ElementGuess.Footing:
                     case CadIngestService.ElementGuess.Fixture:
-                    case CadIngestService.ElementGuess.GridHead:
                         report.Placed += e.Count;
                         break;
                     default:
