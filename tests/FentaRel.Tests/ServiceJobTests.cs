@@ -778,5 +778,31 @@ namespace FentaRel.Tests
             Assert.Equal(60, issue.ElementId.Value);
             Assert.StartsWith("Clearance violation", issue.Description);
         }
+
+        // Design fitting 5 (family `family`, type Std) with the given connectors, and service 1 holding the named
+        // buttons in that order; converted as the Parts Mapper converts a mapping, it gives the button it became.
+        static string ConvertedTo(string category, string family, string connectors, params string[] buttons)
+        {
+            var doc = ModelJobTests.Open(@"{ ""info"": { ""fabrication"": { ""services"": [ { ""id"": 1, ""name"": ""S"", ""palettes"": [ { ""name"": ""P"", ""buttons"": [ "
+                + string.Join(", ", buttons.Select(b => @"{ ""name"": """ + b + @""" }")) + @" ] } ] } ] } },
+                ""categories"": { ""OST_PipeFitting"": ""Pipe Fittings"", ""OST_DuctFitting"": ""Duct Fittings"" }, ""elements"": [
+                { ""id"": 3, ""class"": ""Family"", ""name"": """ + family + @""" },
+                { ""id"": 4, ""class"": ""FamilySymbol"", ""name"": ""Std"", ""category"": """ + category + @""", ""data"": { ""family"": 3 } },
+                { ""id"": 5, ""class"": ""FamilyInstance"", ""name"": ""F"", ""category"": """ + category + @""", ""type"": 4, ""location"": { ""point"": [10, 0, 5] }, ""connectors"": [ " + connectors + " ] } ] }");
+            var mapping = new FentaRel.Models.PartMapping { FamilyName = family, TypeName = "Std", ServiceId = 1 };
+            ConversionResult result = null;
+            RibbonJobTests.InTransaction(doc, () => result = new FabricationMapperService(doc).ConvertElements(new[] { mapping }, null));
+            Assert.Equal(1, result.TotalConverted);
+            return new FilteredElementCollector(doc).OfClass(typeof(FabricationPart)).Single().Name;
+        }
+
+        const string RoundEnds = @"{ ""id"": 0, ""origin"": [9.5, 0, 5], ""direction"": [-1, 0, 0], ""radius"": 0.1667 }, { ""id"": 1, ""origin"": [10, 0.5, 5], ""direction"": [0, 1, 0], ""radius"": 0.1667 }";
+
+        [Fact]
+        public void AnElbowWithoutAnElbowButtonBecomesTheBendOfItsShapeAndConnectorCount()
+        {
+            // No button is named Elbow, so the matching engine ranks the bends: the round two-connector one beats the rectangular one.
+            Assert.Equal("Round Bend 2", ConvertedTo("OST_PipeFitting", "Elbow", RoundEnds, "Rect Bend", "Round Bend 2"));
+        }
     }
 }

@@ -125,10 +125,10 @@ namespace FentaRel.Services.Pipeline
                 ConnectorProfileType shape = ctx.SourceConnectors[0].Shape;
                 if (ButtonMatchesShape(name, shape))
                 {
-                    // Higher score wins, so the more specific matches here rank lower: shape plus
-                    // count scores 2, below pattern-only at 4.
+                    // Higher score wins, so the more specific matches here rank higher: shape plus
+                    // count scores 4, above pattern-only at 2.
                     if (ConnectorCountHint(name, ctx.SourceConnectors.Count))
-                        return 2; // Strategy 5 level
+                        return 4; // Strategy 5 level
 
                     // Strategy 4: PatternGroup + connector shape match
                     return 3;
@@ -136,7 +136,7 @@ namespace FentaRel.Services.Pipeline
             }
 
             // Strategy 3: PatternGroup alone
-            return 4;
+            return 2;
         }
 
         // -----------------------------------------------------------------------
@@ -149,9 +149,9 @@ namespace FentaRel.Services.Pipeline
             {
                 6 => "MatchingEngine: restored via exact ITM match",
                 5 => "MatchingEngine: restored via same-CID keyword match",
-                4 => "MatchingEngine: restored via PatternGroup match: " + ctx.PatternGroup,
+                4 => "MatchingEngine: restored via PatternGroup + shape + count: " + ctx.PatternGroup,
                 3 => "MatchingEngine: restored via PatternGroup + connector shape: " + ctx.PatternGroup,
-                2 => "MatchingEngine: restored via PatternGroup + shape + count: " + ctx.PatternGroup,
+                2 => "MatchingEngine: restored via PatternGroup match: " + ctx.PatternGroup,
                 1 => "MatchingEngine: service-allowed fallback used",
                 _ => "MatchingEngine: match restored (score=" + score + ")"
             };
