@@ -804,5 +804,12 @@ namespace FentaRel.Tests
             // No button is named Elbow, so the matching engine ranks the bends: the round two-connector one beats the rectangular one.
             Assert.Equal("Round Bend 2", ConvertedTo("OST_PipeFitting", "Elbow", RoundEnds, "Rect Bend", "Round Bend 2"));
         }
+
+        [Fact]
+        public void ADuctCapBecomesAnEndButtonAndNotABend()
+        {
+            // No button is named Cap; "end" starts a word in RoundEnd but is only inside one in 90Bend.
+            Assert.Equal("RoundEnd", ConvertedTo("OST_DuctFitting", "Cap", @"{ ""id"": 0, ""origin"": [10, 0, 5], ""direction"": [-1, 0, 0], ""radius"": 0.5, ""domain"": ""DomainHvac"" }", "90Bend", "RoundEnd"));
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using FentaRel.Models;
 using FentaRel.Services.Pipeline;
@@ -214,7 +215,8 @@ namespace FentaRel.Services.Pipeline
             if (string.IsNullOrEmpty(name) || keywords == null) return false;
             foreach (string kw in keywords)
             {
-                if (name.IndexOf(kw, StringComparison.OrdinalIgnoreCase) >= 0)
+                // Only at the start of a word: after a non-letter, or a capital after a small letter.
+                if (Regex.IsMatch(name, @"(?:(?<!\p{L})|(?<=\p{Ll})(?=\p{Lu}))(?i:" + kw + ")"))
                     return true;
             }
             return false;
@@ -256,8 +258,8 @@ namespace FentaRel.Services.Pipeline
         }
 
         /// <summary>
-        /// Keys match without regard to case; keywords are found as substrings, so "end" also
-        /// matches "bend" or "extended".
+        /// Keys match without regard to case; keywords are found only at the start of a word, so
+        /// "end" matches "End Cap" or "RoundEndCap" but not "bend" or "extended".
         /// </summary>
         private static readonly Dictionary<string, string[]> PatternKeywords
             = new(StringComparer.OrdinalIgnoreCase)
