@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows.Forms;
 using FentaRel.Services.Clash.Core;
 using Xunit;
 
@@ -64,6 +65,19 @@ namespace FentaRel.Tests
             hosted.HostKey = "a";
             Assert.Equal(1, ClashEngineCore.Run(new[] { hosted }, new[] { Box("a", 0) }, new ClashOptions { Parallel = false }).PairsSkippedHostRelation);
             Assert.Throws<System.ArgumentOutOfRangeException>(() => ClashEngineCore.Run(new[] { a }, new[] { b }, new ClashOptions { ClearanceFt = double.NaN }));
+        }
+
+        [Fact]
+        public void TheLevelPickerListStartsBelowItsTopRowsSoTheHighestLevelShows()
+        {
+            var doc = ModelJobTests.Open(CommandJobTests.Model(
+                @"{ ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } }",
+                @"{ ""id"": 3, ""class"": ""Level"", ""name"": ""L2"", ""parameters"": { ""Elevation"": 12.0 } }"));
+            using var form = new FentaRel.UI.ClashLevelPickerForm(doc);
+            form.PerformLayout();
+            var list = form.Controls.OfType<CheckedListBox>().Single();
+            Assert.StartsWith("L2", list.Items[0].ToString());
+            Assert.All(form.Controls.Cast<Control>().Where(c => c.Dock == DockStyle.Top), row => Assert.True(row.Bottom <= list.Top, $"a top row ends at {row.Bottom}, the list starts at {list.Top}"));
         }
     }
 }

@@ -87,12 +87,13 @@ namespace FentaRel.UI
             Font = UITheme.FontBody;
             BackColor = UITheme.Background;
 
-            // The order of these adds decides how the docked rows stack, and the Fill list takes
-            // whatever space the Top and Bottom panels leave. Reordering them moves or hides rows.
+            // Docking runs from the last control added to the first, so the header (added last)
+            // sits on top, the rows below it stack scan-all, options, then quick picks, and the
+            // Fill list, added first, takes only the space the Top and Bottom panels leave.
+            Controls.Add(BuildLevelsList());
             Controls.Add(BuildQuickPicksPanel());
             Controls.Add(BuildOptionsPanel());
             Controls.Add(BuildScanAllPanel());
-            Controls.Add(BuildLevelsList());
             Controls.Add(BuildBottomPanel());
             UITheme.Apply(this);
             UITheme.AddHeader(this,
