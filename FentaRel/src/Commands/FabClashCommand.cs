@@ -146,13 +146,14 @@ namespace FentaRel.Commands
                 $"FAB CLASH Fix – #{TargetClash.Index + 1} {TargetOption.Label}");
             t.Start();
             var entry = _service.ApplyResolution(TargetClash, TargetOption);
-            // Recorded even when the entry reports nothing applied; Status then becomes NoFix.
+            // Revit can roll the fix back at commit; the clash and the log are then left as they
+            // were, and Execute reports the failure.
+            if (t.Commit() != TransactionStatus.Committed)
+                throw new InvalidOperationException("Revit rolled the fix back. Nothing was applied.");
+            // Recorded even when the entry reports nothing applied; Status then becomes InReview.
             TargetClash.Applied = TargetOption;
             TargetClash.Status = entry.Applied ? FabClashStatus.Approved : FabClashStatus.InReview;
-            // The log entry is added before commit, so a failed commit that throws can leave an
-            // entry for a fix that was rolled back.
             _session.Log.Add(entry);
-            t.Commit();
         }
 
         private void ExecuteExport()

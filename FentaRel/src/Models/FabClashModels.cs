@@ -138,7 +138,7 @@ namespace FentaRel.Models
         // Summary stats
         public int TotalCount => Clashes.Count;
         /// <summary>
-        /// Both Unresolved and InReview count as open, so OpenCount plus ApprovedCount plus
+        /// Both Detected and InReview count as open, so OpenCount plus ApprovedCount plus
         /// SkippedCount equals TotalCount only if there are no other statuses.
         /// </summary>
         public int OpenCount => Clashes.Count(c => c.Status == FabClashStatus.Detected || c.Status == FabClashStatus.InReview);
