@@ -5,11 +5,13 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using FentaRel.Helpers;
 using FentaRel.Models;
 using FentaRel.Services;
 using Color = System.Drawing.Color;
 using Point = System.Drawing.Point;
+using UITheme = FentaRel.Helpers.UITheme;
 
 namespace FentaRel.UI
 {
@@ -23,6 +25,10 @@ namespace FentaRel.UI
         private readonly ClashReport _report;
         private readonly Document    _doc;
         private readonly ClashService _service;
+        // Revit starts no transaction outside an API context, so the auto-offset runs in this
+        // event's handler, which Revit calls after the button raises it.
+        private readonly ApiActionHandler _offsetHandler = new();
+        private readonly ExternalEvent _offsetEvent;
 
         private Label        _lblStats = null!;
         private DataGridView _grid     = null!;
@@ -35,6 +41,7 @@ namespace FentaRel.UI
             _report  = report;
             _doc     = doc;
             _service = service;
+            _offsetEvent = ExternalEvent.Create(_offsetHandler);
             BuildUI();
             LoadClashes();
         }
@@ -174,16 +181,20 @@ namespace FentaRel.UI
                 MessageBoxIcon.Question);
             if (confirm != DialogResult.Yes) return;
 
-            using Transaction trans = new(_doc, "Auto-Offset Clashing MEP");
-            trans.Start();
-            int moved = _service.AutoOffset(_report.Clashes);
-            trans.Commit();
+            _offsetHandler.Run = () =>
+            {
+                using Transaction trans = new(_doc, "Auto-Offset Clashing MEP");
+                trans.Start();
+                int moved = _service.AutoOffset(_report.Clashes);
+                trans.Commit();
 
-            // Reloads from the same report, so the display changes only if AutoOffset updated
-            // those ClashResult objects.
-            LoadClashes();
-            MessageBox.Show($"Moved {moved} element(s). Re-run clash detection to verify.",
-                "Auto-Offset", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                // Reloads from the same report, so the display changes only if AutoOffset updated
+                // those ClashResult objects.
+                LoadClashes();
+                MessageBox.Show($"Moved {moved} element(s). Re-run clash detection to verify.",
+                    "Auto-Offset", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            };
+            _offsetEvent.Raise();
         }
 
         private void BtnExport_Click(object? sender, EventArgs e)
@@ -215,6 +226,18 @@ namespace FentaRel.UI
         private static string Csv(object? value)
         {
             return "\"" + (value?.ToString() ?? "").Replace("\"", "\"\"") + "\"";
+        }
+
+        /// <summary>
+        /// Revit calls Execute on its API thread, which also runs this window, after Raise.
+        /// </summary>
+        private sealed class ApiActionHandler : IExternalEventHandler
+        {
+            public Action? Run { get; set; }
+
+            public void Execute(UIApplication app) => Run?.Invoke();
+
+            public string GetName() => "Clash Results Auto-Offset";
         }
     }
 }
