@@ -183,10 +183,19 @@ namespace FentaRel.UI
 
             _offsetHandler.Run = () =>
             {
+                var open = _report.Clashes.Where(c => !c.IsResolved).ToList();
                 using Transaction trans = new(_doc, "Auto-Offset Clashing MEP");
                 trans.Start();
                 int moved = _service.AutoOffset(_report.Clashes);
-                trans.Commit();
+                // Revit can roll the moves back at commit; the clashes AutoOffset marked resolved
+                // are then open again, and nothing is reported as moved.
+                if (trans.Commit() != TransactionStatus.Committed)
+                {
+                    open.ForEach(c => c.IsResolved = false);
+                    MessageBox.Show("Revit rolled the offset back. Nothing was moved.",
+                        "Auto-Offset", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    return;
+                }
 
                 // Reloads from the same report, so the display changes only if AutoOffset updated
                 // those ClashResult objects.
