@@ -309,10 +309,17 @@ namespace FentaRel.UI
         private void ExecuteAutoOffsetSingle()
         {
             if (TargetClash == null) return;
+            bool wasResolved = TargetClash.IsResolved;
             using Transaction trans = new(_doc, "Clash Navigator – Auto-Offset");
             trans.Start();
             _service.AutoOffset(new List<ClashResult> { TargetClash });
-            trans.Commit();
+            // Revit can roll the move back at commit; the clash then keeps its state and the
+            // failure reaches OnComplete.
+            if (trans.Commit() != TransactionStatus.Committed)
+            {
+                TargetClash.IsResolved = wasResolved;
+                throw new InvalidOperationException("Revit rolled the offset back. Nothing was moved.");
+            }
         }
 
         /// <summary>
@@ -326,7 +333,8 @@ namespace FentaRel.UI
             {
                 trans.Start();
                 _service.AutoOffset(report.Clashes);
-                trans.Commit();
+                if (trans.Commit() != TransactionStatus.Committed)
+                    throw new InvalidOperationException("Revit rolled the offset back. Nothing was moved.");
             }
             // Runs after commit, so detection sees the offset geometry.
             NewReport = _service.DetectClashes(); // re-detect after offset
