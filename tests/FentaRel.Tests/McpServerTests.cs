@@ -290,6 +290,20 @@ namespace FentaRel.Tests
         }
 
         [Fact]
+        public void RehangingAPipeHangsTheStrutBelowThePipeNotThroughIt()
+        {
+            // A 6" OD pipe at z = 10 (underside 9.75) and a library hanger hung every 5 ft.
+            var ui = Session(ModelJobTests.Open(CommandJobTests.Model(@"{ ""id"": 70, ""class"": ""Pipe"", ""category"": ""OST_PipeCurves"",
+                ""parameters"": { ""RBS_PIPE_OUTER_DIAMETER"": 0.5 }, ""location"": { ""curve"": [[0, 0, 10], [10, 0, 10]] } }")));
+            var hanger = JObject.Parse(@"{ ""kind"": ""Hanger"", ""name"": ""Clevis"", ""hanger"": { ""spacingFt"": 5 }, ""subMeshes"": [ { ""vertices"": [0,0,0, 0.1,0,0, 0.1,0.05,0.025], ""indices"": [0,1,2] } ] }");
+            // The first POST to reach HandlePost can't load the hub under Mono (see README); an unknown one takes that.
+            Route(ui, "POST", "/nowhere");
+            Assert.True((bool)Route(ui, "POST", "/create_directshape_from_json", new JObject { ["manifest"] = new JObject { ["objects"] = new JArray(hanger) }, ["target_element_id"] = 70 }.ToString())["success"]);
+            Assert.Equal(2, Route(ui, "POST", "/rehang", @"{ ""target_element_id"": 70 }")["element_ids"].Count());
+            Assert.All(new FilteredElementCollector(ui.ActiveUIDocument.Document).OfClass(typeof(DirectShape)), h => Assert.True(h.get_BoundingBox(null).Max.Z < 9.75, h.get_BoundingBox(null).Max.Z.ToString()));
+        }
+
+        [Fact]
         public void ModelRoutesNeedADocumentAndStatusSaysNoneIsOpen()
         {
             var ui = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());

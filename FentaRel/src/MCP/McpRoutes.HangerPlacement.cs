@@ -297,11 +297,12 @@ namespace FentaRel.MCP
 
             double insThk_ft = GetInsulationThickness(target);
 
-            // Half the host's outer duct height = clearance from attach point
+            // Half the host's outer duct height or pipe outside diameter = clearance from attach point
             double halfH = 0;
             var heightParam = target.get_Parameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM)
                            ?? target.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM)
-                           ?? FFParamCompat.GetFF(target, "Main Primary Depth");
+                           ?? FFParamCompat.GetFF(target, "Main Primary Depth")
+                           ?? target.get_Parameter(BuiltInParameter.RBS_PIPE_OUTER_DIAMETER);
             if (heightParam != null)
             {
                 try { halfH = heightParam.AsDouble() / 2.0; } catch { }
