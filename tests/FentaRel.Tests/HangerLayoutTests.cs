@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using Autodesk.Revit.DB;
+using FentaRel.Services;
 using FentaRel.Services.Hangers;
 using Xunit;
 using P = FentaRel.Services.Hangers.HangerRunLayout.Point;
@@ -67,6 +69,27 @@ namespace FentaRel.Tests
             Assert.Contains("support gap", HangerRunLayout.CoverageError(run, new[] { new P(1, 0, 10), new P(11, 0, 10) }));
             Assert.Contains("outside", HangerRunLayout.CoverageError(run, new[] { new P(-1, 0, 10) }));
             Assert.Contains("No supports", HangerRunLayout.CoverageError(run, new P[0]));
+        }
+    
+        [Fact]
+        public void AStrutHangerIsWidenedForThePipeItCarries()
+        {
+            // A strut hanger, rods 1 ft apart and bearer 1 ft wide, on a fabrication pipe of 6" outside diameter.
+            var doc = ModelJobTests.Open(CommandJobTests.Model(@"{ ""id"": 6, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationPipework"", ""parameters"": { ""RBS_PIPE_OUTER_DIAMETER"": 0.5 },
+                ""location"": { ""curve"": [[0, -5, 9], [0, 5, 9]] }, ""data"": { ""kind"": ""straight"" } }",
+                @"{ ""id"": 7, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationHangers"", ""location"": { ""point"": [0, 0, 9] },
+                ""data"": { ""kind"": ""hanger"", ""host"": 6, ""rods"": [ { ""end"": [-0.5, 0, 12], ""bearerExtension"": 0.25 }, { ""end"": [0.5, 0, 12], ""bearerExtension"": 0.25 } ] },
+                ""connectors"": [ { ""id"": 0, ""origin"": [0, 0, 9], ""shape"": ""Rectangular"", ""width"": 1.0, ""height"": 0.5 } ] }"));
+            var hanger = (FabricationPart)doc.GetElement(new ElementId(7));
+            using (var tx = new Transaction(doc, "Place hangers"))
+            {
+                tx.Start();
+                // As the fabrication placement calls it: a 1" rod buffer, 1" strut steps, no insulation.
+                Assert.True(StrutHangerAdjuster.AdjustStrutWidth(hanger, 1.0, 1.0, 0));
+                tx.Commit();
+            }
+            // 1 ft + 1" each side + the 6" pipe.
+            Assert.Equal(20.0, hanger.ConnectorManager.Connectors.Cast<Connector>().Single().Width * 12, 6);
         }
     }
 }

@@ -95,9 +95,9 @@ namespace FentaRel.Services
             if (centerToCenterFt <= 0) return false;
 
             double pipeOdFt = 0;
-            // A failed diameter read leaves 0, so the width then covers only buffer, insulation
-            // and the rod gap.
-            try { pipeOdFt = EstimateRodDiameterFromMesh(hanger); }
+            // The outside diameter of the pipe the hanger is hosted on. A failed diameter read
+            // leaves 0, so the width then covers only buffer, insulation and the rod gap.
+            try { pipeOdFt = hanger.Document.GetElement(hanger.GetHostedInfo().HostId).get_Parameter(BuiltInParameter.RBS_PIPE_OUTER_DIAMETER).AsDouble(); }
             catch { /* keep 0 */ }
 
             double rodBufferFt = rodBufferInches / 12.0;
