@@ -533,8 +533,13 @@ namespace FentaRel.Helpers
         {
             try
             {
-                var curve = (wall.Location as LocationCurve)?.Curve;
-                return curve?.Reference;
+                var geom = wall.get_Geometry(new Options { ComputeReferences = true, IncludeNonVisibleObjects = true });
+                foreach (GeometryObject obj in geom)
+                {
+                    if (obj is Line l && l.Reference != null) return l.Reference;
+                    if (obj is Arc a && a.Reference != null) return a.Reference;
+                }
+                return null;
             }
             catch { return null; }
         }
