@@ -91,5 +91,30 @@ namespace FentaRel.Tests
             // 1 ft + 1" each side + the 6" pipe.
             Assert.Equal(20.0, hanger.ConnectorManager.Connectors.Cast<Connector>().Single().Width * 12, 6);
         }
+    
+        [Fact]
+        public void AFamilyHangerIsCentredOnTheConduitThroughItsCentrePlaneNotItsBox()
+        {
+            // A conduit at z = 9 under a slab, and a hanger family whose body reaches further to one side of its centre plane.
+            var doc = ModelJobTests.Open(CommandJobTests.Model(
+                @"{ ""id"": 2, ""class"": ""Level"", ""name"": ""L1"", ""parameters"": { ""Elevation"": 0.0 } }",
+                @"{ ""id"": 3, ""class"": ""View3D"", ""name"": ""{3D}"", ""data"": { ""viewType"": ""ThreeD"" } }",
+                @"{ ""id"": 4, ""class"": ""Floor"", ""category"": ""OST_Floors"", ""bbox"": { ""min"": [-5.0, -5.0, 12.0], ""max"": [15.0, 5.0, 13.0] } }",
+                @"{ ""id"": 5, ""class"": ""Family"", ""name"": ""Clevis Hanger"" }, { ""id"": 6, ""class"": ""FamilySymbol"", ""name"": ""Std"", ""category"": ""OST_GenericModel"",
+                    ""data"": { ""family"": 5 }, ""bbox"": { ""min"": [-0.25, -0.1, -0.25], ""max"": [0.25, 0.5, 0.25] } }",
+                @"{ ""id"": 8, ""class"": ""Conduit"", ""category"": ""OST_Conduit"", ""level"": 2, ""location"": { ""curve"": [[0, 0, 9], [10, 0, 9]] },
+                    ""connectors"": [ { ""id"": 0, ""origin"": [0, 0, 9], ""radius"": 0.05 }, { ""id"": 1, ""origin"": [10, 0, 9], ""radius"": 0.05 } ] }"));
+            var settings = new FentaRel.Models.HangerSettings { HangerFamilyName = "Clevis Hanger" };
+            settings.Rules.Clear();
+            settings.Rules.Add(new FentaRel.Models.HangerRule { Category = "Conduit", MaxSizeInches = 100, MaxSpanFeet = 5, HangerSource = "RFA" });
+            using (var tx = new Transaction(doc, "Place hangers"))
+            {
+                tx.Start();
+                Assert.Equal(2, new HangerService(doc, settings).PlaceHangers(new List<Element> { doc.GetElement(new ElementId(8)) }));
+                tx.Commit();
+            }
+            Assert.All(new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)), h => Assert.Equal(0.0, ((LocationPoint)h.Location).Point.Y, 6));
+            Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(SketchPlane)));
+        }
     }
 }

@@ -30,35 +30,34 @@ namespace FentaRel.Services
                 // location.
                 var origin = (fi.Location as LocationPoint)?.Point ?? fi.GetTotalTransform().Origin;
 
-                ReferencePlane cenRef = null;
+                Plane cenPlane = null;
                 double bestD = double.MaxValue;
                 foreach (var r in refs)
                 {
-                    var rp = _doc.GetElement(r) as ReferencePlane;
-                    if (rp == null) continue;
                     Plane plane;
-                    // A plane that cannot be read is skipped rather than ending the whole search.
-                    try { plane = rp.GetPlane(); } catch { continue; }
-                    var worldOrigin = xf.OfPoint(plane.Origin);
-                    double d = origin.DistanceTo(worldOrigin);
+                    // The references resolve to the instance, not to a reference plane of the
+                    // project, so the plane is read through a sketch plane on the reference (in
+                    // model coordinates), deleted at once. A plane that cannot be read is skipped
+                    // rather than ending the whole search.
+                    try { var sp = SketchPlane.Create(_doc, r); plane = sp.GetPlane(); _doc.Delete(sp.Id); } catch { continue; }
+                    double d = origin.DistanceTo(plane.Origin);
                     // Prefer one whose name contains "center"
-                    string nm = rp.Name ?? string.Empty;
+                    string nm = fi.GetReferenceName(r) ?? string.Empty;
                     // A plane named "center" is taken only when its origin lies within 0.1 ft of
                     // the hanger location. Otherwise the nearest plane found so far wins, whatever
                     // its name.
                     if (nm.IndexOf("center", StringComparison.OrdinalIgnoreCase) >= 0 && d < 0.1)
                     {
-                        cenRef = rp;
+                        cenPlane = plane;
                         break;
                     }
-                    if (d < bestD) { bestD = d; cenRef = rp; }
+                    if (d < bestD) { bestD = d; cenPlane = plane; }
                 }
-                if (cenRef == null) return false;
+                if (cenPlane == null) return false;
 
-                // Translation along cenRef's normal so the plane passes through ductCenterline
-                var planeNow = cenRef.GetPlane();
-                var planeOriginNow = xf.OfPoint(planeNow.Origin);
-                var normalNow = xf.OfVector(planeNow.Normal).Normalize();
+                // Translation along the plane's normal so the plane passes through ductCenterline
+                var planeOriginNow = cenPlane.Origin;
+                var normalNow = cenPlane.Normal.Normalize();
                 // Signed distance from the plane to the duct point along the plane's normal;
                 // moving by exactly this amount puts the plane through the point. Example: the
                 // plane at x=2, normal +X, point at x=2.3 gives a shift of 0.3.

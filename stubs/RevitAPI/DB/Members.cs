@@ -449,6 +449,23 @@ namespace Autodesk.Revit.DB
             }
             return new List<Reference>();
         }
+
+        // the names the family templates give the centre planes
+        public string GetReferenceName(Reference reference) =>
+            reference.Stable == "plane:centerLeftRight" ? "Center (Left/Right)" : reference.Stable == "plane:centerFrontBack" ? "Center (Front/Back)" : reference.Stable == "plane:centerElevation" ? "Center (Elevation)" : "";
+
+        // a centre plane in model coordinates: through the origin, its normal the instance's X, Y or Z
+        internal Plane GetReferencePlane(Reference reference)
+        {
+            var t = GetTransform();
+            switch (reference.Stable)
+            {
+                case "plane:centerLeftRight": return Plane.CreateByOriginAndBasis(t.Origin, t.BasisY, t.BasisZ);
+                case "plane:centerFrontBack": return Plane.CreateByOriginAndBasis(t.Origin, t.BasisZ, t.BasisX);
+                case "plane:centerElevation": return Plane.CreateByOriginAndBasis(t.Origin, t.BasisX, t.BasisY);
+            }
+            throw new Exceptions.ArgumentException("The reference is not a plane of the instance.");
+        }
     }
 
     public partial class IndependentTag

@@ -236,6 +236,9 @@ namespace Autodesk.Revit.DB
             sp.Data["y"] = ModelJson.WriteXYZ(plane.YVec);
             return sp;
         }
+
+        public static SketchPlane Create(Document document, Reference planarReference) =>
+            Create(document, (document.GetElement(planarReference.ElementId) as FamilyInstance ?? throw new Exceptions.ArgumentException("The reference is not planar.")).GetReferencePlane(planarReference));
     }
 
     public class RevitLinkInstance : Instance
