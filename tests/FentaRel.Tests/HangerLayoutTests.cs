@@ -75,7 +75,7 @@ namespace FentaRel.Tests
         public void AStrutHangerIsWidenedForThePipeItCarries()
         {
             // A strut hanger, rods 1 ft apart and bearer 1 ft wide, on a fabrication pipe of 6" outside diameter.
-            var doc = ModelJobTests.Open(CommandJobTests.Model(@"{ ""id"": 6, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationPipework"", ""parameters"": { ""RBS_PIPE_OUTER_DIAMETER"": 0.5 },
+            var doc = ModelJobTests.Open(CommandJobTests.Model(@"{ ""id"": 6, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationPipework"", ""parameters"": { ""Outside Diameter"": 0.5 },
                 ""location"": { ""curve"": [[0, -5, 9], [0, 5, 9]] }, ""data"": { ""kind"": ""straight"" } }",
                 @"{ ""id"": 7, ""class"": ""FabricationPart"", ""category"": ""OST_FabricationHangers"", ""location"": { ""point"": [0, 0, 9] },
                 ""data"": { ""kind"": ""hanger"", ""host"": 6, ""rods"": [ { ""end"": [-0.5, 0, 12], ""bearerExtension"": 0.25 }, { ""end"": [0.5, 0, 12], ""bearerExtension"": 0.25 } ] },

@@ -97,7 +97,11 @@ namespace FentaRel.Services
             double pipeOdFt = 0;
             // The outside diameter of the pipe the hanger is hosted on. A failed diameter read
             // leaves 0, so the width then covers only buffer, insulation and the rod gap.
-            try { pipeOdFt = hanger.Document.GetElement(hanger.GetHostedInfo().HostId).get_Parameter(BuiltInParameter.RBS_PIPE_OUTER_DIAMETER).AsDouble(); }
+            try
+            {
+                Element pipe = hanger.Document.GetElement(hanger.GetHostedInfo().HostId);
+                pipeOdFt = (FFParamCompat.GetFF(pipe, "Outside Diameter") ?? pipe.get_Parameter(BuiltInParameter.RBS_PIPE_OUTER_DIAMETER)).AsDouble();
+            }
             catch { /* keep 0 */ }
 
             double rodBufferFt = rodBufferInches / 12.0;
