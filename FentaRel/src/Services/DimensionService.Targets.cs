@@ -334,9 +334,9 @@ namespace FentaRel.Services
             try
             {
                 if (!(w.Location is LocationCurve lc)) return null;
-                // Walls whose location curve has no reference cannot anchor a dimension and return
-                // null.
-                Reference r = lc.Curve.Reference;
+                // The location curve carries no reference; the centerline reference is read from
+                // the wall's geometry, and a wall without one cannot anchor a dimension.
+                Reference r = FentaRel.Helpers.GeometryHelper.GetWallCenterlineRef(w);
                 if (r == null) return null;
                 return new DatumRef(w.Id, r, lc.Curve, w.Name ?? "Wall");
             }
@@ -482,7 +482,7 @@ namespace FentaRel.Services
             try
             {
                 if (!(w.Location is LocationCurve lc)) return null;
-                Reference hr = lc.Curve?.Reference;
+                Reference hr = FentaRel.Helpers.GeometryHelper.GetWallCenterlineRef(w);
                 if (hr == null) return null;
                 // A reference from the linked document must be converted through the instance
                 // before it can be used by a host-view dimension. If it cannot be, the wall is

@@ -144,7 +144,11 @@ namespace Autodesk.Revit.DB
             var loop = CurveLoop.Create(new List<Curve> { Line.CreateBound(a + side, b + side), Line.CreateBound(b + side, b - side), Line.CreateBound(b - side, a - side), Line.CreateBound(a - side, a + side) });
             var solid = GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { loop }, XYZ.BasisZ, Height);
             solid.Owner = Id;
-            return new GeometryElement(new List<GeometryObject> { solid });
+            if (!options.IncludeNonVisibleObjects) return new GeometryElement(new List<GeometryObject> { solid });
+            // the non-visible location line at the wall's base, carrying the wall's centerline reference
+            var path = Line.CreateBound(a, b);
+            if (options.ComputeReferences) path.Reference = new Reference(Id, "centerline");
+            return new GeometryElement(new List<GeometryObject> { solid, path });
         }
 
         internal Reference SideFace(ShellLayerType side)
