@@ -217,14 +217,15 @@ namespace FentaRel.Services
             if (bestEntry == null || datumProj == null)
                 return false;
 
-            // DATUM reference = the stud wall's location curve reference; for a
-            // linked wall it is converted with CreateLinkReference(link).
+            // DATUM reference = the stud wall's centerline reference, read from its
+            // geometry (the location curve carries none); for a linked wall it is
+            // converted with CreateLinkReference(link).
             Reference wallRef = null;
             try
             {
-                // The location curve's reference is taken from the linked document. It has to be
-                // converted with the link instance before it can be used in this view.
-                Reference hostCurve = (bestEntry.Wall?.Location as DB.LocationCurve)?.Curve?.Reference;
+                // A linked wall's centerline reference is taken from the linked document. It has to
+                // be converted with the link instance before it can be used in this view.
+                Reference hostCurve = GeometryHelper.GetWallCenterlineRef(bestEntry.Wall);
                 if (hostCurve != null)
                     wallRef = bestEntry.LinkInstance != null ? hostCurve.CreateLinkReference(bestEntry.LinkInstance) : hostCurve;
             }
