@@ -23,6 +23,8 @@ namespace FentaRel.UI
         private readonly UIDocument _uidoc;
         private readonly ClashService _service;
         private const string NavViewName = "CLASH – Navigator";
+        /// <summary>What an auto-offset says when Revit rolls its moves back at commit.</summary>
+        internal const string RolledBackOffsetNote = "Revit rolled the offset back. Nothing was moved.";
 
         /// <summary>What action to perform when Execute is called.</summary>
         public enum ActionKind
@@ -318,7 +320,7 @@ namespace FentaRel.UI
             if (trans.Commit() != TransactionStatus.Committed)
             {
                 TargetClash.IsResolved = wasResolved;
-                throw new InvalidOperationException("Revit rolled the offset back. Nothing was moved.");
+                throw new InvalidOperationException(RolledBackOffsetNote);
             }
         }
 
@@ -334,7 +336,7 @@ namespace FentaRel.UI
                 trans.Start();
                 _service.AutoOffset(report.Clashes);
                 if (trans.Commit() != TransactionStatus.Committed)
-                    throw new InvalidOperationException("Revit rolled the offset back. Nothing was moved.");
+                    throw new InvalidOperationException(RolledBackOffsetNote);
             }
             // Runs after commit, so detection sees the offset geometry.
             NewReport = _service.DetectClashes(); // re-detect after offset

@@ -192,7 +192,7 @@ namespace FentaRel.UI
                 if (trans.Commit() != TransactionStatus.Committed)
                 {
                     open.ForEach(c => c.IsResolved = false);
-                    MessageBox.Show("Revit rolled the offset back. Nothing was moved.",
+                    MessageBox.Show(ClashActionHandler.RolledBackOffsetNote,
                         "Auto-Offset", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
